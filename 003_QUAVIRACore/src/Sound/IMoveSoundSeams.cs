@@ -1,0 +1,6 @@
+namespace QUAVIRA.Core.Sound;
+
+public interface IMoveSoundSeams
+{
+    void StopDuplicate(int sfx, int duplicate);
+}

@@ -1,0 +1,76 @@
+namespace QUAVIRA.Runner.Replay;
+
+/// <summary>
+/// Every member whose body carries the "STAND-IN" label. These are the stand-ins the
+/// walked path can reach. The list is data about the game modules, not a projection
+/// of the session.
+/// </summary>
+public static class StandInMembers
+{
+    /// <summary>every STAND-IN'd member on the composed path, by its declaring type's full name</summary>
+    public static readonly IReadOnlyList<(string Type, string Member)> All =
+    [
+        ("QUAVIRA.Core.Composition.WalkClicks", "CameraBehaviour"),
+        ("QUAVIRA.Core.Composition.WalkCreatureSeams", "NetAfflictions"),
+        ("QUAVIRA.Core.Composition.WalkCreatureSeams", "NetFade"),
+        ("QUAVIRA.Core.Composition.WalkCreatureSeams", "NetPush"),
+        ("QUAVIRA.Core.Composition.WalkCreatureSeams", "NetState"),
+        ("QUAVIRA.Core.Composition.WalkCreatureSeams", "PathDropped"),
+        ("QUAVIRA.Core.Composition.WalkDeedSeams", "DismountTold"),
+        ("QUAVIRA.Core.Composition.WalkDeedSeams", "MountStackTold"),
+        ("QUAVIRA.Core.Composition.WalkDeedSeams", "QuestFlagTold"),
+        ("QUAVIRA.Core.Composition.WalkDeedSeams", "QuiverTold"),
+        ("QUAVIRA.Core.Composition.WalkDeedSeams", "RidingInconsistent"),
+        ("QUAVIRA.Core.Composition.WalkDeedSeams", "SpellNotFound"),
+        ("QUAVIRA.Core.Composition.WalkEffectSeams", "RestartBurnHoop"),
+        ("QUAVIRA.Core.Composition.WalkEventDeedSeams", "NavPointPlace"),
+        ("QUAVIRA.Core.Composition.WalkEventDeedSeams", "TellMember"),
+        ("QUAVIRA.Core.Composition.WalkEventDeedSeams", "TellMoved"),
+        ("QUAVIRA.Core.Composition.WalkEventDeedSeams", "TellPolygons"),
+        ("QUAVIRA.Core.Composition.WalkEventDeedSeams", "TellQuestFlag"),
+        ("QUAVIRA.Core.Composition.WalkEventDeedSeams", "TwiddleProp"),
+        ("QUAVIRA.Core.Composition.WalkEventDeedSeams", "UpdateMatrix"),
+        ("QUAVIRA.Core.Composition.WalkFightSeams", "MissileReleased"),
+        ("QUAVIRA.Core.Composition.WalkFightSeams", "SceneAnimationTold"),
+        ("QUAVIRA.Core.Composition.WalkFightSeams", "ScoreTold"),
+        ("QUAVIRA.Core.Composition.WalkFightSeams", "SkillTold"),
+        ("QUAVIRA.Core.Composition.WalkFightSeams", "StateTold"),
+        ("QUAVIRA.Core.Composition.WalkInterface", "Sheet"),
+        ("QUAVIRA.Core.Composition.WalkInventory", "DetachItemObject"),
+        ("QUAVIRA.Core.Composition.WalkInventory", "Redress"),
+        ("QUAVIRA.Core.Composition.WalkInventory", "ResetWeaponObject"),
+        ("QUAVIRA.Core.Composition.WalkItemObjects", "Create"),
+        ("QUAVIRA.Core.Composition.WalkItemObjects", "Remove"),
+        ("QUAVIRA.Core.Composition.WalkItemsInWorld", "NoteTaken"),
+        ("QUAVIRA.Core.Composition.WalkMessages", "ShopStartDialog"),
+        ("QUAVIRA.Core.Composition.WalkMessages", "ShopTalker"),
+        ("QUAVIRA.Core.Composition.WalkMessages", "ShopTerminate"),
+        ("QUAVIRA.Core.Composition.WalkMissileSeams", "SetDrawingOrigin"),
+        ("QUAVIRA.Core.Composition.WalkNpcReachSeams", "Greet"),
+        ("QUAVIRA.Core.Composition.WalkNpcSeams", "TellMember"),
+        ("QUAVIRA.Core.Composition.WalkNpcTalkSeams", "Speak"),
+        ("QUAVIRA.Core.Composition.WalkObeliskSeams", "ShrineNotLoaded"),
+        ("QUAVIRA.Core.Composition.WalkObjectSpaceSeams", "InPlay"),
+        ("QUAVIRA.Core.Composition.WalkPartySeams", "OrdersCleared"),
+        ("QUAVIRA.Core.Composition.WalkPartySeams", "RemoteView"),
+        ("QUAVIRA.Core.Composition.WalkPartySeams", "SmartView"),
+        ("QUAVIRA.Core.Composition.WalkRegrowSeams", "TellAttached"),
+        ("QUAVIRA.Core.Composition.WalkSpellEffectSeams", "GoldTold"),
+        ("QUAVIRA.Core.Composition.WalkSpellEffectSeams", "LightTold"),
+        ("QUAVIRA.Core.Composition.WalkSpellEffectSeams", "PolymorphTold"),
+        ("QUAVIRA.Core.Composition.WalkSpellEffectSeams", "SpiritEyeTold"),
+        ("QUAVIRA.Core.Composition.WalkSpellEffectSeams", "SpiritJoinTold"),
+        ("QUAVIRA.Core.Composition.WalkSpellEffectSeams", "StateTold"),
+        ("QUAVIRA.Core.Composition.WalkSummonSeams", "Greet"),
+        ("QUAVIRA.Core.Composition.WalkTranslationSeams", "TellTranslate"),
+        ("QUAVIRA.Core.Composition.WalkWorld", "NpcLeavesAll"),
+        ("QUAVIRA.Core.Composition.WalkWorld", "StartEffectAtNearest"),
+        ("QUAVIRA.Runner.Walk.LevelArchive", "Events"),
+        ("QUAVIRA.Runner.Walk.WalkGame+GameOptions", "LeaveGame"),
+        ("QUAVIRA.Runner.Walk.WalkGame", "ArmWithBow"),
+        ("QUAVIRA.Runner.Walk.WalkGame", "EnterTown"),
+        ("QUAVIRA.Runner.Walk.WalkGame", "EnterWorld"),
+        ("QUAVIRA.Runner.Walk.WalkGame", "ReadySpell"),
+        ("QUAVIRA.Runner.Walk.WalkGame", "TownFrame"),
+    ];
+}
