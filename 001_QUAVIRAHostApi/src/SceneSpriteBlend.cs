@@ -12,6 +12,10 @@ public enum SceneSpriteBlend
     IndexWeighted = 1,
     Translucent = 2,
     Blended = 3,
+    /// <summary>
+    /// A glow's picture, added to what is behind and clipped at full brightness.
+    /// </summary>
+    ClippedAdditive = 4,
 }
 
 public enum SceneSpriteShape

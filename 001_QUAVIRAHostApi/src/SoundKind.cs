@@ -12,4 +12,6 @@ public enum SoundKind : byte
     Speech = 1,
     Ambient = 2,
     Interface = 3,
+    Music = 4,
+    VideoAudio = 5,
 }

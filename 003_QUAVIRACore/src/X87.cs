@@ -41,13 +41,13 @@ public static class X87
     // ----- Flag-derived comparisons -----
 
     /// <summary>The left operand is above the right one.</summary>
-    public static bool Above(double a, double b) => a > b;
+    public static bool Above(this double a, double b) => a > b;
 
     /// <summary>The left operand is above or equal to the right one.</summary>
-    public static bool AboveOrEqual(double a, double b) => a >= b;
+    public static bool AboveOrEqual(this double a, double b) => a >= b;
 
     /// <summary>The left operand is below the right one.</summary>
-    public static bool Below(double a, double b) => !(a >= b);
+    public static bool Below(this double a, double b) => !(a >= b);
 
     /// <summary>The left operand is below or equal to the right one.</summary>
     public static bool BelowOrEqual(double a, double b) => !(a > b);
@@ -92,7 +92,7 @@ public static class X87
     /// Sign-bit test: true for a value with its sign bit set, or for an ordered value below
     /// <paramref name="positiveLimit"/>.
     /// </summary>
-    public static bool BitsBelow(float value, float positiveLimit)
+    public static bool BitsBelow(this float value, float positiveLimit)
     {
         // float.IsNegative reads the sign bit, so -0 and a NaN with its sign set count as below
         // any limit. A NaN with a clear sign bit never does.
@@ -196,4 +196,25 @@ public static class X87
     private static int ToInt32(double whole) => whole >= int.MinValue && whole <= int.MaxValue
         ? (int)whole
         : IntegerIndefinite;
+}
+
+/// <summary>
+/// The flag-style compares and the chop written on a single-precision value
+/// (<c>distance.Below(nearest)</c>, <c>radius.Chop()</c>): the value is widened to double as the
+/// x87 load does. Kept apart from <see cref="X87"/> so its static calls keep resolving to the
+/// double forms.
+/// </summary>
+public static class X87Single
+{
+    /// <summary>The widened left operand is above the right one.</summary>
+    public static bool Above(this float a, double b) => X87.Above(a, b);
+
+    /// <summary>The widened left operand is above or equal to the right one.</summary>
+    public static bool AboveOrEqual(this float a, double b) => X87.AboveOrEqual(a, b);
+
+    /// <summary>The widened left operand is below the right one.</summary>
+    public static bool Below(this float a, double b) => X87.Below(a, b);
+
+    /// <summary>The value chopped toward zero like the x87 store (<see cref="X87.Chop"/>).</summary>
+    public static int Chop(this float value) => X87.Chop(value);
 }

@@ -81,11 +81,11 @@ public sealed class SceneRecording
 
     private static SceneObjectKind Kind(SceneFileObjectKind kind) => kind switch
     {
-        SceneFileObjectKind.Pickup => SceneObjectKind.Pickup,
-        SceneFileObjectKind.Human => SceneObjectKind.Human,
-        SceneFileObjectKind.Monster => SceneObjectKind.Monster,
-        SceneFileObjectKind.Projectile => SceneObjectKind.Projectile,
-        _ => SceneObjectKind.Scenery,
+        SceneFileObjectKind.Item => SceneObjectKind.Item,
+        SceneFileObjectKind.Creature => SceneObjectKind.Creature,
+        SceneFileObjectKind.Prop => SceneObjectKind.Prop,
+        SceneFileObjectKind.Effect => SceneObjectKind.Effect,
+        _ => SceneObjectKind.Other,
     };
 
     private static SceneVec3 Vec3(float[] v) => new(v[0], v[1], v[2]);
@@ -93,7 +93,7 @@ public sealed class SceneRecording
 }
 
 /// <summary>One decoded frame: its objects and BSP placements, with the scene that points into them.</summary>
-public sealed record RecordedFrame(int FrameNumber, SceneObject[] Objects, SceneBspPlacement[] World, SceneFrame Scene);
+public sealed record RecordedFrame(uint FrameNumber, SceneObject[] Objects, SceneBspPlacement[] World, SceneFrame Scene);
 
 /// <summary>Plays a recording back as a frame source: frame N of the input is frame N of the file. A file shorter than the run keeps its last scene.</summary>
 public sealed class SceneReplay(SceneRecording recording) : IFrameSource

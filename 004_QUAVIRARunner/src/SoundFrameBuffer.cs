@@ -27,8 +27,9 @@ public sealed class SoundFrameBuffer
             // and later, shorter names can still fit.
             var slice = path.Length <= _paths.Length - pathLength ? path.Length : 0;
             path.AsSpan(0, slice).CopyTo(_paths.AsSpan(pathLength));
+            // The cue's action and channel share their values with the host's.
             _requests[requests++] = new SoundRequest(
-                cue.Action, cue.Voice, cue.Sound, cue.Heard, cue.Volume, cue.Pan, cue.Looping, pathLength, slice);
+                (SoundAction)cue.Action, cue.Voice, cue.Sound, (SoundKind)cue.Heard, cue.Volume, cue.Pan, cue.Looping, pathLength, slice);
             pathLength += slice;
         }
         // No requests gives the default frame.

@@ -34,7 +34,7 @@ internal sealed class GpuDrawing : IWalkDrawing, IDisposable
     public bool KeepPictures { get; set; } = true;
 
     /// <summary>The picture the last offscreen frame drew: width, height and pixels.</summary>
-    public (int Width, int Height, byte[] Picture) Picture { get; private set; } = (0, 0, []);
+    public (int Width, int Height, byte[] Pixels) Picture { get; private set; } = (0, 0, []);
 
     public IReadOnlyList<MemberPanel> Members { get; set; } = [];
     public PanelValues Values { get; set; } = PanelValues.Empty;
@@ -92,7 +92,7 @@ internal sealed class GpuDrawing : IWalkDrawing, IDisposable
 
     /// <summary>The last frame's counts next to the device's two waits and the texture residency, for timing traces.</summary>
     public (int Triangles, double SubmitWaitMs, double FrameWaitMs, long TextureBytes) Costs =>
-        (_renderer.LastCounts.Item3, _gpu.LastWaits.SubmitMs, _gpu.LastWaits.FrameMs, _renderer.Totals.TextureBytes);
+        (_renderer.LastCounts.Item3, _gpu.LastWaits.SubmitWait, _gpu.LastWaits.Acquire, _renderer.Totals.ImageBytes);
 
     /// <returns>What the window draw returns for the cursor, or -1 when drawing to a picture.</returns>
     public int World(in SceneFrame scene, WalkOverlay overlay, in ViewPoint view, string label, (int X, int Y)? cursor, bool pickInView = false)
@@ -126,7 +126,7 @@ internal sealed class GpuDrawing : IWalkDrawing, IDisposable
             return _renderer.DrawToWindow(scene, true, view, cursor, pickInView ? view : null);
         }
         // Whether the renderer keeps this picture follows KeepPictures.
-        Picture = (width, height, _renderer.DrawToPicture(scene, world: true, view, width, height, keep: KeepPictures));
+        Picture = (width, height, _renderer.DrawToPicture(scene, world: true, view, width, height, download: KeepPictures));
         return -1;
     }
 
@@ -135,7 +135,7 @@ internal sealed class GpuDrawing : IWalkDrawing, IDisposable
     {
         _renderer.Canvas.Begin(width, height);
         // Always kept, whatever KeepPictures says, since the picture is returned to the caller.
-        return _renderer.DrawToPicture(scene, world: true, ViewPoint.Of(scene.Camera), width, height, keep: true);
+        return _renderer.DrawToPicture(scene, world: true, ViewPoint.Of(scene.Camera), width, height, download: true);
     }
 
     /// <summary>Draws a screen frame through the skin when one is set, otherwise through the plain screen painter.</summary>
@@ -160,7 +160,7 @@ internal sealed class GpuDrawing : IWalkDrawing, IDisposable
     /// The last frame as a picture: offscreen, the kept <see cref="Picture"/>; on a window, the last world frame drawn again at window size,
     /// or the current <see cref="Scene"/> without its world pass when the last frame was not a world frame.
     /// </summary>
-    public (int Width, int Height, byte[] Picture)? Presented()
+    public (int Width, int Height, byte[] Pixels)? Presented()
     {
         if (!_toWindow)
             return Picture.Width > 0 ? Picture : null;
@@ -169,9 +169,9 @@ internal sealed class GpuDrawing : IWalkDrawing, IDisposable
         if (width <= 0 || height <= 0)
             return null;
         if (_shownWorld is { } shown)
-            return (width, height, _renderer.DrawToPicture(shown.Scene, world: true, shown.View, width, height, keep: true));
+            return (width, height, _renderer.DrawToPicture(shown.Scene, world: true, shown.View, width, height, download: true));
         // The last frame was a screen or movie frame, so only the 2D pass over Scene is redrawn.
-        return (width, height, _renderer.DrawToPicture(Scene, world: false, new ViewPoint(), width, height, keep: true));
+        return (width, height, _renderer.DrawToPicture(Scene, world: false, new ViewPoint(), width, height, download: true));
     }
 
     public void Movie(TextureImage picture)
@@ -197,11 +197,11 @@ internal sealed class GpuDrawing : IWalkDrawing, IDisposable
             _ = _renderer.DrawToWindow(Scene, false, new ViewPoint(), null, null);
             return;
         }
-        Picture = (width, height, _renderer.DrawToPicture(Scene, world: false, new ViewPoint(), width, height, keep: true));
+        Picture = (width, height, _renderer.DrawToPicture(Scene, world: false, new ViewPoint(), width, height, download: true));
     }
 
     /// <summary>The scaling a movie is painted with when no skin is set.</summary>
-    private const Host.Common.Ui.UiScaling defaultScaling = Host.Common.Ui.UiScaling.Full;
+    private const Host.Common.Ui.UiScaling defaultScaling = Host.Common.Ui.UiScaling.Sharp;
 
     public SkinPainter? Skin { get; set; }
 

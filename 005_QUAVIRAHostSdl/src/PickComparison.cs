@@ -32,7 +32,7 @@ internal static class PickComparison
         for (uint frame = 0; frame < frames; frame++)
         {
             var output = game.Frame(script(frame));
-            if (frame % Every != 0 || output.Screen.Kind != ScreenKind.World)
+            if (frame % Every != 0 || output.Screen.Kind != ScreenKind.None)
                 continue;
             var scene = output.Scene;
             software.Render(ref scene, reference);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using QUAVIRA.Host.Common;
+using QUAVIRA.Game;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner;
 using QUAVIRA.Runner.Prototype;

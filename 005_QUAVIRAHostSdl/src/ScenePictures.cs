@@ -24,7 +24,7 @@ internal static class ScenePictures
     private const int StillFrames = 20;
 
     /// <param name="viewDistance">The view distance the pictures are drawn with.</param>
-    public static void Draw(SceneRecording recording, SceneAssets assets, (int Frame, string Path)[] requests, int width, int height, int msaa, float gamma = 1f, int viewDistance = 12)
+    public static unsafe void Draw(SceneRecording recording, SceneAssets assets, (int Frame, string Path)[] requests, int width, int height, int msaa, float gamma = 1f, int viewDistance = 12)
     {
         // SDL video is brought up before the GPU device is created.
         SDL_Init(SDL_InitFlags.SDL_INIT_VIDEO);

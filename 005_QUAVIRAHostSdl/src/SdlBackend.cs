@@ -42,11 +42,11 @@ internal sealed class SdlBackend : IHostBackend, IDisposable
 	}
 
 	public IWalkDrawing WindowDrawing(IHostWindow window, SceneAssets assets, IReadOnlyList<string> modelNames,
-		IReadOnlyList<string> bspNames, (int width, int height) picture, float gamma, int? clock) =>
+		IReadOnlyList<string> bspNames, (int Width, int Height) picture, float gamma, int? clock) =>
 		_gpu is not null
-			? new GpuDrawing(_gpu, assets, modelNames, bspNames, picture.width, picture.height, gamma, clock, false)
+			? new GpuDrawing(_gpu, assets, modelNames, bspNames, picture.Width, picture.Height, gamma, clock, false)
 			: new SoftwareDrawing(window,
-				new SceneRenderer(assets, modelNames, bspNames), new Framebuffer(picture.width, picture.height));
+				new SceneRenderer(assets, modelNames, bspNames), new Framebuffer(picture.Width, picture.Height));
 
 	/// <summary>A toolbox picture — a fixed size, for a capture set that is the same on every run. The GPU renderer
 	/// while the setting asks for it; when there is no GPU device, the renderer built here draws on the CPU.</summary>
@@ -86,6 +86,27 @@ internal sealed class SdlBackend : IHostBackend, IDisposable
 	public unsafe void ShowMessage(IHostWindow window, string title, string text) =>
 		SDL3.SDL_ShowSimpleMessageBox(SDL_MessageBoxFlags.SDL_MESSAGEBOX_INFORMATION, title,
 			BoxText.Wrapped(text, 64), ((SdlWindow)window).Handle);
+
+	/// <summary>SDL's message box with Yes (Enter) and No (Escape); closing the box counts as No.</summary>
+	public unsafe bool Ask(IHostWindow window, string title, string question)
+	{
+		fixed (byte* yes = "Yes\0"u8, no = "No\0"u8, titleText = NulTerminated(title), text = NulTerminated(BoxText.Wrapped(question, 64)))
+		{
+			var buttons = stackalloc SDL_MessageBoxButtonData[]
+			{
+				new() { flags = SDL_MessageBoxButtonFlags.SDL_MESSAGEBOX_BUTTON_RETURNKEY_DEFAULT, buttonID = 1, text = yes },
+				new() { flags = SDL_MessageBoxButtonFlags.SDL_MESSAGEBOX_BUTTON_ESCAPEKEY_DEFAULT, buttonID = 0, text = no },
+			};
+			var box = new SDL_MessageBoxData
+			{
+				flags = SDL_MessageBoxFlags.SDL_MESSAGEBOX_INFORMATION, window = ((SdlWindow)window).Handle,
+				title = titleText, message = text, numbuttons = 2, buttons = buttons,
+			};
+			int chosen;
+			// A box that cannot be shown answers No, as a closed one does.
+			return SDL3.SDL_ShowMessageBox(&box, &chosen) && chosen == 1;
+		}
+	}
 
 	/// <summary>Runs the profiled tour.</summary>
 	public void ProfileTour(GameSettings settings, MenuLayout layout, string skin, string save, string[] tour,
@@ -129,8 +150,9 @@ internal sealed class SdlBackend : IHostBackend, IDisposable
 				return;
 			}
 
-			// FirstPerson is checked as NetRunner; every other mode is checked as given.
-			TacticalPicks.Run(game, assets, gpu, mode == CameraMode.FirstPerson ? CameraMode.NetRunner : mode);
+			// The party's view is checked as the free camera starting from it; every other mode is
+			// checked as given.
+			TacticalPicks.Run(game, assets, gpu, mode == CameraMode.Party ? CameraMode.Free : mode);
 		}
 		finally
 		{

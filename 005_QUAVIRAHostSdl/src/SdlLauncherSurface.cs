@@ -46,7 +46,7 @@ internal sealed unsafe class SdlLauncherSurface : ILauncherSurface, IDisposable
 	internal SDL_Window* Window => _window;
 
 	/// <summary>The picture's pixels — physical, not the logical size the window was asked for.</summary>
-	public (int width, int height) Size
+	public (int Width, int Height) Size
 	{
 		get
 		{
@@ -70,13 +70,13 @@ internal sealed unsafe class SdlLauncherSurface : ILauncherSurface, IDisposable
 
 			// Pitch is width*4 bytes, since ARGB8888 has four bytes per pixel; 2560 wide gives
 			// 10240.
-			_texture = SDL_CreateTexture(_renderer, SDL_PixelFormat.SDL_PIXELFORMAT_ARGB8888, SDL_TextureAccess.SDL_TEXTUREACCESS_STREAMING, size.width, size.height);
+			_texture = SDL_CreateTexture(_renderer, SDL_PixelFormat.SDL_PIXELFORMAT_ARGB8888, SDL_TextureAccess.SDL_TEXTUREACCESS_STREAMING, size.Width, size.Height);
 			SDL_SetTextureScaleMode(_texture, SDL_ScaleMode.SDL_SCALEMODE_NEAREST);
 			_textureSize = size;
 		}
 
 		fixed (uint* p = pixels)
-			SDL_UpdateTexture(_texture, null, (nint)p, size.width * 4);
+			SDL_UpdateTexture(_texture, null, (nint)p, size.Width * 4);
 
 		SDL_RenderClear(_renderer);
 		SDL_RenderTexture(_renderer, _texture, null, null);
@@ -179,7 +179,7 @@ internal sealed unsafe class SdlLauncherSurface : ILauncherSurface, IDisposable
 			case SDL_Keycode.SDLK_LEFT: return LauncherKey.Left;
 			case SDL_Keycode.SDLK_RIGHT: return LauncherKey.Right;
 			case SDL_Keycode.SDLK_RETURN:
-			case SDL_Keycode.SDLK_KP_ENTER: return LauncherKey.Activate;
+			case SDL_Keycode.SDLK_KP_ENTER: return LauncherKey.Enter;
 			case SDL_Keycode.SDLK_ESCAPE: return LauncherKey.Escape;
 			case SDL_Keycode.SDLK_TAB: return LauncherKey.Tab;
 			case SDL_Keycode.SDLK_BACKSPACE: return LauncherKey.Backspace;

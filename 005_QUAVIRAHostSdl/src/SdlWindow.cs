@@ -114,7 +114,7 @@ internal sealed class SdlWindow : IHostWindow, IDisposable
 	/// The window may be shown at twice what it asked for, on a screen scaled up, where one screen unit
 	/// is two pixels: the mouse comes back in pixels then, so what it was asked for is recovered here.
 	/// </remarks>
-	public (int Row, int Column) MousePixel
+	public (int X, int Y) MousePixel
 	{
 		get
 		{
@@ -441,13 +441,13 @@ internal sealed class SdlWindow : IHostWindow, IDisposable
 		// Any other key leaves the last camera choice standing until TakeCameraKey clears it.
 		_cameraKey = e.key.scancode switch
 		{
-			SDL_Scancode.SDL_SCANCODE_F7 => CameraMode.FirstPerson,
+			SDL_Scancode.SDL_SCANCODE_F7 => CameraMode.Party,
 
 			SDL_Scancode.SDL_SCANCODE_F8 => CameraMode.Overhead,
 
 			SDL_Scancode.SDL_SCANCODE_F9 => CameraMode.Behind,
 
-			SDL_Scancode.SDL_SCANCODE_F10 => CameraMode.Diorama,
+			SDL_Scancode.SDL_SCANCODE_F10 => CameraMode.Free,
 
 			_ => _cameraKey,
 		};
@@ -465,9 +465,9 @@ internal sealed class SdlWindow : IHostWindow, IDisposable
 
 			SDL_Scancode.SDL_SCANCODE_RIGHT => MenuKey.Right,
 
-			SDL_Scancode.SDL_SCANCODE_RETURN or SDL_Scancode.SDL_SCANCODE_KP_ENTER => MenuKey.Confirm,
+			SDL_Scancode.SDL_SCANCODE_RETURN or SDL_Scancode.SDL_SCANCODE_KP_ENTER => MenuKey.Enter,
 
-			SDL_Scancode.SDL_SCANCODE_ESCAPE or SDL_Scancode.SDL_SCANCODE_BACKSPACE => MenuKey.Abort,
+			SDL_Scancode.SDL_SCANCODE_ESCAPE or SDL_Scancode.SDL_SCANCODE_BACKSPACE => MenuKey.Back,
 
 			_ => 0,
 		};
@@ -580,8 +580,8 @@ internal sealed class SdlWindow : IHostWindow, IDisposable
 	public PointerButtons TakePointer()
 	{
 		PointerButtons pointer = 0
-			| (_leftWentDown ? PointerButtons.LeftWentDown : 0)
-			| (_rightWentDown ? PointerButtons.RightWentDown : 0)
+			| (_leftWentDown ? PointerButtons.LeftPressed : 0)
+			| (_rightWentDown ? PointerButtons.RightPressed : 0)
 			| (_leftHeld ? PointerButtons.LeftHeld : 0)
 			| (_rightHeld ? PointerButtons.RightHeld : 0);
 
@@ -717,10 +717,10 @@ internal sealed class SdlWindow : IHostWindow, IDisposable
 	public WalkButtons TakePressedKeys()
 	{
 		WalkButtons pressed = 0
-			| (_trapKey ? WalkButtons.TrapKey : 0)
-			| (_fightClockKey ? WalkButtons.FightClockKey : 0)
-			| (_passKey ? WalkButtons.PassKey : 0)
-			| (_centerViewKey ? WalkButtons.CenterViewKey : 0);
+			| (_trapKey ? WalkButtons.Disarm : 0)
+			| (_fightClockKey ? WalkButtons.FightClock : 0)
+			| (_passKey ? WalkButtons.Pass : 0)
+			| (_centerViewKey ? WalkButtons.CenterView : 0);
 
 		_trapKey = _fightClockKey = _passKey = _centerViewKey = false;
 

@@ -65,14 +65,14 @@ static class TacticalPicks {
         var tag = game.Scene.TagOf(code);
         // The first frame has the press; the frames after it keep the pick without the button, so what the click
         // started can play out.
-        var first = new FrameInput(frame++, FrameMs, 1024, 0, 0, code) { PickSource = PickSource.Click };
+        var first = new FrameInput(frame++, FrameMs, 1024, 0, 0, code) { PickSource = PickSource.Tactical };
         var output = game.Frame(first);
         // Captured right after the press frame, before the follow-up frames change it.
         var targetOnPress = WalkChecks.FrameTarget(game);
         var switches = WalkChecks.SwitchesOn(game);
         var invisible = new HashSet<(int Bsp, int Model)>();
         for (var i = 0; i < FramesAfterClick; i++) {
-            output = game.Frame(new(frame++, FrameMs, 0, 0, 0, code) { PickSource = PickSource.Click });
+            output = game.Frame(new(frame++, FrameMs, 0, 0, 0, code) { PickSource = PickSource.Tactical });
             // Every building sub-model the scene moved while the click played out.
             foreach (var placement in output.Scene.ModelSpan) invisible.Add((placement.BspId, placement.Model));
         }
@@ -156,4 +156,27 @@ static class TacticalPicks {
     }
 
     static string Show(Vector3 v) => $"{v.X:F0},{v.Y:F0},{v.Z:F0}";
+
+    /// <summary>
+    /// The scene's object of the kind nearest the eye, the first <paramref name="skip"/> objects left out (the
+    /// party, which leads the creatures); null when there is none.
+    /// </summary>
+    static SceneObject? Nearest(in SceneFrame scene, Vector3 eye, SceneObjectKind kind, int skip) {
+        SceneObject? nearest = null;
+        var best = float.MaxValue;
+        var objects = scene.ObjectSpan;
+        for (var i = Math.Max(0, skip); i < objects.Length; i++) {
+            if (objects[i].Kind != kind) continue;
+            var distance = Vector3.Distance(eye, new(objects[i].Position.X, objects[i].Position.Y, objects[i].Position.Z));
+            if (distance < best) (nearest, best) = (objects[i], distance);
+        }
+        return nearest;
+    }
+
+    /// <summary>How many of the scene's objects are of the kind.</summary>
+    static int Count(in SceneFrame scene, SceneObjectKind kind) {
+        var count = 0;
+        foreach (var o in scene.ObjectSpan) if (o.Kind == kind) count++;
+        return count;
+    }
 }

@@ -71,7 +71,7 @@ internal static class TourPictures
             // The mouse of a stop, in whole pixels of the picture.
             (int x, int y)? Cursor(TourStop stop) =>
                 stop.Pointer is { } mouse
-                    ? ((int)screen.ToCanvas(mouse.x, mouse.y).x, (int)screen.ToCanvas(mouse.x, mouse.y).y)
+                    ? ((int)screen.ToCanvas(mouse.X, mouse.Y).X, (int)screen.ToCanvas(mouse.X, mouse.Y).Y)
                     : null;
 
             // Every stop is drawn into the shared picture and written out to a file of its own.

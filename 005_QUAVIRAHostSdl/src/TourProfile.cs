@@ -62,16 +62,16 @@ internal static class TourProfile
                 // gives null, is drawn unchanged.
                 if (frame > 0)
                     now = now.Turn?.Invoke(time) ?? now;
-                times.Mark(FrameTimes.Phase.Update);
+                times.Mark(FrameTimes.Phase.Simulate);
                 Draw(drawing, now, window);
-                times.Mark(FrameTimes.Phase.Submit);
+                times.Mark(FrameTimes.Phase.Draw);
                 // The drawing's costs (main thread and render thread) and what submitting cost,
                 // taken out of the phases they were inside.
                 var (drawn, submittedMs, renderedMs, submittedBytes) = drawing.Costs;
-                // Submitting and rendering happened inside the Submit mark, so their times are
+                // Submitting and rendering happened inside the Draw mark, so their times are
                 // moved out of it rather than counted twice.
-                times.Move(FrameTimes.Phase.Submit, FrameTimes.Phase.Prepare, submittedMs);
-                times.Move(FrameTimes.Phase.Submit, FrameTimes.Phase.Render, renderedMs);
+                times.Move(FrameTimes.Phase.Draw, FrameTimes.Phase.Present, submittedMs);
+                times.Move(FrameTimes.Phase.Draw, FrameTimes.Phase.Gpu, renderedMs);
                 times.EndFrame(time, now.Name, drawn, submittedBytes - before, 0f);
                 before = submittedBytes;
             }
@@ -97,7 +97,7 @@ internal static class TourProfile
         // A stop with no pointer has the mouse at 320,240. It is scaled from 640×480 to window
         // pixels, so 320 becomes 960 in a window 1920 wide.
         var mouse = stop.Pointer ?? ((short)320, (short)240);
-        var point = (x: mouse.x * width / 640, y: mouse.y * height / 480);
+        var point = (x: mouse.X * width / 640, y: mouse.Y * height / 480);
         if (stop.World is { } world)
             drawing.World(stop.Scene, world, QUAVIRA.Host.Common.Gpu.ViewPoint.Of(stop.Scene.Camera), "", point);
         else

@@ -18,10 +18,10 @@ namespace QUAVIRA.Launcher;
 /// <param name="Problem">A one-line description of the problem when
 /// <paramref name="Reason"/> is the error reason, otherwise
 /// <c>null</c>.</param>
-/// <param name="CheckGameFolder">Checks an existing game folder:
-/// it returns everything missing or wrong there, with sizes
-/// (<see cref="GogGames.GameFileProblems"/>), or <c>null</c> when the
-/// folder is complete.</param>
+/// <param name="CheckGameFolder">Checks a chosen folder: it returns
+/// the game folder it holds, the folder itself or the game's folder
+/// one level down (<see cref="GameFolders.GameFolderIn"/>), or
+/// <c>null</c> when the required files are not there.</param>
 /// <param name="FoundGameFolders">The game folders that are already
 /// installed, with how each of them was found (the GOG install, an
 /// External <c>game.ini</c>, a copy in a well-known place); empty

@@ -66,5 +66,10 @@ public static class LauncherPicture
 
         // There is no window to show a folder dialog in.
         public Func<string, string, string?>? PickFolder => null;
+
+        // Nor one to close.
+        public void Dispose()
+        {
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace QUAVIRA.Launcher;
 /// <c>Cache_*</c> settings keep the launcher's values, the chosen UI
 /// language is in the culture-settings entry, and the full-screen flag
 /// in the window-settings entry. The launcher writes it back only on
-/// <see cref="LauncherChoice.StartGame"/> (or when it already
+/// <see cref="LauncherChoice.Play"/> (or when it already
 /// failed).</param>
 public sealed record LauncherResult(
     LauncherChoice Choice,

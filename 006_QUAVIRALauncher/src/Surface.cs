@@ -4,9 +4,9 @@ using System.Collections.Generic;
 namespace QUAVIRA.Launcher;
 
 /// <summary>
-/// A window to draw the launcher in.
+/// A window to draw the launcher in; disposing it closes the window.
 /// </summary>
-public interface ILauncherSurface
+public interface ILauncherSurface : IDisposable
 {
     /// <summary>
     /// The drawing area, in pixels.

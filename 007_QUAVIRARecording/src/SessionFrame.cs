@@ -48,6 +48,6 @@ public static class SessionFrame
 
         replay.Run(frame, false);
 
-        return (replay.Game, replay.LastOutput, replay.Played);
+        return (replay.Game, replay.LastOutput ?? default, replay.Played);
     }
 }

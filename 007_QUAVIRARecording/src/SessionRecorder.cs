@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using QUAVIRA.Game;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner;
 using QUAVIRA.Runner.Flow;

@@ -77,6 +77,7 @@ internal sealed class DebugCamera
         switch (Mode)
         {
             case CameraMode.Free:
+            {
                 _yaw += ((keys.TurnRight ? 1f : 0f) - (keys.TurnLeft ? 1f : 0f)) * TurnSpeed * seconds;
                 // Pitch stays within ±1.55 rad, about ±88.8°.
                 _pitch = Math.Clamp(_pitch + ((keys.PitchUp ? 1f : 0f) - (keys.PitchDown ? 1f : 0f)) * TurnSpeed * seconds, -1.55f, 1.55f);
@@ -88,6 +89,7 @@ internal sealed class DebugCamera
                 // The free camera keeps the party's zoom, and only its position and angles are its
                 // own.
                 return new ViewPoint(_eye, rotation, party.Zoom);
+            }
             case CameraMode.Overhead:
             {
                 // Height scales by the zoom ratio and is then held to 600..60000. The clamp also

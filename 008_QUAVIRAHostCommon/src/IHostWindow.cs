@@ -19,7 +19,7 @@ namespace QUAVIRA.Host.Common
         void SystemCursor(bool shown);
 
         /// <summary>Where the mouse is now.</summary>
-        (int Cell, int Row) MousePixel { get; }
+        (int X, int Y) MousePixel { get; }
 
         bool Present(Framebuffer picture);
 
@@ -88,7 +88,7 @@ namespace QUAVIRA.Host.Common
         WalkCommands TakeCommands(bool cameraFlies);
 
         /// <summary>Relative mouse motion since the last call.</summary>
-        (short dx, short dy) TakeMouseMotion();
+        (short X, short Y) TakeMouseMotion();
 
         ulong? TakeKeyDownNsAgo();
 

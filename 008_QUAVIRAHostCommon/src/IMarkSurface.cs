@@ -18,8 +18,8 @@ internal interface IMarkSurface
     string CameraLine();
     string RendererName { get; }
 
-    /// <summary>The surface at its size, as one RGB frame.</summary>
-    (int Width, int Height, byte[] Rgb)? Screenshot();
+    /// <summary>The surface at its size, as one RGBA frame.</summary>
+    (int Width, int Height, byte[] Rgba)? Screenshot();
 
     /// <summary>Where a window pixel lies in the surface's screen.</summary>
     (int X, int Y) ScreenPoint((int X, int Y) windowPixel);

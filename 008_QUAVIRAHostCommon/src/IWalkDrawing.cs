@@ -26,7 +26,7 @@ namespace QUAVIRA.Host.Common
         {
         }
 
-        int World(in SceneFrame scene, WalkOverlay overlay, in ViewPoint view, string label, (int X, int Y)? cursor, bool pickInView = false);
+        int World(in SceneFrame scene, WalkOverlay overlay, in ViewPoint view, string label, (int X, int Y)? cursor = null, bool pickInView = false);
 
         void Screen(in ScreenFrame screen, (int X, int Y)? cursor = null);
         void Movie(TextureImage picture);
@@ -61,7 +61,7 @@ namespace QUAVIRA.Host.Common
 
         string Counts { get; }
 
-        (int Completions, double Compute, double Display, long PassChannels) Costs
+        (int Triangles, double SubmitWaitMs, double FrameWaitMs, long TextureBytes) Costs
         {
             get
             {

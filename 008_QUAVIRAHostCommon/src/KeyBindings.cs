@@ -29,12 +29,12 @@ namespace QUAVIRA.Host.Common
         private static readonly IReadOnlyDictionary<string, WalkHotKey> HotKeyActions = new Dictionary<string, WalkHotKey>
         {
             ["FightHotkey"] = WalkHotKey.Fight,
-            ["MagicHotkey"] = WalkHotKey.Magic,
-            ["StealHotkey"] = WalkHotKey.Steal,
+            ["MagicHotkey"] = WalkHotKey.Spell,
+            ["StealHotkey"] = WalkHotKey.Thief,
             ["UseHotkey"] = WalkHotKey.Use,
             ["TalkHotkey"] = WalkHotKey.Talk,
             ["CarryHotkey"] = WalkHotKey.Carry,
-            ["AutomapHotkey"] = WalkHotKey.Automap,
+            ["AutomapHotkey"] = WalkHotKey.Map,
         };
 
         /// <summary>The one-shot command keys, setting to command.</summary>
@@ -50,9 +50,9 @@ namespace QUAVIRA.Host.Common
         /// </summary>
         private static readonly IReadOnlyDictionary<string, WalkCommands> HeldActions = new Dictionary<string, WalkCommands>
         {
-            ["YAxisToggle"] = WalkCommands.YAxisToggle,
-            ["ViewDistanceIn"] = WalkCommands.VisibilityIn,
-            ["ViewDistanceOut"] = WalkCommands.VisibilityOut,
+            ["YAxisToggle"] = WalkCommands.YAxisHeld,
+            ["ViewDistanceIn"] = WalkCommands.ViewDistanceIn,
+            ["ViewDistanceOut"] = WalkCommands.ViewDistanceOut,
         };
         private readonly (WalkButtons Button, string Key)[] _walking;
         private readonly (WalkCommands Command, string Key)[] _heldCommands;

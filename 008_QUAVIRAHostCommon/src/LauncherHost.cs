@@ -39,7 +39,7 @@ namespace QUAVIRA.Host.Common
             // A problem always shows the launcher. Otherwise LauncherPlan weighs the no-launcher
             // switches, --setup, a held Shift (false where the host gives no check), whether the
             // game is found, and whether settings exist on disk or through --game.
-            LauncherReason? reason = problem != null ? LauncherReason.ProblemToShow : LauncherPlan.Reason(NoLauncher(option, arguments), arguments.Contains("--setup"), shiftHeld?.Invoke() ?? false, gameKnown, File.Exists(settingsPath) || option("--game") != null);
+            LauncherReason? reason = problem != null ? LauncherReason.StartFailed : LauncherPlan.Reason(NoLauncher(option, arguments), arguments.Contains("--setup"), shiftHeld?.Invoke() ?? false, gameKnown, File.Exists(settingsPath) || option("--game") != null);
             if (reason is not LauncherReason to)
             {
                 return Resolved(settings, settingsPath); // the product starts on the inputs as given
@@ -51,7 +51,7 @@ namespace QUAVIRA.Host.Common
             // it without starting.
             Save(settingsPath, file, result, fixedRows);
 
-            if (result.Choice != LauncherChoice.Start)
+            if (result.Choice != LauncherChoice.Play)
             {
                 // Null tells the caller not to start.
                 return null; // the process ends here
@@ -168,7 +168,7 @@ namespace QUAVIRA.Host.Common
             GameSettings toSave = SettingNames.ForFile(result.Settings, file, fixedRows);
             // Nothing is written when the settings to save equal the file's and either the
             // launcher was cancelled or the file exists. So a first start still creates the file.
-            if (toSave == file && (result.Choice == LauncherChoice.Cancel || File.Exists(settingsPath)))
+            if (toSave == file && (result.Choice == LauncherChoice.Quit || File.Exists(settingsPath)))
             {
                 return;
             }

@@ -14,11 +14,11 @@ internal static class LauncherPictures
     public static IReadOnlyList<string> Draw(string folder, GameSettings settings, string settingsPath, GameFolderProbes probes,
         int width = Width, int height = Height)
     {
-        // PickFirst only when the configured game folder is not a game folder and no game folder
-        // is found beside the program; any other case draws the Broken variant.
+        // GameNotFound only when the configured game folder is not a game folder and no game folder
+        // is found beside the program; any other case draws the StartFailed variant.
         var reason = GameFolders.GameFolderIn(settings.Paths.GameFolder, probes) == null
             && GameFolders.Found(AppContext.BaseDirectory, probes).Count == 0
-            ? LauncherReason.PickFirst : LauncherReason.Broken;
+            ? LauncherReason.GameNotFound : LauncherReason.StartFailed;
         var context = new LauncherContext(settings, new Dictionary<string, string>(), "0.9.0", reason, null, named => GameFolders.GameFolderIn(named, probes),
             () => GameFolders.Found(AppContext.BaseDirectory, probes), settingsPath, SettingsFile.DefaultSaveFolder(settingsPath),
             game => LauncherHost.WritableOriginalSaves(game), null, () => GameFolders.GogListedGone(probes));
@@ -33,9 +33,9 @@ internal static class LauncherPictures
         var list = new List<string>();
         for (var page = 0; page < LauncherPicture.Pages.Count; page++)
         {
-            // Page n is reached by replaying n Back key presses from the start, so page 0 gets no
+            // Page n is reached by replaying n Tab key presses from the start, so page 0 gets no
             // input at all.
-            var draws = LauncherPicture.Draw(context, width, height, [.. Enumerable.Repeat<LauncherInput>(new KeyPressed(LauncherKey.Back), page)]);
+            var draws = LauncherPicture.Draw(context, width, height, [.. Enumerable.Repeat<LauncherInput>(new KeyPressed(LauncherKey.Tab), page)]);
             // Each entry of draws is a packed 0xRRGGBB value split into four bytes, e.g. 0x336699
             // gives 0x33, 0x66, 0x99, 255; alpha is always 255, so the PNG is opaque.
             var rgba = new byte[width * height * 4];

@@ -1,4 +1,6 @@
 using QUAVIRA.Recording.Marks;
+// The recording's moment a mark was made at: the walk, its frame and the frame's hash (SessionRecorder.Position).
+using Tick = (int Walk, long Frame, ulong Hash);
 
 namespace QUAVIRA.Host.Common;
 

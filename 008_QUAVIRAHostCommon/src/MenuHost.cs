@@ -340,7 +340,7 @@ internal sealed partial class MenuHost : IDisposable
         if (_settingsPointer == pointer) return;
         _settingsPointer = pointer;
         var (command, arg) = _frames.Pick(pointer.X, pointer.Y);
-        _settingsMenu!.Hover(command is MenuCommand.Do or MenuCommand.Pick or MenuCommand.Hover ? arg : null);
+        _settingsMenu!.Hover(command is MenuCommand.Row or MenuCommand.Decrease or MenuCommand.Increase ? arg : null);
     }
 
     private void SettingsTurn(List<MenuKey> keys, (MenuCommand, int)? click)
@@ -372,11 +372,11 @@ internal sealed partial class MenuHost : IDisposable
                 break;
             // New starts from the configured new-game save only when NewGameStart finds it.
             // Otherwise the next case opens New Game's questions.
-            case MenuCommand.New when _settings.Paths.NewGameSave.Length > 0
+            case MenuCommand.NewGame when _settings.Paths.NewGameSave.Length > 0
                                       && NewGameStart.Find(_settings.Paths.NewGameSave, _settings.Paths.GameFolder) is { } start:
                 Follow(() => _flow.StartFromSave(File.ReadAllBytes(start)), makesWalk: true);
                 break;
-            case MenuCommand.New:
+            case MenuCommand.NewGame:
                 BeginNewGame(false);
                 break;
             // During a walk, Load opens the game's own save and load screen and goes back to the
@@ -446,8 +446,8 @@ internal sealed partial class MenuHost : IDisposable
         Show(_menuDrawing, frame, "new game", CursorOf(_menuDrawing));
         // falling back out of New Game with Esc — reached from the plain main menu, not from the
         // front end's hub — walks back to the menu
-        var quitAsked = !newGame.Entered && !newGame.LoadAsked && !newGame.Quit && _front is null && typed;
-        Follow(() => _flow.NewGameTurned(quitAsked), makesWalk: newGame.Entered);
+        var quitAsked = newGame.World is null && !newGame.LoadAsked && !newGame.Quit && _front is null && typed;
+        Follow(() => _flow.NewGameTurned(quitAsked), makesWalk: newGame.World is not null);
         // The idle step is taken only while New Game is still the stage, because a walk just
         // entered runs at once.
         if (_flow.Stage == ProgramStage.NewGame) Rest();    // the questions ride the turn's own idle step
@@ -479,14 +479,14 @@ internal sealed partial class MenuHost : IDisposable
         // When the flow has left New Game, the menu drawing drops the party panels and models.
         // Otherwise the next screen would draw them.
         if (_flow.NewGame is null) { _menuDrawing.Members = []; _menuDrawing.Values = PanelValues.Empty; _newGameModels = null; }
-        if (before == ProgramStage.Menu) _turnClock.Restart();
+        if (before == ProgramStage.Front) _turnClock.Restart();
         switch (_flow.Stage)
         {
             // The menu is set back first, so the front end or list is fresh for when the walk
             // ends. Play then switches the mode to Playing.
-            case ProgramStage.Walking: BackToMenu(); PlayFlowWalk(); break;
+            case ProgramStage.Walk: BackToMenu(); PlayFlowWalk(); break;
             case ProgramStage.NewGame: Enter(Mode.NewGame); break;
-            case ProgramStage.Loading: Enter(Mode.Loading); break;
+            case ProgramStage.Load: Enter(Mode.Loading); break;
             default: BackToMenu(); break;
         }
     }
@@ -629,7 +629,7 @@ internal sealed partial class MenuHost : IDisposable
             var (x, y, press) = _scriptedClicks.Dequeue();
             Console.WriteLine($"menu: a scripted {(press ? "click" : "rest")} at {x},{y}");
             _scriptedAt = (x, y);
-            return ((short)x, (short)y, press ? PointerButtons.Left : PointerButtons.None);
+            return ((short)x, (short)y, press ? PointerButtons.LeftPressed : PointerButtons.None);
         }
         return ((short)spot.X, (short)spot.Y, button);
     }
@@ -1008,8 +1008,8 @@ internal sealed partial class MenuHost : IDisposable
         if (!asked || _front is null) return false;
         // the book's values are the running game's, not the walk's stored settings
         _settings = SettingsToWalk.AsPlayed(_settings, _session?.Game);
-        _options = new OptionsScreen(_settings, GameFiles, place: _optionsPlace.X, above: _optionsPlace.Y,
-            fromNewGame: _mode == Mode.NewGame);
+        _options = new OptionsScreen(_settings, GameFiles, page: _optionsPlace.X, keyScreen: _optionsPlace.Y,
+            canReset: _mode == Mode.NewGame);
         _optionsFrom = _mode;
         Console.WriteLine("options: the book opens");
         Enter(Mode.Options);
@@ -1188,8 +1188,8 @@ internal sealed partial class MenuHost : IDisposable
         {
             // With the skin's effects on, New Game waits for the fade. Without them it begins at
             // once.
-            case FrontChoice.NewGame when _menuDrawing.Skin is { Effects: true } warp: warp.FadeOut(); Rest(); break;
-            case FrontChoice.NewGame: BeginNewGame(true); break;
+            case FrontChoice.Start when _menuDrawing.Skin is { Effects: true } warp: warp.FadeOut(); Rest(); break;
+            case FrontChoice.Start: BeginNewGame(true); break;
             case FrontChoice.Intro: PlayIntro(); break;
             case FrontChoice.Quit: Enter(Mode.Done); break;
             default: Rest(); break;

@@ -1,5 +1,4 @@
 using QUAVIRA.Host.Common.Ui;
-using QUAVIRA.Recording.Gameplay;
 using QUAVIRA.Recording.Marks;
 
 namespace QUAVIRA.Host.Common;

@@ -34,10 +34,10 @@ internal static class ScreenTour
     private const int GuideTurns = 33;
 
     /// <summary>The left mouse button, pressed.</summary>
-    private const HostApi.PointerButtons Left = HostApi.PointerButtons.Left | HostApi.PointerButtons.LeftButton;
+    private const HostApi.PointerButtons Left = HostApi.PointerButtons.LeftPressed | HostApi.PointerButtons.LeftHeld;
 
     /// <summary>The right mouse button, pressed.</summary>
-    private const HostApi.PointerButtons Right = HostApi.PointerButtons.Right | HostApi.PointerButtons.RightButton;
+    private const HostApi.PointerButtons Right = HostApi.PointerButtons.RightPressed | HostApi.PointerButtons.RightHeld;
 
     /// <summary>How many points the creation spends on one ability.</summary>
     private const int CreationPoints = 7;
@@ -101,7 +101,7 @@ internal static class ScreenTour
         SettingsMenu menu = new(settings);
         for (int page = 0; page < SettingRows.Pages.Count; page++)
         {
-            menu.Do(MenuCommand.Page, page);
+            menu.Do(MenuCommand.Tab, page);
             // The page name is lowercased with the invariant culture, so stop names do not change
             // with the machine's culture.
             yield return Screen($"settings-{page}-{SettingRows.Pages[page].ToLowerInvariant()}", frames.Frame(menu));
@@ -393,7 +393,7 @@ internal static class ScreenTour
     /// that takes a member count.
     /// </summary>
     /// <param name="turns">How many turns the stop's picture is taken on before the clicks.</param>
-    internal static TourStop? TownStop(Func<TownGame> open, string name, Action<TownGame> to, (short X, short Y)? pointer, int clickTurns, int turns, params (short X, short Y)[] clicks) =>
+    internal static TourStop? TownStop(Func<TownGame> open, string name, Action<TownGame> to, (short X, short Y)? pointer = null, int clickTurns = ClickTurns, int turns = 1, params (short X, short Y)[] clicks) =>
         TownStop(open, Members, name, to, pointer, clickTurns, turns, clicks);
 
     /// <summary>
@@ -531,20 +531,20 @@ internal static class ScreenTour
             new WorldClick(3, 590, 270, Right), new WorldClick(9, 156, 102, Left), new WorldClick(13, 300, 280, Left));
         yield return Walked("sheet-itembox", newGame(), 14,
             new WorldClick(3, 590, 45, Right), new WorldClick(9, 127, 180, Right));
-        // Only the first frame carries both flags of Left. The later frames carry only LeftButton,
+        // Only the first frame carries both flags of Left. The later frames carry only LeftHeld,
         // and the last two sit at the same point.
         yield return Walked("world-party-drag", newGame(), 8,
             new WorldClick(3, 575, 12, Left),
-            new WorldClick(4, 575, 60, HostApi.PointerButtons.LeftButton),
-            new WorldClick(5, 575, 130, HostApi.PointerButtons.LeftButton),
-            new WorldClick(6, 575, 200, HostApi.PointerButtons.LeftButton),
-            new WorldClick(7, 575, 200, HostApi.PointerButtons.LeftButton));
+            new WorldClick(4, 575, 60, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(5, 575, 130, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(6, 575, 200, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(7, 575, 200, HostApi.PointerButtons.LeftHeld));
         yield return Walked("world-dialog-scroll", newGame(), 8,
             new WorldClick(3, 520, 428, Left),
-            new WorldClick(4, 520, 400, HostApi.PointerButtons.LeftButton),
-            new WorldClick(5, 520, 380, HostApi.PointerButtons.LeftButton),
-            new WorldClick(6, 520, 360, HostApi.PointerButtons.LeftButton),
-            new WorldClick(7, 520, 360, HostApi.PointerButtons.LeftButton));
+            new WorldClick(4, 520, 400, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(5, 520, 380, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(6, 520, 360, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(7, 520, 360, HostApi.PointerButtons.LeftHeld));
         yield return Walked("save", newGame(), 10, new WorldClick(3, 81, 457, Left));
         yield return Walked("save-exit-question", newGame(), 22,
             new WorldClick(3, 18, 458, Left), new WorldClick(10, 118, 352, Left));
@@ -824,10 +824,10 @@ internal static class ScreenTour
             new WorldClick(250, 50, 267, Left), new WorldClick(260, 40, 371, Left),
             new WorldClick(266, 300, 200, HostApi.PointerButtons.None) { Typed = EnterKey },
             new WorldClick(525, 519, 431, Left),
-            new WorldClick(526, 519, 400, HostApi.PointerButtons.LeftButton),
-            new WorldClick(527, 519, 360, HostApi.PointerButtons.LeftButton),
-            new WorldClick(528, 519, 320, HostApi.PointerButtons.LeftButton),
-            new WorldClick(529, 519, 280, HostApi.PointerButtons.LeftButton),
-            new WorldClick(530, 519, 280, HostApi.PointerButtons.LeftButton));
+            new WorldClick(526, 519, 400, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(527, 519, 360, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(528, 519, 320, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(529, 519, 280, HostApi.PointerButtons.LeftHeld),
+            new WorldClick(530, 519, 280, HostApi.PointerButtons.LeftHeld));
     }
 }

@@ -10,6 +10,15 @@ internal sealed class SoftwareDrawing : IWalkDrawing, IDisposable
     private SceneRenderer renderer;
     private Framebuffer target;
 
+    /// <summary>Draws with <paramref name="renderer"/> into <paramref name="target"/>, shown in
+    /// <paramref name="window"/>; a null window keeps the picture to itself.</summary>
+    public SoftwareDrawing(IHostWindow window, SceneRenderer renderer, Framebuffer target)
+    {
+        this.window = window;
+        this.renderer = renderer;
+        this.target = target;
+    }
+
     public string Name => "software renderer";
 
     public (int, int, byte[]) Picture => (target.Width, target.Height, target.Rgba);
@@ -67,7 +76,7 @@ internal sealed class SoftwareDrawing : IWalkDrawing, IDisposable
     public IReadOnlyList<MemberPanel> Members { get; set; } = [];
 
     /// <summary>What the slots read out - the rewards and their images that change while a match stands (spec §9.1).</summary>
-    public PanelValues Values { get; set; } = PanelValues.None;
+    public PanelValues Values { get; set; } = PanelValues.Empty;
 
     /// <summary>The map's whole, tracked by the host from each (location, map update) pair (spec §8.3).</summary>
     public SceneFrame Scene { get; set; }

@@ -1,5 +1,3 @@
-using QUAVIRA.Runner.Actors;
-
 namespace QUAVIRA.Host.Common;
 
 /// <summary>A creature's brightness, and the fade of a light - the same answer to the spec's sprite-lighting formulae (spec §2.3).</summary>

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO.Compression;
 using QUAVIRA.Host.Common.Gpu;
 using QUAVIRA.Host.Common.Ui;
+using QUAVIRA.Game;
 using QUAVIRA.HostApi;
 using QUAVIRA.Recording;
 using QUAVIRA.Runner;
@@ -140,11 +141,10 @@ internal static class WalkLoop {
 			uint.Parse(option("--frames") ?? uint.MaxValue.ToString()),
 			arguments.Contains("--script"), script.For,
 			DrawEvery: uint.TryParse(option("--draw-every"), out uint every) ? every : 1,
-			Profile: arguments.Contains("--profile") ? new FrameTimes() : null,
+			Times: arguments.Contains("--profile") ? new FrameTimes() : null,
 			PressEvery: uint.TryParse(option("--press-every"), out uint press) ? press : 0,
-			Camera: MenuHost.CameraOf(settings.Camera.StartView),
-			SettleAfterFly: true, EscapeOpensMenu: true,
-			LiveClock: arguments.Contains("--live-clock"), CsvPath: option("--profile-csv"));
+			StartView: MenuHost.CameraOf(settings.Camera.StartView),
+			LiveClock: arguments.Contains("--live-clock"), ProfileCsv: option("--profile-csv"));
 		var menuHost = new MenuHost(
 			backend, settings, SettingsFile.PathOf(option), size,
 			true, SettingsFile.ReadLayout(option("--menu-layout")), option("--menu-keys"),
@@ -183,7 +183,7 @@ internal static class WalkLoop {
 			foreach ((uint number, string path) in pngs.Where(p => p.Frame == frame)) {
 				// A 2D screen ignores --sweep, --tilt and the camera mode and is written once to
 				// the plain path.
-				if (output.Screen.Kind != ScreenKind.Walk) {
+				if (output.Screen.Kind != ScreenKind.None) {
 					drawing.Screen(output.Screen);
 					Save(drawing, path);
 					Console.WriteLine($"frame {frame} (a 2D screen) -> {path}");
@@ -263,7 +263,7 @@ internal static class WalkLoop {
 		var timer = new Stopwatch();
 		for (uint frame = 0; frame < frames; frame++) {
 			FrameOutput output = game.Frame(script.For(frame));
-			if (output.Screen.Kind != ScreenKind.Walk) {
+			if (output.Screen.Kind != ScreenKind.None) {
 				continue;
 			}
 			// Only the world drawing is timed; game.Frame stays outside the measurement.

@@ -1,3 +1,4 @@
+using QUAVIRA.Game;
 using QUAVIRA.HostApi;
 using QUAVIRA.Recording.Marks;
 using QUAVIRA.Runner;
@@ -66,6 +67,9 @@ internal sealed class WalkSession : IDisposable, IMarkSurface
         // Debug start views only apply to drawings that draw them; any other drawing always opens
         // in the party view.
         _startMode = drawing.DrawsDebugViews ? options.StartView : CameraMode.Party;
+        // The camera starts at the party's view; the start view above is selected on the first
+        // world frame (StartCamera).
+        _camera = new DebugCamera();
         Console.WriteLine($"drawing with the {drawing.Name}"
             + (options.Times == null ? "" : $"; the display refreshes at {window.RefreshRate:F0} Hz"));
     }
@@ -136,7 +140,7 @@ internal sealed class WalkSession : IDisposable, IMarkSurface
             input &= ~CameraKeys;
 
         if (window.TakeClick() && !_options.Scripted)
-            input |= WalkButtons.Action;
+            input |= WalkButtons.Use;
 
         var pressedKeys = window.TakePressedKeys();
         if (!_options.Scripted)
@@ -175,7 +179,7 @@ internal sealed class WalkSession : IDisposable, IMarkSurface
         };
         var output = Advance(frame);
         _sound?.Play(output.Sounds, output.Music);
-        InScreen = output.Screen.Kind != ScreenKind.World;
+        InScreen = output.Screen.Kind != ScreenKind.None;
         LastScreen = output.Screen;
         Talking = _game.Talking;
         _screenTakesEscape = _game.ScreenTakesEscape;
@@ -206,13 +210,13 @@ internal sealed class WalkSession : IDisposable, IMarkSurface
             // Geometry picking needs all three: a tactical camera, a drawing with debug views, and
             // TacticalPick.
             _pickSource = _camera.IsTactical && Drawing.DrawsDebugViews && TacticalPick
-                ? PickSource.Geometry : PickSource.Records;
+                ? PickSource.Tactical : PickSource.Classic;
             var overlay = Files == null ? _game.LastOverlay
                 : (_models ??= new ScreenModels(Files)).WithBody(_game.LastOverlay, _game);
             // Kept so DrawAgain can repeat this world frame exactly.
             _lastWorld = (overlay, cameraView, _camera.Label);
             _pick = Drawing.World(output.Scene, overlay, cameraView, _camera.Label, window.MousePixel,
-                onlySelectable: _pickSource == PickSource.Geometry);
+                pickInView: _pickSource == PickSource.Tactical);
         }
         Measured(frame.ElapsedMilliseconds, output);
         CollectAfterLoad(output.Scene.Spoke);
@@ -284,12 +288,12 @@ internal sealed class WalkSession : IDisposable, IMarkSurface
     {
         // Leaving the save screens clears the flag, so the next visit to quick load takes a fresh
         // picture, once.
-        if (output.Screen.Kind is not (ScreenKind.QuickLoad or ScreenKind.SaveOrRestore))
+        if (output.Screen.Kind is not ScreenKind.SaveLoad)
         {
             _savePictured = false;
             return;
         }
-        if (_savePictured || output.Screen.Kind != ScreenKind.QuickLoad
+        if (_savePictured || output.Screen.Kind != ScreenKind.SaveLoad
             || RecordingPlayerFolder.Real(_game.SaveFolder) is not DirectorySaveFolder folder)
             return;
         _savePictured = true;
@@ -362,7 +366,7 @@ internal sealed class WalkSession : IDisposable, IMarkSurface
 
     /// <summary>Holds the first walk key for the second half of every period; none when the period is zero.</summary>
     private static WalkButtons Pressed(uint period, uint frame)
-        => period > 0 && frame % period >= period / 2 ? WalkButtons.Up : WalkButtons.None;
+        => period > 0 && frame % period >= period / 2 ? WalkButtons.Forward : WalkButtons.None;
 
     public void Dispose()
     {
@@ -414,7 +418,7 @@ internal sealed class WalkSession : IDisposable, IMarkSurface
         }
         // A replayed world frame replaces the live pick.
         return _pick = Drawing.World(Drawing.Scene, _lastWorld.Item1, _lastWorld.Item2, _lastWorld.Item3, cursor,
-            onlySelectable: _pickSource == PickSource.Geometry);
+            pickInView: _pickSource == PickSource.Tactical);
     }
 
     /// <summary>Draws one more time — under the lines <paramref name="over"/> paints — but keeps the pick the live frame found.</summary>

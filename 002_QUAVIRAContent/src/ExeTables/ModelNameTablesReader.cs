@@ -1,5 +1,3 @@
-using QUAVIRA.Content.Mod;
-
 namespace QUAVIRA.Content.ExeTables;
 
 /// <summary>Reads the three model-name tables and the extension table from the EXE.</summary>

@@ -1,4 +1,3 @@
-using QUAVIRA.Content.Mod;
 using QUAVIRA.Core;
 using QUAVIRA.Core.Events;
 

@@ -1,4 +1,3 @@
-using QUAVIRA.Content.Mod;
 using QUAVIRA.Core.Fight;
 
 namespace QUAVIRA.Content.ExeTables;

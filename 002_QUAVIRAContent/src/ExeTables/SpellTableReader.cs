@@ -1,5 +1,3 @@
-using QUAVIRA.Content.Mod;
-
 namespace QUAVIRA.Content.ExeTables;
 
 /// <summary>Reads the 105-entry spell table (`SPELLS.md`).</summary>

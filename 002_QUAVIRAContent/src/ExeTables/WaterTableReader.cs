@@ -1,4 +1,3 @@
-using QUAVIRA.Content.Mod;
 using QUAVIRA.Core.Physics;
 
 namespace QUAVIRA.Content.ExeTables;

@@ -1,5 +1,3 @@
-using QUAVIRA.Content.Models.Styles;
-
 namespace QUAVIRA.Content.Models;
 
 /// <summary>

@@ -137,6 +137,66 @@ public sealed partial class BinkAudio
         return bits.ReadBit() ? -value : value;
     }
 
+    /// <summary>Reads one block's spectrum and lays it out for <see cref="Transform"/>. The block
+    /// holds the lowest and the middle frequency, both real, then one quantiser a band, then the
+    /// real and imaginary parts of the frequencies between, in runs. The frequencies above the
+    /// middle mirror those below it, so what the transform gives is real.</summary>
+    private void ReadBlock(ref BinkBits bits)
+    {
+        var lowest = ReadFloat(ref bits) * _scale;
+        var middle = ReadFloat(ref bits) * _scale;
+        // A quantiser byte past the table's end takes its last entry.
+        Span<double> quantisers = stackalloc double[_bandEdges.Length - 1];
+        for (var i = 0; i < quantisers.Length; i++)
+            quantisers[i] = _quantisers[Math.Min((int)bits.Read(8), QuantiserCount - 1)];
+        // The coefficients are read into _real in file order: 2k and 2k + 1 are frequency k's
+        // real and imaginary parts.
+        var band = 0;
+        var quantiser = quantisers[0];
+        var at = 2;
+        while (at < _length)
+        {
+            // A run is 8 coefficients, or 8 times a group length when its first bit is set.
+            var end = Math.Min(_length, at + 8 * (bits.ReadBit() ? GroupLengths[(int)bits.Read(4)] : 1));
+            var width = (int)bits.Read(4);
+            if (width == 0)
+            {
+                // A run of width 0 is all zeros; the quantiser still moves on to the band the run
+                // ends in.
+                Array.Clear(_real, at, end - at);
+                at = end;
+                while (_bandEdges[band] < at)
+                    quantiser = quantisers[band++];
+                continue;
+            }
+            for (; at < end; at++)
+            {
+                if (_bandEdges[band] == at)
+                    quantiser = quantisers[band++];
+                var value = (int)bits.Read(width);
+                // A value other than zero is followed by its sign bit, set for negative.
+                _real[at] = value == 0 ? 0 : bits.ReadBit() ? -quantiser * value : quantiser * value;
+            }
+        }
+        bits.AlignToWord();
+
+        // Frequency k goes to k and its mirror, conjugated, to length − k. Going up, k is written
+        // only after 2k and 2k + 1 have been read.
+        var half = _length / 2;
+        for (var k = 1; k < half; k++)
+        {
+            _imaginary[k] = _real[2 * k + 1];
+            _real[k] = _real[2 * k];
+        }
+        for (var k = 1; k < half; k++)
+        {
+            _real[_length - k] = _real[k];
+            _imaginary[_length - k] = -_imaginary[k];
+        }
+        (_real[0], _imaginary[0]) = (lowest, 0);
+        (_real[half], _imaginary[half]) = (middle, 0);
+    }
+
     private void Transform()
     {
         // Bit-reversal permutation. j steps as the reversed counter of i, and the swap happens

@@ -178,8 +178,8 @@ public sealed class BinkVideo
       _patterns.FillPatterns(ref bits);
       _moveX.FillMotion(ref bits);
       _moveY.FillMotion(ref bits);
-      _intraDc.FillDc(ref bits, intra: false);
-      _interDc.FillDc(ref bits, intra: true);
+      _intraDc.FillDc(ref bits, signed: false);
+      _interDc.FillDc(ref bits, signed: true);
       _runs.FillRuns(ref bits);
    }
 

@@ -42,19 +42,19 @@ public static class EmitterFile
 
             table.Add(new BurstType(
                 Flags: (BurstTypeFlags)record[24],
-                TransparencyRange: (F(28), F(32)),
-                EnvelopeFractions: (F(36), F(40)),
-                RadiusGrowthRange: (F(44), F(48)),
-                LifespanRange: (I(52), I(56)),
-                LaunchExtentRange: (I(60), I(64)),
-                FreeForallRadius: (F(72), F(76)),
-                Acceleration: new Vec3(F(80), F(84), F(88)),
-                StartColor: I(100),
-                Burst: I(104),
-                Age: I(108),
-                Glow: I(112),
-                Animation: texture,
-                Alternate: alternate,
+                Yaw: (F(28), F(32)),
+                Pitch: (F(36), F(40)),
+                Speed: (F(44), F(48)),
+                LifeMs: (I(52), I(56)),
+                Size: (I(60), I(64)),
+                Rate: (F(72), F(76)),
+                Gravity: new Vec3(F(80), F(84), F(88)),
+                Child: I(100),
+                MaxCount: I(104),
+                DurationMs: I(108),
+                FirstStepMs: I(112),
+                Picture: texture,
+                Glow: alternate,
                 GlowSize: I(68) * GlowSizeStep));
         }
 

@@ -116,7 +116,7 @@ public static class ManRecordReader
          FallStart: Time(FallStart),
          MoveBudget: Float(MoveBudget),
          EnchantCount: Word(EnchantCount),
-         EnchantTimes: Times(EnchantTime, EnchantTimes),
+         EnchantTime: Times(EnchantTime, EnchantTimes),
          FadeMode: Byte(FadeMode),
          FadeLevel: Byte(FadeLevel),
          FadeDirection: (sbyte)Byte(FadeDirection),

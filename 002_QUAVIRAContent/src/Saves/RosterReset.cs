@@ -34,7 +34,7 @@ public static class RosterReset
             equipment.Wear(member);
             // Items 1 to 4 are made into slots 56 to 59, so natural weapons read from the save are discarded.
             for (int i = 0; i < NaturalWeapons; i++)
-                maker.Make(member.Items[PackEnd + i], 1 + i, MakeMode.NaturalWeapon);
+                maker.Make(member.Items[PackEnd + i], 1 + i, MakeMode.Whole);
             roster.WriteRecord(slot, member);
             // Clearing runs after the write, so the cleared ranges end as zero whatever the member
             // held there.

@@ -246,7 +246,7 @@ public static class SegmentReader
 				Npc = tables[0][p], Resume = tables[1][p], Member = tables[2][p],
 				Answers = tables[3][p], Line = tables[4][p], Response = tables[5][p], Id = tables[6][p],
 			});
-		return ids with { Queued = queued, Places = new(places.ToList()) };
+		return ids with { Queued = queued, Places = places.ToList() };
 	}
 
 	private static ByteReader At(ByteReader r, int offset)

@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Text;
 using JetBrains.Annotations;
 
@@ -180,7 +181,7 @@ public static class SceneFileReader {
         return new SceneFileFrame(number, timeMs, spoke, bspLevel,
             (backgroundFade, (byte)(fade >> 8), (byte)fade),
             fadePercent, clock, cameraPosition, viewMatrix, zoom,
-            new Immutable<SceneFileBsp>(world.ToArray()), objects);
+            ImmutableArray.Create(world.ToArray()), objects);
     }
 
     /// <summary>

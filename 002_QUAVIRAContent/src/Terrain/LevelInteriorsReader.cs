@@ -2,6 +2,7 @@ using QUAVIRA.Content.ExeTables;
 using QUAVIRA.Content.Objects;
 using QUAVIRA.Core;
 using QUAVIRA.Core.Physics;
+using ObjectKind = QUAVIRA.Content.Objects.ObjectKind;
 
 namespace QUAVIRA.Content.Terrain;
 

@@ -1,5 +1,4 @@
 using System.Text;
-using QUAVIRA.Core.Terrain;
 
 namespace QUAVIRA.Content.Terrain;
 

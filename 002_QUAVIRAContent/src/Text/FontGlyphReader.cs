@@ -68,7 +68,7 @@ public static class FontGlyphReader
         {
             reader.Seek(Header + index * glyphBytes);
             // A negative stored width is read as 0.
-            var width = Math.Max(0, reader.ReadInt16());
+            var width = Math.Max(0, (int)reader.ReadInt16());
             // A width whose pixels would overflow the glyph slot yields an empty glyph rather than
             // reading into the next one. With height 8 and 50-byte glyphs, widths up to 6 fit.
             glyphs[index] = 2 + width * height <= glyphBytes

@@ -86,7 +86,7 @@ namespace QUAVIRA.Core.Camera
                     BspArea room = level.Area(area);
                     Vec3 start = room.ToBsp(from);
                     Vec3 end = room.ToBsp(to);
-                    blocked |= Trace(room.Mover, start, end, hull, water ? HullStop.HitWater : HullStop.Solid, out Vec3? moved);
+                    blocked |= Trace(room.Mover, start, end, hull, water ? HullStop.NotOpen : HullStop.Solid, out Vec3? moved);
                     // With no move (a zero-length segment), `to` is kept.
                     to = moved.HasValue ? room.ToWorld(moved.GetValueOrDefault()) : to;
                 }

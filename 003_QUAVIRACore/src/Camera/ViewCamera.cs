@@ -1,6 +1,7 @@
 using System;
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.PartyMovement;
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.World;
 

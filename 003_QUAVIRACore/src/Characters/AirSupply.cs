@@ -108,7 +108,7 @@ public sealed class AirSupply
     /// from the worn tanks first and off the breath meter when they are empty.</summary>
     public void Use(int mon, int amount)
     {
-        if (_sheet.TraitUsable(mon, (int)Trait.BreathHold))
+        if (_sheet.TraitUsable(mon, (int)Trait.IronLung))
         {
             // Subtracting the rounded-down half keeps the larger half. For example, a cost of 7
             // becomes 4.

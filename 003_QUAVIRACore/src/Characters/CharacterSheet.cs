@@ -40,7 +40,7 @@ public sealed class CharacterSheet : ITraitQueries
     /// <summary>Whether a member has a trait and is in a state to use it: in use and alive.</summary>
     public bool TraitUsable(int mon, int trait) => mon is >= 0 and <= LastTraitSlot
         && _table[mon].InUse != 0
-        && _table[mon].DeathState == (int)DeathState.Alive
+        && _table[mon].DeathState == DeathStates.Alive
         && TraitBit(mon, trait);
 
     private bool TraitBit(int mon, int trait)

@@ -32,7 +32,7 @@ public sealed class Experience
         for (int mon = 0; mon < 6; mon++)
         {
             Creature creature = _table[mon];
-            if (creature.InUse == 0 || creature.DeathState != (int)DeathState.Alive)
+            if (creature.InUse == 0 || creature.DeathState != DeathStates.Alive)
             {
                 continue;
             }
@@ -63,7 +63,7 @@ public sealed class Experience
             if (amount != 0)
             {
                 Creature creature = _table[mon];
-                if (creature.InUse != 0 && creature.DeathState == (int)DeathState.Alive)
+                if (creature.InUse != 0 && creature.DeathState == DeathStates.Alive)
                 {
                     _party[mon].Experience += amount;
                     // The panel is flagged for every living member, and again in Tell for the

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using QUAVIRA.Core.Composition;
 using QUAVIRA.Core.Fight;
-using QUAVIRA.Core.Geometry;
 using QUAVIRA.Core.Items;
 
 namespace QUAVIRA.Core.Characters;

@@ -118,7 +118,7 @@ public sealed class NewMember
         for (var rank = 0; rank < Abilities; rank++)
         {
             var ability = Tables.AbilityRanks[@class * Abilities + rank];
-            var minimum = _tables.RoleMinimums[@class][ability];
+            int minimum = _tables.RoleMinimums[@class][ability];
             // Minimums below 1 are raised to 1, so every ability ends at least 1 even if race and
             // sex bonuses pushed it lower.
             minimum = minimum < 1 ? 1 : minimum;

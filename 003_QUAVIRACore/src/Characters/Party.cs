@@ -1,6 +1,5 @@
 using QUAVIRA.Core.Composition;
 using QUAVIRA.Core.Fight;
-using QUAVIRA.Core.Geometry;
 
 namespace QUAVIRA.Core.Characters;
 

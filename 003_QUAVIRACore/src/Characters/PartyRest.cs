@@ -138,7 +138,7 @@ namespace QUAVIRA.Core.Characters
             c.Fatigue = c.Fatigue <= 0 ? (short)0 : (short)(c.Fatigue - 1);
             m.Fatigue = c.Fatigue;
 
-            if (sheet.TraitUsable(member, (int)Trait.Sanguivore))
+            if (sheet.TraitUsable(member, (int)Trait.Vampirism))
             {
                 if (Bleed(member, m, c))
                 {
@@ -183,7 +183,7 @@ namespace QUAVIRA.Core.Characters
                 seams.BleedOut(member);
                 if (c.DeathState != 0)
                 {
-                    seams.VampireLine(member, died: true);
+                    seams.VampireLine(member, dead: true);
                 }
             }
             else
@@ -193,7 +193,7 @@ namespace QUAVIRA.Core.Characters
                 c.MemberHitPoints = hp;
                 if (hp < WeakBlood)
                 {
-                    seams.VampireLine(member, died: false);
+                    seams.VampireLine(member, dead: false);
                 }
             }
 
@@ -212,11 +212,11 @@ namespace QUAVIRA.Core.Characters
                 return false;
             }
 
-            // Fortitude 4 heals every 15 minutes, or every 7 with FastHealing. Above 60 the
+            // Fortitude 4 heals every 15 minutes, or every 7 with Regeneration. Above 60 the
             // quotient is 0, and Clamp makes it every minute. The check above rules out a zero
             // divisor.
             int interval = MostInterval / fortitude;
-            if (sheet.TraitUsable(member, (int)Trait.FastHealing))
+            if (sheet.TraitUsable(member, (int)Trait.Regeneration))
             {
                 interval /= 2;
             }
@@ -252,9 +252,9 @@ namespace QUAVIRA.Core.Characters
             }
 
             // Spirituality 6 gives 10 minutes, or 1 mana a minute. Spirituality 2 gives 30
-            // minutes, which FastMana cuts to 23, about 0.43 a minute.
+            // minutes, which ManaSeed cuts to 23, about 0.43 a minute.
             int interval = Clamp(MostInterval / spirituality, MostInterval);
-            if (sheet.TraitUsable(member, (int)Trait.FastMana))
+            if (sheet.TraitUsable(member, (int)Trait.ManaSeed))
             {
                 interval -= interval / 4;
             }

@@ -1,4 +1,3 @@
-using QUAVIRA.Core.Geometry;
 
 namespace QUAVIRA.Core.Collision;
 

@@ -75,7 +75,7 @@ public static class HullQueries
 
         // Clamps the hull number into 1..2. For example, 0 reads the tree at 1 and 5 reads the
         // tree at 2.
-        short head = hull.HeadNodes[model][hullNumber < 1 ? 1 : hullNumber > 2 ? 2 : hullNumber];
+        short head = (short)hull.HeadNodes[model][hullNumber < 1 ? 1 : hullNumber > 2 ? 2 : hullNumber];
         return ContentsAt(hull, head, point) == -1;
     }
 

@@ -1,5 +1,6 @@
 namespace QUAVIRA.Core.Composition;
 
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
 
 ///<summary>

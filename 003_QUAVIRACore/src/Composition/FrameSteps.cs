@@ -261,13 +261,13 @@ public sealed class FrameSteps : QUAVIRA.Core.Frame.ISimulationSeams
         Physics.WorldObject box = _objects.CreatureObjects[creature];
         Physics.Creature body = box.Creature;
         // Creatures flagged KeepLoaded leave their drawn box untouched.
-        if ((body.AiFlags & Physics.AiFrame.KeepLoaded) != 0)
+        if ((body.AiFlags & Creatures.CreatureFlags.Gone) != 0)
         {
             return;
         }
         // IgnoreCollision lifts the box by the shadow offset, summed in double, e.g. Y 10 with
         // offset 5 gives 15.
-        box.Position = (body.AiFlags & Physics.AiFrame.IgnoreCollision) == 0
+        box.Position = (body.AiFlags & Creatures.CreatureFlags.HasPositionOffset) == 0
             ? body.Position
             : body.Position with { Y = (float)((double)body.Position.Y + body.ShadowOffset) };
         // While the box is turning, pitch and roll are passed as zero; yaw always comes from the

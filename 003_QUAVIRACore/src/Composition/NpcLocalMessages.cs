@@ -1,3 +1,4 @@
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.Scripts;
 
@@ -63,7 +64,7 @@ public sealed class NpcLocalMessages
         if (!LocalPlayerHere || !messages.ValidId(id)) return;
         Creature creature = npc.Creatures[npcSlot];
         // A creature that is gone, destroyed, or without a mind gets no resume act either.
-        if (creature.InUse == 0 || creature.DeathState >= CreatureDeathStates.Destroyed ||
+        if (creature.InUse == 0 || creature.DeathState >= DeathStates.Dead ||
             creature.Mind == null)
             return;
         QueueAct(creature, new NpcAction((short)member, Resumed, 0)

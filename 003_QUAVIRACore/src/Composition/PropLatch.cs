@@ -78,7 +78,7 @@ public sealed class PropLatch
             if (creatures[index].InUse == 0) return;
             name = seams.CreatureName(index);
             // Only a creature at least Dead can be held; a living one gets the cannot line.
-            if (creatures[index].DeathState < CreatureDeathStates.Dead)
+            if (creatures[index].DeathState < DeathStates.Dead)
             {
                 seams.Talk(member, CannotLine, name);
                 return;
@@ -95,8 +95,8 @@ public sealed class PropLatch
             // bit is a different tag.
             if (other == member || tag != party.LatchedProp[other]) continue;
             // Unconscious members give it up; awake ones hold on, defiantly.
-            if (creatures[other].Afflictions[StatusIndices.Unconscious] == 0 &&
-                creatures[other].Afflictions[StatusIndices.Frozen] == 0)
+            if (creatures[other].Afflictions[Affliction.Asleep] == 0 &&
+                creatures[other].Afflictions[Affliction.Paralyzed] == 0)
             {
                 seams.Talk(member, CannotLine, name);
                 return;

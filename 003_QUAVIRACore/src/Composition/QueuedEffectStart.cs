@@ -3,6 +3,7 @@ using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Fight;
 using QUAVIRA.Core.Missiles;
 using QUAVIRA.Core.Physics;
+using QUAVIRA.Core.SpellAnimation;
 using QUAVIRA.Core.World;
 
 namespace QUAVIRA.Core.Composition;

@@ -45,7 +45,7 @@ namespace QUAVIRA.Core.Composition
                 return false;
 
             // Reference 5 reads Tables[5], while 7 or 12 both read Tables[1].
-            WaterTable table = water.Tables[cell < FirstSharedTable ? cell : SharedTable];
+            WaveTable table = water.Tables[cell < FirstSharedTable ? cell : SharedTable];
             surface = table.Base;
             return true;
         }

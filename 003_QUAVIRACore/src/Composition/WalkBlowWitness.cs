@@ -207,7 +207,7 @@ namespace QUAVIRA.Core.Composition
             this.inner.DrainMana(mon, percent);
         }
 
-        public (SlayLine opponent, SlayLine caster) Slay(int mon, int by, int how)
+        public (SlayLine Target, SlayLine Caster) Slay(int mon, int by, int how)
         {
             return this.inner.Slay(mon, by, how);
         }

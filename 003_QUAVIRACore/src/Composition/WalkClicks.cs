@@ -106,10 +106,10 @@ public sealed class WalkClicks : ITargetActionSeams, QUAVIRA.Core.PartyMovement.
     /// <summary>The party-state facts the seams derive.</summary>
     private QUAVIRA.Core.PartyMovement.OrderFacts Facts(int member)
     {
-        // Field and ScreenDead are always true here, and the level is the start's Spoke, fixed at
-        // construction. The ready arrays must hold an entry for every member index passed in.
-        return new(Field: true, CurrentLevel: _spoke, _readyModes[member], _readyData[member],
-            ScreenDead: true);
+        // OwnedHere and FollowsHere are always true here, and the level is the start's Spoke, fixed
+        // at construction. The ready arrays must hold an entry for every member index passed in.
+        return new(OwnedHere: true, Spoke: _spoke, _readyModes[member], _readyData[member],
+            FollowsHere: true);
     }
 
     /// <summary>The order-held flag of a party member; never held here.</summary>
@@ -199,7 +199,7 @@ public sealed class WalkClicks : ITargetActionSeams, QUAVIRA.Core.PartyMovement.
     /// <summary>Order seams: the member's pack item ids and the live prop facts.</summary>
     public int ItemInSlot(int member, int slot) => _party[member]?.ItemIdAt(slot) ?? 0;
 
-    (int Record, QUAVIRA.Core.PartyMovement.PropKind? Kind) QUAVIRA.Core.PartyMovement.IOrderSeams.Prop(int slot)
+    (int Object, QUAVIRA.Core.PartyMovement.PropKind? State) QUAVIRA.Core.PartyMovement.IOrderSeams.Prop(int slot)
     {
         // A slot with no starting prop gives record 0 and no kind.
         if (!_props.TryGetValue(slot, out var prop)) return (0, null);

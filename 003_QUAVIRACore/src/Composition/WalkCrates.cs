@@ -48,7 +48,7 @@ public sealed class WalkCrates
         // wired.
         if (effect <= 0 || effect >= start.CrateEffects.Count || effects() is not { } ev) return;
         var (spell, color) = start.CrateEffects[effect];
-        ev.Spell(spell, color, -1, from, -1, at, stretch: true);
+        ev.Spell(spell, color, -1, from, -1, at, true);
     }
 
     /// <summary>Container opened: stash position+rotation, then remove the object, so the

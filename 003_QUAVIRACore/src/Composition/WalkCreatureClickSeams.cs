@@ -58,7 +58,7 @@ public sealed class WalkCreatureClickSeams : ICreatureClickSeams
         if (npcKind > 0 && npcKind < _world.MindBits.Length)
             _world.MindBits[npcKind] |= TurnedOnBit;
     }
-    public (int Id, int Spell) ItemInSlot(int member, int slot)
+    public (int, int) ItemInSlot(int member, int slot)
     {
         // A missing member or an empty slot gives (0, 0), so callers take id 0 to mean no item.
         InventoryItem? item = _party[member]?.ItemAt(slot);
@@ -68,7 +68,7 @@ public sealed class WalkCreatureClickSeams : ICreatureClickSeams
     /// A missing member counts as not speaking.
     /// </summary>
     public bool Speaks(int member) => (_party[member]?.WisdomTest ?? 0) != 0;
-    public (bool Waiting, int Npc) Reply(int member)
+    public (bool, int) Reply(int member)
     {
         var lock_ = _world.Npcs.Messages.Replies[member];
         return (lock_.Waiting != 0, lock_.Npc);

@@ -3,6 +3,7 @@ using QUAVIRA.Core.Camera;
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 using QUAVIRA.Core.Sound;
 using QUAVIRA.Core.Walking;
 using QUAVIRA.Core.World;
@@ -248,8 +249,8 @@ public sealed class WalkCreatureSeams : ICreatureWorldSeams, IWalkSeams, IWaterQ
 
     public void Land(int mon)
     {
-        // Airborne is cleared before the landing animation starts.
-        _table[mon].Flags &= ~MoveFlags.Airborne;
+        // Hover is cleared before the landing animation starts.
+        _table[mon].Flags &= ~MoveFlags.Hover;
         ((IWalkSeams)this).Animate(mon, WalkAnimation.Landing);
     }
 

@@ -143,7 +143,7 @@ public sealed class WalkEffectSeams : IEffectSeams, IEffectMakingSeams, IParticl
     /// own answer stands in.
     /// </summary>
     public int WaterHit(Vec3 from, ref Vec3 to) =>
-        Surfaces?.WaterHit(from, ref to) ?? line(from, ref to);
+        Surfaces?.WaterHit(from, ref to, 0) ?? line(from, ref to);
 
     /// <summary>
     /// The model vortex's edge, normal included: the edge is the normal probe's.
@@ -264,7 +264,7 @@ public sealed class WalkEffectSeams : IEffectSeams, IEffectMakingSeams, IParticl
     /// <summary>
     /// A shape's first and last texture frames, or its second set's.
     /// </summary>
-    public (int First, int Last) ModelFrames(EffectModelKind model, bool second = false)
+    public (int, int) ModelFrames(EffectModelKind model, bool second = false)
     {
         EffectModelFrames frames = modelFrames.GetValueOrDefault(model);
         return second ? (frames.SecondFirst, frames.SecondLast) : (frames.First, frames.Last);
@@ -343,7 +343,7 @@ public sealed class WalkEffectSeams : IEffectSeams, IEffectMakingSeams, IParticl
         };
         // The body is registered here, so SetModel, SeeThrough and FreeBody can find it by
         // reference.
-        _bodies[body] = new EffectLook(model);
+        _bodies[body] = new EffectLook(model, Collapsing: false);
         return body;
     }
 

@@ -73,7 +73,7 @@ public sealed class WalkEventDeedSeams : IEventDeedSeams
         => ObjectSpace.IsFree(at, radius, bsp, _world.Grid, _table, _space);
 
     public int PutItem(int kind, Vec3 at, float lift, int radius, int mode) =>
-        _walk.Items.World.Put(kind, at, lift, radius, mode);
+        _walk.Items.World.Put(kind, at, lift, radius, mode, null);
 
     public int MemberWears(int member, int kind)
     {
@@ -123,7 +123,7 @@ public sealed class WalkEventDeedSeams : IEventDeedSeams
     public int GenerateEncounter(int target, Vec3 at, int group, int a, int b)
     {
         // Generate may move the place, but the moved place is not passed back.
-        _walk.Encounters.Generate(target, ref at, allowFlyers: true, group, a, b, _walk.EncounterFacts());
+        _walk.Encounters.Generate(target, ref at, preset: true, group, a, b, _walk.EncounterFacts());
         // Always reports 0, whatever Generate did.
         return 0;
     }

@@ -271,7 +271,7 @@ public sealed class WalkEvents : IEventSeams, IEntityPushSeams, IPartyRoster, IS
     }
     public float ModelHeight(int objectSlot) =>
         _walk.World.TerrainObjects.GetValueOrDefault(objectSlot)?.ModelLift ?? 0f;
-    public (string, short) Prop(int objectSlot)
+    public (string Name, short Sound) Prop(int objectSlot)
     {
         if (!_walk.PropKinds.TryGetValue(objectSlot, out var prop))
         {

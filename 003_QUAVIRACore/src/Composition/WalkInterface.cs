@@ -107,7 +107,7 @@ public sealed class WalkInterface : IWorldParty, IWorldInterfaceSeams, IModeFact
             : 0;
         if (line != 0)
         {
-            _world.Messages?.Send(new(_world.Messages.Say.Refusal(member, line == 2)));
+            _world.Messages?.Send([_world.Messages.Say.Refusal(member, line == 2)]);
         }
 
         return line;
@@ -320,7 +320,7 @@ public sealed class WalkInterface : IWorldParty, IWorldInterfaceSeams, IModeFact
     /// <summary>The creature's party group.</summary>
     public int Group(int member) => _world.Creatures[member].Group;
 
-    public (float Distance, bool SeparatedByFloor) Apart(int from, int to)
+    public (float, bool) Apart(int from, int to)
     {
         // Distance uses the creature positions, while the floor test uses the world objects'
         // positions. A delta of (3, 4, 0) gives 5.
@@ -393,7 +393,7 @@ public sealed class WalkInterface : IWorldParty, IWorldInterfaceSeams, IModeFact
     public int DisarmChance(int member, int level) => _world.Items.Rules.DisarmChance(member, level);
 
     /// <summary>The member's strength, class and trap skill level; zeros without a record.</summary>
-    public (int Strength, int ClassCode, int TrapSkillLevel) Basher(int member)
+    public (int, int, int) Basher(int member)
     {
         PartyMember? record = _world.Inventory.Members[member];
         return record is null

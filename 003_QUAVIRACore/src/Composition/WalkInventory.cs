@@ -29,7 +29,7 @@ public sealed class WalkInventory :
         _table = table;
         Kinds = kinds;
         // Holds the six records as read from the party at construction.
-        Members = new MemberSlots<PartyMember?>([.. Enumerable.Range(0, 6).Select(i => party[i])]);
+        Members = new System.Collections.ObjectModel.ReadOnlyCollection<PartyMember?>([.. Enumerable.Range(0, 6).Select(i => party[i])]);
         // The order matters: each rule object takes those built before it.
         Maker = new ItemMaker(kinds, dice.Roll);
         Equipment = new Equipment(Maker, icons, spells, spellRules, this);

@@ -84,7 +84,7 @@ public sealed class WalkItemsInWorld : ITrapSeams, IItemDeedSeams,
         Steered = start.Steered;
         // The spread copies start.Traps into a fresh array, so the trap list is fixed when this
         // object is built.
-        Traps = new ArraySlice<Trap>([.. start.Traps]);
+        Traps = new ArraySegment<Trap>([.. start.Traps]);
         World = new QUAVIRA.Core.Items.WorldItems(start.ItemKinds, objects.Objects, table, party, world, TrigTables.Game, random, objects)
         {
             Spoke = start.Spoke,
@@ -277,7 +277,7 @@ public sealed class WalkItemsInWorld : ITrapSeams, IItemDeedSeams,
         // with no error.
         if (_objects.Body(slot) is { } body && sequence >= 0 && sequence < body.Sequences.Count)
         {
-            _fight.Queue.PlaySceneAnimation(body, sequence, lipSync: false, _fightSeams);
+            _fight.Queue.PlaySceneAnimation(body, sequence, controllerOfNetworkGame: false, _fightSeams);
         }
     }
 

@@ -102,7 +102,7 @@ public sealed class WalkMemberSeams : IMemberWorldSeams, ICreatureWorldSeams
     }
 
     /// <summary>Wolf's method 5 (<c>update_character_moving</c>): the walking port's pass through the clipping gate and the commit.</summary>
-    public int MoveOrdered(WalkMove move) => _creature.Move(move).Flags;
+    public int MoveOrdered(WalkMove move) => _creature.Move(move).Item1;
 
     /// <summary>The walk character is local.</summary>
     public int PlayerIndex(int member) => SinglePlayer;
@@ -158,7 +158,7 @@ public sealed class WalkMemberSeams : IMemberWorldSeams, ICreatureWorldSeams
     public bool CanSee(int mon, int target) => _creature.CanSee(mon, target);
 
     /// <inheritdoc />
-    public (int Flags, int Time) Move(WalkMove move) => _creature.Move(move);
+    public (int Mode, int Animation) Move(WalkMove move) => _creature.Move(move);
     /// <inheritdoc />
     public void NetState(int mon) => _creature.NetState(mon);
     /// <inheritdoc />

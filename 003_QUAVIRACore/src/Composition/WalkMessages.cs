@@ -115,9 +115,9 @@ public sealed class WalkMessages : ICombatLog, IDialogSeams
         if (text is [> 0, ..])
         {
             // Decoded as Latin-1 over the length CLength gives, not the whole array.
-            Sent.Add(System.Text.Encoding.Latin1.GetString(text, 0, DialogLines.CLength(text)));
+            Sent.Add(System.Text.Encoding.Latin1.GetString(text, 0, DialogLines.CLength(text, 0)));
         }
-        Queue.QueueNpc(text);
+        Queue.QueueNpc(text, 0);
     }
 
     /// <summary>A numbered message by number (`CShowTextLine`).</summary>
@@ -162,10 +162,10 @@ public sealed class WalkMessages : ICombatLog, IDialogSeams
             .ToArray();
         var message = _blowMessage();
         // The attack counts as shown if a held report has the defender attacking the attacker
-        // back. It also counts if the message is DamageNone or DamageSpecific and damage already
-        // wrote its own line.
+        // back. It also counts if the message is NoDamage or Hit and damage already wrote its own
+        // line.
         var attackShown = _heldInBlow.Any(r => r.Line == FightLine.Attack && r.Mon == b.Defender && r.Target == b.Attacker)
-            || (message.Line is BlowLine.DamageNone or BlowLine.DamageSpecific && _damageWroteLine());
+            || (message.Line is BlowLine.NoDamage or BlowLine.Hit && _damageWroteLine());
         // Everything else, minus the effects and that return attack, follows the blow line in held
         // order.
         var others = _heldInBlow.Where(r => r.Line != FightLine.Effect
@@ -173,7 +173,7 @@ public sealed class WalkMessages : ICombatLog, IDialogSeams
         // Emptied before Send, so nothing held in this blow is sent twice.
         _heldInBlow.Clear();
         // The blow's own line goes first, then the other reports on the next line.
-        Send(Text.Blow(message, b.Attacker, b.Defender, b.Weapon, check: false, effects, attackShown, _brokenArmor(b.Defender)));
+        Send(Text.Blow(message, b.Attacker, b.Defender, b.Weapon, missile: false, effects, attackShown, _brokenArmor(b.Defender)));
         foreach (var line in others) { Send(Text.Fight(line)); }
     }
 
@@ -183,7 +183,7 @@ public sealed class WalkMessages : ICombatLog, IDialogSeams
         // A missile has no open blow. Attacker and defender come from the message itself, with
         // weapon 0, no effects and no broken-armour count.
         var message = _blowMessage();
-        Send(Text.Blow(message, message.Attacker, message.Defender, 0, check: true, null, wroteLine: false, 0));
+        Send(Text.Blow(message, message.Attacker, message.Defender, 0, missile: true, null, hurtWroteLine: false, 0));
     }
 
     /// <summary>A memorized dialog line (a creature's own line or `<monster name>'s`, in the

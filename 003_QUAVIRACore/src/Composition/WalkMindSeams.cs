@@ -14,7 +14,7 @@ public sealed class WalkMindSeams(Func<WalkMessages?> messages) : IMindReadSeams
     {
         // Nothing is sent before the messages are wired. The second call assumes the first
         // returned non-null.
-        messages()?.Send([messages()!.Say.Thought(npc, System.Text.Encoding.Latin1.GetString(text, 0, DialogLines.CLength(text)))]);
+        messages()?.Send([messages()!.Say.Thought(npc, System.Text.Encoding.Latin1.GetString(text, 0, DialogLines.CLength(text, 0)))]);
     }
 
     /// <summary>Nobody there: the original's "Noone home" comment (`FindModelBestOnly` failed).</summary>

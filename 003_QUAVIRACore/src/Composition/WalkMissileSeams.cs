@@ -58,8 +58,8 @@ public sealed class WalkMissileSeams(
     // Items: the immediate objects' hold-or-create and the held item's drop.
     public MissileBody CreateItemObject(int kind, Vec3 at, Vec3 angles, out int number)
     {
-        // Items are made rotated and in area 0.
-        var made = objects.Create(kind, at, angles, rotate: true, area: 0);
+        // Items are made as missile bodies, with none of the placing modes.
+        var made = objects.Create(kind, at, angles, flies: true, mode: 0);
         // The slot number is what LeaveTerrain and ObjectDeletedTold take later.
         number = made.Slot;
         return made.Missile;
@@ -110,8 +110,8 @@ public sealed class WalkMissileSeams(
     /// </summary>
     public void ExplosionTold(int effect, Vec3 at, int owner, int target, int spell)
     {
-        // No direction is given, and lifetime -1 is passed to the effect maker.
-        Effects?.Making.Tell(effect, at, default, at, owner, target, spell, 0, lifetime: -1);
+        // No direction is given, and attachment -1, none, is passed to the effect maker.
+        Effects?.Making.Tell(effect, at, default, at, owner, target, spell, 0, attach: -1);
         Sounds?.Point(ExplosionSound, at);
     }
 

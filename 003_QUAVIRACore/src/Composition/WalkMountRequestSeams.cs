@@ -15,10 +15,10 @@ public sealed class WalkMountRequestSeams(WalkWorld w, WalkDeedSeams deeds) : IM
     public List<(int Member, int Line, string Text)> Lines { get; } = [];
 
     /// <summary>
-    /// The rider is released but stays registered.
+    /// The rider's walk ends with the dismount, which is not forced: a held mount keeps its rider.
     /// </summary>
     public void Dismount(int rider, int mount) =>
-        w.Deeds.Bookkeeping.Dismount(rider, mount, release: true, unregister: false);
+        w.Deeds.Bookkeeping.Dismount(rider, mount, endWalk: true, forced: false);
 
     public int AddToMount(int rider, int mount) => deeds.AddToMount(rider, mount);
 
@@ -29,7 +29,7 @@ public sealed class WalkMountRequestSeams(WalkWorld w, WalkDeedSeams deeds) : IM
     /// <summary>
     /// Mount sounds play as party sounds with no position.
     /// </summary>
-    public void Sound(int sound, int mount) => w.Sounds.Play(sound, SoundPlace.PartyNonpositional, mount);
+    public void Sound(int sound, int mount) => w.Sounds.Play(sound, SoundPlace.None, mount, default);
 
     public void Talk(int member, int line, string text)
     {

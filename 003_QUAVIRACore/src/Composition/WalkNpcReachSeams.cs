@@ -86,10 +86,7 @@ public sealed class WalkNpcReachSeams : ICreatureAiSeams
       NpcAction[] queue = c.NpcActions;
       int slot = c.NpcActionCount;
       // Reuses the entry at the current count, so the array must extend past it.
-      NpcAction action = c.NpcActions[c.NpcActionCount];
-      action.By = (short)member;
-      action.Act = LeftAct;
-      action.Talk = null;
+      NpcAction action = c.NpcActions[c.NpcActionCount] with { By = (short)member, Act = LeftAct, Talk = null };
       queue[slot] = action;
       c.NpcActionCount++;
    }

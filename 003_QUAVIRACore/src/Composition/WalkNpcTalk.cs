@@ -48,7 +48,7 @@ public sealed class WalkNpcTalk
     private readonly List<(string Text, Action Pick)> _choices = [];
 
     // The NPCs whose script stopped on a fault, with what it said.
-    public List<(int, string)> Faults { get; } = [];
+    public List<(int Npc, string Text)> Faults { get; } = [];
 
     // Every line said, in the order it was said.
     public List<string> Lines { get; } = [];
@@ -126,7 +126,7 @@ public sealed class WalkNpcTalk
     public WalkNpcReachSeams ReachSeams { get; }
 
     public void MemberMoved(int member) =>
-        Reach.Greetings(member, _active, new(_steered()), true);
+        Reach.Greetings(member, _active, [_steered()], true);
 
     // When the party leaves on foot the NPC's animation stops, and its farewell comes only once the
     // pause is over.
@@ -496,7 +496,7 @@ public sealed class WalkNpcTalk
             if (traded && Animations is { } animations)
             {
                 var target = _table[member];
-                target.Action = DealAction; target.ActionArg = DealAction;
+                target.Action = DealAction; target.ActionArg = (short)DealAction;
                 target.Gait = (short)target.CurrentItem; target.ActionAnimation = (short)beforehand;
                 animations.PlayAnimation(member, beforehand, animations.ReadyAnimation(member, DealSequence), -1, -1);
             }

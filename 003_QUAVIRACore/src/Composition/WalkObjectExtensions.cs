@@ -160,7 +160,7 @@ public sealed class WalkObjectExtensions
         // An unused monster drops the box's extension. A dead one stays registered but no longer
         // moves.
         if (monster.InUse == 0) _by.Remove(box);
-        else if ((monster.AiFlags & (int)MonsterFlags.Dead) == 0
+        else if ((monster.AiFlags & CreatureFlags.Gone) == 0
             && _objects.Objects[box] is { } b && _world.CreatureObjects.TryGetValue(ext.Monster, out var wo))
         {
             // Remove the monster from the grid under its old position before moving it, then file
@@ -200,10 +200,10 @@ public sealed class WalkObjectExtensions
 public sealed class WalkObjectMoveSeams(
     WorldClip clip,
     WorldMover mover,
-    Func<PhysicsFrame?> frame) : ILooseObjectSeams, PartyMovement.ILatchPullSeams
+    Func<PhysicsFrame> frame) : ILooseObjectSeams, PartyMovement.ILatchPullSeams
 {
     public Vec3 Clip(Vec3 from, Vec3 to)
-        => clip.Clip(from, to, clipSize: true, margin: 0, mover.ClipOptionsNow, doTestErrorCheck: false).End;
+        => clip.Clip(from, to, slides: true, stepUp: 0, mover.ClipOptionsNow, forceGround: false).End;
 
     public void Move(MoveRequest request) => mover.Move(request, frame());
 
@@ -225,11 +225,11 @@ public sealed class WalkObjectSpaceSeams(
     private TerrainTiles Tiles => level.Terrain;
 
     /// <summary>The terrain tile grid's width and height.</summary>
-    public (int Width, int Height) TerrainTiles => (Tiles.Width, Tiles.Height);
+    public (int X, int Z) TerrainTiles => (Tiles.Width, Tiles.Height);
 
     /// <summary>Wall flags and textured flag of a cell at its row-major offset; the textured flag
     /// reads 1 past the end of its array.</summary>
-    public (byte WallFlags, byte Textured) Tile(int x, int z)
+    public (byte, byte) Tile(int x, int z)
     {
         // Row-major order: with a width of 64, cell (3,2) is at offset 2*64+3 = 131.
         var offset = z * Tiles.Width + x;
@@ -312,7 +312,7 @@ public sealed class WalkPartySeams(
     IAnimationSets animations) : IPartySeams, IWaterQueries, IMarchingSeams, Camera.IViewSeams
 {
     /// <summary>The physics frame moves run in.</summary>
-    public PhysicsFrame? Physics { get; set; }
+    public PhysicsFrame Physics { get; set; }
 
     public int AreaAt(Vec3 position) => level.AreaAt(position);
     public int LeafContents(int area, Vec3 point) => level.LeafContents(area, point);

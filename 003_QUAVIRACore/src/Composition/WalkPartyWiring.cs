@@ -24,7 +24,7 @@ public static class WalkPartyWiring
     {
         // Built once for the level; Ramping is read through a lambda, so each gather sees the
         // simulation's current value, not the one at wiring time.
-        var gathering = new AmmoGathering(p.World.Grid, new(() => p.Simulation.Ramping, p.ItemObjects, p.Kinds, p.Inventory, p.Requests));
+        var gathering = new AmmoGathering(p.World.Grid, new WalkAmmoSeams(() => p.Simulation.Ramping, p.ItemObjects, p.Kinds, p.Inventory, p.Requests));
 
         party.Followed = (who, host) =>
         {
@@ -34,11 +34,11 @@ public static class WalkPartyWiring
             else p.Seating.Seat(host, p.Table[host].Mount);
         };
         member.UseTold = p.Requests.UseTold;
-        party.Falls = new(p.Table, p.World, new(p.Damage, p.Sheet, slot => p.Members[slot], p.Spoke, p.Messages));
+        party.Falls = new(p.Table, p.World, new WalkFallSeams(p.Damage, p.Sheet, slot => p.Members[slot], p.Spoke, p.Messages));
         // LatchLetGo reads member.LatchLetGo only when a let-go happens, so that hook can be
         // assigned after Wire; while it is null, letting go does nothing here.
         member.Drag = new LatchDragging(p.Table, p.World, p.Pusher,
-                new(p.FrameMs, () => p.Simulation.UpdateFrequency, p.Pulls,
+                new WalkLatchSeams(p.FrameMs, () => p.Simulation.UpdateFrequency, p.Pulls,
                     p.Moves, p.PushList)
                 { LatchLetGo = m => member.LatchLetGo?.Invoke(m) })
             .Drag;

@@ -42,9 +42,9 @@ public sealed class WalkPropEmitters
             // Black fire burns BlackFireRise above its prop. A prop at Y 200 burns at 1224.
             int effect = record.Record == BlackFire
                 ? _props.Create(FireType, prop.Position with { Y = prop.Position.Y + BlackFireRise },
-                    up, BlackPicture, emitter: -1, effectSource: -1, active: true)
+                    up, BlackPicture, texture1: -1, texture2: -1, on: true)
                 : _props.Create(FireType, prop.Position, up, MysticPicture,
-                    emitter: -1, effectSource: -1, active: true);
+                    texture1: -1, texture2: -1, on: true);
             // -1 means no emitter was made. The slot gets no entry, so Twiddle ignores it.
             if (effect == -1)
                 continue;

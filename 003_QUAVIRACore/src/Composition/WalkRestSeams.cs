@@ -58,7 +58,7 @@ public sealed class WalkRestSeams : IPartyRestSeams
 
     /// <summary>Says the vampire line for a member, dead or not.</summary>
     public void VampireLine(int member, bool dead)
-        => Messages?.Send(new(Messages.Say.Vampire(member, dead)));
+        => Messages?.Send([Messages.Say.Vampire(member, dead)]);
 
     public void Told(int member, bool localPlayers)
     { }

@@ -2,12 +2,10 @@ using QUAVIRA.Core.Characters;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Fight;
 using QUAVIRA.Core.Items;
-using QUAVIRA.Core.Messages;
 using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.Screens;
 using QUAVIRA.Core.Scripts;
 using QUAVIRA.Core.Text;
-using QUAVIRA.Core.Textures;
 namespace QUAVIRA.Core.Composition;
 
 /// <summary>The sheet's seams over the running walk: the member records and their displayed
@@ -100,7 +98,7 @@ public sealed class WalkSheet : ISheetParty, ISheetSeams, IItemBoxSeams
         {
             // Item names come as bytes and are read as Latin-1.
             string what = System.Text.Encoding.Latin1.GetString(ItemNames.Text(ItemNames.OfInstance(held, false), kinds[held.Id], held));
-            messages.Send(new(messages.Say.Hand(result, receiver, what)));
+            messages.Send([messages.Say.Hand(result, receiver, what)]);
         }
     }
 

@@ -28,7 +28,7 @@ public sealed partial class WalkWorld
     public WalkItemUse ItemUseLines { get; }
 
     /// <summary>Let go of a member's touch target, so actions resume.</summary>
-    public void LetGoTarget(int member) => _decisions.SetTarget(member, -1);
+    public void LetGoTarget(int member) => _decisions.SetTarget(member, -1, 0);
 
     public CreatureTable Creatures => _roster;
 

@@ -14,6 +14,7 @@ using QUAVIRA.Core.Items;
 using QUAVIRA.Core.Missiles;
 using QUAVIRA.Core.PartyMovement;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 using QUAVIRA.Core.Scripts;
 using QUAVIRA.Core.Screens;
 using QUAVIRA.Core.Sound;
@@ -226,7 +227,7 @@ public sealed partial class WalkWorld : ISimulationChains
     {
         _clearSeams.Attachments = ItemObjects.Attachments;
         _clearSeams.AttackQueue = mon =>
-            Fight.Queue.RemoveCreature(mon, full: true, FightSeams);
+            Fight.Queue.RemoveCreature(mon, all: true, FightSeams);
         _clearSeams.Simulation = Simulation;
         _clearSeams.VanishRule = mon => _creatureTurn.Vanish(mon, _roster[mon],
             World.CreatureObjects[mon], _creatureSeams.Frame);
@@ -485,7 +486,7 @@ public sealed partial class WalkWorld : ISimulationChains
                 entities => _level.Area(doorEvents.Doors.First(d => d.Value == entities).Key).Mover, hulls);
         }
         Items.TrapEffect = (kind, from, to, owner, target, spell) =>
-            Effects.Making.Tell(kind, from, MissileGeometry.Facing(from, to), to, owner, target, spell);
+            Effects.Making.Tell(kind, from, MissileGeometry.Facing(from, to), to, owner, target, spell, 0);
     }
 
     private void WireEffects(WalkSpellEffectSeams spellSeams, WalkMissileSeams missileSeams, WalkDeedSeams deedSeams)
@@ -502,8 +503,9 @@ public sealed partial class WalkWorld : ISimulationChains
     {
         var c = _roster[mon];
         var over = c.Position; over.Y = c.Position.Y + c.Height;
-        // NoFacing is never assigned, so the effect gets Mat3's default value.
-        Effects.Making.Tell(BubblesKind, over, NoFacing, over);
+        // NoFacing is never assigned, so the effect gets Mat3's default value. The creature owns
+        // the bubbles, with no target, no spell and no flags.
+        Effects.Making.Tell(BubblesKind, over, NoFacing, over, mon, -1, -1, 0);
     }
 
     private static readonly Mat3 NoFacing;
@@ -522,7 +524,7 @@ public sealed partial class WalkWorld : ISimulationChains
         npcSeams.Targets = targets;
         npcSeams.ChangeShown = (kind, who, value) => Messages?.Say.NpcChange(kind, who, value);
         npcSeams.Casting = () => Deeds.Casting;
-        npcSeams.PoisonShown = who => Messages?.Send(Messages.Say.Event(EventLine.PoisonLine, who));
+        npcSeams.PoisonShown = who => Messages?.Send(Messages.Say.Event(EventLine.PoisonLine, who, 0));
     }
 
     /// <summary>A nav point's position: the terrain's table for the terrain, else the area's
@@ -999,10 +1001,10 @@ public sealed partial class WalkWorld : ISimulationChains
                 nextChar.Position = p;
             }
             // State travels with the body.
-            nextChar.Flags = (nextChar.Flags & ~MoveFlags.OnGround) | (oldSteeredChar.Flags & MoveFlags.Impulse);
+            nextChar.Flags = (nextChar.Flags & ~MoveFlags.Impulse) | (oldSteeredChar.Flags & MoveFlags.Impulse);
             nextChar.ImpulseDirection = oldSteeredChar.ImpulseDirection;
             nextChar.ImpulseSpeed = oldSteeredChar.ImpulseSpeed;
-            oldSteeredChar.Flags &= ~MoveFlags.OnGround;
+            oldSteeredChar.Flags &= ~MoveFlags.Impulse;
         }
         // Steered changes before SetCameraMan, which still reads the old CameraMan.
         Steered = member;
@@ -1063,11 +1065,11 @@ public sealed partial class WalkWorld : ISimulationChains
 
     /// <summary>The per-frame facts the encounters need.</summary>
     public EncounterFrame EncounterFacts() => new(
-        ElapsedMs: _frameMs,
+        FrameMs: _frameMs,
         Spoke: _start.Spoke,
-        SpawnsDue: !_net.MultiPlayer || _net.Controller,
+        RulesHere: !_net.MultiPlayer || _net.Controller,
         MultiPlayer: _net.MultiPlayer,
-        StopTime: Npcs.Npc.StopTime,
+        NpcStopTime: Npcs.Npc.StopTime,
         SpokeSixOpen: Events is { } events
             && events.World.States.All.Length > SpokeSixOpenState
             && events.World.States.All[SpokeSixOpenState] != 0);
@@ -1228,9 +1230,11 @@ public sealed partial class WalkWorld : ISimulationChains
             () => _creatureSeams.Physics, sounds);
         var events = new WalkEvents(startEvents, start, state, nav, _decisions, hulls,
             new WalkTranslationSeams(_level, World, frameSeams, () => Simulation.ResetSkyFlag = true) { SeatRiders = SeatRiders },
-            this, deedState, ItemObjects.Objects, deedSeams, () => _mover.PushList);
-        // The events share the target facts' array itself, so changes show in both.
-        events.MarchPlaces = targetFacts.MarchingPlace;
+            this, deedState, ItemObjects.Objects, deedSeams, () => _mover.PushList)
+        {
+            // The events share the target facts' array itself, so changes show in both.
+            MarchPlaces = targetFacts.MarchingPlace,
+        };
         return (deedSeams, events);
     }
 

@@ -51,9 +51,9 @@ public static class ActionChoices
     public static int Steal(Creature c, int asked)
     {
         // A held creature returns sequence 0.
-        if ((c.AiFlags & AiFlag.Held) != 0)
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0)
             return 0;
-        return (c.AiFlags & AiFlag.Rider) != 0 ? 182 : asked;
+        return (c.AiFlags & CreatureFlags.Rider) != 0 ? 182 : asked;
     }
 
     /// <summary>
@@ -63,13 +63,13 @@ public static class ActionChoices
     /// </summary>
     public static int Throw(Creature c, ModelAnimations? model, int asked)
     {
-        if ((c.AiFlags & AiFlag.Held) != 0)
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0)
             return 0;
         // A flier with none of its list loaded falls through to the rider and asked checks.
         if (CarriesFlier(c))
             if (FirstLoaded(model, MountedThrow) is int flier)
                 return flier;
-        if ((c.AiFlags & AiFlag.Rider) != 0)
+        if ((c.AiFlags & CreatureFlags.Rider) != 0)
             return FirstLoaded(model, RiderThrows) ?? RiderReady;
         // Without a model nothing counts as loaded, so a plain creature then gets 0.
         return Has(model, asked) ? asked : FirstLoaded(model, ThrowFallbacks) ?? 0;
@@ -82,20 +82,20 @@ public static class ActionChoices
     public static int Death(Creature c, ModelAnimations? model, int asked)
     {
         // Held creatures return a fixed pose here, not 0.
-        if ((c.AiFlags & AiFlag.Held) != 0)
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0)
             return HeldStillDeath;
         // Unlike the attack choices, this also applies to a raised creature that is sinking or
         // landed, not only hovering.
         if (MountOffItsFeet(c) && FirstLoaded(model, MountedDeath) is int death)
             return death;
         // The rider's sequence is returned without checking the model.
-        return (c.AiFlags & AiFlag.Rider) != 0 ? 187 : asked;
+        return (c.AiFlags & CreatureFlags.Rider) != 0 ? 187 : asked;
     }
 
     /// <summary>A held creature keeps its fall pose; a raised creature off its feet falls through the mounted descent if loaded.</summary>
     public static int DeadDown(Creature c, ModelAnimations? model, int asked)
     {
-        if ((c.AiFlags & AiFlag.Held) != 0)
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0)
             return HeldStillFall;
         return MountOffItsFeet(c) && Has(model, 143) ? 143 : asked;
     }
@@ -103,20 +103,20 @@ public static class ActionChoices
     private static int Choose(Creature c, ModelAnimations? model, int asked,
         int rider, ReadOnlySpan<int> mounted)
     {
-        if ((c.AiFlags & AiFlag.Held) != 0)
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0)
             return 0;
         // A flier with nothing loaded falls through to the rider and asked choices.
         if (CarriesFlier(c) && FirstLoaded(model, mounted) is int flier)
             return flier;
         // The rider's sequence is returned without checking the model.
-        return (c.AiFlags & AiFlag.Rider) != 0 ? rider : asked;
+        return (c.AiFlags & CreatureFlags.Rider) != 0 ? rider : asked;
     }
 
     private static bool CarriesFlier(Creature c) =>
-        (c.AiFlags & AiFlag.Raised) != 0 && (c.Flags & MoveFlags.Hover) != 0;
+        (c.AiFlags & CreatureFlags.Mount) != 0 && (c.Flags & MoveFlags.Hover) != 0;
 
     private static bool MountOffItsFeet(Creature c) =>
-        (c.AiFlags & AiFlag.Raised) != 0 &&
+        (c.AiFlags & CreatureFlags.Mount) != 0 &&
         ((c.Flags & MoveFlags.Hover) != 0 ||
          (c.Flags2 & (MoveFlags2.Sinking | MoveFlags2.Landed)) != 0);
 

@@ -47,7 +47,7 @@ public sealed class AllySpellTargets
     {
         Creature c = _creatures[mon];
         // A dead or disabled caster returns before its target is cleared, so it keeps the old one.
-        if (c.DeathState != 0 || (c.AiFlags & AiFlag.Disabled) != 0)
+        if (c.DeathState != 0 || (c.AiFlags & CreatureFlags.Gone) != 0)
         {
             return;
         }
@@ -123,11 +123,11 @@ public sealed class AllySpellTargets
     {
         Creature t = _creatures[s];
         if (t.InUse == 0
-            || (t.AiFlags & AiFlag.Disabled) != 0
+            || (t.AiFlags & CreatureFlags.Gone) != 0
             || t.CannotBeTargeted
             || _search.Invulnerable(s, SpellHarm)
-            || (t.AiFlags & AiFlag.Thrown) != 0
-            || (t.AiFlags & AiFlag.CannotTalk) != 0)
+            || (t.AiFlags & CreatureFlags.RiderGone) != 0
+            || (t.AiFlags & CreatureFlags.Unseen) != 0)
         {
             return false;
         }

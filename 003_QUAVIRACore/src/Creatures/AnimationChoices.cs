@@ -30,7 +30,7 @@ public static class AnimationChoices
     {
         // With the flag off, standing gets 0, while walking and running get the plain Walk and
         // Run.
-        if ((c.AiFlags & AIFlags.NoAnim) != 0) return 0;
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0) return 0;
         // Posture order: mounted needs both hover flags and its sequence loaded, else checking
         // goes on. Dead, then head under, end the search when their sequence is missing, so a dead
         // swimmer never gets the swim stance. A null from Variant means the asked sequence, or 0
@@ -47,7 +47,7 @@ public static class AnimationChoices
     /// <summary>The walking movement; with the animation flag off, the plain walk.</summary>
     public static int WalkSequence(Creature c, ModelAnimations model, int asked)
     {
-        if ((c.AiFlags & AIFlags.NoAnim) != 0) return Walk;
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0) return Walk;
         return Variant(c, model, MountedMove, DeadWalk, SwimWalk, FlyMove) is { } v
             ? v : Loaded(model, asked);
     }
@@ -55,7 +55,7 @@ public static class AnimationChoices
     /// <summary>The running movement; with the animation flag off, the plain run.</summary>
     public static int RunSequence(Creature c, ModelAnimations model, int asked)
     {
-        if ((c.AiFlags & AIFlags.NoAnim) != 0) return Run;
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0) return Run;
         return Variant(c, model, MountedMove, DeadRun, SwimRun, FlyMove) is { } v
             ? v : Loaded(model, asked);
     }
@@ -72,9 +72,9 @@ public static class AnimationChoices
     /// </summary>
     public static int TakeOffSequence(Creature c, ModelAnimations model)
     {
-        if ((c.AiFlags & AIFlags.NoAnim) != 0) return 0;
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0) return 0;
         // Only the AI hover flag picks 130 here; the movement hover flag is not consulted.
-        var seq = (c.AiFlags & AIFlags.Hover) != 0 ? MountTakeOff : TakeOff;
+        var seq = (c.AiFlags & CreatureFlags.Mount) != 0 ? MountTakeOff : TakeOff;
         // The fallback goes through WalkSequence, so a flying or dead creature still gets its
         // posture's walk.
         return Has(model, seq) ? seq : WalkSequence(c, model, Walk);
@@ -86,8 +86,8 @@ public static class AnimationChoices
     /// </summary>
     public static int LandingSequence(Creature c, ModelAnimations model)
     {
-        if ((c.AiFlags & AIFlags.NoAnim) != 0) return 0;
-        var seq = (c.AiFlags & AIFlags.Hover) != 0 ? MountLanding : Landing;
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0) return 0;
+        var seq = (c.AiFlags & CreatureFlags.Mount) != 0 ? MountLanding : Landing;
         if (Has(model, seq)) return seq;
         if (Has(model, LateLanding)) return LateLanding;
         // The last resort goes through Ready, so posture stances come before 47, and 0 when none
@@ -99,10 +99,10 @@ public static class AnimationChoices
     private static int? Variant(
         Creature c, ModelAnimations model,
         int mounted, int dead, int swimming, int flying) =>
-        (c.AiFlags & AIFlags.Hover) != 0
+        (c.AiFlags & CreatureFlags.Mount) != 0
             && (c.Flags & MoveFlags.Hover) != 0
             && Has(model, mounted) ? mounted
-        : (c.AiFlags & AIFlags.Dead) != 0 ? Has(model, dead) ? dead : null
+        : (c.AiFlags & CreatureFlags.Rider) != 0 ? Has(model, dead) ? dead : null
         : (c.Flags & MoveFlags.HeadUnder) != 0 ? Has(model, swimming) ? swimming : null
         : (c.Flags & MoveFlags.Hover) != 0 && Has(model, flying) ? flying
         : null;

@@ -82,7 +82,7 @@ public sealed class AnimationSets : IAnimationSets
     public int AnimationVariant(int mon, int first, int count)
     {
         var bd = _table[mon];
-        if ((bd.AiFlags & AIFlags.Dead) != 0) return 0;
+        if ((bd.AiFlags & CreatureFlags.Rider) != 0) return 0;
         // Clamped so Next gets a positive bound and the modulo below never divides by zero.
         count = count < 1 ? 1 : count;
         // Starts at a random member and walks forward with wrap-around, trying each member once.

@@ -11,6 +11,11 @@ public static class CreatureAction
    /// </summary>
    public const int Ready = 0;          // GIA_READY — waiting
    public const int Walking = 1;        // GIA_WALKING
+   /// <summary>
+   /// A flier moves in the walking action and only its gait says it flies (the walker's fly gait),
+   /// so Flying is Walking's slot, as Stealing and Smashing share theirs.
+   /// </summary>
+   public const int Flying = 1;         // the same slot as Walking
    public const int Attacking = 2;      // GIA_FIGHTING
    public const int Casting = 3;        // GIA_SPELLING
    public const int Using = 4;          // GIA_USING

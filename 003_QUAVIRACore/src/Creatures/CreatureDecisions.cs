@@ -77,7 +77,7 @@ public sealed class CreatureDecisions
             if (c.Npc is { } npc)
             {
                 var fixedNpc = npc;
-                fixedNpc.TalkingTo = -1;
+                fixedNpc = fixedNpc with { TalkingTo = -1 };
                 c.Npc = fixedNpc;
             }
         }

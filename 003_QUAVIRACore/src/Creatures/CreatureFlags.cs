@@ -5,8 +5,8 @@ namespace QUAVIRA.Core.Creatures;
 public static class CreatureFlags
 {
    /// <summary>
-   /// Single-bit masks: combine them with | and test them with &amp;. 0x200 and 0x1000 have no name
-   /// here.
+   /// Single-bit masks: combine them with | and test them with &amp;. 0x200 and 0x1000 had no name
+   /// in the old flags; Marched and CanBeAttacked are the port's own bits there.
    /// </summary>
    public const int Pacifist = 0x1;             // PACIFIST_MONSTER / NPC_PACIFIST
    public const int Gone = 0x2;
@@ -17,8 +17,16 @@ public static class CreatureFlags
    public const int Vanishing = 0x40;
    public const int Hidden = 0x80;
    public const int Unseen = 0x100;
+   /// <summary>
+   /// A party member marching inside its leader: it breathes at the leader's height.
+   /// </summary>
+   public const int Marched = 0x200;
    public const int Hiding = 0x400;
    public const int RideableAnimal = 0x800;
+   /// <summary>
+   /// Set when a script readies the NPC (NOSET), cleared by every other mode.
+   /// </summary>
+   public const int CanBeAttacked = 0x1000;
    public const int Fleeing = 0x2000;           // NPC_FLEEING
    public const int Npc = 0x4000;               // NPC_PERSON — what a speech proposition asks of conn_one
    /// <summary>

@@ -3,6 +3,7 @@ using QUAVIRA.Core.World;
 using QUAVIRA.Core.PartyMovement;
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 
 namespace QUAVIRA.Core.Creatures;
 
@@ -83,17 +84,17 @@ public sealed class CreatureTurn
         if (frame.CreaturesStopped) return;
 
         if (ticks > 0) bzu.Animate(mon, ticks);
-        if (c.Action == (ushort)Action.Die) SinkTheDead(mon, c, body, frameMs, in frame);
+        if (c.Action == (ushort)CreatureAction.Dead) SinkTheDead(mon, c, body, frameMs, in frame);
 
         Blink(mon, c, ticks);
 
         // Ghosts stop here once their vanish fade is under way; others go on but their shadow is
         // marked gone.
-        if ((c.AiFlags & AiBit.VanishWhenGone) != 0)
+        if ((c.AiFlags & CreatureFlags.Vanishing) != 0)
         {
             Vanish(mon, c, body, in frame);
-            if ((c.AiFlags & AiBit.IsAGhost) != 0) return;
-            c.AiFlags |= AiBit.ShadowGone;
+            if ((c.AiFlags & CreatureFlags.Gone) != 0) return;
+            c.AiFlags |= CreatureFlags.VanishStarted;
         }
 
         EaseShadow(mon, c, body, frameMs);
@@ -108,41 +109,41 @@ public sealed class CreatureTurn
         }
 
         // The phase clock is unsigned, so it is clamped at zero rather than subtracted past it.
-        if (c.DeathState == (short)Death.Alive || c.DeathState == (short)Death.Discorporated)
+        if (c.DeathState == DeathStates.Alive || c.DeathState == DeathStates.Mount)
             c.PhaseClock = (uint)gameMs >= c.PhaseClock ? 0 : c.PhaseClock - (uint)gameMs;
 
         bzr.WearOffAfflictions(mon, gameMs, frame.PhaseMultiplier);
 
         // A finished rest hands back action -1 for creatures that sleep in darkness and 0
         // otherwise.
-        if (c.Action == (ushort)Action.Rest && c.PhaseClock < 1)
+        if (c.Action == (ushort)CreatureAction.Resting && c.PhaseClock < 1)
         {
-            int next = (c.AiFlags & AiBit.SleepsInDarkness) != 0 ? -1 : 0;
+            int next = (c.AiFlags & CreatureFlags.IdleWhenFreed) != 0 ? -1 : 0;
             c.ActionArg = (short)next;
             c.Action = (ushort)next;
             c.PhaseClock = 0;
         }
         // Sleep and paralysis only persist while resting.
-        if (c.Action != (ushort)Action.Rest)
+        if (c.Action != (ushort)CreatureAction.Resting)
         {
             c.Afflictions[Affliction.Asleep] = 0;
             c.Afflictions[Affliction.Paralyzed] = 0;
         }
 
-        if (c.Action == (ushort)Action.Walk || c.Action == (ushort)Action.Fly || c.Action == (ushort)Action.Rest)
+        if (c.Action == (ushort)CreatureAction.Walking || c.Action == (ushort)CreatureAction.Flying || c.Action == (ushort)CreatureAction.Resting)
             c.ActionTimer = 0;
 
         // These creatures never run out of air and skip timed damage entirely.
-        if ((c.AiFlags & AiBit.AirlessUntilDeath) != 0) c.Air = c.AirMax;
+        if ((c.AiFlags & CreatureFlags.SpecialKind) != 0) c.Air = c.AirMax;
         else if (frame.Authority) bzu.TimedDamage(mon, in frame);
 
         // A held NPC skips breathing, walking and deciding this tick.
         if (NpcHeld(mon, c, in frame)) return;
 
         Breathe(mon, c, gameMs, in frame);
-        if (c.Riding != -1 && bzo[c.Riding].DeathState == (short)Death.Discorporated) return;
+        if (c.Riding != -1 && bzo[c.Riding].DeathState == DeathStates.Mount) return;
         // A ridden mount is moved by its rider's turn, not its own, unless it is discorporated.
-        if (c.Mount != -1 && c.DeathState != (short)Death.Discorporated) return;
+        if (c.Mount != -1 && c.DeathState != DeathStates.Mount) return;
 
         int moverCh = mon;
         Creature mover = c;
@@ -163,7 +164,7 @@ public sealed class CreatureTurn
 
         WalkMove? passage = bzu.Walk(mon, moverCh, bzu.SensePhysics(moverCh));
         // No walk result means no move this tick, but a living creature still gets to decide.
-        if (passage is not WalkMove result) { if (c.DeathState == (short)Death.Alive) Decide(mon, c, in frame); return; }
+        if (passage is not WalkMove result) { if (c.DeathState == DeathStates.Alive) Decide(mon, c, in frame); return; }
 
         (int crashed, int stoppedOn) = bzu.Move(result);
 
@@ -177,7 +178,7 @@ public sealed class CreatureTurn
         bzu.PushedObjects();
 
         // A creature that died during the move makes no further decisions.
-        if (c.DeathState != (short)Death.Alive && c.DeathState != (short)Death.Discorporated) return;
+        if (c.DeathState != DeathStates.Alive && c.DeathState != DeathStates.Mount) return;
 
         // Crash bit 0x08 sets a 250 ms path cost.
         if ((crashed & 0x08) != 0) mover.PathCost = BumpedPathCost;
@@ -210,7 +211,7 @@ public sealed class CreatureTurn
         if (c.Species != 0 && c.Npc is NpcFacts npc && npc.TalkingTo == -1 && target < 6)
         { Greet(mon, c, bzo[target].Group, in frame); return; }
 
-        if ((c.Action == (ushort)Action.Walk || c.Action == (ushort)Action.Fly)
+        if ((c.Action == (ushort)CreatureAction.Walking || c.Action == (ushort)CreatureAction.Flying)
             && bzu.CanSee(mon, c.Target) && bzs.FacingTarget(mon, c.Target))
             bzr.ChooseAction(mon);
     }
@@ -220,11 +221,11 @@ public sealed class CreatureTurn
         // The target is dropped first; if the NPC is busy or waiting on this leader it is left
         // with no target.
         int leader = frame.BannerLeader[row];
-        bzr.SetTarget(mon, -1, 0); c.AiFlags &= ~AiBit.NeedsReach;
+        bzr.SetTarget(mon, -1, 0); c.AiFlags &= ~CreatureFlags.LostSight;
         if (c.NpcBusyFor[leader] != 0 || c.Npc!.Value.BusyTime > 0 || c.NpcWait[leader] > 0) return;
 
         bzr.SetTarget(mon, leader, 1);
-        if (c.Action == (ushort)Action.Walk || c.Action == (ushort)Action.Fly)
+        if (c.Action == (ushort)CreatureAction.Walking || c.Action == (ushort)CreatureAction.Flying)
         {
             // Each radius is floored at 512 before summing. Example: radii 300 and 700 give
             // 512+700+512 = 1724, raised to the 2048 minimum; a hovering creature would need 2748.
@@ -235,7 +236,7 @@ public sealed class CreatureTurn
             float need = (float)((double)r + (double)o + 512.0);
             if ((c.Flags & MoveFlags.Hover) != 0) need = (float)((double)need + GreetFlyingExtra);
             if (X87.Below(need, 2048.0)) need = GreetReachMinimum;
-            if (!bzr.InRange(mon, leader, need)) c.AiFlags |= AiBit.NeedsReach;
+            if (!bzr.InRange(mon, leader, need)) c.AiFlags |= CreatureFlags.LostSight;
         }
         Vec3 away = VectorMath.Delta(c.Position, bzo[leader].Position);
         if (X87.Above(c.NpcGreetRange, (float)X87.Sqrt(VectorMath.Dot(away, away)))
@@ -329,7 +330,7 @@ public sealed class CreatureTurn
     public void SinkTheDead(int mon, Creature c, WorldObject body, int ms, in TurnFrame frame)
     {
         // Party members never sink.
-        if (mon < 6 || c.Type is not CreatureType type || c.Action != (ushort)Action.Die) return;
+        if (mon < 6 || c.Type is not CreatureType type || c.Action != (ushort)CreatureAction.Dead) return;
         bool finish = false;
         if (body.TileX != -1)
         {
@@ -350,8 +351,8 @@ public sealed class CreatureTurn
             if (c.AnimSeq == bzu.DyingAnimation(mon) || c.AnimSeqBack == bzu.DyingAnimation(mon)) finish = true;
         }
         // The shadow-gone bit keeps the vanish from being started twice.
-        if (finish && (c.AiFlags & AiBit.ShadowGone) == 0 && (c.AiFlags & AiBit.IsAGhost) == 0)
-        { Vanish(mon, c, body, in frame); c.AiFlags |= AiBit.ShadowGone; }
+        if (finish && (c.AiFlags & CreatureFlags.VanishStarted) == 0 && (c.AiFlags & CreatureFlags.Gone) == 0)
+        { Vanish(mon, c, body, in frame); c.AiFlags |= CreatureFlags.VanishStarted; }
     }
 
     private void Blink(int mon, Creature c, int ticks)
@@ -405,14 +406,14 @@ public sealed class CreatureTurn
 
     private void EaseShadow(int mon, Creature c, WorldObject body, int ms)
     {
-        if ((c.AiFlags & AiBit.RaiseShadow) == 0) return;
+        if ((c.AiFlags & CreatureFlags.HasPositionOffset) == 0) return;
         // Example: 50 ms moves the offset 38.4 units toward zero.
         float amount = (float)(ms * ShadowRate * ShadowScale);
         body.Visible = 1;
         if (!X87.BelowOrEqual(c.ShadowOffset, amount)) { c.ShadowOffset = (float)((double)c.ShadowOffset - amount); return; }
         if (!X87.BelowOrEqual(-amount, c.ShadowOffset)) { c.ShadowOffset = (float)((double)c.ShadowOffset + amount); return; }
         // Once within one step of zero the offset snaps to zero and easing stops.
-        c.ShadowOffset = 0f; c.AiFlags &= ~AiBit.RaiseShadow;
+        c.ShadowOffset = 0f; c.AiFlags &= ~CreatureFlags.HasPositionOffset;
         bzu.Shadow(mon);
     }
 
@@ -444,7 +445,7 @@ public sealed class CreatureTurn
             return;
         }
 
-        int height = X87.Chop(isMember && (c.AiFlags & AiBit.HeightFromParty) != 0
+        int height = X87.Chop(isMember && (c.AiFlags & CreatureFlags.Marched) != 0
             ? bzo[frame.BannerLeader[c.Group]].Height : c.Height);
         float roll = 0f;
         if (isMember && frame.SwimRollEnabled && frame.SwimRoll[mon] != 0f)
@@ -472,7 +473,7 @@ public sealed class CreatureTurn
         }
         if (used != 0) { bzu.UseAir(mon, used); c.AirDamage = 0; }
 
-        bool churn = (c.AiFlags & AiBit.HeightFromParty) == 0;
+        bool churn = (c.AiFlags & CreatureFlags.Marched) == 0;
         // Kind bit 0x08 keeps air full and makes no bubbles.
         if (c.Type is CreatureType type && (type.KindFlags & 0x08) != 0)
         { c.Air = c.AirMax; churn = false; }

@@ -74,7 +74,7 @@ public sealed class CreatureTurning
         // ghost.
         if (target == slot || target == -1 || bzv[target].InUse == 0
             || !bzw.CreatureObjects.TryGetValue(target, out WorldObject aim)
-            || (bzv[target].AiFlags & AiBit.IsAGhost) != 0) return 0;
+            || (bzv[target].AiFlags & CreatureFlags.Gone) != 0) return 0;
         WorldObject self = bzw.CreatureObjects[slot];
         int heading = CreatureMotion.Heading(
             X87.Chop(self.CollisionBase.X), X87.Chop(self.CollisionBase.Z),

@@ -42,9 +42,9 @@ public interface IAnimationSets
    /// </summary>
    bool IsReadyStance(int sequence);
    /// <summary>
-   /// next, third and fourth follow sequence in that order.
+   /// next, third and fourth follow sequence in that order; one left out is -1, none.
    /// </summary>
-   void PlayAnimation(int mon, int sequence, int next, int third, int fourth);
+   void PlayAnimation(int mon, int sequence, int next = -1, int third = -1, int fourth = -1);
    void QueueAnimations(int mon, int second, int third, int fourth, int fifth);
    void EndWalk(int mon);
 }

@@ -39,7 +39,7 @@ namespace QUAVIRA.Core.Creatures
 		/// <summary>`update_member_tolerance_against_vampires`.</summary>
 		public void Vampire(int member, uint worldClock, bool authority)
 		{
-			if (!authority || !sheet.HasTrait(member, Traits.Vampire))
+			if (!authority || !sheet.HasTrait(member, (int)Trait.Vampirism))
 				return;
 
 			// The boon already applied is kept so it can be swapped out. Going from -2 to -4 moves
@@ -92,7 +92,7 @@ namespace QUAVIRA.Core.Creatures
 		{
 			// Run always acts as authority; the caller decides whether to call it.
 			Vampire(member, worldClock, true);
-			if (fletchTick && sheet.HasTrait(member, Traits.Fletcher))
+			if (fletchTick && sheet.HasTrait(member, (int)Trait.Fletchery))
 				Fletch(member, true);
 
 			PartyMember record = party[member];

@@ -1,3 +1,4 @@
+using QUAVIRA.Core.Fight;
 using QUAVIRA.Core.Physics;
 
 namespace QUAVIRA.Core.Creatures;

@@ -1,5 +1,6 @@
 namespace QUAVIRA.Core.Creatures;
 
+using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.World;
 
 /// <summary>

@@ -218,13 +218,13 @@ public sealed class PartyMemberTurn
         }
 
         _decisions.WearOffAfflictions(member, elapsed, facts.PhaseMultiplier);
-        // Disabled may end just above, so a member released this frame already has its Ignore and
-        // ActRestless afflictions cleared in the same frame.
+        // Disabled may end just above, so a member released this frame already has its sleep and
+        // paralysis cleared in the same frame.
         EndDisabled(record);
         if (record.Action != DisabledAction)
         {
-            _decisions.SetAffliction(member, Affliction.Ignore, 0);
-            _decisions.SetAffliction(member, Affliction.ActRestless, 0);
+            _decisions.SetAffliction(member, (int)Affliction.Asleep, 0);
+            _decisions.SetAffliction(member, (int)Affliction.Paralyzed, 0);
         }
 
         // Idle, roaming and disabled members never keep an action timer.
@@ -233,7 +233,7 @@ public sealed class PartyMemberTurn
             case IdleAction:
             case RoamAction:
             case DisabledAction:
-                record.ActionTimer = 0u;
+                record.ActionTimer = 0;
                 break;
         }
 
@@ -570,11 +570,11 @@ public sealed class PartyMemberTurn
         int span = X87.Chop((uint)c.Afflictions[Affliction.PoisonClock] * (double)rate);
         if (span > gameMs)
         {
-            _decisions.SetAffliction(member, Affliction.PoisonTimer, X87.Chop((span - gameMs) / (double)rate));
+            _decisions.SetAffliction(member, (int)Affliction.PoisonClock, X87.Chop((span - gameMs) / (double)rate));
             return;
         }
 
-        _decisions.SetAffliction(member, Affliction.PoisonTimer, c.Afflictions[Affliction.PoisonPeriod]);
+        _decisions.SetAffliction(member, (int)Affliction.PoisonClock, c.Afflictions[Affliction.PoisonPeriod]);
         // Compared unsigned, so hit points equal to the strength, or negative ones, take the
         // lethal path.
         if ((uint)c.HitPoints > (uint)c.Afflictions[Affliction.PoisonStrength])

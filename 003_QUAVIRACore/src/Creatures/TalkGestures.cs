@@ -55,10 +55,10 @@ public sealed class TalkGestures
         if (start)
         {
             creature.ActionAnimation = (short)TalkAnimation(npc, animation);
-            creature.AiFlags |= Physics.AiFrame.RollMonsterAnimation;
+            creature.AiFlags |= CreatureFlags.AnimationModeSet;
         }
         _seams.Animations.QueueAnimations(npc, animation, mood, one, two);
-        creature.AiFlags |= Physics.AiFrame.TalkFrame;
+        creature.AiFlags |= CreatureFlags.Gesturing;
     }
 
     /// <summary>
@@ -67,19 +67,19 @@ public sealed class TalkGestures
     public void End(int npc)
     {
         Physics.Creature creature = _table[npc];
-        if ((creature.AiFlags & Physics.AiFrame.TalkFrame) == 0)
+        if ((creature.AiFlags & CreatureFlags.Gesturing) == 0)
         {
             return;
         }
         // The talk flag is cleared before the Talks check, so a creature that can no longer talk
         // still leaves talk state.
-        creature.AiFlags &= ~Physics.AiFrame.TalkFrame;
+        creature.AiFlags &= ~CreatureFlags.Gesturing;
         if (!Talks(creature))
         {
             return;
         }
         creature.ActionAnimation = (short)TalkAnimation(npc, _seams.PoseAnimation(npc));
-        creature.AiFlags |= Physics.AiFrame.RollMonsterAnimation;
+        creature.AiFlags |= CreatureFlags.AnimationModeSet;
         _seams.Animations.QueueAnimations(npc, creature.ActionAnimation, NoSet, NoSet, NoSet);
     }
 
@@ -92,7 +92,7 @@ public sealed class TalkGestures
     public int RandomSets(int mon, int first, int n, int[] order)
     {
         // Ridden creatures get no sets, and order is left untouched.
-        if ((_table[mon].AiFlags & Physics.AiFrame.Ridden) != 0)
+        if ((_table[mon].AiFlags & CreatureFlags.Rider) != 0)
         {
             return 0;
         }
@@ -135,19 +135,19 @@ public sealed class TalkGestures
     {
         Physics.Creature creature = _table[mon];
         // A creature flagged with no monster sounds always gets animation 0.
-        if ((creature.AiFlags & Physics.AiFrame.NoMonsterSounds) != 0)
+        if ((creature.AiFlags & CreatureFlags.HeldStill) != 0)
         {
             return 0;
         }
         // The mounted talk needs both the mount condition and hover.
-        if ((creature.AiFlags & Physics.AiFrame.MountCondition) != 0
+        if ((creature.AiFlags & CreatureFlags.Mount) != 0
             && (creature.Flags & Physics.MoveFlags.Hover) != 0
             && _seams.Animations.HasAnimation(mon, MountedTalk))
         {
             return MountedTalk;
         }
         int first;
-        if ((creature.AiFlags & Physics.AiFrame.Ridden) != 0)
+        if ((creature.AiFlags & CreatureFlags.Rider) != 0)
         {
             if (_seams.Animations.HasAnimation(mon, RiddenTalk))
             {

@@ -111,7 +111,7 @@ public sealed class DoorMover
             }
 
             // Placing sets the position outright, with no stops checked and nothing pushed.
-            model.Origin = With(model.Origin, entity.Axis, step);
+            model = model with { Origin = With(model.Origin, entity.Axis, step) };
             Store(bsp, entity, model);
             return new EntityMove(0, step, false);
         }
@@ -184,14 +184,14 @@ public sealed class DoorMover
                 X87.Chop(entity.Angle));
 
             // A turning entity's placement lives in the matrix, so its origin is kept at zero.
-            model.Origin = default;
+            model = model with { Origin = default };
             Store(bsp, entity, model);
             return new EntityMove(flags, entity.Angle, stopped);
         }
 
         // doorc.c:126-137
         float moved = delta + old;
-        model.Origin = With(model.Origin, entity.Axis, moved);
+        model = model with { Origin = With(model.Origin, entity.Axis, moved) };
         Store(bsp, entity, model);
         return new EntityMove(flags, moved, stopped);
     }

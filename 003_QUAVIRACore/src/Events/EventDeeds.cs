@@ -1,7 +1,6 @@
 using QUAVIRA.Core.Atmosphere;
 using QUAVIRA.Core.Missiles;
 using QUAVIRA.Core.Physics;
-using QUAVIRA.Core.UserInterface;
 
 namespace QUAVIRA.Core.Events;
 

@@ -29,7 +29,7 @@ public sealed class EventEffects
     // A spell cast: aim at three quarters of the target's height, play
     // the sound (kind 4), start the effect, hand back the aim point.
     public Vec3 Spell(int effect, int sound, int spell, Vec3 from,
-        int who, Vec3 to, bool flag)
+        int who, Vec3 to, bool toTarget)
     {
         // With Nobody, the given target point is used unchanged.
         if (who != Nobody)
@@ -43,7 +43,7 @@ public sealed class EventEffects
         Mat3 facing = MissileGeometry.Facing(from, to);
         seams.SoundAt(sound, 4, -1, to);
         seams.StartEffect(effect, from, facing, to, who,
-            seams.ItemSpells.ItemSpell(spell), flag ? 1 : 0);
+            seams.ItemSpells.ItemSpell(spell), toTarget ? 1 : 0);
         return to;
     }
 

@@ -272,7 +272,7 @@ public sealed class EventInstructions
     {
         // ReadyData holds the item slot only while the ready mode is UsingItem. -1 there means no
         // slot.
-        if (_state.ReadyMode[who] != (int)ReadyMode.UsingItem) return -1;
+        if (_state.ReadyMode[who] != Screens.ModeBalls.UseMode) return -1;
         int slot = _state.ReadyData[who];
         if (slot == -1 || Member(who).Items[slot].Id != kind) return -1;
         return slot;
@@ -779,7 +779,7 @@ public sealed class EventInstructions
         {
             int sound = _seams.PropSound(ChimeProp);
             if (sound > 0)
-                _seams.SoundAt(sound, volumeType: 10, slot, new Vec3(0f, o.ModelLift, ChimeReach));
+                _seams.SoundAt(sound, kind: 10, slot, new Vec3(0f, o.ModelLift, ChimeReach));
         }
     }
 

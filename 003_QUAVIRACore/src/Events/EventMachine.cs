@@ -1,3 +1,4 @@
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.World;
 
@@ -185,7 +186,7 @@ public sealed class EventMachine
 		Creature c = _w.Creatures[slot];
 		// Only a live creature in the ReleaseObject action is released; anything else is left
 		// alone.
-		if (c.InUse == 0 || c.DeathState != 0 || c.Action != (ushort)ActionType.ReleaseObject) return;
+		if (c.InUse == 0 || c.DeathState != 0 || c.Action != (ushort)CreatureAction.Held) return;
 		c.Action = (ushort)c.ActionArg;
 		_w.Holds.Remove(slot);
 		_w.Seams.SetTarget(slot, _w.Seams.FindATarget(_w.Steered), 1);

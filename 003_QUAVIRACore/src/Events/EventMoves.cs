@@ -1,6 +1,7 @@
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.PartyMovement;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 using QUAVIRA.Core.World;
 
 namespace QUAVIRA.Core.Events;

@@ -1,3 +1,4 @@
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.PartyMovement;
 
 namespace QUAVIRA.Core.Events;
@@ -67,7 +68,7 @@ public sealed class HoldTriggers
             {
                 // Only a creature still Held is woken. Its action comes from ActionArg, and its
                 // target is found from the member who came near.
-                if (held.Action == (ushort)ActionCode.Held)
+                if (held.Action == (ushort)CreatureAction.Held)
                 {
                     held.Action = (ushort)held.ActionArg;
                     w.Seams.SetTarget(slot, w.Seams.FindATarget(member), 1);

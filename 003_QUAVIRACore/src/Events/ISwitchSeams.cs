@@ -22,7 +22,7 @@ public interface ISwitchSeams
    void Sound(int sound, int kind, int who, Vec3 place);
    Vec3 EntityPlace(int bsp, int entity);
    float ModelHeight(int objectSlot);
-   (string, short) Prop(int objectSlot);
+   (string Name, short Sound) Prop(int objectSlot);
    string EntityName(int packed);
    void Talk(int member, int message, string text);
 }

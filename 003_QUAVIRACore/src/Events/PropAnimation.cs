@@ -81,7 +81,7 @@ public sealed class PropAnimation
         deed.RegisterOnTerrain(slot);
         deed.ObjectEntersGrid(slot);
 
-        if (w.MultiPlayer && w.Controller) deed.TellMoved(new(slot));
+        if (w.MultiPlayer && w.Controller) deed.TellMoved([slot]);
 
         // Within one unit of the goal, every entry on the object is dropped, sequences and
         // textures included.

@@ -1,4 +1,5 @@
 using QUAVIRA.Core.PartyMovement;
+using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.Sound;
 using QUAVIRA.Core.World;
 

@@ -75,7 +75,7 @@ namespace QUAVIRA.Core.Events
                 // clicker is idle, action one or less.
                 if ((type is not null) && ((type.KindFlags & 0x40) != 0) && ((creature.Action <= 1)))
                 {
-                    bvg.Order(OrderType.BumpMember, member, ObjectRef.Creature(mon).Value);
+                    bvg.Order(OrderType.Mount, member, ObjectRef.Creature(mon).Value);
                 }
 
                 return;

@@ -43,7 +43,7 @@ public sealed class BlowLanding(
         // The stamp reads _attacker, _defender and _weaponSlot at the moment of setting, so those
         // fields must be set before any message is assigned. A message set earlier would carry the
         // previous blow's names.
-        private set { var stamped = value; stamped.Attacker = _attacker; stamped.Defender = _defender; stamped.WeaponSlot = _weaponSlot; _message = stamped; }
+        private set => _message = value with { Attacker = _attacker, Defender = _defender, WeaponSlot = _weaponSlot };
     }
 
     /// <summary>
@@ -331,7 +331,7 @@ public sealed class BlowLanding(
         // The || keeps Invulnerable from running for a collapsing or dead defender. When it does
         // run, it may refill the warden's hit points, which is why it comes before the hit point
         // check below.
-        if (wDef.DeathState is (short)DeathState.Collapsing or (short)DeathState.Dead
+        if (wDef.DeathState is DeathStates.Stone or DeathStates.Dead
             || Invulnerable(def, bonus))
         {
             Message = wDef.Species == TrainingSpecies
@@ -608,7 +608,7 @@ public sealed class BlowLanding(
 
             // A defended blow still reports break_flag, since the weapon wore before the defence
             // check.
-            Message = new BlowMessage(struck ? BlowLine.DefendedBody : BlowLine.DefendedWeapon, sound_chance, 0, break_flag);
+            Message = new BlowMessage(struck ? BlowLine.ShieldBlocks : BlowLine.Parried, sound_chance, 0, break_flag);
             Block(def);
             return true;
         }
@@ -659,7 +659,7 @@ public sealed class BlowLanding(
         // later hurt inherits it.
         flags.VampireDrain = special_hand_to_hand;
         bool fatal = steps.Hurt(def, net, att, sound, bonus);
-        Message = new BlowMessage(fatal ? BlowLine.Killed : BlowLine.Hits, -1, net, break_flag);
+        Message = new BlowMessage(fatal ? BlowLine.Hit : BlowLine.HitNothing, -1, net, break_flag);
         flags.VampireDrain = false;
 
         steps.SpecialAttacks(def, att, item, 0);
@@ -749,7 +749,7 @@ public sealed class BlowLanding(
             return 1;
         }
 
-        if (hitMode == 2 || wDef.DeathState is (short)DeathState.Collapsing or (short)DeathState.Dead
+        if (hitMode == 2 || wDef.DeathState is DeathStates.Stone or DeathStates.Dead
             || Invulnerable(def, 0))
         {
             Message = new BlowMessage(BlowLine.Unhurt, random.Next(2) + 1, 0, false);
@@ -950,7 +950,7 @@ public sealed class BlowLanding(
             && to_dodge + accuracy - armor_value - shield <= parried)
         {
             bool struck = shield > 0 && to_dodge + accuracy - armor_value > parried;
-            Message = new BlowMessage(struck ? BlowLine.DefendedBody : BlowLine.DefendedWeapon, sound_chance, 0, false);
+            Message = new BlowMessage(struck ? BlowLine.ShieldBlocks : BlowLine.Parried, sound_chance, 0, false);
             Block(def);
             return 1;
         }
@@ -1023,7 +1023,7 @@ public sealed class BlowLanding(
 
         flags.VampireDrain = false;
         bool fatal = steps.Hurt(def, net, att, sound, -1);
-        Message = new BlowMessage(fatal ? BlowLine.Killed : BlowLine.Hits, -1, net, false);
+        Message = new BlowMessage(fatal ? BlowLine.Hit : BlowLine.HitNothing, -1, net, false);
 
         steps.SpecialAttacks(def, att, hit.Special, 1);
 
@@ -1220,7 +1220,7 @@ public sealed class BlowLanding(
                 // Land checks the death state before calling this, so a warden already Collapsing
                 // or Dead is not revived here. A live warden with fewer than 1000 points is put
                 // back to 1000 before the blow's damage.
-                wMon.DeathState = (short)DeathState.Alive;
+                wMon.DeathState = DeathStates.Alive;
                 wMon.HitPoints = WardenHitPoints;
             }
         }
@@ -1352,7 +1352,7 @@ public sealed class BlowLanding(
     public void Block(int mon)
     {
         var wDef = table[mon];
-        if (wDef.Action is (ushort)CreatureAction.None or (ushort)CreatureAction.Wait)
+        if (wDef.Action is (ushort)CreatureAction.Ready or (ushort)CreatureAction.Waiting)
         {
             wDef.Action = (ushort)CreatureAction.Ready;
             wDef.ActionArg = 0;

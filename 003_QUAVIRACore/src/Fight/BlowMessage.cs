@@ -7,11 +7,11 @@ namespace QUAVIRA.Core.Fight;
 public readonly record struct BlowMessage(BlowLine Line, int Variant, int Amount, bool WeaponBroke)
 {
     /// <summary>Owner of the offending weapon / spell.</summary>
-    public required int Attacker { get; init; }
+    public int Attacker { get; init; }
 
     /// <summary>Victim whose HP/SP is displayed.</summary>
-    public required int Defender { get; init; }
+    public int Defender { get; init; }
 
     /// <summary>Weapon slot on the attacker.</summary>
-    public required int WeaponSlot { get; init; }
+    public int WeaponSlot { get; init; }
 }

@@ -100,7 +100,7 @@ public sealed class Deeds(CreatureTable table, ObjectWorld world, Party party, I
             Everyone, Everyone);
 
         // The theft itself is resolved later, when the queue runs the 0x22 deed and calls Steal.
-        Queue.AddDeed(mon, Rules.Animation, target, action: 0x22);
+        Queue.AddDeed(mon, Rules.Animation, target, 0x22, 0);
         Tell(DeedLine.Stealing, mon, mon);
     }
 

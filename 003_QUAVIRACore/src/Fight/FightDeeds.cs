@@ -1,7 +1,6 @@
 using QUAVIRA.Core.Characters;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Events;
-using QUAVIRA.Core.Interaction;
 using QUAVIRA.Core.Items;
 using QUAVIRA.Core.Missiles;
 using QUAVIRA.Core.PartyMovement;

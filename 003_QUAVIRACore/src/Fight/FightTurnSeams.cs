@@ -61,7 +61,7 @@ public sealed class FightTurnSeams : IMemberTurnSeams, ICreatureTurnSeams, ICrea
     public bool SensePhysics(int sub) => inner.SensePhysics(sub);
     public WalkMove? Walk(int mon, int sub, bool headChanged) => inner.Walk(mon, sub, headChanged);
     public bool CanSee(int mon, int target) => inner.CanSee(mon, target);
-    public (int State, int Substate) Move(WalkMove move) => inner.Move(move);
+    public (int Mode, int Animation) Move(WalkMove move) => inner.Move(move);
     public void NetState(int mon) => inner.NetState(mon);
     public void NetAfflictions(int mon) => inner.NetAfflictions(mon);
     public void NetFade(int mon) => inner.NetFade(mon);

@@ -1,6 +1,4 @@
 using QUAVIRA.Core.Items;
-using QUAVIRA.Core.Items.Enchantments;
-using QUAVIRA.Core.Model;
 
 namespace QUAVIRA.Core.Fight;
 

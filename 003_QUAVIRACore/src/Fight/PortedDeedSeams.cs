@@ -84,9 +84,9 @@ public sealed class PortedDeedSeams : IFightDeedSeams, IFightDeedWorldSeams
     public void PickLock(int mon, int target, int power)
         => _inner.PickLock(mon, target, power);
 
-    public SmashProp? PropAt(int slot) => _inner.PropAt(slot);
-    public void SmashSound(int sound, int target, Physics.Vec3 at) => _inner.SmashSound(sound, target, at);
-    public void CrateEffect(int effect, Physics.Vec3 from, Physics.Vec3 at)
+    public SmashProp PropAt(int slot) => _inner.PropAt(slot);
+    public void SmashSound(int sound, int target, Vec3 at) => _inner.SmashSound(sound, target, at);
+    public void CrateEffect(int effect, Vec3 from, Vec3 at)
         => _inner.CrateEffect(effect, from, at);
     public void PropRemoved(int slot) => _inner.PropRemoved(slot);
     public int LoadProp(int slot, int replacement) => _inner.LoadProp(slot, replacement);
@@ -96,6 +96,6 @@ public sealed class PortedDeedSeams : IFightDeedSeams, IFightDeedWorldSeams
     public int CastAnimation(int mon, int spell) => _inner.CastAnimation(mon, spell);
     public void FindAllyTarget(int mon, int range, int spellId)
         => _inner.FindAllyTarget(mon, range, spellId);
-    public int LineHit(int mon, Physics.Vec3 from, Physics.Vec3 to)
+    public int LineHit(int mon, Vec3 from, Vec3 to)
         => _inner.LineHit(mon, from, to);
 }

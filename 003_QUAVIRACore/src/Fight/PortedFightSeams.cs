@@ -88,9 +88,9 @@ public sealed class PortedFightSeams : IFightSeams, IFightWorldSeams
     public int PlayerIndex(int player) => _inner.PlayerIndex(player);
 
     /// <summary>
-    /// Healing through this seam always passes allowMax: false.
+    /// Healing through this seam always passes show: false.
     /// </summary>
-    public void Heal(int mon, int amount) => Deeds.Spells.Heal(mon, amount, allowMax: false);
+    public void Heal(int mon, int amount) => Deeds.Spells.Heal(mon, amount, show: false);
 
     public void Disable(int mon, int ms) => Deeds.Spells.Disable(mon, ms);
 
@@ -101,7 +101,7 @@ public sealed class PortedFightSeams : IFightSeams, IFightWorldSeams
 
     public void DrainMana(int mon, int percent) => Deeds.Spells.DrainMana(mon, percent);
 
-    public (SlayLine First, SlayLine Second) Slay(int mon, int by, int how)
+    public (SlayLine Target, SlayLine Caster) Slay(int mon, int by, int how)
         => Deeds.Spells.Slay(mon, by, how != 0);
 
     public void RegrowItem(int mon) => _inner.RegrowItem(mon);

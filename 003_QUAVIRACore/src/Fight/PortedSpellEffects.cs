@@ -20,7 +20,7 @@ public sealed class PortedSpellEffects : ISpellEffectSeams, ISpellWorldSeams
 
     /// <summary>Where a spell effect fell, used when the deed names
     /// <see cref="AtPlace"/> instead of a creature.</summary>
-    public Physics.Vec3 Landing { get; set; }
+    public Vec3 Landing { get; set; }
 
     /// <summary>
     /// This is the sentinel for a place rather than a creature. Every other value of "at" is used
@@ -42,7 +42,7 @@ public sealed class PortedSpellEffects : ISpellEffectSeams, ISpellWorldSeams
     /// When at is AtPlace, Landing is read as it stands. It is never reset here, so it must be set
     /// before any deed that names AtPlace, or a stale place is used.
     /// </summary>
-    private Physics.Vec3 Place(int at) => at == AtPlace
+    private Vec3 Place(int at) => at == AtPlace
         ? Landing : _world.CreatureObjects[at].CollisionBase;
 
     public void SpellDamage(int target, int amount, int caster, int at, int reach,

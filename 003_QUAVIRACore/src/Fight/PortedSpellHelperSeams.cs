@@ -15,7 +15,7 @@ public sealed class PortedSpellHelperSeams : ISpellHelperSeams, ISpellHelperWorl
         _air = air;
     }
 
-    public void SoundAt(int sound, Physics.Vec3 place) => _inner.SoundAt(sound, place);
+    public void SoundAt(int sound, Vec3 place) => _inner.SoundAt(sound, place);
 
     /// <summary>
     /// Air refills go to the ported air supply. Only the placed sound still reaches the imported

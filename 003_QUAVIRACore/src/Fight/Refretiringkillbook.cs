@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace QUAVIRA.Core.Fight;
 
 /// <summary>A spell report: its line kind, the line, the creature and the amount.</summary>
-public readonly record struct SpellReport(SpellLineKind Kind, int Line, int Mon, int Amount);
+public readonly record struct SpellReport(SpellLineKind Kind, int Line, int Mon, int Amount = 0);
 
 /// <summary>
 /// A count of dice with their number of sides, and the constant thrown on top.

@@ -870,7 +870,7 @@ public sealed class SpellCollide
     private SpellReport? Healed(int target, int amount)
     {
         HealLine how = bmc.Heal(target, amount, true);
-        if (how != HealLine.Nothing)
+        if (how != HealLine.None)
         {
             var kind = how == HealLine.CannotHeal ?
                 SpellLineKind.Heal :
@@ -1283,12 +1283,12 @@ public sealed class SpellCollide
         (SlayLine undead_line, SlayLine life_line) = bmc.Slay(target, caster, true);
         // Both slay lines are reported here and ShowMessages is called. The method then returns
         // null so Hit logs nothing more.
-        if (undead_line != SlayLine.Nothing)
+        if (undead_line != SlayLine.None)
         {
             bmi.Log.Report(
                 new SpellReport(SpellLineKind.Slay, (int)undead_line, target, 0));
         }
-        if (life_line != SlayLine.Nothing)
+        if (life_line != SlayLine.None)
         {
             bmi.Log.Report(new SpellReport(SpellLineKind.Slay, (int)life_line, target, 0));
         }
@@ -1328,7 +1328,7 @@ public sealed class SpellCollide
                 // Nothing to steal from the dead: the radial hurt
                 // does not follow (C zeroes its dice fields).
                 Dice cleared = dice;
-                cleared.Count = 0;
+                cleared = cleared with { Count = 0 };
                 dice = cleared;
             }
         }

@@ -2,6 +2,7 @@ using System;
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 
 namespace QUAVIRA.Core.Fight;
 
@@ -549,7 +550,7 @@ public sealed class SpellEffects
             if (SparedBySafeMode(caster, next) || (creature.Type?.Class == 2 || creature.Type?.Class == 3 || creature.Type?.Class == 6)) continue;
             if (creature.DeathState == 0)
             {
-                SlayLine line = spellRules.Slay(next, caster, dispel: true).Slain;
+                SlayLine line = spellRules.Slay(next, caster, focused: true).Slain;
                 if (line != 0)
                 {
                     effects.Log.Report(new SpellReport(SpellLineKind.Slay, (int)line, next));
@@ -652,7 +653,7 @@ public sealed class SpellEffects
                             // Trait 32 adds a quarter of the roll plus a random part.
                             amount += amount / 4 + random.Next(amount / 4);
                         }
-                        HealLine healLine = spellRules.Heal(next, amount);
+                        HealLine healLine = spellRules.Heal(next, amount, true);
                         if (healLine != 0)
                         {
                             // Shows the healed amount unless the line says healing failed.
@@ -836,10 +837,10 @@ public sealed class SpellEffects
         {
             // TalkingTo is written back before targeting so the reaction sees the caster.
             NpcFacts npc = creature.Npc.Value;
-            npc.TalkingTo = (sbyte)caster;
+            npc = npc with { TalkingTo = (sbyte)caster };
             creature.Npc = npc;
             decisions.SetTarget(target, caster, 1);
-            seams.NpcReacts(target, caster);
+            seams.NpcReacts(target, caster, 0, 0);
         }
     }
 

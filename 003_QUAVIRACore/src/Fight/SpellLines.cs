@@ -134,7 +134,7 @@ public sealed class SpellLines
 
     public SpellReport? Petrify(int target, int caster)
     {
-        if (!_spellRules.Petrify(target, caster, spell: true))
+        if (!_spellRules.Petrify(target, caster, focused: true))
         {
             return null;
         }
@@ -373,7 +373,7 @@ public sealed class SpellLines
         }
         // The search starts 512 above the portal base, and the ground then sets the final height.
         Vec3 origin = _portals.PortalBase[_portals.Spoke]; origin.Y += (float)PortalLift;
-        origin.Y = _seams.Ground.AdjustBase(origin).Y;
+        origin.Y = _seams.Ground.AdjustBase(origin, 0f).Y;
         int area = _lines.Areas.AreaAt(origin);
         // The free room needed is the model radius plus 32; a radius of 20 needs 52.
         float room = (float)_world.CreatureObjects[target].ModelRadius + (float)PortalRoom;

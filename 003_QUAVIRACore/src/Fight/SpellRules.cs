@@ -176,9 +176,9 @@ public sealed class SpellRules : IItemSpellIndex
         // Puts the creature into its disable animation, standing still, for at least the given
         // time.
         var c = _table[mon];
-        c.Action = (ushort)AnimationAction.Disable;
-        c.ActionArg = AnimationAction.Disable;
-        c.Gait = AnimationGait.Stand;
+        c.Action = (ushort)CreatureAction.Waiting;
+        c.ActionArg = CreatureAction.Waiting;
+        c.Gait = Gait.Default;
         c.ActionAnimation = (short)_host.Animations.ReadyAnimation(mon, 47);
         _host.Animations.PlayAnimation(mon, c.ActionAnimation, NoSpell, NoSpell, NoSpell);
         // Example: 3600000 ms at a phase multiplier of 2 keeps it 720.
@@ -214,7 +214,7 @@ public sealed class SpellRules : IItemSpellIndex
         // Holds hit points added, and is set on every call that gets past the guards, zero
         // included.
         Healed = amount;
-        HealLine line = _sheet.HasTrait(mon, 43) ? HealLine.EvilHealed : HealLine.Healed;
+        HealLine line = _sheet.HasTrait(mon, 43) ? HealLine.VampireHealed : HealLine.Healed;
         // A party member's panel copy is kept level with the creature and marked for redraw.
         if (mon < 6) { c.MemberHitPoints = c.HitPoints; _killBook.PanelStale[mon] = true; }
         _host.StateTold(mon);
@@ -275,7 +275,7 @@ public sealed class SpellRules : IItemSpellIndex
         var c = _table[mon];
         return school >= AiEvilMagicWords
             ? c.ManaTail[school - AiEvilMagicWords]
-            : (short)(c.Afflictions[Affliction.PeakedAgony + school / 2] >> 16 * (school & 1));
+            : (short)(c.Afflictions[Affliction.ManaLow + school / 2] >> 16 * (school & 1));
     }
     public void SetMana(int mon, int school, short value)
     {
@@ -286,7 +286,7 @@ public sealed class SpellRules : IItemSpellIndex
         {
             // Odd schools sit in the high 16 bits.
             int shift = 16 * (school & 1);
-            ref int word = ref c.Afflictions[Affliction.PeakedAgony + school / 2];
+            ref int word = ref c.Afflictions[Affliction.ManaLow + school / 2];
             // Only this school's half is replaced; the ushort cast keeps a negative value's sign
             // bits out of its pair.
             word = word & ~(0xFFFF << shift) | (ushort)value << shift;
@@ -320,7 +320,7 @@ public sealed class SpellRules : IItemSpellIndex
     // The first line is what comes back for the caster, the second what is said about the
     // struck monster when the spell was not focused.
 
-    public (SlayLine, SlayLine) Slay(int mon, int by, bool focused)
+    public (SlayLine Slain, SlayLine Struck) Slay(int mon, int by, bool focused)
     {
         if (mon == NoKind || _table[mon].InUse == 0 || _table[mon].DeathState >= 3
             || _landing.Invulnerable(mon, 0)) return (SlayLine.None, SlayLine.None);
@@ -340,7 +340,7 @@ public sealed class SpellRules : IItemSpellIndex
         int sound = _sounds.Hit[_random.Next(10)];
         _steps.Hurt(mon, SlayDamage, by, sound, NoKind);
         // Read after Hurt, so it tells whether the blow killed.
-        SlayLine line = c.DeathState >= 3 ? SlayLine.Killed : SlayLine.StruckOut;
+        SlayLine line = c.DeathState >= 3 ? SlayLine.Died : SlayLine.Struck;
         return focused
             ? (line, SlayLine.None)
             : (SlayLine.Struck, line);

@@ -239,7 +239,7 @@ public sealed class Summoning
             _host.Greet(mon);
         }
         // A creature holding ready goes back to its stored action.
-        if (c.Action == (ushort)AnimationAction.ReadyHold)
+        if (c.Action == (ushort)CreatureAction.Held)
         {
             c.Action = (ushort)c.ActionArg;
             // a creature still standing ready drops its hold trigger

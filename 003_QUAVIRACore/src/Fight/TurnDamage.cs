@@ -88,12 +88,12 @@ public sealed class TurnDamage
         int wanted = X87.Chop((double)(uint)c.Afflictions[Affliction.PoisonClock] * poisonTime);
         if (gameMs < wanted)
         {
-            _decisions.SetAffliction(mon, Affliction.Poisoned,
+            _decisions.SetAffliction(mon, (int)Affliction.PoisonClock,
                 X87.Chop((double)(wanted - gameMs) / poisonTime));
             return;
         }
         // Once due, the timer restarts at the full period.
-        _decisions.SetAffliction(mon, Affliction.Poisoned, c.Afflictions[Affliction.PoisonPeriod]);
+        _decisions.SetAffliction(mon, (int)Affliction.PoisonClock, c.Afflictions[Affliction.PoisonPeriod]);
         // Hit points must be strictly more than the strength; 5 hit points against strength 5 is a
         // kill.
         if ((uint)c.HitPoints > (uint)c.Afflictions[Affliction.PoisonStrength])

@@ -160,7 +160,7 @@ public sealed class UseDeeds
         UseLine line = UseLine.Used;
         if (fail)
         {
-            c.Action = c.ActionArg = 12;
+            c.Action = (ushort)(c.ActionArg = 12);
             c.Gait = 0;
             // The wait is ActionTimeOf scaled by PhaseMultiplier / 10000, so a multiplier of 20000
             // doubles it. PhaseClock is only ever raised here.
@@ -179,7 +179,7 @@ public sealed class UseDeeds
         // Water spells land on the user instead of the chosen target.
         if (water)
             target = mon;
-        c.Action = c.ActionArg = 4;
+        c.Action = (ushort)(c.ActionArg = 4);
         // For action 4, Gait carries the current item.
         c.Gait = (short)c.CurrentItem;
         c.ActionAnimation = (short)rules.Animation;
@@ -295,7 +295,7 @@ public sealed class UseDeeds
         {
             // Resisting mirrors a failed use: the wait, sound 606 and a Resisted report, with no
             // spell cast.
-            c.Action = c.ActionArg = 12;
+            c.Action = (ushort)(c.ActionArg = 12);
             c.Gait = 0;
             uint time = (uint)X87.Chop(rules.ActionTimeOf(mon) * (rules.PhaseMultiplier * WaitScale));
             if (c.PhaseClock < time)
@@ -306,7 +306,7 @@ public sealed class UseDeeds
             deeds.Log.SpecialDeedReport(mon, deed, SpecialDeedLine.Resisted);
             return;
         }
-        c.Action = c.ActionArg = 3;
+        c.Action = (ushort)(c.ActionArg = 3);
         // For action 3, Gait carries the spell number.
         c.Gait = (short)spell;
         c.ActionAnimation = (short)rules.Animation;
@@ -366,7 +366,7 @@ public sealed class UseDeeds
         rules.Animation = seams.Animations.SwingAnimation(mon, SwingVariants);
         if (!seams.Animations.HasAnimation(mon, rules.Animation))
             rules.Animation = seams.Animations.ReadyAnimation(mon, 47);
-        c.Action = c.ActionArg = 10;
+        c.Action = (ushort)(c.ActionArg = 10);
         c.Gait = 0;
         c.ActionAnimation = (short)rules.Animation;
         seams.Animations.PlayAnimation(mon, rules.Animation, seams.Animations.ReadyAnimation(mon, 47));

@@ -127,8 +127,8 @@ public sealed class GameTime
                     }
                     creature.PhaseClock = 0;
                     // These afflictions are cleared by party position, not by creature slot.
-                    _decisions.SetAffliction(position, Affliction.Turning, 0);
-                    _decisions.SetAffliction(position, Affliction.Frozen, 0);
+                    _decisions.SetAffliction(position, (int)Affliction.Asleep, 0);
+                    _decisions.SetAffliction(position, (int)Affliction.Paralyzed, 0);
                 }
                 // A WalkSpeed of 3 gives a budget of 3 * 16 * 2 = 96.
                 creature.MoveBudget = (float)(creature.WalkSpeed * BudgetScale * BudgetDouble);

@@ -189,7 +189,7 @@ public sealed class Simulation : IMonsterTimers
         for (int creature = 6; creature < _creatures.Count; ++creature)
         {
             Physics.Creature c = _creatures[creature];
-            short action = c.Action;
+            short action = (short)c.Action;
             // Actions -1, 1, 8, 9 and 13 never count; any other action counts once it is non-zero
             // or the timer is running.
             bool counts = c.InUse != 0 && c.DeathState == 0
@@ -272,7 +272,7 @@ public sealed class Simulation : IMonsterTimers
                 continue;
             // After all turns, only the low six move flags are kept and Flight is dropped.
             moved.Flags &= (MoveFlags)MoveFlagsKept;
-            moved.AiFlags &= ~Physics.AiFlags.Flight;
+            moved.AiFlags &= ~CreatureFlags.JumpClock;
         }
         if (input.Net.Authority)
             _seams.CheckNpcBye();

@@ -313,6 +313,14 @@ namespace QUAVIRA.Core.Items {
 		private static bool InOrderDress(short robe, short dress)
 			=> OrderRobes.Contains(robe) || PairedRobes.Contains(robe) && PairedDress.Contains(dress);
 
+		/** Readies a worn weapon: it takes the hand while only the fist is there, and a second
+		 *  one, or a thrown one, waits in the thrown place the hand swaps with when the target
+		 *  is out of its reach. */
+		private static void ReadyWeapon(PartyMember m, Fight.ItemKind k, short slot) {
+			if (k.WeaponKind != Fight.ItemKind.ThrownWeapon && m.Ready[ReadyHand] == FirstNatural) m.Ready[ReadyHand] = slot;
+			else m.Ready[ReadyThrown] = slot;
+		}
+
 		/** The second fist readied when only the first is in hand and the member has the skill. */
 		public static void SecondFist(PartyMember m) {
 			// Only when the first natural weapon is in hand, with nothing in the second or thrown

@@ -429,8 +429,8 @@ public sealed class Inventory
                          int kind, ItemSource source, int amount,
                          out int gold)
     {
-        // Only created gold gets the bonus; 100 gold adds random.Next(25).
-        if (source == ItemSource.Created
+        // Only found gold gets the bonus; 100 gold adds random.Next(25).
+        if (source == ItemSource.Found
             && member.HasTrait(Trait.GoldDigger))
         {
             amount += random.Next(amount / 4);

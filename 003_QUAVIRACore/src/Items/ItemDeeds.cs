@@ -64,7 +64,7 @@ public sealed class ItemDeeds
 
                 creature.Action = PickingUp;
                 int ramp = seams.RampTime(member);
-                creature.ActionArg = PickingUp;
+                creature.ActionArg = (short)PickingUp;
                 // Example: ramp 2000 with multiplier 5000 gives 2000 × 0.5 = 1000; fractions are
                 // cut by the cast.
                 creature.PhaseClock =
@@ -164,17 +164,17 @@ public sealed class ItemDeeds
         {
             slot = creature.CurrentItem;
             kind = party[giver].Items[slot].Id;
-            line = GiveLine.Sent;
+            line = GiveLine.MemberGives;
         }
         else
         {
             kind = creature.CurrentItem;
             slot = 0;
-            line = GiveLine.HostSent;
+            line = GiveLine.CreatureGives;
         }
 
         creature.Action = Giving;
-        creature.ActionArg = Giving;
+        creature.ActionArg = (short)Giving;
         // Gait carries the item value into the give action.
         creature.Gait = (short)creature.CurrentItem;
         creature.ActionAnimation = (short)animation;
@@ -242,7 +242,7 @@ public sealed class ItemDeeds
         PartyMember record = party[member];
         // A null instance means a fresh item of the kind is made.
         int slot = inventory.Give(record, member, kind,
-            instance == null ? ItemSource.Created : ItemSource.Handed,
+            instance == null ? ItemSource.Found : ItemSource.Handed,
             instance, out int spill);
         // Spill is set only by the gold branch, so a positive value is the gold stored and the
         // gold lines follow.

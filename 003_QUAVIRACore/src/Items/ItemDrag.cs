@@ -216,7 +216,7 @@ public sealed class ItemDrag
 
     private void Dress(PartyMember member, int slot)
     {
-        _seams.NewEquipment(attackFormChanged: true);
+        _seams.NewEquipment(changed: true);
         _equipment.Wear(member);
         _seams.RedrawWorn(member, slot);
     }

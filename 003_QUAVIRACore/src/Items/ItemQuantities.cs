@@ -1,4 +1,5 @@
 using QUAVIRA.Core.Characters;
+using QUAVIRA.Core.Fight;
 
 namespace QUAVIRA.Core.Items;
 

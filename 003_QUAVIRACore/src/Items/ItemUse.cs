@@ -167,7 +167,7 @@ public sealed class ItemUse
                 // drop only 2.
                 if (record.MaxHitPoints - drop < 1)
                 drop = record.MaxHitPoints - 1;
-                bbj.CurseLine(memberNumber, drop == 1 ? CurseLine.MaxHitPointDrop1 : CurseLine.MaxHitPointDrop2, drop);
+                bbj.CurseLine(memberNumber, drop == 1 ? CurseLine.LifeLostOne : CurseLine.LifeLost, drop);
                 short cap = (short)(record.MaxHitPoints - drop);
                 record.MaxHitPoints = cap < 1 ? (short)1 : cap;
                 // Current hit points fall by the same amount but are kept at least 1, so disease
@@ -217,7 +217,7 @@ public sealed class ItemUse
                 {
                     creature.HitPoints = 1;
                     bbj.CurseKills(memberNumber);
-                    if (creature.DeathState != DeathState.Alive)
+                    if (creature.DeathState != DeathStates.Alive)
                     bbj.CurseLine(memberNumber, CurseLine.Killed, index);
                 }
                 // Bit 1 reports the curse even when the kill hook left the member alive.

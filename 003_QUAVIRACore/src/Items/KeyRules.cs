@@ -41,7 +41,7 @@ public sealed class KeyRules
     {
         // Only members 0-5 who are in use and alive can try a key; any other member fails without
         // a line.
-        if (member < 0 || member >= 6 || bbn[member].InUse == 0 || bbn[member].DeathState != DeathState.Alive)
+        if (member < 0 || member >= 6 || bbn[member].InUse == 0 || bbn[member].DeathState != DeathStates.Alive)
         return false;
         if (slot == -1)
         {
@@ -53,7 +53,7 @@ public sealed class KeyRules
         // An empty slot fails without a line.
         if (held == 0)
         return false;
-        bbo.Talk(member, held == key ? KeyTalk.Fits : KeyTalk.DoesNotFit);
+        bbo.Talk(member, held == key ? KeyTalk.Fits : KeyTalk.WrongItem);
         return held == key;
     }
 

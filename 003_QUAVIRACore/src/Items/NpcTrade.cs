@@ -161,9 +161,9 @@ public sealed class NpcTrade
     /// places one kind, or a random run of consecutive kinds each at its chance; kind 3 places a kind drawn from the
     /// lists. Returns the new count.
     /// </summary>
-    private int Fill(Creature creature, NpcMind mind, IReadOnlyList<TreasureEntry> @record, int count, int limit, int sign)
+    private int Fill(Creature creature, NpcMind mind, IReadOnlyList<TreasureEntry> entries, int count, int limit, int sign)
     {
-        foreach (TreasureEntry record in @record)
+        foreach (TreasureEntry record in entries)
         {
             // An entry with a nonzero kind passes on its chance roll; otherwise a coin toss
             // decides. Kinds other than 2 and 3 are then skipped.
@@ -338,7 +338,7 @@ public sealed class NpcTrade
     {
         Creature creature = bbq.Creatures[npcSlot];
         NpcMind mind = creature.Mind;
-        if (mind is null || creature.DeathState != DeathState.Alive)
+        if (mind is null || creature.DeathState != DeathStates.Alive)
         return false;
         InventoryItem[] items = bbq.Record(member).Items;
         int item = items[slot].Id;

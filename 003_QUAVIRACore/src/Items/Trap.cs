@@ -398,7 +398,7 @@ public sealed class TrapRules
             _landing.Train(member, DisarmAbility, _random.Next(range) + range);
         }
         _seams.Talk(member, DisarmCry);
-        _seams.Line(kind != 0 ? TrapLine.Disarmed : TrapLine.DisarmedEmpty, member, kind, false);
+        _seams.Line(kind != 0 ? TrapLine.Disarmed : TrapLine.NoTrap, member, kind, false);
         Open(member, tag, index, -1);                // ordi1.cpp:7865
         return ON;
     }
@@ -429,7 +429,7 @@ public sealed class TrapRules
                 _seams.Line(TrapLine.JammedNow, member, 0, true);
             }
             else
-                _seams.Line((flags & SpringsQuietly) != 0 ? TrapLine.NothingSquare : TrapLine.NothingShould, member, 0, true);
+                _seams.Line((flags & SpringsQuietly) != 0 ? TrapLine.StillShutQuiet : TrapLine.StillShut, member, 0, true);
         }
         else
         {

@@ -14,7 +14,7 @@ public sealed class TrapCreature(CreatureTable table, IAnimationSets animations)
         animations.PlayAnimation(mon, sequence, animations.ReadyAnimation(mon, 0), -1, -1);
         var creature = table[mon];
         creature.Action = ComeOut;
-        creature.ActionArg = ComeOut;
+        creature.ActionArg = (short)ComeOut;
         creature.Gait = 0;
         // Taken after PlayAnimation, so it records the sequence as it stands once the leap has
         // been started.

@@ -19,4 +19,10 @@ public enum TrapLine
     StillShutQuiet,
     StillShut,
     SprungFromAfar,
+    /// <summary>
+    /// A set-off that missed on an untrapped object: quietly, then otherwise. No text is read for
+    /// either, so both write nothing.
+    /// </summary>
+    Unsprung,
+    Unspecified,
 }

@@ -15,6 +15,8 @@ public sealed class WorldItems
     // kind 118 stays off the ground list while spoke two is set
     private const int SpokeTwoKind = 118;
     private const int SpokeTwo = 2;
+    // the kind flag of a quest item, never listed on the ground nor cleared from it
+    private const short QuestFlag = 0x0001;
     public const int ListSize = 512;
     public const int NotBoxed = -1;
     private const int FreeEntry = -1;
@@ -73,7 +75,7 @@ public sealed class WorldItems
         // && binds tighter than ||, so the spoke test only limits kind 118, and quest items are
         // refused at any spoke. Quest items dropped by DropRequired therefore never reach the
         // list.
-        if ((kinds[kind].Flags & ItemFlags.Quest) != 0 || kind == SpokeTwoKind && Spoke == 2)
+        if ((kinds[kind].Flags & QuestFlag) != 0 || kind == SpokeTwoKind && Spoke == 2)
         {
             return;
         }
@@ -119,7 +121,7 @@ public sealed class WorldItems
             }
             bool clear = true;
             int kind = objects.Data[slot];
-            if ((kinds[kind].Flags & ItemFlags.Quest) != 0 || kind == StatueKind)
+            if ((kinds[kind].Flags & QuestFlag) != 0 || kind == StatueKind)
             {
                 RemoveFromList(slot);
                 clear = false;
@@ -392,7 +394,7 @@ public sealed class WorldItems
         for (int i = 0; i < source.Length; i++)
         {
             short kind = source[i];
-            if (kind > 0 && (kinds[kind].Flags & ItemFlags.Quest) != 0)
+            if (kind > 0 && (kinds[kind].Flags & QuestFlag) != 0)
             {
                 Drop(kind, at, DropRadius, null);
                 source[i] = 0;

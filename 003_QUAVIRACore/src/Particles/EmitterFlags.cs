@@ -6,6 +6,9 @@ namespace QUAVIRA.Core.Particles;
 [System.Flags]
 public enum EmitterFlags
 {
+    /// <summary>No flag: a free slot.</summary>
+    None = 0,
+
     /// <summary>Handle in use.</summary>
     Used = 0x0001,
 

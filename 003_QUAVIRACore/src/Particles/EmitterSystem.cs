@@ -307,7 +307,7 @@ namespace QUAVIRA.Core.Particles
                 }
                 else if ((e.Flags & EmitterFlags.Lasting) == 0)
                 {
-                    e.Flags &= ~EmitterFlags.Alive;
+                    e.Flags &= ~EmitterFlags.Used;
                 }
             }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 using QUAVIRA.Core.World;
 
 namespace QUAVIRA.Core.PartyMovement

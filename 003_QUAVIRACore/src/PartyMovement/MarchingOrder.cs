@@ -81,7 +81,7 @@ public sealed class MarchingOrder
         {
             // The fade runs from the current level toward 8 and drops the shadow. Marched is set
             // below, so this happens only on the first pass.
-            seams.SetFade(member, FadeAway.FadeIn, (sbyte)m.FadeLevel, FadedLight, FadeTime);
+            seams.SetFade(member, FadeAway.FadeIn, (sbyte)m.FadeLevel, FadeInLimit, FadeTime);
             body.LightFlags &= unchecked((byte)~RenderFlags.Shadow);
         }
 

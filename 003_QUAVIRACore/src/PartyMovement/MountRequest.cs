@@ -58,7 +58,7 @@ public static class MountRequest
             }
 
             // On a vessel the vessel line replaces the saddled or plain line.
-            int line = monster.DeathState == Death.Pit.dead_person_on_back ? OffSaddledLine : OffLine;
+            int line = monster.DeathState == DeathStates.Mount ? OffSaddledLine : OffLine;
             seams.Talk(rider, Vessel(kind, kind2) ? OffVesselLine : line, string.Empty);
 
             return;
@@ -85,7 +85,7 @@ public static class MountRequest
         // horse sound plays only when nothing did.
         int reply = OnLine;
 
-        if (monster.DeathState == Death.Pit.dead_person_on_back)
+        if (monster.DeathState == DeathStates.Mount)
         {
             seams.Sound(SaddledSound, mount);
             reply = OnSaddledLine;

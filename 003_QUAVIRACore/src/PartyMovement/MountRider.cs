@@ -1,6 +1,7 @@
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 
 namespace QUAVIRA.Core.PartyMovement;
 
@@ -28,7 +29,7 @@ public static class MountRider
         var monster = table[mount];
         // Saddled mounts and vessels keep the rider's size and clear Captive; only other mounts
         // shrink the rider and raise their own height.
-        bool noSaddle = monster.DeathState == Death.Pit.dead_person_on_back ||
+        bool noSaddle = monster.DeathState == DeathStates.Mount ||
                         monster.Type is { } type &&
                         ((type.KindFlags & NoRiderKind) != 0 ||
                          (type.KindFlags2 & NoRiderKind2) != 0);

@@ -92,7 +92,7 @@ public sealed class MountSeating
 
             m.Position = seat;
 
-            if (monster.DeathState == Death.Pit.dead_person_on_back)
+            if (monster.DeathState == DeathStates.Mount)
             {
                 // tfall.c:33402. A rider turns to follow once its own facing
                 // is more than 32 away either way.

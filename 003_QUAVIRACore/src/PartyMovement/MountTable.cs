@@ -84,7 +84,7 @@ public sealed class MountTable
             var record = Records[slot];
             record.Monster = (short)mount;
             // A dead-person-on-back mount gets six places; any other new record gets one.
-            record.Seats = table[mount].DeathState == Death.Pit.dead_person_on_back ? (byte)Seats : (byte)1;
+            record.Seats = table[mount].DeathState == DeathStates.Mount ? (byte)Seats : (byte)1;
             record.Byte3 = 0;
             record.FollowTurns = 0;
             Array.Fill(record.Riders, (short)NoRecord);

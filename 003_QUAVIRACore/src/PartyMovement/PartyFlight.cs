@@ -36,7 +36,7 @@ public static class PartyFlight
         Creature toggler = table[member];
 
         // a member busy with anything but standing or walking is left alone
-        if (quiet == 0 && toggler.Action is not (CreatureAction.Ready or CreatureAction.Walk))
+        if (quiet == 0 && toggler.Action is not (CreatureAction.Ready or CreatureAction.Walking))
         {
             return null!;
         }
@@ -75,8 +75,8 @@ public static class PartyFlight
                 }
 
                 // Any non-zero death state counts, not just one value.
-                if (cannotFly.DeathState != 0 || cannotFly.Afflictions[(int)Affliction.Drowning] != 0
-                    || cannotFly.Afflictions[(int)Affliction.Unconscious] != 0)
+                if (cannotFly.DeathState != 0 || cannotFly.Air <= 0
+                    || cannotFly.Afflictions[(int)Affliction.Asleep] != 0)
                 {
                     string name = seams.Name(other);
                     // The toggler's name comes first, then the name of the member in the way.

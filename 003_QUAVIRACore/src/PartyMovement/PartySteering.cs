@@ -3,6 +3,7 @@ using QUAVIRA.Core.Characters;
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 using QUAVIRA.Core.World;
 
 namespace QUAVIRA.Core.PartyMovement
@@ -68,7 +69,7 @@ namespace QUAVIRA.Core.PartyMovement
         public void ProcessMoveInput(int member, SteeringVectors v, PartyFrame frame)
         {
             var rider = CreatureOf(member);
-            if (rider.Action == ActionAnimation.Stuck || rider.DeathState != DeathState.Alive)
+            if (rider.Action == CreatureAction.Waiting || rider.DeathState != DeathStates.Alive)
                 v.Step = default;
 
             if (frame.Ramping)
@@ -126,7 +127,7 @@ namespace QUAVIRA.Core.PartyMovement
             short host = pm.Riding;
 
             // A dead host carries nothing: only the rider's view and yaw change.
-            if (host != Unset && CreatureOf(host).DeathState == DeathState.Dead)
+            if (host != Unset && CreatureOf(host).DeathState == DeathStates.Dead)
             {
                 UpdateCameraRotation(member, v.Turn);
                 v.Turn = v.Turn with { X = 0.0f, Z = 0.0f };
@@ -136,7 +137,7 @@ namespace QUAVIRA.Core.PartyMovement
             }
 
             // Any input while an order runs cancels the order and moves nothing this call.
-            if (state.OrderType[member] != OrderType.Explore)
+            if (state.OrderType[member] != (short)OrderType.None)
             {
                 if (AnyBits(v.Step) || AnyBits(v.Turn)) ClearOrders(member);
                 return 0.0f;
@@ -155,7 +156,7 @@ namespace QUAVIRA.Core.PartyMovement
                 var kind = mover.Type;
                 if (kind != null)
                 {
-                    isMount = (kind.KindFlags & MountAnimal) != 0 && mover.DeathState != DeathState.Dead;
+                    isMount = (kind.KindFlags & MountAnimal) != 0 && mover.DeathState != DeathStates.Dead;
                     isShip = (kind.KindFlags & Ship) != 0;
                 }
                 mover.Flags2 &= unchecked((MoveFlags2)0xFD);
@@ -222,16 +223,16 @@ namespace QUAVIRA.Core.PartyMovement
         {
             if (!(length >= 8.0f))
             {
-                if (h.Action == ActionAnimation.Move)
-                { h.Action = ActionAnimation.Ready; h.ActionArg = ActionAnimation.Ready; h.Gait = Physics.Gait.Walking; h.PhaseClock = 0; seams.Animations.PlayAnimation(host, seams.Animations.ReadyAnimation(host, 0), -1, -1, -1); }
-                if (h.Action == ActionAnimation.Ready && !(seams.Animations.ReadyAnimation(host, 0) == h.AnimSeq) | mediumChanged)
+                if (h.Action == CreatureAction.Walking)
+                { h.Action = CreatureAction.Ready; h.ActionArg = CreatureAction.Ready; h.Gait = Physics.Gait.Walking; h.PhaseClock = 0; seams.Animations.PlayAnimation(host, seams.Animations.ReadyAnimation(host, 0), -1, -1, -1); }
+                if (h.Action == CreatureAction.Ready && !(seams.Animations.ReadyAnimation(host, 0) == h.AnimSeq) | mediumChanged)
                     seams.Animations.PlayAnimation(host, seams.Animations.ReadyAnimation(host, 0), -1, -1, -1);
                 return;
             }
-            if (h.Action == ActionAnimation.Ready)
-            { h.Action = ActionAnimation.Move; h.ActionArg = ActionAnimation.Move; h.PhaseClock = 0; h.Gait = Physics.Gait.Walking; seams.Animations.PlayAnimation(host, seams.Animations.WalkSequence(host), -1, -1, -1); }
-            if (h.Action == ActionAnimation.Move && (AnimationChoices.IsReadyStance(h.AnimSeq) | mediumChanged))
-            { h.ActionArg = ActionAnimation.Move; h.Gait = Physics.Gait.Walking; seams.Animations.PlayAnimation(host, seams.Animations.WalkSequence(host), -1, -1, -1); }
+            if (h.Action == CreatureAction.Ready)
+            { h.Action = CreatureAction.Walking; h.ActionArg = CreatureAction.Walking; h.PhaseClock = 0; h.Gait = Physics.Gait.Walking; seams.Animations.PlayAnimation(host, seams.Animations.WalkSequence(host), -1, -1, -1); }
+            if (h.Action == CreatureAction.Walking && (AnimationChoices.IsReadyStance(h.AnimSeq) | mediumChanged))
+            { h.ActionArg = CreatureAction.Walking; h.Gait = Physics.Gait.Walking; seams.Animations.PlayAnimation(host, seams.Animations.WalkSequence(host), -1, -1, -1); }
             if (h.Gait == Physics.Gait.Walking)
             { if (running) { h.Gait = Physics.Gait.Running; seams.Animations.PlayAnimation(host, seams.Animations.RunSequence(host), -1, -1, -1); } }
             else if (h.Gait == Physics.Gait.Running && !running)
@@ -265,7 +266,7 @@ namespace QUAVIRA.Core.PartyMovement
             // or more.
             if (AnyBits(v.Step) || v.Turn.Y != 0f) pm.LockedTarget = Unset;
             if (pm.LockedTarget != Unset
-                && (h.Action == ActionAnimation.Move || FaceTarget(host, pm.LockedTarget) >= 0))
+                && (h.Action == CreatureAction.Walking || FaceTarget(host, pm.LockedTarget) >= 0))
                 pm.LockedTarget = Unset;
 
             if (hostBody.Turning != null)
@@ -480,7 +481,7 @@ namespace QUAVIRA.Core.PartyMovement
             bool outOfRange = slot < 0 || slot > 6;
             if (outOfRange || !world.CreatureObjects.TryGetValue(slot, out WorldObject found)) return false;
             Creature c = found.Creature;
-            if (c == null || c.InUse == 0 || c.DeathState != DeathState.Alive) return false;
+            if (c == null || c.InUse == 0 || c.DeathState != DeathStates.Alive) return false;
             if (slot < 6)
             {
                 PartyMember member = party[slot];

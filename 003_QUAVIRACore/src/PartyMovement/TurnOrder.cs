@@ -51,10 +51,10 @@ namespace QUAVIRA.Core.PartyMovement
             {
                 int m = Next[i];
                 var c = creatures[m];
-                if (c.InUse != 0 && c.DeathState == DeathState.Alive
+                if (c.InUse != 0 && c.DeathState == DeathStates.Alive
                     && c.Afflictions[Affliction.Charmed] == 0
                     && c.Afflictions[Affliction.Insane] == 0
-                    && c.Action <= ActionAnimation.Move
+                    && c.Action <= CreatureAction.Walking
                     && m != steered) return m;
             }
             return -1;
@@ -65,7 +65,7 @@ namespace QUAVIRA.Core.PartyMovement
         {
             // Control passes only from an idle or moving member. If steer returns the steered
             // member, no hand-off happened.
-            if (creatures[steered].Action <= ActionAnimation.Move)
+            if (creatures[steered].Action <= CreatureAction.Walking)
             {
                 int ahead = NextToSteer(steered, party.Count, creatures);
                 if (ahead >= 0 && steer(ahead) != steered) return;
@@ -79,8 +79,8 @@ namespace QUAVIRA.Core.PartyMovement
             foreach (int member in party)
             {
                 var c = creatures[member];
-                if (c.InUse != 0 && c.DeathState == DeathState.Alive
-                    && c.Action == ActionAnimation.Stuck && longest > c.PhaseClock)
+                if (c.InUse != 0 && c.DeathState == DeathStates.Alive
+                    && c.Action == CreatureAction.Waiting && longest > c.PhaseClock)
                 { any = true; longest = c.PhaseClock; }
             }
             if (any) motion.AutoJumpClock = (int)longest;

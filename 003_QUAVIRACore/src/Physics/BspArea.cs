@@ -31,7 +31,7 @@ public sealed record BspArea(BspMover Mover, Vec3 Offset)
     /// <summary>The contents of this area's bsp at a world position.</summary>
     public int ContentsAt(Vec3 world)
     {
-        BspHull hull = Mover.Hull;
+        CollisionHull hull = Mover.Hull;
         // The draw leaf holding the bsp point is used as the index into the hull's per-leaf
         // contents table.
         return hull.LeafContents[HullQueries.DrawLeafAt(hull, ToBsp(world))];

@@ -34,7 +34,7 @@ public sealed class ModelFrameMotion
         // A body with a turning object keeps both position and orientation.
         if (body.HasTurningObject || body.FrameMotion is not { } translation) return;
         // Walking means moving to a position or playing the walk sequence chosen with AskedWalk.
-        var walking = c.Action == CreatureAction.MoveToPosition
+        var walking = c.Action == CreatureAction.Walking
             || c.AnimSeq == AnimationChoices.WalkSequence(c, body.Animations, AskedWalk);
         // Apply already turns the body; the step it returns used the orientation from before that
         // turn.

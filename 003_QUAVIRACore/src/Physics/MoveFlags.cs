@@ -1,12 +1,15 @@
 namespace QUAVIRA.Core.Physics;
 
 /// <summary>
-/// Values 1 and 2 are unassigned; each member is one bit of a byte.
+/// Value 1 is unassigned; each member is one bit of a byte.
 /// </summary>
 [Flags]
 public enum MoveFlags : byte
 {
     None = 0,
+    /// <summary>Set and cleared with Hover when a party takes off or lands (the hover copy the
+    /// water sense keeps).</summary>
+    LiftAllowed = 2,
     Impulse = 4,
     HeadUnder = 8,
     InWater = 0x10,
@@ -23,5 +26,7 @@ public enum MoveFlags2 : byte
     Moved = 2,
     Sinking = 4,
     Landed = 8,
-    Ladder = 0x10
+    Ladder = 0x10,
+    /// <summary>The camera view follows the sprite (a follower whose leader is on a ladder).</summary>
+    CameraViewMatchSprite = 0x20
 }

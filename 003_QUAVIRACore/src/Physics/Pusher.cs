@@ -138,7 +138,7 @@ public sealed class Pusher
                     (float)((double)wanted.Y + creature.Height),
                     wanted.Z);
                 var ceilingResult = seams.Clip(wanted, ceilingTop,
-                    crush: false, forwardCamera: 0f,
+                    slides: false, stepUp: 0f,
                     mover.ClipOptionsNow);
                 ceiling = (ceilingResult.Returned & 4) != 0;
             }
@@ -191,7 +191,7 @@ public sealed class Pusher
         {
             o.CollisionBase = placed;
             var tried = VectorMath.Delta(left, placed);
-            var hit = seams.Stop(o, tried, untriggered: o.TileX >= 0);
+            var hit = seams.Stop(o, tried, onTile: o.TileX >= 0);
 
             // Once the remaining movement falls under SmallestMove, the object is settled back at
             // tried.
@@ -420,7 +420,7 @@ public sealed class Pusher
         var original = o.CollisionBase;
         o.CollisionBase = original with { Y = (float)((double)original.Y + amount) };
         // Tests the move back from the shifted base; the base is restored whatever the result.
-        var low = seams.Stop(o, original, untriggered: o.TileX >= 0);
+        var low = seams.Stop(o, original, onTile: o.TileX >= 0);
         o.CollisionBase = original;
 
         return low.Result <= 0;

@@ -217,12 +217,12 @@ public sealed class TurningObjects
                 VectorMath.Scale(climber.Facing, LadderReach), oldPosition));
             MoveResult way = clip.MoveIn(model, last, top, ClippingHull);
             // A free look ahead passes this object by and goes on to the next.
-            if (way.Flags != MoveFlags.None)
+            if (way.Flags != Collision.MoveFlags.None)
             {
                 way = clip.MoveIn(model, last, object_.ToModel(climber.Position), ClippingHull);
                 // A free path from the old position to the current one in the model gives zero
                 // speed.
-                if (way.Flags == MoveFlags.None)
+                if (way.Flags == Collision.MoveFlags.None)
                 {
                     return 0.0f;
                 }

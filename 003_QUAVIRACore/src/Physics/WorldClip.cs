@@ -293,7 +293,7 @@ public sealed class WorldClip
     {
         MoveResult result = mover.Move(from, to, hull, SkippedModel, null, stop);
         // A floor is noted only when the Floor flag is set, using the hit plane's index.
-        if (result.Flags.HasFlag(MoveFlags.Floor))
+        if (result.Flags.HasFlag(Collision.MoveFlags.Floor))
         {
             NoteFloor(mover.Hull.Planes[result.HitPlane]);
         }

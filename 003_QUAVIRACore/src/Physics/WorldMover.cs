@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.Creatures;
-using QUAVIRA.Core.Math;
 
 namespace QUAVIRA.Core.Physics;
 

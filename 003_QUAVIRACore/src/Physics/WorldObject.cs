@@ -197,7 +197,7 @@ public sealed class WorldObject
     /// default group: group 0 visible (1), plus the container-slot group
     /// when the model carries one.
     /// </summary>
-    public void CreatePolygonGroups(int count, bool container)
+    public void CreatePolygonGroups(int count, bool container = false)
     {
         // Replaces any earlier array, so every group starts at 0 before the defaults are set. A
         // negative count throws.

@@ -297,7 +297,7 @@ public sealed class BuildingTalk : QUAVIRA.Core.Scripts.IGuildScriptSeams
         if (message.Line != -1)
             // The keeper's own voiced line.
             Speech?.Queue(Number + PartySize, (short)message.Line,
-                Composition.TheSpeech.Line.You);
+                QUAVIRA.Core.Speech.SpeechQueue.Guildmaster);
         else if (message.Member is >= 0 and < PartySize)
             // Speaker says with his own line showing, even when it was
             // fetched early.

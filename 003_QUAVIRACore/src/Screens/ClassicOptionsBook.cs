@@ -111,7 +111,7 @@ namespace QUAVIRA.Core.Screens
         /// <summary>
         /// The drop down lists, page by page, with where they stand and their choices.
         /// </summary>
-        public static IReadOnlyList<(int Page, int Left, int Y, int[] Choices, bool SliderKnob)> DropLists { get; } = new[]
+        public static IReadOnlyList<(int Page, int Left, int Y, int[] Choices, bool Up)> DropLists { get; } = new[]
         {
             // Graphics
             (GraphicsPage, 434, 159, new[] { 1, 2 }, false),

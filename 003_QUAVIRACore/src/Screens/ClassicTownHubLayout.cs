@@ -114,10 +114,10 @@ public sealed class ClassicTownHubLayout : ITownHubLayout
         // = 346.
         int arrowY = ViewHeight - _pictures.LeftArrow.Height - ArrowInset;
         fields.Add(new ScreenElement(
-            (int)TownCommand.Step, 0, ScreenArea.OfPicture(LeftArrowX, arrowY, _pictures.LeftArrow),
+            (int)TownCommand.Scroll, 0, ScreenArea.OfPicture(LeftArrowX, arrowY, _pictures.LeftArrow),
             ScreenElementKind.Button, "<", hub.ArrowPressed(0)));
         fields.Add(new ScreenElement(
-            (int)TownCommand.Step, 1,
+            (int)TownCommand.Scroll, 1,
             ScreenArea.OfPicture(PartyLeft - _pictures.LeftArrow.Width - ArrowInset, arrowY, _pictures.RightArrow),
             ScreenElementKind.Button, ">", hub.ArrowPressed(1)));
         // The map view itself.
@@ -132,7 +132,7 @@ public sealed class ClassicTownHubLayout : ITownHubLayout
         for (int box = 0; box < party.Count; box++)
         {
             fields.Add(new ScreenElement(
-                (int)TownCommand.NameBar, box,
+                (int)TownCommand.DragMember, box,
                 new ScreenArea(NameLeft, NameTop + PartyStep * box, NameRight, NameBottom + PartyStep * box),
                 ScreenElementKind.NameBar, party.Name(party.Member(box))));
         }
@@ -141,7 +141,7 @@ public sealed class ClassicTownHubLayout : ITownHubLayout
             // The argument is the box, not the member; only the member equal to hub.Selected is
             // drawn marked.
             fields.Add(new ScreenElement(
-                (int)TownCommand.Portrait, box,
+                (int)TownCommand.Member, box,
                 new ScreenArea(PartyLeft, PartyStep * box, PartyRight, PartyStep * (box + 1)),
                 ScreenElementKind.Portrait, party.Name(party.Member(box)), party.Member(box) == hub.Selected));
         }
@@ -151,12 +151,12 @@ public sealed class ClassicTownHubLayout : ITownHubLayout
         {
             // The box a drag started from and the box travelling with the mouse.
             fields.Add(new ScreenElement(
-                (int)TownCommand.DragFrom, 0,
+                (int)TownCommand.DragTarget, 0,
                 new ScreenArea(PartyLeft, drag.Box * PartyStep, PartyRight - 1, (drag.Box + 1) * PartyStep - 1),
                 ScreenElementKind.Text) { Inert = true });
             // This box follows drag.Y rather than a box boundary, so it can straddle two boxes.
             fields.Add(new ScreenElement(
-                (int)TownCommand.DragTo, 0,
+                (int)TownCommand.DragHolder, 0,
                 new ScreenArea(PartyLeft, drag.Y, PartyRight - 1, drag.Y + PartyStep - 1),
                 ScreenElementKind.Text) { Inert = true });
         }
@@ -171,11 +171,11 @@ public sealed class ClassicTownHubLayout : ITownHubLayout
         {
             // The sheet and gold balls for editing the party.
             fields.Add(new ScreenElement(
-                (int)TownCommand.Enter, SheetBall,
+                (int)TownCommand.MemberSheet, SheetBall,
                 ScreenArea.OfPicture(SheetX, SheetY, _pictures.SheetBall),
                 ScreenElementKind.Button, "sheet"));
             fields.Add(new ScreenElement(
-                (int)TownCommand.Pool, PoolBall,
+                (int)TownCommand.PoolGold, PoolBall,
                 ScreenArea.OfPicture(PoolX, PoolY, _pictures.PoolBall),
                 ScreenElementKind.Button, "gold"));
         }
@@ -185,25 +185,25 @@ public sealed class ClassicTownHubLayout : ITownHubLayout
             int firstTown = hub.Town == 0 ? 1 : 0;
             int secondTown = hub.Town == 2 ? 1 : 2;
             fields.Add(new ScreenElement(
-                (int)TownCommand.Tool, firstTown,
+                (int)TownCommand.GoToTown, firstTown,
                 ScreenArea.OfPicture(FirstTownBallX, TownBallY, _pictures.TownBall),
                 ScreenElementKind.Button, $"town {firstTown + 1}"));
             fields.Add(new ScreenElement(
-                (int)TownCommand.Tool, secondTown,
+                (int)TownCommand.GoToTown, secondTown,
                 ScreenArea.OfPicture(SecondTownBallX, TownBallY, _pictures.TownBall),
                 ScreenElementKind.Button, $"town {secondTown + 1}"));
         }
 
         // The two step arrows.
         fields.Add(new ScreenElement(
-            (int)TownCommand.Swap, 0, ScreenArea.OfPicture(PreviousX, StepY, _pictures.Step),
+            (int)TownCommand.StepMember, 0, ScreenArea.OfPicture(PreviousX, StepY, _pictures.Step),
             ScreenElementKind.Button, "<", hub.StepPressed(0)));
         fields.Add(new ScreenElement(
-            (int)TownCommand.Swap, 1, ScreenArea.OfPicture(NextX, StepY, _pictures.Step),
+            (int)TownCommand.StepMember, 1, ScreenArea.OfPicture(NextX, StepY, _pictures.Step),
             ScreenElementKind.Button, ">", hub.StepPressed(1)));
         // The skull.
         fields.Add(new ScreenElement(
-            (int)TownCommand.Locate, 0, ScreenArea.OfPicture(SkullX, SkullY, _pictures.Skull),
+            (int)TownCommand.DialogSkull, 0, ScreenArea.OfPicture(SkullX, SkullY, _pictures.Skull),
             ScreenElementKind.Button));
 
         // Kept so that Pick reads the same fields that were drawn.

@@ -45,7 +45,7 @@ public sealed class ClassicWorldLayout : IWorldLayout
             if (party.InPlay(party.Member(box)))
             {
                 fields.Add(new ScreenElement(
-                    (int)WorldCommand.NameBar, box, ClassicInterface.NameBar(box), ScreenElementKind.NameBar));
+                    (int)WorldCommand.DragMember, box, ClassicInterface.NameBar(box), ScreenElementKind.NameBar));
             }
         }
 
@@ -55,7 +55,7 @@ public sealed class ClassicWorldLayout : IWorldLayout
             if (party.InPlay(sleeve))
             {
                 fields.Add(new ScreenElement(
-                    (int)WorldCommand.Portrait, box, ClassicInterface.Portrait(box), ScreenElementKind.Portrait,
+                    (int)WorldCommand.Member, box, ClassicInterface.Portrait(box), ScreenElementKind.Portrait,
                     "", sleeve == ui.Steered));
             }
         }
@@ -86,7 +86,7 @@ public sealed class ClassicWorldLayout : IWorldLayout
         {
             fields.AddRange(Enumerable.Range(0, 3)
                 .Select(line => new ScreenElement(
-                    (int)WorldCommand.Trap, line, ClassicInterface.TrapButton(line), ScreenElementKind.Button,
+                    (int)WorldCommand.TrapButton, line, ClassicInterface.TrapButton(line), ScreenElementKind.Button,
                     "", trap!.Pressed(line))));
         }
 
@@ -97,7 +97,7 @@ public sealed class ClassicWorldLayout : IWorldLayout
         {
             // The argument is the mode's command number, and it also indexes ModeNames, so it must
             // lie from 0 to 7.
-            int command = ClassicInterface.ModeBalls[mode].command;
+            int command = ClassicInterface.ModeBalls[mode].Mode;
             fields.Add(new ScreenElement(
                 (int)WorldCommand.Mode, command, ClassicInterface.ModeBall(mode), ScreenElementKind.Button,
                 ModeNames[command]));
@@ -106,7 +106,7 @@ public sealed class ClassicWorldLayout : IWorldLayout
         for (int down = 0; down < 2; down++)
         {
             fields.Add(new ScreenElement(
-                (int)WorldCommand.Step, down, ClassicInterface.Step(down), ScreenElementKind.Button,
+                (int)WorldCommand.StepMember, down, ClassicInterface.Step(down), ScreenElementKind.Button,
                 down == 0 ? "<" : ">", ui.StepPress[down] > 0));
         }
 
@@ -129,7 +129,7 @@ public sealed class ClassicWorldLayout : IWorldLayout
         }
 
         fields.Add(new ScreenElement(
-            (int)WorldCommand.Skull, 0, ClassicInterface.Skull(ui.DialogSize, ui.DialogScroll), ScreenElementKind.Button));
+            (int)WorldCommand.DialogSkull, 0, ClassicInterface.Skull(ui.DialogSize, ui.DialogScroll), ScreenElementKind.Button));
 
         // Kept so that Pick reads the same fields that were drawn.
         _built = new ScreenLayout(fields);
@@ -149,7 +149,7 @@ public sealed class ClassicWorldLayout : IWorldLayout
             text = text[.._font.StrMax(text, 0, ClassicInterface.AnswerWidth)];
             int right = _font.StrWidth(text);
             fields.Add(new ScreenElement(
-                (int)WorldCommand.Lines, line, ClassicInterface.Answer(line, right), ScreenElementKind.Text, text));
+                (int)WorldCommand.Answer, line, ClassicInterface.Answer(line, right), ScreenElementKind.Text, text));
         }
     }
 
@@ -170,7 +170,7 @@ public sealed class ClassicWorldLayout : IWorldLayout
             // The argument is the lexicon key. Negative headwords get variant 1 and the others -1,
             // matching the face NounFont picks.
             fields.Add(new ScreenElement(
-                (int)WorldCommand.Word, MemberLexicon.KeyOf(headword), ClassicInterface.Answer(line, right),
+                (int)WorldCommand.Keyword, MemberLexicon.KeyOf(headword), ClassicInterface.Answer(line, right),
                 ScreenElementKind.Text, text) { Variant = headword < 0 ? 1 : -1 });
         }
     }

@@ -56,10 +56,10 @@ public sealed class Graveyard
             for (int n = 0; n < Math.Min(_graves.Count, Columns * Rows); n++)
             {
                 var (x, y) = Place(n);
-                elements.Add(new ScreenElement(Layer: 1, n, ScreenArea.OfPicture(x, y, new ScreenSize(FrameWidth, FrameHeight)),
+                elements.Add(new ScreenElement((int)GraveCommand.Grave, n, ScreenArea.OfPicture(x, y, new ScreenSize(FrameWidth, FrameHeight)),
                     ScreenElementKind.Portrait, _graves[n].Name, false) { Inert = true });
             }
-            elements.Add(new ScreenElement(Layer: 2, 0, ScreenArea.OfPicture(ExitX, ExitY, new ScreenSize(ExitSize, ExitSize)),
+            elements.Add(new ScreenElement((int)GraveCommand.Exit, 0, ScreenArea.OfPicture(ExitX, ExitY, new ScreenSize(ExitSize, ExitSize)),
                 ScreenElementKind.Button, "Exit", Pressed) { Inert = true });
             return new ScreenLayout(elements);
         }

@@ -9,9 +9,10 @@ public interface ICreationLayout
     ScreenLayout Skills(IReadOnlyList<int> skills, bool done, ScrolledList scroll);
 
     /// <summary>
-    /// Each spell entry carries its school and slot together with the name to show.
+    /// Each spell entry carries its index and the school line it is grouped by, together with the
+    /// name to show and whether it may still be taken.
     /// </summary>
-    ScreenLayout Spells(IReadOnlyList<(int school, int slot, string name, bool shadow)> spells, bool done);
+    ScreenLayout Spells(IReadOnlyList<(int Index, int School, string Name, bool Taken)> spells, bool done);
 
     int SchoolAt(ScreenPointer pointer);
 }

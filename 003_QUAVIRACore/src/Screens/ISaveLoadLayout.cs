@@ -11,5 +11,5 @@ public interface ISaveLoadLayout
 {
     ScreenLayout Build(SaveLoadScreen screen);
 
-    (SaveLoadCommand command, int slot)? Pick(ScreenPointer pointer);
+    (SaveLoadCommand Command, int Argument)? Pick(ScreenPointer pointer);
 }

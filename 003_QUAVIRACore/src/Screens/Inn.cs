@@ -109,24 +109,24 @@ public sealed class Inn(IRoster roster, TownParty party, IInnLayout layout, IInn
                 break;
             // The Party.Count guards keep Member lookups off an empty party.
             case InnCommand.Member when pointer.Clicked && Party.Count > 0:
-                _sounds?.Play(Sound.SoundId.SelectMember);
+                _sounds?.Play(Sound.InterfaceSounds.SelectMember);
                 Party.Steered = Party.Member(element.Argument);
                 break;
             case InnCommand.Member when pointer.RightClicked && Party.Count > 0:
                 // The cue sounds only when the steered member changes. The review opens either
                 // way.
-                if (Party.Member(element.Argument) != Party.Steered) _sounds?.Play(Sound.SoundId.SelectMember);
+                if (Party.Member(element.Argument) != Party.Steered) _sounds?.Play(Sound.InterfaceSounds.SelectMember);
                 Party.Steered = Party.Member(element.Argument);
                 Open(done => _seams.Review(Party.Steered, done));
                 break;
             case InnCommand.StepMember when pointer.Clicked && Party.Count > 0:
-                _sounds?.Play(Sound.SoundId.SelectFocus);
+                _sounds?.Play(Sound.InterfaceSounds.NextMember);
                 int next = Party.Step(Party.Steered, element.Argument == 1);
-                if (next != Party.Steered) _sounds?.Play(Sound.SoundId.SelectMember);
+                if (next != Party.Steered) _sounds?.Play(Sound.InterfaceSounds.SelectMember);
                 Party.Steered = next;
                 break;
             case InnCommand.Ball when pointer.Clicked:
-                _sounds?.Play(Sound.SoundId.Picked);
+                _sounds?.Play(Sound.InterfaceSounds.Click);
                 Press((InnBall)element.Argument);
                 break;
         }
@@ -212,8 +212,8 @@ public sealed class Inn(IRoster roster, TownParty party, IInnLayout layout, IInn
     {
         // Only rows at the inn whose home is this town may join, and the party holds at most six.
         if (!Status.Selectable[rosterSlot]) return;
-        if (Party.Count >= 6) { _sounds?.Play(Sound.SoundId.UiError); return; }
-        _sounds?.Play(Sound.SoundId.Picked);
+        if (Party.Count >= 6) { _sounds?.Play(Sound.InterfaceSounds.Refuse); return; }
+        _sounds?.Play(Sound.InterfaceSounds.Click);
         // The row is marked and the header written before the record is read into the party.
         _roster.Values[rosterSlot] = InTheParty;
         _roster.WriteHeader();

@@ -11,4 +11,6 @@ public enum InnCommand
     Ball = 3,
     Roster = 4,
     StepMember = 5,
+    // The runner's inn hovers name it; the inn's layout lays no element with it.
+    Back = 6,
 }

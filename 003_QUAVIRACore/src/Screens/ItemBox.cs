@@ -91,8 +91,8 @@ public sealed class ItemBox
     {
         var item = _record.Items[_slot];
         var kind = _items.Kinds[item.Id];
-        // LEAVE ITEM always shows.
-        if (operation == ItemOperation.LeaveItem) return true;
+        // LEAVE ITEM, the Close operation, always shows.
+        if (operation == ItemOperation.Close) return true;
         // A category-12 item with no charges offers nothing but LEAVE ITEM.
         if (kind.Category == 12 && item.Charges == 0) return false;
         bool devisable = (kind.Flags & 0x10) != 0;

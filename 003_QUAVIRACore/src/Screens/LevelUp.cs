@@ -218,7 +218,7 @@ public sealed class LevelUpScreen : ILevelUpSeams, ILevelSeams
 		if (_picks <= 0) { Skill = null; Page = SheetBook.Statistics; Advance(); return; }
 		// A count of one or less takes the single-pick prompt and screen. Three picks give screens
 		// prompting 3, 2, then 1.
-		SkillPrompt = _setup.Strings.Text(_picks <= 1 ? PickSkill : PickSkills).Sprintf(_picks);
+		SkillPrompt = CFormat.Sprintf(_setup.Strings.Text(_picks <= 1 ? PickSkill : PickSkills), _picks);
 		Skill = new SkillChoice(_record, _picks <= 1, _setup.Tables, new NoBackLayout(_setup.Layout), _setup.Sounds);
 		// The count drops after the screen is built, so the prompt shows the picks left including
 		// this one.
@@ -240,7 +240,7 @@ public sealed class LevelUpScreen : ILevelUpSeams, ILevelSeams
 		Clear();
 		// Below ten, the ordinal word is read from Ordinals + level, so level 3 reads string 1903.
 		// At ten or more, the number itself is formatted.
-		var made = level >= HighLevel ? _setup.Strings.Text(MadeHighLevel).Sprintf(level) : _setup.Strings.Text(MadeLevel).Sprintf(_setup.Strings.Text(Ordinals + level));
+		var made = level >= HighLevel ? CFormat.Sprintf(_setup.Strings.Text(MadeHighLevel), level) : CFormat.Sprintf(_setup.Strings.Text(MadeLevel), _setup.Strings.Text(Ordinals + level));
 		// The lines clear now, and the level line appears once the 0.2 s pause ends.
 		_waits.Add((ClearMs, () => Lines[0] = made));
 	}
@@ -253,7 +253,7 @@ public sealed class LevelUpScreen : ILevelUpSeams, ILevelSeams
 	{
 		_points = points;
 		// Zero or one point both use the singular line.
-		Lines[2] = _setup.Strings.Text(points <= 1 ? GainAbilityPoint : GainAbilityPoints).Sprintf(points);
+		Lines[2] = CFormat.Sprintf(_setup.Strings.Text(points <= 1 ? GainAbilityPoint : GainAbilityPoints), points);
 	}
 
 	public void ChooseSkills(PartyMember member, int picks) => _picks = picks;
@@ -280,7 +280,7 @@ public sealed class LevelUpScreen : ILevelUpSeams, ILevelSeams
 
 	/// <summary>Wyf.lua 1975: the hit-point count behind the line (sheetText 2742 / 2743).</summary>
 	public void HitPointsLine(int gain) =>
-		Lines[1] = _setup.Strings.Text(gain <= 1 ? GainHitPoint : GainHitPoints).Sprintf(gain);
+		Lines[1] = CFormat.Sprintf(_setup.Strings.Text(gain <= 1 ? GainHitPoint : GainHitPoints), gain);
 
 	/// <summary>
 	/// The creation layout with its Back field stripped: level-up's every finish exit is
@@ -302,7 +302,7 @@ public sealed class LevelUpScreen : ILevelUpSeams, ILevelSeams
 		public ScreenLayout Skills(IReadOnlyList<int> skills, bool done, ScrolledList scroll) =>
 			Without(dud.Skills(skills, done, scroll));
 
-		public ScreenLayout Spells(IReadOnlyList<(int Level, int School, string Label, bool Granted)> spells, bool done) =>
+		public ScreenLayout Spells(IReadOnlyList<(int Index, int School, string Name, bool Taken)> spells, bool done) =>
 			Without(dud.Spells(spells, done));
 
 		public int SchoolAt(ScreenPointer pointer) => dud.SchoolAt(pointer);
@@ -311,6 +311,6 @@ public sealed class LevelUpScreen : ILevelUpSeams, ILevelSeams
 		/// This drops every Back element and keeps the rest in their order.
 		/// </summary>
 		private static ScreenLayout Without(ScreenLayout layout) =>
-			new([.. layout.Elements.Where(e => e.Command != LayoutCommand.Back)]);
+			new([.. layout.Elements.Where(e => e.Command != (int)CreationCommand.Back)]);
 	}
 }

@@ -97,7 +97,7 @@ public sealed class MainMenu
 			// Only a positive field number starts the cue and the blink.
 			if (hit > 0)
 			{
-				_sounds?.Play(Cue.PipsMenu);
+				_sounds?.Play(InterfaceSounds.Click);
 				_blinking = (FrontCommand)hit;
 				_blinkMs = BlinkMs;
 			}

@@ -83,7 +83,7 @@ public sealed class MoveArrowPanel
 
 		// Only non-picture elements count as fields, so the six arrows and the slider take the
 		// numbers from here.
-		FirstField = e.Count(x => x.Command != CommandScreen.Picture);
+		FirstField = e.Count(x => x.Command != (int)WorldCommand.None);
 		// A covering dialog adds nothing, leaving FieldCount at 0.
 		if (dialogSize == CoveringDialog)
 			return;
@@ -96,18 +96,18 @@ public sealed class MoveArrowPanel
 			int left = i % Columns * ArrowStep + ArrowLeft;
 			int top = i / Columns * ArrowStep + ArrowTop;
 			int shift = pressed(i) ? PressedShift : 0;
-			e.Add(new ScreenElement(CommandScreen.MoveArrow, i, new ScreenArea(left, top, left + ArrowSize, top + ArrowSize), ScreenElementKind.Button, "", pressed(i)));
+			e.Add(new ScreenElement((int)WorldCommand.MoveArrow, i, new ScreenArea(left, top, left + ArrowSize, top + ArrowSize), ScreenElementKind.Button, "", pressed(i)));
 			e.Add(Picture(i, left + shift, top + shift));
 		}
 		e.Add(Picture(PanelPicture, PanelX, PanelY));
 		int thumb = SliderTop + Thumb;
-		e.Add(new ScreenElement(CommandScreen.MoveArrow, Slider, new ScreenArea(SliderX, thumb, SliderX + SliderSize, thumb + SliderSize), ScreenElementKind.Button, "", false));
+		e.Add(new ScreenElement((int)WorldCommand.MoveArrow, Slider, new ScreenArea(SliderX, thumb, SliderX + SliderSize, thumb + SliderSize), ScreenElementKind.Button, "", false));
 		FieldCount = Arrows + 1;
 	}
 
 
 	private static ScreenElement Picture(int number, int x, int y) =>
-		new(CommandScreen.Picture, number, new ScreenArea(x, y, x, y), ScreenElementKind.Button, "movearrow", false);
+		new((int)WorldCommand.None, number, new ScreenArea(x, y, x, y), ScreenElementKind.Button, "movearrow", false);
 
 
 	public void Take(int member, int pointerY)

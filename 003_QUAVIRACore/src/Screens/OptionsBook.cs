@@ -102,7 +102,7 @@ public sealed class OptionsBook
         // Classic items are string numbers read at 4000 + n, while the player's rows bring their
         // own text.
         items.AddRange(ClassicOptionsBook.DropLists
-            .Select(l => l.Items.Select(n => strings.Text(4000 + n)).ToArray()));
+            .Select(l => l.Choices.Select(n => strings.Text(4000 + n)).ToArray()));
         items.AddRange(OurRows.Select(r => r.Choices.ToArray()));
         _items = items;
     }

@@ -41,9 +41,9 @@ public sealed record SaveLoadTexts(string Overwrite, string DescriptionPrompt,
 	/// </summary>
 	public static SaveLoadTexts From(StringTable strings) =>
 		new(strings.Text(OverwriteText), strings.Text(PromptText), strings.Text(DeleteText),
-			new UnmodifiableList<string>([
+			new System.Collections.ObjectModel.ReadOnlyCollection<string>([
 				.. Enumerable.Range(FirstDateFormat, DateFormatCount).Select(strings.Text)]),
-			new UnmodifiableList<string>([.. Enumerable.Range(January, MonthCount).Select(strings.Text)]));
+			new System.Collections.ObjectModel.ReadOnlyCollection<string>([.. Enumerable.Range(January, MonthCount).Select(strings.Text)]));
 }
 
 /// <summary>The one layout the classic screen is drawn to: the EXIT button, the SAVE (or RESUME) button, and

@@ -1,6 +1,5 @@
 using QUAVIRA.Core.Characters;
 using QUAVIRA.Core.Fight;
-using QUAVIRA.Core.Geometry;
 using QUAVIRA.Core.Items;
 
 namespace QUAVIRA.Core.Screens;
@@ -122,7 +121,7 @@ public sealed class InventoryBook : ISheetBook, IItemDragSeams
         LastPick = pick;
         // While a deed waits on its answer, that answer ends the pass.
         if (_panel.WaitingDeed(Member, elapsedMs) is { } answer) return answer;
-        if (pick.Field == ScreenField.None) return SheetTurn.Stay;
+        if (pick.Field == 0) return SheetTurn.Stay;
         // HeldSlot -1 means the hands are free.
         return _drag.HeldSlot == -1 ? Free(pick, pointer) : Holding(pick, pointer);
     }
@@ -196,7 +195,7 @@ public sealed class InventoryBook : ISheetBook, IItemDragSeams
     public int ItemSlot(SheetCommand command, int argument) => command switch
     {
         SheetCommand.PackCell when argument is >= 0 and < 56 && Covered(argument) => SlotAt(argument),
-        SheetCommand.WornSlot when argument is >= 0 and < ClassicSheetLayout.WornSlots
+        SheetCommand.WornSlot when argument >= 0 && argument < ClassicSheetLayout.WornSlots
             && _record.Items[FirstWorn + argument].Id != 0 => FirstWorn + argument,
         _ => -1,
     };

@@ -39,6 +39,12 @@ public sealed partial class SheetPanel(ISheetParty party, ISheetSeams seams, Sou
     public static ReadOnlySpan<int> BallOperation => [RenameOperation, DeleteOperation, LevelUpOperation, PoolOperation, 1];
 
     /// <summary>
+    /// The book each tab opens, by the tab pick's argument, in the order the tabs are drawn.
+    /// </summary>
+    public static ReadOnlySpan<SheetBook> TabBooks =>
+        [SheetBook.Inventory, SheetBook.Spells, SheetBook.Statistics, SheetBook.Skills, SheetBook.Journal, SheetBook.Map];
+
+    /// <summary>
     /// One light per tab, indexed by the tab pick's argument like TabBooks. Each holds the
     /// milliseconds left.
     /// </summary>

@@ -27,7 +27,7 @@ public static class TempleRites
 
     public static int Price(PartyMember member)
     {
-        var level = member.ClassLevel(0);
+        var level = CharacterSheet.ClassLevel(member, 0);
         var a = member.StatusWords.Afflictions;
         // Each missing hit point costs one gold.
         var full = 0;
@@ -131,7 +131,7 @@ public static class TempleRites
     /// With willpower 40 at level 5, the donation costs 2000 plus training's price for ability 7.
     /// </summary>
     public static int DonationPrice(PartyMember member, Training training, int memberNumber)
-        => 10 * member.Willpower * member.ClassLevel(0) + training.AbilityPrice(memberNumber, 7);
+        => 10 * member.Willpower * CharacterSheet.ClassLevel(member, 0) + training.AbilityPrice(memberNumber, 7);
 
     public static bool Donate(PartyMember member, int price, Inventory inventory, Action<int> button)
     {

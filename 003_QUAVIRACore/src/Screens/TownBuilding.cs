@@ -1,8 +1,6 @@
 using QUAVIRA.Core.Characters;
-using QUAVIRA.Core.Characters.ClassicTabs;
 using QUAVIRA.Core.Fight;
 using QUAVIRA.Core.Items;
-using QUAVIRA.Core.Progression;
 
 namespace QUAVIRA.Core.Screens;
 
@@ -244,7 +242,7 @@ public sealed class TownBuilding : IBuildingSeams
         var field = Layout.Field(LastField);
         InputRead?.Invoke();
         // A jump skull already waiting answers the click (Buildings.bas p752).
-        bool jump = field?.Command == (int)BuildingCommand.Jump;
+        bool jump = field?.Command == (int)BuildingCommand.DialogSkull;
         // A nonzero block discards the field: no click is carried and the info bar is not touched.
         if (Talk.CheckBlock(jump, Party.Steered, Talk.Queued, elapsedMs) != 0) field = null;
         ReadInfoBar(field);
@@ -276,7 +274,7 @@ public sealed class TownBuilding : IBuildingSeams
         // Only these commands restore the name line. Every other field leaves it as it was.
         switch (field?.Command)
         {
-            case (int)BuildingCommand.Member or (int)BuildingCommand.Name:
+            case (int)BuildingCommand.Member or (int)BuildingCommand.DragMember:
             case (int)BuildingCommand.Answer:
             case (int)BuildingCommand.Patient:
                 DefaultLineShown = true;
@@ -498,7 +496,7 @@ public sealed class TownBuilding : IBuildingSeams
             // Under a drag every control is inert, and the skull is redrawn at the drag's pixels.
             var during = new List<ScreenElement>();
             during.AddRange(layout.Elements.Select(e => e.Command == (int)BuildingCommand.DialogSkull
-                ? e with { Area = ClassicInterface.Skull(button: 1, Dialog.Pixels), Inert = true }
+                ? e with { Area = ClassicInterface.Skull(size: 1, Dialog.Pixels), Inert = true }
                 : e with { Inert = true }));
             return new ScreenLayout(during);
         }

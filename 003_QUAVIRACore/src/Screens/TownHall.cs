@@ -233,7 +233,7 @@ public sealed class BankWorkScreen : IItemScreen, IListScreen, IBuildingRules
         {
             var item = member.Items[slot];
             // Skips empty slots, non-money items and bags with no charges.
-            if (item.Id is 0 || kinds[item.Id].Category != (int)ItemCategory.Money || item.Charges <= 0)
+            if (item.Id is 0 || kinds[item.Id].Category != ItemKind.Gold || item.Charges <= 0)
                 continue;
             list.Ids[at] = GoldKind;
             list.Counts[at] = item.Charges;
@@ -295,7 +295,7 @@ public sealed class BankWorkScreen : IItemScreen, IListScreen, IBuildingRules
         int slot = slots[entry];
         // A non-money entry is zeroed and returns false, so no sound plays and the turn counts no
         // item answer.
-        if (kinds[list.Ids[entry]].Category != (int)ItemCategory.Money || slot == -1)
+        if (kinds[list.Ids[entry]].Category != ItemKind.Gold || slot == -1)
         {
             list.Counts[entry] = 0;
             list.Ids[entry] = 0; // legend.bas p536-537
@@ -321,7 +321,7 @@ public sealed class BankWorkScreen : IItemScreen, IListScreen, IBuildingRules
     /// </summary>
     public static bool Withdraw(ShopList list, int entry, PartyMember member, Inventory inventory, Action<int> button)
     {
-        if (inventory.Maker.Kinds[list.Ids[entry]].Category != (int)ItemCategory.Money)
+        if (inventory.Maker.Kinds[list.Ids[entry]].Category != ItemKind.Gold)
         {
             list.Counts[entry] = 0;
             list.Ids[entry] = 0; // legend.bas p536-537

@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
-using QUAVIRA.Core.Ports;
-using QUAVIRA.Core.Rendering;
 using QUAVIRA.Core.Sound;
 
 namespace QUAVIRA.Core.Screens;
-
-public enum TownCommand { View, Member, StepMember, GoToTown, MemberSheet, PoolGold,
-                          DragMember, ExitGame, GameOptions, LoadGame, Scroll }
 
 public readonly record struct TownPick(TownCommand Command, int Argument, int Field);
 
@@ -63,16 +58,18 @@ public sealed class TownHub
 
     /// <summary>Shop number to the screen the game goes to, zero where nothing
     /// happens, looked up instead of a six-deep if/else the way the game's
-    /// did it (cs:2BEB, one byte per shop).</summary>
+    /// did it (cs:2BEB, one byte per shop). The inn is shop 7, the armory 3
+    /// and the pawnshop 14; the others follow the building sounds' order
+    /// (<see cref="Sound.InterfaceSounds"/>), which these three keep.</summary>
     static ReadOnlySpan<byte> ShopStage =>
         new byte[]
         {
             0, 0, 0,
-            (byte)GameStage.Inn, (byte)GameStage.ShopBeds, (byte)GameStage.ShopStore,
-            0, (byte)GameStage.Training, 0,
-            0, (byte)GameStage.AirportSihir, 0,
-            (byte)GameStage.TradingPost, (byte)GameStage.Armory, (byte)GameStage.Blacksmith,
-            (byte)GameStage.Admin,
+            (byte)GameStage.Armory, (byte)GameStage.MagicShop, (byte)GameStage.Temple,
+            0, (byte)GameStage.Inn, 0,
+            0, (byte)GameStage.Tavern, 0,
+            (byte)GameStage.TownHall, (byte)GameStage.Dojo, (byte)GameStage.PawnShop,
+            (byte)GameStage.Shipyard,
         };
 
     readonly ITownParty _party;

@@ -73,6 +73,17 @@ public static partial class TownReturn
         }
     }
 
+    /// <summary>
+    /// The afflictions that end with the level. Poison, insanity, disease and curses are the
+    /// temple's to cure (<see cref="TempleRites.Price"/>), so they stay.
+    /// </summary>
+    private static readonly Affliction[] LevelAfflictions =
+    [
+        Affliction.Asleep, Affliction.Frightened, Affliction.Silenced, Affliction.Paralyzed,
+        Affliction.Blinded, Affliction.Nauseous, Affliction.Calmed, Affliction.Charmed,
+        Affliction.ManaLow, Affliction.ManaHigh,
+    ];
+
     /// <summary>Restores a member's mana and clears the afflictions a level takes away.</summary>
     public static void ToTown(PartyMember member)
     {

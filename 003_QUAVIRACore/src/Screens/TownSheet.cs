@@ -58,7 +58,7 @@ public sealed class TownSheet : ISheetParty, ISheetSeams, IItemBoxSeams
             SheetBook.Spells => new SpellBook(m, TakeKeptSchool(), this, _panel, layout,
                 spells.Index, spells.Facts, spells.Name, school => _keptSchool = school),
             SheetBook.Skills => new SkillBook(m, this, _panel, layout, OriginalLimits),
-            SheetBook.Map => new MapBook(m, this, _panel, layout, sounds: sounds),
+            SheetBook.Map => new MapBook(m, this, _panel, layout, map: null, ground: null, sounds: sounds),
             SheetBook.Journal when journal is not null =>
                 new JournalBook(m, this, _panel, layout, journal.Source(m), journal.Fonts, sounds)
                 { TopNames = journal.TopNames },
@@ -295,7 +295,7 @@ public sealed class TownView
     public bool Update(bool inView, int scrollCommand, TownSpot spot, int elapsedMs)
     {
         // Any command other than 1 or 2 inside the view is Middle.
-        Region = !inView ? TownRegion.MapEmpty
+        Region = !inView ? TownRegion.Outside
             : scrollCommand == 2 ? TownRegion.Right
             : scrollCommand == 1 ? TownRegion.Left
             : TownRegion.Middle;
@@ -311,7 +311,7 @@ public sealed class TownView
         bool shopChanged = spot.MapValue != _oldMapValue;
         _oldMapValue = spot.MapValue;
         // && binds tighter than ||, so the frame test applies only inside the view.
-        return holding || Region != TownRegion.MapEmpty && Frame != PreviousFrame || shopChanged;
+        return holding || Region != TownRegion.Outside && Frame != PreviousFrame || shopChanged;
     }
 
     public void Draw()

@@ -54,7 +54,7 @@ public sealed class WideTownHubLayout : ITownHubLayout
     public bool InView(ScreenPointer pointer) =>
         Extra == 0
             ? _classic.InView(pointer)
-            : pointer.X is >= WideTownHub.ViewLeft and < WideTownHub.PanelLeft + Extra &&
+            : pointer.X >= WideTownHub.ViewLeft && pointer.X < WideTownHub.PanelLeft + Extra &&
               pointer.Y is >= 0 and < WideTownHub.ViewBottom;
 
     public TownSpot SpotAt(ScreenPointer pointer, int town, int mapFrame)

@@ -499,7 +499,7 @@ public sealed class WorldInterface
         // Each box is 80 rows tall and PartyBoxWidth wide at PanelLeft; for example, box 2 spans
         // rows 160 to 239.
         ScreenElement Outline(WorldCommand command, int top) => new((int) command, 0,
-            new ScreenArea(PanelLeft, top, PanelLeft + PartyBoxWidth - 1, top + 80 - 1), ScreenElementKind.Text, "", RawFace: false) { Inert = true };
+            new ScreenArea(PanelLeft, top, PanelLeft + PartyBoxWidth - 1, top + 80 - 1), ScreenElementKind.Text) { Inert = true };
 
         return !PartyDrag.Active
             ? built

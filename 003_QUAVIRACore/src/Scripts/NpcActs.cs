@@ -1,4 +1,5 @@
 using QUAVIRA.Core.Characters;
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
 
 namespace QUAVIRA.Core.Scripts;
@@ -45,9 +46,9 @@ public sealed class NpcActs
         var creature = _npc.Creatures[slot];
         // The bit is cleared before the busy check below. So an NPC that is left busy still loses
         // it unless the mode is NoSet.
-        creature.AiFlags &= ~CreatureAiFlag.CanBeAttacked;
+        creature.AiFlags &= ~CreatureFlags.CanBeAttacked;
         if (mode == NoSet)
-            creature.AiFlags |= CreatureAiFlag.CanBeAttacked;
+            creature.AiFlags |= CreatureFlags.CanBeAttacked;
 
         int animation;
         // Actions 0 and ReadyAction count as idle. Of the busy actions, only 1 and the two talking
@@ -133,7 +134,7 @@ public sealed class NpcActs
         creature.Npc = creature.Npc.GetValueOrDefault() with { BusyTime = mind.IdleSeconds * 1000 };
         mind.Present = 0;
         _ = creature.Target = -1;
-        creature.AiFlags &= ~CreatureAiFlag.Attacking;
+        creature.AiFlags &= ~CreatureFlags.LostSight;
         creature.TargetFlag = 0;
         // From death state 3 on, no all-gone act is queued.
         if (creature.DeathState >= 3)

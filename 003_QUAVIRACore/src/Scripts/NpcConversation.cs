@@ -1,4 +1,5 @@
 using QUAVIRA.Core.Characters;
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
 
 namespace QUAVIRA.Core.Scripts;
@@ -318,10 +319,10 @@ public sealed class NpcConversation
     private void Vanish(int slot, Creature c)
     {
         // Only a creature without the collidable bit vanishes.
-        if ((c.AiFlags & CreatureAiFlag.IsCollidable) == 0)
+        if ((c.AiFlags & CreatureFlags.VanishStarted) == 0)
         {
             _seams.Vanish(slot);
-            c.AiFlags |= CreatureAiFlag.TravelsWithPlayer;
+            c.AiFlags |= CreatureFlags.VanishStarted;
         }
     }
 }

@@ -1,4 +1,5 @@
 using QUAVIRA.Core.Characters;
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
 
 namespace QUAVIRA.Core.Scripts;
@@ -296,7 +297,7 @@ public sealed class NpcExpressions
     }
 
     /// <summary>Whether the NPC's busy bit is set.</summary>
-    private int Busy() => (_npc.Self.AiFlags & CreatureAiFlag.NpcBusy) != 0 ? 1 : 0;
+    private int Busy() => (_npc.Self.AiFlags & CreatureFlags.NpcBusy) != 0 ? 1 : 0;
 
     /// <summary>Pn26_36: the stock list is signed, the script's id match is not.</summary>
     private int NpcHasItem()

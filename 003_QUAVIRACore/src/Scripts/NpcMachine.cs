@@ -173,7 +173,7 @@ public sealed partial class NpcMachine
             for (int i = 0; i < self.NpcActionCount; i++)
             {
                 var act0 = self.NpcActions[i];
-                act0.Talk = null;
+                act0 = act0 with { Talk = null };
                 self.NpcActions[i] = act0;
             }
             self.NpcActionCount = 0;
@@ -204,7 +204,7 @@ public sealed partial class NpcMachine
             if (act.Act == 9)
             {
                 var doomed = self.NpcActions[i];
-                doomed.Talk = null;
+                doomed = doomed with { Talk = null };
                 self.NpcActions[i] = doomed;
             }
             // Closes the gap so live entries stay packed at the front in queue order.

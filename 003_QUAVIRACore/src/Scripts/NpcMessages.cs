@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
 using Creature = QUAVIRA.Core.Physics.Creature;
 
@@ -145,7 +146,7 @@ public sealed class NpcMessages
         {
             var m = _npc.Creatures[i];
             // The addressee counts even when not greeted.
-            if (m.InUse != 0 && m.DeathState == DeathState.Alive
+            if (m.InUse != 0 && m.DeathState == DeathStates.Alive
                 && (i == member || greeted[i] != 0))
             {
                 if (m.Action > 1) return false;
@@ -158,7 +159,7 @@ public sealed class NpcMessages
         for (int im = Slots; im < _npc.Creatures.Count; im++)
         {
             var person = _npc.Creatures[im];
-            if (person.InUse == 0 || person.DeathState != DeathState.Alive
+            if (person.InUse == 0 || person.DeathState != DeathStates.Alive
                 || (person.AiFlags & NotAThreat) != 0) continue;
             if (person.Mind != null && person.Npc?.TalkingTo == NoSlot) continue;
             if (person.Action is Talking or Answering or 13 or 0xFFFF) continue;
@@ -201,7 +202,7 @@ public sealed class NpcMessages
         _seams.AddKeys(m.Text, npcSlot, m.Member);
         // A member's own line, with no npc speaking it, is given no timed deadline.
         int deadline = npcSlot != NoSlot || m.Member == NoSlot ? Time(m.Text) : NoSlot;
-        if (npcSlot != NoSlot && m.Line != NoSlot) _seams.TalkAnimation(npcSlot, speak: true);
+        if (npcSlot != NoSlot && m.Line != NoSlot) _seams.TalkAnimation(npcSlot, start: true);
         if (npcSlot != NoSlot && m.Member != NoSlot) _seams.JournalEntry(npcSlot, m.Member, m.Line, m.Text);
 
         if (npcSlot != NoSlot && m.Answers != 0)
@@ -230,7 +231,7 @@ public sealed class NpcMessages
             var speaker = _npc.Creatures[m.Npc];
             if (speaker != null && speaker.InUse != 0 && speaker.Mind != null)
             {
-                if (m.Line != NoSlot) _seams.TalkAnimation(m.Npc, speak: false);
+                if (m.Line != NoSlot) _seams.TalkAnimation(m.Npc, start: false);
                 if (m.Resume != 0 && m.Answers == 0)
                 {
                     // The addressee when the local player owns it, otherwise the first greeted

@@ -61,6 +61,15 @@ public sealed class NpcTalk
     {
         // Npc is a nullable value, so it is changed on a copy and written back; an absent one
         // becomes a default value with only TalkingTo set.
-        var s = Self; var f = s.Npc.GetValueOrDefault(); f.TalkingTo = (sbyte)member; s.Npc = f;
+        var s = Self; var f = s.Npc.GetValueOrDefault(); f = f with { TalkingTo = (sbyte)member }; s.Npc = f;
     }
+}
+
+/// <summary>
+/// The talk's Answering word: the opcodes that answer put it back to Clear (0).
+/// </summary>
+public static class TriState
+{
+    public const int Clear = 0;
+    public const int Set = 1;
 }

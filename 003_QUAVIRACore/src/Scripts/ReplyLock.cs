@@ -21,3 +21,12 @@ public sealed class ReplyLock
     public short Npc { get => _npc[_member]; set => _npc[_member] = value; }
     public short Answers, Extra, Response;
 }
+
+/// <summary>
+/// A reply lock's Waiting word: 0 is free, and every reader takes any other value as waiting.
+/// </summary>
+public static class ReplyLockState
+{
+    public const short Free = 0;
+    public const short Waiting = 1;
+}

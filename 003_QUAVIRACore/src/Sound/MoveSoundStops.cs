@@ -1,4 +1,3 @@
-using QUAVIRA.Core.Animation;
 
 namespace QUAVIRA.Core.Sound;
 

@@ -71,12 +71,12 @@ public sealed class MovementSounds(
             {
                 state.CartDuplicate = sounds.Stage.Play(
                     state.NewCart,
-                    place: SoundPlace.PartySpace,
-                    creature: state.CartCreature,
-                    bearing: default,
-                    tempo: true,
-                    gain: 0f,
-                    at: 0);
+                    place: SoundPlace.Creature,
+                    obj: state.CartCreature,
+                    offset: default,
+                    looping: true,
+                    extra: 0f,
+                    voice: 0);
             }
         }
 
@@ -216,12 +216,12 @@ public sealed class MovementSounds(
         {
             state.MoveDuplicate = sounds.Stage.Play(
                 state.NewMove,
-                place: SoundPlace.PartySpace,
-                creature: member,
-                bearing: default,
-                tempo: true,
-                gain: 0f,
-                at: 0);
+                place: SoundPlace.Creature,
+                obj: member,
+                offset: default,
+                looping: true,
+                extra: 0f,
+                voice: 0);
         }
     }
 }

@@ -94,7 +94,7 @@ public sealed class CloudFlames
             piece.Direction = up;
             piece.Life = 0f;
             piece.Speed = 0f;
-            piece.Flags = (int)TravelEffectFlags.Active;
+            piece.Flags = StormPiece.Alive;
             piece.Spell = r.Spell;
             piece.Owner = r.Owner;
             piece.Target = r.Target;
@@ -159,17 +159,17 @@ public sealed class CloudFlames
         var any = false;
         foreach (var piece in r.Pieces)
         {
-            if ((piece.Flags & (int)TravelEffectFlags.Active) != 0)
+            if ((piece.Flags & StormPiece.Alive) != 0)
             {
                 any = true;
                 // A piece burns until its Life reaches 1.5 s, then turns removable with Speed at
                 // 0. It is cleared, and Count lowered, once Speed reaches 1.5 s.
-                if ((piece.Flags & (int)TravelEffectFlags.Removable) != 0)
+                if ((piece.Flags & StormPiece.Fading) != 0)
                 {
                     BreathFlames.Drift(piece, _effects.FrameSeconds);
                     if (!X87.BitsBelow(piece.Speed, FadeTime))
                     {
-                        piece.Flags = (int)TravelEffectFlags.None;
+                        piece.Flags = 0;
                         r.Count--;
                     }
                 }
@@ -179,7 +179,7 @@ public sealed class CloudFlames
                     if (!X87.BitsBelow(piece.Life, FadeTime))
                     {
                         piece.Speed = 0f;
-                        piece.Flags |= (int)TravelEffectFlags.Removable;
+                        piece.Flags |= StormPiece.Fading;
                     }
                 }
             }

@@ -67,7 +67,7 @@ public sealed class DrawnEffects
     public EffectView View { get; private set; }
 
     /// <summary>
-    /// One draw pass: the effects without the <see cref="TravelEffectFlags.Decided"/>
+    /// One draw pass: the effects without the <see cref="EffectFlags.DrawnLast"/>
     /// flag first, then those with it. <paramref name="view"/> is captured for the
     /// whole pass.
     /// </summary>
@@ -79,7 +79,7 @@ public sealed class DrawnEffects
         for (var i = 0; i < 32; i++)
         {
             var e = _effects[i];
-            if (e is not null && (e.Flags & (int)TravelEffectFlags.Decided) == 0)
+            if (e is not null && (e.Flags & EffectFlags.DrawnLast) == 0)
             {
                 Draw(e, view);
             }
@@ -88,7 +88,7 @@ public sealed class DrawnEffects
         for (var i = 0; i < 32; i++)
         {
             var e = _effects[i];
-            if (e is not null && (e.Flags & (int)TravelEffectFlags.Decided) != 0)
+            if (e is not null && (e.Flags & EffectFlags.DrawnLast) != 0)
             {
                 Draw(e, view);
             }
@@ -249,7 +249,7 @@ public sealed class DrawnEffects
         // A negative Extra means no plasma is left.
         if (e.Extra < 0)
         {
-            e.State = (int)EffectState.Remove;
+            e.State = (int)EffectState.Destroy;
         }
     }
 
@@ -261,7 +261,7 @@ public sealed class DrawnEffects
         // A target of -1 or a slot no longer in use removes the shield.
         if (e.Target < 0 || _creatures[e.Target].InUse == 0)
         {
-            e.State = (int)EffectState.Remove;
+            e.State = (int)EffectState.Destroy;
             return;
         }
 
@@ -277,7 +277,7 @@ public sealed class DrawnEffects
         // The effect is also removed once the target's DeathState reaches 3.
         if (e.Target < 0 || _creatures[e.Target].InUse == 0 || _creatures[e.Target].DeathState >= Dying)
         {
-            e.State = (int)EffectState.Remove;
+            e.State = (int)EffectState.Destroy;
             return;
         }
 

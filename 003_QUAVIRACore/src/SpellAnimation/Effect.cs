@@ -1,5 +1,4 @@
 using QUAVIRA.Core.Collision;
-using QUAVIRA.Core.Objects;
 using QUAVIRA.Core.Physics;
 
 namespace QUAVIRA.Core.SpellAnimation;

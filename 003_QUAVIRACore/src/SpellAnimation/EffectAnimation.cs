@@ -1,7 +1,7 @@
 namespace QUAVIRA.Core.SpellAnimation;
 
 /// <summary>
-/// None is 0, and kinds run 1 to 49 without gaps. The values match EffectDrawing only up to 3; from
+/// None is 0, and kinds run 1 to 51 without gaps. The values match EffectDrawing only up to 3; from
 /// LightBeam on, the numbers differ.
 /// </summary>
 public enum EffectAnimation
@@ -56,4 +56,8 @@ public enum EffectAnimation
     Firebird = 47,
     Idle = 48,
     Elsewhere = 49,
+    // The hole mouth (kind 78) and the teleport (kind 94) that EffectMaking starts; no animator
+    // case moves them.
+    HoleMouth = 50,
+    Teleport = 51,
 }

@@ -1,8 +1,8 @@
 namespace QUAVIRA.Core.SpellAnimation;
 
 /// <summary>
-/// None is 0, and values run 1 to 46 without gaps. Four names end in Free rather than Draw:
-/// BreathFree, FireWallFree, BloodFree and GazeFree.
+/// None is 0, and values run 1 to 46 without gaps (47 on are named only by the walk's sprites).
+/// Four names end in Free rather than Draw: BreathFree, FireWallFree, BloodFree and GazeFree.
 /// </summary>
 public enum EffectDrawing
 {
@@ -53,4 +53,16 @@ public enum EffectDrawing
     GazeFree = 44,
     FreezeDraw = 45,
     FireDropDraw = 46,
+    // The half-sprite drawings the walk's sprite lists name beside these; no effect kind makes them.
+    LightFlame = 47,
+    Firebird = 48,
+    Fireworks = 49,
+    Glyph = 50,
+    Poison = 51,
+    Mirage = 52,
+    Fungus = 53,
+    Flask = 54,
+    // The hole mouth's and the teleport's drawings, made by effect kinds 78 and 94.
+    HoleMouthDraw = 55,
+    TeleportDraw = 56,
 }

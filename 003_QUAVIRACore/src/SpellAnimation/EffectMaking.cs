@@ -493,7 +493,7 @@ public sealed class EffectMaking
                 e.Length = MagicShieldTime;
                 break;
             case 72:
-                AtTarget(e, EffectAnimation.TwistedMaster, EffectDrawing.TwistedMasterDraw, new Vec3(to.X, to.Y, X87.LoadStore(to.Z)));
+                AtTarget(e, EffectAnimation.TwistedMaster, EffectDrawing.TMasterDraw, new Vec3(to.X, to.Y, X87.LoadStore(to.Z)));
                 e.Length = TwistedMasterTime;
                 e.Scale = -1;
                 break;

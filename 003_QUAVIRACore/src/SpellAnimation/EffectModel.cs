@@ -1,5 +1,4 @@
 using QUAVIRA.Core.Collision;
-using QUAVIRA.Core.Models;
 
 namespace QUAVIRA.Core.SpellAnimation;
 
@@ -21,5 +20,5 @@ public sealed class EffectModel
     public int Frame;
 
     /// <summary>The orientation it is drawn with.</summary>
-    public Mat3 Orientation = QUAVIRA.Core.Collision.Mat3.Identity;
+    public Mat3 Orientation = Mat3.Identity;
 }

@@ -22,4 +22,7 @@ public enum EffectModelKind
     RockStorm = 14,
     IceStorm = 15,
     IceRaven = 16,
+    // The stone and the soul sphere an exploding model (kinds 80 and 79) breaks.
+    Stone = 17,
+    SoulSphere = 18,
 }

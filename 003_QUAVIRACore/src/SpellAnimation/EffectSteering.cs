@@ -110,7 +110,7 @@ public sealed class EffectSteering
     /// Aims from the effect's own position at three quarters of the target's height. For example, a
     /// creature at Y 100 with Height 80 is aimed at Y 160.
     /// </summary>
-    public void Track(Effect effect, float cone)
+    public void Track(Effect effect, float cone = UseDefaultCone)
     {
         if ((effect.Flags & 2) != 0)
         {

@@ -14,6 +14,14 @@ public sealed class EffectTable
     /// </summary>
     public const int Slots = 32;
 
+    // The storm kinds the walk's sprites tell apart, by the frame sets the storm code gives them:
+    // the breaths 24, 25 and 67, the clouds 68, 69 and 96, the bomb 4, the ring 71 and the balls
+    // 0, 8, 73, 74 and 77.
+    public const int FireCloud = 24, FireStorm = 25, FlameBall = 67;
+    public const int StoneCloud = 68, StoneStorm = 69, SporeCloud = 96;
+    public const int FireBomb = 4, ScourgeRing = 71;
+    public const int Fireball = 0, EnergyBall = 8, OrbitBlast = 73, Fireburst = 74, FireNova = 77;
+
     public FireWallGroup[] FireWalls { get; } = Enumerable.Range(0, Slots).Select(_ => new FireWallGroup()).ToArray();
 
     public PlasmaBitmap[] Plasmas { get; } = Enumerable.Range(0, Slots).Select(_ => new PlasmaBitmap()).ToArray();

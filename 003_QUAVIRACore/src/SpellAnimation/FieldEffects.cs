@@ -519,8 +519,8 @@ public sealed class FieldEffects
             e.Target = steering.NewTarget(e);
         }
 
-        // Settle onto the ground below.
-        e.Position = seams.Ground.Settle(e.Position, new Vec3(e.Position.X, FarBelow, e.Position.Z));
+        // Settle onto the ground below: AdjustBase probes straight down to FarBelow.
+        e.Position = seams.Ground.AdjustBase(e.Position, 0f);
 
         // The body at its offset from the vortex.
         body.Position = VectorMath.Sum(offset, e.Position);

@@ -26,7 +26,10 @@ public interface IEffectSeams
     /// direction is optional and takes default(Vec3) when it is omitted.
     /// </summary>
     int Emit(EmitterStart start, Vec3 at, Vec3 direction = default);
-    void UpdateEmitter(int handle, int what, Vec3 first, Vec3 second);
+    /// <summary>
+    /// first and second are optional and take default(Vec3) when they are omitted.
+    /// </summary>
+    void UpdateEmitter(int handle, int what, Vec3 first = default, Vec3 second = default);
     (int, int) ModelFrames(EffectModelKind model, bool second = false);
     /// <summary>
     /// ModelFrames, above, returns an unnamed int pair and treats second as false when it is

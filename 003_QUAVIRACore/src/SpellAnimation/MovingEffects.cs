@@ -1,7 +1,5 @@
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Particles;
-using QUAVIRA.Core.GameRuntime;
-using static QUAVIRA.Core.Physics.Orientation;
 
 namespace QUAVIRA.Core.SpellAnimation;
 
@@ -676,7 +674,7 @@ public sealed class MovingEffects
                 {
                     var trail = GasEmitter;
                     // The texture follows the kind, from 81 for kind 89 up to 84 for kind 92.
-                    trail.Texture0 = 81 + e.Kind - 89;
+                    trail = trail with { Texture0 = 81 + e.Kind - 89 };
                     e.Aux0 = seams.Emit(trail, e.Position);
                 }
 
@@ -896,8 +894,8 @@ public sealed class MovingEffects
                     seams.StartEffect(
                         Spew,                                             // :2829
                         e.Position, e.Position,
-                        sourceBody: -1, targetBody: -1, originIndex: -1,
-                        amount: 0);                                       // :2830
+                        owner: -1, target: -1, spell: -1,
+                        flags: 0);                                        // :2830
                 }
             }
         }

@@ -1,5 +1,3 @@
-using QUAVIRA.Core.GameRuntime;
-
 namespace QUAVIRA.Core.SpellAnimation;
 
 /// <summary>

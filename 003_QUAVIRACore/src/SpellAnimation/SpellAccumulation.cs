@@ -490,7 +490,7 @@ public sealed class SpellAccumulation
         }
 
         _client.NpcReacts(target, owner, 0, 0);
-        brain.TalkingTo = (sbyte)owner;
+        brain = brain with { TalkingTo = (sbyte)owner };
         c.Npc = brain;
         _client.SetTarget(target, owner, 1);
     }

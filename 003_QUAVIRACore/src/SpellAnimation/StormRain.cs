@@ -285,7 +285,7 @@ public sealed class StormRain
             case 63:
                 Explode(IceBurst, p.Previous);
                 EmitterStart ice = StoneSparks;
-                ice.Texture0 = 1;
+                ice = ice with { Texture0 = 1 };
                 sh.Emit(ice, p.Previous, default);
                 break;
 

@@ -158,9 +158,9 @@ public sealed class GameLines
 			// the damageline – "You are weakened by fatigue and take d damage."
 			EventLine.Damage => [Spoke(EventDamage, who1, value)],
 			// Callee_Line – FightText's Death report.
-			EventLine.CalleeLine => nv.Fight(new FightReport(FightLine.Death, who)),
+			EventLine.CalleeLine => nv.Fight(new FightReport(FightLine.Death, who, -1, 0, 0, -1, 0)),
 			// PoisLine – FightText's Effect report in the caster's colours
-			EventLine.PoisonLine => nv.Fight(new FightReport(FightLine.Effect, who, Variant: Poisons)),
+			EventLine.PoisonLine => nv.Fight(new FightReport(FightLine.Effect, who, -1, 0, 0, Poisons, 0)),
 			// vitaline, poisonline
 			EventLine.PoolRestores => [Spoke(PoolVitalizes, who1)],
 			EventLine.PoolPoisons => [Spoke(PoolPoisons, who1)],

@@ -1,6 +1,7 @@
 using QUAVIRA.Core.Collision;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 
 namespace QUAVIRA.Core.Walking;
 

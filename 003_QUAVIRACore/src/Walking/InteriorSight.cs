@@ -68,7 +68,7 @@ namespace QUAVIRA.Core.Walking
 		{
 			// Negative numbers are leaves: ~node maps -1 to leaf 0.
 			if (node < 0)
-				return hull.LeafContents[~node] == BspContents.Solid;
+				return hull.LeafContents[~node] == CollisionHull.Solid;
 			HullNode split = hull.DrawNodes[node];
 			switch (HullQueries.SplitForSight(start, end, hull.Planes[split.Plane], out Vec3 mid, SplitThickness))
 			{

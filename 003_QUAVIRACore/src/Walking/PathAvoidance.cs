@@ -1,5 +1,6 @@
 using System;
 using QUAVIRA.Core.Collision;
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.PartyMovement;
 using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.World;
@@ -84,7 +85,7 @@ public sealed class PathAvoidance
     /// </summary>
     public void CollectObstacles(WorldObject mover, Vec3 goal)
     {
-        var creatureCtrl = (mover.Creature.AiFlags & CreatureAiFlag.InhibitCreatureCollisions) != 0;
+        var creatureCtrl = (mover.Creature.AiFlags & CreatureFlags.GhostLike) != 0;
         _obstacles = null;
         Vec3 basePos = mover.CollisionBase;
         // The band covers the mover's own height plus the margin, widened to reach the goal's
@@ -158,11 +159,11 @@ public sealed class PathAvoidance
             return false;
         }
 
-        CreatureObject other = world.CreatureObjects[id.Index];
+        WorldObject other = world.CreatureObjects[id.Index];
         Creature c = other.Creature;
         // Collision inhibition hides a creature only from a mover that lacks the flag; unused,
         // dead, hidden and riding creatures never block.
-        return c.InUse == 0 || c.DeathState >= (int)DeathState.Dead || !moverFlagged && (c.AiFlags & CreatureAiFlag.InhibitCreatureCollisions) != 0 || c.AiFlags.HasFlag(CreatureAiFlag.Hide) || c.Riding != -1;
+        return c.InUse == 0 || c.DeathState >= DeathStates.Dead || !moverFlagged && (c.AiFlags & CreatureFlags.GhostLike) != 0 || (c.AiFlags & CreatureFlags.Untargetable) != 0 || c.Riding != -1;
     }
 
     private static bool NotAnObstacle(WorldObject obj)

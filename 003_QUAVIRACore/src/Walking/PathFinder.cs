@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
+using QUAVIRA.Core.Camera;
 using QUAVIRA.Core.Collision;
+using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.PartyMovement;
 using QUAVIRA.Core.Physics;
+using MoveFlags = QUAVIRA.Core.Physics.MoveFlags;
 using QUAVIRA.Core.World;
 
 namespace QUAVIRA.Core.Walking;
@@ -85,9 +88,9 @@ public class PathFinder
             {
                 // A hovering creature with no target, a fixed-spot target, or ForcePathPoints
                 // measures nodes in the flat plane like a walker.
-                if (c.Target == -1 || (c.AiFlags & CreatureAi.TargetStaticPosition) != 0)
+                if (c.Target == -1 || (c.AiFlags & CreatureFlags.Npc) != 0)
                     result |= PathExclusion.FreeFlier;
-                if ((c.AiFlags & CreatureAi.ForcePathPoints) != 0)
+                if ((c.AiFlags & CreatureFlags.BigFlier) != 0)
                     result |= PathExclusion.FreeFlier;
             }
         }
@@ -116,9 +119,9 @@ public class PathFinder
             return;
         Creature c = Creature(slot);
         // A creature chasing an object rather than a fixed spot is left alone here.
-        if (c.Target != -1 && (c.AiFlags & CreatureAi.TargetStaticPosition) == 0)
+        if (c.Target != -1 && (c.AiFlags & CreatureFlags.Npc) == 0)
             return;
-        if ((c.AiFlags & CreatureAi.TargetMovingObject) != 0)
+        if ((c.AiFlags & CreatureFlags.HeldStill) != 0)
             return;
         CreatureType? kind = c.Type;
         if (kind is not null && ((kind.KindFlags & CreatureKind.Sneaker) != 0
@@ -278,9 +281,9 @@ public class PathFinder
     {
         Creature c = Creature(slot);
         WorldObject obj = Object(slot);
-        if ((c.AiFlags & CreatureAi.TalkingBlocker) != 0 && TalkingTo(slot) == -1)
+        if ((c.AiFlags & CreatureFlags.ChecksSurroundings) != 0 && TalkingTo(slot) == -1)
             target = -1;
-        if ((c.AiFlags & CreatureAi.TargetStaticPosition) != 0)
+        if ((c.AiFlags & CreatureFlags.Npc) != 0)
             target = -1;
         if (target == -1)
         {
@@ -329,7 +332,7 @@ public class PathFinder
     /// creature aims a little below the target's lift.</summary>
     private bool SetRadiusSpot(Creature c, Creature other, WorldObject target)
     {
-        if ((other.AiFlags & CreatureAi.SpotNearTarget) == 0)
+        if ((other.AiFlags & CreatureFlags.LostSight) == 0)
             return false;
         c.RadiusDest = target.CollisionBase;
         if ((c.Flags & MoveFlags.Hover) != 0)
@@ -458,7 +461,7 @@ public class PathFinder
         Vec3 goal = path.PathGoal;
         goal.Y = here.Y;
         return X87.BitsBelow(PartyOrders.Distance(here, goal), NearGoal)
-               && (_seams.StraightLineFlags(here, path.PathGoal) & (int)PartyNav.LineCrossings) == 0;
+               && (_seams.StraightLineFlags(here, path.PathGoal) & StraightLine.Blocked) == 0;
     }
 
     /// <summary>True once a mover stands where its node leads it to; a free
@@ -598,7 +601,7 @@ public class PathFinder
         // A goal that is near when measured flat and has a clear line is walked straight; a far
         // goal or a crossed line uses the terrain points.
         if (PartyOrders.Distance(here, goal) < NearGoal)
-            straight = (_seams.StraightLineFlags(from, path.PathGoal) & (int)PartyNav.LineCrossings) != 0;
+            straight = (_seams.StraightLineFlags(from, path.PathGoal) & StraightLine.Blocked) != 0;
         if (straight)
         {
             _table = _nav.Terrain ?? throw new System.InvalidOperationException("DEEP6: PATHAI-t2t TERRNAVPNTS==NULL");
@@ -812,7 +815,7 @@ public class PathFinder
     {
         int index = new ObjectRef(mover.ObjectTag).Index;
         Creature c = Creature(index);
-        bool flagged = (c.AiFlags & CreatureAi.JustSteeringForPath) != 0;
+        bool flagged = (c.AiFlags & CreatureFlags.FrameOnly) != 0;
 
         // a creature with none of the pass bits measures from at least walker height
         Vec3 pos = mover.CollisionBase;

@@ -50,7 +50,7 @@ public sealed class BuildingSight
             var trace = area.Mover.Move(start, end, PointHull, -1);
             // The first placement that holds both points decides alone. Starting inside solid
             // counts as blocked.
-            return (trace.Flags & (HullTraceFlags.Start | HullTraceFlags.Hit)) != 0;
+            return (trace.Flags & (QUAVIRA.Core.Collision.MoveFlags.StartedInSolid | QUAVIRA.Core.Collision.MoveFlags.Hit)) != 0;
         }
         return false;
     }

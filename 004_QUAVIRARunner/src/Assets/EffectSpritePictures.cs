@@ -140,7 +140,7 @@ namespace QUAVIRA.Runner.Assets
             if (shades is null)
                 return null;
             // The pixels are read as exactly 32 × 32 = 1024 indices from the pinned buffer.
-            fixed (byte* pixels = bitmap.Pixels)
+            fixed (byte* pixels = &bitmap.Pixels.FixedElementField)
                 return Coloured(32, 32, new ReadOnlySpan<byte>(pixels, 32 * 32), shades);
         }
 
@@ -169,7 +169,7 @@ namespace QUAVIRA.Runner.Assets
             {
                 // Alpha is clamped to 31. Transparent is 31 − alpha, so alpha 31 or more leaves
                 // the pixel all zero.
-                int transparent = 31 - Math.Min(picture.Alpha[i], 31);
+                int transparent = 31 - Math.Min((int)picture.Alpha[i], 31);
                 if (transparent == 0)
                     continue;
                 // The alpha byte is transparent × 255 / 32. For example, alpha 0 gives 31 × 255 /

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Numerics;
 using QUAVIRA.HostApi;
 
@@ -38,5 +39,33 @@ namespace QUAVIRA.Runner.Assets
 
         /// <summary>A glow's width: the listed size scaled by its depth against the fixed one.</summary>
         public static float Width(float depth, float size) => depth * size / FixedDepth;
+
+        /// <summary>Every visible object's glows that lie ahead of the eye with a clear sight to it, each
+        /// pulled toward the eye (no nearer than <see cref="NearestDepth"/>) and sized for its depth.</summary>
+        public static void Add(in SceneFrame scene, Vector3 eye, Vector3 forward,
+            Func<int, IReadOnlyList<ModelGlow>> glowsOf, Func<Vector3, bool> blocked, List<SceneSprite> into)
+        {
+            foreach (var o in scene.ObjectSpan)
+            {
+                if (!o.Visible) continue;
+                foreach (var glow in glowsOf(o.ModelId))
+                {
+                    var place = Place(glow.Position, o.Orientation, o.Position);
+                    // The sight is tested from the glow's own place, before the pull.
+                    if (!InView(place, eye, forward) || blocked(place)) continue;
+                    var at = Pulled(place, eye);
+                    float depth = Vector3.Dot(at - eye, forward);
+                    // A pull that would pass the nearest depth stops there, on the line to the eye.
+                    if (depth < NearestDepth)
+                    {
+                        at = eye + (place - eye) * (NearestDepth / Vector3.Dot(place - eye, forward));
+                        depth = NearestDepth;
+                    }
+                    float width = Width(depth, glow.Size);
+                    into.Add(new SceneSprite(new SceneVec3(at.X, at.Y, at.Z), SceneSprite.Glow(glow.Picture), 0,
+                        width, width, SceneSpriteBlend.ClippedAdditive, 1f));
+                }
+            }
+        }
     }
 }

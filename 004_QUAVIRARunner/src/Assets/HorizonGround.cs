@@ -74,7 +74,7 @@ namespace QUAVIRA.Runner.Assets
             for (int i = 0; i < Around; i++)
                 sum += Point(eye, i * 16).Y;
             var point = Point(eye, heading);
-            point.Y = sum / Around;
+            point = point with { Y = sum / Around };
             return point;
         }
 

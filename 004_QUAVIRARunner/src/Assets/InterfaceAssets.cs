@@ -197,7 +197,7 @@ public sealed class InterfaceAssets(IGameFiles files)
             return (1, 1);
         }
         // Zero or negative sizes are raised to one cell.
-        return (Math.Max(1, _iconSizes[icon].Width), Math.Max(1, _iconSizes[icon].Height));
+        return (Math.Max(1, (int)_iconSizes[icon].Width), Math.Max(1, (int)_iconSizes[icon].Height));
     }
 
     /// <summary>Reads and parses one game file, recording a missing or undecodable file in
@@ -242,7 +242,7 @@ public sealed class InterfaceAssets(IGameFiles files)
         }
         var rgba = new byte[cx * font.Height * 4];
         // The shadow has the same size and layout as the glyph image.
-        byte[]? shadow = font.Kind == FontGlyphKind.Solid ? new byte[rgba.Length] : null;
+        byte[]? shadow = font.Kind == FontGlyphKind.OnePlane ? new byte[rgba.Length] : null;
         for (int index = 0; index < count; index++)
         {
             FontGlyph glyph = font.Glyphs[index];
@@ -258,9 +258,9 @@ public sealed class InterfaceAssets(IGameFiles files)
                     {
                         (shadow[i], shadow[i + 1], shadow[i + 2], shadow[i + 3]) = (255, 255, 255, 255);
                     }
-                    else if (value != 0 && (font.Kind != FontGlyphKind.Compressed || value != 255))
+                    else if (value != 0 && (font.Kind != FontGlyphKind.Colour || value != 255))
                     {
-                        if (font.Kind == FontGlyphKind.Solid)
+                        if (font.Kind == FontGlyphKind.OnePlane)
                         {
                             (rgba[i], rgba[i + 1], rgba[i + 2], rgba[i + 3]) = (255, 255, 255, 255);
                         }

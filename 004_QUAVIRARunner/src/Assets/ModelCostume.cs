@@ -96,7 +96,7 @@ public static class ModelCostume
         }
         else if (palette.Shades.Count > 0)
         {
-            Rgb565.Write(palette.Shades[7936 + index], 255, rgba);
+            Rgb565.Write(palette.Shades[7936 + index], 255, rgba, 0);
         }
     }
 

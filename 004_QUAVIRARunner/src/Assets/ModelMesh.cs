@@ -144,7 +144,7 @@ public sealed class ModelMesh
                     continue;
 
                 // Only the two blending flags split batches; all other style bits share a batch.
-                var key = (polygon.Texture, polygon.Style & (PolygonStyle.Transparency | PolygonStyle.Translucency));
+                var key = (polygon.Texture, polygon.Style & (PolygonStyle.Masked | PolygonStyle.Translucent));
                 if (!soup.TryGetValue(key, out var target))
                     target = soup[key] = ([], []);
 
@@ -155,7 +155,7 @@ public sealed class ModelMesh
             {
                 var (texture, style) = key;
                 var (geometry, indices) = target;
-                MeshStyle ms = (style.HasFlag(PolygonStyle.Transparency) ? MeshStyle.Transparency : 0) | (style.HasFlag(PolygonStyle.Translucency) ? MeshStyle.Translucency : 0);
+                MeshStyle ms = (style.HasFlag(PolygonStyle.Masked) ? MeshStyle.Transparency : 0) | (style.HasFlag(PolygonStyle.Translucent) ? MeshStyle.Translucency : 0);
                 batches.Add(new([.. geometry], [.. indices], PictureOf(p, texture, phases), null, ms));
             }
         }
@@ -341,14 +341,14 @@ public sealed class ModelMesh
             byte alpha = px == 0 ? (byte)0 : (byte)255;
             switch (palette.Kind)
             {
-                case ModelPaletteKind.Rgb:
+                case ModelPaletteKind.Rgb24:
                     rgba[i * 4] = colors[px * 3];
                     rgba[i * 4 + 1] = colors[px * 3 + 1];
                     rgba[i * 4 + 2] = colors[px * 3 + 2];
                     rgba[i * 4 + 3] = alpha;
                     break;
 
-                case ModelPaletteKind.Indexed888:
+                case ModelPaletteKind.Shared:
                     rgba[i * 4 + 3] = alpha;
                     break;
 

@@ -84,7 +84,7 @@ public sealed class ModelTextureAnimations
             // An extension chain ends at index 0, so entry 0 is never followed.
             while (e != 0)
             {
-                if (tables.Extensions[e].Kind == ModelExtensionKind.TextureAnimation)
+                if (tables.Extensions[e].Kind == ModelExtensionKind.AnimatedTexture)
                     wanted.Add((tables.Extensions[e].FileName, (int)tables.Extensions[e].Value));
                 e = tables.Extensions[e].Next;
             }

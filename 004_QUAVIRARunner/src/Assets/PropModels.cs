@@ -55,7 +55,7 @@ public sealed class PropModels
             {
                 // One animation extension is enough to mark a tree. Entries without a file name
                 // are never trees.
-                if (tables.Extensions[e].Kind == ModelExtensionKind.Animation && t.FileName.Length > 0)
+                if (tables.Extensions[e].Kind == ModelExtensionKind.AnimatedTexture && t.FileName.Length > 0)
                 {
                     trees.Add(PropFolder + t.FileName);
                     break;

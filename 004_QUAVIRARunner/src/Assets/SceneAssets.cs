@@ -6,7 +6,6 @@ using QUAVIRA.Content.Screens;
 using QUAVIRA.Content.Terrain;
 using QUAVIRA.Content.Textures;
 using QUAVIRA.Core.Screens;
-using QUAVIRA.Core.Terrain;
 using QUAVIRA.HostApi;
 
 namespace QUAVIRA.Runner.Assets;
@@ -33,7 +32,7 @@ public sealed class SceneAssets(IGameFiles files)
     private readonly Dictionary<(int Spoke, string Name, SceneVec3 Origin), IReadOnlyList<MeshBatch>> _floors = [];
 
     /// <summary>A model's glow marks, falling back to its base model's.</summary>
-    internal IReadOnlyList<ModelGlow> Glows(string name) => _glows.Of(ModelCostume.Split(name).Base);
+    internal IReadOnlyList<ModelGlow> Glows(string name) => _glows.Of(ModelCostume.Split(name).File);
 
     /// <summary>Every visible building's glow sprites, occluded by the stage's walls.</summary>
     public void GlowSprites(SceneFrame scene, IReadOnlyList<string> modelNames, IReadOnlyList<string> bspNames,
@@ -45,7 +44,7 @@ public sealed class SceneAssets(IGameFiles files)
 
     /// <summary>A stage-overlay sprite's picture — an effect frame or a pickup.</summary>
     public TextureImage EffectSprite(SceneSprite sprite) =>
-        _effectSprites.Picture(sprite.Item, sprite.Frame, sprite.Blend == SceneSpriteBlend.Additive);
+        _effectSprites.Picture(sprite.Item, sprite.Frame, sprite.Blend == SceneSpriteBlend.IndexWeighted);
 
     /// <summary>A billboarded scene bitmap, loaded and converted once.</summary>
     public TextureImage SpriteBitmap(in SceneBitmap bitmap) => _effectSprites.Bitmap(bitmap);

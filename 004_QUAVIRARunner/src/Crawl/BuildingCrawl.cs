@@ -5,6 +5,7 @@ using QUAVIRA.Core.Screens;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Assets;
 using QUAVIRA.Runner.Screens;
+using ScreenElement = QUAVIRA.HostApi.ScreenElement;
 
 namespace QUAVIRA.Runner.Crawl;
 
@@ -47,11 +48,11 @@ public static class BuildingCrawl
     /// </summary>
     private static (bool TurnFirst, int X, int Y) VillageDoor(GameStage stage) => stage switch
     {
-        GameStage.GuildHall => (false, 140, 128),
-        GameStage.ArenaMaster => (false, 150, 210),
-        GameStage.Training => (true, 150, 210),
-        GameStage.RedemptionFence => (true, 476, 203),
-        GameStage.LordValeia => (true, 300, 176),
+        GameStage.Tavern => (false, 140, 128),
+        GameStage.Dojo => (false, 150, 210),
+        GameStage.Armory => (true, 150, 210),
+        GameStage.PawnShop => (true, 476, 203),
+        GameStage.TownHall => (true, 300, 176),
         _ => throw new ArgumentException($"the village has no {stage}"),
     };
 
@@ -81,9 +82,9 @@ public static class BuildingCrawl
     /// <summary>The building's door, seen from Brimloch's pier.</summary>
     private static (int X, int Y) BrimlochDoor(GameStage stage) => stage switch
     {
-        GameStage.WizardApprentice => (320, 150),
-        GameStage.TradingPost => (200, 160),
-        GameStage.Fighters => (440, 200),
+        GameStage.MagicShop => (320, 150),
+        GameStage.PawnShop => (200, 160),
+        GameStage.Armory => (440, 200),
         _ => throw new ArgumentException($"Brimloch Roon's crawl has no {stage}"),
     };
 
@@ -250,7 +251,7 @@ public static class BuildingCrawl
         {
             // Only at the first screen, and only when the frame shows member 0 to press.
             if (Player.Town.Building?.Party is { } party && party.Steered != party.Order[0] && AtFirstScreen &&
-                Player.Find(TownCommand.Member, 0) is { } first)
+                Player.Find((int)BuildingCommand.Member, 0) is { } first)
             {
                 Player.Press(first, "the first member steered again");
             }
@@ -264,8 +265,8 @@ public static class BuildingCrawl
         {
             // Members and lists are read once from the first frame; their squares are assumed to
             // hold while members are steered.
-            var members = Elements(Player.Frame).Where(e => e.Command == TownCommand.Member).ToList();
-            var lists = Elements(Player.Frame).Where(e => e.Command == TownCommand.Ball).ToList();
+            var members = Elements(Player.Frame).Where(e => e.Command == (int)BuildingCommand.Member).ToList();
+            var lists = Elements(Player.Frame).Where(e => e.Command == (int)BuildingCommand.Ball).ToList();
             foreach (var member in members)
             {
                 // return, not continue: once the crawl is off the first screen or a member is
@@ -278,17 +279,17 @@ public static class BuildingCrawl
                 foreach (var list in lists)
                 {
                     // Each entry is reached by pressing the LIST again and taking the listed-th
-                    // StatsList element, so with ListEntries 2 only entries 0 and 1 are followed.
+                    // Item element, so with ListEntries 2 only entries 0 and 1 are followed.
                     for (int listed = 0; listed < ListEntries && AtFirstScreen && Has(list); listed++)
                     {
                         var page = Open();
                         Player.Press(list);
                         var entry = Elements(Player.Frame)
-                            .Where(e => e.Command == TownCommand.StatsList)
+                            .Where(e => e.Command == (int)BuildingCommand.Item)
                             .Skip(listed).FirstOrDefault();
                         // An index past the page's last entry yields an element whose Command is
-                        // Nop, which is taken as nothing left to list.
-                        if (Open() == page || entry.Command == TownCommand.Nop)
+                        // None, which is taken as nothing left to list.
+                        if (Open() == page || entry.Command == (int)BuildingCommand.None)
                         {
                             // Nothing opened, or nothing left to list: on to the next LIST.
                             BackOut();
@@ -393,7 +394,7 @@ public static class BuildingCrawl
                         // Elements() leaves out DONE and REVIEW, so a request's first answer is
                         // never one of those balls.
                         var answer = Elements(Player.Frame).FirstOrDefault();
-                        if (answer.Command != TownCommand.Nop)
+                        if (answer.Command != (int)BuildingCommand.None)
                         {
                             Player.Press(answer, "the request's first answer");
                             continue;
@@ -401,8 +402,8 @@ public static class BuildingCrawl
                     }
                     // Taken from the raw frame, not Elements(), so an Answer on the DONE or REVIEW
                     // square also counts.
-                    var back = Player.Frame.ElementSpan.ToArray().LastOrDefault(e => e.Command == TownCommand.Answer);
-                    if (back.Command != TownCommand.Nop)
+                    var back = Player.Frame.ElementSpan.ToArray().LastOrDefault(e => e.Command == (int)BuildingCommand.Answer);
+                    if (back.Command != (int)BuildingCommand.None)
                     {
                         Player.Press(back, "the keeper's question: its last answer");
                     }
@@ -442,7 +443,7 @@ public static class BuildingCrawl
         private static bool IsBallAt(ScreenElement e, int x, int y)
         {
             // Bounds are inclusive on every side.
-            return e.Command == TownCommand.Ball
+            return e.Command == (int)BuildingCommand.Ball
                 && e.Left <= x && x <= e.Right && e.Top <= y && y <= e.Bottom;
         }
 
@@ -455,8 +456,8 @@ public static class BuildingCrawl
             // DistinctBy keeps the first element of each command and argument pair in frame order;
             // Take applies after it, so 14 distinct commands at most.
             return frame.ElementSpan.ToArray()
-                .Where(e => e.Command != TownCommand.Nop && e.Command != TownCommand.Surface
-                    && e.Command != TownCommand.Select
+                .Where(e => e.Command != (int)BuildingCommand.None && e.Command != (int)BuildingCommand.DialogSkull
+                    && e.Command != (int)BuildingCommand.DragMember
                     && !IsBallAt(e, DoneX, DoneY) && !IsBallAt(e, DoneX, ReviewY))
                 .DistinctBy(e => (e.Command, e.Argument)).Take(Widest).ToList();
         }
@@ -567,7 +568,7 @@ public sealed class CrawlPlayer
     {
         // Invariant culture keeps the numbers in one format on any machine.
         Script.Add(string.Create(CultureInfo.InvariantCulture, $"click {x} {y}{(right ? " right" : "")}          # {note}"));
-        var button = right ? PointerButtons.Right : PointerButtons.Left;
+        var button = right ? PointerButtons.RightPressed : PointerButtons.LeftPressed;
         var bit = right ? PointerButtons.RightHeld : PointerButtons.LeftHeld;
         Hold(x, y, PointerButtons.None, SettleMs);      // the motion lands before the button falls
         Turn(x, y, button | bit);                       // down: the one-frame edge

@@ -121,8 +121,8 @@ public sealed class PlaythroughCrawl
 	// The walk's held buttons and the keys the driver holds for them.
 	private static readonly IReadOnlyList<(WalkButtons Button, int Key)> Bindings =
 	[
-		(WalkButtons.Forward, 38), (WalkButtons.Backward, 40), (WalkButtons.Left, 37),
-		(WalkButtons.Right, 39), (WalkButtons.TwoStep, 100), (WalkButtons.HalfStep, 102),
+		(WalkButtons.Forward, 38), (WalkButtons.Back, 40), (WalkButtons.StepLeft, 37),
+		(WalkButtons.StepRight, 39), (WalkButtons.TurnLeft, 100), (WalkButtons.TurnRight, 102),
 	];
 
 	private readonly Playthrough.PlaythroughRun _run;
@@ -186,7 +186,7 @@ public sealed class PlaythroughCrawl
 	{
 		bool world = InWorld();
 		if (world)
-			HoldKeys((WalkButtons)(i.PressedButtons & ~(ushort)WalkButtons.ObjectInfo));
+			HoldKeys((WalkButtons)(i.PressedButtons & ~(ushort)WalkButtons.Use));
 		if (i.Typed.Count > 0)
 		{
 			foreach (byte code in i.Typed.ToArray())
@@ -194,14 +194,14 @@ public sealed class PlaythroughCrawl
 			// TypeKey already played turns through the key gap, so no extra turn here.
 			return;
 		}
-		bool left = (i.Pointer & PointerState.LeftDown) != 0;
-		if (left || (i.Pointer & PointerState.RightDown) != 0)
+		bool left = (i.Pointer & PointerButtons.LeftPressed) != 0;
+		if (left || (i.Pointer & PointerButtons.RightPressed) != 0)
 		{
 			Click(i.MouseX, i.MouseY, !left, world);
 			return;
 		}
 		// An object-info pick is a click over the object, then the pointer goes to the neutral.
-		if (world && (i.PressedButtons & (ushort)WalkButtons.ObjectInfo) != 0
+		if (world && (i.PressedButtons & (ushort)WalkButtons.Use) != 0
 			&& i.PickedObjectId >= 0)
 		{
 			_pick = i.PickedObjectId;
@@ -256,8 +256,8 @@ public sealed class PlaythroughCrawl
 				// Counts each following input that carries an up state and no down state as one
 				// held turn.
 				if (_run.Script.Done
-					|| (input.Pointer & (PointerState.LeftUp | PointerState.RightUp)) == 0
-					|| (input.Pointer & (PointerState.LeftDown | PointerState.RightDown)) != 0)
+					|| (input.Pointer & (PointerButtons.LeftHeld | PointerButtons.RightHeld)) == 0
+					|| (input.Pointer & (PointerButtons.LeftPressed | PointerButtons.RightPressed)) != 0)
 				{
 					// The first input that ends the hold is kept for Play to translate next, or it
 					// would be lost.
@@ -422,11 +422,11 @@ public sealed class PlaythroughCrawl
 		uint frameMs = world && _original is not null
 			&& _original.FrameMs.TryGetValue(_lines + 1, out uint recorded) ? recorded : TurnMs;
 		var input = _input.For((int)++_turn, frameMs, _now);
-		input.Typed = _input.Typed;
+		input = input with { Typed = _input.Typed };
 		if (world)
 		{
-			input.PressedButtons = (ushort)(input.PressedButtons & ~(ushort)WalkButtons.ObjectInfo);
-			input.PickedObjectId = _pick;
+			input = input with { PressedButtons = (ushort)(input.PressedButtons & ~(ushort)WalkButtons.Use),
+				PickedObjectId = _pick };
 		}
 		_run.Play(input);
 		// The clock always moves 45 ms, whatever millis the frame was given.
@@ -460,7 +460,7 @@ public sealed class PlaythroughCrawl
 	}
 
 	private bool InWorld() => _run.Flow.Stage == ProgramStage.Walk
-		&& _run.View.Screen.Kind == ScreenKind.Walk
+		&& _run.View.Screen.Kind == ScreenKind.None
 		&& _run.View.Walk is { SaveLoad: null, Question: null };
 
 	// The first spot low on the interface that no element with a command covers.

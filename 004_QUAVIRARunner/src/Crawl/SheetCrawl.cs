@@ -109,8 +109,8 @@ public static class SheetCrawl
             GiveAndBack();
             ItemBox();
             Books();
-            Elements(SheetCommand.Memory);
-            Elements(SheetCommand.SwitchMember);
+            Elements(SheetCommand.StatusBall);
+            Elements(SheetCommand.StepMember);
             // The picture is pressed last because it closes the sheet, which every earlier step
             // needs open.
             if (player.Find(5, 0) is { } shown)
@@ -133,16 +133,16 @@ public static class SheetCrawl
                     continue;
                 }
 
-                if (!Press(SheetCommand.WornOff, slot, "take off"))
+                if (!Press(SheetCommand.WornSlot, slot, "take off"))
                 {
                     continue;
                 }
 
                 // Each step runs only if the one before found its element. The item is put into
                 // the cell, taken up again, and worn again.
-                if (Press(SheetCommand.Take, cell, "into the pack") && Press(SheetCommand.Take, cell, "take it again"))
+                if (Press(SheetCommand.PackCell, cell, "into the pack") && Press(SheetCommand.PackCell, cell, "take it again"))
                 {
-                    Press(SheetCommand.WornOff, slot, "wear it again");
+                    Press(SheetCommand.WornSlot, slot, "wear it again");
                 }
             }
         }
@@ -159,9 +159,9 @@ public static class SheetCrawl
                     continue;
                 }
 
-                if (Press(SheetCommand.Take, cell, "pick up"))
+                if (Press(SheetCommand.PackCell, cell, "pick up"))
                 {
-                    Press(SheetCommand.Take, target, "put down");
+                    Press(SheetCommand.PackCell, target, "put down");
                 }
             }
         }
@@ -172,23 +172,23 @@ public static class SheetCrawl
             // The last filled cell is used. The || stops at the first step whose element is not
             // shown.
             if (LastItem() is not { } item
-                || !Press(SheetCommand.Take, item, "pick up")
-                || !Press(SheetCommand.FindInMember, 1, "give it to the second member"))
+                || !Press(SheetCommand.PackCell, item, "pick up")
+                || !Press(SheetCommand.Member, 1, "give it to the second member"))
             {
                 return;
             }
 
-            if (!Press(SheetCommand.SwitchMember, 1, "the next member's sheet"))
+            if (!Press(SheetCommand.StepMember, 1, "the next member's sheet"))
             {
                 return;
             }
 
             // This is set only after the switch worked, so Member reads the second member's items.
             _shown = 1;
-            if (LastItem() is { } given && Press(SheetCommand.Take, given, "pick up")
-                && Press(SheetCommand.FindInMember, 0, "give it back"))
+            if (LastItem() is { } given && Press(SheetCommand.PackCell, given, "pick up")
+                && Press(SheetCommand.Member, 0, "give it back"))
             {
-                Press(SheetCommand.SwitchMember, 0, "back to the first member");
+                Press(SheetCommand.StepMember, 0, "back to the first member");
                 // This is reset only once the first member's sheet is back.
                 _shown = 0;
             }
@@ -204,7 +204,7 @@ public static class SheetCrawl
                 return;
             }
 
-            player.Press(box, "the item's box (a right click)", alternate: true);
+            player.Press(box, "the item's box (a right click)", right: true);
             // The box's first field is pressed only if its command is not 0.
             if (player.Town.Sheet?.Sheet.Current is not InventoryBook { Box: { } box2 }
                 || box2.Layout.Fields.FirstOrDefault() is not { Command: not 0 } take)
@@ -222,7 +222,7 @@ public static class SheetCrawl
         {
             // The tabs are listed once. The elements are read again after each tab press, from the
             // frame then shown.
-            foreach (var tab in ElementsOf(SheetCommand.SwitchBook))
+            foreach (var tab in ElementsOf(SheetCommand.Tab))
             {
                 player.Press(tab, $"tab {tab.Argument}");
                 foreach (var element in ElementsOf(SheetCommand.BookElement).Take(Widest))

@@ -150,7 +150,7 @@ public static class WorldCrawl
     private sealed class Crawler(WorldPlayer player)
     {
         /// <summary>Whether the world is the screen shown.</summary>
-        private bool InWorld => player.Screen == ScreenKind.World;
+        private bool InWorld => player.Screen == ScreenKind.None;
 
         /// <summary>Every mode ball, both switches, and the fight ball alone at the end.</summary>
         public void Modes()
@@ -170,7 +170,7 @@ public static class WorldCrawl
 
                 player.Press(button, $"mode ball {ball.Argument}", ClickWait);
                 // After each ball, every talk and fight switch then shown is pressed.
-                foreach (var switched in Of(WorldCommand.TalkMode).Concat(Of(WorldCommand.FightMode)))
+                foreach (var switched in Of(WorldCommand.Keyword).Concat(Of(WorldCommand.Repeat)))
                 {
                     if (player.Find(switched.Command, switched.Argument) is { } one)
                     {
@@ -204,20 +204,20 @@ public static class WorldCrawl
             // Each hot key once, with the sheet closed after it.
             foreach (var (key, hold) in new (string, WalkHotKey)[]
                      {
-                         ("f2", WalkHotKey.Magic), ("f3", WalkHotKey.ThrowMenu), ("f4", WalkHotKey.Sexy), ("f5", WalkHotKey.Weap),
-                         ("f6", WalkHotKey.Object), ("f1", WalkHotKey.Item),
+                         ("f2", WalkHotKey.Spell), ("f3", WalkHotKey.Thief), ("f4", WalkHotKey.Use), ("f5", WalkHotKey.Carry),
+                         ("f6", WalkHotKey.Map), ("f1", WalkHotKey.Fight),
                      })
             {
-                player.KeyCommand(key, WalkButtons.Normal, hold);
+                player.KeyCommand(key, WalkButtons.None, hold);
                 // The sheet is closed only if a hot key opened it.
                 CloseSheet();
             }
 
             // The keys bound to the walk buttons.
-            player.KeyCommand("t", WalkButtons.Spare9, WalkHotKey.None, ScreenWait);
-            player.KeyCommand("t", WalkButtons.Spare9, WalkHotKey.None);
-            player.KeyCommand("space", WalkButtons.Spare6);
-            player.KeyCommand("0x65", WalkButtons.Spare5);
+            player.KeyCommand("t", WalkButtons.FightClock, WalkHotKey.None, ScreenWait);
+            player.KeyCommand("t", WalkButtons.FightClock, WalkHotKey.None);
+            player.KeyCommand("space", WalkButtons.Pass);
+            player.KeyCommand("0x65", WalkButtons.CenterView);
         }
 
         /// <summary>
@@ -246,13 +246,13 @@ public static class WorldCrawl
         public void Arrows()
         {
             // Only arguments below 6 are held, in order. Argument 7, the slider, is dragged after.
-            foreach (var arrow in Of(WorldCommand.Arrow).Where(a => a.Argument < 6).OrderBy(a => a.Argument))
+            foreach (var arrow in Of(WorldCommand.MoveArrow).Where(a => a.Argument < 6).OrderBy(a => a.Argument))
             {
                 player.HoldAt(Middle(arrow.Left, arrow.Right), Middle(arrow.Top, arrow.Bottom), ArrowHold, $"move arrow {arrow.Argument} held");
             }
 
             // The cast to Spot? makes a missing slider null rather than a default spot.
-            if (Of(WorldCommand.Arrow).Where(a => a.Argument == 7).Select(a => (Spot?)a).FirstOrDefault() is not { } slider)
+            if (Of(WorldCommand.MoveArrow).Where(a => a.Argument == 7).Select(a => (Spot?)a).FirstOrDefault() is not { } slider)
             {
                 player.Script.Add("# the tilt slider is not shown in the product");
                 return;
@@ -279,9 +279,9 @@ public static class WorldCrawl
             }
 
             // Every name bar but the last, dragged onto the next member's and back.
-            foreach (var bar in Of(WorldCommand.NameBar).OrderBy(b => b.Argument).SkipLast(1))
+            foreach (var bar in Of(WorldCommand.DragMember).OrderBy(b => b.Argument).SkipLast(1))
             {
-                if (player.Find((int)WorldCommand.NameBar, bar.Argument + 1) is not { } other)
+                if (player.Find((int)WorldCommand.DragMember, bar.Argument + 1) is not { } other)
                 {
                     continue;
                 }
@@ -295,7 +295,7 @@ public static class WorldCrawl
             }
 
             // The dialog's skull, dragged up and back.
-            if (Of(WorldCommand.HoldCancel).Select(a => (Spot?)a).FirstOrDefault() is not { } skull)
+            if (Of(WorldCommand.DialogSkull).Select(a => (Spot?)a).FirstOrDefault() is not { } skull)
             {
                 player.Script.Add("# the dialog's skull is not shown in the product");
                 return;
@@ -317,38 +317,38 @@ public static class WorldCrawl
         public void Members()
         {
             // The steps are pressed from the highest argument down.
-            foreach (var step in Of(WorldCommand.Step).OrderByDescending(s => s.Argument))
+            foreach (var step in Of(WorldCommand.StepMember).OrderByDescending(s => s.Argument))
             {
-                Press(WorldCommand.Step, step.Argument, $"step button {step.Argument}");
+                Press(WorldCommand.StepMember, step.Argument, $"step button {step.Argument}");
             }
 
             // The first listed portrait is skipped here. Portrait 0 is pressed last so that Sheet
             // opens the first member.
-            foreach (var portrait in Of(WorldCommand.Portrait).Skip(1))
+            foreach (var portrait in Of(WorldCommand.Member).Skip(1))
             {
-                Press(WorldCommand.Portrait, portrait.Argument, $"member {portrait.Argument}'s portrait");
+                Press(WorldCommand.Member, portrait.Argument, $"member {portrait.Argument}'s portrait");
             }
 
             // Back on the first member.
-            Press(WorldCommand.Portrait, 0, "the first member's portrait");
+            Press(WorldCommand.Member, 0, "the first member's portrait");
         }
 
         /// <summary>The first member's sheet: every tab, its elements or the map; then closed, back in the world.</summary>
         public void Sheet()
         {
-            if (!InWorld || player.Find((int)WorldCommand.Portrait, 0) is not { } portrait)
+            if (!InWorld || player.Find((int)WorldCommand.Member, 0) is not { } portrait)
             {
                 return;
             }
 
-            player.Press(portrait, "the first member's sheet (a right click)", ScreenWait, alternate: true);
-            if (player.Screen != ScreenKind.Sheet)
+            player.Press(portrait, "the first member's sheet (a right click)", ScreenWait, right: true);
+            if (player.Screen != ScreenKind.MemberSheet)
             {
                 player.Script.Add("# the sheet did not open in the product");
                 return;
             }
 
-            foreach (var tab in Of(SheetCommand.SwitchBook))
+            foreach (var tab in Of(SheetCommand.Tab))
             {
                 if (player.Find(tab.Command, tab.Argument) is not { } button)
                 {
@@ -367,7 +367,7 @@ public static class WorldCrawl
                     {
                         // An element press may have left the sheet, so each press checks the
                         // screen again.
-                        if (player.Screen == ScreenKind.Sheet && player.Find(element.Command, element.Argument) is { } one)
+                        if (player.Screen == ScreenKind.MemberSheet && player.Find(element.Command, element.Argument) is { } one)
                         {
                             player.Press(one, $"book element {element.Argument}");
                         }
@@ -375,7 +375,7 @@ public static class WorldCrawl
                 }
             }
 
-            if (player.Find((int)SheetCommand.SwitchBook, 0) is { } back)
+            if (player.Find((int)SheetCommand.Tab, 0) is { } back)
             {
                 player.Press(back, "tab 0 again");
             }
@@ -391,8 +391,8 @@ public static class WorldCrawl
         private void CloseSheet()
         {
             // Nothing happens unless the sheet is shown with a member's picture.
-            if (player.Screen == ScreenKind.Sheet
-                && Of(SheetCommand.ShowMember).Select(a => (Spot?)a).FirstOrDefault() is { } shown)
+            if (player.Screen == ScreenKind.MemberSheet
+                && Of(SheetCommand.Exit).Select(a => (Spot?)a).FirstOrDefault() is { } shown)
             {
                 player.Press(shown, "the member's picture: the sheet closed");
             }
@@ -437,7 +437,7 @@ public static class WorldCrawl
 
         private void MapButton(int button, string note)
         {
-            if (player.Find((int)WorldCommand.MapButton, button) is { } one)
+            if (player.Find((int)SheetCommand.BookElement, button) is { } one)
             {
                 player.Press(one, note);
             }
@@ -449,7 +449,7 @@ public static class WorldCrawl
             // The loop stops as soon as the world is no longer shown.
             for (var second = 0; second < 2 && InWorld; second++)
             {
-                Press(WorldCommand.MoreOptions, 50, "the save option", ScreenWait);
+                Press(WorldCommand.Option, 50, "the save option", ScreenWait);
                 ScreenPress(FirstSlot + 1, "the second slot");
                 ScreenPress(SaveButton, "save");
                 // On the second save, the second press of the save button answers the overwrite.
@@ -470,7 +470,7 @@ public static class WorldCrawl
 
                 player.Key("enter", 13, ScreenWait);
                 // The X is pressed only if the save screen is still up after enter.
-                if (player.Screen == ScreenKind.Save)
+                if (player.Screen == ScreenKind.SaveLoad)
                 {
                     ScreenPress(ExitButton, "the save screen's X");
                 }
@@ -491,7 +491,7 @@ public static class WorldCrawl
                     return;
                 }
 
-                Press(WorldCommand.MoreOptions, 20, "the quit option", ScreenWait);
+                Press(WorldCommand.Option, 20, "the quit option", ScreenWait);
                 ScreenPress(ExitButton, "the save screen's X");
                 ScreenPress(button, note);
             }
@@ -522,7 +522,7 @@ public static class WorldCrawl
         {
             // Screen buttons are pressed only away from the world. The first element with the
             // command is used, and a missing one leaves a note in the script.
-            if (player.Screen != ScreenKind.World
+            if (player.Screen != ScreenKind.None
                 && player.Elements().Where(e => e.Command == command).Select(e => (Spot?)e).FirstOrDefault() is { } one)
             {
                 player.Press(one, note, ScreenWait);

@@ -50,7 +50,7 @@ public sealed class WorldPlayer
     /// </summary>
     public IReadOnlyList<Spot> Elements()
     {
-        if (_last.Screen.Kind == ScreenKind.Pointer)
+        if (_last.Screen.Kind == ScreenKind.None)
             return [.. Game.Interface.Screen.Layout.Elements.Where(e => e.Command != 0).Select(e => new Spot(e.Command, e.Argument, e.Area.Left, e.Area.Top, e.Area.Right, e.Area.Bottom))];
         // The band the engine itself last drew, which for a battle is not the layout it loaded (play.cs:4318).
         return [.. _last.Screen.ElementSpan.ToArray().Where(e => e.Command != 0)
@@ -62,18 +62,18 @@ public sealed class WorldPlayer
         Elements().Where(e => e.Command == command && e.Argument == argument).Select(e => (Spot?)e).FirstOrDefault();
 
     /// <summary>Clicks an element, by the engine's own c_element hot regions rather than ours.</summary>
-    public void Press(Spot e, string note, int waitMs, bool right = false) =>
+    public void Press(Spot e, string note, int waitMs = SettleMs, bool right = false) =>
         Click((short)((e.Left + e.Right) / 2), (short)((e.Top + e.Bottom) / 2), note, waitMs, right);
 
-    public void Click(short x, short y, string note, int waitMs, bool right = false)
+    public void Click(short x, short y, string note, int waitMs = SettleMs, bool right = false)
     {
         // The script line and the frames below describe the same click, so the written script
         // replays what the game was just shown.
         Script.Add(string.Create(CultureInfo.InvariantCulture, $"click {x} {y}{(right ? " right" : "")}          # {note}"));
         // A real mouse travels: the arrival frame leaves the buttons up (play.cs:9892), so a hit-tested command that wants
         // the press on the same frame it learns the cursor is there loses a frame it can never get back.
-        var posture = right ? PointerButtons.Right : PointerButtons.Left;
-        var heldBit = right ? PointerButtons.DownRight : PointerButtons.DownLeft;
+        var posture = right ? PointerButtons.RightPressed : PointerButtons.LeftPressed;
+        var heldBit = right ? PointerButtons.RightHeld : PointerButtons.LeftHeld;
         // 300 ms of buttons-up frames at the target is seven frames, since Hold rounds up to whole
         // 45 ms frames.
         Hold(x, y, PointerButtons.None, 300);
@@ -89,7 +89,7 @@ public sealed class WorldPlayer
     /// Holds a button where the cursor is and frames the world. The battle's inventory is the case this is for: its walk
     /// command is frame-paced and only answers a turn that held every earlier one, while a click adds exactly one turn (r468/r526).
     /// </summary>
-    public void HoldAt(short x, short y, int heldMs, string note, int waitMs)
+    public void HoldAt(short x, short y, int heldMs, string note, int waitMs = SettleMs)
     {
         Script.Add(string.Create(CultureInfo.InvariantCulture, $"move {x} {y}          # {note}"));
         // Each script wait is paired with frames of the same length, so the script's timeline and
@@ -101,14 +101,14 @@ public sealed class WorldPlayer
         // The edge frame counts as the first 45 ms of the hold, so the Hold after it takes 45 off.
         // 450 ms is one edge frame plus nine held frames. A heldMs of 45 or less gives the edge
         // frame alone.
-        Turn(x, y, PointerButtons.Left | PointerButtons.DownLeft);
-        Hold(x, y, PointerButtons.DownLeft, heldMs - 45);
+        Turn(x, y, PointerButtons.LeftPressed | PointerButtons.LeftHeld);
+        Hold(x, y, PointerButtons.LeftHeld, heldMs - 45);
         Script.Add("up left");
         Wait(waitMs, x, y);
     }
 
     /// <summary>A keystroke, on its own frame: the shop screen answers keys by ASCII rather than by command code (r318008).</summary>
-    public void Key(string key, byte code, int waitMs)
+    public void Key(string key, byte code, int waitMs = SettleMs)
     {
         Script.Add($"key {key}");
         // The key rides on this one frame only. The Hold after it passes no keys, so three empty
@@ -123,7 +123,7 @@ public sealed class WorldPlayer
     /// HotKey. The walk passes both a poll loop and the per-element ButtonsUp scan before x17 is running (play.cs:10496,
     /// 10542), so without them a plain keydown dies at the dispatch that asked to be paced from (r318012).
     /// </summary>
-    public void KeyCommand(string key, WalkButtons pressed, WalkHotKey hotKey, int waitMs)
+    public void KeyCommand(string key, WalkButtons pressed, WalkHotKey hotKey = WalkHotKey.None, int waitMs = SettleMs)
     {
         Script.Add($"key {key}");
         // Built by hand rather than through Turn so the command-key bits and HotKey ride on this
@@ -137,7 +137,7 @@ public sealed class WorldPlayer
     // -------- convenience posture wrappers (frame = 45 ms) -------------------------------
 
     public void Drag(short fromX, short fromY, short toX, short toY, int steps,
-                     string note, int waitMs)
+                     string note, int waitMs = SettleMs)
     {
         Script.Add(string.Create(CultureInfo.InvariantCulture, $"move {fromX} {fromY}          # {note}"));
         Script.Add("wait 300");
@@ -145,7 +145,7 @@ public sealed class WorldPlayer
         Script.Add("down left");
         // This press edge frame counts against the first 270 ms step, which is why the loop's
         // first Hold takes 45 off.
-        Turn(fromX, fromY, PointerButtons.Left | PointerButtons.DownLeft);
+        Turn(fromX, fromY, PointerButtons.LeftPressed | PointerButtons.LeftHeld);
         var (x0, y0) = (fromX, fromY);
         var (lastX, lastY) = (x0, y0);
         for (int i = 1; i <= steps; ++i)
@@ -153,7 +153,7 @@ public sealed class WorldPlayer
             Script.Add(string.Create(CultureInfo.InvariantCulture, $"wait {270}"));
             // Each step holds at the previous point before moving, so the frames at a new point
             // play in the next step.
-            Hold(lastX, lastY, PointerButtons.DownLeft, 270 - (i == 1 ? 45 : 0));
+            Hold(lastX, lastY, PointerButtons.LeftHeld, 270 - (i == 1 ? 45 : 0));
             // Integer interpolation ends exactly on the target: 100 to 200 in three steps gives
             // 133, 166, 200. With steps of zero or less the loop is skipped and the drag holds at
             // its start.
@@ -164,7 +164,7 @@ public sealed class WorldPlayer
         }
         // The last point gets its own 270 ms before the release.
         Script.Add(string.Create(CultureInfo.InvariantCulture, $"wait {270}"));
-        Hold(lastX, lastY, PointerButtons.DownLeft, 270);
+        Hold(lastX, lastY, PointerButtons.LeftHeld, 270);
         Script.Add("up left");
         Wait(waitMs, lastX, lastY);
     }

@@ -91,7 +91,7 @@ public sealed class ProgramFlow
 		// Only valid while a new game is open, that is, after BeginNewGame and before it ends.
 		NewGame game = NewGame!;
 
-		if (game.Entered)
+		if (game.World is not null)
 		{
 			// The local game outlives this reset, so its Walk can still be taken below.
 			EndNewGame();

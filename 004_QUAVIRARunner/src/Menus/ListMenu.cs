@@ -16,6 +16,16 @@ public enum MenuCommand
     Settings,
     MainMenu,
     Quit,
+    // The settings menu's tabs, row labels, decrease and increase arrows (and values): the
+    // element commands its screen is built with, so a pick reads back as one of these.
+    Tab = 10,
+    Row = 11,
+    Decrease = 12,
+    Increase = 13,
+    // The settings menu's buttons.
+    Apply,
+    Defaults,
+    Back,
 }
 
 /// <summary>One line of a menu; a disabled line is drawn faded and cannot be picked.</summary>

@@ -3,6 +3,8 @@ using QUAVIRA.Core.Screens;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Screens;
 using QUAVIRA.Runner.Walk;
+using ScreenElement = QUAVIRA.Core.Screens.ScreenElement;
+using ScreenElementKind = QUAVIRA.Core.Screens.ScreenElementKind;
 
 namespace QUAVIRA.Runner.Menus;
 
@@ -97,7 +99,7 @@ public sealed class MenuScreens
             // A disabled item is laid as plain text and carries neither its command nor the
             // selection mark.
             elements.Add(item.Enabled
-                ? new ScreenElement((int)item.Command, 0, area, ScreenElementKind.Item, item.Label, i == menu.Selected)
+                ? new ScreenElement((int)item.Command, 0, area, ScreenElementKind.Button, item.Label, i == menu.Selected)
                 : Text(area, item.Label));
         }
         elements.Add(Text(Layout.Notice.At(0, 0, 0), menu.Notice));
@@ -117,7 +119,7 @@ public sealed class MenuScreens
         for (int i = 0; i < pages; i++)
         {
             elements.Add(new ScreenElement(10, i, tabFirst.At(i, tabStep, 0),
-                ScreenElementKind.Item, SettingRows.Pages[i], i == menu.Page));
+                ScreenElementKind.Button, SettingRows.Pages[i], i == menu.Page));
         }
         // The rows: one column while they fit the original's run of boxes, two once they do not.
         IReadOnlyList<SettingRow> rows = menu.Rows;
@@ -130,12 +132,12 @@ public sealed class MenuScreens
             string value = menu.Binding == row.KeyAction && row.KeyAction != null ? "press a key..." : row.Value(menu.Draft);
             bool selected = i == menu.Selected;
             (ScreenArea label, ScreenArea valueArea, ScreenArea decrease, ScreenArea increase) = RowBoxes(i / perColumn, columns, i % perColumn, step);
-            elements.Add(new ScreenElement(11, i, label, ScreenElementKind.LeftRight, row.Label + (row.Restart ? " *" : ""), selected));
-            elements.Add(new ScreenElement(13, i, valueArea, ScreenElementKind.Item, value, selected));
+            elements.Add(new ScreenElement(11, i, label, ScreenElementKind.Button, row.Label + (row.Restart ? " *" : ""), selected));
+            elements.Add(new ScreenElement(13, i, valueArea, ScreenElementKind.Button, value, selected));
             // Key rows show "def" and "set" where other rows show arrows. Neither arrow box is
             // ever drawn selected.
-            elements.Add(new ScreenElement(12, i, decrease, ScreenElementKind.Item, row.KeyAction == null ? "<" : "def", false));
-            elements.Add(new ScreenElement(13, i, increase, ScreenElementKind.Item, row.KeyAction == null ? ">" : "set", false));
+            elements.Add(new ScreenElement(12, i, decrease, ScreenElementKind.Button, row.KeyAction == null ? "<" : "def", false));
+            elements.Add(new ScreenElement(13, i, increase, ScreenElementKind.Button, row.KeyAction == null ? ">" : "set", false));
         }
         // The buttons, in a row below the settings.
         for (int i = 0; i < SettingsMenu.Buttons.Count; i++)
@@ -145,7 +147,7 @@ public sealed class MenuScreens
             // The selection index runs on past the rows into the buttons, so button i is selected
             // at rows.Count + i.
             elements.Add(new ScreenElement((int)command, 0, button,
-                ScreenElementKind.Item, command.ToString(),
+                ScreenElementKind.Button, command.ToString(),
                 menu.Selected == rows.Count + i));
         }
         elements.Add(Text(Layout.Notice.At(0, 0, 0), menu.Line));
@@ -310,7 +312,7 @@ public sealed class MenuLoadScreen
     }
     public ScreenFrame Turn(short x, short y, PointerButtons buttons, uint ms, TypedKeys typed)
     {
-        _screen.Turn(new ScreenPointer(x, y, buttons), (int)ms, typed.ToArray());
+        _screen.Turn(new ScreenPointer(x, y, (ScreenButtons)buttons), (int)ms, typed.ToArray());
         // A pending question is shown ahead of a description, and either one is shown ahead of the
         // slot list.
         if (_screen.Question is { } question)
@@ -321,7 +323,7 @@ public sealed class MenuLoadScreen
         {
             return _frame.Frame(ScreenKind.Request, 1, _screen.State.Slot, description.Layout.Elements);
         }
-        return _frame.Frame(ScreenKind.Memory, 1, _screen.State.Slot, _screen.Layout.Elements);
+        return _frame.Frame(ScreenKind.SaveLoad, 1, _screen.State.Slot, _screen.Layout.Elements);
     }
 
     private readonly SaveLoadScreen _screen;

@@ -70,11 +70,11 @@ public sealed class OptionsScreen
 
     public QUAVIRA.HostApi.ScreenFrame Turn(short x, short y, QUAVIRA.HostApi.PointerButtons buttons, uint ms, string keyName)
     {
-        _book.Turn(new ScreenPointer(x, y, buttons), (int)ms, keyName);
+        _book.Turn(new ScreenPointer(x, y, (ScreenButtons)buttons), (int)ms, keyName);
         // While a question is pending, the frame is the yes/no dialogue at page 0 instead of the
         // options page.
         return _book.Request != null
-            ? _frame.Frame(QUAVIRA.HostApi.ScreenKind.YesNoDialogue, 0, 0, _book.Layout.Elements)
+            ? _frame.Frame(QUAVIRA.HostApi.ScreenKind.Request, 0, 0, _book.Layout.Elements)
             : _frame.Frame(QUAVIRA.HostApi.ScreenKind.Options, _book.Page, 0, _book.Layout.Elements);
     }
 

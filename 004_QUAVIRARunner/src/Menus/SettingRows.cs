@@ -1,4 +1,5 @@
 using System.Globalization;
+using ChangeSetting = System.Func<QUAVIRA.Runner.Menus.GameSettings, int, QUAVIRA.Runner.Menus.GameSettings>;
 
 namespace QUAVIRA.Runner.Menus;
 
@@ -132,13 +133,13 @@ public static class SettingRows
 			{ Display = edited.Display with { Fullscreen = fromSaved.Display.Fullscreen } } },
 		new("Display", "Vertical sync", s => OnOff(s.Display.Vsync),
 			(s, _) => s with { Display = s.Display with { Vsync = !s.Display.Vsync } },
-			requiresRestart: true)
+			Restart: true)
 		{ Help = "Waits for the display's refresh, so the picture never tears. At the next start.",
 			Restore = (edited, fromSaved) => edited with
 			{ Display = edited.Display with { Vsync = fromSaved.Display.Vsync } } },
 		new("Display", "Anti-aliasing", s => s.Display.Msaa == 1 ? "off" : $"{s.Display.Msaa}x",
 			(s, d) => s with { Display = s.Display with { Msaa = Next(DisplaySettings.SampleCounts, s.Display.Msaa, d) } },
-			requiresRestart: true)
+			Restart: true)
 		{ Help = "Smooths the edges of the 3D world. At the next start.",
 			Restore = (edited, fromSaved) => edited with
 			{ Display = edited.Display with { Msaa = fromSaved.Display.Msaa } } },
@@ -174,13 +175,13 @@ public static class SettingRows
 			{ Display = edited.Display with { SideBands = fromSaved.Display.SideBands } } },
 		new("Display", "GPU driver", s => s.Display.GpuDriver.Length == 0 ? "automatic" : s.Display.GpuDriver,
 			(s, d) => s with { Display = s.Display with { GpuDriver = Next(DisplaySettings.Drivers, s.Display.GpuDriver, d) } },
-			requiresRestart: true)
+			Restart: true)
 		{ Help = "The graphics card's driver: automatic (best), Vulkan or Direct3D 12. At the next start.", Place = RowPlace.Advanced,
 			Restore = (edited, fromSaved) => edited with
 			{ Display = edited.Display with { GpuDriver = fromSaved.Display.GpuDriver } } },
 		new("Display", "Renderer", s => s.Display.Renderer == "gpu" ? "GPU" : "software",
 			(s, d) => s with { Display = s.Display with { Renderer = Next(DisplaySettings.Renderers, s.Display.Renderer, d) } },
-			requiresRestart: true)
+			Restart: true)
 		{ Help = "The GPU renderer, or the software renderer (for testing).", Place = RowPlace.Hidden,
 			Restore = (edited, fromSaved) => edited with
 			{ Display = edited.Display with { Renderer = fromSaved.Display.Renderer } } },

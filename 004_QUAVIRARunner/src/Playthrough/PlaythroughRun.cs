@@ -98,7 +98,7 @@ public sealed class PlaythroughRun
                 var front = Flow.Front;
                 View.Screen = front.Turn(input.MouseX, input.MouseY, input.Pointer, input.ElapsedMilliseconds, input.Typed);
                 if (front.Choice == FrontChoice.Start)
-                    Flow.BeginNewGame(fromFront: true);
+                    Flow.BeginNewGame(atHub: true);
                 break;
             // Any other stage leaves the last published screen in the view.
             default:

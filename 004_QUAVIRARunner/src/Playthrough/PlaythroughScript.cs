@@ -18,6 +18,7 @@ using QUAVIRA.Core.World;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Screens;
 using QUAVIRA.Runner.Walk;
+using ScreenElement = QUAVIRA.HostApi.ScreenElement;
 
 namespace QUAVIRA.Runner.Playthrough;
 
@@ -43,7 +44,7 @@ public sealed class PlaythroughScript
     /// </summary>
     public const uint FrameMs = 45u;
     private const int ShowTurns = 40;
-    private const PointerButtons Click = PointerButtons.Primary | PointerButtons.Held;
+    private const PointerButtons Click = PointerButtons.LeftPressed | PointerButtons.LeftHeld;
 
     /// <summary>The step a driver failure names.</summary>
     public string Step { get; private set; } = "start";
@@ -158,7 +159,7 @@ public sealed class PlaythroughScript
     /// <summary>A click: the button down in one turn, open in the next, as the pointer does.</summary>
     private IEnumerable<FrameInput> ClickAt(short x, short y)
     {
-        // The down turn carries Primary and Held together; the next turn releases both.
+        // The down turn carries the left press and hold together; the next turn releases both.
         yield return At(x, y, Click);
         yield return At(x, y, PointerButtons.None);
     }
@@ -447,7 +448,7 @@ public sealed class PlaythroughScript
     {
         Begin(GateStep);
         foreach (FrameInput frame in Enter(TownSpotKind.Gate, 0,
-            () => _view.Walk is not null || (_view.NewGame?.Entered ?? false))) yield return frame;
+            () => _view.Walk is not null || _view.NewGame?.World is not null)) yield return frame;
         Note(Step, $"through gate 0: level {Town.Gate?.Item1 ?? 0}");
     }
 
@@ -493,7 +494,7 @@ public sealed class PlaythroughScript
         short x = (short)((arrow.Left + arrow.Right) / 2), y = (short)((arrow.Top + arrow.Bottom) / 2);
         // Pressed, held three turns, released: five turns to a scroll.
         yield return At(x, y, Click);
-        for (int n = 0; n < 3; n++) yield return At(x, y, PointerButtons.Held);
+        for (int n = 0; n < 3; n++) yield return At(x, y, PointerButtons.LeftHeld);
         yield return At(x, y, PointerButtons.None);
     }
 
@@ -558,7 +559,7 @@ public sealed class PlaythroughScript
         // A slot of -1 would press the first slot listed.
         int slot = -1;
         foreach (FrameInput frame in ClickArea(ClassicInterface.Option(SaveOption))
-            .Concat(Until(() => _view.Screen.Kind == ScreenKind.SaveAndLoad, ScreenTurns, "the save screen")))
+            .Concat(Until(() => _view.Screen.Kind == ScreenKind.SaveLoad, ScreenTurns, "the save screen")))
             yield return frame;
         slot = Arguments("Slot").FirstOrDefault(-1);
         foreach (FrameInput frame in Press("Slot", slot).Concat(Press("Save"))
@@ -566,7 +567,7 @@ public sealed class PlaythroughScript
             yield return frame;
         // The Return ends the description's request.
         foreach (FrameInput frame in Type("pt\r")
-            .Concat(Until(() => WrittenSlot() >= 0 && _view.Screen.Kind == ScreenKind.SaveAndLoad, ScreenTurns, "the save written")))
+            .Concat(Until(() => WrittenSlot() >= 0 && _view.Screen.Kind == ScreenKind.SaveLoad, ScreenTurns, "the save written")))
             yield return frame;
 
         // The first slot from 0 to 6 that reads back is taken as the written one; it and the
@@ -595,7 +596,7 @@ public sealed class PlaythroughScript
     {
         Begin("the quit");
         foreach (FrameInput frame in ClickArea(ClassicInterface.Option(QuitOption))
-            .Concat(Until(() => _view.Screen.Kind == ScreenKind.SaveAndLoad, ScreenTurns, "the quit's save screen")))
+            .Concat(Until(() => _view.Screen.Kind == ScreenKind.SaveLoad, ScreenTurns, "the quit's save screen")))
             yield return frame;
         // On the quit's save screen, Exit brings the question; its left button is the yes.
         foreach (FrameInput frame in Press("Exit").Concat(Yes())
@@ -620,13 +621,13 @@ public sealed class PlaythroughScript
     private IEnumerable<FrameInput> Load(int slot)
     {
         Begin("the load");
-        foreach (FrameInput frame in Until(() => _view.Screen.Kind == ScreenKind.MembersAndPortrait
+        foreach (FrameInput frame in Until(() => _view.Screen.Kind == ScreenKind.Front
                 && _view.Screen.PictureSet == 1, ScreenTurns, "the main menu's picture")
             .Concat(Press("Start", quiet: 0))
             .Concat(Until(() => _view.NewGame?.Hub is not null, ScreenTurns, "the hub")))
             yield return frame;
         foreach (FrameInput frame in Press("LoadGame")
-            .Concat(Until(() => _view.Load is not null && _view.Screen.Kind == ScreenKind.SaveAndLoad, ScreenTurns, "the load screen")))
+            .Concat(Until(() => _view.Load is not null && _view.Screen.Kind == ScreenKind.SaveLoad, ScreenTurns, "the load screen")))
             yield return frame;
         // The loop stops the moment the walk is in front, so no leftover turn of the presses
         // reaches it.
@@ -711,7 +712,7 @@ public sealed class PlaythroughScript
     {
         Begin("main menu");
         foreach (FrameInput frame in Until(() => _view.Front is not null || _view.NewGame is not null, ScreenTurns, "the main menu")) yield return frame;
-        foreach (FrameInput frame in Until(() => _view.Screen.Kind == ScreenKind.MembersAndPortrait
+        foreach (FrameInput frame in Until(() => _view.Screen.Kind == ScreenKind.Front
             && _view.Screen.PictureSet == 1, ScreenTurns, "the main menu's picture")) yield return frame;
         foreach (FrameInput frame in Press("Start", quiet: 0)) yield return frame;
         foreach (FrameInput frame in Until(() => _view.NewGame?.Hub is not null, ScreenTurns, "the village's hub")) yield return frame;
@@ -752,18 +753,18 @@ public sealed class PlaythroughScript
     {
         foreach (FrameInput frame in Until(() => Town.Creation is { Waiting: false }, CreateTurns, "party creation")) yield return frame;
         // Anything past the known sections is the name, typed with its Return.
-        while (Town.Creation is { } creation && creation.Stage != CreationStage.Done)
+        while (Town.Creation is { } creation && creation.Stage != CreationStage.Over)
         {
             CreationStage stage = creation.Stage;
             IEnumerable<FrameInput> act = stage switch
             {
                 CreationStage.Race => Picture(member.Race),
-                CreationStage.Class => Picture(member.Class),
-                CreationStage.Gender => Picture(0),
-                CreationStage.Portrait => Picture(member.Picture),
+                CreationStage.Role => Picture(member.Class),
+                CreationStage.Sex => Picture(0),
+                CreationStage.Likeness => Picture(member.Picture),
                 CreationStage.Abilities => Abilities(creation),
-                CreationStage.Spell or CreationStage.Sorcery => Spell(creation),
-                CreationStage.Skill => Choose("Skill"),
+                CreationStage.FirstSpell or CreationStage.SecondSpell => Spell(creation),
+                CreationStage.Skills => Choose("Skill"),
                 _ => Type(member.Name + "\r"),
             };
             foreach (FrameInput frame in act) yield return frame;
@@ -776,7 +777,7 @@ public sealed class PlaythroughScript
                 () => Town.Creation is null or { Waiting: false }, ScreenTurns, $"the section after {stage}")) yield return frame;
         }
         foreach (FrameInput frame in Until(
-            () => Town.Creation is null && _view.Screen.Kind == ScreenKind.TownBuilding, ScreenTurns, "the inn after creation")) yield return frame;
+            () => Town.Creation is null && _view.Screen.Kind == ScreenKind.Inn, ScreenTurns, "the inn after creation")) yield return frame;
 
         // The member just made is the last one listed.
         PartyMember made = Town.Roster.Read(RosterRules.Listed(Town.Roster)[^1]);
@@ -979,8 +980,8 @@ public sealed class PlaythroughScript
                         // Twelve frames back, then 24 to the side; the side is read before
                         // _escapes rises, so it matches the side just noted, and the next escape
                         // takes the other.
-                        foreach (FrameInput frame in Hold(WalkButtons.Backward, EscapeFrames)
-                            .Concat(Hold(_escapes++ % 2 == 0 ? WalkButtons.StrafeRight : WalkButtons.StrafeLeft, 2 * EscapeFrames)))
+                        foreach (FrameInput frame in Hold(WalkButtons.Back, EscapeFrames)
+                            .Concat(Hold(_escapes++ % 2 == 0 ? WalkButtons.StepRight : WalkButtons.StepLeft, 2 * EscapeFrames)))
                             yield return frame;
                     }
                     (markAt, mark) = (_frame, Leader());

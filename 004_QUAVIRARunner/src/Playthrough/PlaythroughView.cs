@@ -1,10 +1,5 @@
-using QUAVIRA.Core.Adventurers;
-using QUAVIRA.Core.Maps;
 using QUAVIRA.HostApi;
-using QUAVIRA.Runner.Adventurers;
-using QUAVIRA.Runner.Combat;
 using QUAVIRA.Runner.Flow;
-using QUAVIRA.Runner.Game;
 using QUAVIRA.Runner.Menus;
 using QUAVIRA.Runner.Movies;
 using QUAVIRA.Runner.Screens;
@@ -22,9 +17,9 @@ public sealed class PlaythroughView
     ProgramFlow flow;
     public PlaythroughView(ProgramFlow flow) => this.flow = flow;
     /// <summary>The screen as it was last shown</summary>
-    public ScreenFrame? Screen { get; set; }
+    public ScreenFrame Screen { get; set; }
     /// <summary>The front menu, whenever it is the thing showing</summary>
-    public FrontScreen? Front => flow.Stage == GameStage.Front ? flow.Front : null;
+    public FrontScreen? Front => flow.Stage == ProgramStage.Front ? flow.Front : null;
     /// <summary>The new game screens, whenever those are showing</summary>
     public NewGame? NewGame => flow.NewGame;
     /// <summary>The walk around a town, whenever that is showing</summary>

@@ -1,4 +1,5 @@
 using QUAVIRA.Content.Scenes;
+using QUAVIRA.Game;
 using QUAVIRA.HostApi;
 
 namespace QUAVIRA.Runner.Prototype;

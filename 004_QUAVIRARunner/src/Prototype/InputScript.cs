@@ -17,8 +17,8 @@ public static class InputScript
         ulong draw = Mix(unchecked((ulong)seed << 32 | frame));
         // From quitFrom on, frame % 3 cycles Status, Menu and Quit.
         PrototypeButtons pressed = frame >= quitFrom
-            ? frame % 3 switch { 0 => PrototypeButtons.Status, 1 => PrototypeButtons.Menu, _ => PrototypeButtons.Quit }
-            : draw % 100 switch
+            ? (frame % 3) switch { 0 => PrototypeButtons.Status, 1 => PrototypeButtons.Menu, _ => PrototypeButtons.Quit }
+            : (draw % 100) switch
             {
                 < 5 => PrototypeButtons.Status,
                 < 8 => PrototypeButtons.Close,

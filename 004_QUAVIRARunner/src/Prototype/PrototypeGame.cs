@@ -1,3 +1,4 @@
+using QUAVIRA.Game;
 using QUAVIRA.HostApi;
 
 namespace QUAVIRA.Runner.Prototype;

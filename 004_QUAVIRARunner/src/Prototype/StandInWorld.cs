@@ -74,11 +74,15 @@ public sealed class StandInWorld
         // The objects span needs at least ObjectCount entries. Ids run from 1 to ObjectCount.
         for (int n = 0; n < ObjectCount; n++)
         {
-            objects[n] = new SceneObject(new SceneObjectId(n + 1), SceneObjectKind.LiveTree, 0,
+            objects[n] = new SceneObject(new SceneObjectId(n + 1), SceneObjectKind.Prop, 0,
                                          new SceneVec3(_x[n], 0, _z[n]), identity,
                                          0,
                                          0,
-                                         true);
+                                         true,
+                                         0,
+                                         0,
+                                         SceneObjectId.None,
+                                         0);
         }
     }
 }

@@ -97,7 +97,7 @@ public sealed class InnReplay : IInnSeams
             else if (_creation is { } creation)
             {
                 creation.Turn(turn.Pointer, ms, presses);
-                if (creation.Stage == CreationStage.Done)
+                if (creation.Stage == CreationStage.Over)
                     EndCreation(creation);
             }
             else
@@ -185,7 +185,7 @@ public sealed class InnReplay : IInnSeams
         if (creation.Created)
         {
             _made++;
-            _roster.Write(creation.Slot, creation.Member);
+            _roster.Write(creation.Slot, creation.Member, 0);
         }
 
         // The creation is cleared before done runs, because done may start the next creation.

@@ -334,8 +334,8 @@ public sealed class SessionInput
                 typed += TypedOf(c.A);
                 // The left button also fires the blaster. Its Pressed flag is set only on the
                 // frame its down arrives.
-                if (c.A == RecordedSession.LeftButton) { buttons |= WalkButtons.FireBlaster; pointer |= PointerButtons.LeftDown | PointerButtons.LeftPressed; }
-                else if (c.A == RecordedSession.RightButton) pointer |= PointerButtons.RightDown | PointerButtons.RightPressed;
+                if (c.A == RecordedSession.LeftButton) { buttons |= WalkButtons.Use; pointer |= PointerButtons.LeftHeld | PointerButtons.LeftPressed; }
+                else if (c.A == RecordedSession.RightButton) pointer |= PointerButtons.RightHeld | PointerButtons.RightPressed;
                 else if (Commands.TryGetValue(c.A, out var command)) buttons |= command;
                 else if (HotKeys.TryGetValue(c.A, out var hotKey2)) hotKey = hotKey2;
                 else if (PressedCommands.TryGetValue(c.A, out var acknowledged)) commands |= acknowledged;
@@ -358,8 +358,8 @@ public sealed class SessionInput
             commands |= HeldCommands.GetValueOrDefault(key);
         }
         // LeftDown and RightDown repeat on every frame the button stays held.
-        pointer |= (_held.Contains(RecordedSession.LeftButton) ? PointerButtons.LeftDown : PointerButtons.None)
-            | (_held.Contains(RecordedSession.RightButton) ? PointerButtons.RightDown : PointerButtons.None);
+        pointer |= (_held.Contains(RecordedSession.LeftButton) ? PointerButtons.LeftHeld : PointerButtons.None)
+            | (_held.Contains(RecordedSession.RightButton) ? PointerButtons.RightHeld : PointerButtons.None);
         Typed = TypedKeys.Of(typed);
         return new FrameInput((uint)frame, elapsedMs, (ushort)buttons, _x, _y, -1)
             { Pointer = pointer, HotKey = hotKey,
@@ -388,11 +388,11 @@ public sealed class SessionInput
     /// The keys the scripts speak and what each is in the enum.
     private static readonly IReadOnlyDictionary<int, WalkButtons> Bindings = new Dictionary<int, WalkButtons>
     {
-        [0x26] = WalkButtons.Fwd, [0x68] = WalkButtons.Fwd,
+        [0x26] = WalkButtons.Forward, [0x68] = WalkButtons.Forward,
         [0x28] = WalkButtons.Back, [0x62] = WalkButtons.Back,
-        [0x25] = WalkButtons.Left, [0x67] = WalkButtons.Left,
-        [0x27] = WalkButtons.Right, [0x61] = WalkButtons.Right,
-        [0x64] = WalkButtons.StrafeLeft, [0x66] = WalkButtons.StrafeRight,
+        [0x25] = WalkButtons.TurnLeft, [0x67] = WalkButtons.TurnLeft,
+        [0x27] = WalkButtons.TurnRight, [0x61] = WalkButtons.TurnRight,
+        [0x64] = WalkButtons.StepLeft, [0x66] = WalkButtons.StepRight,
         [0x21] = WalkButtons.LookUp, [0x69] = WalkButtons.LookUp,
         [0x22] = WalkButtons.LookDown, [0x63] = WalkButtons.LookDown,
         [0x10] = WalkButtons.Run, [0xA0] = WalkButtons.Run, [0xA1] = WalkButtons.Run,
@@ -404,24 +404,24 @@ public sealed class SessionInput
     /// </summary>
     private static readonly IReadOnlyDictionary<int, WalkButtons> Commands = new Dictionary<int, WalkButtons>
     {
-        ['T'] = WalkButtons.ToggleHoming,
-        [' '] = WalkButtons.SelectBestAbility,
-        [0x65] = WalkButtons.ToggleTimestream,                 // num-5: toggle timestream
+        ['T'] = WalkButtons.CenterView,
+        [' '] = WalkButtons.Disarm,
+        [0x65] = WalkButtons.FightClock,                 // num-5: toggle timestream
     };
 
     /// Acknowledged command presses, rising to true.
     private static readonly IReadOnlyDictionary<int, WalkCommands> PressedCommands = new Dictionary<int, WalkCommands>
     {
-        ['P'] = WalkCommands.TogglePause,
-        ['W'] = WalkCommands.EnableWindowedDebug,
+        ['P'] = WalkCommands.Pause,
+        ['W'] = WalkCommands.DialogWindow,
     };
 
     /// Commands sent every frame their key is held.
     private static readonly IReadOnlyDictionary<int, WalkCommands> HeldCommands = new Dictionary<int, WalkCommands>
     {
-        [0x09] = WalkCommands.Quicken,                      // tab
-        [0x6B] = WalkCommands.RaisePitch,                 // num-+
-        [0x6D] = WalkCommands.LowerPitch,                 // num--
+        [0x09] = WalkCommands.YAxisHeld,                      // tab
+        [0x6B] = WalkCommands.ViewDistanceIn,                 // num-+
+        [0x6D] = WalkCommands.ViewDistanceOut,                 // num--
     };
 
     /// The keys whose state is the OS window's own state rather than the keyboard's, so none joins `Bindings`.
@@ -430,8 +430,8 @@ public sealed class SessionInput
     /// The timuner's title row's buttons: F1-F6, each its own `WalkHotKey`.
     private static readonly IReadOnlyDictionary<int, WalkHotKey> HotKeys = new Dictionary<int, WalkHotKey>
     {
-        [0x70] = WalkHotKey.CruiseSpeed, [0x71] = WalkHotKey.StrictError,
-        [0x72] = WalkHotKey.Dump, [0x73] = WalkHotKey.BackPage,
-        [0x74] = WalkHotKey.FilterSelect, [0x75] = WalkHotKey.Guidevectors,
+        [0x70] = WalkHotKey.Fight, [0x71] = WalkHotKey.Spell,
+        [0x72] = WalkHotKey.Thief, [0x73] = WalkHotKey.Use,
+        [0x74] = WalkHotKey.Talk, [0x75] = WalkHotKey.Carry,
     };
 }

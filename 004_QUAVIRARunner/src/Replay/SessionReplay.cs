@@ -102,10 +102,10 @@ public sealed class SessionReplay
 
     private static SheetBook? BookOf(RecordedScreenTurn? turn) => turn?.Hook switch
     {
-        3 or 7 => SheetBook.Sheet,
-        4 => SheetBook.ItemMenu,
+        3 or 7 => SheetBook.Statistics,
+        4 => SheetBook.Inventory,
         5 => SheetBook.Skills,
-        6 => SheetBook.States,
+        6 => SheetBook.Spells,
         JournalHook => SheetBook.Journal,
         MapHook => SheetBook.Map,
         _ => null,
@@ -333,7 +333,7 @@ public sealed class SessionReplay
             {
                 MouseX = (short)recorded.X,
                 MouseY = (short)recorded.Y,
-                Pointer = recorded.Buttons,
+                Pointer = (PointerButtons)recorded.Buttons,
                 HotKey = 0,
             };
             Count("screen pointer (the cursor and buttons a screen's turn read, from the screen trace)");
@@ -366,7 +366,7 @@ public sealed class SessionReplay
             ui.InputRead = null;
         };
         return input with { PressedButtons = (ushort)(input.PressedButtons & ~0x0400), MouseX = (short)recorded.X,
-            MouseY = (short)recorded.Y, Pointer = recorded.Buttons };
+            MouseY = (short)recorded.Y, Pointer = (PointerButtons)recorded.Buttons };
     }
 
     private void StatusFrame(RecordedFrame line, FrameInput input)
@@ -407,7 +407,7 @@ public sealed class SessionReplay
         // The book's own pointer is the trace's, not the status console's: PlatformStatus tests
         // the held button itself, and a replay that drops a sheet's release would keep it held.
         _game.Frame(input with { PressedButtons = 0, MouseX = (short)recorded.X, MouseY = (short)recorded.Y,
-            Pointer = recorded.Buttons, Typed = keys });
+            Pointer = (PointerButtons)recorded.Buttons, Typed = keys });
         if (turn != null)
         {
             _sheetComparison.Add(
@@ -901,7 +901,7 @@ public sealed class SessionReplay
             PressedButtons = 0,
             MouseX = (short)recorded.X,
             MouseY = (short)recorded.Y,
-            Pointer = recorded.Buttons,
+            Pointer = (PointerButtons)recorded.Buttons,
             Typed = TypedKeys.Of(keys),
             HotKey = 0,
         };

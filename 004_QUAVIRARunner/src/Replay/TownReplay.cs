@@ -139,13 +139,13 @@ public sealed class TownReplay
                     _town.OpenBuilding(line.Hook switch
                     {
                         TavernHook => GameStage.Tavern,
-                        YardHook => GameStage.WordYard,
+                        YardHook => GameStage.Shipyard,
                         ArmoryHook => GameStage.Armory,
                         MageHook => GameStage.MagicShop,
                         TempleHook => GameStage.Temple,
                         PawnHook => GameStage.PawnShop,
-                        DojoHook => GameStage.GuildsMembership,
-                        _ => GameStage.Bank,
+                        DojoHook => GameStage.Dojo,
+                        _ => GameStage.TownHall,
                     });
                 // _line must be set before the turn, because the InputRead callbacks read it.
                 // Compare clears it, so a value still left afterwards means no screen read the
@@ -156,7 +156,7 @@ public sealed class TownReplay
                 // Hooking comes before Turn so the callback is in place when the turn reads input.
                 Hook();
                 _town.Turn(
-                    (short)line.Pointer.X, (short)line.Pointer.Y, line.Pointer.Buttons,
+                    (short)line.Pointer.X, (short)line.Pointer.Y, (QUAVIRA.HostApi.PointerButtons)line.Pointer.Buttons,
                     (uint)line.Number("ms"), keys);
                 keys.Clear();
                 _played?.Invoke(line);
@@ -325,14 +325,14 @@ public sealed class TownReplay
     {
         // The red wizard's writing keeps no screen — what it does is its play's moves,
         // compared where the players move.
-        if (b.Rules.Screen == BuildingScreen.RedWizardWriting)
+        if (b.Rules.Screen == BuildingScreen.MageSpecials)
             return "";
         string own = $" ship={(b.Party.HasWarship ? 1 : 0)} bank={b.Steered.HallGold}";
         string stock = b.Rules.Screen switch
         {
             BuildingScreen.Tavern or BuildingScreen.Temple =>
                 " stock=" + Rows(_town.Stock.List[_town.Town]),
-            BuildingScreen.PawnShopPawn or BuildingScreen.PawnShopBuy =>
+            BuildingScreen.PawnShop or BuildingScreen.PawnTrade =>
                 " stock=" + Rows(_town.Stock.List[3]),
             _ => "",
         };
@@ -344,13 +344,13 @@ public sealed class TownReplay
     string ShopSeven(TownBuilding b)
     {
         var rules = b.Rules;
-        // The PawnShopList arm must stay above the general ShopListScreen arm, or the general arm
+        // The PawnTrade arm must stay above the general ShopListScreen arm, or the general arm
         // would take it.
         string word = rules switch
         {
             ModeShop or GuildShop => " stock=" + Rows(_town.Stock.List[_town.Town]),
             ShopTradeScreen t => " stock=" + Rows(t.Items),
-            ShopListScreen { Screen: BuildingScreen.PawnShopList } => " stock=" + Rows(_town.Stock.List[3]),
+            ShopListScreen { Screen: BuildingScreen.PawnTrade } => " stock=" + Rows(_town.Stock.List[3]),
             ShopListScreen l => " stock=" + Rows(l.Mode == ShopMode.Buy ? _town.Stock.List[_town.Town] : _town.Stock.List[3]),
             EnchantScreen e => $" eitem={b.Steered.Items[e.Slot].Id} eslot={e.Slot} en={e.Offers.Count} etype={string.Join(",", e.Offers)}",
             GuildTrainingScreen t => $" trainn={t.Training.Offers.Count}",
@@ -366,12 +366,14 @@ public sealed class TownReplay
     }
 
     /// <summary>
-    /// The range arm relies on the enum order from ElementalMage through PawnShopSell.
+    /// The guilds' own screens, the four of each of the five guilds.
     /// </summary>
     static bool IsSeven(BuildingScreen screen) => screen
-        is BuildingScreen.GuildTraining or BuildingScreen.GuildMembership or BuildingScreen.GuildRanks
-            or BuildingScreen.GuildPromotion or BuildingScreen.GuildRoles
-            or >= BuildingScreen.ElementalMage and <= BuildingScreen.PawnShopSell;
+        is BuildingScreen.ArmoryGuild or BuildingScreen.ArmorySpecials or BuildingScreen.ArmoryRoles or BuildingScreen.ArmoryTraining
+            or BuildingScreen.MageGuild or BuildingScreen.MageSpecials or BuildingScreen.MageRoles or BuildingScreen.MageTraining
+            or BuildingScreen.TempleGuild or BuildingScreen.TempleSpecials or BuildingScreen.TempleRoles or BuildingScreen.TempleTraining
+            or BuildingScreen.PawnGuild or BuildingScreen.PawnSpecials or BuildingScreen.PawnRoles or BuildingScreen.PawnTraining
+            or BuildingScreen.DojoGuild or BuildingScreen.DojoSpecials or BuildingScreen.DojoRoles or BuildingScreen.DojoTraining;
 
     /// <summary>
     /// This always writes eight id:count pairs, so both arrays need at least eight entries.

@@ -98,7 +98,7 @@ internal static class CreationHelp
                 SkillLines(creation, skills, text, texts);
                 break;
             case SpellChoice picks:
-                SpellLines(member, creation.Stage == CreationStage.Roll, picks, text, texts, pictures, Key);
+                SpellLines(member, creation.Stage == CreationStage.SecondSpell, picks, text, texts, pictures, Key);
                 break;
         }
     }
@@ -247,7 +247,7 @@ internal static class CreationHelp
             // points: span 150, 75*100/150 = 50 plus 10000/150 = 66, total 116. At 100 or more the
             // hover names the next level without a percent.
             var extra = (member.SkillPoints[element.Argument] - from) * FirstLevelPoints / delta
-                + (member.HasTrait(Trait.Learner) ? Learner : Plain) / delta;
+                + (member.HasTrait(Trait.QuickLearner) ? Learner : Plain) / delta;
             texts[key + Hover] = extra >= FirstLevelPoints
                 ? Format(text.Text(ImproveSkill), name, level + 1)
                 : Format(text.Text(ImproveSkillPercent), name, level + 1, extra, '%');
@@ -269,7 +269,7 @@ internal static class CreationHelp
         texts[InfoBar] = spells.Picked ? text.Text(ContinueOrBack)
             : spells.Open < 0 ? text.Text(OpenBook)
             : text.Text(second ? SecondSpell : FirstSpell);
-        SpellPageValues.AddOpen(m, spells.Open, spells.Page().Select(p => p.School), text, texts);
+        SpellPageValues.AddOpen(m, spells.Open, spells.Page().Select(p => p.slot), text, texts);
         if (spells.PointedSchool >= 0 && !spells.Picked && spells.Schools[spells.PointedSchool] > 0)
             texts[InfoBar] = Format(text.Text(ChooseBook), text.Text(Schools + spells.PointedSchool));
         foreach (var element in spells.Layout.Elements)

@@ -31,7 +31,7 @@ public static class DialogMessages
         // A building dialog takes precedence over a guide. With neither, nothing is written.
         if (home.Building is { } building)
         {
-            Add(texts, ScreenCommandNames.Of(QUAVIRA.HostApi.ScreenKind.TownBuilding, 0),
+            Add(texts, ScreenCommandNames.Of(QUAVIRA.HostApi.ScreenKind.Building, 0),
                 TownDialogLines.Messages(building.Talk, building.Dialog, home.Content.DialogFont));
             return;
         }

@@ -42,21 +42,21 @@ internal static class ItemBoxValues
             bool usable = trade.Equipment.MayUse(m, id);
             // Buying always shows the kind, and in other modes a negative slot also falls back to
             // it.
-            int owned = mode is ShopMode.Buying ? -1 : slots[area.Argument];
+            int owned = mode is ShopMode.Buy ? -1 : slots[area.Argument];
             if (owned < 0)
             {
                 var k = trade.Kinds[id];
-                Box(slot, k, ItemNames.Text(ShownName.Given, k, null), usable ? "" : s.Text(Restricted), lines.OfKind(k), texts, pictures);
+                Box(slot, k, ItemNames.Text(ShownName.Kind, k, null), usable ? "" : s.Text(Restricted), lines.OfKind(k), texts, pictures);
             }
             else Owned(slot, m, owned, trade.Kinds, usable, lines, texts, pictures);
 
             // the price per the mode's own pricing
             var (row, price) = mode switch
             {
-                ShopMode.Buying => (Price, trade.Prices.Price(m, id, owned, PriceFor.Buying)),
-                ShopMode.Selling => (Offer, trade.Prices.Price(m, id, owned, PriceFor.Selling)),
-                ShopMode.Repairing => (RepairCost, trade.Prices.Price(m, id, owned, PriceFor.Repair)),
-                ShopMode.Identifying => (IdentifyCost, trade.Prices.Price(m, id, owned, PriceFor.Identify)),
+                ShopMode.Buy => (Price, trade.Prices.Price(m, id, owned, PriceFor.Buy)),
+                ShopMode.Sell => (Offer, trade.Prices.Price(m, id, owned, PriceFor.Sale)),
+                ShopMode.Repair => (RepairCost, trade.Prices.Price(m, id, owned, PriceFor.Repair)),
+                ShopMode.Identify => (IdentifyCost, trade.Prices.Price(m, id, owned, PriceFor.Identify)),
                 _ => (0, 0),
             };
             // A mode without a price row leaves the price blank.

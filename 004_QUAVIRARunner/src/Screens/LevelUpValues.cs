@@ -12,15 +12,15 @@ internal static class LevelUpValues
     /// can be picked, the recap lines up, and the rest are labels; plain text
     /// drops out.
     public static IReadOnlyList<ScreenElement> Elements(LevelUpScreen rise) =>
-        [.. rise.Layout.Elements.Where(e => e.Command != (int)CreationCommand.Text)
+        [.. rise.Layout.Elements.Where(e => e.Command != (int)CreationCommand.None)
             .Select(e => e.Command switch
             {
-                (int)CreationCommand.Chosen => new ScreenElement((int)CreationCommand.Toggle, e.Argument, e.Area, ScreenElementKind.Ability, $"ability {e.Argument}") { Group = 2 },
-                (int)CreationCommand.SkillChosen => new ScreenElement((int)CreationCommand.Toggle, e.Argument, e.Area, ScreenElementKind.Ability, $"skill {e.Argument}"),
-                (int)ScreenCommand.Plain or (int)CreationCommand.CashToDate
-                    => new ScreenElement((int)CreationCommand.Toggle, e.Argument, e.Area, ScreenElementKind.Ability, e.Text) { Group = 3 },
-                (int)CreationCommand.Recap => new ScreenElement((int)CreationCommand.LineUp, e.Argument, e.Area, ScreenElementKind.Label, e.Text, e.Pressed),
-                _ => new ScreenElement((int)CreationCommand.Toggle, e.Argument, e.Area, ScreenElementKind.Label, e.Text) { Group = 9 },
+                (int)CreationCommand.Ability => new ScreenElement((int)SheetCommand.BookElement, e.Argument, e.Area, ScreenElementKind.Button, $"ability {e.Argument}") { Group = 2 },
+                (int)CreationCommand.Skill => new ScreenElement((int)SheetCommand.BookElement, e.Argument, e.Area, ScreenElementKind.Button, $"skill {e.Argument}"),
+                (int)CreationCommand.None or (int)CreationCommand.Spell
+                    => new ScreenElement((int)SheetCommand.BookElement, e.Argument, e.Area, ScreenElementKind.Button, e.Text) { Group = 3 },
+                (int)CreationCommand.Continue => new ScreenElement((int)CreationCommand.Continue, e.Argument, e.Area, ScreenElementKind.Text, e.Text, e.Pressed),
+                _ => new ScreenElement((int)SheetCommand.BookElement, e.Argument, e.Area, ScreenElementKind.Text, e.Text) { Group = 9 },
             })];
 
     /// An element's key: its place on the screen.

@@ -15,14 +15,14 @@ public static class ScreenCommandNames
         // SaveLoadCommand 0 to 3, and 5 and above are all "Slot".
         string? named = screen switch
         {
-            ScreenKind.Town => Named<TownCommand>(command),
-            ScreenKind.Sheet => Named<SheetCommand>(command),
+            ScreenKind.TownHub => Named<TownCommand>(command),
+            ScreenKind.MemberSheet => Named<SheetCommand>(command),
             ScreenKind.SaveLoad => command == 0 ? "Text" : command - 1 >= 4 ? "Slot" : ((SaveLoadCommand)(command - 1)).ToString(),
             ScreenKind.Request => Named<RequestCommand>(command),
             ScreenKind.Menu => Named<MenuCommand>(command),
             ScreenKind.Inn => Named<InnCommand>(command),
-            ScreenKind.Grave => Named<GraveCommand>(command),
-            ScreenKind.PartyCreation => Named<CreationCommand>(command),
+            ScreenKind.Graveyard => Named<GraveCommand>(command),
+            ScreenKind.Creation => Named<CreationCommand>(command),
             ScreenKind.Building => Named<BuildingCommand>(command),
             ScreenKind.Front => Named<FrontCommand>(command),
             ScreenKind.Options => Named<OptionsCommand>(command),

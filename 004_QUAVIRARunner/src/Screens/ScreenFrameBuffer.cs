@@ -5,6 +5,7 @@ using QUAVIRA.Content.Screens;
 using QUAVIRA.Core.Screens;
 using QUAVIRA.HostApi;
 using ScreenElement = QUAVIRA.HostApi.ScreenElement;
+using ScreenElementKind = QUAVIRA.HostApi.ScreenElementKind;
 
 namespace QUAVIRA.Runner.Screens;
 

@@ -198,6 +198,27 @@ public sealed class ScreenModels
             look);
     }
 
+    /// <summary>
+    /// A model as a screen shows it: standing on the screens' base spot, turned to
+    /// <paramref name="turn"/> and then moved and turned as its animation carries it on
+    /// <paramref name="frame"/>, seen from <paramref name="camera"/> tilted by
+    /// <paramref name="picture"/> (both angles in the game's steps), through a lens
+    /// <paramref name="spread"/> wide, at the fixed shading level a negative <paramref name="light"/>
+    /// names, as a creature's negative light does.
+    /// </summary>
+    public static ScreenModel Place(string name, Model model, int frame, int turn,
+        (float X, float Y, float Z) camera, int picture, float spread, int light)
+    {
+        TrigTables trig = TrigTables.Game;
+        Mat3 facing = trig.TurnY(turn);
+        // A model with no parts has no motion; it stands as turned.
+        var (step, orientation) = Motion(model)?.Applied(frame, facing, 0, trig) ?? (default, facing);
+        Vec3 at = QUAVIRA.Core.Collision.VectorMath.Sum(Base, step);
+        return new ScreenModel(name, frame, new SceneVec3(at.X, at.Y, at.Z), Matrix(orientation),
+            new SceneVec3(camera.X, camera.Y, camera.Z), Matrix(trig.TurnX(Mat3.Identity, picture)), spread,
+            BspVertexLight.Brightness(-light));
+    }
+
     /// <summary>His look made known on the picture: left-out parts and hung things, as on his world model.</summary>
     private static ScreenModel Dressed(ScreenModel picture, MemberLook look)
         => picture with { HiddenGroups = look.HiddenGroups, Hung = look.Hung };

@@ -606,7 +606,7 @@ public static class ScreenValues
             for (var index = 0; index < slot.Members.Count; index++)
             {
                 texts["save.roster.name." + Number(index)] = slot.Members[index].Name;
-                texts["save.roster.state." + Number(index)] = slot.Members[index].State;
+                texts["save.roster.state." + Number(index)] = slot.Members[index].Row;
             }
         }
         return new PanelValues

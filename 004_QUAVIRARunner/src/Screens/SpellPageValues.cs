@@ -20,7 +20,7 @@ static class SpellPageValues
         // A school is offered only if the member has some maximum mana in it; the others are
         // greyed.
         Add(m, book.School, school => m.MaxMana[school] > 0, pictures);
-        AddOpen(m, book.School, System.Linq.Enumerable.Select(book.Known(), k => k.Level), s, texts);
+        AddOpen(m, book.School, System.Linq.Enumerable.Select(book.Known(), k => k.Element), s, texts);
     }
 
     public static void AddOpen(PartyMember m, int open, IEnumerable<int> levels,

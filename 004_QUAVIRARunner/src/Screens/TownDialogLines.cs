@@ -38,7 +38,7 @@ public static class TownDialogLines
             // and 428.
             int top = Bottom - Height * (window.Count - 1 - r);
             lines.Add(new ScreenElement(command, r, new ScreenArea(Left, top, Right, top + Height),
-                ScreenElementKind.DialogText, window[r]));
+                ScreenElementKind.Text, window[r]));
         }
         return lines;
     }

@@ -120,7 +120,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
     public ScreenFrame Turn(short x, short y, PointerButtons buttons, uint ms, IReadOnlyList<byte> typed)
     {
         _hub?.Widen(WideColumns);
-        var pointer = new ScreenPointer(x, y, buttons);
+        var pointer = new ScreenPointer(x, y, (ScreenButtons)buttons);
         var elapsed = (int)ms;
         // A finished sheet is dropped here only once no request is pending. A sheet can close
         // while its rename or button request is still open, and running its close callback then
@@ -155,7 +155,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
         else if (_creation is { } creation)
         {
             creation.Turn(pointer, elapsed, typed);
-            if (creation.Stage == CreationStage.ReturnToInn)
+            if (creation.Stage == CreationStage.Over)
             {
                 EndCreation(creation);
             }
@@ -214,19 +214,19 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
         var modal = _nameRequest?.Layout ?? _request?.Layout;
         if (modal is not null)
         {
-            return _frame.Frame(ScreenKind.Creation, _nameRequest is not null ? 1 : 0, 0, modal.Elements);
+            return _frame.Frame(ScreenKind.Request, _nameRequest is not null ? 1 : 0, 0, modal.Elements);
         }
         if (_creation?.Request is TextRequest textRequest)
         {
-            return _frame.Frame(ScreenKind.Creation, 1, 0, textRequest.Layout.Elements);
+            return _frame.Frame(ScreenKind.Request, 1, 0, textRequest.Layout.Elements);
         }
         if (_creation?.Request is ButtonRequest buttonRequest)
         {
-            return _frame.Frame(ScreenKind.Creation, 0, 0, buttonRequest.Layout.Elements);
+            return _frame.Frame(ScreenKind.Request, 0, 0, buttonRequest.Layout.Elements);
         }
         if (_creation is { } prompt)
         {
-            return _frame.Frame(ScreenKind.Prompt, (int)prompt.Stage,
+            return _frame.Frame(ScreenKind.Creation, (int)prompt.Stage,
                 prompt.PressedPicture, CreationLayout(prompt).Elements);
         }
         if (_sheet is { Rising: { } rise } risen)
@@ -236,7 +236,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
         if (_sheet is { } sheet)
         {
             var current = sheet.Sheet.Current;
-            return _frame.Frame(ScreenKind.Character, (int)current.Book, current.Member, current.Shown.Elements);
+            return _frame.Frame(ScreenKind.MemberSheet, (int)current.Book, current.Member, current.Shown.Elements);
         }
         if (_building is { } building)
         {
@@ -253,7 +253,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
             return GuideFrame(guide, guideHub);
         }
         // With neither the hub nor the Inn open, this is an empty TownHall frame.
-        return _hub?.Frame() ?? _frame.Frame(ScreenKind.TownHall, 0, Party.Count > 0 ? Party.Steered : -1,
+        return _hub?.Frame() ?? _frame.Frame(ScreenKind.Inn, 0, Party.Count > 0 ? Party.Steered : -1,
             _inn?.Layout.Elements ?? []);
     }
 
@@ -354,7 +354,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
     private Action? _sheetClosed;
 
     /// <summary>The open modal request, if any.</summary>
-    public object? Request => _nameRequest ?? _request;
+    public object? Request => (object?)_nameRequest ?? _request;
     public TownSheet? Sheet => _sheet;
 
     private void CloseSheet()
@@ -380,13 +380,13 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
         var items = new SheetItems(_content.ItemKinds, _content.Icons, inventory, equipment,
             ItemName, ItemUse(equipment, skills.Board), skills);
         var texts = new TownSheetTexts(_content.RenameTitle,
-            _content.DeleteTexts.First, _content.DeleteTexts.Abandon, _content.DeleteTexts.Kill)
+            _content.DeleteTexts.Ask, _content.DeleteTexts.Of, _content.DeleteTexts.Again)
         {
             FullPack = Strings.Text(5062),
         };
         _sheet = new TownSheet(Party, Roster, items, _content.SheetLayout,
             (_content.Index, _content.SpellRows, _content.SpellName), texts, this, fromInn, member,
-            SheetBook.Inventory, Sounds, journalReader: JournalSource.Setup(Files, () => Folder, Strings,
+            SheetBook.Inventory, Sounds, journal: JournalSource.Setup(Files, () => Folder, Strings,
                 slot => Party.Records[slot]?.RosterSlot ?? -1))
         {
             Messages = _content.Messages,
@@ -410,12 +410,14 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
     private int _nameLength;
     private Action? _nameDone;
     private bool _nameBell;
+    /// <summary>The cue a request's window comes up with, rung as a member's name is asked.</summary>
+    private const int Bell = 25;
 
     public void EditName(PartyMember member, string title, Action done)
     {
         // A member's name is entered with the bell; an item's writer passes it silent.
         _nameBell = true;
-        Sounds.Play(SoundCue.Bell);
+        Sounds.Play(Bell);
         EditText(member.Name, member.NameText, NameLength, title, done);
     }
 
@@ -427,7 +429,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
         _nameLength = length;
         _nameDone = done;
         _nameRequest = new TextRequest(title, first, length, new ClassicRequestLayout(), name, Sounds,
-            _nameBell ? TextRequestForm.Bell : TextRequestForm.Silent);
+            _nameBell ? TextRequestForm.Name : TextRequestForm.ItemName);
     }
 
     /// <summary>An empty name asks again; otherwise the name is upper-cased and the edit ends.</summary>
@@ -440,10 +442,10 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
         {
             if (_nameBell)
             {
-                Sounds.Play(SoundCue.Bell);
+                Sounds.Play(Bell);
             }
             _nameRequest = new TextRequest(request.Prompt, "", _nameLength, new ClassicRequestLayout(), name,
-                Sounds, _nameBell ? TextRequestForm.Bell : TextRequestForm.Silent);
+                Sounds, _nameBell ? TextRequestForm.Name : TextRequestForm.ItemName);
             return;
         }
         // The request is cleared before the name is upper-cased and the done callback runs, so the
@@ -670,7 +672,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
         // A call with question false gets an informational request. The answer reaches the
         // callback as the request's int, which OpenHub's Requests turns into yes when it is
         // nonzero.
-        _request = new ButtonRequest(text, new ClassicRequestLayout(), Sounds, informational: !question);
+        _request = new ButtonRequest(text, new ClassicRequestLayout(), Sounds, warning: !question);
         _answered = answered;
     }
 
@@ -803,7 +805,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
         // travelled to.
         Town = hub.Hub.Town;
         var stage = hub.Hub.Stage;
-        if (stage == GameStage.Town)
+        if (stage == GameStage.TownHub)
         {
             return;
         }
@@ -813,11 +815,11 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
             return;
         }
         // The spoke arrow pressed on a lit arrow picks the level and the entry the party steps through.
-        if (stage == GameStage.Map)
+        if (stage == GameStage.World)
         {
             // A level that cannot be entered is recorded, and the code falls through to reopen a
             // fresh hub.
-            var (level, entry) = TownGates.Leads(hub.Hub.Town, hub.Hub.SpokeEntry);
+            var (level, entry) = TownGates.Leads(hub.Hub.Town, hub.Hub.SpokeEntry, hub.Hub.Town);
             if (CanEnter(level))
             {
                 _hub = null;
@@ -826,19 +828,19 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
             }
             Asked.Add($"level {level}, entry {entry}");
         }
-        else if (stage == GameStage.Escaped)
+        else if (stage == GameStage.MainMenu)
         {
             // The hub is left open; the host reads Quit.
             Quit = true;
             return;
         }
-        else if (stage is GameStage.TownHall or GameStage.Smithy or GameStage.ClericTemple
-            or GameStage.Mage or GameStage.Tavern or GameStage.Warship or GameStage.Pawnshop or GameStage.Dojo)
+        else if (stage is GameStage.TownHall or GameStage.Armory or GameStage.Temple
+            or GameStage.MagicShop or GameStage.Tavern or GameStage.Shipyard or GameStage.PawnShop or GameStage.Dojo)
         {
             OpenBuilding(hub.Hub.Stage);
             return;
         }
-        else if (stage == GameStage.Transfer)
+        else if (stage == GameStage.LoadGame)
         {
             // The hub is dropped until the host answers with Restore or LoadRefused, which clear
             // LoadAsked.
@@ -874,7 +876,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
                 // Open's result because they have no shop to open.
                 this.Open(content.TavernGuildmasters[Town], Tavern);
                 break;
-            case GameStage.Warship:
+            case GameStage.Shipyard:
                 Shipyard = new Shipyard(Town, Stock, content.YardStock, ShopFiles, content.YardBalls,
                     Trade(content).Buying);
                 // The shipyard's stock opens only when its guildmaster scene did.
@@ -882,41 +884,41 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
                 break;
             case GameStage.TownHall: this.Open(content.HallGuildmasters[Town], new TownHall(Stock,
                 _content.ItemKinds, content.HallBalls)); break;
-            case GameStage.Pawnshop or GameStage.Dojo:
+            case GameStage.PawnShop or GameStage.Dojo:
             {
-                var pawnshop = stage == GameStage.Pawnshop;
+                var pawnshop = stage == GameStage.PawnShop;
                 var shop = new GuildShop(pawnshop
-                    ? new(BuildingScreen.Pawnshop, BuildingScreen.PawnGreeting, Guild(content, 3), "D6PAWN",
+                    ? new(BuildingScreen.PawnShop, BuildingScreen.PawnTrade, Guild(content, 3), "D6PAWN",
                         content.PawnStock, content.PawnBalls)
-                    : new(BuildingScreen.Dojo, BuildingScreen.DojoGreeting, Guild(content, 4), "D6DOJO",
+                    : new(BuildingScreen.Dojo, BuildingScreen.DojoTrade, Guild(content, 4), "D6DOJO",
                         content.DojoStock, content.DojoBalls), Town, Stock, ShopFiles, Trade(content));
                 if (this.Open(pawnshop ? content.PawnGuildmasters[Town]
                     : content.DojoGuildmasters[Town], shop)) { shop.Open(); }
                 break;
             }
-            case GameStage.Smithy or GameStage.Mage:
+            case GameStage.Armory or GameStage.MagicShop:
             {
-                var mage = stage == GameStage.Mage;
+                var mage = stage == GameStage.MagicShop;
                 var shop = new ModeShop(mage
-                    ? new(BuildingScreen.Mage, Guild(content, 1), "D6MAGE", content.MageStock,
-                        content.MageBalls.Purchases, new(BuildingScreen.MagicBuy,
-                        [3, 4, 61, 7], content.MageBalls.BuyTitle,
-                        BuildingScreen.MagicSell, content.MageBalls.SellTitle, content.ShopLines.Mage))
-                    : new(BuildingScreen.Smithy, Guild(content, 0), ArmoryFile, content.SmitStock,
-                        content.SmitBalls.Purchases, new(BuildingScreen.SmithBuy,
-                        [3, 4, 5, 7], content.SmitBalls.BuyTitle,
-                        BuildingScreen.SmithBuy, [], "")), Town, Stock, ShopFiles, Trade(content));
+                    ? new(BuildingScreen.MagicShop, Guild(content, 1), "D6MAGE", content.MageStock,
+                        content.MageBalls.MageBall, new(BuildingScreen.MageList,
+                        [3, 4, 61, 7], content.MageBalls.MageList,
+                        BuildingScreen.MageEnchant, content.MageBalls.MageEnchant, content.ShopLines.MageNameTitle))
+                    : new(BuildingScreen.Armory, Guild(content, 0), ArmoryFile, content.SmitStock,
+                        content.SmitBalls.SmitBall, new(BuildingScreen.ArmoryList,
+                        [3, 4, 5, 7], content.SmitBalls.SmitList,
+                        BuildingScreen.ArmoryList, [], "")), Town, Stock, ShopFiles, Trade(content));
                 if (this.Open(mage ? content.MageGuildmasters[Town]
                     : content.SmitGuildmasters[Town], shop)) { shop.Open(); }
                 break;
             }
-            case GameStage.ClericTemple:
+            case GameStage.Temple:
             {
                 var (balls, purchases, sellTitle, manaTitle) = content.TempleBalls;
-                var temple = new TempleKind(Guild(content, 2), balls, new(BuildingScreen.ChurchBuy,
-                    [0, 54, 0, 73], purchases, BuildingScreen.ChurchSell, sellTitle,
-                    content.ShopLines.Church), BuildingScreen.ManaBuy, manaTitle,
-                    content.ShopLines.Mana, content.ShopLines.ManaPurchase);
+                var temple = new TempleKind(Guild(content, 2), balls, new(BuildingScreen.TempleList,
+                    [0, 54, 0, 73], purchases, BuildingScreen.TempleBless, sellTitle,
+                    content.ShopLines.TempleNameTitle), BuildingScreen.TempleRites, manaTitle,
+                    content.ShopLines.RiteLines, content.ShopLines.Abilities);
                 this.Open(content.TempleGuildmasters[Town], new Temple(temple, Town, Stock, Trade(content),
                     Roster, Random));
                 break;
@@ -928,14 +930,14 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
     /// <summary>The guildmaster's opening welcome, played when the building opens.</summary>
     private static int Welcome(GameStage stage) => stage switch
     {
-        GameStage.Smithy => 666,
-        GameStage.Mage => 667,
-        GameStage.ClericTemple => 668,
+        GameStage.Armory => 666,
+        GameStage.MagicShop => 667,
+        GameStage.Temple => 668,
         GameStage.Tavern => 669,
         GameStage.TownHall => 670,
         GameStage.Dojo => 671,
-        GameStage.Pawnshop => 672,
-        GameStage.Warship => 673,
+        GameStage.PawnShop => 672,
+        GameStage.Shipyard => 673,
         _ => -1,
     };
 
@@ -946,11 +948,11 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
         // takes the Dojo screens, but its balls still come from GuildBalls at that index.
         BuildingScreen[] buttons = guild switch
         {
-            0 => [BuildingScreen.SmithGuild, BuildingScreen.SmithGuildBuy, BuildingScreen.SmithSell, BuildingScreen.SmithHow],
-            1 => [BuildingScreen.MageGuild, BuildingScreen.MageBuy, BuildingScreen.MageSell, BuildingScreen.MageHow],
-            2 => [BuildingScreen.ChapelRenew, BuildingScreen.ChapelBuy, BuildingScreen.ChapelSell, BuildingScreen.ChapelHow],
-            3 => [BuildingScreen.PawnGuild, BuildingScreen.PawnBuy, BuildingScreen.PawnSell, BuildingScreen.PawnHow],
-            _ => [BuildingScreen.DojoGuild, BuildingScreen.DojoBuy, BuildingScreen.DojoSell, BuildingScreen.DojoHow],
+            0 => [BuildingScreen.ArmoryGuild, BuildingScreen.ArmorySpecials, BuildingScreen.ArmoryRoles, BuildingScreen.ArmoryTraining],
+            1 => [BuildingScreen.MageGuild, BuildingScreen.MageSpecials, BuildingScreen.MageRoles, BuildingScreen.MageTraining],
+            2 => [BuildingScreen.TempleGuild, BuildingScreen.TempleSpecials, BuildingScreen.TempleRoles, BuildingScreen.TempleTraining],
+            3 => [BuildingScreen.PawnGuild, BuildingScreen.PawnSpecials, BuildingScreen.PawnRoles, BuildingScreen.PawnTraining],
+            _ => [BuildingScreen.DojoGuild, BuildingScreen.DojoSpecials, BuildingScreen.DojoRoles, BuildingScreen.DojoTraining],
         };
         return new(guild, buttons[0], buttons[1], buttons[2], buttons[3], content.GuildBalls[guild]);
     }
@@ -1004,7 +1006,7 @@ public sealed class TownGame : IInnSeams, ITownRecords, ITownSheetSeams, ITownBu
 
     private ScreenFrame RiseFrame(TownSheet sheet, LevelUpScreen rise)
     {
-        return _frame.Frame(ScreenKind.Character, (int)rise.Page, rise.Member,
+        return _frame.Frame(ScreenKind.MemberSheet, (int)rise.Page, rise.Member,
             sheet.Panel(rise.Member, rise.Page).Concat(LevelUpValues.Elements(rise)).ToArray());
     }
 }

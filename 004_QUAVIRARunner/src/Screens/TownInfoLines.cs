@@ -116,7 +116,7 @@ internal static class TownInfoLines
     private const byte Cursed = 2;
 
     /// <summary>
-    /// Indexed by the value from GuildOf, so the order must match it (Barbarian through Tinker).
+    /// Indexed by the value from GuildOf, so the order must match it (the armory, the mages' shop, the temple, the pawnshop and the dojo: guilds 0 to 4).
     /// </summary>
     private static ReadOnlySpan<int> GuildLines => [8565, 8525, 8595, 8532, 8500];
 
@@ -144,7 +144,7 @@ internal static class TownInfoLines
                     ? F(s, Selects, b.Party.Members[e.Argument].NameText) : "",
                 BuildingCommand.Ball => balls.FirstOrDefault(x => x.Number == e.Argument) is BuildingBall ball
                     ? BallLine(home, b, screen, ball.Operation, s) : "",
-                BuildingCommand.Info => b.Rules is BankWorkScreen w
+                BuildingCommand.Item => b.Rules is BankWorkScreen w
                     ? F(s, 8504, w.Items.Counts[e.Argument])
                     : b.Rules is IItemScreen f && mode is ShopMode md
                         ? ItemLine(home, m, f.Items, e.Argument, md, s)
@@ -154,7 +154,7 @@ internal static class TownInfoLines
                     : b.Rules is GuildTrainingScreen tr && e.Argument < tr.Training.Offers.Count
                         ? TrainLine(tr.Training, b.Party.Steered, m, tr.Training.Offers[e.Argument], s)
                     : "",
-                BuildingCommand.Ware => b.Rules is RitesScreen r && (uint)e.Argument < (uint)r.Members.Length
+                BuildingCommand.Patient => b.Rules is RitesScreen r && (uint)e.Argument < (uint)r.Members.Length
                     ? RiteLine(r, e.Argument, s) : "",
                 _ => "",
             };
@@ -191,9 +191,9 @@ internal static class TownInfoLines
         }
         // Thalam is not included here, unlike the ball lines, so its default line falls through to
         // the checks below.
-        bool bankWork = screen is BuildingScreen.Peasant or BuildingScreen.User;
+        bool bankWork = screen is BuildingScreen.Deposit or BuildingScreen.Withdraw;
         if (bankWork && b.Rules is BankWorkScreen bank)
-            return BankWorkLine(s, m, screen == BuildingScreen.User, bank.Items.Present().Any());
+            return BankWorkLine(s, m, screen == BuildingScreen.Withdraw, bank.Items.Present().Any());
         if (b.Rules is EnchantScreen en)
             return en.Offers.Count == 0
                 ? F(s, en.Mode == ShopEnchanting ? NoEnchant : NoBlessing, Upper(m.NameText))
@@ -268,7 +268,7 @@ internal static class TownInfoLines
         PartyMember m = b.Steered;
         string name = m.NameText;
         IReadOnlyList<ItemKind> kinds = home.ItemKinds;
-        bool bankWork = screen is BuildingScreen.Thalam or BuildingScreen.Peasant or BuildingScreen.User;
+        bool bankWork = screen is BuildingScreen.Thalam or BuildingScreen.Deposit or BuildingScreen.Withdraw;
         return op switch
         {
             37 => s.Text(Review),
@@ -294,7 +294,7 @@ internal static class TownInfoLines
                 => GuildLine(trade.Training(b), b.Party.Steered, m, guild, s),
             RoleBall => F(s, EliteRole, name),
             TrainBall => F(s, TrainFor, name),
-            QuestBall => s.Text(screen == BuildingScreen.Hall ? Employment
+            QuestBall => s.Text(screen == BuildingScreen.TownHall ? Employment
                 : screen == BuildingScreen.Mansion ? HallEmployment : Quests),
             SpecialsBall => s.Text(Specials),
             DrinkBall => Tavern.DrinkPrice(m, home.Tavern?.DrinksServed ?? 0) is int glassPrice && 0 < glassPrice
@@ -395,7 +395,7 @@ internal static class TownInfoLines
         string name = Name(k.Name);
         // Bought items come from the shop and have no pack slot. The other modes look up the
         // member's pack slot through Stock.
-        int slot = mode == ShopMode.BuyItems ? -1 : home.Stock.Slots[entry];
+        int slot = mode == ShopMode.Buy ? -1 : home.Stock.Slots[entry];
         // The size is dice count times sides plus bonus: 3 dice of 6 plus 2 gives 20.
         int size = k.Charges.Count * k.Charges.Sides + k.Charges.Bonus;
         // Gold bags show only their size, whatever the mode.
@@ -403,21 +403,21 @@ internal static class TownInfoLines
         bool bulk = (k.Flags & 16) != 0;
         return mode switch
         {
-            ShopMode.BuyItems when trade.Equipment.MayUse(m, id) => bulk
-                ? F(s, BuySome, size, name, trade.Prices.Price(m, (int)id, slot, PriceFor.BuyItem))
-                : F(s, BuyOne, name, trade.Prices.Price(m, (int)id, slot, PriceFor.BuyItem)),
-            ShopMode.BuyItems when k.Category == 3 && k.WeaponKind == WearSubclass =>
+            ShopMode.Buy when trade.Equipment.MayUse(m, id) => bulk
+                ? F(s, BuySome, size, name, trade.Prices.Price(m, (int)id, slot, PriceFor.Buy))
+                : F(s, BuyOne, name, trade.Prices.Price(m, (int)id, slot, PriceFor.Buy)),
+            ShopMode.Buy when k.Category == 3 && k.WeaponKind == WearSubclass =>
                 F(s, MayNotWearA, m.NameText, Prefix(name), name),
-            ShopMode.BuyItems when k.Category == 3 => F(s, MayNotWear, m.NameText, name),
-            ShopMode.BuyItems => F(s, MayNotUse, m.NameText, Prefix(name), name),
-            ShopMode.SellItems => bulk
-                ? F(s, SellSome, size, name, trade.Prices.Price(m, (int)id, slot, PriceFor.SellItem))
-                : F(s, SellOne, name, trade.Prices.Price(m, (int)id, slot, PriceFor.SellItem)),
-            ShopMode.RepairItems => RepairLine(m, k, name, slot, trade.Prices.Price(m, (int)id, slot, PriceFor.RepairItem), s),
-            ShopMode.IdentifyItems => (m.Items[slot].Flags & 4) != 0
+            ShopMode.Buy when k.Category == 3 => F(s, MayNotWear, m.NameText, name),
+            ShopMode.Buy => F(s, MayNotUse, m.NameText, Prefix(name), name),
+            ShopMode.Sell => bulk
+                ? F(s, SellSome, size, name, trade.Prices.Price(m, (int)id, slot, PriceFor.Sale))
+                : F(s, SellOne, name, trade.Prices.Price(m, (int)id, slot, PriceFor.Sale)),
+            ShopMode.Repair => RepairLine(m, k, name, slot, trade.Prices.Price(m, (int)id, slot, PriceFor.Repair), s),
+            ShopMode.Identify => (m.Items[slot].Flags & 4) != 0
                 ? F(s, Identified, name)
-                : F(s, IdentifyFor, name, trade.Prices.Price(m, (int)id, slot, PriceFor.IdentifyOption)),
-            ShopMode.RemoveCurse => (m.Items[slot].Flags & Cursed) == 0
+                : F(s, IdentifyFor, name, trade.Prices.Price(m, (int)id, slot, PriceFor.Identify)),
+            ShopMode.Uncurse => (m.Items[slot].Flags & Cursed) == 0
                 ? F(s, Uncursed, name)
                 : F(s, UncurseFor, name, items.Pads[entry]),
             _ => name,
@@ -444,24 +444,24 @@ internal static class TownInfoLines
 
     private static int GuildOf(BuildingScreen screen) => screen switch
     {
-        BuildingScreen.Barbarian => 0,
-        BuildingScreen.Hunter => 1,
-        BuildingScreen.Wizard => 2,
-        BuildingScreen.Dark => 3,
-        BuildingScreen.Tinker => 4,
+        BuildingScreen.Armory => 0,
+        BuildingScreen.MagicShop => 1,
+        BuildingScreen.Temple => 2,
+        BuildingScreen.PawnShop => 3,
+        BuildingScreen.Dojo => 4,
         _ => -1,
     };
 
     private static int ExitLine(BuildingScreen screen) => screen switch
     {
-        BuildingScreen.Hunter => 8613,
-        BuildingScreen.Barbarian => 8617,
-        BuildingScreen.Wizard => 8618,
-        BuildingScreen.Dark => 8619,
-        BuildingScreen.Tinker => 8620,
+        BuildingScreen.MagicShop => 8613,
+        BuildingScreen.Armory => 8617,
+        BuildingScreen.Temple => 8618,
+        BuildingScreen.PawnShop => 8619,
+        BuildingScreen.Dojo => 8620,
         BuildingScreen.Mansion => 8621,
-        BuildingScreen.Ship => 8622,
-        BuildingScreen.Hall => 8623,
+        BuildingScreen.Shipyard => 8622,
+        BuildingScreen.TownHall => 8623,
         _ => 8641,
     };
 
@@ -472,7 +472,7 @@ internal static class TownInfoLines
         BuildingScreen.SmithyHall or BuildingScreen.LonelyCottage => 8636,
         BuildingScreen.BardsHall or BuildingScreen.Killer => 8639,
         BuildingScreen.Denver => 8640,
-        BuildingScreen.Thalam or BuildingScreen.Peasant or BuildingScreen.User or BuildingScreen.Tower => 8641,
+        BuildingScreen.Thalam or BuildingScreen.Deposit or BuildingScreen.Withdraw or BuildingScreen.Tower => 8641,
         BuildingScreen.Temple => 8643,
         BuildingScreen.Tester => 8651,
         BuildingScreen.Forger => 8652,

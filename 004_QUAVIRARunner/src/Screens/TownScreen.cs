@@ -6,6 +6,7 @@ using QUAVIRA.Content.Screens;
 using QUAVIRA.Core.Interface;
 using QUAVIRA.Core.Sound;
 using QUAVIRA.Core.Text;
+using ScreenElement = QUAVIRA.Core.Screens.ScreenElement;
 
 namespace QUAVIRA.Runner.Screens;
 
@@ -86,7 +87,7 @@ public sealed class TownScreen : ITownHubSeams
     {
         // Widen first, so this turn's pointer is tested against a layout for this turn's width.
         Widen(input.WideColumns);
-        Hub.Turn(new ScreenPointer(input.MouseX, input.MouseY, input.Pointer), (int)input.ElapsedMilliseconds);
+        Hub.Turn(new ScreenPointer(input.MouseX, input.MouseY, (ScreenButtons)input.Pointer), (int)input.ElapsedMilliseconds);
     }
 
     /// <summary>
@@ -110,9 +111,9 @@ public sealed class TownScreen : ITownHubSeams
 
     public ScreenFrame Frame()
     {
-        ScreenFrame frame = _frame.Frame(ScreenKind.Town, Hub.Town, Hub.View.Frame, [.. Hub.Layout.Elements, .. _layout.Texts(Hub)]);
+        ScreenFrame frame = _frame.Frame(ScreenKind.TownHub, Hub.Town, Hub.View.Frame, [.. Hub.Layout.Elements, .. _layout.Texts(Hub)]);
 
-        frame.WideColumns = _layout.Extra;
+        frame = frame with { WideColumns = _layout.Extra };
         return frame;
     }
 
@@ -124,12 +125,12 @@ public sealed class TownScreen : ITownHubSeams
     {
         // The layout already holds the widened places, but the scrolled skull area and the dialog
         // arrive in classic coordinates and must be widened here.
-        ScreenFrame frame = _frame.Frame(ScreenKind.Town, Hub.Town, Hub.View.Frame, [
+        ScreenFrame frame = _frame.Frame(ScreenKind.TownHub, Hub.Town, Hub.View.Frame, [
             .. GuideLayout().Elements.Where(e => e.Command != TextPanel)
                 .Select(e => e.Command != GuideSkull || skullScroll <= 0 ? e : WideTownHub.Widen(e with { Area = ClassicInterface.Skull(0, skullScroll) }, _layout.Extra)),
             .. dialog.Select(d => WideTownHub.Widen(d, _layout.Extra))]);
 
-        frame.WideColumns = _layout.Extra;
+        frame = frame with { WideColumns = _layout.Extra };
         return frame;
     }
 

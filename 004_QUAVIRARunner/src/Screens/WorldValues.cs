@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QUAVIRA.Content.Maps;
+using QUAVIRA.Core.Automap;
 using QUAVIRA.Core.Characters;
 using QUAVIRA.Core.Composition;
 using QUAVIRA.Core.Creatures;
@@ -164,6 +165,19 @@ public sealed partial class WorldValues(WalkWorld world, StartingGame start, Fun
 
     // a veil over each party slot whose creature is busy, and the lost air drawn up from the slot's
     // bottom; petrified members get neither.
+    // the readied map's picture: the automap around the party's view, with the radar's marks while
+    // someone in the member's row has spirit sight.
+    private TextureImage SmallMap(int member)
+    {
+        LevelAutomap map = P.Automap;
+        IReadOnlyList<RadarDot> dots = map is not null
+            && MapRadar.On(member, P.World.Party, m => P.Creatures[m].Group, P.Motion.SpiritEye)
+            ? MapRadar.Around(map, P.Camera.Position, ReadyMapValues.MapWidth, ReadyMapValues.MapHeight,
+                P.World.Grid, P.Creatures, G.Props)
+            : [];
+        return ReadyMapValues.Image(map, Map.File, Map.Pictures, P.Camera.Angles.Y, dots);
+    }
+
     private void Veils(Dictionary<string, TextureImage> images)
     {
         for (int i = 0; i < P.World.Party.Count; i++)
@@ -456,16 +470,16 @@ public sealed partial class WorldValues(WalkWorld world, StartingGame start, Fun
         // Death state takes precedence over sleep, and sleep over paralysis.
         string state = c.DeathState >= 3 ? Word(5008)
             : c.DeathState == 1 ? Word(5009)
-            : c.Afflictions[Affliction.Sleep] != 0 ? Word(5010)
-            : c.Afflictions[Affliction.Paralysis] != 0 ? Word(5011) : "";
+            : c.Afflictions[Affliction.Asleep] != 0 ? Word(5010)
+            : c.Afflictions[Affliction.Paralyzed] != 0 ? Word(5011) : "";
         if (state.Length > 0)
         {
             texts[prefix + ".state"] = state;
         }
     }
 
-    // a roster entry: the member's lines, else its hit points as the state, and the hint for an
-    // injured, starving or weary member.
+    // a roster entry: the member's lines, else its hit points as the state, and the pointer's
+    // hint over the member: the override key, review or select.
     private void Roster(RosterTag tag, Dictionary<string, string> texts)
     {
         Creature c = P.Creatures[tag.Member];
@@ -481,15 +495,15 @@ public sealed partial class WorldValues(WalkWorld world, StartingGame start, Fun
         texts.TryAdd("roster.state", $"{c.HitPoints}/{c.MaxHitPoints}");
         int hint = tag.Hint switch
         {
-            RosterHint.Injured => 5159,
-            RosterHint.Starving => 5160,
-            RosterHint.Weary => 5161,
+            RosterHint.OverrideKey => 5159,
+            RosterHint.Review => 5160,
+            RosterHint.Select => 5161,
             _ => 0
         };
         if (hint != 0 && G.Texts is { } words)
         {
             texts["roster.hint"] = words.Strings.Text(hint);
-            texts["roster.hint.colour"] = tag.Hint == RosterHint.Injured ? "low" : "text";
+            texts["roster.hint.colour"] = tag.Hint == RosterHint.OverrideKey ? "low" : "text";
         }
     }
     private void Item(PartyMember pc, int slot, Dictionary<string, string> texts,

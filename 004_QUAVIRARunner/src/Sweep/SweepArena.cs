@@ -25,7 +25,7 @@ internal sealed class SweepArena
         // Ground is found once per sweep and cached: a game placed at the town gate gives the
         // steered creature's position.
         var ground = sweep.Ground ??= new WalkGame(sweep.Start(Level),
-            TownGates.Place(Level)).World.Creatures[sweep.Start(Level).Game.Steered].Position;
+            TownGates.Place(Level, 0, default)).World.Creatures[sweep.Start(Level).Game.Steered].Position;
         // Heading from the spawn toward a point `distance` along +Z, so the party faces where the
         // creature is dropped.
         float heading = CreatureMotion.Heading((int)ground.X, (int)ground.Z,
@@ -40,7 +40,7 @@ internal sealed class SweepArena
             new QUAVIRA.Core.Vec3(ground.X, ground.Y, ground.Z + distance),
             new QUAVIRA.Core.Vec3(0, facesParty
                 ? CreatureMotion.Heading((int)ground.X, (int)ground.Z + distance, (int)ground.X, (int)ground.Z)
-                : 0, 0), Member);
+                : 0, 0), Member, 0);
     }
 
     /// <summary>The scene pick tagged with the creature, or -1.</summary>

@@ -3,7 +3,6 @@ using QUAVIRA.Core.Fight;
 using QUAVIRA.Core.Screens;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Replay;
-using QUAVIRA.Runner.Saves;
 using QUAVIRA.Runner.Screens;
 
 namespace QUAVIRA.Runner.Sweep;
@@ -38,8 +37,8 @@ internal static class SweepBuildings
 
 	/// <summary>The doors of the town: every shop, the guild, the healers, the bank and the inn.</summary>
 	private static readonly IReadOnlyList<GameStage> Buildings =
-		[GameStage.Barber, GameStage.Armourer, GameStage.Clothes, GameStage.Weaponsmith, GameStage.Alchemist,
-			GameStage.Shaman, GameStage.Builder, GameStage.Bank, GameStage.Inn, GameStage.Guild];
+		[GameStage.Tavern, GameStage.Armory, GameStage.PawnShop, GameStage.Armory, GameStage.MagicShop,
+			GameStage.Temple, GameStage.Shipyard, GameStage.TownHall, GameStage.Inn, GameStage.Dojo];
 
 	/// <summary>Runs the sweep against the save context the host built. With no roster it notes so and sweeps nothing.</summary>
 	public static void Run(SweepContext sweep)
@@ -187,7 +186,7 @@ internal static class SweepBuildings
 		short x = (short)((element.Left + element.Right) / 2), y = (short)((element.Top + element.Bottom) / 2);
 		// The click frame's own result is not kept; the next frames hold the pointer in place with
 		// no button.
-		Turn(town, x, y, PointerButtons.Left);
+		Turn(town, x, y, PointerButtons.LeftPressed);
 		for (int f = 0; f < 14; f++)
 			frame = Turn(town, x, y);
 		return Quiet(town, frame);

@@ -7,7 +7,6 @@ using QUAVIRA.Core.Screens;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Assets;
 using QUAVIRA.Runner.Replay;
-using QUAVIRA.Runner.Saves;
 using QUAVIRA.Runner.Walk;
 
 namespace QUAVIRA.Runner.Sweep;

@@ -3,7 +3,6 @@ using QUAVIRA.Core.Composition;
 using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.Screens;
 using QUAVIRA.HostApi;
-using QUAVIRA.Runner.Saves;
 using QUAVIRA.Runner.Walk;
 
 namespace QUAVIRA.Runner.Sweep;
@@ -56,7 +55,7 @@ internal static class SweepCreatures
 
 	private static (bool Hit, int HitPoints, int Moved, string Reason) Fight(SweepContext sweep, int kind, int distance)
 	{
-		var arena = new SweepArena(sweep, kind, distance, store: true);
+		var arena = new SweepArena(sweep, kind, distance, facesParty: true);
 		// Thrown so that Guard logs the kind as an EXCEPTION instead of noting a reason.
 		if (arena.Creature < 0)
 			throw new InvalidOperationException("MakeCreature gave no slot for a kind with a template");

@@ -21,7 +21,7 @@ internal sealed class SweepInput(WalkGame game)
 	public void Frames(int count, WalkButtons buttons = WalkButtons.None)
 	{
 		for (int f = 0; f < count; f++)
-			game.Frame(new FrameInput(_n++, 33, (ushort)buttons));
+			game.Frame(new FrameInput(_n++, 33, (ushort)buttons, 0, 0, -1));
 	}
 
 	/// <summary>Presses an area just inside its top-left corner.</summary>
@@ -41,24 +41,24 @@ internal sealed class SweepInput(WalkGame game)
 	{
 		// ModeBall takes a position in ModeBalls, not a ball id, so the position is looked up; a
 		// ball absent from the list throws.
-		Click(ClassicInterface.ModeBall(Enumerable.Range(0, ClassicInterface.ModeBalls.Count).First(i => ClassicInterface.ModeBalls[i].Ball == ball)));
+		Click(ClassicInterface.ModeBall(Enumerable.Range(0, ClassicInterface.ModeBalls.Count).First(i => ClassicInterface.ModeBalls[i].Mode == ball)));
 	}
 
 	/// <summary>A frame that holds the use button and carries a pick with it.</summary>
 	public void Use(int pick)
 	{
-		game.Frame(new FrameInput(_n++, 33, (ushort)WalkButtons.UseHeld, UsePick: pick));
+		game.Frame(new FrameInput(_n++, 33, (ushort)WalkButtons.Use, 0, 0, pick));
 	}
 
 	/// <summary>One released frame that hands the game a run of typed characters followed by a return.</summary>
 	public void Type(string text) =>
-		game.Frame(new FrameInput(_n++, 33, 0) { Typed = TypedKeys.Of(text + "\r") });
+		game.Frame(new FrameInput(_n++, 33, 0, 0, 0, -1) { Typed = TypedKeys.Of(text + "\r") });
 
 	/// <summary>
 	/// One unit in from the corner, so the press lands inside the area and not on its edge.
 	/// </summary>
-	private FrameInput Clicked(ScreenArea area) => new(_n++, 33, 0)
+	private FrameInput Clicked(ScreenArea area) => new(_n++, 33, 0, 0, 0, -1)
 	{
-		MouseX = (short)(area.Left + 1), MouseY = (short)(area.Top + 1), Pointer = PointerButtons.Left,
+		MouseX = (short)(area.Left + 1), MouseY = (short)(area.Top + 1), Pointer = PointerButtons.LeftPressed,
 	};
 }

@@ -7,7 +7,6 @@ using QUAVIRA.Core.Screens;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Assets;
 using QUAVIRA.Runner.Replay;
-using QUAVIRA.Runner.Saves;
 using QUAVIRA.Runner.Walk;
 using QUAVIRA.Runner.Screens;
 
@@ -40,7 +39,7 @@ internal static class SweepItems
 			// True at kinds 1, 13, 25 and so on; since the loop starts at 1, an arena exists
 			// before the first Try.
 			if (k % KindsPerArena == 1)
-				arena = new SweepArena(sweep, monster: 1, distance: 800, store: false);
+				arena = new SweepArena(sweep, kind: 1, distance: 800, facesParty: false);
 			string step = "";
 			// When Guard catches a fault, step still holds the name of the step that was running.
 			if (!sweep.Guard("item", $"kind {k}", () => Try(arena!, sweep.Log, kinds[k], k, done, s => step = s)))
@@ -92,7 +91,7 @@ internal static class SweepItems
 		}
 
 		at(Steps[2]);
-		world.ItemUse(member, slot, false);
+		world.ItemUse.Invoke(member, slot, false);
 		// Counted once the call returns, whatever the invoke did.
 		done[2]++;
 
@@ -115,7 +114,7 @@ internal static class SweepItems
 			// Object slots from before the drop, so the new object is the one of this kind whose
 			// slot is not in the set.
 			var before = world.ItemObjects.Made.Select(m => m.Slot).ToHashSet();
-			world.Inventory.DropInWorld(kind, arena.Member, ground: false, dropped: member.Items[slot]);
+			world.Inventory.DropInWorld(kind, arena.Member, lifted: false, item: member.Items[slot]);
 			member.Items[slot] = new InventoryItem();
 			play.Frames(UseFrames);
 			done[4]++;

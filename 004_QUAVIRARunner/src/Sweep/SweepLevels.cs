@@ -1,8 +1,6 @@
-using QUAVIRA.Content.Modules;
 using QUAVIRA.Content.Saves;
 using QUAVIRA.Core.Screens;
 using QUAVIRA.HostApi;
-using QUAVIRA.Runner.Saves;
 using QUAVIRA.Runner.Walk;
 
 namespace QUAVIRA.Runner.Sweep;
@@ -52,10 +50,10 @@ internal static class SweepLevels
 			sweep.Log.Add("level", $"level {spoke} entry {entry}", "NOTE", string.Join("; ", world.TownAsked));
 		uint n = 0;
 		for (int f = 0; f < IdleFrames; f++)
-			world.Frame(new FrameInput(n++, 33, 0));
+			world.Frame(new FrameInput(n++, 33, 0, 0, 0, -1));
 		for (int f = 0; f < WalkFrames; f++)
 			world.Frame(new FrameInput(n++, 33,
-				(ushort)(WalkButtons.Run | (f % 40 < 8 ? WalkButtons.Forward : WalkButtons.None))));
+				(ushort)(WalkButtons.Run | (f % 40 < 8 ? WalkButtons.Forward : WalkButtons.None)), 0, 0, -1));
 		// Read once after all frames, so every fault the NPCs raised during the idle and walk is
 		// listed.
 		foreach ((int type, string reason) in world.World.Npcs.Faults)

@@ -6,8 +6,8 @@ namespace QUAVIRA.Runner.Walk;
 
 public static class BodyAttachments
 {
-    /// <summary>The model's attachment points, each frame's translation and rotation, with a map from model frame to attachment frame. A point not kept carries no frames.</summary>
-    public static ModelAttachments? Of(Model? model, IReadOnlyList<byte>? kept)
+    /// <summary>The model's attachment points, each frame's translation and rotation, with a map from model frame to attachment frame. A point not kept carries no frames; with no list every point is kept.</summary>
+    public static ModelAttachments? Of(Model? model, IReadOnlyList<byte>? kept = null)
     {
         if (model is null) return null;
         var frames = Enumerable.Range(0, model.Attachments.Count)

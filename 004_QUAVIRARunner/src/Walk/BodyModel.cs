@@ -1,7 +1,6 @@
 using QUAVIRA.Core;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
-using QUAVIRA.Content.Gfx;
 using QUAVIRA.Content.Models;
 using QUAVIRA.Content.Records;
 
@@ -11,7 +10,7 @@ namespace QUAVIRA.Runner.Walk;
 public sealed record BodyModel(ModelAnimations? Animations, ModelAttachments? Attachments, ModelFrameMotion? FrameMotion)
 {
     /// <summary>A model decoded with its loader template. A missing model reports none of the three.</summary>
-    public static BodyModel Load(Model? model, int mon, int kind, ModelTemplate? template)
+    public static BodyModel Load(Model? model, int mon, int kind, ModelTemplate? template = null)
     {
         if (model is null) return new(null, null, null);
         // The data sets' point list picks which attachment points are kept; the rest carry no

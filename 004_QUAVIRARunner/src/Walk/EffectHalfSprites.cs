@@ -417,9 +417,9 @@ public static class EffectHalfSprites
             BeamHalfWidth);
 
         // Two glows, one at each end, each one of glows (3) to (6).
-        const int first = (int)SceneGlow.Glow3;
+        const int first = (int)SceneGlow.LightBeam1;
 
-        // Adding a hash modulo 4 to Glow3 relies on Glow3 to Glow6 being consecutive in SceneGlow.
+        // Adding a hash modulo 4 to LightBeam1 relies on LightBeam1 to LightBeam4 being consecutive in SceneGlow.
         // Salts 5 and 6 let the two ends pick different glows, each fixed for a given slot and
         // frame.
         var start = (SceneGlow)(first + (int)(SpriteHash.Of(slot, e.Frame, 5) % BeamGlows));
@@ -470,8 +470,8 @@ public static class EffectHalfSprites
                 // The blend depends only on the mode, so every segment of a strip shares it.
                 var (blend, alpha) = BlendOf(mode, FullAlphaArgument);
                 v.Sprites.Add(new SceneSprite(new SceneVec3(from.X, from.Y, from.Z), set, index,
-                    HalfSize: halfWidth * 2, HalfHeight: 0, Blend: blend, Opacity: alpha,
-                    Shape: SceneSpriteShape.StripLeft, Length: new SceneVec3(to.X, to.Y, to.Z),
+                    Width: halfWidth * 2, Height: 0, Blend: blend, Alpha: alpha,
+                    Shape: SceneSpriteShape.Strip, To: new SceneVec3(to.X, to.Y, to.Z),
                     Turn: 0));
             }
 
@@ -537,16 +537,16 @@ public static class EffectHalfSprites
     /// <summary>Whether an effect is one this file draws.</summary>
     public static bool Draws(Effect e) => e.Drawing switch
     {
-        EffectDrawing.Lightning or EffectDrawing.WallLightning
-            or EffectDrawing.ZapLightning or EffectDrawing.Light or EffectDrawing.Vomit
-            or EffectDrawing.Dispel or EffectDrawing.LightFlare or EffectDrawing.Gas
-            or EffectDrawing.Blood or EffectDrawing.BeamBall or EffectDrawing.Blind
-            or EffectDrawing.Shield or EffectDrawing.SparkBall or EffectDrawing.Portal
-            or EffectDrawing.FungusPart or EffectDrawing.MasterFade
+        EffectDrawing.LightningDraw or EffectDrawing.MMissileDraw
+            or EffectDrawing.ZapDraw or EffectDrawing.LightDraw or EffectDrawing.VomitDraw
+            or EffectDrawing.DispellDraw or EffectDrawing.FlareDraw or EffectDrawing.GasBallDraw
+            or EffectDrawing.BloodDraw or EffectDrawing.LightBeamDraw or EffectDrawing.BlindDraw
+            or EffectDrawing.MagicShieldDraw or EffectDrawing.SparkballDraw or EffectDrawing.PortalDraw
+            or EffectDrawing.SpikeballDraw or EffectDrawing.TMasterDraw
             or EffectDrawing.LightFlame or EffectDrawing.Firebird or EffectDrawing.Fireworks
             or EffectDrawing.Glyph or EffectDrawing.Poison or EffectDrawing.Mirage
             or EffectDrawing.Fungus or EffectDrawing.Flask
-            or EffectDrawing.Plasma => true,
+            or EffectDrawing.PlasmaDraw => true,
         _ => false,
     };
 
@@ -578,29 +578,29 @@ public static class EffectHalfSprites
         // A drawing with no case here adds nothing.
         switch (e.Drawing)
         {
-            case EffectDrawing.Lightning: Lightning(v, slot, e); break;
-            case EffectDrawing.ZapLightning: Zap(v, slot, e); break;
-            case EffectDrawing.BeamBall: LightBeam(v, slot, e); break;
+            case EffectDrawing.LightningDraw: Lightning(v, slot, e); break;
+            case EffectDrawing.ZapDraw: Zap(v, slot, e); break;
+            case EffectDrawing.LightBeamDraw: LightBeam(v, slot, e); break;
             // Wall lightning is drawn as a missile.
-            case EffectDrawing.WallLightning: Missile(v, e); break;
-            case EffectDrawing.SparkBall: Sparkball(v, slot, e); break;
-            case EffectDrawing.FungusPart: Spikeball(v, e); break;
-            case EffectDrawing.Light: Light(v, e); break;
-            case EffectDrawing.Vomit: Vomit(v, e); break;
-            case EffectDrawing.LightFlare: Flare(v, e); break;
-            case EffectDrawing.Dispel: Dispel(v, e); break;
-            case EffectDrawing.Blood: Blood(v, e); break;
-            case EffectDrawing.Portal: Portal(v, e); break;
-            case EffectDrawing.Shield: Shield(v, e); break;
-            case EffectDrawing.Blind: Blind(v, e); break;
-            case EffectDrawing.Gas: GasBall(v, e); break;
-            case EffectDrawing.ShootFist: Fist(v, e); break;
-            case EffectDrawing.Skull: Skull(v, e); break;
-            case EffectDrawing.Sphere: Sphere(v, e); break;
-            case EffectDrawing.Eye: Eye(v, e); break;
-            case EffectDrawing.Nuke: Nuke(v, e); break;
-            case EffectDrawing.Plasma: Plasma(v, e); break;
-            case EffectDrawing.MasterFade: Master(v, e); break;
+            case EffectDrawing.MMissileDraw: Missile(v, e); break;
+            case EffectDrawing.SparkballDraw: Sparkball(v, slot, e); break;
+            case EffectDrawing.SpikeballDraw: Spikeball(v, e); break;
+            case EffectDrawing.LightDraw: Light(v, e); break;
+            case EffectDrawing.VomitDraw: Vomit(v, e); break;
+            case EffectDrawing.FlareDraw: Flare(v, e); break;
+            case EffectDrawing.DispellDraw: Dispel(v, e); break;
+            case EffectDrawing.BloodDraw: Blood(v, e); break;
+            case EffectDrawing.PortalDraw: Portal(v, e); break;
+            case EffectDrawing.MagicShieldDraw: Shield(v, e); break;
+            case EffectDrawing.BlindDraw: Blind(v, e); break;
+            case EffectDrawing.GasBallDraw: GasBall(v, e); break;
+            case EffectDrawing.FistDraw: Fist(v, e); break;
+            case EffectDrawing.SkullDraw: Skull(v, e); break;
+            case EffectDrawing.CSphereDraw: Sphere(v, e); break;
+            case EffectDrawing.EyeballDraw: Eye(v, e); break;
+            case EffectDrawing.NukeDraw: Nuke(v, e); break;
+            case EffectDrawing.PlasmaDraw: Plasma(v, e); break;
+            case EffectDrawing.TMasterDraw: Master(v, e); break;
         }
     }
 
@@ -609,9 +609,9 @@ public static class EffectHalfSprites
         mode switch
         {
             // The 25% mode is drawn three-quarters opaque.
-            ModeLevel25 => (SceneSpriteBlend.TransTableLevel25, 0.75f),
+            ModeLevel25 => (SceneSpriteBlend.Translucent, 0.75f),
             // The alpha mode scales the whole sprite by its alpha out of 255.
-            ModeAlpha => (SceneSpriteBlend.TrueAlpha, alpha / FullAlphaArgument),
+            ModeAlpha => (SceneSpriteBlend.Blended, alpha / FullAlphaArgument),
             _ => (SceneSpriteBlend.Opaque, OpaqueAlpha),
         };
 
@@ -624,7 +624,7 @@ public static class EffectHalfSprites
         // pulled 256.
         if (e.Phase != 1)
         {
-            v.Glow(SceneGlow.Glow1, v.Pulled(e.Position, 0), MissileGlow);
+            v.Glow(SceneGlow.MagicMissile, v.Pulled(e.Position, 0), MissileGlow);
             return;
         }
 
@@ -648,7 +648,7 @@ public static class EffectHalfSprites
                 turn);
 
             // The spark glows only at its tip.
-            v.Glow(SceneGlow.Glow10, v.Pulled(at, -PullSmall), e.Size * e.Scale);
+            v.Glow(SceneGlow.Spark, v.Pulled(at, -PullSmall), e.Size * e.Scale);
             return;
         }
 
@@ -666,7 +666,7 @@ public static class EffectHalfSprites
             v.Set(SpikeSet, e.Frame, v.Pulled(at, 0), SpikeHalf, SpikeHalf, ModeOpaque,
                 FullAlphaArgument);
 
-            v.Glow(SceneGlow.Glow2, v.Pulled(at, -PullSmall), e.Size);
+            v.Glow(SceneGlow.Dragon, v.Pulled(at, -PullSmall), e.Size);
             return;
         }
 
@@ -726,7 +726,7 @@ public static class EffectHalfSprites
             FullAlphaArgument);
         // The glow is pulled 16 units less than the flare, so it sits behind it; with flags set
         // its pull is -16. It is four times the flare's size.
-        v.Glow(SceneGlow.Glow0, v.Pulled(at, pull - PullFlare), e.Size * DispelScaleTimes);
+        v.Glow(SceneGlow.Fire, v.Pulled(at, pull - PullFlare), e.Size * DispelScaleTimes);
     }
 
     private static void Dispel(View v, Effect e)
@@ -844,8 +844,8 @@ public static class EffectHalfSprites
         var height = size.Item2;
         // The size is cast through int to byte before dividing by 256, so in an unchecked context
         // only its low eight bits count: 128 gives 0.5, 256 gives 0 and 300 gives 44/256.
-        v.Own(OwnSprite.MasterShield, v.Pulled(above, 0), MasterTimes * width,
-            MasterTimes * height, SceneSpriteBlend.TransTableLevel25, (byte)(int)e.Size / TransWeights);
+        v.Own(SceneSprite.TwistedMaster, v.Pulled(above, 0), MasterTimes * width,
+            MasterTimes * height, SceneSpriteBlend.Translucent, (byte)(int)e.Size / TransWeights);
     }
 
     private static void Plasma(View v, Effect e)
@@ -869,7 +869,7 @@ public static class EffectHalfSprites
         var height = (float)((double)bitmap.Height * bitmap.Rise * PlasmaSizeShare);
         // Opacity is 48 / 256 = 0.1875 on the 25% table.
         v.Own(SceneSprite.Bitmap(e.Extra), v.Pulled(e.Position, PullLarge), width, height,
-            SceneSpriteBlend.TransTableLevel25, PlasmaWeight / TransWeights);
+            SceneSpriteBlend.Translucent, PlasmaWeight / TransWeights);
     }
 
     private static void Blind(View v, Effect e)
@@ -908,7 +908,7 @@ public static class EffectHalfSprites
         if (e.Body != null)
         {
             // Outside phase 1, a glow is drawn only when there is a body.
-            v.Glow(SceneGlow.Glow7, v.Pulled(e.Body.Position, 0), e.Size * e.Scale);
+            v.Glow(SceneGlow.Fist, v.Pulled(e.Body.Position, 0), e.Size * e.Scale);
         }
     }
 
@@ -918,7 +918,7 @@ public static class EffectHalfSprites
         {
             // Phase 1 pulls the glow 256; other phases leave it at the body. Its size is Scale
             // times 768.
-            v.Glow(SceneGlow.Glow8, v.Pulled(e.Body.Position, e.Phase == 1 ? PullLarge : 0),
+            v.Glow(SceneGlow.Skull, v.Pulled(e.Body.Position, e.Phase == 1 ? PullLarge : 0),
                 e.Scale * SkullGlowSize);
         }
     }
@@ -929,7 +929,7 @@ public static class EffectHalfSprites
         if (e.Body is { } ball && (e.Phase == 0 || ball.Frame < SphereGlowFrames))
         {
             // Phase 0 always glows; later phases glow only for body frames 0 to 9.
-            v.Glow(SceneGlow.Glow9, v.Pulled(e.Body.Position, 0), e.Size);
+            v.Glow(SceneGlow.Disc, v.Pulled(e.Body.Position, 0), e.Size);
         }
     }
 
@@ -937,7 +937,7 @@ public static class EffectHalfSprites
     {
         if (e.Body != null)
         {
-            v.Glow(SceneGlow.Glow11, v.Pulled(e.Body.Position, 0), EyeGlow);
+            v.Glow(SceneGlow.Eye, v.Pulled(e.Body.Position, 0), EyeGlow);
         }
     }
 
@@ -963,7 +963,7 @@ public static class EffectHalfSprites
             }
 
             // The glow is pulled 8 units towards the camera, in front of the blast.
-            v.Glow(SceneGlow.Glow12, v.Pulled(body.Position, PullSmall), NukeGlowSize);
+            v.Glow(SceneGlow.Nuke, v.Pulled(body.Position, PullSmall), NukeGlowSize);
             return;
         }
 
@@ -1025,8 +1025,8 @@ public static class EffectHalfSprites
         /// <summary>Adds one of an effect's own sprites.</summary>
         public void Own(int item, SceneVec3 at, float halfWidth, float halfHeight,
             SceneSpriteBlend blend, float opacity) =>
-            Sprites.Add(new SceneSprite(at, item, 0, HalfSize: halfWidth * 2,
-                HalfHeight: halfHeight * 2, Blend: blend, Opacity: opacity));
+            Sprites.Add(new SceneSprite(at, item, 0, Width: halfWidth * 2,
+                Height: halfHeight * 2, Blend: blend, Alpha: opacity));
 
         /// <summary>
         /// An effect's position, pulled back towards the camera along its own axis by
@@ -1065,8 +1065,8 @@ public static class EffectHalfSprites
 
         /// <summary>Adds one of a spell's glows.</summary>
         public void Glow(SceneGlow glow, SceneVec3 at, float size) =>
-            Sprites.Add(new SceneSprite(at, SceneSprite.Glow(glow), 0, HalfSize: size,
-                HalfHeight: size, Blend: SceneSpriteBlend.RidgidAlpha, Opacity: OpaqueAlpha));
+            Sprites.Add(new SceneSprite(at, SceneSprite.Glow(glow), 0, Width: size,
+                Height: size, Blend: SceneSpriteBlend.ClippedAdditive, Alpha: OpaqueAlpha));
     }
 
     #endregion

@@ -9,6 +9,28 @@ public static class EffectPieces
 	public const int SlotsDrawn = 64;
 	private const int RavenStep = 3;
 
+	/// <summary>The live effects as model pieces: in each effect slot its body as part 0, drawn in its look (the burn
+	/// collapse's model while it collapses), and its own model as part 1; then the storms.</summary>
+	public static IReadOnlyList<EffectPiece> Pieces(QUAVIRA.Core.Composition.WalkEffects effects)
+	{
+		var pieces = new List<EffectPiece>();
+		var seams = effects.Seams;
+		for (int slot = 0; slot < 32; slot++)
+		{
+			if (effects.Table[slot] is not { } e) continue;
+			// A body the seams never registered, or a hidden one, draws nothing.
+			if (e.Body is { Visible: not 0 } body && seams.Bodies.TryGetValue(body, out var look)
+				&& (look.Collapsing ? EffectModels.BurnCollapse : EffectModels.Files.GetValueOrDefault(look.Model)) is { } file)
+				pieces.Add(new EffectPiece(slot, 0, file, body.Position, body.Orientation, body.Frame, look.SeeThrough,
+					WalkScene.Phases(body)));
+			if (e.Model is { } model && seams.Models.TryGetValue(model.Handle, out var kind)
+				&& EffectModels.Files.TryGetValue(kind, out var modelFile))
+				pieces.Add(new EffectPiece(slot, 1, modelFile, model.Position, model.Orientation, model.Frame));
+		}
+		AddStorms(pieces, effects.Table, seams.StormTicks, (kind, second) => seams.ModelFrames(kind, second), seams.TextureFrames);
+		return pieces;
+	}
+
 	/// <summary>The live storms become model pieces. A moving storm gives one piece for each of its drawn pieces, and a still
 	/// one gives only its first. A model with swapped axes has its side and forward axes turned about.</summary>
 	private static void AddStorms(List<EffectPiece> pieces, EffectTable table, long ticks,
@@ -42,14 +64,14 @@ public static class EffectPieces
 
 	private static (EffectModelKind? Kind, string File, bool SwappedAxes, bool Moving)? StormModel(int kind) => kind switch
 	{
-		61 => (EffectModelKind.FireBall, "models/efx/fireball.mdl", false, true),
-		62 => (EffectModelKind.Meteor, "models/efx/meteor.mdl", true, true),
-		63 => (EffectModelKind.Iceball, "models/efx/iceball.mdl", true, true),
-		0 => (EffectModelKind.FireBall, "models/efx/fireball.mdl", false, false),
-		73 => (EffectModelKind.Iceball, "models/efx/iceball.mdl", true, false),
-		74 => (EffectModelKind.Meteor, "models/efx/meteor.mdl", true, false),
+		61 => (EffectModelKind.FireStorm, "models/efx/fireball.mdl", false, true),
+		62 => (EffectModelKind.RockStorm, "models/efx/meteor.mdl", true, true),
+		63 => (EffectModelKind.IceStorm, "models/efx/iceball.mdl", true, true),
+		0 => (EffectModelKind.FireStorm, "models/efx/fireball.mdl", false, false),
+		73 => (EffectModelKind.IceStorm, "models/efx/iceball.mdl", true, false),
+		74 => (EffectModelKind.RockStorm, "models/efx/meteor.mdl", true, false),
 		77 => (null, "models/efx/viper.mdl", false, false),
-		8 => (EffectModelKind.CloudPuff, "models/efx/gfdrag.mdl", false, false),
+		8 => (EffectModelKind.IceRaven, "models/efx/gfdrag.mdl", false, false),
 		_ => null,
 	};
 
@@ -59,7 +81,7 @@ public static class EffectPieces
 	{
 		// Kind 77 has no model kind, so it stays at frame 0 with no texture phases.
 		if (kind is not { } model) return (0, 0);
-		bool wind = model == EffectModelKind.CloudPuff;
+		bool wind = model == EffectModelKind.IceRaven;
 		(int first, int last) = frames(model, !wind);
 		// Example with step 1, first 2, last 5: ticks 0 to 5 give frames 0 to 5, then ticks 6, 9
 		// and 10 give 2, 5 and 2 again. Where last is below first, the frame is held at the

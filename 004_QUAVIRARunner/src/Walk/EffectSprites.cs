@@ -19,7 +19,7 @@ public static class EffectSprites
 	private const int JitterSteps = 8;
 
 	/// <summary>Whether the effect is drawn as sprites rather than as a model.</summary>
-	public static bool Draws(Effect e) => e.Drawing == EffectDrawing.Sprite || ExplosionSprites.Draws(e) || EffectHalfSprites.Draws(e);
+	public static bool Draws(Effect e) => e.Drawing == EffectDrawing.BubblesDraw || ExplosionSprites.Draws(e) || EffectHalfSprites.Draws(e);
 
 	/// <summary>The sprites of the effects: the particle trails, the bubbles, the explosions, the effect halves, the storms
 	/// and the particles.</summary>
@@ -33,7 +33,7 @@ public static class EffectSprites
 			Effect? e = effects.Table[slot];
 			if (e is null) continue;
 			// Extra indexes the 32 bubble sets, so values outside 0 to 31 are passed over.
-			if (e.Animation == EffectAnimation.BubbleTrail && e.Extra is >= 0 and < 32)
+			if (e.Animation == EffectAnimation.Bubbles && e.Extra is >= 0 and < 32)
 				AddBubbles(sprites, effects.Table.Bubbles[e.Extra]);
 			if (ExplosionSprites.Of(e, effects.Seams) is { } explosion) sprites.Add(explosion);
 			EffectHalfSprites.AddTo(sprites, slot, e, effects.Seams, camera, context);
@@ -76,7 +76,7 @@ public static class EffectSprites
 					float size = trail.SpriteSize * Jitter(slot, set, point) / JitterSteps * 2f;
 					sprites.Add(new SceneSprite(
 						new SceneVec3(at.X - toward.X * PullTowardCamera, at.Y - toward.Y * PullTowardCamera, at.Z - toward.Z * PullTowardCamera),
-						trail.Pictures, frame, size, size, SceneSpriteBlend.Additive, 1f, SceneSpriteShape.Round, default, 0f));
+						trail.Pictures, frame, size, size, SceneSpriteBlend.IndexWeighted, 1f, SceneSpriteShape.Square, default, 0f));
 				}
 				first++;
 			}
@@ -95,7 +95,7 @@ public static class EffectSprites
 			// The stored size is doubled to give the full width. Picture -1 draws the bubble with
 			// no picture.
 			float size = set.Size[slot] * 2f;
-			sprites.Add(new SceneSprite(new SceneVec3(at.X, at.Y, at.Z), -1, 0, size, size, SceneSpriteBlend.Normal, 1f, SceneSpriteShape.Round, default, 0f));
+			sprites.Add(new SceneSprite(new SceneVec3(at.X, at.Y, at.Z), -1, 0, size, size, SceneSpriteBlend.Opaque, 1f, SceneSpriteShape.Square, default, 0f));
 		}
 	}
 }

@@ -13,6 +13,9 @@ public static class ExplosionSprites
 	/// <summary>The picture is shown this far each way of its centre.</summary>
 	private const float HalfSize = 1024f;
 
+	/// <summary>Whether the effect has a look here.</summary>
+	public static bool Draws(Effect e) => LookOf(e) is not null;
+
 	public static SceneSprite? Of(Effect e, IEffectSeams seams)
 	{
 		// Drawings with no look give no sprite.
@@ -23,7 +26,7 @@ public static class ExplosionSprites
 		if (frames <= 0) return null;
 		return new SceneSprite(
 			new SceneVec3(e.Position.X, e.Position.Y + lift, e.Position.Z),
-			item, e.Frame % frames, half * 2f, half * 2f, blend, 1f, SceneSpriteShape.Round, default, 0f);
+			item, e.Frame % frames, half * 2f, half * 2f, blend, 1f, SceneSpriteShape.Square, default, 0f);
 	}
 
 	/// <summary>
@@ -32,23 +35,23 @@ public static class ExplosionSprites
 	/// </summary>
 	private static Look? LookOf(Effect e) => e.Drawing switch
 	{
-		EffectDrawing.AppearElectrify => new Look(34, 0f, HalfSize, SceneSpriteBlend.Normal),
-		EffectDrawing.AppearElectrifyTh => new Look(15, 0f, HalfSize, SceneSpriteBlend.Normal),
-		EffectDrawing.Explosion or EffectDrawing.Upheaval or EffectDrawing.SparkTrail or EffectDrawing.BoulderBurst
-				=> new Look(ItemOf(e.Drawing), Lift, HalfSize, SceneSpriteBlend.Additive),
-		EffectDrawing.DragonImpact => e.Kind == 76
-			? new Look(54, Lift, HalfSize, SceneSpriteBlend.Normal)
-			: new Look(55, Lift, 650f, SceneSpriteBlend.Additive),
+		EffectDrawing.FLExplosionDraw => new Look(34, 0f, HalfSize, SceneSpriteBlend.Opaque),
+		EffectDrawing.ERExplosionDraw => new Look(15, 0f, HalfSize, SceneSpriteBlend.Opaque),
+		EffectDrawing.FBExplosionDraw or EffectDrawing.StarExplosionDraw or EffectDrawing.RockStormExpDraw or EffectDrawing.IceStormExpDraw
+				=> new Look(ItemOf(e.Drawing), Lift, HalfSize, SceneSpriteBlend.IndexWeighted),
+		EffectDrawing.BloodBathExpDraw => e.Kind == 76
+			? new Look(54, Lift, HalfSize, SceneSpriteBlend.Opaque)
+			: new Look(55, Lift, 650f, SceneSpriteBlend.IndexWeighted),
 		_ => null,
 	};
 
 	/// <summary>
-	/// Explosion and Upheaval share picture 51.
+	/// The fireball and star explosions share picture 51.
 	/// </summary>
 	private static int ItemOf(EffectDrawing drawing) => drawing switch
 	{
-		EffectDrawing.SparkTrail => 52,
-		EffectDrawing.BoulderBurst => 53,
+		EffectDrawing.RockStormExpDraw => 52,
+		EffectDrawing.IceStormExpDraw => 53,
 		_ => 51,
 	};
 

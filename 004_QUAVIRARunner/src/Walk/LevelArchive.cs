@@ -154,7 +154,7 @@ public static class LevelArchive
     /// </summary>
     public static SavedManRecord Man(Creature c, WorldObject body) => new(
         c.HitPoints, c.MaxHitPoints, c.DeathState,
-        [.. c.Afflictions.AsSpan(0, 14)],
+        [.. c.Afflictions.AsSpan().Slice(0, 14)],
         c.Action, c.ActionArg,
         c.Gait, c.PhaseClock,
         body.Frame, c.AnimSeq, c.AnimSeqBack,

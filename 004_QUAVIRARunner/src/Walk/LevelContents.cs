@@ -17,6 +17,9 @@ using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.Walking;
 using QUAVIRA.Core.World;
 using QUAVIRA.Runner.Assets;
+using LevelObjects = QUAVIRA.Content.Objects.LevelObjects;
+using ObjectKind = QUAVIRA.Content.Objects.ObjectKind;
+using TreasureEntry = QUAVIRA.Core.Items.TreasureEntry;
 
 namespace QUAVIRA.Runner.Walk;
 
@@ -161,7 +164,7 @@ public static class LevelContents
         {
             ObjectRecord entry = objects[slot];
             // Tree entries are the records read with the Patroller kind.
-            if (entry.Kind != ObjectKind.Patroller) continue; // only entries with type 5 are trees
+            if (entry.Kind != ObjectKind.Foliage) continue; // only entries with type 5 are trees
 
             // Instance numbers count trees only, while slot counts every .FOL record. For records
             // [tree, other, tree], slots 0 and 2 get instances 0 and 1, and every clone of one
@@ -172,8 +175,8 @@ public static class LevelContents
             instances.Add(new ScenicFoliage(slot, [.. kinds.Select(id => Prop(
                 instance, id, props[id], entry.Position, entry.Rotation, 0,
                 new GroundRule(true,
-                    props[id].Flags.HasFlag(PropFlags.HasModifier),
-                    props[id].Flags.HasFlag(PropFlags.HasCollision)),
+                    props[id].Flags.HasFlag(PropFlags.SnapsToBsp),
+                    props[id].Flags.HasFlag(PropFlags.FollowsTerrain)),
                 DefaultVisible, tables, models, radii)!)]));
         }
         // The draw bound is the full .FOL record count, non-tree records included. For example, 40
@@ -223,7 +226,7 @@ public static class LevelContents
         IGameFiles files, GameExeTables tables)
     {
         // Only props flagged with a second model contribute animated texture frames.
-        if (!record.Flags.HasFlag(PropFlags.HasSecondModel)) return [];
+        if (!record.Flags.HasFlag(PropFlags.AnimatedTexture)) return [];
         return AnimatedTextureFrames(tables.Models.Props[record.Model], files, tables);
     }
 
@@ -236,7 +239,7 @@ public static class LevelContents
         for (int x = model.FirstExtension; x != 0; x = extensions[x].Next)
         {
             // Each texture-animation extension adds one frame count, in chain order.
-            if (extensions[x].Kind != ModelExtensionKind.TextureAnimation)
+            if (extensions[x].Kind != ModelExtensionKind.AnimatedTexture)
             {
                 continue;
             }
@@ -265,7 +268,7 @@ public static class LevelContents
         if (!radii.TryGetValue(record.Model, out float radius))
         {
             // The hit-radius flag makes the record's Scale the radius; otherwise it is 528.
-            radius = record.Flags.HasFlag(PropFlags.HasHitRadius) ? record.Scale : DefaultRadius;
+            radius = record.Flags.HasFlag(PropFlags.CustomScale) ? record.Scale : DefaultRadius;
             radii[record.Model] = radius;
         }
 
@@ -275,7 +278,7 @@ public static class LevelContents
         // Flags start at 0x82, and CollidesObjectBit is that same 0x02. A non-animating prop
         // therefore drops to 0x80. Flags2 bit 0 then adds 0x04, giving 0x84, or 0x86 for an
         // animating prop.
-        flags = (byte)(record.Flags.HasFlag(PropFlags.Animates)
+        flags = (byte)(record.Flags.HasFlag(PropFlags.Animated)
             ? flags : flags & ~CollidesObjectBit);
         flags = (byte)((record.Flags2 & 1) != 0 ? flags | ReachesDownObjectBit : flags);
         // Full light goes into its own byte, 2 when Flags2 bit 1 is set, never into flags.
@@ -317,7 +320,7 @@ public static class LevelContents
         string name = ModelRoot + ItemFolder + file;
         // Items always use flags 0x83, mass 0, no animation set and the default 528 radius.
         var posed = new StartingObject(ObjectRef.Item(o.Index).Value, o.Position, o.Angles,
-            DefaultObjectFlags | LitAtOnce | ItemNotCarriedBit, 0, (byte)ObjectType.Item, 0, false,
+            DefaultObjectFlags | LitAtOnce | ItemNotCarriedBit, 0, (byte)ObjectKind.Item, 0, false,
             models.Lift(name), DefaultRadius, o.Visible, new(), o.RecordId, models.Height(name))
         {
             Frame = o.Frame,
@@ -362,11 +365,11 @@ public static class LevelContents
             {
                 heights[(int)record.Model] = drawnSize = Radius(record);
             }
-            // BodyEffect holds while AI flag bit 1 (value 2) is clear. A Shadow of -1 marks a
-            // creature that reveals items at birth.
+            // OnTheGrid holds while AI flag bit 1 (value 2) is clear. A Shadow of -1 marks a
+            // creature whose shadow is gone.
             var body = new StartingBody(c.Position, (PhysicsState)c.PhysicsState,
-                c.FallTime, c.Visible, size, drawnSize, BodyEffect: (c.AiFlags & 2) == 0,
-                RevealsItemsAtBirth: c.Shadow == -1);
+                c.FallTime, c.Visible, size, drawnSize, OnTheGrid: (c.AiFlags & 2) == 0,
+                ShadowGone: c.Shadow == -1);
             // npc stays null when no NPC record names this slot.
             npcs.TryGetValue(c.Slot, out SegmentNpc? npc);
             StartingFighter? fighter = FightData.Creature(c, record);
@@ -374,7 +377,7 @@ public static class LevelContents
             // Restore is deferred until the slot is created and captures this creature's saved
             // data, record, type, NPC and fighter.
             starting.Add(new(c.Slot, c.RecordId, slot => Restore(slot, c, record, type, npc, fighter),
-                Body: body, Turn: models.Turning.For(type, c.Turning)) {
+                Body: body, Turning: models.Turning.For(type, c.Turning)) {
                 Animations = body2.Animations,
                 Frame = c.Man.ObjectFrame,
                 Attachments = body2.Attachments,
@@ -438,13 +441,13 @@ public static class LevelContents
         // A template body sits at the default position and starts visible. Its drawn size comes
         // straight from Radius, bypassing the per-model cache.
         var body = new StartingBody(default, 0, 0, 1, size, Radius(record),
-            BodyEffect: true, RevealsItemsAtBirth: false);
+            OnTheGrid: true, ShadowGone: false);
         // The body is cached per model number, so the first request for a model fixes the mon
         // value inside the cached BodyModel. Later creatures that share the model, whatever their
         // slot, get that same instance.
         BodyModel body2 = models.Body(name, 6, record);
         return (new StartingCreature(-1, kind, loaded => Loaded(loaded, record, type),
-            Body: body, Turn: models.Turning.For(type, Layers: null)) {
+            Body: body, Turning: models.Turning.For(type, saved: null)) {
             Animations = body2.Animations,
             Attachments = body2.Attachments,
             FrameMotion = body2.FrameMotion,
@@ -483,7 +486,7 @@ public static class LevelContents
     {
         // The overlay is read only when there are at least three overlays; otherwise it is 0.
         Look = new((byte)r.BodyFlags, (byte)r.MovementFlags, r.Clan,
-            Overlay: r.Overlays.Count > 2 ? r.Overlays[2] : (short)0),
+            HairOverlay: r.Overlays.Count > 2 ? r.Overlays[2] : (short)0),
     };
 
     /// <summary>
@@ -647,7 +650,7 @@ public static class LevelContents
                 // Records that are not navigation points still fill their slot with the default,
                 // so slot i + 1 always matches file record i. Only the bits in HeadWaterMask
                 // survive: a flags byte of 0xFF becomes 0xF9.
-                points[i + 1] = command.Kind == ObjectKind.NavigationPoint
+                points[i + 1] = command.Kind == ObjectKind.NavPoint
                     ? new(command.Position, RecordFacts.NavRadius(command),
                         command.NavLinks, (NavFlags)(RecordFacts.NavFlagsByte(command) & HeadWaterMask)) : points[0];
             }
@@ -770,7 +773,7 @@ public static class LevelContents
         }
         // Trees are counted the same way Trees selects them.
         int trees = files.Exists(name + ".FOL") ? ObjectListReader.Parse(files.Read(name + ".FOL"))
-            .Records.Count(r => r.Kind == ObjectKind.Patroller) : 0;
+            .Records.Count(r => r.Kind == ObjectKind.Foliage) : 0;
         var lists = LevelObjectLoad.Load(store, interiorStores, trees, spoke, mines);
         var segment = FreshSegment.Of(spoke, lists, trees, TrapRecords(spoke, files));
         return (lists, segment);
@@ -802,13 +805,13 @@ public static class LevelContents
             {
                 // Prop kinds are keyed by the entry's slot, replacing any earlier kind for that
                 // slot.
-                case ObjectKind.LiveLevelObject:
-                    starting.Add(new(FreshProp(entry, files, props[entry.TypeId], tables, models, radii, objects)));
+                case ObjectKind.Prop:
+                    starting.Add(new(FreshProp(entry, files, props[entry.TypeId], tables, models, radii, objects), null));
                     propKinds[entry.Slot] = Kind(entry.TypeId, props[entry.TypeId]);
                     break;
-                case ObjectKind.ItemDescriptor:
+                case ObjectKind.Item:
                     starting.Add(new(FreshItem(entry, (items ??= ItemDatabase.Parse(files.Read(ItemFile)))[entry.TypeId],
-                        files, tables, models, objects)));
+                        files, tables, models, objects), null));
                     break;
                 // Every kind other than props and items is seeded as a bare creature and drawn
                 // from frame 0.
@@ -838,12 +841,12 @@ public static class LevelContents
         RecordTable<ItemRecord> items, IGameFiles files, GameExeTables tables)
     {
         // A group's props sit at the positions of their live prop entries.
-        var places = lists.Entries.Where(e => e.Kind == ObjectKind.LiveLevelObject)
+        var places = lists.Entries.Where(e => e.Kind == ObjectKind.Prop)
             .ToDictionary(e => e.Slot, e => e.Position);
         IReadOnlyList<int> required = m.PropSlots;
         return new(required, [.. m.PropSlots.Select(slot => places[slot])],
-            [.. m.Items.Select(i => (i.Kind, i.Slot,
-                ItemTextureFrames(items[i.Slot], files, tables)))]);
+            [.. m.Items.Select(i => (i.List, i.TypeId,
+                ItemTextureFrames(items[i.TypeId], files, tables)))]);
     }
 
     private static IReadOnlyList<int> ItemTextureFrames(ItemRecord record,
@@ -864,8 +867,8 @@ public static class LevelContents
         // GU_CreateBasicLightObject flags: a floating prop (record mass 0)
         // stays off the ground.
         var ground = new GroundRule(record.Mass <= 0,
-            record.Flags.HasFlag(PropFlags.HasModifier),
-            record.Flags.HasFlag(PropFlags.HasCollision));
+            record.Flags.HasFlag(PropFlags.SnapsToBsp),
+            record.Flags.HasFlag(PropFlags.FollowsTerrain));
         var frames = AnimatedTextureFrames(record, files, tables);
         ScenicObject? made = Prop(e.Slot, e.TypeId, record, e.Position, e.Rotation,
             0, ground, (byte)(e.StartsOff ? 0 : 1), tables, models, radii, frames);
@@ -896,7 +899,7 @@ public static class LevelContents
             OutdoorLift = ItemOutdoorLift,
         };
         var posed = new StartingObject(ObjectRef.Item(e.Slot).Value, e.Position, e.Rotation,
-            flags, 0, (byte)ObjectType.Item, 0, false,
+            flags, 0, (byte)ObjectKind.Item, 0, false,
             models.Lift(name), DefaultRadius, 1, ground, e.TypeId, models.Height(name))
         {
             Groups = models.Groups(name),
@@ -935,9 +938,9 @@ public static class LevelContents
         {
             if (!_propAnimations.TryGetValue(name, out ModelAnimations? animations))
             {
-                // Prop sequences are read once per model name, with no extra list and combat off.
+                // Prop sequences are read once per model name, with no data sets and unfiltered.
                 animations = new(FightData.Sequences(Of(name)));
-                animations.Read([], combat: false);
+                animations.Read([], filtered: false);
                 _propAnimations.Add(name, animations);
             }
             return animations;
@@ -969,7 +972,7 @@ public static class LevelContents
             IReadOnlyList<ModelExtension> extensions = tables.Models.Extensions;
             for (int x = tables.Models.Monsters[kind].Model.FirstExtension; x != 0; x = extensions[x].Next)
             {
-                if (extensions[x].Kind != ModelExtensionKind.TextureAnimation) continue;
+                if (extensions[x].Kind != ModelExtensionKind.AnimatedTexture) continue;
                 frames ??= [];
                 ModelPart? part = Of(name)?.Parts.FirstOrDefault();
                 // An extension counts only if its Value indexes a texture of the model's first

@@ -32,7 +32,7 @@ public sealed record LevelContentsData(
 	public Func<int, Vec3, Vec3, NewProp>? PropMaker { get; init; }
 
 	/// <summary>Looks up a summoned creature and its model name; none by default.</summary>
-	public Func<int, (StartingCreature, string)?> Summoned { get; init; } = _ => null;
+	public Func<int, (StartingCreature Creature, string ModelName)?> Summoned { get; init; } = _ => null;
 
 	/// <summary>Decoded foliage batches.</summary>
 	public IReadOnlyList<ScenicFoliage> Foliage { get; init; } = Array.Empty<ScenicFoliage>();

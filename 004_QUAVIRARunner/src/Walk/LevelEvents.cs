@@ -99,7 +99,7 @@ public static class LevelEvents
             result[record.Id] = new BoundArea
             {
                 State = record.State, Trigger = record.Trigger, Armed = record.Enabled, Inside = record.HandledMask, OneShot = record.OneShot,
-                Watch = record.Actors, Min = min, Max = max, ObjectId = (uint)record.ObjectId,
+                Watch = (BoundAreaWatch)record.Actors, Min = min, Max = max, ObjectId = record.ObjectId,
             };
         }
 
@@ -114,7 +114,7 @@ public static class LevelEvents
         {
             var special = new EventSpecial
             {
-                State = record.State, Trigger = record.Trigger, Kind = record.Condition, Armed = record.Enabled, Unknown8 = record.Reserved08, OneShot = record.OneShot,
+                State = record.State, Trigger = record.Trigger, Kind = (SpecialKind)record.Condition, Armed = record.Enabled, Unknown8 = record.Reserved08, OneShot = record.OneShot,
             };
             // Record arguments beyond the special's fixed array are dropped.
             for (int i = 0; i < special.Arguments.Length && i < record.Arguments.Count; i++) special.Arguments[i] = record.Arguments[i];

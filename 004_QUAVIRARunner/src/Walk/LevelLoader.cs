@@ -23,6 +23,7 @@ using QUAVIRA.Core.Scripts;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Assets;
 using QUAVIRA.Runner.Screens;
+using LevelObjects = QUAVIRA.Content.Objects.LevelObjects;
 
 namespace QUAVIRA.Runner.Walk;
 
@@ -106,61 +107,61 @@ public static class LevelLoader
             Torches = save.Torches, SpellLights = save.SpellLights, SpiritEye = save.SpiritEye,
             Held = (save.CombatIds, save.LatchedProps, save.InspectLevels, save.InspectTraps),
             NpcMindBits = save.NpcMindBits,
+            // A save without NPC status starts with an empty list and a stop time of 0.
+            NpcStatus = save.NpcStatus ?? [],
+            NpcStopTime = save.NpcStopTime ?? 0,
+            Portals = save.Portals,
+            Props = contents.Props,
+            PropMaker = contents.PropMaker,
+            CrateEffects = CrateEffectTableReader.Read(exe),
+            Foliage = contents.FoliageDraw,
+            PropTextureFrames = contents.PropTextureFrames,
+            // A save without a segment starts terrain objects at slot 0.
+            FirstTerrainSlot = save.Segment?.FirstObject ?? 0,
+            ItemKinds = itemKinds,
+            ItemIcons = ItemExeTables.IconSizes(exe),
+            EntityNames = BspEntityNameTable.Read(exe),
+            SpellPlaces = ItemExeTables.SpellPlaces(tables.Spells),
+            Characters = CharacterExeTables.Read(exe),
+            Spells = [.. tables.Spells.Select(s => new SpellFacts(s.Id, s.Level, s.Flags)
+            {
+                School = (sbyte)s.School, CastTimeMs = s.CastTimeMs, ManaCost = s.ManaCost, Targeting = (byte)s.Targeting,
+                NeedsTarget = s.NeedsTarget, CastAnimation = s.CastAnimation
+            })],
+            Texts = Texts(files, save),
+            // Events need a segment and are told whether it was freshly generated; Hulls is added
+            // after loading.
+            Events = save.Segment is { } recalled
+                ? LevelEvents.Load(save, recalled, files, [.. areas.Select(a => a.Offset)],
+                    entities, freshObjects is null) with { Hulls = tables.ClipHulls }
+                : null,
+            Traps = LevelTreasure.Traps(save.Spoke, save.Segment?.Events, files),
+            TreasureRecords = LevelTreasure.Records(files),
+            TreasureLists = LevelTreasure.Lists(files),
+            EffectSetFrames = EffectModels.SetFrames(EffectCacheTables.FileNames(exe), files),
+            EffectSetPictures = EffectModels.SetPictures(EffectCacheTables.FileNames(exe), files),
+            TwistedMasterSize = EffectModels.MasterSize(files),
+            BurstTypes = files.Exists("emitters.dat") ? EmitterFile.Read(files.Read("emitters.dat")) : [],
+            EffectModelFrames = EffectModels.Frames(files),
+            Summoned = kind => contents.Summoned(kind)?.Creature,
+            MemberModelOf = MemberModels(files, tables),
+            NpcScripts = Scripts(files, "NPCDATA.PAK", 481, 160, DialoguePak.Npc),
+            GuildScripts = Scripts(files, "GMDATA.PAK", 97, 32, DialoguePak.Guildmaster),
+            Lexicon = ReadLexicon(files),
+            NpcRecords = NpcRecords(files),
+            NpcStates = NpcStates(save),
+            // Message ids are only taken from a saved segment; a freshly generated level gets none.
+            MessageIds = freshObjects is null ? MessageIds(save) : null,
+            Pools = HazardTablesReader.ReadPools(exe),
+            Fires = HazardTablesReader.ReadFires(exe),
+            EncounterTables = EncounterTablesReader.Read(exe),
+            FightSounds = SoundExeTables.Fight(exe),
+            SoundLengthMs = new SoundAssets(files).LengthMs,
+            Speech = new SpeechFileFacts(
+                files.Exists(PathsFile) ? SpeechFiles.Folders(files.Read(PathsFile)) : QUAVIRA.Core.Speech.SpeechFolders.Default,
+                files.Exists,
+                path => SpeechFiles.PlayMs(files.Read(path))),
         };
-        // A save without NPC status starts with an empty list and a stop time of 0.
-        game.NpcStatus = save.NpcStatus ?? [];
-        game.NpcStopTime = save.NpcStopTime ?? 0;
-        game.Portals = save.Portals;
-        game.Props = contents.Props;
-        game.PropMaker = contents.PropMaker;
-        game.CrateEffects = CrateEffectTableReader.Read(exe);
-        game.Foliage = contents.FoliageDraw;
-        game.PropTextureFrames = contents.PropTextureFrames;
-        // A save without a segment starts terrain objects at slot 0.
-        game.FirstTerrainSlot = save.Segment?.FirstObject ?? 0;
-        game.ItemKinds = itemKinds;
-        game.ItemIcons = ItemExeTables.IconSizes(exe);
-        game.EntityNames = BspEntityNameTable.Read(exe);
-        game.SpellPlaces = ItemExeTables.SpellPlaces(tables.Spells);
-        game.Characters = CharacterExeTables.Read(exe);
-        game.Spells = [.. tables.Spells.Select(s => new SpellFacts(s.Id, s.Level, s.Flags)
-        {
-            School = (sbyte)s.School, CastTimeMs = s.CastTimeMs, ManaCost = s.ManaCost, Targeting = (byte)s.Targeting,
-            NeedsTarget = s.NeedsTarget, CastAnimation = s.CastAnimation
-        })];
-        game.Texts = Texts(files, save);
-        // Events need a segment and are told whether it was freshly generated; Hulls is added
-        // after loading.
-        game.Events = save.Segment is { } recalled
-            ? LevelEvents.Load(save, recalled, files, [.. areas.Select(a => a.Offset)],
-                entities, freshObjects is null) with { Hulls = tables.ClipHulls }
-            : null;
-        game.Traps = LevelTreasure.Traps(save.Spoke, save.Segment?.Events, files);
-        game.TreasureRecords = LevelTreasure.Records(files);
-        game.TreasureLists = LevelTreasure.Lists(files);
-        game.EffectSetFrames = EffectModels.SetFrames(EffectCacheTables.FileNames(exe), files);
-        game.EffectSetPictures = EffectModels.SetPictures(EffectCacheTables.FileNames(exe), files);
-        game.TwistedMasterSize = EffectModels.MasterSize(files);
-        game.BurstTypes = files.Exists("emitters.dat") ? EmitterFile.Read(files.Read("emitters.dat")) : [];
-        game.EffectModelFrames = EffectModels.Frames(files);
-        game.Summoned = kind => contents.Summoned(kind)?.Creature;
-        game.MemberModelOf = MemberModels(files, tables);
-        game.NpcScripts = Scripts(files, "NPCDATA.PAK", 481, 160, DialoguePak.Npc);
-        game.GuildScripts = Scripts(files, "GMDATA.PAK", 97, 32, DialoguePak.Guildmaster);
-        game.Lexicon = ReadLexicon(files);
-        game.NpcRecords = NpcRecords(files);
-        game.NpcStates = NpcStates(save);
-        // Message ids are only taken from a saved segment; a freshly generated level gets none.
-        game.MessageIds = freshObjects is null ? MessageIds(save) : null;
-        game.Pools = HazardTablesReader.ReadPools(exe);
-        game.Fires = HazardTablesReader.ReadFires(exe);
-        game.EncounterTables = EncounterTablesReader.Read(exe);
-        game.FightSounds = SoundExeTables.Fight(exe);
-        game.SoundLengthMs = new SoundAssets(files).LengthMs;
-        game.Speech = new SpeechFileFacts(
-            files.Exists(PathsFile) ? SpeechFiles.Folders(files.Read(PathsFile)) : QUAVIRA.Core.Speech.SpeechFolders.Default,
-            files.Exists,
-            path => SpeechFiles.PlayMs(files.Read(path)));
         // Items with no file name map to an empty path, which the item lookups treat as "no
         // model".
         var itemModels = tables.Models.Items.Select(m => m.FileName.Length == 0 ? "" : ModelRoot + ItemFolder + m.FileName).ToArray();
@@ -174,7 +175,7 @@ public static class LevelLoader
             ItemModels = itemModels,
             MemberLook = new MemberDress(files).Of,
             HelmFitOf = HelmFitOf(files),
-            CreatureModelOf = kind => contents.Summoned(kind)?.Model ?? "",
+            CreatureModelOf = kind => contents.Summoned(kind)?.ModelName ?? "",
         } with
         {
             // The town loads only when texts exist and LEFTUP.BMP is present.
@@ -478,13 +479,13 @@ public static class LevelLoader
             MadeSlots = game.FreshEntries is null && save.Segment?.Events is { } events
                 ? new LevelMadeSlots(events.Slots.EncounterIndex, events.Slots.Encounters, events.Slots.FaunaIndex, events.Slots.Fauna,
                     events.Slots.Conjured, events.Slots.ConjureTime, events.Slots.ConjureTurn,
-                    events.WorldItemList().First, events.WorldItemList().Records)
+                    events.WorldItemList().PurgeIndex, events.WorldItemList().Entities)
                 : null,
+            Fountains = WithTimers(FountainTableReader.Read(image), save.FountainTimers),
+            Obelisks = ObeliskTablesReader.Read(image),
+            MountRecords = MountRecords(save),
+            EventSounds = EventSoundTableReader.Read(image),
         };
-        game.Fountains = WithTimers(FountainTableReader.Read(image), save.FountainTimers);
-        game.Obelisks = ObeliskTablesReader.Read(image);
-        game.MountRecords = MountRecords(save);
-        game.EventSounds = EventSoundTableReader.Read(image);
         return game;
     }
 
@@ -556,7 +557,7 @@ public static class LevelLoader
         m.Character.TraitWords.ToArray().CopyTo(stats.TraitWords, 0);
         return new StartingMember(m.Slot, stats, m.Character.Player, m.Character.PartyGroup, m.Character.PartyFollow,
             m.Position, m.Angles, m.AiFlags, m.Visible, m.WalkGoal, m.LastStep,
-            m.Height, m.Character.WalkSpeed, m.Target, m.Riding, m.Mount, (MoveFlags)(byte)m.MoveFlags, (MoveFlags2)(byte)(m.MoveFlags >> 8),
+            m.Height, m.Character.WalkSpeed, m.Target, m.Riding, m.Mount, (QUAVIRA.Core.Physics.MoveFlags)(byte)m.MoveFlags, (MoveFlags2)(byte)(m.MoveFlags >> 8),
             (PhysicsState)m.PhysicsState, m.FallTime, m.ImpulseDirection, m.ImpulseSpeed, m.Character.LifeState,
             model is null ? 0f : model.Height(0) * HalfHeight, DefaultRadius);
     }

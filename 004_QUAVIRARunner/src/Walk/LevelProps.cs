@@ -4,6 +4,7 @@ using QUAVIRA.Core.Composition;
 using QUAVIRA.Core.Items;
 using QUAVIRA.Core.Physics;
 using QUAVIRA.Runner.Assets;
+using TreasureEntry = QUAVIRA.Core.Items.TreasureEntry;
 
 namespace QUAVIRA.Runner.Walk;
 
@@ -27,6 +28,8 @@ public static class LevelProps
         }
         bodies.AddRange(start.Objects.Select(scenic => world.Load.PlaceObject(scenic.Placed)));
         world.PlacedProps = bodies;
+        // The fire props' emitters start over the placed objects, with or without events.
+        world.PropFires.Start(world.World.TerrainObjects, start.Game.Props);
         var events = world.Events;
         // Without an event world the placed bodies are still kept, but saved states, animations
         // and prop sounds are all skipped.

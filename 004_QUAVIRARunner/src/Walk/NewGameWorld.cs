@@ -55,7 +55,7 @@ public static class NewGameWorld
             NpcStatus = npcStatus ?? WorldData.NpcStatus(WorldData.New())
         };
         // Portals are set after the initializer; null leaves the save without portal state.
-        save.Portals = portals;
+        save = save with { Portals = portals };
         var start = LevelLoader.Load(save, files);
         // The loaded start keeps everything except three things: the seed is replaced, every
         // member goes through FromTown, and the start is marked as not restored.

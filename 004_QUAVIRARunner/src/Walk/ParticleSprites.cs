@@ -49,18 +49,18 @@ public static class ParticleSprites
             if (!trail.InUse || trail.Hit != TrailVisual.Sparkle || trail.Look != GlowTrailLook || (uint)trail.Newest >= (uint)trail.Sets.Length) continue;
             var head = trail.Sets[trail.Newest].Points[0];
             sprites.Add(new SceneSprite(
-                Scene(head), SceneSprite.Glow(SceneGlow.Flame), 0, HeadGlowSize, HeadGlowSize,
-                SceneSpriteBlend.Glow, 1f));
+                Scene(head), SceneSprite.Glow(SceneGlow.Fire), 0, HeadGlowSize, HeadGlowSize,
+                SceneSpriteBlend.ClippedAdditive, 1f));
         }
     }
 
     // The glow face of each burst type's glow index; the gap draws none.
     private static readonly IReadOnlyList<SceneGlow?> BurstGlows =
     [
-        SceneGlow.Flame, SceneGlow.SpellMagic, SceneGlow.BrightYellow3,
-        SceneGlow.SpellBlue, SceneGlow.Brighter, SceneGlow.Bright,
+        SceneGlow.Fire, SceneGlow.SpellMagic, SceneGlow.BrightYellow3,
+        SceneGlow.Blue, SceneGlow.Brighter, SceneGlow.Bright,
         SceneGlow.SpellRed, SceneGlow.SpellPurple, SceneGlow.Paladin,
-        SceneGlow.SpellGreen, SceneGlow.FireyBlob, SceneGlow.Cloud1,
+        SceneGlow.Green, SceneGlow.FireyBlob, SceneGlow.Cloud1,
         null, SceneGlow.DigestiveAcid, SceneGlow.DirtyGrey1,
         SceneGlow.Bones,
     ];
@@ -84,7 +84,7 @@ public static class ParticleSprites
             {
                 var particle = bursts.Particles[index];
                 // A locked burst's particle positions are offsets from the burst's position.
-                var position = (burst.Flags & BurstFlags.Locked) != 0
+                var position = (burst.Flags & BurstFlags.Relative) != 0
                     ? QUAVIRA.Core.Collision.VectorMath.Sum(burst.Position, particle.Position)
                     : particle.Position;
                 if (frames > 0)
@@ -92,14 +92,14 @@ public static class ParticleSprites
                     sprites.Add(new SceneSprite(
                         Scene(position), type.Picture, particle.Frame % frames,
                         particle.Size * 2f, particle.Size * 2f,
-                        SceneSpriteBlend.Additive, 1f));
+                        SceneSpriteBlend.IndexWeighted, 1f));
                 }
                 if (glow is { } face)
                 {
                     sprites.Add(new SceneSprite(
                         Scene(position), SceneSprite.Glow(face), 0,
                         type.GlowSize, type.GlowSize,
-                        SceneSpriteBlend.Glow, 1f));
+                        SceneSpriteBlend.ClippedAdditive, 1f));
                 }
             }
         }
@@ -108,7 +108,7 @@ public static class ParticleSprites
     private static void AddEmitter(List<SceneSprite> sprites, Emitter emitter, ParticlePool pool)
     {
         // Requiring TextureCount above zero also keeps AddRing's modulo from dividing by zero.
-        if ((emitter.Flags & EmitterFlags.Visible) == 0 || emitter.TextureCount <= 0) return;
+        if ((emitter.Flags & EmitterFlags.Used) == 0 || emitter.TextureCount <= 0) return;
         // The walk stops at -1 or at an index outside the pool.
         for (var index = emitter.First; index != -1 && (uint)index < (uint)pool.Items.Length; index = pool.Items[index].Next)
         {
@@ -117,7 +117,7 @@ public static class ParticleSprites
             // 128 gives about 0.5.
             var alpha = Math.Clamp(particle.Opacity / Opaque, 0f, 1f);
             var size = particle.Size * 2f;
-            if ((emitter.Flags & EmitterFlags.Turning) != 0)
+            if ((emitter.Flags & EmitterFlags.Ring) != 0)
             {
                 AddRing(sprites, emitter, particle, size, alpha);
                 // A turning emitter's particles are drawn only as rings, never as single sprites.
@@ -128,7 +128,7 @@ public static class ParticleSprites
             {
                 sprites.Add(new SceneSprite(
                     Scene(particle.Position), emitter.Textures[particle.Texture], particle.Frame,
-                    size, size, SceneSpriteBlend.Additive, alpha));
+                    size, size, SceneSpriteBlend.IndexWeighted, alpha));
             }
         }
     }
@@ -165,7 +165,7 @@ public static class ParticleSprites
             var frame = (particle.Frame + index) % RingFrames;
             sprites.Add(new SceneSprite(
                 Scene(position), emitter.Textures[index % emitter.TextureCount], frame,
-                size, size, SceneSpriteBlend.Additive, alpha));
+                size, size, SceneSpriteBlend.IndexWeighted, alpha));
             step += advance;
         }
     }

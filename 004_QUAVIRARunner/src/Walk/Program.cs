@@ -17,11 +17,11 @@ public static class WalkScript
         (120, QUAVIRA.HostApi.WalkButtons.Forward),
         (160, QUAVIRA.HostApi.WalkButtons.TurnLeft),
         (240, QUAVIRA.HostApi.WalkButtons.Forward),
-        (300, QUAVIRA.HostApi.WalkButtons.Fast | QUAVIRA.HostApi.WalkButtons.Forward),
-        (310, QUAVIRA.HostApi.WalkButtons.Slow | QUAVIRA.HostApi.WalkButtons.Forward),
+        (300, QUAVIRA.HostApi.WalkButtons.Run | QUAVIRA.HostApi.WalkButtons.Forward),
+        (310, QUAVIRA.HostApi.WalkButtons.None | QUAVIRA.HostApi.WalkButtons.Forward),
         (370, QUAVIRA.HostApi.WalkButtons.Forward),
         (420, QUAVIRA.HostApi.WalkButtons.TurnRight),
-        (460, QUAVIRA.HostApi.WalkButtons.Strafe),
+        (460, QUAVIRA.HostApi.WalkButtons.StepRight),
         (uint.MaxValue, 0)
     ];
 
@@ -64,17 +64,17 @@ public static class WalkScript
         if (disarmAt is not null && disarmAt.Contains(frame))
             input = input with { PressedButtons = (ushort)(input.PressedButtons | (int)QUAVIRA.HostApi.WalkButtons.Disarm) };
         if (fightClockAt is not null && fightClockAt.Contains(frame))
-            input = input with { PressedButtons = (ushort)(input.PressedButtons | (int)QUAVIRA.HostApi.WalkButtons.Clock) };
+            input = input with { PressedButtons = (ushort)(input.PressedButtons | (int)QUAVIRA.HostApi.WalkButtons.FightClock) };
         // When several clicks share a frame, the last one's pick wins.
         foreach (ScriptedClick c in clicks)
             if (c.Frame == frame)
                 input = input with
                 {
-                    PressedButtons = (ushort)(input.PressedButtons | (int)QUAVIRA.HostApi.WalkButtons.Interact),
+                    PressedButtons = (ushort)(input.PressedButtons | (int)QUAVIRA.HostApi.WalkButtons.Use),
                     PickedObjectId = c.Pick
                 };
         foreach (ScriptedClick c in answers ?? [])
-            if (c.Frame == frame) input = Click(input, QUAVIRA.Core.Screens.ClassicInterface.Answer(c.Pick - 1));
+            if (c.Frame == frame) input = Click(input, QUAVIRA.Core.Screens.ClassicInterface.Answer(c.Pick - 1, QUAVIRA.Core.Screens.ClassicInterface.AnswerWidth));
         return input;
     }
 
@@ -86,7 +86,7 @@ public static class WalkScript
         input with
         {
             MouseX = (short)(area.Left + 1), MouseY = (short)(area.Top + 1),
-            Pointer = input.Pointer | QUAVIRA.HostApi.PointerButtons.Left | QUAVIRA.HostApi.PointerButtons.Down
+            Pointer = input.Pointer | QUAVIRA.HostApi.PointerButtons.LeftPressed | QUAVIRA.HostApi.PointerButtons.LeftHeld
         };
 
     public static (uint From, uint To)? ParseHold(string? text)
@@ -113,7 +113,7 @@ public static class WalkScript
         })];
 
     public static QUAVIRA.HostApi.FrameInput Close(uint frame) =>
-        new(frame, FrameMs, (ushort)QUAVIRA.HostApi.WalkButtons.StartFight, 0, 0, -1);
+        new(frame, FrameMs, (ushort)QUAVIRA.HostApi.WalkButtons.CloseWindow, 0, 0, -1);
 }
 
 /// <summary>A scripted click: the frame it lands on and what it picks.</summary>

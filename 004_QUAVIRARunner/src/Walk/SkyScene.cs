@@ -34,8 +34,9 @@ public static class SkyScene
         // The view distance is in tiles of 1024 units, and the division truncates: a yon of 16384
         // gives 16 and 16000 gives 15. Without a yon the given default is used.
         var sky = new Sky { ViewDistance = atmosphere.YonDistance > 0 ? (int)(atmosphere.YonDistance / TileSize) : viewDistance };
-        // Area -1 is outdoors. Outdoors passes useMinimum 1, while Inside passes 0.
-        sky.Reset(area: Outdoors, mapNightBright: false, useMinimum: 1, time: (uint)hhmm);
+        // Area -1 is outdoors. Outdoors passes sky type 1 (inside), while Inside passes 0
+        // (outdoors), so neither finds its own sky already in place and skips the setup.
+        sky.Reset(area: Outdoors, underwater: false, skyType: 1, clock: (uint)hhmm);
         // The clock is stored in the atmosphere, and Inside later reads it back from there.
         return With(in atmosphere, sky) with { WorldClock = hhmm };
     }
@@ -44,7 +45,7 @@ public static class SkyScene
     public static SceneAtmosphere Inside(in SceneAtmosphere atmosphere, int area)
     {
         var sky = new Sky();
-        sky.Reset(area: area, mapNightBright: false, useMinimum: 0, time: (uint)atmosphere.WorldClock);
+        sky.Reset(area: area, underwater: false, skyType: 0, clock: (uint)atmosphere.WorldClock);
         return With(in atmosphere, sky);
     }
 

@@ -80,9 +80,9 @@ public static class StormSprites
     {
         foreach (StormPiece piece in storm.Pieces)
         {
-            if ((piece.Flags & StormRecord.PieceActive) == 0) continue;
+            if ((piece.Flags & StormPiece.Alive) == 0) continue;
 
-            bool floored = (piece.Flags & StormRecord.PieceMultFloored) != 0;
+            bool floored = (piece.Flags & StormPiece.Fading) != 0;
             // Clamped only caps at 1 and turns NaN into 1. A Life of zero, giving 0/0 or an
             // infinite ratio, renders at mult 1.
             float mult = Clamped(floored ? piece.Speed * TwoThirds
@@ -95,7 +95,7 @@ public static class StormSprites
             // Floored alpha falls from 240 to 0; otherwise it rises from 100 to 245. At mult 0.5
             // that is 120 or (int)172.5 = 172.
             float alpha = floored ? MostAlpha - MostAlpha * mult : FlameAlphaBase + FlameAlphaRise * mult;
-            Add(sprites, seams, piece, piece.Position, item, halfWidth, SceneSpriteBlend.Additive, (int)alpha);
+            Add(sprites, seams, piece, piece.Position, item, halfWidth, SceneSpriteBlend.IndexWeighted, (int)alpha);
         }
     }
 
@@ -105,7 +105,7 @@ public static class StormSprites
     {
         // Assumes the storm holds at least one piece.
         StormPiece bomb = storm.Pieces[0];
-        if ((bomb.Flags & StormRecord.PieceActive) != 0)
+        if ((bomb.Flags & StormPiece.Alive) != 0)
         {
             // The lift applies only to the drawn copy; the piece's own position is not changed.
             Add(sprites, seams, bomb, bomb.Position with { Y = bomb.Position.Y + BombLift },
@@ -119,13 +119,13 @@ public static class StormSprites
     // at an alpha of the piece's size times 240.
     private static void Trail(List<SceneSprite> sprites, StormRecord storm, IEffectSeams seams, int item)
     {
-        // Piece 0 is skipped. Pieces must hold at least PieceSlots entries.
-        for (int i = 1; i < EffectTable.PieceSlots; i++)
+        // Piece 0 is skipped. Pieces must hold at least PieceCount entries.
+        for (int i = 1; i < StormRecord.PieceCount; i++)
         {
             StormPiece piece = storm.Pieces[i];
-            if ((piece.Flags & StormRecord.PieceActive) == 0) continue;
+            if ((piece.Flags & StormPiece.Alive) == 0) continue;
             // A Size of 0.5 gives alpha 120; Add clamps anything past 255.
-            Add(sprites, seams, piece, piece.Position, item, TrailHalf, SceneSpriteBlend.Additive,
+            Add(sprites, seams, piece, piece.Position, item, TrailHalf, SceneSpriteBlend.IndexWeighted,
                 (int)(piece.Size * MostAlpha));
         }
     }
@@ -151,9 +151,9 @@ public static class StormSprites
         int alpha = (int)(MostAlpha * (1 - fraction));
         foreach (StormPiece piece in storm.Pieces)
         {
-            if ((piece.Flags & StormRecord.PieceActive) == 0) continue;
+            if ((piece.Flags & StormPiece.Alive) == 0) continue;
             Add(sprites, seams, piece, piece.Position, FlameItem, halfWidth,
-                SceneSpriteBlend.Additive, alpha);
+                SceneSpriteBlend.IndexWeighted, alpha);
         }
     }
 
@@ -174,8 +174,8 @@ public static class StormSprites
         // Width and height are the full span, twice the half-width. An alpha of 240 becomes
         // opacity 0.94.
         sprites.Add(new SceneSprite(new SceneVec3(at.X, at.Y, at.Z), item, frame,
-            width: half * 2, height: half * 2, blend,
-            opacity: Math.Clamp(alpha, 0, 255) / 255f,
-            shape: SceneSpriteShape.Block, cylinder: default, cylinderRadius: 0));
+            Width: half * 2, Height: half * 2, blend,
+            Alpha: Math.Clamp(alpha, 0, 255) / 255f,
+            Shape: SceneSpriteShape.Square, To: default, Turn: 0));
     }
 }

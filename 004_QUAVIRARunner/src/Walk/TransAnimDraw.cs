@@ -62,7 +62,7 @@ public readonly record struct TransAnimDraw(
             pictureHeight * unitsPerPixel,
             SceneSpriteBlend.Translucent,
             OpaqueAlpha,
-            SceneSpriteShape.FacingCamera,
+            SceneSpriteShape.Square,
             default,
             0f);
     }

@@ -1,14 +1,11 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using QUAVIRA.Content.Library;
 using QUAVIRA.Content.Maps;
 using QUAVIRA.Content.Textures;
 using QUAVIRA.Core;
 using QUAVIRA.Core.Automap;
-using QUAVIRA.Content.PartyFiles;
 using QUAVIRA.Runner.Screens;
 using QUAVIRA.Content.Scenes;
-using QUAVIRA.Content.Songs;
 using QUAVIRA.Content.Journal;
 using QUAVIRA.Content.Saves;
 using QUAVIRA.Core.Characters;
@@ -19,18 +16,15 @@ using QUAVIRA.Core.PartyMovement;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Fight;
 using QUAVIRA.Core.Frame;
-using QUAVIRA.Core.Geometry;
 using QUAVIRA.Core.Interface;
 using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.Items;
 using QUAVIRA.Core.SpellAnimation;
 using QUAVIRA.Core.Sound;
-using QUAVIRA.Core.Monsters;
-using QUAVIRA.Core.Objects.Graphics;
-using QUAVIRA.Core.Objects;
 using QUAVIRA.Core.Screens;
 using QUAVIRA.Core.Scripts;
 using QUAVIRA.Core.Text;
+using QUAVIRA.Game;
 using QUAVIRA.HostApi;
 
 namespace QUAVIRA.Runner.Walk;
@@ -254,7 +248,7 @@ public sealed partial class WalkGame
         var input = first;
         // The exit button is checked on the input before its frame, so the input that carries it
         // is never run as a frame.
-        while (!((WalkButtons)input.PressedButtons).HasFlag(WalkButtons.ExitGame))
+        while (!((WalkButtons)input.PressedButtons).HasFlag(WalkButtons.CloseWindow))
         {
             var output = Frame(input);
             input = exchange.Exchange(output);
@@ -278,9 +272,7 @@ public sealed partial class WalkGame
         LastSounds = Sounds.Take();
         LastMusic = Music.Take(); // the tune the last frame ordered, as the host received it
         // Each distinct cue rides out once, so the host does not start a repeated one again.
-        output.Sounds = _soundFrame.Frame(LastSounds);
-        output.Music = LastMusic;
-        return output;
+        return output with { Sounds = _soundFrame.Frame(LastSounds), Music = LastMusic };
     }
 
     private FrameOutput FrameOf(FrameInput input)
@@ -457,12 +449,12 @@ public sealed partial class WalkGame
         hash.Add((uint)hub.Selected);
         hash.Add((uint)hub.PointerKind);
         hash.Add((uint)hub.Redraws);
-        var output = new FrameOutput(input.FrameNumber, hash.Value, WalkCursor)
+        var output = new FrameOutput(input.FrameNumber, hash.Value, WalkCursor, default)
         {
             Screen = town.Frame(),
         };
         // A town that exited adds nothing to TownAsked.
-        if (hub.Stage == QUAVIRA.Core.Screens.GameStage.Exited)
+        if (hub.Stage == QUAVIRA.Core.Screens.GameStage.MainMenu)
         {
             return output;
         }
@@ -470,13 +462,13 @@ public sealed partial class WalkGame
         var content = _walkStart.Town!;
         var (level, entryPlace) = QUAVIRA.Core.Screens.TownGates.Leads(hub.Town, hub.SpokeEntry, _start.Spoke);
         // Only an ending that leads back to this game's spoke takes the party into the dungeon.
-        if (hub.Stage == QUAVIRA.Core.Screens.GameStage.Ending && level == _start.Spoke)
+        if (hub.Stage == QUAVIRA.Core.Screens.GameStage.World && level == _start.Spoke)
         {
             _town = null;
             EnterWorld(QUAVIRA.Core.Screens.TownGates.Place(level, entryPlace, default));
             return output;
         }
-        if (hub.Stage == QUAVIRA.Core.Screens.GameStage.Comics)
+        if (hub.Stage == QUAVIRA.Core.Screens.GameStage.LoadGame)
         {
             OpenSaveLoad(restore: true, s =>
             {
@@ -493,7 +485,7 @@ public sealed partial class WalkGame
             });
             return output;
         }
-        TownAsked.Add(hub.Stage == QUAVIRA.Core.Screens.GameStage.Ending ? $"level {level}, entry {entryPlace}" : $"stage {hub.Stage}");
+        TownAsked.Add(hub.Stage == QUAVIRA.Core.Screens.GameStage.World ? $"level {level}, entry {entryPlace}" : $"stage {hub.Stage}");
         // Any other stage is noted in TownAsked, and the town restarts.
         _town = Hub(content, hub.Town);
         return output;
@@ -715,10 +707,12 @@ public sealed partial class WalkGame
 
     private static ScreenPointer PointerOf(FrameInput input, WalkButtons buttons)
     {
-        var pointer = input.Pointer;
-        if (buttons.HasFlag(WalkButtons.ChangeSpecialOperation))
+        // The host's pointer bits are the screens' own.
+        var pointer = (ScreenButtons)input.Pointer;
+        // The use key is a left click: the button goes down and is held.
+        if (buttons.HasFlag(WalkButtons.Use))
         {
-            pointer |= ScreenButtons.LeftButton | ScreenButtons.SpecialPress;
+            pointer |= ScreenButtons.LeftPressed | ScreenButtons.LeftHeld;
         }
         return new ScreenPointer((int)input.MouseX, (int)input.MouseY, pointer);
     }
@@ -960,16 +954,16 @@ public sealed partial class WalkGame
         }
         return new FrameOutput(input.FrameNumber, vary.Value, WalkCursor, _scene.Build(_clockMs))
         {
-            Screen = _sheetFrame.Frame(ScreenKind.ParchmentSheet, (int)current.Book, current.Member, current.Shown.Elements),
+            Screen = _sheetFrame.Frame(ScreenKind.MemberSheet, (int)current.Book, current.Member, current.Shown.Elements),
         };
     }
 
     private static MovementKeys Keys(WalkButtons b) => new(
-        b.HasFlag(WalkButtons.Ahead), b.HasFlag(WalkButtons.Back),
-        b.HasFlag(WalkButtons.SlideLeft), b.HasFlag(WalkButtons.SlideRight),
-        false, false, // auto-move and autorun are not hot keys
-        b.HasFlag(WalkButtons.TurnRight), b.HasFlag(WalkButtons.LookLeft), b.HasFlag(WalkButtons.LookRight),
-        b.HasFlag(WalkButtons.HeadResetView), b.HasFlag(WalkButtons.HeadTurnAround), b.HasFlag(WalkButtons.Jump));
+        b.HasFlag(WalkButtons.Forward), b.HasFlag(WalkButtons.Back),
+        b.HasFlag(WalkButtons.StepRight), b.HasFlag(WalkButtons.StepLeft),
+        false, false, // rising and sinking are not walk keys
+        b.HasFlag(WalkButtons.Jump), b.HasFlag(WalkButtons.LookUp), b.HasFlag(WalkButtons.LookDown),
+        b.HasFlag(WalkButtons.TurnRight), b.HasFlag(WalkButtons.TurnLeft), b.HasFlag(WalkButtons.Run));
     private void RestoreHome(TownGame home, byte[] save)
     {
         home.Folder = WorkingFiles.FromSave(save);
@@ -1016,12 +1010,19 @@ public sealed partial class WalkGame
             : _world.Inventory.Members[member]?.RosterSlot ?? -1;
     }
 
+    /// <summary>The party's members played on this machine: those of the steered member's player.</summary>
+    private List<int> LocalMembers()
+    {
+        int player = _world.Creatures[_world.Steered].Player;
+        return _world.World.Party.Where(m => _world.Creatures[m].Player == player).ToList();
+    }
+
     // A line an NPC said goes into the journals of the members linked to the speaker.
     private void NpcJournal(int npc, int member, int line, byte[] text)
     {
         var creature = _world.Creatures[npc];
         new JournalEntries(_journalState, Journals()).NpcEntry(
-            alive: creature.Mind != null, (int)creature.Species, member, line, text,
+            hasRecord: creature.Mind != null, (int)creature.Species, member, line, text,
             () => { var linked = _world.Lexicon.Linked(npc, member); return LocalMembers().Where(m => linked[m]); });
     }
 
@@ -1129,7 +1130,7 @@ public sealed partial class WalkGame
         vary.Add((uint)rise.Page);
         return new FrameOutput(input.FrameNumber, vary.Value, WalkCursor, _scene.Build(_clockMs))
         {
-            Screen = _sheetFrame.Frame(ScreenKind.ParchmentSheet, (int)rise.Page, rise.Member,
+            Screen = _sheetFrame.Frame(ScreenKind.MemberSheet, (int)rise.Page, rise.Member,
                 [.. sheet.Panel(rise.Member, rise.Page), .. LevelUpValues.Elements(rise)]),
         };
     }
@@ -1141,10 +1142,10 @@ public sealed partial class WalkGame
         {
             var keys = (WalkButtons)input.PressedButtons;
             map.Keys = new MapKeys(
-                keys.HasFlag(WalkButtons.ShowMapLevel),
-                keys.HasFlag(WalkButtons.ShowMapMember),
-                keys.HasFlag(WalkButtons.MapGoBack),
-                keys.HasFlag(WalkButtons.MapGoAhead),
+                keys.HasFlag(WalkButtons.Forward),
+                keys.HasFlag(WalkButtons.Back),
+                keys.HasFlag(WalkButtons.TurnLeft),
+                keys.HasFlag(WalkButtons.TurnRight),
                 Typed(input));
         }
     }
@@ -1449,13 +1450,13 @@ public sealed partial class WalkGame
     /// <summary>The ready-mode hot key → hand mode; -1 is not a hot key.</summary>
     private static int HotKeyMode(WalkHotKey key) => key switch
     {
-        WalkHotKey.Punch => 0,
-        WalkHotKey.Kick => 1,
-        WalkHotKey.Draw => 2,
-        WalkHotKey.Grab => 3,
-        WalkHotKey.Block => 4,
-        WalkHotKey.Attack => 5,
-        WalkHotKey.Weapon => 7,
+        WalkHotKey.Fight => 0,
+        WalkHotKey.Spell => 1,
+        WalkHotKey.Thief => 2,
+        WalkHotKey.Use => 3,
+        WalkHotKey.Talk => 4,
+        WalkHotKey.Carry => 5,
+        WalkHotKey.Map => 7,
         _ => -1
     };
 
@@ -1467,12 +1468,12 @@ public sealed partial class WalkGame
             Interface.HotKeyMode = HotKeyMode(hotKey);
         }
 
-        if (buttons.HasFlag(WalkButtons.TogglePhaseClock))
+        if (buttons.HasFlag(WalkButtons.FightClock))
         {
             _world.TogglePhaseClock();
         }
 
-        if (buttons.HasFlag(WalkButtons.StatusPass))
+        if (buttons.HasFlag(WalkButtons.Pass))
         {
             Interface.PassAsked = true;
         }
@@ -1512,7 +1513,7 @@ public sealed partial class WalkGame
     /// <summary>The held-key commands: the up/down axis switch and the view-distance keys, which the options follow.</summary>
     private void HeldKeyCommands(WalkCommands commands, bool typing)
     {
-        bool yAxisHeld = commands.HasFlag(WalkCommands.UpDownYAxisHeld);
+        bool yAxisHeld = commands.HasFlag(WalkCommands.YAxisHeld);
         // The axis switch toggles only on a change of the held state. While typing, the change is
         // not recorded, so it fires once typing ends if the key is still in the other state.
         if (yAxisHeld != _yAxisHeld && !typing)
@@ -1521,7 +1522,7 @@ public sealed partial class WalkGame
             _world.SwitchUpDownAxis();
         }
 
-        _world.ViewDistanceKeys(commands.HasFlag(WalkCommands.ViewDeeper), commands.HasFlag(WalkCommands.ViewShallower));
+        _world.ViewDistanceKeys(commands.HasFlag(WalkCommands.ViewDistanceIn), commands.HasFlag(WalkCommands.ViewDistanceOut));
         // The options' slider tracks the view distance the keys changed.
         if (_options is { } options)
         {
@@ -1685,7 +1686,7 @@ public sealed partial class WalkGame
     public bool ShowsLoading { get; set; }
 
     private ScreenFrame LoadingScreen() => _requestFrame.Frame(ScreenKind.Request, 0, 0,
-        [new ScreenElement(0, 0, ClassicRequestLayout.Window, ScreenElementKind.Caption, _start.Texts?.Strings.Text(LoadingText) ?? string.Empty, false)]);
+        [new QUAVIRA.Core.Screens.ScreenElement(0, 0, ClassicRequestLayout.Window, QUAVIRA.Core.Screens.ScreenElementKind.Text, _start.Texts?.Strings.Text(LoadingText) ?? string.Empty, false)]);
 
     /// <summary>The parchment values of a member, without a pointer target.</summary>
     public PanelValues Parchment(int member) => Values.Parchment(member, 0, null, RosterTag());
@@ -1848,7 +1849,7 @@ public sealed partial class WalkGame
 
         Interface.ViewTarget = target;
         var controls = Interface.Screen;
-        if (buttons.HasFlag(WalkButtons.ViewFront))
+        if (buttons.HasFlag(WalkButtons.CenterView))
         {
             _world.CenterView();
         }
@@ -1873,7 +1874,7 @@ public sealed partial class WalkGame
 
         Interface.EndTurn();
         // The trap press comes after EndTurn, so it lands on the trap as this turn left it.
-        if (buttons.HasFlag(WalkButtons.TrapPump))
+        if (buttons.HasFlag(WalkButtons.Disarm))
         {
             controls.Trap?.Press(0);
         }
@@ -1882,10 +1883,11 @@ public sealed partial class WalkGame
     /// <summary>Hurts every party member by the given amount.</summary>
     public void HurtTheParty(int amount)
     {
-        // All six slots are hurt, whether or not a member stands in them.
+        // All six slots are hurt, whether or not a member stands in them, with no attacker, sound
+        // or kind.
         for (int slot = 0; slot < 6; slot++)
         {
-            _world.Fight.Damage.Hurt(slot, amount);
+            _world.Fight.Damage.Hurt(slot, amount, -1, -1, -1);
         }
     }
 
@@ -1955,12 +1957,12 @@ public sealed partial class WalkGame
     private FrameOutput HomeFrame(TownGame home, FrameInput input)
     {
         var screen = home.Turn(input.MouseX, input.MouseY, input.Pointer, input.ElapsedMilliseconds, Typed(input));
-        var output = new FrameOutput(input.FrameNumber, 0, WalkCursor) { Screen = screen, Party = home.PartyFrame() };
+        var output = new FrameOutput(input.FrameNumber, 0, WalkCursor, default) { Screen = screen, Party = home.PartyFrame() };
         // Leaving the town takes the party to one of its levels.
         if (home.Gate is { } leads)
         {
             // Leaving the town builds the level and hands the world to the host in the same frame.
-            LeaveHome(home, leads.Level, TownGates.Place(leads.Level, leads.Entry));
+            LeaveHome(home, leads.Level, TownGates.Place(leads.Level, leads.Entry, default));
         }
         else if (home.LoadAsked)
         {

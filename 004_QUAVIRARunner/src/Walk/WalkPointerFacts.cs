@@ -39,7 +39,7 @@ public sealed class WalkPointerFacts(WalkWorld world, IReadOnlyList<SpellFacts> 
 
     public int ReadyItemSlot(int member) => world.Creatures[member].CurrentItem;
 
-    public (int Id, int Spell) Item(int member, int slot)
+    public (int Command, int Spell) Item(int member, int slot)
     {
         PartyMember record = world.Inventory.Members[member];
 
@@ -94,7 +94,7 @@ public sealed class WalkPointerFacts(WalkWorld world, IReadOnlyList<SpellFacts> 
     }
 
     // The prop at an object slot, where there are clicks to ask.
-    public PropKind? Prop(int objectSlot) => world.Clicks?.Prop(objectSlot);
+    public PropKind? Prop(int objectSlot) => ((ITargetActionSeams?)world.Clicks)?.Prop(objectSlot);
 
     public bool EntityNamed(uint target) => world.EntityNamed(target);
 }

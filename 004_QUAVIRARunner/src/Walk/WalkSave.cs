@@ -141,7 +141,7 @@ internal sealed class WalkSave(
 			Height = creature.Height,
 			Target = creature.Target,
 			Riding = creature.Riding,
-			MoveFlags = (ushort)(creature.Flags | creature.Flags2 << 8),
+			MoveFlags = (ushort)((int)creature.Flags | (int)creature.Flags2 << 8),
 			PhysicsState = (byte)obj.State,
 			FallTime = obj.FallTime,
 			ImpulseDirection = creature.ImpulseDirection,

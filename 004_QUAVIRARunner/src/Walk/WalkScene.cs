@@ -4,7 +4,6 @@ using QUAVIRA.Core.World;
 using QUAVIRA.Core.Camera;
 using QUAVIRA.Core.Characters;
 using QUAVIRA.Core.Composition;
-using QUAVIRA.Core.Effects;
 using QUAVIRA.Core.Events;
 using QUAVIRA.Core.Physics;
 using QUAVIRA.Core.SpellAnimation;
@@ -179,6 +178,11 @@ public sealed partial class WalkScene
     /// </summary>
     private readonly SceneShadow[] _shadows = GC.AllocateArray<SceneShadow>(MostShadowsDrawn, pinned: true);
     private readonly SceneShadowVertex[] _shadowCorners = GC.AllocateArray<SceneShadowVertex>(MostShadowCornersDrawn, pinned: true);
+    /// <summary>
+    /// The two arrays' addresses. They are pinned, so an address holds past its fixed block.
+    /// </summary>
+    private unsafe SceneShadow* ShadowsAt { get { fixed (SceneShadow* at = _shadows) return at; } }
+    private unsafe SceneShadowVertex* ShadowCornersAt { get { fixed (SceneShadowVertex* at = _shadowCorners) return at; } }
     /// <summary>
     /// These are scratch lists, cleared and reused for each creature's shadow.
     /// </summary>
@@ -757,8 +761,8 @@ public sealed partial class WalkScene
             ref var bitmap = ref _bitmaps[i];
             // Each bitmap copies 32 × 32 = 1024 bytes, so every plasma must hold at least that
             // many pixels.
-            bitmap.Shades = plasmas[i].Kind == PlasmaKind.Plasma1 ? SceneBitmapShades.Combat : SceneBitmapShades.Ninths;
-            fixed (byte* pixels = &bitmap.Pixels[0])
+            bitmap.Shades = plasmas[i].Kind == PlasmaKind.Smoke ? SceneBitmapShades.Smoke : SceneBitmapShades.Blood;
+            fixed (byte* pixels = &bitmap.Pixels.FixedElementField)
                 plasmas[i].Pixels.AsSpan(0, 32 * 32).CopyTo(new Span<byte>(pixels, 32 * 32));
         }
 

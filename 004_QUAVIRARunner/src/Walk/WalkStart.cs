@@ -10,7 +10,6 @@ using QUAVIRA.Core.Composition;
 using QUAVIRA.Core.Fight;
 using QUAVIRA.Core.Screens;
 using QUAVIRA.Core.Text;
-using QUAVIRA.Core.Visual;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Assets;
 using QUAVIRA.Runner.Screens;

@@ -23,9 +23,9 @@ public static class WeatherSprites
             World(camera, Rain.Unproject(streak.HeadX, streak.HeadY, drop), out SceneVec3 head);
             World(camera, Rain.Unproject(streak.TailX, streak.TailY, drop), out SceneVec3 tail);
             // Width scales with distance. At 1024 it is 1024 / 220, about 4.65.
-            sprites.Add(new SceneSprite(head, (int)QUAVIRA.Core.WorldSpace.SpriteOrder.Rain, streak.Shade,
+            sprites.Add(new SceneSprite(head, SceneSprite.RainStreak, streak.Shade,
                 drop / ViewScale * StreakPixels, 0, SceneSpriteBlend.Translucent, Translucency,
-                SceneSpriteShape.Segment, tail, 0));
+                SceneSpriteShape.Strip, tail, 0));
         }
         // Flakes have a fixed size of 1536 / 220, about 6.98. They are already world points, so
         // they skip the camera transform.
@@ -33,8 +33,8 @@ public static class WeatherSprites
         foreach (QUAVIRA.Core.Vec3 spot in rain.Flakes)
         {
             var at = new SceneVec3(spot.X, spot.Y, spot.Z);
-            sprites.Add(new SceneSprite(at, (int)QUAVIRA.Core.WorldSpace.SpriteOrder.Flake, 0,
-                flake, flake, SceneSpriteBlend.Additive, 1, SceneSpriteShape.Point, default, 0));
+            sprites.Add(new SceneSprite(at, SceneSprite.SnowFlake, 0,
+                flake, flake, SceneSpriteBlend.IndexWeighted, 1, SceneSpriteShape.Square, default, 0));
         }
         return sprites;
     }

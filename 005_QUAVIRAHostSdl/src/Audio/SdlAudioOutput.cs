@@ -38,17 +38,17 @@ public sealed unsafe class SdlAudioOutput : IDisposable
         int devSamples;
         // Uses the device's own rate when it reports one. A failed query or a zero rate falls back
         // to 48000.
-        int deviceRate = SDL_GetAudioDeviceFormat(SDL_AudioDeviceID.SDL_AUDIO_DEVICE_DEFAULT_PLAYBACK, &device, &devSamples) && device.freq > 0
+        int deviceRate = SDL_GetAudioDeviceFormat(SDL_AUDIO_DEVICE_DEFAULT_PLAYBACK, &device, &devSamples) && device.freq > 0
             ? device.freq : FallbackRate;
         SDL_AudioSpec spec = new()
         {
-            format = SDL_AudioFormat.SDL_AUDIO_F32,
+            format = SDL_AUDIO_F32,
             channels = Channels,
             freq = deviceRate,
         };
         // With a null callback the stream is push-only and fed just by Pump. The device opens
         // paused, so it is resumed below.
-        _stream = SDL_OpenAudioDeviceStream(SDL_AudioDeviceID.SDL_AUDIO_DEVICE_DEFAULT_PLAYBACK, &spec, null, nint.Zero);
+        _stream = SDL_OpenAudioDeviceStream(SDL_AUDIO_DEVICE_DEFAULT_PLAYBACK, &spec, null, nint.Zero);
         if (_stream == null)
         {
             problem = "SDL audio device: " + SDL_GetError();

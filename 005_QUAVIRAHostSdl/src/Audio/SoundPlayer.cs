@@ -102,7 +102,7 @@ public sealed partial class SoundPlayer : IGameSound, IDisposable
                     _mixer.Start(request.Voice, clip, left, right, request.Looping);
                 }
                 break;
-            case SoundAction.SetVolume:
+            case SoundAction.Level:
                 // Gains are worked out only here and at start, so a slider moved through Use
                 // reaches a playing voice at its next volume change.
                 var (l, r) = Gains(in request);
@@ -124,7 +124,7 @@ public sealed partial class SoundPlayer : IGameSound, IDisposable
         float level = request.Kind switch
         {
             SoundKind.Music => SoundLevels.SliderGain(_volumes[2]),
-            SoundKind.SpeechMessage => SoundLevels.SliderGain(_volumes[4]),
+            SoundKind.Speech => SoundLevels.SliderGain(_volumes[4]),
             SoundKind.VideoAudio => 1f,     // the clip's own level
             _ => SoundLevels.SliderGain(_volumes[3]),
         };

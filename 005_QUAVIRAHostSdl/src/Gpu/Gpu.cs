@@ -127,7 +127,7 @@ internal sealed unsafe partial class GpuDevice : IDisposable
 			}
 		// This runs when Vulkan was skipped or failed. SDL then picks any backend that accepts one
 		// of the embedded formats.
-		if (device == null) device = SDL_CreateGPUDevice(builtIn, false, null);
+		if (device == null) device = SDL_CreateGPUDevice(builtIn, false, (byte*)null);
 		if (device == null) { why = "SDL_CreateGPUDevice: " + SDL_GetError(); return null; }
 		// DXIL is used only when both the device and the build have it. Otherwise SPIR-V is used.
 		SDL_GPUShaderFormat format = ((int)SDL_GetGPUShaderFormats(device) & (int)SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_DXIL & (int)builtIn) != 0

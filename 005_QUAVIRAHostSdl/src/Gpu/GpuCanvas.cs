@@ -27,7 +27,7 @@ sealed internal unsafe class GpuCanvas : ICanvas, IDisposable
     {
         _gpu = gpu;
         _textures = textures;
-        Letters = textures.Make(128, 48, FontPicture(), mipmapped: false);
+        Letters = textures.Make(128, 48, FontPicture(), mipmaps: false);
     }
 
     public SDL_GPUTexture* Letters { get; }
@@ -183,7 +183,7 @@ sealed internal unsafe class GpuCanvas : ICanvas, IDisposable
                 // The version is recorded on the first upload, so Upload sends only the glyphs
                 // added later.
                 _glyphPages[q.Page] = uploaded =
-                    ((nint)_textures.Make(image.Width, image.Height, image.Rgba, mipmapped: false), q.Page.Version);
+                    ((nint)_textures.Make(image.Width, image.Height, image.Rgba, mipmaps: false), q.Page.Version);
             }
             // Atlas text always uses nearest sampling and the plain pipeline, whatever the
             // caller's sampling is.

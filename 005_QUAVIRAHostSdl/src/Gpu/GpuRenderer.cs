@@ -787,7 +787,7 @@ internal sealed partial class GpuRenderer : IDisposable
     /// <summary>Queues a sprite's part, unlit, with the extra brightness its blend takes.</summary>
     void AddSprite(in SceneSprite sprite, GpuPart part, SceneMatrix r, Vector3 o, float alpha) =>
         Add(_arena.Mesh, part, r, o, 1, alpha, -1, unlit: true, pickable: false, shading: sprite.Blend switch {
-            SceneSpriteBlend.Additive => WeightedShading,
+            SceneSpriteBlend.IndexWeighted => WeightedShading,
             SceneSpriteBlend.ClippedAdditive => GlowShading,
             _ => 1,
         });
@@ -798,7 +798,7 @@ internal sealed partial class GpuRenderer : IDisposable
     /// </summary>
     static (SceneMatrix Rows, Vector3 At)? FlatPlacing(in SceneSprite sprite, in ViewPoint view) {
         var at = new Vector3(sprite.Position.X, sprite.Position.Y, sprite.Position.Z);
-        if (sprite.Shape == SceneSpriteShape.Beam) {
+        if (sprite.Shape == SceneSpriteShape.Strip) {
             var to = new Vector3(sprite.To.X, sprite.To.Y, sprite.To.Z);
             var middle = (at + to) * 0.5f;
             // The crosswise axis is perpendicular to both the beam and the line to the eye, so the
@@ -914,7 +914,7 @@ internal sealed partial class GpuRenderer : IDisposable
         look.Far > 0 ? view.Reach(look.Far, aspect) : look.Farthest;
 
     static int ModelLevel(in SceneObject o) =>
-        SpriteLight.Level(o.Light, (int)o.PointLight, o.FullyLit, 0, 0, 0, fromWindow: true);
+        SpriteLight.Level(o.Light, (int)o.PointLight, o.FullyLit, 0, 0, 0, perPixel: true);
 
     void AddApart(in SceneObject o, SceneMatrix rotation, Vector3 offset, float brightness, int pick, bool pickable) {
         AddCrown(in o, rotation, offset, brightness);

@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using QUAVIRA.Host.Common.Gpu;
 using QUAVIRA.Runner.Assets;
+using SDL;
 using static SDL.SDL3;
 
 namespace QUAVIRA.Host.Sdl.Gpu;
@@ -109,9 +110,9 @@ internal sealed unsafe class GpuTextures : IDisposable
         // level and nothing is generated.
         uint levels = mipmaps ? (uint) (Math.Log2(Math.Max(width, height)) + 1) : 1;
         // SDL generates mips only on textures that are also colour targets.
-        SDL_GPUTextureUsageFlags usage = SDL_GPUTextureUsageFlags.Sampler |
-                                         (mipmaps ? SDL_GPUTextureUsageFlags.ColorTarget : 0);
-        SDL_GPUTexture* texture = _gpu.Texture(SDL_GPUTextureFormat.R8G8B8A8_UNorm, usage,
+        SDL_GPUTextureUsageFlags usage = SDL_GPUTextureUsageFlags.SDL_GPU_TEXTUREUSAGE_SAMPLER |
+                                         (mipmaps ? SDL_GPUTextureUsageFlags.SDL_GPU_TEXTUREUSAGE_COLOR_TARGET : 0);
+        SDL_GPUTexture* texture = _gpu.Texture(SDL_GPUTextureFormat.SDL_GPU_TEXTUREFORMAT_R8G8B8A8_UNORM, usage,
                                                (uint) width, (uint) height, levels);
         _uploads.Texture(texture, (uint) width, (uint) height, rgba, mipmaps && levels > 1);
         _owned.Add((nint) texture);

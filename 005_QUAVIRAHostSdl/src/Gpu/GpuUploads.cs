@@ -1,3 +1,4 @@
+using SDL;
 using static SDL.SDL3;
 
 namespace QUAVIRA.Host.Sdl.Gpu;
@@ -51,7 +52,7 @@ internal sealed unsafe class GpuUploads
         }
         SDL_GPUDevice* device = _gpu.Device;
         SDL_GPUTransferBufferCreateInfo create = default;
-        create.usage = SDL_GPUTransferBufferUsage.Upload;
+        create.usage = SDL_GPUTransferBufferUsage.SDL_GPU_TRANSFERBUFFERUSAGE_UPLOAD;
         create.size = (uint) _used;
         // A new transfer buffer is made on every flush, sized to exactly the bytes staged.
         SDL_GPUTransferBuffer* transfer = SDL_CreateGPUTransferBuffer(device, &create);

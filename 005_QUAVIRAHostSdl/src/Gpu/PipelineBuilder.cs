@@ -1,3 +1,4 @@
+using SDL;
 using static SDL.SDL3;
 
 namespace QUAVIRA.Host.Sdl.Gpu;
@@ -16,7 +17,7 @@ internal sealed unsafe class PipelineBuilder
     {
         SDL_GPUVertexBufferDescription binding = default;
         binding.slot = 0;
-        binding.input_rate = SDL_GPUVertexInputRate.Vertex;
+        binding.input_rate = SDL_GPUVertexInputRate.SDL_GPU_VERTEXINPUTRATE_VERTEX;
         // Room for the four attributes that either layout declares.
         SDL_GPUVertexAttribute* attributes = stackalloc SDL_GPUVertexAttribute[4];
         uint count = 0;
@@ -25,20 +26,20 @@ internal sealed unsafe class PipelineBuilder
             // Eight floats per vertex: position at 0, a pair at 12, one float at 20 and a second
             // pair at 24. LevelGeometry writes its vertices in this order.
             binding.pitch = 32;
-            attributes[count++] = new SDL_GPUVertexAttribute { location = 0, format = SDL_GPUVertexElementFormat.Float3, offset = 0 };
-            attributes[count++] = new SDL_GPUVertexAttribute { location = 1, format = SDL_GPUVertexElementFormat.Float2, offset = 12 };
-            attributes[count++] = new SDL_GPUVertexAttribute { location = 2, format = SDL_GPUVertexElementFormat.Float, offset = 20 };
-            attributes[count++] = new SDL_GPUVertexAttribute { location = 3, format = SDL_GPUVertexElementFormat.Float2, offset = 24 };
+            attributes[count++] = new SDL_GPUVertexAttribute { location = 0, format = SDL_GPUVertexElementFormat.SDL_GPU_VERTEXELEMENTFORMAT_FLOAT3, offset = 0 };
+            attributes[count++] = new SDL_GPUVertexAttribute { location = 1, format = SDL_GPUVertexElementFormat.SDL_GPU_VERTEXELEMENTFORMAT_FLOAT2, offset = 12 };
+            attributes[count++] = new SDL_GPUVertexAttribute { location = 2, format = SDL_GPUVertexElementFormat.SDL_GPU_VERTEXELEMENTFORMAT_FLOAT, offset = 20 };
+            attributes[count++] = new SDL_GPUVertexAttribute { location = 3, format = SDL_GPUVertexElementFormat.SDL_GPU_VERTEXELEMENTFORMAT_FLOAT2, offset = 24 };
         }
         else if (vertices == VertexKind.Canvas)
         {
             // The pitch is taken from the struct, so these offsets must keep matching
             // CanvasVertex's fields.
             binding.pitch = (uint) sizeof(CanvasVertex);
-            attributes[count++] = new SDL_GPUVertexAttribute { location = 0, format = SDL_GPUVertexElementFormat.Float2, offset = 0 };
-            attributes[count++] = new SDL_GPUVertexAttribute { location = 1, format = SDL_GPUVertexElementFormat.Float2, offset = 8 };
-            attributes[count++] = new SDL_GPUVertexAttribute { location = 2, format = SDL_GPUVertexElementFormat.Ubyte4_Norm, offset = 16 };
-            attributes[count++] = new SDL_GPUVertexAttribute { location = 3, format = SDL_GPUVertexElementFormat.Float4, offset = 20 };
+            attributes[count++] = new SDL_GPUVertexAttribute { location = 0, format = SDL_GPUVertexElementFormat.SDL_GPU_VERTEXELEMENTFORMAT_FLOAT2, offset = 0 };
+            attributes[count++] = new SDL_GPUVertexAttribute { location = 1, format = SDL_GPUVertexElementFormat.SDL_GPU_VERTEXELEMENTFORMAT_FLOAT2, offset = 8 };
+            attributes[count++] = new SDL_GPUVertexAttribute { location = 2, format = SDL_GPUVertexElementFormat.SDL_GPU_VERTEXELEMENTFORMAT_UBYTE4_NORM, offset = 16 };
+            attributes[count++] = new SDL_GPUVertexAttribute { location = 3, format = SDL_GPUVertexElementFormat.SDL_GPU_VERTEXELEMENTFORMAT_FLOAT4, offset = 20 };
         }
         SDL_GPUColorTargetDescription target = new SDL_GPUColorTargetDescription
         {
@@ -59,12 +60,12 @@ internal sealed unsafe class PipelineBuilder
                 vertex_attributes = attributes,
                 num_vertex_attributes = count,
             },
-            primitive_type = SDL_GPUPrimitiveType.TriangleList,
+            primitive_type = SDL_GPUPrimitiveType.SDL_GPU_PRIMITIVETYPE_TRIANGLELIST,
             rasterizer_state = new SDL_GPURasterizerState
             {
-                fill_mode = SDL_GPUFillMode.Fill,
-                cull_mode = SDL_GPUCullMode.None,
-                front_face = SDL_GPUFrontFace.CounterClockwise,
+                fill_mode = SDL_GPUFillMode.SDL_GPU_FILLMODE_FILL,
+                cull_mode = SDL_GPUCullMode.SDL_GPU_CULLMODE_NONE,
+                front_face = SDL_GPUFrontFace.SDL_GPU_FRONTFACE_COUNTER_CLOCKWISE,
                 enable_depth_clip = true,
             },
             multisample_state = new SDL_GPUMultisampleState
@@ -74,15 +75,15 @@ internal sealed unsafe class PipelineBuilder
             },
             depth_stencil_state = new SDL_GPUDepthStencilState
             {
-                compare_op = SDL_GPUCompareOp.Greater,
-                enable_depth_test = depth != Depth.Off,
+                compare_op = SDL_GPUCompareOp.SDL_GPU_COMPAREOP_GREATER,
+                enable_depth_test = depth != Depth.None,
                 enable_depth_write = depth == Depth.TestAndWrite,
             },
             target_info = new SDL_GPUGraphicsPipelineTargetInfo
             {
                 color_target_descriptions = &target,
                 num_color_targets = 1,
-                depth_stencil_format = SDL_GPUTextureFormat.D32_Float,
+                depth_stencil_format = SDL_GPUTextureFormat.SDL_GPU_TEXTUREFORMAT_D32_FLOAT,
                 has_depth_stencil_target = depthTarget,
             },
         };
@@ -105,22 +106,22 @@ internal sealed unsafe class PipelineBuilder
         => subtract ? new SDL_GPUColorTargetBlendState
                       {
                           enable_blend = true,
-                          src_color_blendfactor = SDL_GPUBlendFactor.One,
-                          dst_color_blendfactor = SDL_GPUBlendFactor.One,
-                          color_blend_op = SDL_GPUBlendOp.ReverseSubtract,
-                          src_alpha_blendfactor = SDL_GPUBlendFactor.Zero,
-                          dst_alpha_blendfactor = SDL_GPUBlendFactor.One,
-                          alpha_blend_op = SDL_GPUBlendOp.Add,
+                          src_color_blendfactor = SDL_GPUBlendFactor.SDL_GPU_BLENDFACTOR_ONE,
+                          dst_color_blendfactor = SDL_GPUBlendFactor.SDL_GPU_BLENDFACTOR_ONE,
+                          color_blend_op = SDL_GPUBlendOp.SDL_GPU_BLENDOP_REVERSE_SUBTRACT,
+                          src_alpha_blendfactor = SDL_GPUBlendFactor.SDL_GPU_BLENDFACTOR_ZERO,
+                          dst_alpha_blendfactor = SDL_GPUBlendFactor.SDL_GPU_BLENDFACTOR_ONE,
+                          alpha_blend_op = SDL_GPUBlendOp.SDL_GPU_BLENDOP_ADD,
                       }
                : !blend ? default
                : new SDL_GPUColorTargetBlendState
                  {
                      enable_blend = true,
-                     src_color_blendfactor = SDL_GPUBlendFactor.SrcAlpha,
-                     dst_color_blendfactor = SDL_GPUBlendFactor.OneMinusSrcAlpha,
-                     color_blend_op = SDL_GPUBlendOp.Add,
-                     src_alpha_blendfactor = SDL_GPUBlendFactor.One,
-                     dst_alpha_blendfactor = SDL_GPUBlendFactor.OneMinusSrcAlpha,
-                     alpha_blend_op = SDL_GPUBlendOp.Add,
+                     src_color_blendfactor = SDL_GPUBlendFactor.SDL_GPU_BLENDFACTOR_SRC_ALPHA,
+                     dst_color_blendfactor = SDL_GPUBlendFactor.SDL_GPU_BLENDFACTOR_ONE_MINUS_SRC_ALPHA,
+                     color_blend_op = SDL_GPUBlendOp.SDL_GPU_BLENDOP_ADD,
+                     src_alpha_blendfactor = SDL_GPUBlendFactor.SDL_GPU_BLENDFACTOR_ONE,
+                     dst_alpha_blendfactor = SDL_GPUBlendFactor.SDL_GPU_BLENDFACTOR_ONE_MINUS_SRC_ALPHA,
+                     alpha_blend_op = SDL_GPUBlendOp.SDL_GPU_BLENDOP_ADD,
                  };
 }

@@ -57,12 +57,12 @@ internal sealed class PoseCache(GpuUploads uploads, GpuTextures textures, SceneA
 
     /// <summary>A sprite drawn as a flat, double-sided square.</summary>
     public unsafe GpuPart[] FlatSprite(SceneSprite sprite)
-        => Cached(($"flat sprite {sprite.Item} {sprite.Blend == SceneSpriteBlend.Replace}", sprite.Frame, 0ul, 0u), () =>
+        => Cached(($"flat sprite {sprite.Item} {sprite.Blend == SceneSpriteBlend.Opaque}", sprite.Frame, 0ul, 0u), () =>
         {
             MeshBuilder builder = new();
             if (assets.EffectSprite(sprite) is { } picture)
             {
-                MeshStyle style = sprite.Blend == SceneSpriteBlend.Replace ? MeshStyle.Alpha : MeshStyle.UnlitBlend;
+                MeshStyle style = sprite.Blend == SceneSpriteBlend.Opaque ? MeshStyle.Alpha : MeshStyle.UnlitBlend;
 
                 // The shape is carried by the position, ±0.5 on x and y, with zero offsets, so the
                 // sprite's size plays no part in this cache key.
@@ -118,7 +118,7 @@ internal sealed class PoseCache(GpuUploads uploads, GpuTextures textures, SceneA
     {
         MeshBuilder builder = new();
         builder.Add(polygon.Corners.Span, polygon.Indices.Span, (nint)textures.Of(picture), (nint)textures.White,
-            MeshStyle.UnlitBlend, Facing.Both, ColourSpace.Legacy);
+            MeshStyle.UnlitBlend, Facing.Both, (int)ColourSpace.Legacy);
         // Polygons are not cached. Each call takes fresh arena space, and a full arena triggers a
         // reset that evicts every cached pose.
         return builder.BuildInto(arena, uploads) ?? Again(builder);
@@ -148,7 +148,7 @@ internal sealed class PoseCache(GpuUploads uploads, GpuTextures textures, SceneA
         // The texture is baked into the mesh here. The changing-sprite key leaves it out, so later
         // calls for the same item and size get the mesh built with the first texture.
         MeshBuilder builder = new();
-        MeshStyle style = sprite.Blend == SceneSpriteBlend.Replace ? MeshStyle.Alpha : MeshStyle.UnlitBlend;
+        MeshStyle style = sprite.Blend == SceneSpriteBlend.Opaque ? MeshStyle.Alpha : MeshStyle.UnlitBlend;
 
         Corner(0, 0, 0, 0, -sprite.Width / 2f, sprite.Height / 2f, 0, 0);
         Corner(1, 0, 0, 0, sprite.Width / 2f, sprite.Height / 2f, 1, 0);

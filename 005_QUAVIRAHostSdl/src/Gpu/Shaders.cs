@@ -15,6 +15,7 @@ internal enum Facing
     Camera,
     Upright,
     Front,
+    Back,
 }
 
 // The uniform block, declared in the shaders' own order.

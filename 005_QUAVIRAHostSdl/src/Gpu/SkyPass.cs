@@ -175,7 +175,7 @@ internal sealed class SkyPass
             return (default, default);
 
         texture = (SDL_GPUTexture*)layer.Texture;
-        Vector4 colors = new(look.FogColour, look.PaletteFade);
+        Vector4 colors = new(look.FogColour.X, look.FogColour.Y, look.FogColour.Z, look.PaletteFade);
         return (new Vector4(Middle, TreesPerStep(layer.Width), layer.TopRows, layer.Rows), colors);
     }
 

@@ -63,7 +63,7 @@ internal readonly record struct ViewPoint(Vector3 Eye, SceneMatrix Axes, float Z
         Matrix4x4 view = new(Axes.M11, Axes.M12, Axes.M13, 0, Axes.M21, Axes.M22, Axes.M23, 0,
             Axes.M31, Axes.M32, Axes.M33, 0, 0, 0, 0, 1)
         {
-            Translation = -Vector3.Transform(Eye, new(Axes.M11, Axes.M12, Axes.M13, 0, Axes.M21, Axes.M22, Axes.M23, 0,
+            Translation = -Vector3.Transform(Eye, new Matrix4x4(Axes.M11, Axes.M12, Axes.M13, 0, Axes.M21, Axes.M22, Axes.M23, 0,
                 Axes.M31, Axes.M32, Axes.M33, 0, 0, 0, 0, 1)),
         };
         (float TanX, float TanY) = HalfTangents(aspect);

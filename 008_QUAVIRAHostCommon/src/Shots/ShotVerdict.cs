@@ -9,7 +9,7 @@ internal sealed record ShotVerdict(
 	ShotScore? Moved,
 	ShotStatus Status) {
 
-	public bool Fails => Status is ShotStatus.Changed or ShotStatus.Regressed;
+	public bool Fails => Status is ShotStatus.Changed or ShotStatus.Worse;
 	/// <summary>
 	/// Closer needs a Changed run with no band further from the original than the baseline's.
 	/// </summary>
@@ -27,9 +27,9 @@ internal sealed record ShotVerdict(
 
 		// Regressed wins over Changed: one band worse than the baseline by more than the tolerance
 		// is enough, however little the pictures moved.
-		ShotStatus status = Bands(toOriginal).Zip(Bands(baseline)).Any(p => p.First - p.Second > tolerance.Worse) ? ShotStatus.Regressed
+		ShotStatus status = Bands(toOriginal).Zip(Bands(baseline)).Any(p => p.First - p.Second > tolerance.Worse) ? ShotStatus.Worse
 			: current.Max > tolerance.Moved ? ShotStatus.Changed
-			: ShotStatus.Unchanged;
+			: ShotStatus.Same;
 		return new ShotVerdict(toOriginal, baseline, current, status);
 	}
 

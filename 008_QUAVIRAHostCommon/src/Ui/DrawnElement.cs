@@ -14,8 +14,8 @@ internal sealed record DrawnElement(
     string Detail)
 {
     /// <summary>True for the countings of nothing: instructions, empty lettering.</summary>
-    public bool IsGap => As is DrawnAs.GapBetween or DrawnAs.GapUnder
-        or DrawnAs.InputOnly;
+    public bool IsGap => As is DrawnAs.Plain or DrawnAs.Blank
+        or DrawnAs.PictureMissing;
 
     /// <summary>The files that would be shown instead, separated
     /// with ';' - empty when nothing would replace the box's own drawing.</summary>

@@ -53,8 +53,8 @@ internal sealed class GlyphAtlas
         int squeeze = (int)MathF.Round(run.Squeeze * 64);
         int baseline = (int)MathF.Round(run.Baseline.Y * density);
         var clip = (
-            (int)MathF.Round(run.Clip.X0 * density), (int)MathF.Round(run.Clip.Y0 * density),
-            (int)MathF.Round(run.Clip.X1 * density), (int)MathF.Round(run.Clip.Y1 * density));
+            (int)MathF.Round(run.Clip.Left * density), (int)MathF.Round(run.Clip.Top * density),
+            (int)MathF.Round(run.Clip.Right * density), (int)MathF.Round(run.Clip.Bottom * density));
         lock (_lock)
         {
             // Layers are appended back to front (shadow, outline, fill), so drawing the quads in

@@ -241,10 +241,10 @@ internal sealed class SkinHover
         {
             // The room is half the rows the sized font exceeds the cap height by, rounded up, plus
             // two. A target of 8 rows sized to 11 gives 4.
-            int room = (int)MathF.Ceiling((size.to - (FontLook.Of(font).CapRows + TipCapStep)) / 2f) + TipRoom;
+            int room = (int)MathF.Ceiling((size.Row - (FontLook.Of(font).CapRows + TipCapStep)) / 2f) + TipRoom;
             // The plate never shrinks below the style's height.
-            int need = System.Math.Max(style.Height, (int)MathF.Ceiling(size.to) + 4);
-            (ink, height) = (size.from, need); width = _writer.Measure(font, words, size.from) + 2 * room;
+            int need = System.Math.Max(style.Height, (int)MathF.Ceiling(size.Row) + 4);
+            (ink, height) = (size.Cap, need); width = _writer.Measure(font, words, size.Cap) + 2 * room;
         }
         // centred on the element, pushed inside the window's edges
         int left = System.Math.Clamp((under.Left + under.Right + 1) / 2 + style.X, 0, System.Math.Max(0, 640 - width));
@@ -252,7 +252,7 @@ internal sealed class SkinHover
         // element.
         int top = System.Math.Clamp(under.Top + style.Y - (height - style.Height), 0, 480 - height);
         SkinPainter.Fill(canvas, place, left, top, left + width - 1, top + height - 1, Colours.Of(style.Fill));
-        if (_writer.Mode == UiRendering.Flat)
+        if (_writer.Mode == TextMode.Hd)
         {
             // a ring three fifths as bright as the fill along the plate's edge, in canvas pixels
             (float cl, float ct, float cr, float cb) = place.ToCanvas(left, top, left + width, top + height);

@@ -300,14 +300,14 @@ internal sealed class SkinPainter
         // The screen under the book is picked once, on entering the book, and kept while the book
         // stays open. Out of the world, it is the town hub when that is underneath, otherwise
         // none. In the world it is the last world screen. Any other screen clears it.
-        _book = kind == ScreenKind.Book
+        _book = kind == ScreenKind.Options
             ? _book ?? (!_world ? (_under is { Name: "TownHub" } ? _under : null) : _lastWorld)
             : null;
     }
 
     private void BookUnder(ICanvas canvas, UiPlacement place, ScreenKind kind)
     {
-        if (kind != ScreenKind.Book || _book is not { } book)
+        if (kind != ScreenKind.Options || _book is not { } book)
             return;
         // The underlying screen is repainted only inside the book's uncovered parts, the left
         // column and the bottom strip. The off-screen point keeps anything from showing as
@@ -385,6 +385,67 @@ internal sealed class SkinPainter
         Hover.Tooltip(canvas, place, "World", _set, elements, at, overlay.Values, Tooltips, TooltipDelayMs);
         // The pointer is painted last, over tooltips and dialog.
         Pointer(canvas, place, pointer, overlay.Pointer, overlay.Values);
+    }
+
+    /// <summary>A screen of the game painted from the skin over the whole canvas: its background, the bands
+    /// beside it, the wipe from the town hub or the screen under the options book, the screen itself, its
+    /// tooltip, the fades, and the pointer last.</summary>
+    public void Screen(in ScreenFrame screen, ICanvas canvas, int pixelsPerCanvas, (float X, float Y)? pointer,
+        IReadOnlyList<MemberPanel> members, PanelValues values)
+    {
+        BeginSeen();
+        // The book's underlay is picked while the world flag still tells whether the world was last.
+        BookOver(screen.Kind);
+        _world = false;
+        _writer.Speakers(values);
+        var shown = ShownOf(in screen, members, values);
+        var skin = _pictures.Skin.Screen(shown.Name);
+        var place = Place(canvas, pixelsPerCanvas, shown.Name, skin, shown.Wide);
+        // Without a pointer, the point (-1, -1) is off screen, so nothing hovers.
+        var at = pointer is { } point ? place.ToScreen(point.X, point.Y) : (-1, -1);
+        var background = Colours.Of(skin.Background);
+        canvas.Clear(background);
+        Bands(canvas, place, shown, background);
+        // While a wipe runs it paints the hub and the new screen's back alone.
+        if (!Wipe(canvas, place, screen.Kind, shown, at))
+        {
+            BookUnder(canvas, place, screen.Kind);
+            _reportScreen = shown.Name;
+            Paint(canvas, place, shown, at);
+            _reportScreen = "";
+            Hover.Tooltip(canvas, place, shown.Name, _set, shown.Elements, at, values, Tooltips, TooltipDelayMs);
+        }
+        // The hub is kept for the wipe and the book over it, and for the views that show the town.
+        _under = shown;
+        if (shown.Name == "TownHub")
+            _town = shown;
+        Fade(canvas);
+        // The pointer is painted last, over the tooltip and the fade.
+        Pointer(canvas, place, pointer, values.Text(PointerValue), values);
+    }
+
+    /// <summary>A menu's screen over the picture of the window it paused: no background and none of its
+    /// frames' backdrops or body, the pointer at the window's pixel.</summary>
+    public void MenuOver(in ScreenFrame screen, ICanvas canvas, (int X, int Y) cursor)
+    {
+        var shown = ShownOf(in screen, [], PanelValues.Empty);
+        var skin = _pictures.Skin.Screen(shown.Name);
+        var place = Place(canvas, _pixelsPerCanvas, shown.Name, skin, shown.Wide);
+        (float X, float Y) pointer = (cursor.X / canvas.Density, cursor.Y / canvas.Density);
+        _covering = true;
+        Paint(canvas, place, shown, place.ToScreen(pointer.X, pointer.Y));
+        _covering = false;
+        Pointer(canvas, place, pointer, "", shown.Values);
+    }
+
+    /// <summary>A frame's screen as the skin paints it: named by its kind, its elements by their commands' names.</summary>
+    private static Shown ShownOf(in ScreenFrame screen, IReadOnlyList<MemberPanel> members, PanelValues values)
+    {
+        var elements = new List<SkinElement>(screen.ElementCount);
+        foreach (ref readonly var e in screen.ElementSpan)
+            elements.Add(new SkinElement(ScreenCommandNames.Of(screen.Kind, e.Command), e.Argument, e.Kind.ToString(),
+                e.Left, e.Top, e.Right, e.Bottom, screen.TextOf(in e).ToString(), e.Pressed != 0, false) { Variant = e.Variant });
+        return new Shown(screen.Kind.ToString(), screen.PictureSet, screen.Picture, elements, members, values, screen.WideColumns);
     }
 
     /// <summary>The steered member's body in the skin's body box, as a model when the values carry one.</summary>
@@ -781,7 +842,7 @@ internal sealed class SkinPainter
     {
         // A wipe starts only with effects on, none already running, and a shop or building opening
         // over the town hub.
-        if (Effects && _wipeFrom is null && kind is ScreenKind.Shop or ScreenKind.Building && _under is { Name: "TownHub" } under)
+        if (Effects && _wipeFrom is null && kind is ScreenKind.Inn or ScreenKind.Building && _under is { Name: "TownHub" } under)
             (_wipeFrom, _wipeRects, _wipeStart) = (under, WipeRects(at.X, at.Y), EffectsNow());
         // One step lasts 2 ms, so the 48 steps take 96 ms.
         int step = (int)((EffectsNow() - _wipeStart) / WipeStepMs);
@@ -1259,7 +1320,7 @@ internal sealed class SkinPainter
     private IReadOnlyCollection<SkinElement> Rewrapped(ScreenSkin skin, IReadOnlyCollection<SkinElement> elements, PanelValues values)
     {
         // This runs only in smooth text and while dialog.window names the dialog's command.
-        if (_writer.Mode != TextMode.Smooth || values.Text("dialog.window") is not { Length: > 0 } command)
+        if (_writer.Mode != TextMode.Hd || values.Text("dialog.window") is not { Length: > 0 } command)
             return elements;
         var lines = elements.Where(e => e.Command == command && e.Kind == "Text" && e.Argument >= 0).OrderBy(e => e.Top).ToList();
         var messages = DialogMessages.Of(values.Text);
@@ -1287,7 +1348,7 @@ internal sealed class SkinPainter
     {
         (int, int, int, int) Box(LabelPart l) => (x + l.X, y + l.Y, x + l.X + l.Width - 1, y + l.Y + l.Height - 1);
 
-        if (_writer.Mode != TextMode.Smooth || label.Beside.Length == 0
+        if (_writer.Mode != TextMode.Hd || label.Beside.Length == 0
             || labels.FirstOrDefault(l => l.Value == label.Beside) is not { } beside
             || values.Text(beside.Value) is not { Length: > 0 } besideText
             || values.Text(label.Value) is not { Length: > 0 } text)

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QUAVIRA.Host.Common.Assets;
-using QUAVIRA.Host.Common.Recording;
 using QUAVIRA.Runner.Assets;
 using QUAVIRA.Runner.Screens;
 using QUAVIRA.Runner.Walk;
@@ -457,7 +455,7 @@ internal sealed class SkinWriter {
 
   /// <summary>The HD layout's sizing for capitals capRows tall; null outside
   /// the original reading or without an HD face.</summary>
-  public (float, float)? CapSized(FontImage font, int capRows) =>
+  public (float Cap, float Row)? CapSized(FontImage font, int capRows) =>
       Mode == TextMode.Original && font != null && pictures.KeyOf(font) is { } key
           ? TextLayout.CapSized(Fonts, key, font, capRows) : null;
 

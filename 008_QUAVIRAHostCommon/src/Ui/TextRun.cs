@@ -1,6 +1,5 @@
 using System.Numerics;
 using QUAVIRA.HostApi;
-using WW.PixelFont;
 using QUAVIRA.Recording;
 
 namespace QUAVIRA.Host.Common.Ui;
