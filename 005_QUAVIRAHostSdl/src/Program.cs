@@ -22,7 +22,6 @@ internal static class Program
 			return 0;
 		}
 
-		Console.Error.WriteLine("usage: --prototype [--frames N] [--seed N] [--quit-from N] [--draw-every N] [--hashes FILE]");
-		return 2;
+		return MenuHost.Start(() => new SdlBackend(), option, arguments);
 	}
 }

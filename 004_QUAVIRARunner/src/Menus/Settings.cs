@@ -4,14 +4,14 @@ namespace QUAVIRA.Runner.Menus;
 
 /// <summary>
 /// Where this installation keeps things: the game's files and the saves.
-/// <see cref="SaveFolder"/> is null to keep everything where the game is.
+/// <see cref="SaveFolder"/> is empty for the saves folder beside the settings.
 /// </summary>
 public sealed record PathSettings
 {
     /// <summary>An explicit installation path, or "" to find one.</summary>
     public string GameFolder { get; init; } = "";
 
-    public string? SaveFolder { get; init; }
+    public string SaveFolder { get; init; } = "";
 
     public bool SavesInGameFolder { get; init; }
 
