@@ -22,6 +22,12 @@ internal static class Program
 			return 0;
 		}
 
+		if (option("--scene") is not null)
+		{
+			ScenePictures.Run(option, arguments);
+			return 0;
+		}
+
 		return MenuHost.Start(() => new SdlBackend(), option, arguments);
 	}
 }

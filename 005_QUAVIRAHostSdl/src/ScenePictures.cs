@@ -23,6 +23,27 @@ internal static class ScenePictures
     /// </summary>
     private const int StillFrames = 20;
 
+    /// <summary>
+    /// The start of <c>--scene FILE</c>: with <c>--list-still</c> the still runs are printed, otherwise
+    /// each <c>--png FRAME PATH</c> is drawn at 640x480 with the files of <c>--game DIR</c>.
+    /// </summary>
+    public static void Run(Func<string, string?> option, string[] arguments)
+    {
+        var recording = SceneRecording.Parse(File.ReadAllBytes(option("--scene")!));
+        if (arguments.Contains("--list-still"))
+        {
+            ListStill(recording);
+            return;
+        }
+        // Each --png takes the next two arguments as FRAME PATH.
+        var requests = arguments.Select((a, i) => (a, i))
+            .Where(t => t.a == "--png")
+            .Select(t => (int.Parse(arguments[t.i + 1]), arguments[t.i + 2]))
+            .ToArray();
+        var files = new DirectoryGameFiles(option("--game") ?? throw new ArgumentException("--game DIR is required"));
+        Draw(recording, new SceneAssets(files), requests, 640, 480, 1);
+    }
+
     /// <param name="viewDistance">The view distance the pictures are drawn with.</param>
     public static unsafe void Draw(SceneRecording recording, SceneAssets assets, (int Frame, string Path)[] requests, int width, int height, int msaa, float gamma = 1f, int viewDistance = 12)
     {

@@ -11,11 +11,13 @@ namespace QUAVIRA.Host.Common;
 
 /// <summary>Replays a recording up to one of its marks and shows what the game draws at that moment.
 /// For each spot the mark recorded, it prints what is there now and whether it is the same as the
-/// mark. It can also save the frame as a picture. No window - a picture and words.</summary>
+/// mark. It can also save the frame as a picture. A recording that holds no marks is played to its
+/// end instead. No window - a picture and words.</summary>
 internal static class MarkViewer
 {
-    /// <summary>The outcome: 0 the mark was reached and this is the same game, 3 otherwise (refused
-    /// build, mark not reached, or a different game).</summary>
+    /// <summary>The outcome: 0 the mark was reached and this is the same game, or a recording without
+    /// marks played the same to its end; 3 otherwise (refused build, mark not reached, a different
+    /// game, or a recording that played otherwise).</summary>
     public static int Run(Func<string, string?> option, string[] arguments)
     {
         string report = option("--report")
@@ -36,6 +38,13 @@ internal static class MarkViewer
                 + $"({recorded.Commit}); this is {ProductVersion.Text} "
                 + $"({ProductVersion.Commit}); --any-build plays it anyway");
             return 3;
+        }
+        // A report or recording with no marks, such as the recording a crash keeps, is checked whole.
+        if (chart.Marks.Count == 0)
+        {
+            ReplayResult whole = ReportReplay.Run(chart.Recording, files);
+            Console.WriteLine(whole.Message);
+            return whole.Same && whole.Complete ? 0 : 3;
         }
         // The mark defaults to 1. A non-numeric value makes int.Parse throw.
         int which = int.Parse(option("--mark") ?? "1",

@@ -17,6 +17,8 @@ internal sealed partial class MenuHost
     {
         if (option("--report") is not null)
             return MarkViewer.Run(option, arguments);
+        if (option("--session") is not null)
+            return SessionViewer.Run(option, arguments);
         // A tour reads its world save from --save too; only without one is --save a walk.
         if (option("--save") is not null && option("--menu-pictures") is null && !arguments.Contains("--profile-tour"))
         {

@@ -1,0 +1,43 @@
+using QUAVIRA.Content;
+using QUAVIRA.Host.Common;
+using QUAVIRA.Host.Sdl;
+using QUAVIRA.Recording;
+using Xunit;
+
+namespace QUAVIRA.Tests.HostCommon;
+
+/// <summary>The replays of played sessions and of whole recordings, through <see cref="MenuHost.Start"/>.</summary>
+public sealed class SessionTests : IDisposable
+{
+    readonly string _folder = Directory.CreateTempSubdirectory("session-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    static int Start(params string[] arguments) =>
+        MenuHost.Start(() => new SdlBackend(), name => arguments.SkipWhile(a => a != name).Skip(1).FirstOrDefault(), arguments);
+
+    [Fact]
+    public void A_session_folder_s_town_screens_are_read_and_the_town_opens_from_the_first_hub_seed()
+    {
+        File.WriteAllLines(Path.Combine(_folder, "baseline-screen.tsv"), ["#turn\tframe\ttime\thook\tseed", "1\t0\t120\t2\t0000beef"]);
+        File.WriteAllLines(Path.Combine(_folder, "baseline-screen.log"), ["trace: first frame at 100"]);
+        // No supported executable is here, so the town stops at its check, past the script read.
+        File.WriteAllBytes(Path.Combine(_folder, "deep6.exe"), new byte[1024]);
+
+        var e = Assert.Throws<ContentFormatException>(() => Start("--session", _folder, "--game", _folder));
+        Assert.Contains("unsupported executable", e.Message);
+    }
+
+    [Fact]
+    public void A_report_without_marks_is_played_to_its_end()
+    {
+        string settings = Path.Combine(_folder, "settings.json");
+        var recorder = new SessionRecorder(ProductVersion.Text, ProductVersion.Commit);
+        recorder.SettingsChanged("{}");
+        SafeFile.Write(ReportMaker.CrashRecordingPath(settings), recorder.Snapshot().ToBytes(), false, null);
+        ReportMaker.MakeFromLauncher(settings);
+        string report = Assert.Single(Directory.GetFiles(ReportPacker.FolderBeside(settings), "*.zip"));
+
+        Assert.Equal(0, Start("--report", report, "--game", _folder));
+    }
+}
