@@ -17,6 +17,15 @@ internal sealed partial class MenuHost
     {
         if (option("--report") is not null)
             return MarkViewer.Run(option, arguments);
+        // The crawls and the sweep read the game files, the roster the game keeps in --saves, and --save too.
+        if (option("--crawl") is not null || option("--sweep-areas") is not null || option("--sweep-csv") is not null)
+        {
+            var files = new DirectoryGameFiles(option("--game") ?? throw new ArgumentException("--game DIR is required"));
+            byte[]? roster = option("--saves") is { } saves
+                ? new DirectorySaveFolder(saves).ReadFile(Runner.Flow.ProgramFlow.RosterName) : null;
+            return option("--crawl") is not null ? Runner.Crawl.CrawlStart.Run(files, roster, option)
+                : Runner.Sweep.SweepStart.Run(files, roster, option);
+        }
         // A tour reads its world save from --save too; only without one is --save a walk.
         if (option("--save") is not null && option("--menu-pictures") is null && !arguments.Contains("--profile-tour"))
         {
