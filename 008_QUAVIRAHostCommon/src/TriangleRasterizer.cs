@@ -11,6 +11,10 @@ public sealed class TriangleRasterizer {
 
     public int CurrentPick { get; set; } = -1;
 
+    /// <summary>How much of what is drawn next covers what is behind it; below 1 it mixes and leaves depth and
+    /// pick alone.</summary>
+    public float CurrentAlpha { get; set; } = 1;
+
     public void Draw(Framebuffer target, in ViewTransform view, in PlacedBatch placed) {
         QUAVIRA.Runner.Assets.MeshBatch batch = placed.Batch;
         float[] v = batch.Vertices;
@@ -50,7 +54,7 @@ public sealed class TriangleRasterizer {
         if (allOut != 0) return;
 
         int[] indices = batch.Indices;
-        Surface surface = new Surface(batch, CurrentPick);
+        Surface surface = new Surface(batch, CurrentPick, CurrentAlpha);
         for (int i = 0; i + 2 < indices.Length; i += 3) {
             int a = indices[i], b = indices[i + 1], c = indices[i + 2];
             if ((_outcodes[a] & _outcodes[b] & _outcodes[c]) != 0) continue;
@@ -193,7 +197,7 @@ public sealed class TriangleRasterizer {
         if (surface.IndexWeighted) {
             // Only alpha above Cut draws. Dividing by 256 keeps the weight below 1.
             int weight = texels[texelAt + 3] - surface.Cut;
-            if (weight > 0) Weigh(target.Rgba, pixel * 4, texels, texelAt, brightness, weight / 256f);
+            if (weight > 0) Weigh(target.Rgba, pixel * 4, texels, texelAt, brightness, weight / 256f * surface.Alpha);
             return;
         }
 
@@ -201,7 +205,7 @@ public sealed class TriangleRasterizer {
         // scaled by brightness, and leave depth and pick untouched.
         if (surface.Blended) {
             // Mix clamps this factor to [0, 1].
-            Mix(target.Rgba, pixel * 4, texels, texelAt, brightness * texels[texelAt + 3] / 255f);
+            Mix(target.Rgba, pixel * 4, texels, texelAt, brightness * texels[texelAt + 3] / 255f * surface.Alpha);
             return;
         }
 
@@ -232,14 +236,16 @@ public sealed class TriangleRasterizer {
 
         byte[] rgba = target.Rgba;
         int offset = pixel * 4;
-        if (surface.Translucent) {
+        if (surface.Translucent || surface.Alpha < 1) {
             // Average rather than alpha-blend: a translucent texel (alpha <
             // 255) split into several drawn triangles otherwise blended once
             // per triangle, so dark texels darkened the rendering. The source
-            // keeps the 192-alpha effect without the seams.
-            rgba[offset] = (byte)((rgba[offset] + System.Math.Min(r, 255f)) / 2f);
-            rgba[offset + 1] = (byte)((rgba[offset + 1] + System.Math.Min(g, 255f)) / 2f);
-            rgba[offset + 2] = (byte)((rgba[offset + 2] + System.Math.Min(b, 255f)) / 2f);
+            // keeps the 192-alpha effect without the seams. A surface's own
+            // alpha mixes it by that much, and a translucent one by half of it.
+            float mix = surface.Translucent ? surface.Alpha / 2f : surface.Alpha;
+            rgba[offset] = (byte)(rgba[offset] + (System.Math.Min(r, 255f) - rgba[offset]) * mix);
+            rgba[offset + 1] = (byte)(rgba[offset + 1] + (System.Math.Min(g, 255f) - rgba[offset + 1]) * mix);
+            rgba[offset + 2] = (byte)(rgba[offset + 2] + (System.Math.Min(b, 255f) - rgba[offset + 2]) * mix);
             return;
         }
 
@@ -293,6 +299,7 @@ public sealed class TriangleRasterizer {
 
     private readonly struct Surface {
         public readonly int Pick;
+        public readonly float Alpha;
         public readonly byte[] Texels;
         public readonly int Width, Height;
         // Texture alpha 0 is texture cutouts: fences, vines, window frames.
@@ -309,8 +316,9 @@ public sealed class TriangleRasterizer {
         public readonly byte[] Luxels;
         public readonly int LightWidth, LightHeight;
 
-        public Surface(QUAVIRA.Runner.Assets.MeshBatch batch, int pick) {
+        public Surface(QUAVIRA.Runner.Assets.MeshBatch batch, int pick, float alpha) {
             Pick = pick;
+            Alpha = alpha;
             Texels = batch.Texture.Rgba;
             Width = batch.Texture.Width;
             Height = batch.Texture.Height;

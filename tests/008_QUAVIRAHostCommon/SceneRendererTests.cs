@@ -18,10 +18,12 @@ public sealed class SceneRendererTests
         public byte[] Read(string path) => bytes[path];
     }
 
-    /// <summary>A one-part model file of version 9: one triangle, its three corners each a path of its own,
-    /// in one frame, textured with one pixel of colour 1 of an RGB palette.</summary>
-    static byte[] Triangle((short X, short Y, short Z)[] corners)
+    /// <summary>A one-part model file of version 9: one polygon, its corners each a path of its own,
+    /// in one frame, textured with one pixel of colour 1 of an RGB palette; a polygon of one corner is a
+    /// sprite of <paramref name="u"/> by <paramref name="v"/>.</summary>
+    static byte[] Triangle((short X, short Y, short Z)[] corners, short u = 0, short v = 0)
     {
+        int n = corners.Length;
         var w = new BinaryWriter(new MemoryStream());
         w.Write(0x4d44_4c20u);
         w.Write(9u);
@@ -40,17 +42,17 @@ public sealed class SceneRendererTests
         long texturesOffset = w.BaseStream.Position;
         w.Write(0);                                 // where the texture extras are, patched below
         w.Write(0u);
-        w.Write(3);                                 // three vertices
-        w.Write(3u);                                // three corners: vertex, U, V
-        for (short c = 0; c < 3; c++) { w.Write(c); w.Write((short)0); w.Write((short)0); }
-        w.Write(1u);                                // one polygon: its first corner, three corners, texture 0
-        w.Write((ushort)0); w.Write((byte)3); w.Write((byte)0);
+        w.Write(n);                                 // a vertex for each corner
+        w.Write((uint)n);                           // the corners: vertex, U, V
+        for (short c = 0; c < n; c++) { w.Write(c); w.Write(u); w.Write(v); }
+        w.Write(1u);                                // one polygon: its first corner, its corners, texture 0
+        w.Write((ushort)0); w.Write((byte)n); w.Write((byte)0);
         w.Write((byte)0);                           // its group: plain
         w.Write((byte)0);                           // no blend control
         w.Write((ushort)1);                         // one frame
-        w.Write(3u);                                // three paths of one vertex
-        for (int c = 0; c < 3; c++) w.Write((ushort)1);
-        w.Write(18);                                // six bytes a frame for each
+        w.Write((uint)n);                           // paths of one vertex
+        for (int c = 0; c < n; c++) w.Write((ushort)1);
+        w.Write(6 * n);                             // six bytes a frame for each
         foreach (var (x, y, z) in corners) { w.Write(x); w.Write(y); w.Write(z); }
         w.Write(new byte[24]);                      // the frame's two vectors
         w.Write((byte)1);                           // one texture
@@ -106,5 +108,31 @@ public sealed class SceneRendererTests
         }
 
         Assert.Equal(ScenePick.None, picture.PickAt(Size / 2, Size / 2));
+    }
+
+    [Fact]
+    public unsafe void The_software_renderer_draws_a_model_s_sprite_where_it_stands_shaded_by_its_light_and_picks_it()
+    {
+        // A sprite 500 across stands 500 to the right of its object, which is turned about and 1000 in front of the camera.
+        var assets = new SceneAssets(new Files(new() { ["sprite.mdl"] = Triangle([(500, 0, 0)], 500, 500) }));
+        var picture = new Framebuffer(Size, Size);
+        var objects = new[]
+        {
+            new SceneObject(new SceneObjectId(7), SceneObjectKind.Creature, 0, new SceneVec3(0, 0, 1000),
+                new SceneMatrix(-1, 0, 0, 0, 1, 0, 0, 0, -1), 0, 0, true, Light: 15, 0, SceneObjectId.None, 0),
+        };
+        fixed (SceneObject* drawn = objects)
+        {
+            var scene = new SceneFrame(0, 0, -1, new SceneCamera(default, Identity, 1), default, drawn, 1, null, 0);
+            new SceneRenderer(assets, ["sprite.mdl"], []).Render(in scene, picture);
+        }
+
+        // The focal length is 16, so the sprite stands 8 pixels left of the middle, 8 across.
+        int left = Size / 2 - 8, right = Size / 2 + 8;
+        Assert.Equal(ScenePick.Object(new SceneObjectId(7)), picture.PickAt(left, Size / 2));
+        Assert.Equal(ScenePick.None, picture.PickAt(right, Size / 2));
+        // Light 15 shades it to 16/32 of its colour.
+        int at = (Size / 2 * Size + left) * 4;
+        Assert.Equal((Red.R / 2, Red.G / 2, Red.B / 2), ((int)picture.Rgba[at], (int)picture.Rgba[at + 1], (int)picture.Rgba[at + 2]));
     }
 }

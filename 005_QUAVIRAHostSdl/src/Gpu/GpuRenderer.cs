@@ -110,12 +110,6 @@ internal sealed partial class GpuRenderer : IDisposable
     /// <summary>The opacity of a shadow's faces.</summary>
     const float ShadowAlpha = 0.5f;
 
-    /// <summary>The extra brightness an additive sprite takes.</summary>
-    const float WeightedShading = 3.0f;
-
-    /// <summary>The extra brightness a clipped additive sprite takes.</summary>
-    const float GlowShading = 4.0f;
-
     /// <summary>The opaque draws.</summary>
     readonly List<DrawItem> _opaque = [];
 
@@ -653,7 +647,7 @@ internal sealed partial class GpuRenderer : IDisposable
         foreach (var sprite in _glows) {
             // Glows face the scene camera, not a display view, and their width and height scale
             // its right and up axes.
-            var rows = Rows(view.Right * sprite.Width, view.Up * sprite.Height, view.Forward);
+            var rows = SpriteCard.Rows(view.Right * sprite.Width, view.Up * sprite.Height, view.Forward);
             foreach (var part in _poses.FlatSprite(sprite)) {
                 AddSprite(in sprite, part, rows, new Vector3(sprite.Position.X, sprite.Position.Y, sprite.Position.Z), 1);
             }
@@ -786,45 +780,7 @@ internal sealed partial class GpuRenderer : IDisposable
 
     /// <summary>Queues a sprite's part, unlit, with the extra brightness its blend takes.</summary>
     void AddSprite(in SceneSprite sprite, GpuPart part, SceneMatrix r, Vector3 o, float alpha) =>
-        Add(_arena.Mesh, part, r, o, 1, alpha, -1, unlit: true, pickable: false, shading: sprite.Blend switch {
-            SceneSpriteBlend.IndexWeighted => WeightedShading,
-            SceneSpriteBlend.ClippedAdditive => GlowShading,
-            _ => 1,
-        });
-
-    /// <summary>
-    /// A flat sprite's placement: a beam stretched between its two ends and turned to face the eye,
-    /// or a card turned by its own angle in the view's plane; null for a beam seen end on.
-    /// </summary>
-    static (SceneMatrix Rows, Vector3 At)? FlatPlacing(in SceneSprite sprite, in ViewPoint view) {
-        var at = new Vector3(sprite.Position.X, sprite.Position.Y, sprite.Position.Z);
-        if (sprite.Shape == SceneSpriteShape.Strip) {
-            var to = new Vector3(sprite.To.X, sprite.To.Y, sprite.To.Z);
-            var middle = (at + to) * 0.5f;
-            // The crosswise axis is perpendicular to both the beam and the line to the eye, so the
-            // beam's face turns toward the viewer.
-            var across = Vector3.Cross(to - at, view.Eye - middle);
-            // This is near zero when the eye lies on the beam's own line; there is then no face to
-            // show.
-            if (across.LengthSquared() < 1e-6f) {
-                return null;
-            }
-            var right = Vector3.Normalize(across) * sprite.Width;
-            // The beam's length spans the card's up axis, from the 'to' end back to 'at' about the
-            // middle; the sprite's Height plays no part.
-            var up = at - to;
-            var forward = Vector3.Normalize(Vector3.Cross(right, up));
-            return (Rows(right, up, forward), middle);
-        }
-        // Turn is in radians within the view plane; at 0 the card's axes are SpriteRight × Width
-        // and SpriteUp × Height.
-        var (sin, cos) = MathF.SinCos(sprite.Turn);
-        var cardRight = (view.SpriteRight * cos + view.SpriteUp * sin) * sprite.Width;
-        var cardUp = (view.SpriteUp * cos - view.SpriteRight * sin) * sprite.Height;
-        return (Rows(cardRight, cardUp, view.Forward), at);
-    }
-
-    static SceneMatrix Rows(Vector3 x, Vector3 y, Vector3 z) => new(x.X, x.Y, x.Z, y.X, y.Y, y.Z, z.X, z.Y, z.Z);
+        Add(_arena.Mesh, part, r, o, 1, alpha, -1, unlit: true, pickable: false, shading: SpriteCard.Shading(sprite.Blend));
 
     unsafe void EnsureTargets(int width, int height) {
         if (_targetSize == (width, height)) {
@@ -856,7 +812,7 @@ internal sealed partial class GpuRenderer : IDisposable
     }
 
     /// <summary>
-    /// Row vector times matrix: the result's X sums M11, M21 and M31, so Rows(x, y, z) maps the
+    /// Row vector times matrix: the result's X sums M11, M21 and M31, so SpriteCard.Rows(x, y, z) maps the
     /// unit X axis to x.
     /// </summary>
     static Vector3 Transform(Vector3 v, SceneMatrix m)

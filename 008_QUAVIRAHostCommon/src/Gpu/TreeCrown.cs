@@ -1,7 +1,7 @@
 using System.Numerics;
 using QUAVIRA.Runner.Assets;
 
-namespace QUAVIRA.Host.Sdl.Gpu;
+namespace QUAVIRA.Host.Common.Gpu;
 
 /// <summary>
 /// A tree's crown card, pulled toward the eye the way a floated sprite is (<see cref="FloatSprite"/>), so
