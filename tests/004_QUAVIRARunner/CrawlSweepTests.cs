@@ -1,4 +1,5 @@
 using QUAVIRA.Host.Common;
+using QUAVIRA.Tests.HostCommon;
 using Xunit;
 
 namespace QUAVIRA.Tests.Runner;
@@ -11,16 +12,12 @@ public sealed class CrawlSweepTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    static int Start(params string[] arguments) =>
-        MenuHost.Start(() => throw new InvalidOperationException("no window"),
-            name => arguments.SkipWhile(a => a != name).Skip(1).FirstOrDefault(), arguments);
-
     [Fact]
     public void A_crawl_with_neither_roster_nor_save_is_refused()
     {
         string script = Path.Combine(_folder, "tavern.txt");
 
-        Assert.Equal(2, Start("--crawl", script, "--building", "Tavern", "--game", _folder, "--saves", _folder));
+        Assert.Equal(2, StartTests.Start("--crawl", script, "--building", "Tavern", "--game", _folder, "--saves", _folder));
         Assert.False(File.Exists(script));
     }
 
@@ -38,7 +35,7 @@ public sealed class CrawlSweepTests : IDisposable
         File.WriteAllBytes(Path.Combine(_folder, "deep6.exe"), [0x4d, 0x5a]);
         string csv = Path.Combine(_folder, "sweep.csv");
 
-        Assert.Equal(0, Start("--sweep-areas", "nowhere,level", "--sweep-csv", csv,
+        Assert.Equal(0, StartTests.Start("--sweep-areas", "nowhere,level", "--sweep-csv", csv,
             "--save", Path.Combine(_folder, "game00.sav"), "--game", _folder));
 
         string[] rows = File.ReadAllLines(csv);

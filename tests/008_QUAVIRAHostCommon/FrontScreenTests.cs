@@ -1,6 +1,5 @@
 using System.Text;
 using QUAVIRA.Host.Common;
-using QUAVIRA.Host.Sdl;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Menus;
 using SDL;
@@ -15,9 +14,6 @@ public sealed class FrontScreenTests : IDisposable
     readonly string _folder = Directory.CreateTempSubdirectory("front-").FullName;
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
-
-    static int Start(params string[] arguments) =>
-        MenuHost.Start(() => new SdlBackend(), name => arguments.SkipWhile(a => a != name).Skip(1).FirstOrDefault(), arguments);
 
     /// <summary>D6STRING.DAT in the layout TextReaders reads: a count, the id–offset pairs by id, then the NUL-ended texts.</summary>
     static byte[] StringFile(params (int Id, string Text)[] strings)
@@ -48,7 +44,7 @@ public sealed class FrontScreenTests : IDisposable
         try
         {
             // Credits, then a click on the credits page (where Quit stands on the menu) goes back, then Quit.
-            Assert.Equal(0, Start("--settings", Path.Combine(_folder, "settings.json"), "--game", game,
+            Assert.Equal(0, StartTests.Start("--settings", Path.Combine(_folder, "settings.json"), "--game", game,
                 "--menu-clicks", "320,364;320,394;320,394", "--max-turns", "400"));
         }
         finally

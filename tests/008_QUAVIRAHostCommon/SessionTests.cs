@@ -1,6 +1,5 @@
 using QUAVIRA.Content;
 using QUAVIRA.Host.Common;
-using QUAVIRA.Host.Sdl;
 using QUAVIRA.Recording;
 using Xunit;
 
@@ -13,9 +12,6 @@ public sealed class SessionTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    static int Start(params string[] arguments) =>
-        MenuHost.Start(() => new SdlBackend(), name => arguments.SkipWhile(a => a != name).Skip(1).FirstOrDefault(), arguments);
-
     [Fact]
     public void A_session_folder_s_town_screens_are_read_and_the_town_opens_from_the_first_hub_seed()
     {
@@ -24,7 +20,7 @@ public sealed class SessionTests : IDisposable
         // No supported executable is here, so the town stops at its check, past the script read.
         File.WriteAllBytes(Path.Combine(_folder, "deep6.exe"), new byte[1024]);
 
-        var e = Assert.Throws<ContentFormatException>(() => Start("--session", _folder, "--game", _folder));
+        var e = Assert.Throws<ContentFormatException>(() => StartTests.Start("--session", _folder, "--game", _folder));
         Assert.Contains("unsupported executable", e.Message);
     }
 
@@ -38,6 +34,6 @@ public sealed class SessionTests : IDisposable
         ReportMaker.MakeFromLauncher(settings);
         string report = Assert.Single(Directory.GetFiles(ReportPacker.FolderBeside(settings), "*.zip"));
 
-        Assert.Equal(0, Start("--report", report, "--game", _folder));
+        Assert.Equal(0, StartTests.Start("--report", report, "--game", _folder));
     }
 }

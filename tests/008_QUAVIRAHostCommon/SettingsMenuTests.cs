@@ -1,5 +1,4 @@
 using QUAVIRA.Host.Common;
-using QUAVIRA.Host.Sdl;
 using SDL;
 using Xunit;
 
@@ -13,9 +12,6 @@ public sealed class SettingsMenuTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    static int Start(params string[] arguments) =>
-        MenuHost.Start(() => new SdlBackend(), name => arguments.SkipWhile(a => a != name).Skip(1).FirstOrDefault(), arguments);
-
     [Fact]
     public void A_window_size_stepped_and_applied_in_the_settings_is_in_the_settings_file()
     {
@@ -24,7 +20,7 @@ public sealed class SettingsMenuTests : IDisposable
         SDL3.SDL_SetHint(SDL3.SDL_HINT_AUDIO_DRIVER, "dummy");
 
         // Settings (the first usable line without a game), the window size a step up, then up past the rows to Apply.
-        Assert.Equal(0, Start("--settings", settings, "--plain-menus", "--menu-keys", "start:enter,down,right,up,up,up,up,enter", "--max-turns", "12"));
+        Assert.Equal(0, StartTests.Start("--settings", settings, "--plain-menus", "--menu-keys", "start:enter,down,right,up,up,up,up,enter", "--max-turns", "12"));
 
         Assert.Equal((1600, 900), (SettingsFile.Read(settings).Display.Width, SettingsFile.Read(settings).Display.Height));
     }

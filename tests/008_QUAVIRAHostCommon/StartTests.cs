@@ -20,7 +20,8 @@ public sealed class StartTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    static int Start(params string[] arguments) =>
+    /// <summary>The program's start as Main joins it, with the SDL host.</summary>
+    internal static int Start(params string[] arguments) =>
         MenuHost.Start(() => new SdlBackend(), name => arguments.SkipWhile(a => a != name).Skip(1).FirstOrDefault(), arguments);
 
     /// <summary>A launcher window that is closed at once.</summary>

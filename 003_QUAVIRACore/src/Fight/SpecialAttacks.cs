@@ -1,6 +1,7 @@
 using QUAVIRA.Core.Characters;
 using QUAVIRA.Core.Creatures;
 using QUAVIRA.Core.Physics;
+using QUAVIRA.Core.Text;
 
 namespace QUAVIRA.Core.Fight;
 
@@ -12,16 +13,9 @@ namespace QUAVIRA.Core.Fight;
 /// </summary>
 public sealed class SpecialAttacks
 {
-    // The effect kinds of a weapon special, as the Effect lines read them. Kind 0 is an empty
-    // entry; the kinds not named here do nothing.
+    // The effect kinds of a weapon special are the ones the Effect lines read (FightText's). Kind 0
+    // is an empty entry; the kinds not named there do nothing.
     private const int NoSpecial = 0;
-    private const int Stun = 1;
-    private const int Daze = 5;
-    private const int Fear = 6;
-    private const int Poisons = 7;
-    private const int Stone = 8;
-    private const int Slay = 9;
-    private const int ManaDrain = 10;
 
     // A special's chance is out of a hundred, and its durations are in seconds.
     private const int ChanceDie = 100;
@@ -62,7 +56,7 @@ public sealed class SpecialAttacks
     /// fear-resisting trait turns every fear away.
     /// </summary>
     public static int MemberResist(PartyMember member, int kind) =>
-        kind == Fear && member.HasTrait(Trait.GraveBind)
+        kind == FightText.Fear && member.HasTrait(Trait.GraveBind)
             ? FullResistance - member.Resistances[kind]
             : 0;
 
@@ -132,18 +126,18 @@ public sealed class SpecialAttacks
         int report = 0;
         switch (kind)
         {
-            case Stun:
-            case Daze:
+            case FightText.Stun:
+            case FightText.Daze:
             {
                 // Stunned is held fast, dazed put to sleep; both stand still for the time.
                 int ms = Resist(victim, kind, amount * MsPerSecond, attacker);
                 if (ms <= 0) return;
-                Affliction held = kind == Stun ? Affliction.Paralyzed : Affliction.Asleep;
+                Affliction held = kind == FightText.Stun ? Affliction.Paralyzed : Affliction.Asleep;
                 _decisions.SetAffliction(victim, (int)held, c.Afflictions[held] + ms);
                 _seams.Disable(victim, ms);
                 break;
             }
-            case Fear:
+            case FightText.Fear:
             {
                 int ms = Resist(victim, kind, amount * MsPerSecond, attacker);
                 if (ms <= 0) return;
@@ -151,20 +145,20 @@ public sealed class SpecialAttacks
                     c.Afflictions[Affliction.Frightened] + ms);
                 break;
             }
-            case Poisons:
+            case FightText.Poisons:
                 if (!Poison(victim, attacker, Resist(victim, kind, amount, attacker), PoisonUnit)) return;
                 break;
-            case Stone:
+            case FightText.Stone:
                 if (!_seams.Petrify(victim, attacker, 0)) return;
                 // The line tells a stoned victim from one that resisted.
                 report = c.DeathState == DeathStates.Stone ? 1 : 0;
                 break;
-            case Slay:
+            case FightText.Slay:
                 (SlayLine struck, _) = _seams.Slay(victim, attacker, 0);
                 if (struck == SlayLine.None) return;
                 report = (int)struck;
                 break;
-            case ManaDrain:
+            case FightText.ManaDrain:
                 _seams.DrainMana(victim, Resist(victim, kind, amount, attacker));
                 break;
             default:

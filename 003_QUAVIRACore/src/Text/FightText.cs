@@ -59,13 +59,13 @@ public sealed class FightText(StringTable strings, CreatureTable table, Party pa
     private const string Vowels = "AEIOUaeiou";
 
     // Effect kinds.
-    private const int Stun = 1;
-    private const int Daze = 5;
-    private const int Fear = 6;
-    private const int Poisons = 7;
-    private const int Stone = 8;
-    private const int Slay = 9;
-    private const int ManaDrain = 10;
+    internal const int Stun = 1;
+    internal const int Daze = 5;
+    internal const int Fear = 6;
+    internal const int Poisons = 7;
+    internal const int Stone = 8;
+    internal const int Slay = 9;
+    internal const int ManaDrain = 10;
 
     /// <summary>The effect that knocks a weapon to the floor.</summary>
     private const int Floor = 15;
