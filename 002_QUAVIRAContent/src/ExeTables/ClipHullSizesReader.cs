@@ -11,7 +11,7 @@ public static class ClipHullSizesReader
     private const int HullCount = 3;
     private const int BoxBytes = 4 * 6;
     private const uint EntityCopy = 0x5E8E8C;
-    private const uint EntityPadding = 0x5E8ED8;
+    private const uint EntityPadding = 0x5E8ED4;
     private const uint BspPhysicsCopy = 0x5EC36C;
     private const uint BspPhysicsPadding = 0x5EC3B4;
     private const uint CameraCopy = 0x5F0B84;
