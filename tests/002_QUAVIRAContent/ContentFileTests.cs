@@ -3,6 +3,7 @@ using System.Text;
 using QUAVIRA.Content;
 using QUAVIRA.Content.Bsp;
 using QUAVIRA.Content.ExeTables;
+using QUAVIRA.Content.Journal;
 using QUAVIRA.Content.Models;
 using QUAVIRA.Content.Records;
 using QUAVIRA.Content.Saves;
@@ -147,5 +148,28 @@ public class ContentFileTests
     {
         var e = Assert.Throws<ContentFormatException>(() => ExeImage.Open(new byte[1024]));
         Assert.Contains("unsupported executable", e.Message);
+    }
+
+    /// <summary>A journal store whose slots never written read back as all zeros.</summary>
+    private sealed class ZeroedJournals : IJournalStore
+    {
+        public readonly Dictionary<int, byte[]> Files = [];
+        public byte[] Read(int slot) => Files.GetValueOrDefault(slot) ?? new byte[JournalState.HeaderBytes + JournalState.BlockBytes];
+        public void Write(int slot, byte[] bytes) => Files[slot] = bytes;
+    }
+
+    [Fact]
+    public void A_journal_slot_never_written_gets_only_the_keys_entered()
+    {
+        var store = new ZeroedJournals();
+        var files = new JournalFiles(new JournalState(), store);
+        files.OpenAll([(0, 3)]);
+
+        new JournalEntries(files.State, files).Entry(0, 0, 5, 2, "|Hi"u8.ToArray());
+        files.Flush(0);
+
+        var journal = JournalFile.Parse(store.Files[3]);
+        Assert.True(journal.Has(5));
+        Assert.False(journal.Has(6));
     }
 }

@@ -29,9 +29,9 @@ public sealed class JournalFiles(JournalState state, IJournalStore store) : IJou
     public void Open(int member)
     {
         var header = state.Headers[member];
-        // A null read means there is no file for the slot yet.
+        // A null or all-zero read means there is no file for the slot yet.
         var file = store.Read(state.Slots[member]);
-        if (file is null)
+        if (file is null || Array.TrueForAll(file, b => b == 0))
         {
             // A new file gets an empty header and a cleared buffer
             header.Clear();
