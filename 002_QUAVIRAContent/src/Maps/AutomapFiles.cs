@@ -151,10 +151,10 @@ public static class AutomapFiles
     private static byte[] TextField(string text)
     {
         var field = new byte[TextBytes];
-        // Latin-1 gives one byte per char, so the char count is also the byte count.
+        // Latin-1 may give fewer bytes than chars, so the byte count is taken from the bytes.
         var bytes = Encoding.Latin1.GetBytes(text);
         // At most 255 bytes are copied, so the field always ends in a zero byte.
-        bytes.AsSpan(0, Math.Min(text.Length, TextBytes - 1)).CopyTo(field);
+        bytes.AsSpan(0, Math.Min(bytes.Length, TextBytes - 1)).CopyTo(field);
         return field;
     }
 
