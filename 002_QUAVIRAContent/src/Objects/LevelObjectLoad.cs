@@ -81,7 +81,7 @@ public static class LevelObjectLoad
                 record.Position.X + origin.X, record.Position.Y + origin.Y, record.Position.Z + origin.Z));
             // The signed cast turns parameters 128..255 negative, so those never form groups. Mine
             // grouping requires a non-null table.
-            if (record.Kind == ObjectKind.Prop && (sbyte)record.Parameter > 0 && s.Spoke == MineLevel)
+            if (record.Kind == ObjectKind.Prop && (sbyte)record.Parameter > 0 && s.Spoke == MineLevel && s.Table != null)
             {
                 AddToGroup(groups, objectSlot, (sbyte)record.Parameter);
                 mined = true;
