@@ -11,7 +11,7 @@ public static class ManRecordReader
    /// The fourteen four-byte affliction times run from 20 to 76.
    /// </summary>
    private const int Afflictions = 14;
-   private const int EnchantTimes = 20;
+   private const int EnchantTimes = 16;
    /// <summary>
    /// The three later sequence words fill 254..260, right up to RiseLimit.
    /// </summary>

@@ -10,7 +10,7 @@ public static class LevelArchive
     /// <summary>
     /// The length Man pads the enchant times to.
     /// </summary>
-    const int EnchantTimesInRecord = 20;
+    const int EnchantTimesInRecord = 16;
 
     /// <summary>
     /// Value 8; an object keeps its roll only when this bit is set and bit 64 is clear.
@@ -149,8 +149,8 @@ public static class LevelArchive
         mount is < 0 or >= 16 ? null : MountRecordReader.ToBytes(world.Mounts.Records[mount]);
 
     /// <summary>
-    /// Exactly 14 afflictions are copied. The enchant times are padded with zeros to 20, so 12
-    /// times gain 8 zeros; more than 20 cannot be padded.
+    /// Exactly 14 afflictions are copied. The enchant times are padded with zeros to 16, so 12
+    /// times gain 4 zeros; more than 16 cannot be padded.
     /// </summary>
     public static SavedManRecord Man(Creature c, WorldObject body) => new(
         c.HitPoints, c.MaxHitPoints, c.DeathState,
