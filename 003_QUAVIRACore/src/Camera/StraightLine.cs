@@ -128,8 +128,8 @@ namespace QUAVIRA.Core.Camera
             Vec3 from = area.ToBsp(line.Start);
             Vec3 to = area.ToBsp(line.End);
 
-            // A zero-length segment never reaches the mover. Trace reports any flag on the line,
-            // including one set by an earlier part.
+            // A zero-length segment never reaches the mover. Trace reports only the flags set by
+            // this trace.
             if (!VectorMath.IsAboutZero(VectorMath.Delta(from, to)) && Trace(ref line, area.Mover, from, ref to, line.Hull))
             {
                 line.End = area.ToWorld(to);
@@ -196,20 +196,23 @@ namespace QUAVIRA.Core.Camera
 
         bool Trace(ref Line line, BspMover mover, Vec3 start, ref Vec3 end, int hull)
         {
+            byte hit;
             if (line.Slides)
             {
                 SlideResult slide = clip.SlideIn(mover, start, end, line.Rules, hull);
                 // Flags are OR'd, so they add up across the room, object and ground parts.
-                line.Flags |= (byte)slide.Flags;
+                hit = (byte)slide.Flags;
+                line.Flags |= hit;
                 end = slide.To;
             }
             else
             {
                 MoveResult move = clip.MoveIn(mover, start, end, hull, HullStop.Solid);
-                line.Flags |= (byte)move.Flags;
+                hit = (byte)move.Flags;
+                line.Flags |= hit;
                 end = move.End;
             }
-            return line.Flags != 0;
+            return hit != 0;
         }
 
 
@@ -291,8 +294,8 @@ namespace QUAVIRA.Core.Camera
             if (X87.Chop(crossing.X) >> TilesShift != x || X87.Chop(crossing.Z) >> TilesShift != z) return false;
             int offsetX = X87.Chop((double)crossing.X - (x << TilesShift));
             int offsetZ = X87.Chop((double)crossing.Z - (z << TilesShift));
-            // Offsets summing past 512 pick triangle 1; otherwise triangle 0. Offsets (300,300)
-            // give 600, so triangle 1.
+            // Offsets summing past the tile width pick triangle 1; otherwise triangle 0. Offsets
+            // (600,600) give 1200, so triangle 1.
             return (offsetX + offsetZ > FirstTriangleReach ? 1 : 0) == triangle;
         }
 
@@ -362,7 +365,7 @@ namespace QUAVIRA.Core.Camera
         const int FloatsPerPlane = 5;
         // More than any crossing can be, so the first one kept is reachable.
         const float FarthestCrossing = 999999f;
-        const int FirstTriangleReach = 512;
+        const int FirstTriangleReach = 1 << TilesShift;
         const double PlaneThickness = 0.001;
         const int TilesShift = 10;
     }
