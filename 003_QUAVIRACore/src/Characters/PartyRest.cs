@@ -142,14 +142,14 @@ namespace QUAVIRA.Core.Characters
             {
                 if (Bleed(member, m, c))
                 {
-                    // Setting 1 makes Told fire below even when no worn item set a bit.
-                    curses = 1;
+                    // Setting bit 1 makes Told fire below even when no worn item set a bit.
+                    curses |= 1;
                     panelDirty[member] = true;
                 }
             }
             else if (Heal(member, m, c, curses))
             {
-                curses = 1;
+                curses |= 1;
                 panelDirty[member] = true;
             }
 
