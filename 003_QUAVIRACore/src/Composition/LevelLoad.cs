@@ -254,7 +254,7 @@ public sealed unsafe class LevelLoad
             _attachments.Restore(slot, s.AttachedItems);
         }
 
-        if (s.Template is { } template)
+        if (_entry != null && s.Template is { } template)
         {
             _entry.LookRestored(slot, template, s.AttachedItems);
             _entry.ScaleRestoredExperience(_roster[slot], template);
