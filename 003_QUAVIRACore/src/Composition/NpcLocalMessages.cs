@@ -153,7 +153,7 @@ public sealed class NpcLocalMessages
         foreach (int m in npc.PartyOrder)
         {
             if (m == member) return true;
-            if (npcSlot == Nobody) continue;
+            if (npcSlot == Nobody || running == Nobody) continue;
             Creature c = npc.Creatures[running];
             if (c is { Mind: not null } && c.InUse != 0 && c.NpcGreeted[m] != 0) return true;
         }
