@@ -144,10 +144,10 @@ public sealed class AllySpellTargets
             return false;
         }
         // Raising needs a death state of 3 or more; every other targeting needs a death state of
-        // 0.
+        // 0, or 1 for Restore.
         return targeting == Raise
             ? t.DeathState >= 3
-            : (spell != Restore || t.DeathState == 1) && t.DeathState == 0;
+            : t.DeathState == (spell == Restore ? 1 : 0);
     }
 
     /// <summary>
