@@ -30,6 +30,7 @@ public static class BspEntitySetup
             return new BspEntities(Array.Empty<BspEntity>(), lookup, models, origin);
         }
         int[] first = new int[models.Length];
+        Array.Fill(first, -1);
         BspEntity current = new BspEntity();
         foreach (BspEntityKeys b in blocks)
         {
@@ -69,6 +70,14 @@ public static class BspEntitySetup
         // The trailing blank entity is the one model 0 uses. Its type is 0, so model 0 never moves
         // or turns, whatever a block said of it.
         first[0] = list.Count;
+        // A model that no block names uses the trailing blank entity as well.
+        for (int m = 1; m < models.Length; m++)
+        {
+            if (first[m] < 0)
+            {
+                first[m] = list.Count;
+            }
+        }
         list.Add(new BspEntity { Model = 0, Type = 0, Flags = 0, MaxMove = 0 });
         // Only turning entities widen their model's box.
         foreach (BspEntity t in list.Where(t => t.Type == Turns))
