@@ -278,7 +278,7 @@ public sealed class EntityPushing : IEntityPushSeams
             (float)((double)e.Pivot.Z + offset.Z - place.Z));
 
         this._skipModel = e.Model;
-        bool turned = this.Turn(k, EntityPushing.ToWorld(push.Entities, move));
+        bool turned = this.Turn(k, VectorMath.Scale(move, EntityPushing.WorldScale));
         this._skipModel = EntityPushing.NoModel;
 
         // A held turn returns the object as the blocker without restoring the others.
