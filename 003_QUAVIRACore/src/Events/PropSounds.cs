@@ -71,7 +71,7 @@ public sealed class PropSounds
     {
         for (int i = 0; i < Count;)
         {
-            int slot = state.PropMoves[i]?.ObjectSlot ?? 0;
+            int slot = Table[i].Object;
             var match = w.Objects.TerrainObjects.TryGetValue(slot, out var candidate);
             if (!match || prop != candidate) { i++; continue; }
             Count--;
