@@ -757,6 +757,12 @@ public sealed class BlowLanding(
             return 1;
         }
 
+        if (att < 0)
+        {
+            Message = new BlowMessage(BlowLine.Miss, -1, 0, false);
+            return 1;
+        }
+
         var wAtt = table[att];
         int sound = sounds.Hit[random.Next(CriticalChance)];
         bool alive = false;
