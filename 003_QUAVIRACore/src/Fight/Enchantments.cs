@@ -97,7 +97,7 @@ public sealed class Enchantments(CreatureTable table, ObjectWorld world, SpellWo
         case 4:
             c.AiFlags |= 0x100;
             FadeOutUnlessFixed(mon, c);
-            World.CreatureObjects[mon].LightFlags &= unchecked((byte)~LightDimmedBit);
+            World.CreatureObjects[mon].LightFlags |= LightDimmedBit;
             break;
         case 5:
             // Hit points rise with the maximum. Removal lowers only the maximum and cuts hit
@@ -160,7 +160,7 @@ public sealed class Enchantments(CreatureTable table, ObjectWorld world, SpellWo
             c.Might += p; c.Agility += p; c.DamageBonus += p;
             break;
         case 3:
-            c.AiFlags &= unchecked((int)~0x80u);
+            c.AiFlags &= unchecked((int)~0x480u);
             Reappear(mon, c);
             break;
         case 4:
