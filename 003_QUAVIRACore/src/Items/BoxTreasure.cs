@@ -107,7 +107,15 @@ public sealed class BoxTreasure(
         }
 
         Vec3 at = box.Place;
-        Fill(member, record, kind => seams.AddExtension(slot, world.Put(kind, at, CrateLift, radius, TreasureExtension, null), TreasureExtension));
+        Fill(member, record, kind =>
+        {
+            int placed = world.Put(kind, at, CrateLift, radius, TreasureExtension, null);
+            // Only a placed item gets the extension, because 0 means the world placed nothing.
+            if (placed != 0)
+            {
+                seams.AddExtension(slot, placed, TreasureExtension);
+            }
+        });
     }
 
     private void Fill(int member, int record, Action<int> place)
