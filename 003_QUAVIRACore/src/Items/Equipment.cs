@@ -276,7 +276,7 @@ namespace QUAVIRA.Core.Items {
 						break;
 				}
 			}
-			spiritDress |= InOrderDress(pack[DressSlot].Id, pack[RobeSlot].Id);
+			spiritDress |= InOrderDress(pack[RobeSlot].Id, pack[DressSlot].Id);
 			// Only the first five parts are weighted, so the arms part counts as legs. The weights
 			// total 120: armor 5 on part 0 and 2 on part 1 give fine 260, two whole points.
 			armor[LegsPart] += armor[ArmsPart];
