@@ -185,9 +185,17 @@ public sealed class ItemDeeds
         {
             // Copied before Remove clears the giver's slot, so the receiver gets the item's
             // charges and make.
-            Hand(receiver, kind, Receipt.Given, party[giver].Items[slot].Copy());
-            // Removal by member number lets the giver's ready cursors and worn objects let go.
-            inventory.Remove(giver, slot);
+            if (giver < PartySize)
+            {
+                Hand(receiver, kind, Receipt.Given, party[giver].Items[slot].Copy());
+                // Removal by member number lets the giver's ready cursors and worn objects let go.
+                inventory.Remove(giver, slot);
+            }
+            else
+            {
+                // A giver outside the party has no pack; the receiver gets a fresh item of the kind.
+                Hand(receiver, kind, Receipt.Given, null);
+            }
         }
         else if (table[receiver].Npc != null)
         {
