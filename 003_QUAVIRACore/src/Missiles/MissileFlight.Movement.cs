@@ -63,7 +63,7 @@ public sealed partial class MissileFlight
             m.Contact = MissileContact.Solid;
             track = false;
         }
-        else if (m.Shooter != m.Target && ((double)o.Position.X * m.Direction.X) + ((double)o.Position.Y * m.Direction.Y) + ((double)o.Position.Z * m.Direction.Z) - m.AimPlane is var past && X87.AboveOrEqual(0, past))
+        else if (m.Shooter != m.Target && ((double)o.Position.X * m.Direction.X) + ((double)o.Position.Y * m.Direction.Y) + ((double)o.Position.Z * m.Direction.Z) - m.AimPlane is var past && X87.AboveOrEqual(past, 0))
         {
             // Flown past the point it was aiming at without reaching it — gone.
             m.Contact = MissileContact.None;
