@@ -251,7 +251,11 @@ public sealed class Bursts
 
         for (int i = 0; i < count; i++)
         {
-            Add(b, t);
+            if (!Add(b, t))
+            {
+                break;
+            }
+
             // Without Relative, each new particle is placed in world terms one more step behind
             // the burst. This spreads the batch back along this frame's path.
             if ((b.Flags & BurstFlags.Relative) == 0 && b.First != -1)
@@ -296,6 +300,7 @@ public sealed class Bursts
 
         b.Position = to;
         _seams.LandSpell(b.Spell, b.Owner, b.Target, b.Position);
+        b.Spell = -1;
         b.Done = true;
         if ((b.Flags & BurstFlags.ChildAtHit) == 0 || t.Child == 0)
         {
