@@ -450,6 +450,7 @@ public sealed class ParticleTrails(CreatureTable creatures, IReadOnlyList<SpellF
             if (X87.Above(seams.TerrainBase(t.Head, false).Y, t.Head.Y))
             {
                 t.Hit = 1;
+                return;
             }
             if (seams.TreeWall(t.Head))
             {
