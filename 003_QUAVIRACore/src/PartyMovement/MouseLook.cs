@@ -199,6 +199,7 @@ public sealed class MouseLook
                 (float)(axis(_history[i]) + value);
             return (float)(value / (_options.Smoothing + 1d));
         }
+        if (smoothing < 1) return value;
         var recent = _oldest - 1;
         if (recent < 0) recent += smoothing;
         return (float)((value + axis(_history[recent % smoothing])) * 0.5);
