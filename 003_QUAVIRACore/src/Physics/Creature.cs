@@ -372,14 +372,16 @@ public sealed class Creature
         Position = Angles = LastStep = WalkGoal = Way = LastGoal = PathGoal = RadiusDest = SteerPoint = ImpulseDirection = default;
         Orientation = default;
         FallStart = PathCost = WalkDistance
-            = LockedTarget = Target = TargetFlag = PathWait = SinkClock
+            = TargetFlag = PathWait = SinkClock
             = SummonWord258 = Air = AirMax = AirClock = AirDamage = 0;
+        LockedTarget = Target = -1;
         ExperienceValue = ActionTime = ExtraActionTime = ThrownWord = CurrentSpell = CurrentItem = WeaponReach = NpcGreetRange = NpcByeRange = NpcActionCount = 0;
         Player = SinkTime = AiFlags = 0;
         WalkSpeed = MoveBudget = WayWidth = LastGoalRadius = GoalRadius = RiseLimit = ShadowOffset = WaterY = Height = ImpulseSpeed = RadiusDistance = 0f;
         ActionArg = Gait = AnimSeq = Kind = Species = FadePeriod = FadeClock = Breath = BreathMax = ActionTimer = LastBump = BumpCount = ActionAnimation = 0;
         Might = Agility = ArmorBonus = DamageBonus = Fatigue = CorpseTurn = Strength = Accuracy = Defense = ArmorClass = ShieldValue = 0;
-        Quickness = Composure = AnimSeqBack = EnchantCount = MaxHitPoints = Sleight = DeathState = InUse = Riding = Mount = TemplateMass = NextInRadius = 0;
+        Quickness = Composure = AnimSeqBack = EnchantCount = MaxHitPoints = Sleight = DeathState = InUse = TemplateMass = NextInRadius = 0;
+        Riding = Mount = -1;
         Threat = Spot = Sneak = Level = HitPoints = MemberHitPoints = MemberMass = 0;
         PhaseClock = 0;
         Action = 0;
