@@ -222,7 +222,7 @@ namespace QUAVIRA.Core.Camera
             // Each tile is 1 << 10 = 1024 units wide, so Width 64 gives an edge of 65536.
             int edge = terrain.Width << TilesShift;
             bool fused = false;
-            to = new Vec3(KeepOnMap(to.X, edge, ref fused), to.Y, KeepOnMap(to.Z, edge, ref fused));
+            to = new Vec3(KeepOnMap(to.X, edge, ref fused), to.Y, KeepOnMap(to.Z, terrain.Height << TilesShift, ref fused));
             // An end off the map counts as a hit at the kept point, with no plane search.
             if (fused) return true;
 

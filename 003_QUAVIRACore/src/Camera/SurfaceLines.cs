@@ -132,7 +132,7 @@ namespace QUAVIRA.Core.Camera
             // Offgrid points are nudged back onto the grid.
             int edge = level.Terrain.Width << TileShift;
             // Here an off-map end is only pulled back, not counted as a hit.
-            to = new Vec3(OnMap(to.X, edge), to.Y, OnMap(to.Z, edge));
+            to = new Vec3(OnMap(to.X, edge), to.Y, OnMap(to.Z, level.Terrain.Height << TileShift));
 
             byte tileWater = level.TileWater(X87.Chop(to.X) >> TileShift, X87.Chop(to.Z) >> TileShift);
             // When the end's tile has no water, the start's tile is used.

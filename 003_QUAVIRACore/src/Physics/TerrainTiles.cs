@@ -85,7 +85,7 @@ public sealed record TerrainTiles(
         return point with
         {
             X = KeepOnMap(point.X, limit),
-            Z = KeepOnMap(point.Z, limit)
+            Z = KeepOnMap(point.Z, Height << TileShift)
         };
     }
 
