@@ -83,7 +83,8 @@ public sealed record TerrainWater(
 
         // Both triangles share the diagonal from corner 0 to corner 2.
         HullPlane plane = CornerPlane(corners,
-            (X87.Chop(point.X) + X87.Chop(point.Z)) <= FirstTriangleReach);
+            ((X87.Chop(point.X) - (tileX << 10)) + (X87.Chop(point.Z) - (tileZ << 10))) <=
+                2 * FirstTriangleReach);
         // Solves the plane equation for Y at the point's X and Z. The normal's Y is nonzero
         // because each triangle spans both X and Z.
         surface = (float)(((double)plane.Distance - (double)point.X * plane.Normal.X -
