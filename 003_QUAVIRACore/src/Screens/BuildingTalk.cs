@@ -50,7 +50,20 @@ public sealed class BuildingTalk : QUAVIRA.Core.Scripts.IGuildScriptSeams
     /// The shops light, dispose, fill and replenish contexts. Fed as
     /// much as the owner wires; the default turns the interpretation off.
     /// </summary>
-    public ShopStock? Stock { get; init; }
+    public ShopStock? Stock
+    {
+        get => _stock;
+        init
+        {
+            _stock = value;
+            foreach (var (shop, item) in _openingShop)
+                AddShopItem(shop, item);
+            _openingShop.Clear();
+        }
+    }
+    private ShopStock? _stock;
+    private readonly List<(int Shop, int Item)> _openingShop = new();
+    private bool _opening;
     private readonly DialogueTalk _talk;
     private readonly Inventory _inventory;
     private readonly QUAVIRA.Core.Items.RestrictedItems _restricted;
@@ -127,8 +140,10 @@ public sealed class BuildingTalk : QUAVIRA.Core.Scripts.IGuildScriptSeams
         // returns.
         _machine = new GuildMachine(_talk, _gm, random, this);
         // Init-only properties are set only after the constructor, so during this first run Stock,
-        // Speech and Voice are still null and AddShopItem ignores every call.
+        // Speech and Voice are still null and AddShopItem holds its calls until Stock is set.
+        _opening = true;
         _machine.Run();
+        _opening = false;
         // The machine runs at once: the first lines wait in the queue
         // for the queue's own turn to speak them.
     }
@@ -533,6 +548,8 @@ public sealed class BuildingTalk : QUAVIRA.Core.Scripts.IGuildScriptSeams
 
     public void AddShopItem(int shop, int item)
     {
+        if (Stock is null && _opening && shop is >= 0 and < ShopKinds)
+            _openingShop.Add((shop, item));
         if (Stock is null || shop is < 0 or >= ShopKinds) return;
         var list = Stock.List[shop];
         var at = Array.FindIndex(list.Ids, id => id == item);
