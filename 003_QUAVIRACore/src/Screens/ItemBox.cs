@@ -103,9 +103,9 @@ public sealed class ItemBox
             ItemOperation.Divide => devisable && item.Charges >= 2,
             ItemOperation.GatherAll => devisable,
             ItemOperation.Use => _items.Equipment.Restricted(_record, item.Id) < 1 && kind.InvokeKind > 0 && (item.Flags & 0x10) == 0 && _record.Petrified == 0,
-            ItemOperation.Identify => (item.Flags & 4) == 0 && _record.SkillPoints[25] > 0
+            ItemOperation.Identify => _skills != null && (item.Flags & 4) == 0 && _record.SkillPoints[25] > 0
             && _record.Petrified == 0,
-            ItemOperation.Repair => kind.Durability.Count * kind.Durability.Sides + kind.Durability.Bonus
+            ItemOperation.Repair => _skills != null && kind.Durability.Count * kind.Durability.Sides + kind.Durability.Bonus
             - item.Condition > 0 && _record.SkillPoints[24] > 0 && _record.Petrified == 0,
             _ => false
         };
@@ -224,10 +224,10 @@ public sealed class ItemBox
                 _use?.Invoke(_record, _slot, true);
                 break;
             case ItemOperation.Identify:
-                _skills.Identify(_record, _slot);
+                _skills?.Identify(_record, _slot);
                 break;
             case ItemOperation.Repair:
-                _skills.Repair(_record, _slot);
+                _skills?.Repair(_record, _slot);
                 break;
         }
         // Any carried operation clears the wait, so the next click can start another.
