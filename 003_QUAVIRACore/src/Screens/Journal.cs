@@ -194,7 +194,7 @@ public sealed class JournalBook : QUAVIRA.Core.Screens.ISheetBook
                 if (IndexPage > 0) IndexPage--;
                 return;
             case IndexDown:
-                if (Rows * (IndexPage + 1) < (IndexType == 0 ? TopRows : _list.Count + TopRows)) IndexPage++;
+                if (Rows * (IndexPage + 1) < (IndexType == 0 ? TopRows : _list.Count + 1)) IndexPage++;
                 return;
         }
     }
