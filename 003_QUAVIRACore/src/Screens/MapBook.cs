@@ -486,6 +486,12 @@ public sealed class MapBook : ISheetBook
                 int marker = Part.MarkerAt(mapX, mapY);
                 if (marker >= 0)
                 {
+                    if (Mode == MapMode.Editing)
+                    {
+                        // What was typed stays on the marker it was typed into.
+                        EndTyping();
+                    }
+
                     // The marker's own text is shown at once, and typing later starts from it.
                     Text = Part.MarkerSlots[marker].Text;
                     Mode = MapMode.Dragging;
