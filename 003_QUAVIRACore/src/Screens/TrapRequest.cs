@@ -385,6 +385,13 @@ public sealed class TrapRequest
         if (random.Next(BlinkMs) < chance)
         {
             Clear(current);
+            if (states[current] == Decoy && mask > 0)
+            {
+                flags = SetOff;
+                done = 1;
+                percent = 0;
+                return;
+            }
             // Some hole is still Normal while the mask is nonzero, because Clear drops the bit and
             // sets the state together, so this search ends. It may land on a device outside the
             // mask.
