@@ -376,7 +376,7 @@ public sealed class GuildMachine
             // Hit points at or below zero pin the member at 0 and set Petrified to 3.
             if (m.HitPoints <= 0) { m.Petrified = 3; m.HitPoints = 0; }
         }
-        else if (m.MaxHitPoints < m.HitPoints) m.HitPoints = m.MaxHitPoints;
+        if (m.MaxHitPoints < m.HitPoints) m.HitPoints = m.MaxHitPoints;
         _talk.SheetsChanged = true;
     }
 
