@@ -413,7 +413,9 @@ public sealed class WalkNpcTalk
         head.AddRange(": "u8.ToArray());
         head.Add(TextColour);
         byte[] prefix = head.ToArray();
-        Capitalise(prefix);
+        var name = prefix[1..];
+        Capitalise(name);
+        name.CopyTo(prefix, 1);
 
         byte[] line = [.. prefix, .. text];
         // A line not ending in '!', '.' or '?' gets "..." added, so "Hi" shows as the name prefix,

@@ -58,7 +58,9 @@ public static class NpcReplyText
         Colour(text, AnswerColour);
         var n = text.ToArray();
         // Only the name part is capitalised; the answer added after it keeps its case.
-        UpperCaseName(n);
+        var upper = n[1..];
+        UpperCaseName(upper);
+        upper.CopyTo(n, 1);
         var tail = Decode(answer, name);
         int count = n.Length + tail.Length;
         var built = new List<byte>(count);
