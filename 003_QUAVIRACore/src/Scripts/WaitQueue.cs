@@ -41,7 +41,7 @@ public sealed class WaitQueue : Collection<ScriptWait>
         int last = Math.Min(Count, QueueSize) - 1;
         // With five waits and index 1 removed, entries 2 to 4 move to 1 to 3; entry 4 keeps its
         // old contents.
-        Array.Copy(_entries, index + 1, _entries, index, Math.Max(0, last - index));
+        if (index < QueueSize) Array.Copy(_entries, index + 1, _entries, index, Math.Max(0, last - index));
         // No Keep follows the removal.
         base.RemoveItem(index);
     }
