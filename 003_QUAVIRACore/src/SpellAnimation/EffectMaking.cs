@@ -225,7 +225,8 @@ public sealed class EffectMaking
         // gives. The kind's own step then runs on the stored effect.
         _effects[slot] = e;
         e.Owner = owner;
-        e.Target = target;
+        if (e.Target != -1) // an effect cut at the reach keeps its no-target mark
+            e.Target = target;
         e.Spell = spell;
         then(e);
         return slot;
