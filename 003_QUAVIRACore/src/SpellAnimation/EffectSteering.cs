@@ -425,7 +425,7 @@ public sealed class EffectSteering
         WorldObject worldObject = effect.Body;
         if (worldObject != null)
         {
-            worldObject.Position = VectorMath.Sum(at, worldObject.Position);
+            worldObject.Position = at;
         }
     }
 
