@@ -521,6 +521,7 @@ public class TargetSearch
         // A party member as target is always dropped. This also runs with no target, which clears
         // the target flag.
         if (me.Target < 6) DropTarget(me);
+        if (me.Target != -1 && !InUse(me.Target)) DropTarget(me);
 
         var search = new SearchRun(radius, radius);
         for (int candidate = InRadius(me.Position, radius); candidate != -1;
