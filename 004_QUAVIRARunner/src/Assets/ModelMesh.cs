@@ -217,7 +217,11 @@ public sealed class ModelMesh
             return null;
         ModelVertex vertex = default;
         if (atVertex)
+        {
+            if (corner.Vertex < 0 || corner.Vertex >= v.Count)
+                return null;
             vertex = v[(int)corner.Vertex];
+        }
         return new(vertex.X, vertex.Y, vertex.Z, corner.U, corner.V, image, atVertex && !_tree && _yLocked);
     }
 
