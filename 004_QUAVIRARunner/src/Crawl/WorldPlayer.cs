@@ -59,7 +59,7 @@ public sealed class WorldPlayer
 
     /// <summary>The element the command resolves to (<c>-1</c> for any argument).</summary>
     public Spot? Find(int command, int argument) =>
-        Elements().Where(e => e.Command == command && e.Argument == argument).Select(e => (Spot?)e).FirstOrDefault();
+        Elements().Where(e => e.Command == command && (argument == -1 || e.Argument == argument)).Select(e => (Spot?)e).FirstOrDefault();
 
     /// <summary>Clicks an element, by the engine's own c_element hot regions rather than ours.</summary>
     public void Press(Spot e, string note, int waitMs = SettleMs, bool right = false) =>
