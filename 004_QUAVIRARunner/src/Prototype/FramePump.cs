@@ -98,5 +98,5 @@ public sealed class QuitGameException : Exception
 
 public sealed class LoadGameException : Exception
 {
-    public int Slot { get; }
+    public int Slot { get; init; }
 }
