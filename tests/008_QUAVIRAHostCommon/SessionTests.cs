@@ -1,6 +1,7 @@
 using QUAVIRA.Content;
 using QUAVIRA.Host.Common;
 using QUAVIRA.Recording;
+using QUAVIRA.Runner.Replay;
 using Xunit;
 
 namespace QUAVIRA.Tests.HostCommon;
@@ -35,5 +36,16 @@ public sealed class SessionTests : IDisposable
         string report = Assert.Single(Directory.GetFiles(ReportPacker.FolderBeside(settings), "*.zip"));
 
         Assert.Equal(0, StartTests.Start("--report", report, "--game", _folder));
+    }
+
+    [Fact]
+    public void A_key_line_logged_late_still_holds_its_key_down_for_the_tap()
+    {
+        var session = RecordedSession.Parse(["#n\th\tt", "1\t0\t0"], ["key p", "key p"],
+            ["input: line 1 done at 1000", "trace: first frame at 1500", "input: line 2 done at 5000"]);
+
+        var tap = session.Commands.Where(c => c.Line == 2).ToList();
+        Assert.Equal((RecordedCommandKind.Down, 3500L), (tap[0].Kind, tap[0].AtMs));
+        Assert.Equal((RecordedCommandKind.Up, 3600L), (tap[1].Kind, tap[1].AtMs));
     }
 }

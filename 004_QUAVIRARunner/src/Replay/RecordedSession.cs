@@ -179,10 +179,18 @@ public sealed class RecordedSession
         }
         if (firstFrame is { } f)
         {
+            // A line's later commands keep their offset from the line's first logged command.
+            long? shift = null;
+            int shiftLine = 0;
             return [.. commands.Select(c =>
-                ran.TryGetValue(c.Line, out var frames) && frames.Count > 0
-                    ? c with { AtMs = frames.Dequeue() - f }
-                    : c)];
+            {
+                if (ran.TryGetValue(c.Line, out var frames) && frames.Count > 0)
+                {
+                    (shiftLine, shift) = (c.Line, frames.Dequeue() - f - c.AtMs);
+                    return c with { AtMs = c.AtMs + shift.Value };
+                }
+                return shift is { } s && shiftLine == c.Line ? c with { AtMs = c.AtMs + s } : c;
+            })];
         }
         return commands;
     }
@@ -226,7 +234,8 @@ public sealed class RecordedSession
                     int.Parse(words[2], CultureInfo.InvariantCulture), i + 1));
                 // Example: a click read at t moves at t, presses at t+300 and releases at t+400.
                 // The next line starts at t+400. All three commands share the click's line, so
-                // RanAt gives only the first of them a logged time unless the log has more.
+                // RanAt gives only the first of them a logged time unless the log has more; the
+                // others move with it.
                 at += ClickSettleMs;
                 commands.Add(new(at, RecordedCommandKind.Down, button, 0, i + 1));
                 at += ClickPressMs;
