@@ -52,7 +52,7 @@ internal sealed class PoseCache(GpuUploads uploads, GpuTextures textures, SceneA
     /// <summary>An effect sprite under a picture supplied by the caller, which may change while the pose does
     /// not.</summary>
     public unsafe GpuPart[] Sprite(SceneSprite sprite, nint texture)
-        => Cached(($"changing sprite {sprite.Item} {sprite.Width} {sprite.Height}", 0, 0ul, 0u),
+        => Cached(($"changing sprite {sprite.Item} {sprite.Width} {sprite.Height} {texture}", 0, 0ul, 0u),
             () => SpriteBuilder(sprite, texture));
 
     /// <summary>A sprite drawn as a flat, double-sided square.</summary>
@@ -145,8 +145,7 @@ internal sealed class PoseCache(GpuUploads uploads, GpuTextures textures, SceneA
 
     private unsafe MeshBuilder SpriteBuilder(SceneSprite sprite, nint texture)
     {
-        // The texture is baked into the mesh here. The changing-sprite key leaves it out, so later
-        // calls for the same item and size get the mesh built with the first texture.
+        // The texture is baked into the mesh here, so the changing-sprite key includes it.
         MeshBuilder builder = new();
         MeshStyle style = sprite.Blend == SceneSpriteBlend.Opaque ? MeshStyle.Alpha : MeshStyle.UnlitBlend;
 
