@@ -6,7 +6,7 @@ namespace QUAVIRA.Launcher;
 // A TrueType file pinned for stb_truetype, with the lender font that supplies its borrowed characters.
 internal sealed class TrueTypeFont : IDisposable
 {
-    private readonly System.Runtime.InteropServices.GCHandle _pin;
+    private System.Runtime.InteropServices.GCHandle _pin;
 
     // Characters drawn from the Lender font instead of this one. Empty by default.
     public string BorrowedCharacters { get; init; } = "";
@@ -118,7 +118,7 @@ internal sealed class TextFace
         for (var i = 0; i < text.Length; i++)
         {
             var (face, glyph) = Of(text[i]);
-            var penY = y + Ascent + glyph.OffsetY + (face == this ? 0 : Ascent - face.Ascent);
+            var penY = y + Ascent + glyph.OffsetY;
             if (glyph.Width > 0 && glyph.Height > 0)
             {
                 for (var row = 0; row < glyph.Height; row++)
