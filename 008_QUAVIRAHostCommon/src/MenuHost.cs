@@ -1167,7 +1167,7 @@ internal sealed partial class MenuHost : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(_introOff)!);
             File.WriteAllBytes(_introOff, []);
         }
-        catch (IOException e) { Console.WriteLine($"intro: {_introOff} not written ({e.Message})"); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Console.WriteLine($"intro: {_introOff} not written ({e.Message})"); }
     }
 
     /// <summary>The front end's turn: the hub's own typed and pointer turn, and what it asks.</summary>

@@ -56,4 +56,18 @@ public sealed class FrontScreenTests : IDisposable
         Assert.Equal(3, output.Split("menu: a scripted click").Length - 1);
         Assert.Contains("front: Quit", output);
     }
+
+    [Fact]
+    public void A_first_start_that_may_not_write_the_intro_record_still_reaches_the_menu()
+    {
+        string game = Directory.CreateDirectory(Path.Combine(_folder, "game")).FullName;
+        File.WriteAllBytes(Path.Combine(game, "D6STRING.DAT"), StringFile((5039, "Leave"), (5043, "Opening"), (5044, "Makers"), (5147, "Begin")));
+        // The record's place is taken by a folder, so writing it is refused as it is in a folder without write access.
+        Directory.CreateDirectory(Path.Combine(_folder, "INTROOFF.DAT"));
+
+        SDL3.SDL_SetHint(SDL3.SDL_HINT_VIDEO_DRIVER, "dummy");
+        SDL3.SDL_SetHint(SDL3.SDL_HINT_AUDIO_DRIVER, "dummy");
+        Assert.Equal(0, StartTests.Start("--settings", Path.Combine(_folder, "settings.json"), "--game", game,
+            "--menu-clicks", "320,394", "--max-turns", "400"));
+    }
 }
