@@ -34,6 +34,7 @@ internal sealed class GlyphAtlas
     private readonly List<Shelf> _shelves = [];
     private readonly object _lock = new();
     private int _used;
+    private int _resets;
 
     private enum Layer
     {
@@ -57,16 +58,25 @@ internal sealed class GlyphAtlas
             (int)MathF.Round(run.Clip.Right * density), (int)MathF.Round(run.Clip.Bottom * density));
         lock (_lock)
         {
-            // Layers are appended back to front (shadow, outline, fill), so drawing the quads in
-            // order puts the fill on top.
-            if (paint.Shadow is { } sh)
-                Layered(quads, run, density, size, squeeze, baseline, clip, Layer.Shadow,
-                    Math.Max(1, (int)MathF.Round(paint.ShadowDepth * density)), sh);
-            if (paint.Outline is { } ol)
-                Layered(quads, run, density, size, squeeze, baseline, clip, Layer.Outline,
-                    Math.Max(Bins, (int)MathF.Round(paint.OutlineWidth * density * Bins)), ol);
-            if (paint.Fill is { } fill)
-                Layered(quads, run, density, size, squeeze, baseline, clip, Layer.Fill, 0, fill);
+            // A reset partway through the run wipes pages that earlier quads point into, so the
+            // run is laid out again on the emptied atlas.
+            for (int pass = 0; pass < 2; pass++)
+            {
+                int resets = _resets;
+                quads.Clear();
+                // Layers are appended back to front (shadow, outline, fill), so drawing the quads in
+                // order puts the fill on top.
+                if (paint.Shadow is { } sh)
+                    Layered(quads, run, density, size, squeeze, baseline, clip, Layer.Shadow,
+                        Math.Max(1, (int)MathF.Round(paint.ShadowDepth * density)), sh);
+                if (paint.Outline is { } ol)
+                    Layered(quads, run, density, size, squeeze, baseline, clip, Layer.Outline,
+                        Math.Max(Bins, (int)MathF.Round(paint.OutlineWidth * density * Bins)), ol);
+                if (paint.Fill is { } fill)
+                    Layered(quads, run, density, size, squeeze, baseline, clip, Layer.Fill, 0, fill);
+                if (_resets == resets)
+                    break;
+            }
         }
 
         return quads;
@@ -75,10 +85,13 @@ internal sealed class GlyphAtlas
     /// <summary>Ink bounds of the unclipped run, in pixels at this density.</summary>
     public (int X0, int Y0, int X1, int Y1)? Ink(TextRun run, float density)
     {
-        // A quarter of the float range keeps the bounds finite after scaling by a moderate
-        // density, so nothing is clipped.
+        // A quarter of the int range, divided by the density, stays within int after scaling, so
+        // nothing is clipped.
         var painted = run with
-            { Clip = (float.MinValue / 4, float.MinValue / 4, float.MaxValue / 4, float.MaxValue / 4) };
+        {
+            Clip = (int.MinValue / 4 / density, int.MinValue / 4 / density,
+                int.MaxValue / 4 / density, int.MaxValue / 4 / density)
+        };
         var quads = Quads(painted, density);
         // Quad corners are in units (pixels divided by density), so multiplying by density gives
         // pixels again.
@@ -177,6 +190,7 @@ internal sealed class GlyphAtlas
                     }
 
                     _used = 0;
+                    _resets++;
                 }
 
                 // Pages kept from an earlier clear are reused before new ones are allocated.
