@@ -213,7 +213,7 @@ internal sealed class UiPlacement
     {
         Anchor.Left => (0f, _frame.Y + r.Y * Scale),
         Anchor.Right => (Width - (ScreenWidth - r.X) * Scale, _frame.Y + r.Y * Scale),
-        Anchor.Bottom => (_frame.X + r.X * Scale, Height - (ScreenHeight - r.Y) * Scale - _frame.Y),
+        Anchor.Bottom => (_frame.X + r.X * Scale, Height - (ScreenHeight - r.Y) * Scale),
         _ => (_frame.X + r.X * Scale, _frame.Y + r.Y * Scale),
     };
 }
