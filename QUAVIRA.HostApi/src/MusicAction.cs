@@ -1,16 +1,11 @@
 namespace QUAVIRA.HostApi;
 
 /// <summary>
-/// Per-frame music request emitted by the engine. The host must do the actual playback.
+/// None is zero, so a default value asks for no music change.
 /// </summary>
-public readonly struct MusicRequest
+public enum MusicAction : byte
 {
-    public MusicRequest(MusicAction action, int track)
-    {
-        Action = action;
-        Track = track;
-    }
-
-    public MusicAction Action { get; }
-    public int Track { get; }
+    None,
+    Play,
+    Stop,
 }
