@@ -35,10 +35,10 @@ public sealed class AllySpellTargets
     private const int SpellHarm = 15;
 
     private const int CurePoison = 62;
-    private const int CureDisease = 3;
+    private const int Awaken = 3;
     private const int CureParalysis = 60;
     private const int CureAll = 67;
-    private const int CureBlindness = 18;
+    private const int Exorcism = 18;
     private const int WaterBreathing = 69;
     private const int Restore = 84;
 
@@ -163,11 +163,11 @@ public sealed class AllySpellTargets
             Cure => spell switch
             {
                 CurePoison => t.Afflictions[Affliction.PoisonStrength],
-                CureDisease => t.Afflictions[Affliction.Asleep],
+                Awaken => t.Afflictions[Affliction.Asleep],
                 CureParalysis => t.Afflictions[Affliction.Paralyzed],
                 CureAll => t.Afflictions[Affliction.PoisonStrength] + t.Afflictions[Affliction.Blinded]
                     + t.Afflictions[Affliction.Diseased] + t.Afflictions[Affliction.Nauseous],
-                CureBlindness => t.Afflictions[Affliction.Cursed],
+                Exorcism => t.Afflictions[Affliction.Cursed],
                 WaterBreathing => (t.Flags & MoveFlags.HeadUnder) != 0 ? Shortfall(t.Air, t.AirMax) : 0,
                 Restore => 100,
                 _ => 0,
