@@ -17,7 +17,7 @@ public static class TownGates
 
     /// <summary>NEXT_SITE, NEXT_TOWN_AXIS from a town's gate and spoke. A town without its own
     /// gates keeps the spoke it stands on.</summary>
-    public static (int Town, int Spoke) Leads(int town, int gate, int spoke) => town switch
+    public static (int Spoke, int Entry) Leads(int town, int gate, int spoke) => town switch
     {
         Valeia => (Valeia, gate),
         IshadNha => gate is Valeia ? (0, 2) : (3, 1),
