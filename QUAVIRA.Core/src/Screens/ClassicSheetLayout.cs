@@ -44,7 +44,7 @@ public sealed class ClassicSheetLayout : ISheetLayout
         this.panelFont = panelFont;
     }
 
-    /// <summary>The Stats/Inv/Skl/Jrn/Spl/Map tabs: 29x29 each at (108,88), 34 apart.</summary>
+    /// <summary>The Inv/Spl/Stats/Skl/Jrn/Map tabs: 29x29 each at (108,88), 34 apart.</summary>
     public static ScreenSize TabSize { get; } = new(29, 29);
 
     public static int WornSlots => Worn.Count;
