@@ -781,9 +781,6 @@ public sealed class EntityPushing : IEntityPushSeams
     private static Vec3 ToBsp(BspEntities bsp, Vec3 p) =>
         VectorMath.Scale(VectorMath.Delta(bsp.Origin, p), EntityPushing.BspScale);
 
-    private static Vec3 ToWorld(BspEntities bsp, Vec3 v) =>
-        VectorMath.Sum(bsp.Origin, VectorMath.Scale(v, EntityPushing.WorldScale));
-
     private static float Get(Vec3 v, int axis) => axis switch
     {
         0 => v.X,
