@@ -9,13 +9,13 @@ namespace QUAVIRA.Core.Creatures;
 
 public sealed class CreatureTurn
 {
-    private CreatureTable bzo;
-    private ObjectWorld bzp;
-    private PartyMotion bzq;
-    private CreatureDecisions bzr;
-    private CreatureTurning bzs;
-    private GameRandom bzt;
-    private ICreatureTurnSeams bzu;
+    private CreatureTable _table;
+    private ObjectWorld _world;
+    private PartyMotion _party;
+    private CreatureDecisions _decisions;
+    private CreatureTurning _turning;
+    private GameRandom _random;
+    private ICreatureTurnSeams _seams;
 
     private const byte MovedBit = 0x02;
     private const byte BreathingBit = 0x01;
@@ -56,8 +56,8 @@ public sealed class CreatureTurn
         CreatureDecisions decisions, CreatureTurning turning,
         GameRandom random, ICreatureTurnSeams seams)
     {
-        bzo = table; bzp = world; bzq = party; bzr = decisions; bzs = turning;
-        bzt = random; bzu = seams;
+        _table = table; _world = world; _party = party; _decisions = decisions; _turning = turning;
+        _random = random; _seams = seams;
     }
 
     /// <summary>
@@ -66,12 +66,12 @@ public sealed class CreatureTurn
     /// </summary>
     public void Run(int mon, int ticks, in TurnFrame frame)
     {
-        Creature c = bzo[mon];
-        WorldObject body = bzp.CreatureObjects[mon];
+        Creature c = _table[mon];
+        WorldObject body = _world.CreatureObjects[mon];
         WalkFrame walk = frame.Walk;
         int frameMs = walk.FrameMs;
 
-        bzr.ValidateTarget(mon);
+        _decisions.ValidateTarget(mon);
 
         // The moved bit is cleared every tick so it only reflects movement made during this turn.
         c.Flags2 &= ~MoveFlags2.Moved;
@@ -83,7 +83,7 @@ public sealed class CreatureTurn
 
         if (frame.CreaturesStopped) return;
 
-        if (ticks > 0) bzu.Animate(mon, ticks);
+        if (ticks > 0) _seams.Animate(mon, ticks);
         if (c.Action == (ushort)CreatureAction.Dead) SinkTheDead(mon, c, body, frameMs, in frame);
 
         Blink(mon, c, ticks);
@@ -112,7 +112,7 @@ public sealed class CreatureTurn
         if (c.DeathState == DeathStates.Alive || c.DeathState == DeathStates.Mount)
             c.PhaseClock = (uint)gameMs >= c.PhaseClock ? 0 : c.PhaseClock - (uint)gameMs;
 
-        bzr.WearOffAfflictions(mon, gameMs, frame.PhaseMultiplier);
+        _decisions.WearOffAfflictions(mon, gameMs, frame.PhaseMultiplier);
 
         // A finished rest hands back action -1 for creatures that sleep in darkness and 0
         // otherwise.
@@ -135,13 +135,13 @@ public sealed class CreatureTurn
 
         // These creatures never run out of air and skip timed damage entirely.
         if ((c.AiFlags & CreatureFlags.SpecialKind) != 0) c.Air = c.AirMax;
-        else if (frame.Authority) bzu.TimedDamage(mon, in frame);
+        else if (frame.Authority) _seams.TimedDamage(mon, in frame);
 
         // A held NPC skips breathing, walking and deciding this tick.
         if (NpcHeld(mon, c, in frame)) return;
 
         Breathe(mon, c, gameMs, in frame);
-        if (c.Riding != -1 && bzo[c.Riding].DeathState == DeathStates.Mount) return;
+        if (c.Riding != -1 && _table[c.Riding].DeathState == DeathStates.Mount) return;
         // A ridden mount is moved by its rider's turn, not its own, unless it is discorporated.
         if (c.Mount != -1 && c.DeathState != DeathStates.Mount) return;
 
@@ -152,21 +152,21 @@ public sealed class CreatureTurn
         if (c.Riding != -1)
         {
             moverCh = c.Riding;
-            mover = bzo[moverCh];
+            mover = _table[moverCh];
             mover.Flags2 &= ~MoveFlags2.Moved;
             mover.Target = c.Target;
             mover.TargetFlag = c.TargetFlag;
             mover.WalkDistance = c.WalkDistance;
             mover.WalkGoal = new Vec3((float)(double)c.WalkGoal.X,
-                (float)((double)c.WalkGoal.Y + (double)bzp.CreatureObjects[moverCh].ModelLift - (double)body.ModelLift),
+                (float)((double)c.WalkGoal.Y + (double)_world.CreatureObjects[moverCh].ModelLift - (double)body.ModelLift),
                 (float)(double)c.WalkGoal.Z);
         }
 
-        WalkMove? passage = bzu.Walk(mon, moverCh, bzu.SensePhysics(moverCh));
+        WalkMove? passage = _seams.Walk(mon, moverCh, _seams.SensePhysics(moverCh));
         // No walk result means no move this tick, but a living creature still gets to decide.
         if (passage is not WalkMove result) { if (c.DeathState == DeathStates.Alive) Decide(mon, c, in frame); return; }
 
-        (int crashed, int stoppedOn) = bzu.Move(result);
+        (int crashed, int stoppedOn) = _seams.Move(result);
 
         // A nonzero rise limit keeps the creature from climbing above where it started this move.
         if (c.RiseLimit != 0 && X87.Above(c.Position.Y, result.OldPosition.Y))
@@ -174,8 +174,8 @@ public sealed class CreatureTurn
             Vec3 p = c.Position; p.Y = (float)(double)result.OldPosition.Y; c.Position = p;
         }
 
-        if (frame.MultiPlayer && frame.Controller) bzu.NetPush();
-        bzu.PushedObjects();
+        if (frame.MultiPlayer && frame.Controller) _seams.NetPush();
+        _seams.PushedObjects();
 
         // A creature that died during the move makes no further decisions.
         if (c.DeathState != DeathStates.Alive && c.DeathState != DeathStates.Mount) return;
@@ -188,14 +188,14 @@ public sealed class CreatureTurn
             // After a bump the rider re-reads the mount's target so both stay in step.
             if (frame.Authority && ObjectRef.Of(stoppedOn).IsCreature)
             {
-                bzr.Bumped(moverCh, ObjectRef.Of(stoppedOn).Index);
-                if (mon != moverCh) bzr.SetTarget(mon, mover.Target, mover.TargetFlag);
+                _decisions.Bumped(moverCh, ObjectRef.Of(stoppedOn).Index);
+                if (mon != moverCh) _decisions.SetTarget(mon, mover.Target, mover.TargetFlag);
             }
         }
         else mover.LastBump = -1;
 
-        if (moverCh != mon) bzu.MountFollows(moverCh, mover.Mount);
-        else if (mover.Mount != -1) bzu.MountFollows(mon, mover.Mount);
+        if (moverCh != mon) _seams.MountFollows(moverCh, mover.Mount);
+        else if (mover.Mount != -1) _seams.MountFollows(mon, mover.Mount);
 
         Decide(mon, c, in frame);
     }
@@ -209,11 +209,11 @@ public sealed class CreatureTurn
         // Slots below 6 are party members, so an idle NPC targeting one greets that member's group
         // leader instead.
         if (c.Species != 0 && c.Npc is NpcFacts npc && npc.TalkingTo == -1 && target < 6)
-        { Greet(mon, c, bzo[target].Group, in frame); return; }
+        { Greet(mon, c, _table[target].Group, in frame); return; }
 
         if ((c.Action == (ushort)CreatureAction.Walking || c.Action == (ushort)CreatureAction.Flying)
-            && bzu.CanSee(mon, c.Target) && bzs.FacingTarget(mon, c.Target))
-            bzr.ChooseAction(mon);
+            && _seams.CanSee(mon, c.Target) && _turning.FacingTarget(mon, c.Target))
+            _decisions.ChooseAction(mon);
     }
 
     private void Greet(int mon, Creature c, byte row, in TurnFrame frame)
@@ -221,27 +221,27 @@ public sealed class CreatureTurn
         // The target is dropped first; if the NPC is busy or waiting on this leader it is left
         // with no target.
         int leader = frame.BannerLeader[row];
-        bzr.SetTarget(mon, -1, 0); c.AiFlags &= ~CreatureFlags.LostSight;
+        _decisions.SetTarget(mon, -1, 0); c.AiFlags &= ~CreatureFlags.LostSight;
         if (c.NpcBusyFor[leader] != 0 || c.Npc!.Value.BusyTime > 0 || c.NpcWait[leader] > 0) return;
 
-        bzr.SetTarget(mon, leader, 1);
+        _decisions.SetTarget(mon, leader, 1);
         if (c.Action == (ushort)CreatureAction.Walking || c.Action == (ushort)CreatureAction.Flying)
         {
             // Each radius is floored at 512 before summing. Example: radii 300 and 700 give
             // 512+700+512 = 1724, raised to the 2048 minimum; a hovering creature would need 2748.
-            float r = bzp.CreatureObjects[mon].ModelRadius;
+            float r = _world.CreatureObjects[mon].ModelRadius;
             if (X87.Below(r, 512.0)) r = GreetRadiusFloor;
-            float o = bzp.CreatureObjects[leader].ModelRadius;
+            float o = _world.CreatureObjects[leader].ModelRadius;
             if (X87.Below(o, 512.0)) o = GreetRadiusFloor;
             float need = (float)((double)r + (double)o + 512.0);
             if ((c.Flags & MoveFlags.Hover) != 0) need = (float)((double)need + GreetFlyingExtra);
             if (X87.Below(need, 2048.0)) need = GreetReachMinimum;
-            if (!bzr.InRange(mon, leader, need)) c.AiFlags |= CreatureFlags.LostSight;
+            if (!_decisions.InRange(mon, leader, need)) c.AiFlags |= CreatureFlags.LostSight;
         }
-        Vec3 away = VectorMath.Delta(c.Position, bzo[leader].Position);
+        Vec3 away = VectorMath.Delta(c.Position, _table[leader].Position);
         if (X87.Above(c.NpcGreetRange, (float)X87.Sqrt(VectorMath.Dot(away, away)))
-            && c.NpcGreeted[leader] == 0 && bzu.NpcSees(mon, leader))
-            bzu.NpcGreets(mon, leader);
+            && c.NpcGreeted[leader] == 0 && _seams.NpcSees(mon, leader))
+            _seams.NpcGreets(mon, leader);
     }
 
     /// <summary>
@@ -258,10 +258,10 @@ public sealed class CreatureTurn
             float looks = (float)(frame.PhaseMultiplier * (double)Tenth1000);
             int expires = X87.Chop((double)(uint)c.EnchantTime[i] * (double)looks);
             // After a removal i is not advanced, so the same slot is read again.
-            if (gameMs >= expires) { bzu.RemoveEnchant(mon, i); any = true; }
+            if (gameMs >= expires) { _seams.RemoveEnchant(mon, i); any = true; }
             else { c.EnchantTime[i] = X87.ChopLowWord((expires - gameMs) / (double)looks); i++; }
         }
-        if (any) bzu.NetState(mon);
+        if (any) _seams.NetState(mon);
     }
 
     public void Fade(int mon, Creature c, WorldObject body, int ms)
@@ -310,7 +310,7 @@ public sealed class CreatureTurn
         c.FadePeriod = (short)period; c.FadeClock = (short)period;
         c.FadeTarget = (byte)target;
         SetTranslucency(body, (sbyte)c.FadeLevel);
-        if (frame.MultiPlayer && frame.Controller) bzu.NetFade(mon);
+        if (frame.MultiPlayer && frame.Controller) _seams.NetFade(mon);
     }
 
     public void Vanish(int mon, Creature c, WorldObject body, in TurnFrame frame)
@@ -324,7 +324,7 @@ public sealed class CreatureTurn
             BeginFade(mon, c, body, FadeUp, body.LightFlags >> 4 < floor ? floor : body.LightFlags >> 4, FadeDownTarget, FadePeriodMs, in frame);
         }
         // Only non-party creatures are removed, and only once the fade has finished.
-        if (c.FadeDirection == 0 && frame.Authority && mon >= 6) bzu.VanishRemove(mon);
+        if (c.FadeDirection == 0 && frame.Authority && mon >= 6) _seams.VanishRemove(mon);
     }
 
     public void SinkTheDead(int mon, Creature c, WorldObject body, int ms, in TurnFrame frame)
@@ -348,7 +348,7 @@ public sealed class CreatureTurn
         // These two types also finish as soon as their dying animation is showing.
         if (tid == TypeSinksLikeBodyA || tid == TypeSinksLikeBodyB)
         {
-            if (c.AnimSeq == bzu.DyingAnimation(mon) || c.AnimSeqBack == bzu.DyingAnimation(mon)) finish = true;
+            if (c.AnimSeq == _seams.DyingAnimation(mon) || c.AnimSeqBack == _seams.DyingAnimation(mon)) finish = true;
         }
         // The shadow-gone bit keeps the vanish from being started twice.
         if (finish && (c.AiFlags & CreatureFlags.VanishStarted) == 0 && (c.AiFlags & CreatureFlags.Gone) == 0)
@@ -370,7 +370,7 @@ public sealed class CreatureTurn
     public void ShowEyes(int mon, Creature c, int frame)
     {
         SetEyes(c, frame);
-        bzu.Eyes(mon, frame);
+        _seams.Eyes(mon, frame);
     }
 
     public static void ShutEyesAtLoad(Creature c)
@@ -395,12 +395,12 @@ public sealed class CreatureTurn
     {
         if (c.EyeShutShown != 0)
         {
-            if (ticks == 0 || bzt.Next(EyeTypeBit / ticks) != 0) return null;
-            return EyeOpen + bzt.Next(3);
+            if (ticks == 0 || _random.Next(EyeTypeBit / ticks) != 0) return null;
+            return EyeOpen + _random.Next(3);
         }
         // An open-shown eye always shuts on the next draw.
         if (c.EyeOpenShown != 0) return EyeShut;
-        if (ticks != 0 && bzt.Next(8 / ticks) == 0) return EyeShut;
+        if (ticks != 0 && _random.Next(8 / ticks) == 0) return EyeShut;
         return null;
     }
 
@@ -414,7 +414,7 @@ public sealed class CreatureTurn
         if (!X87.BelowOrEqual(-amount, c.ShadowOffset)) { c.ShadowOffset = (float)((double)c.ShadowOffset + amount); return; }
         // Once within one step of zero the offset snaps to zero and easing stops.
         c.ShadowOffset = 0f; c.AiFlags &= ~CreatureFlags.HasPositionOffset;
-        bzu.Shadow(mon);
+        _seams.Shadow(mon);
     }
 
     public bool NpcHeld(int mon, Creature c, in TurnFrame frame)
@@ -422,9 +422,9 @@ public sealed class CreatureTurn
         if (frame.NpcStopMs <= 0 || !frame.NpcsStopped.Contains((short)mon)) return false;
         // Addition binds before the shift, so this is (ViewDistance + 1) << 10, e.g. 3 gives 4096.
         double reach = frame.ViewDistance + 1 << 10;
-        foreach (int member in bzp.Party)
+        foreach (int member in _world.Party)
         {
-            Vec3 away = VectorMath.Delta(c.Position, bzo[member].Position);
+            Vec3 away = VectorMath.Delta(c.Position, _table[member].Position);
             // Any party member inside that distance releases the hold.
             if (X87.Above(reach, (float)X87.Sqrt(VectorMath.Dot(away, away)))) return false;
         }
@@ -446,7 +446,7 @@ public sealed class CreatureTurn
         }
 
         int height = X87.Chop(isMember && (c.AiFlags & CreatureFlags.Marched) != 0
-            ? bzo[frame.BannerLeader[c.Group]].Height : c.Height);
+            ? _table[frame.BannerLeader[c.Group]].Height : c.Height);
         float roll = 0f;
         if (isMember && frame.SwimRollEnabled && frame.SwimRoll[mon] != 0f)
             roll = (float)(height / 2 * (double)frame.SwimRoll[mon] * SwimRollScale);
@@ -471,7 +471,7 @@ public sealed class CreatureTurn
             // multiplier, reaches 4.
             if (used > X87.Chop(c.AirDamage / (frame.PhaseMultiplier * (double)Tenth1000))) used = 0;
         }
-        if (used != 0) { bzu.UseAir(mon, used); c.AirDamage = 0; }
+        if (used != 0) { _seams.UseAir(mon, used); c.AirDamage = 0; }
 
         bool churn = (c.AiFlags & CreatureFlags.Marched) == 0;
         // Kind bit 0x08 keeps air full and makes no bubbles.
@@ -479,15 +479,15 @@ public sealed class CreatureTurn
         { c.Air = c.AirMax; churn = false; }
         // Drowning returns before bubbles and the panel update.
         if (c.Air <= 0)
-        { c.Air = 0; bzu.Drown(mon); return; }
-        if (churn) bzu.Bubbles(mon);
+        { c.Air = 0; _seams.Drown(mon); return; }
+        if (churn) _seams.Bubbles(mon);
 
-        if (isMember) { bzq.PanelDirty[mon] = true; bzu.NetState(mon); }
+        if (isMember) { _party.PanelDirty[mon] = true; _seams.NetState(mon); }
     }
 
     private void Refreshed(int mon, bool isMember)
     {
-        bzu.RefreshAir(mon);
-        if (isMember) { bzq.PanelDirty[mon] = true; bzu.NetState(mon); }
+        _seams.RefreshAir(mon);
+        if (isMember) { _party.PanelDirty[mon] = true; _seams.NetState(mon); }
     }
 }

@@ -7,8 +7,8 @@ namespace QUAVIRA.Core.Creatures;
 
 public sealed class CreatureTurning
 {
-    private CreatureTable bzv;
-    private ObjectWorld bzw;
+    private CreatureTable _table;
+    private ObjectWorld _world;
 
     private const int SmallestTurn = 8;
     private const int CloseEnough = 128;
@@ -20,7 +20,7 @@ public sealed class CreatureTurning
 
     public CreatureTurning(CreatureTable table, ObjectWorld world)
     {
-        bzv = table; bzw = world;
+        _table = table; _world = world;
     }
 
     public ShipTurning? Ships { get; set; }
@@ -31,7 +31,7 @@ public sealed class CreatureTurning
     /// </summary>
     public int Rotate(int slot, int heading, int frameMs, int updateFrequency, int steeredMember)
     {
-        Creature c = bzv[slot];
+        Creature c = _table[slot];
         int yaw = X87.Chop(c.Angles.Y);
         double rate = slot == steeredMember ? SteeredTurnRate : OtherTurnRate;
         // Example: 100 ms at rate 48 with update frequency 60 allows 80 units.
@@ -56,7 +56,7 @@ public sealed class CreatureTurning
             status = remaining < CloseEnough ? 0 : -1;
 
         // Objects with their own turning are rotated through ship turning rather than by angle.
-        if (bzw.CreatureObjects[slot].Turning is not null) Ships?.Rotate(slot, yaw & HeadingMask);
+        if (_world.CreatureObjects[slot].Turning is not null) Ships?.Rotate(slot, yaw & HeadingMask);
         else
         {
             Creature cc = c; Vec3 a = c.Angles; a.Y = yaw & HeadingMask; cc.Angles = a;
@@ -72,10 +72,10 @@ public sealed class CreatureTurning
     {
         // Returns 0 without turning for itself, no target, an unused slot, a missing object or a
         // ghost.
-        if (target == slot || target == -1 || bzv[target].InUse == 0
-            || !bzw.CreatureObjects.TryGetValue(target, out WorldObject aim)
-            || (bzv[target].AiFlags & CreatureFlags.Gone) != 0) return 0;
-        WorldObject self = bzw.CreatureObjects[slot];
+        if (target == slot || target == -1 || _table[target].InUse == 0
+            || !_world.CreatureObjects.TryGetValue(target, out WorldObject aim)
+            || (_table[target].AiFlags & CreatureFlags.Gone) != 0) return 0;
+        WorldObject self = _world.CreatureObjects[slot];
         int heading = CreatureMotion.Heading(
             X87.Chop(self.CollisionBase.X), X87.Chop(self.CollisionBase.Z),
             X87.Chop(aim.CollisionBase.X), X87.Chop(aim.CollisionBase.Z));
@@ -84,8 +84,8 @@ public sealed class CreatureTurning
 
     public bool FacingTarget(int mon, int target)
     {
-        Creature c = bzv[mon];
-        Creature other = bzv[target];
+        Creature c = _table[mon];
+        Creature other = _table[target];
         int heading = CreatureMotion.Heading(
             X87.Chop(c.Position.X), X87.Chop(c.Position.Z),
             X87.Chop(other.Position.X), X87.Chop(other.Position.Z));

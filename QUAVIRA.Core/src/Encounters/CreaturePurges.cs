@@ -15,12 +15,12 @@ namespace QUAVIRA.Core.Encounters
     // may lose its charm. Persistent creatures are cleared.
     public sealed class CreaturePurges
     {
-        private CreatureTable bvh;
-        private IReadOnlyList<int> bvi;
-        private EncounterState bvj;
-        private ConjureState bvk;
-        private GameRandom bvl;
-        private ICreaturePurgeSeams bvm;
+        private CreatureTable _creatures;
+        private IReadOnlyList<int> _party;
+        private EncounterState _encounters;
+        private ConjureState _conjured;
+        private GameRandom _random;
+        private ICreaturePurgeSeams _seams;
         private const float EncounterFar = 28672f;
         private const float ConjuredFar = 18432f;
         private const int TypeKeepsItBit = 0x00000040;
@@ -39,12 +39,12 @@ namespace QUAVIRA.Core.Encounters
             GameRandom random,
             ICreaturePurgeSeams seams)
         {
-            bvh = creatures;
-            bvi = party;
-            bvj = encounters;
-            bvk = conjured;
-            bvl = random;
-            bvm = seams;
+            _creatures = creatures;
+            _party = party;
+            _encounters = encounters;
+            _conjured = conjured;
+            _random = random;
+            _seams = seams;
         }
 
         // Advances the sweep index by count mod twenty, purges the conjured,
@@ -53,35 +53,35 @@ namespace QUAVIRA.Core.Encounters
         {
             // The window uses the new index: 18 plus 5 gives 3, so entries 3 to 7 are swept. It
             // does not wrap, so an index of 17 with a count of 5 sweeps only 17 to 19.
-            bvj.PurgeIndex = (bvj.PurgeIndex + count) % 20;
+            _encounters.PurgeIndex = (_encounters.PurgeIndex + count) % 20;
 
             // Conjured creatures are checked on every call, whatever the window.
             this.PurgeConjured(frameMs);
 
             for (var entry = 0; entry < 20; entry++)
             {
-                var mon = bvj.Creature[entry];
+                var mon = _encounters.Creature[entry];
 
                 // ForGood marks an empty slot; it is tested before the table is read.
-                if (mon != ForGood && bvh[mon].InUse != 0)
+                if (mon != ForGood && _creatures[mon].InUse != 0)
                 {
-                    var c = bvh[mon];
+                    var c = _creatures[mon];
 
                     // A creature with AiFlags bit 2 is cleared from any slot, inside the window or
                     // not.
                     if ((c.AiFlags & 2) != 0)
                     {
-                        bvm.Clear(mon);
+                        _seams.Clear(mon);
                     }
                     else if (
                         (c.AiFlags & 0x0100_0000) == 0
-                        && entry >= bvj.PurgeIndex
-                        && (bvj.PurgeIndex + count) > entry
+                        && entry >= _encounters.PurgeIndex
+                        && (_encounters.PurgeIndex + count) > entry
                         && (c.Type.KindFlags2 & TypeKeepsItBit) == 0
                         && this.EveryMemberBeyond(c.Position, EncounterFar))
                     {
-                        bvm.DropRequired(mon);
-                        bvm.Clear(mon);
+                        _seams.DropRequired(mon);
+                        _seams.Clear(mon);
                     }
                 }
             }
@@ -91,15 +91,15 @@ namespace QUAVIRA.Core.Encounters
         {
             for (var slot = 0; slot < 10; slot++)
             {
-                var mon = bvk.Creature[slot];
+                var mon = _conjured.Creature[slot];
 
-                if (mon != ForGood && bvh[mon].InUse != 0)
+                if (mon != ForGood && _creatures[mon].InUse != 0)
                 {
-                    var c = bvh[mon];
+                    var c = _creatures[mon];
 
                     if ((c.AiFlags & 2) != 0)
                     {
-                        bvm.Clear(mon);
+                        _seams.Clear(mon);
                     }
                     else if ((c.AiFlags & 0x0100_0000) == 0)
                     {
@@ -109,16 +109,16 @@ namespace QUAVIRA.Core.Encounters
                         }
                         else
                         {
-                            var time = bvk.Time[slot];
+                            var time = _conjured.Time[slot];
 
                             // NoTarget here means the clock has not started yet.
                             if (time == NoTarget)
                             {
-                                if (this.EveryMemberBeyond(c.Position, ConjuredFar) && (c.Target == NoTarget || bvl.Next(LetGoRange) == 0))
+                                if (this.EveryMemberBeyond(c.Position, ConjuredFar) && (c.Target == NoTarget || _random.Next(LetGoRange) == 0))
                                 {
                                     // A clock of zero is at or below any non-negative frame time,
                                     // so the creature leaves on the next call.
-                                    bvk.Time[slot] = 0;
+                                    _conjured.Time[slot] = 0;
                                 }
                             }
                             else if (time <= frameMs)
@@ -128,19 +128,19 @@ namespace QUAVIRA.Core.Encounters
                             else
                             {
                                 // Example: 500 ms left and a 16 ms frame leave 484.
-                                bvk.Time[slot] = time - frameMs;
+                                _conjured.Time[slot] = time - frameMs;
 
                                 // Every TurnTime ms an untargeted creature may lose its charm,
                                 // when the roll comes up ForgetRoll.
-                                if (bvk.Turn[slot] > frameMs)
+                                if (_conjured.Turn[slot] > frameMs)
                                 {
-                                    bvk.Turn[slot] -= frameMs;
+                                    _conjured.Turn[slot] -= frameMs;
                                 }
                                 else
                                 {
-                                    bvk.Turn[slot] = TurnTime;
+                                    _conjured.Turn[slot] = TurnTime;
 
-                                    if (c.Target == NoTarget && bvl.Next(ForgetRange) == ForgetRoll)
+                                    if (c.Target == NoTarget && _random.Next(ForgetRange) == ForgetRoll)
                                     {
                                         c.Afflictions[Affliction.Charmed] = 0;
                                     }
@@ -156,8 +156,8 @@ namespace QUAVIRA.Core.Encounters
         // it dropped.
         private void Leave(int mon, Creature c)
         {
-            bvm.DropRequired(mon);
-            bvm.Vanish(mon);
+            _seams.DropRequired(mon);
+            _seams.Vanish(mon);
             c.AiFlags |= 0x0100_0000;
         }
 
@@ -165,9 +165,9 @@ namespace QUAVIRA.Core.Encounters
         private bool EveryMemberBeyond(Vec3 place, float far)
         {
             // With no members the loop never runs, so every place counts as far.
-            foreach (var who in bvi)
+            foreach (var who in _party)
             {
-                var delta = VectorMath.Delta(bvh[who].Position, place);
+                var delta = VectorMath.Delta(_creatures[who].Position, place);
 
                 if (X87.BitsBelow((float)X87.Sqrt(VectorMath.Dot(delta, delta)), far))
                 {

@@ -6,8 +6,8 @@ namespace QUAVIRA.Core.Events
     // not loaded.
     public sealed class SegmentEntities
     {
-        private EventWorld buy;
-        private ISegmentEntitySeams buz;
+        private EventWorld _world;
+        private ISegmentEntitySeams _seams;
         private const int KeysPerBsp = 100000;
         private const int Hull = 1;
         private const int ReadMode = 2;
@@ -18,8 +18,8 @@ namespace QUAVIRA.Core.Events
 
         public SegmentEntities(EventWorld w, ISegmentEntitySeams seams)
         {
-            buy = w;
-            buz = seams;
+            _world = w;
+            _seams = seams;
         }
 
         // Each trigger's code up to its end word: the one-entity and the
@@ -27,10 +27,10 @@ namespace QUAVIRA.Core.Events
         public void Write()
         {
             // Slot zero of the triggers is never walked; the first trigger is at one.
-            for (var spoke = 1; spoke < buy.Triggers.Length; spoke++)
+            for (var spoke = 1; spoke < _world.Triggers.Length; spoke++)
             {
-                var trigger = buy.Triggers[spoke];
-                var bytecode = buy.Code;
+                var trigger = _world.Triggers[spoke];
+                var bytecode = _world.Code;
                 var instruction = trigger.Code;
                 var done = false;
 
@@ -77,16 +77,16 @@ namespace QUAVIRA.Core.Events
         {
             // Operands hold indexes into the trigger's data, not the values themselves: args names
             // the key, args+4 the nav point.
-            var id = data[buy.Code.Signed(args)];
+            var id = data[_world.Code.Signed(args)];
             var (bsp, index) = Split(id);
-            var nav = data[buy.Code.Signed(args + 4)];
+            var nav = data[_world.Code.Signed(args + 4)];
 
-            if (!buy.Seams.BspLoaded(bsp))
+            if (!_world.Seams.BspLoaded(bsp))
             {
                 return;
             }
 
-            var move = buy.Seams.MoveEntity(
+            var move = _world.Seams.MoveEntity(
                 bsp,
                 index,
                 0f,
@@ -95,26 +95,26 @@ namespace QUAVIRA.Core.Events
 
             nav = NavOf(bsp, nav, out var blocked);
 
-            buz.WriteEntity(new(bsp, index, move.Position, nav, blocked));
+            _seams.WriteEntity(new(bsp, index, move.Position, nav, blocked));
         }
 
         // Two entities: the first with its nav point, the second by its index
         // in the first one's bsp.
         private void Two(int[] data, int args)
         {
-            var id = data[buy.Code.Signed(args)];
+            var id = data[_world.Code.Signed(args)];
             var (bsp, me) = Split(id);
             // Only the index of the second key is kept, so the second entity is taken from the
             // first one's bsp.
-            var target = data[buy.Code.Signed(args + 2)] % KeysPerBsp;
-            var nav = data[buy.Code.Signed(args + 6)];
+            var target = data[_world.Code.Signed(args + 2)] % KeysPerBsp;
+            var nav = data[_world.Code.Signed(args + 6)];
 
-            if (!buy.Seams.BspLoaded(bsp))
+            if (!_world.Seams.BspLoaded(bsp))
             {
                 return;
             }
 
-            var move = buy.Seams.MoveEntity(
+            var move = _world.Seams.MoveEntity(
                 bsp,
                 me,
                 0f,
@@ -123,9 +123,9 @@ namespace QUAVIRA.Core.Events
 
             nav = NavOf(bsp, nav, out var blocked);
 
-            buz.WriteEntity(new(bsp, me, move.Position, nav, blocked));
+            _seams.WriteEntity(new(bsp, me, move.Position, nav, blocked));
 
-            move = buy.Seams.MoveEntity(
+            move = _world.Seams.MoveEntity(
                 bsp,
                 target,
                 0f,
@@ -133,7 +133,7 @@ namespace QUAVIRA.Core.Events
                 ReadMode);
 
             // The second entity is written with no nav point and never as blocked.
-            buz.WriteEntity(new(bsp, target, move.Position, 0, 0));
+            _seams.WriteEntity(new(bsp, target, move.Position, 0, 0));
         }
 
         // The key's bsp file number and the entity's index there.
@@ -149,10 +149,10 @@ namespace QUAVIRA.Core.Events
             // blocked.
             if (nav > 0)
             {
-                nav = buy.Seams.NavPointIndex(bsp, nav);
+                nav = _world.Seams.NavPointIndex(bsp, nav);
             }
 
-            if (nav > 0 && buz.NavPointBlocked(bsp, nav))
+            if (nav > 0 && _seams.NavPointBlocked(bsp, nav))
             {
                 blocked = 1;
             }

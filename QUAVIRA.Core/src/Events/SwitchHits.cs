@@ -10,11 +10,11 @@ namespace QUAVIRA.Core.Events
     // cursed item instead and marks a female member's quest flag.
     public sealed class SwitchHits
     {
-        private EventWorld bva;
-        private EventMachine bvb;
-        private QUAVIRA.Core.Characters.Party bvc;
-        private IReadOnlyList<QUAVIRA.Core.Fight.ItemKind> bvd;
-        private ISwitchSeams bve;
+        private EventWorld _world;
+        private EventMachine _machine;
+        private QUAVIRA.Core.Characters.Party _party;
+        private IReadOnlyList<QUAVIRA.Core.Fight.ItemKind> _items;
+        private ISwitchSeams _seams;
         public const uint EntityKey = 0x8000_0000;
         private const int PerBsp = 100000;
         private const int QuestSpoke = 12;
@@ -45,11 +45,11 @@ namespace QUAVIRA.Core.Events
             IReadOnlyList<QUAVIRA.Core.Fight.ItemKind> items,
             ISwitchSeams seams)
         {
-            bva = w;
-            bvb = machine;
-            bvc = party;
-            bvd = items;
-            bve = seams;
+            _world = w;
+            _machine = machine;
+            _party = party;
+            _items = items;
+            _seams = seams;
         }
 
         // A member works every switch carrying the key. A disabled switch only
@@ -59,7 +59,7 @@ namespace QUAVIRA.Core.Events
         public void Hit(int member, uint key, int slot, int fromAfar)
         {
             // Only single play or the controller works switches, so the toggle happens once.
-            if (bva.MultiPlayer && !bva.Controller)
+            if (_world.MultiPlayer && !_world.Controller)
             {
                 return;
             }
@@ -79,9 +79,9 @@ namespace QUAVIRA.Core.Events
 
             // Slot zero of the switches is never visited; every matching switch after it is worked
             // in turn.
-            for (var spoke = 1; spoke < bva.Switches.Length; spoke++)
+            for (var spoke = 1; spoke < _world.Switches.Length; spoke++)
             {
-                var sw = bva.Switches[spoke];
+                var sw = _world.Switches[spoke];
 
                 if (sw.IsEntity != kind)
                 {
@@ -92,7 +92,7 @@ namespace QUAVIRA.Core.Events
                 // matches bsp 2, index 7.
                 var tag = isEntity ?
                     (sw.ObjectId / PerBsp == bsp) && (sw.ObjectId % PerBsp == ent) :
-                    (int)key == bva.Ids.Tag(sw.ObjectId);
+                    (int)key == _world.Ids.Tag(sw.ObjectId);
 
                 if (!tag)
                 {
@@ -101,7 +101,7 @@ namespace QUAVIRA.Core.Events
 
                 // The quest item is checked before the enabled and lock checks; once an item is
                 // taken the whole hit ends with nothing toggled.
-                if ((bva.States.Spoke == QuestSpoke) && (spoke == QuestSwitch) && (slot != -1) && QuestItem(member, slot))
+                if ((_world.States.Spoke == QuestSpoke) && (spoke == QuestSwitch) && (slot != -1) && QuestItem(member, slot))
                 {
                     return;
                 }
@@ -110,15 +110,15 @@ namespace QUAVIRA.Core.Events
                 // worked.
                 if (sw.Enabled == 0)
                 {
-                    var name = isEntity ? bve.EntityName(packed) : bve.Prop(obj).Name;
+                    var name = isEntity ? _seams.EntityName(packed) : _seams.Prop(obj).Name;
 
-                    bve.Talk(member, SaysNothing, name);
+                    _seams.Talk(member, SaysNothing, name);
                     continue;
                 }
 
                 // A locked switch whose key does not fit ends the whole hit, so later matching
                 // switches are not visited.
-                if (((sw.On == 0) || ((sw.Flags & Relocks) != 0)) && (sw.Unlocked == 0) && (sw.KeyItem > 0) && ((fromAfar == 0) || ((sw.Flags & FromAfarOk) == 0)) && !bve.KeyFits(member, sw.KeyItem, slot))
+                if (((sw.On == 0) || ((sw.Flags & Relocks) != 0)) && (sw.Unlocked == 0) && (sw.KeyItem > 0) && ((fromAfar == 0) || ((sw.Flags & FromAfarOk) == 0)) && !_seams.KeyFits(member, sw.KeyItem, slot))
                 {
                     return;
                 }
@@ -128,13 +128,13 @@ namespace QUAVIRA.Core.Events
 
                 // The flag is set only on turning on, and only if not already set; only the
                 // controller tells the other players.
-                if ((bva.States.Spoke == QuestSpoke) && (spoke == QuestSwitch) && (sw.On != 0) && bve.Gender(member) == Female && bve.QuestFlag(member, QuestFlag) == 0)
+                if ((_world.States.Spoke == QuestSpoke) && (spoke == QuestSwitch) && (sw.On != 0) && _seams.Gender(member) == Female && _seams.QuestFlag(member, QuestFlag) == 0)
                 {
-                    bve.SetQuestFlag(member, QuestFlag, 1);
+                    _seams.SetQuestFlag(member, QuestFlag, 1);
 
-                    if (bva.MultiPlayer && bva.Controller)
+                    if (_world.MultiPlayer && _world.Controller)
                     {
-                        bve.TellQuestFlag(member, QuestFlag);
+                        _seams.TellQuestFlag(member, QuestFlag);
                     }
                 }
 
@@ -149,13 +149,13 @@ namespace QUAVIRA.Core.Events
                 // negative one names a trigger by its negation, so -5 runs trigger 5.
                 if (sw.Target >= 0)
                 {
-                    bva.States[sw.Target] = sw.On;
+                    _world.States[sw.Target] = sw.On;
                 }
                 else
                 {
-                    var target = bva.Triggers[-sw.Target];
+                    var target = _world.Triggers[-sw.Target];
 
-                    bvb.Run(target.Code, member, target.Data);
+                    _machine.Run(target.Code, member, target.Data);
                 }
 
                 // After one working, a one-shot switch is disabled, and later hits only get the
@@ -174,10 +174,10 @@ namespace QUAVIRA.Core.Events
 
                 if (sw.Link != 0)
                 {
-                    bvb.HitLinkSwitch(spoke, sw.Link, sw.On);
+                    _machine.HitLinkSwitch(spoke, sw.Link, sw.On);
                 }
 
-                bve.Talk(member, SaysItWorked, "");
+                _seams.Talk(member, SaysItWorked, "");
             }
         }
 
@@ -188,22 +188,22 @@ namespace QUAVIRA.Core.Events
         {
             // Returning true here ends the hit, so an item that is neither leaves the switch to
             // work normally.
-            var item = bvc[member].Items[slot];
+            var item = _party[member].Items[slot];
 
             if (item.Id == BlessedItem)
             {
-                bva.States[BlessedState] = 1;
+                _world.States[BlessedState] = 1;
                 item.Flags |= 32;
-                bve.SetItemStats(member, slot, 1013, 4, 6, 8, 5, 5, 25);
+                _seams.SetItemStats(member, slot, 1013, 4, 6, 8, 5, 5, 25);
 
                 return true;
             }
 
             if (item.Id == CursedItem)
             {
-                bva.States[CursedState] = 1;
+                _world.States[CursedState] = 1;
                 item.Flags |= 32;
-                bve.SetItemStats(member, slot, 105, 2, 9, 8, 4, 4, 25);
+                _seams.SetItemStats(member, slot, 105, 2, 9, 8, 4, 4, 25);
 
                 return true;
             }
@@ -228,17 +228,17 @@ namespace QUAVIRA.Core.Events
                         return false;
                     }
 
-                    var item = bvc[member].Items[slot];
+                    var item = _party[member].Items[slot];
 
                     if (item.Id == sw.KeyItem)
                     {
                         // A kind with flag 16 loses one charge, never going below zero: 3 becomes
                         // 2, and 0 stays 0. Any other kind drops to zero at once.
-                        item.Charges = (bvd[sw.KeyItem].Flags & 16) != 0 ? ((item.Charges <= 0) ? 0 : (item.Charges - 1)) : 0;
+                        item.Charges = (_items[sw.KeyItem].Flags & 16) != 0 ? ((item.Charges <= 0) ? 0 : (item.Charges - 1)) : 0;
 
                         if (item.Charges == 0)
                         {
-                            bve.TellSlotEmptied(member, slot);
+                            _seams.TellSlotEmptied(member, slot);
                         }
                     }
                 }
@@ -255,7 +255,7 @@ namespace QUAVIRA.Core.Events
             }
             else if ((sw.KeyItem != 0) && ((sw.Flags & GivesKey) != 0))
             {
-                bve.GiveItem(member, sw.KeyItem);
+                _seams.GiveItem(member, sw.KeyItem);
             }
 
             if ((kind != 1) && ((sw.Flags & HidesPolygons) != 0))
@@ -263,8 +263,8 @@ namespace QUAVIRA.Core.Events
                 // The hidden polygons follow the switch: shown while on.
                 var shown = sw.On != 0 ? 1 : 0;
 
-                bva.Seams.HidePolygons(obj, 1, shown);
-                bve.TellPolygons(obj, 1, shown);
+                _world.Seams.HidePolygons(obj, 1, shown);
+                _seams.TellPolygons(obj, 1, shown);
             }
 
             return true;
@@ -280,29 +280,29 @@ namespace QUAVIRA.Core.Events
                 // point built from the model height.
                 if (kind == 1)
                 {
-                    bve.Sound(sw.Sound, EntitySound, packed, bve.EntityPlace(bsp, entity));
+                    _seams.Sound(sw.Sound, EntitySound, packed, _seams.EntityPlace(bsp, entity));
                 }
                 else
                 {
-                    bve.Sound(
+                    _seams.Sound(
                         sw.Sound,
                         ObjectSound,
                         obj,
-                        new Vec3(0f, bve.ModelHeight(obj), SoundHeight));
+                        new Vec3(0f, _seams.ModelHeight(obj), SoundHeight));
                 }
             }
-            else if ((kind == 0) && (bve.Prop(obj).Sound > 0))
+            else if ((kind == 0) && (_seams.Prop(obj).Sound > 0))
             {
-                bve.Sound(
-                    bve.Prop(obj).Sound,
+                _seams.Sound(
+                    _seams.Prop(obj).Sound,
                     ObjectSound,
                     obj,
-                    new Vec3(0f, bve.ModelHeight(obj), SoundHeight));
+                    new Vec3(0f, _seams.ModelHeight(obj), SoundHeight));
             }
         }
 
         // The prop animation: one when the switch turned off and the
         // animation is loaded, else zero.
-        private void AnimateProp(EventSwitch sw, int obj) => bva.Seams.AnimateSwitchProp(obj, sw.On == 0 && bva.Seams.SwitchPropAnimationLoaded(obj) ? 1 : 0);
+        private void AnimateProp(EventSwitch sw, int obj) => _world.Seams.AnimateSwitchProp(obj, sw.On == 0 && _world.Seams.SwitchPropAnimationLoaded(obj) ? 1 : 0);
     }
 }

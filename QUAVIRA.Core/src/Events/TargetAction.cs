@@ -12,8 +12,8 @@ namespace QUAVIRA.Core.Events
     // switch is hit.
     public sealed class TargetAction
     {
-        private CreatureTable bvf;
-        private ITargetActionSeams bvg;
+        private CreatureTable _creatures;
+        private ITargetActionSeams _seams;
         private const int GivePointer = 36;
         private const int LatchTool = 30;
         private const int ChestReach = 1280;
@@ -25,8 +25,8 @@ namespace QUAVIRA.Core.Events
 
         public TargetAction(CreatureTable creatures, ITargetActionSeams seams)
         {
-            bvf = creatures;
-            bvg = seams;
+            _creatures = creatures;
+            _seams = seams;
         }
 
         private static ReadOnlySpan<int> BusyWeaponModes => new[] { 21, 16, 17, 34, 70, 71 };
@@ -36,19 +36,19 @@ namespace QUAVIRA.Core.Events
         // kind.
         public void Act(int member, uint target, int how)
         {
-            if (bvg.ActionLocked(member))
+            if (_seams.ActionLocked(member))
             {
                 return;
             }
 
-            var creature = bvf[member];
+            var creature = _creatures[member];
             var action = creature.Action;
 
             // An action above one other than 16 means the member is busy; a busy member's click
             // goes on only for a creature while a busy weapon mode is ready.
             if (((action > 1) && (action != 16)) && ((new ObjectRef(target).IsCreature == false) || (System.MemoryExtensions.IndexOf(
                 BusyWeaponModes,
-                bvg.ReadyMode(member)) < 0)))
+                _seams.ReadyMode(member)) < 0)))
             {
                 return;
             }
@@ -63,19 +63,19 @@ namespace QUAVIRA.Core.Events
             var mon = new ObjectRef(target).Index;
 
             // The camera is told about every clicked target, before any branch can return.
-            bvg.CameraBehaviour(mon);
+            _seams.CameraBehaviour(mon);
 
             // Bit 0x04000000 marks a teammate. A teammate click always ends here and never reaches
             // the creature action.
             if ((target & 0x0400_0000U) != 0)
             {
-                var type = bvf[mon].Type;
+                var type = _creatures[mon].Type;
 
                 // Only a teammate whose type has kind flag 0x40 is bumped, and only while the
                 // clicker is idle, action one or less.
                 if ((type is not null) && ((type.KindFlags & 0x40) != 0) && ((creature.Action <= 1)))
                 {
-                    bvg.Order(OrderType.Mount, member, ObjectRef.Creature(mon).Value);
+                    _seams.Order(OrderType.Mount, member, ObjectRef.Creature(mon).Value);
                 }
 
                 return;
@@ -83,19 +83,19 @@ namespace QUAVIRA.Core.Events
 
             if (new ObjectRef(target).IsCreature)
             {
-                bvg.CreatureAction(member, target, how);
+                _seams.CreatureAction(member, target, how);
 
                 return;
             }
 
-            var mode2 = bvg.ReadyMode(member);
+            var mode2 = _seams.ReadyMode(member);
 
             if (new ObjectRef(target).IsItem)
             {
                 // Any mode but the give pointer takes the item.
                 if ((mode2 != GivePointer) && ((target & 0x0200_0000U) == 0))
                 {
-                    bvg.Order(OrderType.Take, member, target);
+                    _seams.Order(OrderType.Take, member, target);
                 }
 
                 return;
@@ -106,7 +106,7 @@ namespace QUAVIRA.Core.Events
                 if (mode2 != GivePointer)
                 {
                     // A prop with no kind is ignored.
-                    if (bvg.Prop(mon) is not { } kind)
+                    if (_seams.Prop(mon) is not { } kind)
                     {
                         return;
                     }
@@ -120,7 +120,7 @@ namespace QUAVIRA.Core.Events
             // The top bit is the entity-switch bit that SwitchHits.EntityKey also tests.
             if (((target & 0x8000_0000U) != 0) && (mode2 != GivePointer))
             {
-                bvg.HitSwitch(member, target);
+                _seams.HitSwitch(member, target);
             }
         }
 
@@ -134,40 +134,40 @@ namespace QUAVIRA.Core.Events
             // and the latch tool over a chest or a smashable prop.
             if ((kind.Kind & SwitchKind) != 0)
             {
-                if (!bvg.ChestSpell(member, target))
+                if (!_seams.ChestSpell(member, target))
                 {
-                    bvg.Order(OrderType.Switch, member, target);
+                    _seams.Order(OrderType.Switch, member, target);
                 }
             }
             else if ((kind.Kind2 & Fountain) != 0)
             {
-                bvg.Order(OrderType.Fountain, member, target);
+                _seams.Order(OrderType.Fountain, member, target);
             }
             else if (mode == LatchTool)
             {
-                bvg.Order(OrderType.LatchProp, member, target);
+                _seams.Order(OrderType.LatchProp, member, target);
             }
             else if ((kind.Kind & ChestKind) != 0)
             {
-                if (bvg.ChestSpell(member, target))
+                if (_seams.ChestSpell(member, target))
                 {
                     return;
                 }
 
                 // Within ChestReach the chest is inspected at once; farther away the member is
                 // ordered to walk to it.
-                if (bvg.InTouch(member, target, ChestReach))
+                if (_seams.InTouch(member, target, ChestReach))
                 {
-                    bvg.Inspect(member, target);
+                    _seams.Inspect(member, target);
                 }
                 else
                 {
-                    bvg.Order(OrderType.Chest, member, target);
+                    _seams.Order(OrderType.Chest, member, target);
                 }
             }
             else if ((kind.Kind2 & Smashable) != 0)
             {
-                bvg.Order(OrderType.Smash, member, target);
+                _seams.Order(OrderType.Smash, member, target);
             }
         }
     }

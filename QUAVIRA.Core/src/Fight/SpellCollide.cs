@@ -10,19 +10,19 @@ namespace QUAVIRA.Core.Fight;
 /// </summary>
 public sealed class SpellCollide
 {
-    private readonly Creatures.CreatureTable blw;
-    private readonly Characters.Party blx;
-    private readonly IReadOnlyList<SpellFacts> bly;
-    private readonly World.ObjectWorld blz;
-    private readonly PartyMovement.PartyMotion bma;
-    private readonly SpellWorld bmb;
-    private readonly SpellRules bmc;
-    private readonly SpecialAttacks bmd;
-    private readonly Damage bme;
-    private readonly Characters.CharacterSheet bmf;
-    private readonly GameRandom bmg;
-    private readonly IFightSteps bmh;
-    private readonly ISpellEffectSeams bmi;
+    private readonly Creatures.CreatureTable _table;
+    private readonly Characters.Party _party;
+    private readonly IReadOnlyList<SpellFacts> _spells;
+    private readonly World.ObjectWorld _world;
+    private readonly PartyMovement.PartyMotion _motion;
+    private readonly SpellWorld _spellWorld;
+    private readonly SpellRules _spellRules;
+    private readonly SpecialAttacks _specials;
+    private readonly Damage _damage;
+    private readonly Characters.CharacterSheet _sheet;
+    private readonly GameRandom _random;
+    private readonly IFightSteps _steps;
+    private readonly ISpellEffectSeams _seams;
 
     public SpellCollide(
         Creatures.CreatureTable table,
@@ -39,19 +39,19 @@ public sealed class SpellCollide
         IFightSteps steps,
         ISpellEffectSeams seams)
     {
-        blw = table;
-        blx = party;
-        bly = spells;
-        blz = world;
-        bma = motion;
-        bmb = state;
-        bmc = spellRules;
-        bmd = specials;
-        bme = damage;
-        bmf = sheet;
-        bmg = random;
-        bmh = steps;
-        bmi = seams;
+        _table = table;
+        _party = party;
+        _spells = spells;
+        _world = world;
+        _motion = motion;
+        _spellWorld = state;
+        _spellRules = spellRules;
+        _specials = specials;
+        _damage = damage;
+        _sheet = sheet;
+        _random = random;
+        _steps = steps;
+        _seams = seams;
     }
 
     private static ReadOnlySpan<int> SummonLimitA => [9, 7, 5, 4, 3, 2];
@@ -125,7 +125,7 @@ public sealed class SpellCollide
         }
         // Numbers of 1000 and above are monster spells and are the effect value itself. Lower
         // numbers index the spell list, whose Id gives the effect.
-        SpellEffect effect = spell >= MonsterSpells ? (SpellEffect)spell : (SpellEffect)bly[spell].Id;
+        SpellEffect effect = spell >= MonsterSpells ? (SpellEffect)spell : (SpellEffect)_spells[spell].Id;
         if (effect is SpellEffect.Pry or
             SpellEffect.DisarmTrap)
         {
@@ -133,12 +133,12 @@ public sealed class SpellCollide
             // slot. Anything but a prop with an entry in the terrain registry is ignored.
             World.ObjectRef w = World.ObjectRef.Of(target);
             if (!w.IsProp ||
-                !blz.TerrainObjects.ContainsKey(w.Index))
+                !_world.TerrainObjects.ContainsKey(w.Index))
             {
                 return;
             }
         }
-        else if (blw[target].InUse == 0)
+        else if (_table[target].InUse == 0)
         {
             return;
         }
@@ -150,7 +150,7 @@ public sealed class SpellCollide
         if (Cast(effect, caster, target, at, (caster_level, casting)) is
             { } report)
         {
-            bmi.Log.Report(report);
+            _seams.Log.Report(report);
         }
         return;
     }
@@ -170,14 +170,14 @@ public sealed class SpellCollide
         // the Sorcery skill.
         if (caster < 6)
         {
-            Characters.PartyMember member = blx[caster];
+            Characters.PartyMember member = _party[caster];
             int caster_level = Characters.CharacterSheet.ClassLevel(
                 member,
                 MageClass);
             int casting = member.SkillLevel(Characters.Skill.Sorcery);
             // Trait 59 adds two to casting, which feeds summon tiers, pry skill and poison
             // strength.
-            if (bmf.HasTrait(caster, 59))
+            if (_sheet.HasTrait(caster, 59))
             {
                 casting += 2;
             }
@@ -185,7 +185,7 @@ public sealed class SpellCollide
         }
         else
         {
-            Physics.CreatureType? creature_type = blw[caster].Type;
+            Physics.CreatureType? creature_type = _table[caster].Type;
             if (creature_type is null)
             {
                 // A creature with no type falls back to level 1 and casting 0.
@@ -226,7 +226,7 @@ public sealed class SpellCollide
             SpellEffect.Remedy => Remedy(target, caster),
             SpellEffect.HeroicMight => HeroicMight(target, caster),
             SpellEffect.Mindleech => Mindleech(target, caster),
-            SpellEffect.Resurrect => bmi.Resurrect(target, caster, 3),
+            SpellEffect.Resurrect => _seams.Resurrect(target, caster, 3),
             SpellEffect.DustToDust => Radial(
                 caster,
                 target,
@@ -239,7 +239,7 @@ public sealed class SpellCollide
                 0),
             SpellEffect.Regeneration => Regeneration(target),
             SpellEffect.HealingRealm => PartyEffect(caster, at, 1),
-            SpellEffect.Rebirth => bmi.Resurrect(target, caster, 5),
+            SpellEffect.Rebirth => _seams.Resurrect(target, caster, 5),
             SpellEffect.Exorcism => Cure(target, 8, 9, 2),
             SpellEffect.Unsilence => Cure(target, 6),
             SpellEffect.Burn => Strike(
@@ -391,7 +391,7 @@ public sealed class SpellCollide
                 caster,
                 at,
                 9,
-                bmc.Focus(caster, MonsterSpells * bme.Roll(new Dice(3, 5, 15))),
+                _spellRules.Focus(caster, MonsterSpells * _damage.Roll(new Dice(3, 5, 15))),
                 9),
             SpellEffect.Slow => ResistedEnchant(
                 target,
@@ -428,7 +428,7 @@ public sealed class SpellCollide
                 caster,
                 at,
                 3,
-                bmc.Focus(caster, MonsterSpells * bme.Roll(new Dice(6, 5, 30))),
+                _spellRules.Focus(caster, MonsterSpells * _damage.Roll(new Dice(6, 5, 30))),
                 3),
             SpellEffect.Unbind => Unbind(target),
             SpellEffect.VenomBite => VenomBite(target, caster, power.Item2),
@@ -500,8 +500,8 @@ public sealed class SpellCollide
                 enchant: 19,
                 line: LineMerlinsShield),
             SpellEffect.NegateMagic => NegateMagic(target),
-            SpellEffect.Petrification => bmi.Petrify(target, caster),
-            SpellEffect.StoneToFlesh => bmi.Unstone(target, caster),
+            SpellEffect.Petrification => _seams.Petrify(target, caster),
+            SpellEffect.StoneToFlesh => _seams.Unstone(target, caster),
             SpellEffect.Lavawalk => PartyEffect(caster, at, 4),
             SpellEffect.ReflectDamage => ShownEnchant(
                 target,
@@ -589,7 +589,7 @@ public sealed class SpellCollide
                 SummonLimitA,
                 power.Item2),
             SpellEffect.FaceOfDeath => FaceOfDeath(target, caster),
-            SpellEffect.TwistedMaster => bmi.TwistedMaster(target, caster),
+            SpellEffect.TwistedMaster => _seams.TwistedMaster(target, caster),
             SpellEffect.SummonFiend => Summon(
                 caster,
                 SummonFiendKind,
@@ -605,7 +605,7 @@ public sealed class SpellCollide
                 PartyRadius / 4,
                 PartyRadius * 3 / 16,
                 -2,
-                bme.Tire(caster, new Dice(2, 8, 16)),
+                _damage.Tire(caster, new Dice(2, 8, 16)),
                 2,
                 1),
             SpellEffect.Creature1001 or SpellEffect.Creature1022 =>
@@ -614,7 +614,7 @@ public sealed class SpellCollide
                 target,
                 caster,
                 at,
-                bme.Roll(new Dice(1, 6, 2)),
+                _damage.Roll(new Dice(1, 6, 2)),
                 14,
                 1),
             SpellEffect.Creature1007 => ShapeAll(target),
@@ -637,7 +637,7 @@ public sealed class SpellCollide
                 target,
                 caster,
                 at,
-                bme.Roll(LevelDice(power.Item1)),
+                _damage.Roll(LevelDice(power.Item1)),
                 0,
                 9),
             SpellEffect.Creature1016 => Afflict(
@@ -645,13 +645,13 @@ public sealed class SpellCollide
                 caster,
                 at,
                 SpokeNoPortal,
-                bme.Roll(bme.Tire(caster, new Dice(1, 24, 0))),
+                _damage.Roll(_damage.Tire(caster, new Dice(1, 24, 0))),
                 4),
             SpellEffect.Creature1018 => Strike(
                 target,
                 caster,
                 at,
-                bme.Roll(bme.Tire(caster, new Dice(3, 3, 3))),
+                _damage.Roll(_damage.Tire(caster, new Dice(3, 3, 3))),
                 14,
                 1),
             SpellEffect.Creature1019 => Summoned(caster, 188, 6),
@@ -673,7 +673,7 @@ public sealed class SpellCollide
                 3 * PartyRadius / 8,
                 1520f,
                 5,
-                bme.Tire(caster, new Dice(4, 8, 48)),
+                _damage.Tire(caster, new Dice(4, 8, 48)),
                 2,
                 1),
             SpellEffect.Creature1036 => Afflictions(
@@ -683,7 +683,7 @@ public sealed class SpellCollide
                 3 * PartyRadius / 8,
                 1520f,
                 -1,
-                bme.Tire(caster, new Dice(2, 8, 24)),
+                _damage.Tire(caster, new Dice(2, 8, 24)),
                 13,
                 1),
             SpellEffect.Creature1037 => StrongSummon(
@@ -721,7 +721,7 @@ public sealed class SpellCollide
 
     private int Focused(int caster, Dice dice)
     {
-        return bmc.Focus(caster, bme.Roll(dice));
+        return _spellRules.Focus(caster, _damage.Roll(dice));
     }
 
     /// <summary>
@@ -743,7 +743,7 @@ public sealed class SpellCollide
         int sound,
         int resistance)
     {
-        bmi.SpellDamage(
+        _seams.SpellDamage(
             target,
             amount,
             caster,
@@ -767,7 +767,7 @@ public sealed class SpellCollide
         int ms,
         int resistance)
     {
-        bmi.SpellAffliction(
+        _seams.SpellAffliction(
             target,
             affliction,
             ms,
@@ -790,7 +790,7 @@ public sealed class SpellCollide
         int resistance,
         int effect)
     {
-        bmi.RadialDamage(
+        _seams.RadialDamage(
             caster,
             target,
             at,
@@ -814,7 +814,7 @@ public sealed class SpellCollide
         int resistance,
         int flags)
     {
-        bmi.RadialAffliction(
+        _seams.RadialAffliction(
             caster,
             target,
             at,
@@ -829,14 +829,14 @@ public sealed class SpellCollide
 
     private SpellReport? PartyEffect(int caster, int at, int kind)
     {
-        bmi.RadialParty(caster, at, PartyRadius, kind);
+        _seams.RadialParty(caster, at, PartyRadius, kind);
         return null;
     }
 
     private SpellReport? Death(int caster, int target, int at)
     {
         // Rng_iso_size's 11 * (32 / 24): the 15 feet.
-        bmi.RadialDeath(caster, target, at, 2580f);
+        _seams.RadialDeath(caster, target, at, 2580f);
         return null;
     }
 
@@ -845,7 +845,7 @@ public sealed class SpellCollide
         // Each listed affliction is cured in turn; an empty list does nothing.
         foreach (int affliction in afflictions)
         {
-            bmi.Cure(target, affliction);
+            _seams.Cure(target, affliction);
         }
         return null;
     }
@@ -854,7 +854,7 @@ public sealed class SpellCollide
     {
         // Focus is applied before the trait, so the trait's bonus scales with the focused amount.
         int spell = Focused(caster, dice);
-        if (bmf.TraitUsable(
+        if (_sheet.TraitUsable(
             caster,
             32))
         {
@@ -862,14 +862,14 @@ public sealed class SpellCollide
             int extra = spell / 4;
             // Example: a focused 20 gives an extra of 5, so the heal is 25 plus whatever Next(5)
             // returns.
-            spell += bmg.Next(extra) + extra;
+            spell += _random.Next(extra) + extra;
         }
         return spell;
     }
 
     private SpellReport? Healed(int target, int amount)
     {
-        HealLine how = bmc.Heal(target, amount, true);
+        HealLine how = _spellRules.Heal(target, amount, true);
         if (how != HealLine.None)
         {
             var kind = how == HealLine.CannotHeal ?
@@ -879,7 +879,7 @@ public sealed class SpellCollide
                 kind,
                 (int)how,
                 target,
-                how == HealLine.CannotHeal ? 0 : bmc.Healed);
+                how == HealLine.CannotHeal ? 0 : _spellRules.Healed);
         }
         return null;
     }
@@ -900,7 +900,7 @@ public sealed class SpellCollide
 
     private SpellReport? Awaken(int target)
     {
-        Physics.Creature creature = blw[target];
+        Physics.Creature creature = _table[target];
         // Only a sleeper who is not also paralyzed wakes; paralysis is left to Unbind.
         return creature.Afflictions[Creatures.Affliction.Asleep] == 0 ||
             creature.Afflictions[Creatures.Affliction.Paralyzed] != 0 ?
@@ -910,7 +910,7 @@ public sealed class SpellCollide
 
     private SpellReport? Unbind(int target)
     {
-        Physics.Creature creature = blw[target];
+        Physics.Creature creature = _table[target];
         // Unbind acts when either sleep or paralysis is present, and is silent when neither is.
         return creature.Afflictions[Creatures.Affliction.Asleep] == 0 &&
             creature.Afflictions[Creatures.Affliction.Paralyzed] == 0 ?
@@ -920,16 +920,16 @@ public sealed class SpellCollide
 
     private SpellReport? Unbinding(int target, int line)
     {
-        bmi.Unbind(target);
+        _seams.Unbind(target);
         return Text(line, target);
     }
 
     private SpellReport? Charm(int target, int caster)
     {
-        return bmi.Charm(
+        return _seams.Charm(
             target,
             caster,
-            MonsterSpells * bme.Roll(new Dice(6, 5, 30)));
+            MonsterSpells * _damage.Roll(new Dice(6, 5, 30)));
     }
 
     private SpellReport? SpiritEye(int target, int caster)
@@ -942,10 +942,10 @@ public sealed class SpellCollide
 
     private SpellReport? GainedEye(int target, int caster)
     {
-        bma.SpiritEye[target] += bmc.Focus(
+        _motion.SpiritEye[target] += _spellRules.Focus(
             caster,
             300000);
-        bmi.SpiritEyeTold(target);
+        _seams.SpiritEyeTold(target);
         return null;
     }
 
@@ -959,10 +959,10 @@ public sealed class SpellCollide
         }
         // A light brighter than 3000, such as Illuminate's 6000, keeps its brightness and only
         // gains time. Otherwise the brightness becomes 3000.
-        if (bma.SpellBrite[target] > 3000)
+        if (_motion.SpellBrite[target] > 3000)
         {
-            bma.SpellLight[target] += bmc.Focus(caster, 180000);
-            bmi.LightTold(target);
+            _motion.SpellLight[target] += _spellRules.Focus(caster, 180000);
+            _seams.LightTold(target);
             return null;
         }
         return Lit(target, caster, 600000, 3000);
@@ -977,23 +977,23 @@ public sealed class SpellCollide
 
     private SpellReport? Lit(int target, int caster, int seconds, int light)
     {
-        int ms = bmc.Focus(caster, seconds);
-        bma.SpellBrite[target] = (short)light;
+        int ms = _spellRules.Focus(caster, seconds);
+        _motion.SpellBrite[target] = (short)light;
         // Time is added to whatever is left, while the brightness is replaced outright.
-        bma.SpellLight[target] += ms;
-        bmi.LightTold(target);
+        _motion.SpellLight[target] += ms;
+        _seams.LightTold(target);
         return null;
     }
 
     private SpellReport? Reveal(int caster, int at)
     {
-        bmi.RevealCreatures(at, bmc.Focus(caster, 5000));
+        _seams.RevealCreatures(at, _spellRules.Focus(caster, 5000));
         return null;
     }
 
     private SpellReport? HeroicMight(int target, int caster)
     {
-        Physics.Creature creature = blw[target];
+        Physics.Creature creature = _table[target];
         creature.Afflictions[Creatures.Affliction.Frightened] = 0;
         // Party members also hold MemberAfflictions. It is cleared too, so the fear is gone from
         // both records.
@@ -1001,13 +1001,13 @@ public sealed class SpellCollide
         {
             creature.MemberAfflictions[Creatures.Affliction.Frightened] = 0;
         }
-        bmi.AddEnchant(target, 11, 4, bmc.Focus(caster, 300000));
+        _seams.AddEnchant(target, 11, 4, _spellRules.Focus(caster, 300000));
         return Text(LineHeroicMight, target);
     }
 
     private SpellReport? Mindleech(int target, int caster)
     {
-        Physics.Creature creature = blw[target];
+        Physics.Creature creature = _table[target];
         // Only a living creature in use that has an Npc record can be read.
         if (creature.InUse == 0 ||
             creature.DeathState != 0 ||
@@ -1015,18 +1015,18 @@ public sealed class SpellCollide
         {
             return null;
         }
-        int resist = bmd.Resist(
+        int resist = _specials.Resist(
             target,
             2,
-            bmc.Focus(
+            _spellRules.Focus(
                 caster,
                 100),
             caster);
         // The read succeeds when the roll falls under the Resist value, so a larger value favours
         // the caster.
-        if (bmg.Next(100) < resist)
+        if (_random.Next(100) < resist)
         {
-            bmi.ReadMind(caster, target);
+            _seams.ReadMind(caster, target);
             return null;
         }
         return Text(LineMindResisted, target);
@@ -1041,11 +1041,11 @@ public sealed class SpellCollide
         int line)
     {
         // A dead target gets neither the enchantment nor its line.
-        if (blw[target].DeathState != 0)
+        if (_table[target].DeathState != 0)
         {
             return null;
         }
-        bmi.AddEnchant(target, enchant, power, bmc.Focus(caster, hexMillis));
+        _seams.AddEnchant(target, enchant, power, _spellRules.Focus(caster, hexMillis));
         return Text(line, target);
     }
 
@@ -1056,19 +1056,19 @@ public sealed class SpellCollide
         int enchant,
         int line)
     {
-        if (blw[target].DeathState != 0)
+        if (_table[target].DeathState != 0)
         {
             return null;
         }
         // The enchantment show the crowd stands through.
         if (caster >= 0)
         {
-            bmi.StartEffect(
+            _seams.StartEffect(
                 caster,
                 target,
                 66);
         }
-        bmi.AddEnchant(target, enchant, 0, bmc.Focus(caster, hexMillis));
+        _seams.AddEnchant(target, enchant, 0, _spellRules.Focus(caster, hexMillis));
         return Text(line, target);
     }
 
@@ -1083,17 +1083,17 @@ public sealed class SpellCollide
     {
         // The duration starts at the focused three minutes and Resist scales it. The same number
         // becomes the enchantment's time, so a stronger resistance means a shorter effect.
-        int resist = bmc.Focus(caster, 3 * 60000);
-        resist = bmd.Resist(target, resistance, resist, caster);
-        if (bmf.HasTrait(caster, 4))
+        int resist = _spellRules.Focus(caster, 3 * 60000);
+        resist = _specials.Resist(target, resistance, resist, caster);
+        if (_sheet.HasTrait(caster, 4))
         {
             // The caster's trait: 6/5ths of the time.
-            resist += bmg.Next(2) + resist / 5;
+            resist += _random.Next(2) + resist / 5;
         }
-        if (bmf.HasTrait(target, 47))
+        if (_sheet.HasTrait(target, 47))
         {
             // The target's trait takes a fifth off.
-            resist -= bmg.Next(2) + resist / 5;
+            resist -= _random.Next(2) + resist / 5;
         }
         // This test comes before the death check, so a dead target that fully resists still gets
         // the resisted line.
@@ -1101,28 +1101,28 @@ public sealed class SpellCollide
         {
             return Text(resistedLine, target);
         }
-        if (blw[target].DeathState != 0)
+        if (_table[target].DeathState != 0)
         {
             return null;
         }
-        bmi.AddEnchant(target, enchant, power, resist);
+        _seams.AddEnchant(target, enchant, power, resist);
         return Text(line, target);
     }
 
     private SpellReport? Shadow(int target, int caster)
     {
         // Creatures with AI flag 256 refuse the shadow and get their own line instead.
-        if ((blw[target].AiFlags & CannotEnchantFlag) != 0)
+        if ((_table[target].AiFlags & CannotEnchantFlag) != 0)
         {
             return Text(LineShadowRefused, target);
         }
-        bmi.AddEnchant(target, 3, 0, bmc.Focus(caster, 300000));
+        _seams.AddEnchant(target, 3, 0, _spellRules.Focus(caster, 300000));
         return Text(LineShadow, target);
     }
 
     private SpellReport? NegateMagic(int target)
     {
-        bmi.RemoveAllEnchantments(target);
+        _seams.RemoveAllEnchantments(target);
         return Text(LineNegateMagic, target);
     }
 
@@ -1142,26 +1142,26 @@ public sealed class SpellCollide
             caster,
             at,
             3,
-            bmc.Focus(caster, MonsterSpells * bme.Roll(new Dice(2, 5, 10))),
+            _spellRules.Focus(caster, MonsterSpells * _damage.Roll(new Dice(2, 5, 10))),
             3);
     }
 
     private SpellReport? Banish(int target)
     {
-        bmi.Banish(target);
+        _seams.Banish(target);
         return null;
     }
 
     private SpellReport? Gate(int target)
     {
-        bmi.TeleportToPortal(target);
+        _seams.TeleportToPortal(target);
         return null;
     }
 
     private SpellReport? PryTheBox(int caster, int target, int skill, int how)
     {
         // One is added so casting 0 still pries at skill 1.
-        bmi.PryTheBox(
+        _seams.PryTheBox(
             caster,
             target,
             skill + 1,
@@ -1172,10 +1172,10 @@ public sealed class SpellCollide
     private SpellReport? VenomBite(int target, int caster, int skill)
     {
         // The poison strength grows with the caster's focus.
-        int poison = bmc.Focus(caster, 2);
+        int poison = _spellRules.Focus(caster, 2);
         // When the focus leaves 2 unchanged, the strength is skill + 1; the focus adds only the
         // part above 2.
-        bmi.Poison(target, caster, skill + 1 + (poison - 2), 15);
+        _seams.Poison(target, caster, skill + 1 + (poison - 2), 15);
         return null;
     }
 
@@ -1185,18 +1185,18 @@ public sealed class SpellCollide
         // Works only for a party member in the caster's group, and only on spokes 0, 3 or 11. Any
         // other case just gets the nothing line.
         if (away &&
-            (bmb.Spoke is 0 or 3 or
+            (_spellWorld.Spoke is 0 or 3 or
             11) &&
-            blw[target].Group == blw[caster].Group)
+            _table[target].Group == _table[caster].Group)
         {
-            bmb.PortalHomeReturn[target] = 1;
-            bmb.PortalHome[target] =
-                blw[target].Position;
+            _spellWorld.PortalHomeReturn[target] = 1;
+            _spellWorld.PortalHome[target] =
+                _table[target].Position;
             // The town is the caster's home town, not the target's.
-            bmb.TownNumber = bmb.MemberHomeTown[caster];
+            _spellWorld.TownNumber = _spellWorld.MemberHomeTown[caster];
             // The position and return flag must be set before the state changes, since state 14 is
             // the go-home state that uses them.
-            bmb.GameState = 14;
+            _spellWorld.GameState = 14;
             return null;
         }
         else
@@ -1209,7 +1209,7 @@ public sealed class SpellCollide
     private SpellReport? CreatePortal(int target, int caster)
     {
         // Spoke 12 allows no portal and only gets the nothing line.
-        return bmb.Spoke == SpokeNoPortal ?
+        return _spellWorld.Spoke == SpokeNoPortal ?
             Text(LineNothing, -1) :
             Planted(target, caster);
     }
@@ -1223,8 +1223,8 @@ public sealed class SpellCollide
         {
             return null;
         }
-        bmb.PortalBase[bmb.Spoke] = blw[target].Position;
-        bmb.PortalFlag[bmb.Spoke] = 1;
+        _spellWorld.PortalBase[_spellWorld.Spoke] = _table[target].Position;
+        _spellWorld.PortalFlag[_spellWorld.Spoke] = 1;
         return Text(LinePortalSet, -1);
     }
 
@@ -1232,11 +1232,11 @@ public sealed class SpellCollide
     {
         // A caster at 1 hit point or below cannot pay the cost, and nothing happens.
         if (caster < 0 ||
-            blw[caster].HitPoints <= 1)
+            _table[caster].HitPoints <= 1)
         {
             return null;
         }
-        Physics.Creature creature = blw[caster];
+        Physics.Creature creature = _table[caster];
         // Example: 9 hit points become 4 before the party effect is cast.
         creature.HitPoints = (short)(creature.HitPoints / 2);
         if (creature.HitPoints < 1)
@@ -1252,7 +1252,7 @@ public sealed class SpellCollide
         {
             return Text(LineNothing, -1);
         }
-        Physics.Creature creature = blw[caster];
+        Physics.Creature creature = _table[caster];
         // Refusing at 1 keeps maximum hit points at 1 or more through this spell.
         if (creature.InUse == 0 ||
             creature.DeathState != 0 ||
@@ -1270,29 +1270,29 @@ public sealed class SpellCollide
         // follow the change.
         if (caster < 6)
         {
-            bmb.MemberMaxHitPoints[caster] = creature.MaxHitPoints;
+            _spellWorld.MemberMaxHitPoints[caster] = creature.MaxHitPoints;
             creature.MemberHitPoints = creature.HitPoints;
         }
-        bmi.GoldTold(caster, 50);
-        bmi.StateTold(caster);
+        _seams.GoldTold(caster, 50);
+        _seams.StateTold(caster);
         return Text(LineBloodToGold, caster);
     }
 
     private SpellReport? FaceOfDeath(int target, int caster)
     {
-        (SlayLine undead_line, SlayLine life_line) = bmc.Slay(target, caster, true);
+        (SlayLine undead_line, SlayLine life_line) = _spellRules.Slay(target, caster, true);
         // Both slay lines are reported here and ShowMessages is called. The method then returns
         // null so Hit logs nothing more.
         if (undead_line != SlayLine.None)
         {
-            bmi.Log.Report(
+            _seams.Log.Report(
                 new SpellReport(SpellLineKind.Slay, (int)undead_line, target, 0));
         }
         if (life_line != SlayLine.None)
         {
-            bmi.Log.Report(new SpellReport(SpellLineKind.Slay, (int)life_line, target, 0));
+            _seams.Log.Report(new SpellReport(SpellLineKind.Slay, (int)life_line, target, 0));
         }
-        bmi.Log.ShowMessages();
+        _seams.Log.ShowMessages();
         return null;
     }
 
@@ -1303,10 +1303,10 @@ public sealed class SpellCollide
         // A negative, unused or dead caster leaves the dice at a count of zero, so neither the
         // hurt nor the radial happens and no line is returned.
         if (caster >= 0 &&
-            blw[caster].InUse != 0 &&
-            blw[caster].DeathState == 0)
+            _table[caster].InUse != 0 &&
+            _table[caster].DeathState == 0)
         {
-            int half = blw[caster].HitPoints / 2;
+            int half = _table[caster].HitPoints / 2;
             // The half given in seven-sided dice: sevens at best, or
             // the remainder as one smaller die.
             dice = half <= 7 ?
@@ -1315,15 +1315,15 @@ public sealed class SpellCollide
             // A plain, unresisted hit on the caster: HeatHit's own
             // CastHit, so its wound — and anything it kills — lands
             // first (the spell timing).
-            bmh.Hurt(
+            _steps.Hurt(
                 caster,
                 dice.Count * dice.Sides,
                 -1,
                 4,
                 0);
             // Read straight after the hurt so the flag belongs to this hurt and to no later one.
-            wrote_hurt = bmh.HurtWroteLine();
-            if (blw[caster].DeathState != 0)
+            wrote_hurt = _steps.HurtWroteLine();
+            if (_table[caster].DeathState != 0)
             {
                 // Nothing to steal from the dead: the radial hurt
                 // does not follow (C zeroes its dice fields).
@@ -1359,7 +1359,7 @@ public sealed class SpellCollide
             target,
             caster,
             at,
-            bme.Roll(LevelDice(level)),
+            _damage.Roll(LevelDice(level)),
             0,
             9);
         return Afflict(
@@ -1367,7 +1367,7 @@ public sealed class SpellCollide
             caster,
             at,
             9,
-            MonsterSpells * bme.Roll(new Dice(5, level + 5, 2 * level)),
+            MonsterSpells * _damage.Roll(new Dice(5, level + 5, 2 * level)),
             9);
     }
 
@@ -1378,10 +1378,10 @@ public sealed class SpellCollide
             target,
             caster,
             at,
-            bme.Roll(LevelDice(level)),
+            _damage.Roll(LevelDice(level)),
             0,
             9);
-        bmi.Poison(target, caster, 1, 30);
+        _seams.Poison(target, caster, 1, 30);
         return null;
     }
 
@@ -1391,17 +1391,17 @@ public sealed class SpellCollide
         {
             return Text(LineNoShapeCreature, target);
         }
-        bmi.Polymorph(target, 1);
-        for (int i = 0; i < blz.Party.Count; i++)
+        _seams.Polymorph(target, 1);
+        for (int i = 0; i < _world.Party.Count; i++)
         {
-            int member_bad = blz.Party[i];
+            int member_bad = _world.Party[i];
             // Every other in-use member whose WisdomTest is 0 shares the shape. The target is
             // shaped regardless of its own test.
             if (member_bad != target &&
-                blw[member_bad].InUse != 0 &&
-                blx[member_bad].WisdomTest == 0)
+                _table[member_bad].InUse != 0 &&
+                _party[member_bad].WisdomTest == 0)
             {
-                bmi.Polymorph(member_bad, 1);
+                _seams.Polymorph(member_bad, 1);
             }
         }
         return null;
@@ -1414,9 +1414,9 @@ public sealed class SpellCollide
             return Text(LineNoShapeMember, target);
         }
         // Only a member with a non-zero WisdomTest is shaped back.
-        if (blx[target].WisdomTest != 0)
+        if (_party[target].WisdomTest != 0)
         {
-            bmi.Polymorph(target, 0);
+            _seams.Polymorph(target, 0);
         }
         return null;
     }
@@ -1436,14 +1436,14 @@ public sealed class SpellCollide
             // Party casters only get a line; they do not change shape.
             return Text(LinePolymorphMember, caster);
         }
-        else if (blw[caster].InUse == 0 || blw[caster].DeathState >= 3)
+        else if (_table[caster].InUse == 0 || _table[caster].DeathState >= 3)
         {
             // Unused creatures, and those at DeathState 3 or beyond, are left as they are.
             return null;
         }
         else
         {
-            bmi.PolymorphTold(caster, 3, 119);
+            _seams.PolymorphTold(caster, 3, 119);
             return null;
         }
     }
@@ -1454,16 +1454,16 @@ public sealed class SpellCollide
     /// </summary>
     private SpellReport? CreatureShapeHeals(int caster)
     {
-        if (caster < 0 || blw[caster].InUse == 0)
+        if (caster < 0 || _table[caster].InUse == 0)
         {
             return null;
         }
         else
         {
             // The effect starts before the shape change and the full heal.
-            bmi.StartEffect(caster, caster, 72);
-            bmi.PolymorphTold(caster, 4, 71);
-            bmc.Heal(caster, FullHeal, false);
+            _seams.StartEffect(caster, caster, 72);
+            _seams.PolymorphTold(caster, 4, 71);
+            _spellRules.Heal(caster, FullHeal, false);
             return null;
         }
     }
@@ -1474,14 +1474,14 @@ public sealed class SpellCollide
     /// </summary>
     private SpellReport? CreatureShapeUnenchanted(int caster)
     {
-        if (caster < 0 || blw[caster].InUse == 0)
+        if (caster < 0 || _table[caster].InUse == 0)
         {
             return null;
         }
         else
         {
-            bmi.PolymorphTold(caster, 5, 71);
-            bmi.RemoveAllEnchantments(caster);
+            _seams.PolymorphTold(caster, 5, 71);
+            _seams.RemoveAllEnchantments(caster);
             return null;
         }
     }
@@ -1489,17 +1489,17 @@ public sealed class SpellCollide
     private SpellReport? JoinSpirit(int target)
     {
         // An unused creature is left alone and gives no line.
-        if (blw[target].InUse != 0)
+        if (_table[target].InUse != 0)
         {
-            bmi.SpiritJoinTold(target);
-            bmi.JoinWithSpirit(target);
+            _seams.SpiritJoinTold(target);
+            _seams.JoinWithSpirit(target);
         }
         return null;
     }
 
     private SpellReport? Summoned(int caster, int kind, int count)
     {
-        return bmi.Summon(caster, kind, count, 1);
+        return _seams.Summon(caster, kind, count, 1);
     }
 
     private SpellReport? StrongSummon(
@@ -1509,7 +1509,7 @@ public sealed class SpellCollide
     {
         // A caster above the plenty level calls the strong company,
         // else the weak one.
-        return blw[caster].Type is { } creature_type &&
+        return _table[caster].Type is { } creature_type &&
             creature_type.Level > LevelPlenty ?
             Summoned(caster, strong.Kind, strong.Number) :
             Summoned(caster, weak.Kind, weak.Number);
@@ -1517,14 +1517,14 @@ public sealed class SpellCollide
 
     private SpellReport? ManaFood(int target, int percent, int line)
     {
-        bmi.ManaFood(target, percent);
+        _seams.ManaFood(target, percent);
         // The percent is carried as the line's amount, 0 for the line that gives none.
         return Text(line, target, percent);
     }
 
     private SpellReport? KindAffliction(int target, int caster)
     {
-        Physics.Creature creature = blw[target];
+        Physics.Creature creature = _table[target];
         // Only living, non-party creatures of kind 23 or 347 are afflicted, for ten minutes.
         return creature.InUse == 0 ||
             creature.DeathState != 0 ||
@@ -1537,7 +1537,7 @@ public sealed class SpellCollide
 
     private SpellReport? WickedlyAfflicted(int target, int caster)
     {
-        bmi.Afflict(target, caster, 0, 10 * 60000);
+        _seams.Afflict(target, caster, 0, 10 * 60000);
         return null;
     }
 
@@ -1547,9 +1547,9 @@ public sealed class SpellCollide
         // line says one is already there.
         return target < 0 || target >= 6 ?
             null :
-            bmi.CreatureExists(147) ?
+            _seams.CreatureExists(147) ?
             Text(LineCompanionThere, target) :
-            bmi.Summon(target, 147, 1, 2);
+            _seams.Summon(target, 147, 1, 2);
     }
 
     // Kind tables by tier; some tiers pick among kinds at random.
@@ -1560,17 +1560,17 @@ public sealed class SpellCollide
         // of two kinds on a coin flip.
         return tier switch
         {
-            <= 1 => bmg.Next(2) != 0 ?
+            <= 1 => _random.Next(2) != 0 ?
                 6 :
                 259,
-            2 => bmg.Next(2) != 0 ?
+            2 => _random.Next(2) != 0 ?
                 188 :
                 258,
             3 => 173,
-            4 => bmg.Next(2) != 0 ?
+            4 => _random.Next(2) != 0 ?
                 143 :
                 170,
-            _ => bmg.Next(2) != 0 ?
+            _ => _random.Next(2) != 0 ?
                 242 :
                 283,
         };
@@ -1582,17 +1582,17 @@ public sealed class SpellCollide
         {
             <= 1 => 1,
             2 => 329,
-            3 => bmg.Next(3) == 0 ?
+            3 => _random.Next(3) == 0 ?
                 200 :
-                bmg.Next(2) != 0 ?
+                _random.Next(2) != 0 ?
                 3 :
                 7,
-            4 => bmg.Next(3) == 0 ?
+            4 => _random.Next(3) == 0 ?
                 163 :
-                bmg.Next(2) != 0 ?
+                _random.Next(2) != 0 ?
                 281 :
                 268,
-            _ => bmg.Next(2) != 0 ?
+            _ => _random.Next(2) != 0 ?
                 230 :
                 228,
         };
@@ -1606,7 +1606,7 @@ public sealed class SpellCollide
             2 => 343,
             3 => 279,
             4 => 307,
-            5 => bmg.Next(2) != 0 ?
+            5 => _random.Next(2) != 0 ?
                 340 :
                 350,
             _ => 342,
@@ -1629,7 +1629,7 @@ public sealed class SpellCollide
         }
         // The tier keeps dropping while the coin flips come up zero and stops at 1, so a caster
         // often summons below its best tier.
-        while (tier > 1 && bmg.Next(2) == 0)
+        while (tier > 1 && _random.Next(2) == 0)
         {
             tier--;
         }
@@ -1639,7 +1639,7 @@ public sealed class SpellCollide
         // Example: skill 4 falling to tier 2 starts at two creatures and can reach four.
         for (int i = skill; i > tier; i--)
         {
-            if (bmg.Next(2) == 0)
+            if (_random.Next(2) == 0)
             {
                 number++;
             }
@@ -1648,6 +1648,6 @@ public sealed class SpellCollide
         // never below 1 here, so entry 0 is never read. With SummonLimitA and a final tier of 2,
         // the cap is 5.
         number = number < 1 ? 1 : (number > limits[tier] ? limits[tier] : number);
-        return bmi.Summon(caster, kindOf(tier), number, 0);
+        return _seams.Summon(caster, kindOf(tier), number, 0);
     }
 }
