@@ -95,13 +95,13 @@ public sealed class CharacterSheet : ITraitQueries
         // Carrying exactly the capacity is still no load.
         if (member.Capacity >= member.Carried)
         {
-            return (int)Encumbrance2.None;
+            return (int)ArmorLoad.None;
         }
 
         // Worked example with capacity 100: carrying 120 is tired and carrying 140 is burdened.
         return member.Carried < (double)member.Capacity * LoadScale
-            ? (int)Encumbrance2.Tired
-            : (int)Encumbrance2.Burdened;
+            ? (int)ArmorLoad.Tired
+            : (int)ArmorLoad.Burdened;
     }
 
     private static int Highest(PartyMember member, int level, ReadOnlySpan<short> roles)
