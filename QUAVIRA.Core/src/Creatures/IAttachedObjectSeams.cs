@@ -5,7 +5,7 @@ namespace QUAVIRA.Core.Creatures;
 /// <summary>The work bodies the member code draws into rendered images as, and tears back down: the
 /// body suite's MakeObject(model, 0, 0) at both call sites, the scale-1.0 object the costume
 /// blocks hang gear on (misc.cpp CreateRaceChangeImage — simple=0, but the graph object loaded),
-/// and the FreeObject the mount's flush in the preview block waits on. Step 11 owns all three:
+/// and the FreeObject the mount's flush in the preview block waits on. All three are shared:
 /// the team reads the same bodies every member step already reads the same table through
 /// <see cref="M:WW.Core.Physics.WorldObject.GraphData"/>.</summary>
 public interface IAttachedObjectSeams
