@@ -71,7 +71,7 @@ public sealed class CreatureDecisions
         }
         // The change is written back through c.Npc rather than made on npc, so it also holds if
         // Npc is a value type.
-        if (c.Species == 76 && c.InUse != 0) // A body that is gone but not taken off the lists.
+        if (c.Species == SpeciesGone && c.InUse != 0) // A body that is gone but not taken off the lists.
         {
             SetTarget(mon, -1, 0);
             if (c.Npc is { } npc)
@@ -84,7 +84,7 @@ public sealed class CreatureDecisions
         // Every other kind stops here. From here on, a kind-26 body is stripped of its target and
         // gets flag 0x2000 on every call, and ChooseAction returns early under that flag, so such
         // a body never acts.
-        if (c.Kind != 26) // Kind 26 is a must-run body.
+        if (c.Kind != KindMustRun) // Kind 26 is a must-run body.
         {
             return;
         }
@@ -174,7 +174,7 @@ public sealed class CreatureDecisions
         int theirRadius = AtLeastFloor(X87.Chop(_world.CreatureObjects[target].ModelRadius));
         // Only radius beyond 512 widens the range. Reach 200 with radii 700 and 300 gives 200 +
         // 188 + 0 = 388.
-        int weaponRange = reach + myRadius - 512 + theirRadius - 512;
+        int weaponRange = reach + myRadius - ModelRadiusFloor + theirRadius - ModelRadiusFloor;
         Vec3 from = me.Position;
         Vec3 to = them.Position;
         // The Y is flattened so only the horizontal gap is compared.
@@ -186,7 +186,7 @@ public sealed class CreatureDecisions
     /// <summary>Each model never counts as smaller than the original's radius floor.</summary>
     private static int AtLeastFloor(int radius)
     {
-        return radius < 512 ? 512 : radius;
+        return radius < ModelRadiusFloor ? ModelRadiusFloor : radius;
     }
 
     /// <summary>
@@ -205,7 +205,7 @@ public sealed class CreatureDecisions
         // never carries over.
         c.CurrentItem = -1;
         c.CurrentSpell = -1;
-        int act = 22;
+        int act = NoAct;
         // The out-of-range flag is raised again only by Act, when no act was chosen.
         c.AiFlags &= ~0x10000;
         if (c.Target == -1)
@@ -238,7 +238,7 @@ public sealed class CreatureDecisions
         if ((c.AiFlags & 0x2000000) == 0 && _random.Next(100) < tp.StealChance
             && InRange(mon, c.Target, tp.RangeOverride != 0 ? tp.RangeOverride : StealRange))
         {
-            act = 34; // Steal.
+            act = ActSteal; // Steal.
         }
 
         // Each later attempt runs only while act is still 22. That makes the priority steal, then
@@ -247,24 +247,24 @@ public sealed class CreatureDecisions
         act = TryItemSpell(mon, c, act, tp.Item1SpellChance, tp.Item1);
         act = TryItemSpell(mon, c, act, tp.Item2SpellChance, tp.Item2);
 
-        if (act == 22 && c.Target != -1 && c.FadeMode != 3 && _random.Next(100) < tp.CastChance
+        if (act == NoAct && c.Target != -1 && c.FadeMode != FadeModeNoSpells && _random.Next(100) < tp.CastChance
             && InRange(mon, c.Target, SpellRange))
         {
             // A -1 from ChooseSpell leaves act at 22.
             c.CurrentSpell = _seams.ChooseSpell(mon);
             if (c.CurrentSpell != -1)
             {
-                act = 16;
+                act = ActSpell;
             }
         }
 
-        if (act == 22 && c.Target != -1 && tp.CanMelee != 0)
+        if (act == NoAct && c.Target != -1 && tp.CanMelee != 0)
         {
             // The weapon is equipped before measuring, since InWeaponRange reads WeaponReach.
             _seams.EquipWeapon(mon, c.Target);
             if (InWeaponRange(mon, c.Target))
             {
-                act = 21;
+                act = ActFight;
             }
         }
 
@@ -273,16 +273,16 @@ public sealed class CreatureDecisions
 
         // A flier that chose an act first lands, and loses this turn's act to do so. While the
         // landing animation plays it waits.
-        if (act != 22 && (tp.KindFlags & 1) == 0 && (c.AiFlags & 0x4000000) == 0 && tp.FlyChance != 0)
+        if (act != NoAct && (tp.KindFlags & 1) == 0 && (c.AiFlags & 0x4000000) == 0 && tp.FlyChance != 0)
         {
             short anim = c.AnimSeq;
-            if (anim == 31 || anim == 33) // One of the flying animations.
+            if (anim == FlyingAnim2 || anim == FlyingAnim1) // One of the flying animations.
             {
                 c.Gait = 0;
                 _seams.Land(mon);
                 return;
             }
-            if (c.AnimSeq == 32) // The landing animation.
+            if (c.AnimSeq == LandingAnim) // The landing animation.
             {
                 return;
             }
@@ -293,7 +293,7 @@ public sealed class CreatureDecisions
 
     private int TryItemSpell(int mon, Creature c, int act, byte chance, short item)
     {
-        if (act != 22 || c.Target == -1 || _random.Next(100) >= chance)
+        if (act != NoAct || c.Target == -1 || _random.Next(100) >= chance)
         {
             return act;
         }
@@ -304,7 +304,7 @@ public sealed class CreatureDecisions
             return act;
         }
         c.CurrentSpell = item;
-        if (c.CurrentSpell < 1000) // An item-spell index, not a real spell.
+        if (c.CurrentSpell < FirstRealSpell) // An item-spell index, not a real spell.
         {
             c.CurrentSpell = _seams.ItemSpells.ItemSpell(c.CurrentSpell);
         }
@@ -314,20 +314,20 @@ public sealed class CreatureDecisions
         {
             return act;
         }
-        return 16;
+        return ActSpell;
     }
 
     private void Act(int mon, Creature c, int act)
     {
         switch (act)
         {
-            case 21:
+            case ActFight:
                 _seams.Fight(mon, c.Target);
                 break;
-            case 16:
+            case ActSpell:
                 _seams.CastSpell(mon, c.Target);
                 break;
-            case 34:
+            case ActSteal:
                 _seams.Steal(mon, c.Target);
                 break;
             // When nothing is chosen, TargetFlag is left as it was and only the out-of-range flag
@@ -364,7 +364,7 @@ public sealed class CreatureDecisions
             c.LastBump = (short)other;
             return;
         }
-        if (c.BumpCount < 16)
+        if (c.BumpCount < BumpsBeforeFight)
         {
             c.BumpCount++;
             return;
