@@ -61,7 +61,7 @@ public sealed class CreatureEntrance
         _seams.Init(mon, kind, at, angles);
         Creature c = _table[mon];
         // Flag 8 keeps the given position, and any other body is adjusted through AdjustBase.
-        if ((flags & 8) == 0)
+        if ((flags & StaysWhereSet) == 0)
         {
             c.Position = _seams.AdjustBase(c.Position);
         }
@@ -75,9 +75,9 @@ public sealed class CreatureEntrance
             // pose. LieDead runs last and overwrites the wait's action fields when both apply.
             flags = Bury(mon, c, flags, spoke);
             Wait(mon, c, flags);
-            if ((flags & 4) != 0)
+            if ((flags & FadesIn) != 0)
             {
-                _seams.Fade(mon, -1, 8, 0, 500);
+                _seams.Fade(mon, -1, FadeLevel, 0, FadePeriodMs);
             }
             LieDead(mon, c, flags);
         }
@@ -86,7 +86,7 @@ public sealed class CreatureEntrance
             ActiveNpcs++;
             // The count rises before the check, so the 128th counted body throws before EnterNpc
             // runs.
-            if (ActiveNpcs >= 128)
+            if (ActiveNpcs >= MostActiveNpcs)
             {
                 throw new InvalidOperationException("more than 127 active NPCs (the original's D6Err_)");
             }
@@ -98,7 +98,7 @@ public sealed class CreatureEntrance
     {
         // Here && binds before ||. The body burrows only with flag 16, and then only when flag 64
         // is set or spoke is 0, 3 or 11.
-        if ((flags & 0x10) == 0 || (flags & 64) == 0 && spoke != 0 && spoke != 3 && spoke != 11)
+        if ((flags & Burrows) == 0 || (flags & Searched) == 0 && spoke != 0 && spoke != 3 && spoke != 11)
         {
             return flags;
         }
@@ -112,24 +112,24 @@ public sealed class CreatureEntrance
         c.ShadowOffset = (float)(-(renderer.ModelLift * 2d) + ShadowBelow);
         renderer.Visible = 0;
         // A buried body also waits.
-        flags |= 1;
+        flags |= Waits;
         renderer.ShadowTexture = 255;
-        if ((flags & 32) == 0)
+        if ((flags & NoHold) == 0)
         {
-            _seams.Hold(mon, 4096f);
+            _seams.Hold(mon, HoldRadius);
         }
         return flags;
     }
 
     private void Wait(int mon, Creature c, int flags)
     {
-        if ((flags & 1) == 0)
+        if ((flags & Waits) == 0)
         {
             return;
         }
-        _seams.PlayAnimation(mon, 250, _seams.ReadyAnimation(mon, 0));
-        c.Action = 13;
-        c.ActionArg = 14;
+        _seams.PlayAnimation(mon, WaitAnimation, _seams.ReadyAnimation(mon, 0));
+        c.Action = WaitingAction;
+        c.ActionArg = WaitingArgument;
         c.Gait = 0;
         unchecked { c.PhaseClock = 0; }
         // This is read after PlayAnimation, so it records the sequence current once the wait
@@ -139,17 +139,17 @@ public sealed class CreatureEntrance
 
     private void LieDead(int mon, Creature c, int flags)
     {
-        if ((flags & 2) == 0)
+        if ((flags & LiesDead) == 0)
         {
             return;
         }
         _seams.PlayAnimation(mon, _seams.DeadDownAnimation(mon), -1);
         c.Gait = 0;
         c.HitPoints = 0;
-        c.Action = 7;
+        c.Action = DeadAction;
         c.ActionArg = 7;
         c.ActionAnimation = c.AnimSeq;
         unchecked { c.PhaseClock = 0; }
-        c.DeathState = 3;
+        c.DeathState = DeadState;
     }
 }
