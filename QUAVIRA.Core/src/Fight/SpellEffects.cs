@@ -168,7 +168,7 @@ public sealed class SpellEffects
         QUAVIRA.Core.Physics.Creature creature = creatures[target];
         // Distance is truncated before the reach test. A target exactly at reach is still hit,
         // though falloff then brings the amount to zero.
-        float distance = (float)X87.Truncate(Walking.TargetSearch.MeanRadialDistance(creature.Position, creature.Height, place, 16f));
+        float distance = (float)X87.Truncate(Walking.TargetSearch.MeanRadialDistance(creature.Position, creature.Height, place, ProbeHeight));
         if (X87.Below(reach, distance))
         {
             return;
@@ -183,7 +183,7 @@ public sealed class SpellEffects
         }
         // Knockback scale shrinks with distance inside the falloff band. Example: reach 1000,
         // fullReach 600, distance 800 gives 4096*200/1000 = 819.2, and the amount is halved.
-        float scale = 4096f;
+        float scale = BlastScale;
         // Falloff applies only when reach exceeds fullReach. If they are equal, every target in
         // reach takes the full amount.
         float span = reach - fullReach;
@@ -210,7 +210,7 @@ public sealed class SpellEffects
     public void Burst(int caster, int target, Vec3 place, float radius, float fullRadius, Dice dice, int undeadOnly, int resistance, int effect)
     {
         float span = (float)((double)radius - (double)fullRadius);
-        helpers.SoundAt(14, place);
+        helpers.SoundAt(AreaSound, place);
         
         // Walks the list that InRadius threads through NextInRadius; -1 ends it.
         for (int next = targets.InRadius(place, radius); next != -1; next = creatures[next].NextInRadius)
@@ -234,7 +234,7 @@ public sealed class SpellEffects
             {
                 amount = TargetWards(next, amount);
             }
-            float scale = 4096f;
+            float scale = BlastScale;
             if (X87.Below(0.0, span) && X87.Above(creature.RadiusDistance, fullRadius))
             {
                 amount = Lessened(amount, span, creature.RadiusDistance, fullRadius);
@@ -255,12 +255,12 @@ public sealed class SpellEffects
     {
         QUAVIRA.Core.Physics.Creature creature = creatures[victim];
         amount = specials.Resist(victim, resistance, amount, caster);
-        int line = 8;
+        int line = LineResisted;
         bool factual = false;
         if (amount > 0)
         {
             // Armor class 8 or more widens the pick to five sounds instead of four.
-            int sound = sounds.MagicHit[random.Next(creature.ArmorClass >= 8 ? 5 : 4)];
+            int sound = sounds.MagicHit[random.Next(creature.ArmorClass >= HardArmor ? 5 : 4)];
             bool hurt = steps.Hurt(victim, amount, caster, sound, resistance);
             // Must be read straight after Hurt, since it reports on that call.
             factual = steps.HurtWroteLine();
@@ -269,15 +269,15 @@ public sealed class SpellEffects
                 // Knockback is applied only when Hurt reports actual harm. It pushes away from the
                 // spell's origin.
                 Blast(victim, VectorMath.Delta(place, world.CreatureObjects[victim].CollisionBase), scale);
-                line = 9;
+                line = LineDamaged;
             }
             else
             {
-                line = 10;
+                line = LineUnhurt;
             }
         }
         // The amount is logged only with the damaged line; resisted and unhurt lines carry 0.
-        return (new SpellReport(SpellLineKind.Text, line, victim, (line == 9) ? amount : 0), factual);
+        return (new SpellReport(SpellLineKind.Text, line, victim, (line == LineDamaged) ? amount : 0), factual);
     }
 
     private void Send((SpellReport Lines, bool Factual) lines)
@@ -299,18 +299,18 @@ public sealed class SpellEffects
         int mass = ((mon < 6) ? creature.MemberMass : creature.Type.Mass);
         // Speed is scale*(1 - 0.002*mass). Example: scale 4096 and mass 100 give 3276.8; mass 500
         // or more leaves nothing, so no push.
-        double speed = (double)scale - (double)scale * 0.1 * ((double)mass * 0.02);
+        double speed = (double)scale - (double)scale * 0.1 * ((double)mass * MassDrag);
         // A pending impulse is not overwritten; the first blast wins until the flag is cleared.
-        if (X87.Above(speed, 0.1) && (creature.Flags & MoveFlags.Impulse) == 0)
+        if (X87.Above(speed, BlastFloor) && (creature.Flags & MoveFlags.Impulse) == 0)
         {
             float finalSpeed = (float)speed;
             // Lifts the direction by 768 on Y before normalizing, so pushes tilt upward.
-            creature.ImpulseDirection = QUAVIRA.Core.Collision.VectorMath.Normalized(new Vec3(direction.X, (float)((double)direction.Y - -768.0), direction.Z));
+            creature.ImpulseDirection = QUAVIRA.Core.Collision.VectorMath.Normalized(new Vec3(direction.X, (float)((double)direction.Y - BlastRise), direction.Z));
             if (X87.Below(0.0, creature.ImpulseDirection.Y))
             {
                 // Upward pushes lose up to 90% of their speed. A straight-up direction keeps a
                 // tenth.
-                finalSpeed = (float)(speed - (double)creature.ImpulseDirection.Y * (speed * 0.9));
+                finalSpeed = (float)(speed - (double)creature.ImpulseDirection.Y * (speed * RiseDrag));
             }
             creature.ImpulseSpeed = finalSpeed;
             creature.Flags |= MoveFlags.Impulse;
@@ -336,17 +336,17 @@ public sealed class SpellEffects
         {
             case -3:
                 spellRules.DrainMana(mon, ms);
-                line = 165;
+                line = LineManaDrained;
                 break;
             case 0:
                 // Stacks onto any remaining duration rather than replacing it.
                 decisions.SetAffliction(mon, 0, creature.Afflictions[0] + ms);
-                line = 20;
+                line = LineAsleep;
                 spellRules.Disable(mon, ms);
                 break;
             case 3:
                 decisions.SetAffliction(mon, 3, creature.Afflictions[3] + ms);
-                line = 21;
+                line = LineParalyzed;
                 spellRules.Disable(mon, ms);
                 break;
             case 1:
@@ -356,15 +356,15 @@ public sealed class SpellEffects
                 decisions.SetAffliction(mon, affliction, creature.Afflictions[affliction] + ms);
                 line = affliction switch
                 {
-                    1 => 22,
-                    2 => 23,
-                    4 => 24,
-                    _ => 196,
+                    1 => LineFrightened,
+                    2 => LineSilenced,
+                    4 => LineBlinded,
+                    _ => LineNauseous,
                 };
                 break;
             case 5:
                 decisions.SetAffliction(mon, 5, creature.Afflictions[5] + ms);
-                line = 25;
+                line = LineInsane;
                 // An insane party member drops its target only outside multiplayer.
                 if (mon < 6 && !book.MultiPlayer)
                 {
@@ -383,7 +383,7 @@ public sealed class SpellEffects
                         creature.MemberAfflictions[affliction] = ms;
                     }
                 }
-                line = ((affliction == 10) ? 197 : 152);
+                line = ((affliction == 10) ? LineDiseased : LineCursed);
                 break;
         }
         // Unknown affliction codes log nothing but still mark the attacker and report state.
@@ -409,7 +409,7 @@ public sealed class SpellEffects
             affliction = randomAfflictions[random.Next(RandomAfflictions.Length)];
         }
         QUAVIRA.Core.Physics.Creature creature = creatures[target];
-        float distance = (float)X87.Truncate(Walking.TargetSearch.MeanRadialDistance(creature.Position, creature.Height, place, 16f));
+        float distance = (float)X87.Truncate(Walking.TargetSearch.MeanRadialDistance(creature.Position, creature.Height, place, ProbeHeight));
         if (X87.Below(reach, distance))
         {
             return;
@@ -427,7 +427,7 @@ public sealed class SpellEffects
             int resisted = specials.Resist(target, resistance, ms, caster);
             if (resisted <= 0)
             {
-                effects.Log.Report(new SpellReport(SpellLineKind.Text, 11, target));
+                effects.Log.Report(new SpellReport(SpellLineKind.Text, LineAfflictionResisted, target));
             }
             else
             {
@@ -452,7 +452,7 @@ public sealed class SpellEffects
             int side = Side(caster, next);
             // Side 0 is always affected. Flag bit 1 spares sides 1 and 2, and side 1 is also
             // spared when safe mode is above 2.
-            if (side == 0 || ((side != 1 || spellWorld.SafeMode <= 2) && (flags & 1) == 0))
+            if (side == 0 || ((side != 1 || spellWorld.SafeMode <= SafeModeSparesParty) && (flags & 1) == 0))
             {
                 // The dice roll is in seconds; it is converted to milliseconds here.
                 int ms = damage.Roll(seconds) * 1000;
@@ -474,7 +474,7 @@ public sealed class SpellEffects
                 ms = specials.Resist(next, resistance, ms, caster);
                 if (ms <= 0)
                 {
-                    effects.Log.Report(new SpellReport(SpellLineKind.Text, 12, next));
+                    effects.Log.Report(new SpellReport(SpellLineKind.Text, LineAreaResisted, next));
                     continue;
                 }
                 int kind = affliction;
@@ -540,7 +540,7 @@ public sealed class SpellEffects
 
     public void AreaDeath(int caster, int target, Vec3 place, float radius)
     {
-        helpers.SoundAt(14, place);
+        helpers.SoundAt(AreaSound, place);
         
         for (int next = targets.InRadius(place, radius); next != -1; next = creatures[next].NextInRadius)
         {
@@ -572,10 +572,10 @@ public sealed class SpellEffects
         // dead targets log nothing.
         if (landing.Invulnerable(target, 0) || creature.DeathState == 1 || !specials.Poison(target, caster, strength, unit))
         {
-            effects.Log.Report(new SpellReport(SpellLineKind.Text, 11, target));
+            effects.Log.Report(new SpellReport(SpellLineKind.Text, LineAfflictionResisted, target));
             return;
         }
-        effects.Log.Report(new SpellReport(SpellLineKind.Text, 71, target));
+        effects.Log.Report(new SpellReport(SpellLineKind.Text, LinePoisoned, target));
         Noticed(target, caster);
         seams.StateTold(target);
         Provoke(target, caster);
@@ -674,11 +674,11 @@ public sealed class SpellEffects
                     break;
                 case 4:
                     enchantments.Add(next, 16, 0, spellRules.Focus(caster, 180000));
-                    effects.Log.Report(new SpellReport(SpellLineKind.Text, 135, next));
+                    effects.Log.Report(new SpellReport(SpellLineKind.Text, LinePartyEnchant16, next));
                     break;
                 case 5:
                     enchantments.Add(next, 4, 0, spellRules.Focus(caster, 120000));
-                    effects.Log.Report(new SpellReport(SpellLineKind.Text, 26, next));
+                    effects.Log.Report(new SpellReport(SpellLineKind.Text, LinePartyEnchant4, next));
                     break;
             }
         }
@@ -690,7 +690,7 @@ public sealed class SpellEffects
     /// </summary>
     public void ManaFood(int mon, int amount)
     {
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < Schools; i++)
         {
             short max;
             if (mon < 6)
@@ -736,7 +736,7 @@ public sealed class SpellEffects
             for (int i = 0; i < creature.EnchantCount;)
             {
                 short enchant = creature.EnchantKinds[i];
-                if (enchant == 3 || enchant == 4)
+                if (enchant == EnchantHiding || enchant == EnchantShadow)
                 {
                     enchantments.Remove(next, i);
                     changed = true;
@@ -752,7 +752,7 @@ public sealed class SpellEffects
                 // Bit 0x200000 suppresses the fade-in, but the light bit is still cleared.
                 if ((creature.AiFlags & 0x200000) == 0)
                 {
-                    deeds.Fade(next, -1, (sbyte)creature.FadeLevel, 0, 500);
+                    deeds.Fade(next, FadeIn, (sbyte)creature.FadeLevel, 0, FadePeriod);
                 }
                 // 247 clears only bit 8, the same bit as LightDimmedBit.
                 world.CreatureObjects[next].LightFlags &= 247;
@@ -820,7 +820,7 @@ public sealed class SpellEffects
     {
         if (caster >= 0 && caster < 6 && m < 6)
         {
-            return spellWorld.SafeMode > 2;
+            return spellWorld.SafeMode > SafeModeSparesParty;
         }
         return false;
     }
