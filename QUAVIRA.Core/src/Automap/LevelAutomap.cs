@@ -112,9 +112,9 @@ public sealed class LevelAutomap
     private bool OverlapAllows(int part, Vec3 at)
     {
         var boxes = OverlapBoxes;
-        for (int b = 0; b < boxes.Length; b += 9)
+        for (int b = 0; b < boxes.Length; b += BoxFloats)
         {
-            var box = boxes.Slice(b, 9);
+            var box = boxes.Slice(b, BoxFloats);
             // Inside means X between the corners 3 and 6, Y below 4 and above 7, and Z below 5 and
             // above 8. The first matching box decides the part outright.
             if (box[0] == 0 && box[1] == Level && at.X > box[3] && at.Y < box[4] && at.Z < box[5]
@@ -123,7 +123,7 @@ public sealed class LevelAutomap
         }
         // Outside every box, a part named by any box of this level is refused, while other parts
         // pass.
-        for (int b = 0; b < boxes.Length; b += 9)
+        for (int b = 0; b < boxes.Length; b += BoxFloats)
             if (boxes[b] == 0 && boxes[b + 1] == Level && part == boxes[b + 2])
                 return false;
         return true;
@@ -160,13 +160,13 @@ public sealed class LevelAutomap
         int startY = AutomapPart.BlockSide + (ViewY % AutomapPart.BlockSide);
         bool IsWall(int x, int y)
         {
-            int block = _blocks[((y >> 7) * 3) + (x >> 7)];
+            int block = _blocks[((y >> 7) * Around) + (x >> 7)];
             // A pixel in a missing block counts as wall, as does one whose ground bit is clear.
             return block < 0 || (ground[block][((y & 127) * 16) + ((x & 127) >> 3)] & (1 << (7 - (x & 7)))) == 0;
         }
         void Explore(int x, int y)
         {
-            int block = _blocks[((y >> 7) * 3) + (x >> 7)];
+            int block = _blocks[((y >> 7) * Around) + (x >> 7)];
             if (block >= 0)
                 CurrentPart.Explored[block][((y & 127) * 16) + ((x & 127) >> 3)] |= (byte)(1 << (7 - (x & 7)));
         }

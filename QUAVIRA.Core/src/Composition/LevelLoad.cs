@@ -564,10 +564,10 @@ public sealed unsafe class LevelLoad
         }
 
         // Each corner is compared with the result so far, so the outcome is the minimum.
-        at = LowestCorner(at, -640f, 0f);
-        at = LowestCorner(at, 640f, 0f);
-        at = LowestCorner(at, 0f, -640f);
-        at = LowestCorner(at, 0f, 640f);
+        at = LowestCorner(at, -CornerOffset, 0f);
+        at = LowestCorner(at, CornerOffset, 0f);
+        at = LowestCorner(at, 0f, -CornerOffset);
+        at = LowestCorner(at, 0f, CornerOffset);
         return at with { Y = (float)(at.Y - 192d) };
     }
 
