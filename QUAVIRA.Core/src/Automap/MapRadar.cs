@@ -134,7 +134,7 @@ public static class MapRadar
             if (reference.IsCreature)
             {
                 // Creature indices below 6 are the party slots and are never shown.
-                if (reference.Index < 6)
+                if (reference.Index < PartySlots)
                     return false;
                 var creature = creatures[reference.Index];
                 if (creature.InUse == 0 || creature.DeathState >= Dying

@@ -36,7 +36,7 @@ public sealed unsafe class ItemRequests
         if (kind == -1)
         {
             // Only the low 16 bits of the tag reach GetItem.
-            _seams.GetItem(member, tag & 0xffff, how);
+            _seams.GetItem(member, tag & Slot, how);
         }
 
         Acknowledge(member, tag, kind, level);
@@ -131,7 +131,7 @@ public sealed unsafe class ItemRequests
     public void DropItem(int kind, Vec3 at, InventoryItem? instance)
     {
         // A gold-typed instance with no count is refused outright.
-        if (instance != null && _seams.ItemType(kind) == 12 && instance.Charges == 0)
+        if (instance != null && _seams.ItemType(kind) == Gold && instance.Charges == 0)
         {
             return;
         }

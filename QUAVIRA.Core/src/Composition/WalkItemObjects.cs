@@ -107,7 +107,7 @@ public sealed class WalkItemObjects : IWorldItemSeams, IAttachedObjectSeams
         Objects.Slots[slot] = new LevelObject(body)
         {
             Turn = turn,
-            ObjectFlags = (byte)(body.ObjectTag >> 24),
+            ObjectFlags = (byte)(body.ObjectTag >> TagByteShift),
             PropFlags = propFlags,
             ModelReach = body.ModelRadius,
             ModelHeight = modelHeight,

@@ -138,7 +138,7 @@ namespace QUAVIRA.Core.Creatures
 
 			// Targeting 5 inverts the test, so the deed stops when the target is still there.
 			// Spells of 1000 and over skip the catalogue.
-			if (spell != -1 && spell < CreatureSpells && spells[spell].Targeting == 5)
+			if (spell != -1 && spell < CreatureSpells && spells[spell].Targeting == RaisesTheDead)
 				return gone ? 0 : -1;
 			return gone ? -1 : 0;
 		}

@@ -41,7 +41,7 @@ public sealed class EventEffects
             to = mid;
         }
         Mat3 facing = MissileGeometry.Facing(from, to);
-        seams.SoundAt(sound, 4, -1, to);
+        seams.SoundAt(sound, EffectSoundKind, -1, to);
         seams.StartEffect(effect, from, facing, to, who,
             seams.ItemSpells.ItemSpell(spell), toTarget ? 1 : 0);
         return to;

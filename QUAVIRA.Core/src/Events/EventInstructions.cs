@@ -779,7 +779,7 @@ public sealed class EventInstructions
         {
             int sound = _seams.PropSound(ChimeProp);
             if (sound > 0)
-                _seams.SoundAt(sound, kind: 10, slot, new Vec3(0f, o.ModelLift, ChimeReach));
+                _seams.SoundAt(sound, kind: PropSoundKind, slot, new Vec3(0f, o.ModelLift, ChimeReach));
         }
     }
 

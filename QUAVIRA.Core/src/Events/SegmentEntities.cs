@@ -79,7 +79,7 @@ namespace QUAVIRA.Core.Events
             // the key, args+4 the nav point.
             var id = data[_world.Code.Signed(args)];
             var (bsp, index) = Split(id);
-            var nav = data[_world.Code.Signed(args + 4)];
+            var nav = data[_world.Code.Signed(args + NavOperand)];
 
             if (!_world.Seams.BspLoaded(bsp))
             {
@@ -106,8 +106,8 @@ namespace QUAVIRA.Core.Events
             var (bsp, me) = Split(id);
             // Only the index of the second key is kept, so the second entity is taken from the
             // first one's bsp.
-            var target = data[_world.Code.Signed(args + 2)] % KeysPerBsp;
-            var nav = data[_world.Code.Signed(args + 6)];
+            var target = data[_world.Code.Signed(args + SecondEntityOperand)] % KeysPerBsp;
+            var nav = data[_world.Code.Signed(args + DoubleNavOperand)];
 
             if (!_world.Seams.BspLoaded(bsp))
             {

@@ -73,7 +73,7 @@ namespace QUAVIRA.Core.Events
 
                 // Only a teammate whose type has kind flag 0x40 is bumped, and only while the
                 // clicker is idle, action one or less.
-                if ((type is not null) && ((type.KindFlags & 0x40) != 0) && ((creature.Action <= 1)))
+                if ((type is not null) && ((type.KindFlags & Rideable) != 0) && ((creature.Action <= 1)))
                 {
                     _seams.Order(OrderType.Mount, member, ObjectRef.Creature(mon).Value);
                 }

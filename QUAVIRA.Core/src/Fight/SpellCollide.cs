@@ -1196,7 +1196,7 @@ public sealed class SpellCollide
             _spellWorld.TownNumber = _spellWorld.MemberHomeTown[caster];
             // The position and return flag must be set before the state changes, since state 14 is
             // the go-home state that uses them.
-            _spellWorld.GameState = 14;
+            _spellWorld.GameState = GameStateGoHome;
             return null;
         }
         else
