@@ -47,7 +47,7 @@ public sealed class CharacterSheet : ITraitQueries
     {
         // Thirty-two traits per word. For example, trait 37 is bit 5 of word 1.
         uint word = (uint)(trait >>> 5);
-        uint traitWords = (uint)(mon < 6 ? _party[mon].TraitWords : _party.WordsPastRecords)[(int)word];
+        uint traitWords = (mon < 6 ? _party[mon].TraitWords : _party.WordsPastRecords)[(int)word];
         return (traitWords & (1 << (trait & 31))) != 0;
     }
 

@@ -281,7 +281,7 @@ public sealed class CreatureTurn
                 if ((sbyte)c.FadeLevel > (sbyte)c.FadeTarget)
                 {
                     c.FadeDirection = 0; c.FadeClock = 0; c.FadeLevel = c.FadeTarget;
-                    if ((c.AiFlags & 0x0400) != 0) { c.AiFlags = c.AiFlags & ~(int)0x0480 | (int)0x80; body.LightFlags |= 8; }
+                    if ((c.AiFlags & 0x0400) != 0) { c.AiFlags = c.AiFlags & ~0x0480 | 0x80; body.LightFlags |= 8; }
                 }
             }
             else

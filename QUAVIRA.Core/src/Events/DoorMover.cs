@@ -178,7 +178,7 @@ public sealed class DoorMover
             // and -5 gives 1019.
             if (wraps)
             {
-                entity.Angle = (int)X87.Chop(entity.Angle) & DoorMover.AngleMask;
+                entity.Angle = X87.Chop(entity.Angle) & DoorMover.AngleMask;
             }
             entity.Matrix = Rotate(Mat3.Identity, entity.Axis,
                 X87.Chop(entity.Angle));

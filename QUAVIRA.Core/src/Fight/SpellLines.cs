@@ -376,7 +376,7 @@ public sealed class SpellLines
         origin.Y = _seams.Ground.AdjustBase(origin, 0f).Y;
         int area = _lines.Areas.AreaAt(origin);
         // The free room needed is the model radius plus 32; a radius of 20 needs 52.
-        float room = (float)_world.CreatureObjects[target].ModelRadius + (float)PortalRoom;
+        float room = _world.CreatureObjects[target].ModelRadius + (float)PortalRoom;
         if (!_lines.SpaceFree(origin, room, area))
         {
             _lines.Log.Report(Line(LineFailed, -1));
