@@ -18,7 +18,7 @@ public sealed class SpellLineWorld
   /// <summary>
   /// Six rows of NpcCount entries each, one row per party member, all starting at zero.
   /// </summary>
-  public sbyte[][] NpcRegard { get; } = Enumerable.Range(0, 6).Select<int, sbyte[]>(_ => new sbyte[256]).ToArray<sbyte[]>();
+  public sbyte[][] NpcRegard { get; } = Enumerable.Range(0, 6).Select<int, sbyte[]>(_ => new sbyte[NpcCount]).ToArray<sbyte[]>();
 
   public short[] RaiseDraw { get; } = new short[6];
 }
