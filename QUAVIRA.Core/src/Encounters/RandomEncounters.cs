@@ -284,8 +284,8 @@ public sealed class RandomEncounters
             {
                 return;
             }
-            Creature first2 = _creatures[made];
-            CreatureType type = first2.Type ?? throw new InvalidOperationException($"creature {made} was made without a type");
+            Creature firstMade = _creatures[made];
+            CreatureType type = firstMade.Type ?? throw new InvalidOperationException($"creature {made} was made without a type");
             _state.Tracked.Add(type.Name);
             // A single-creature run stops after its first creature, before any followers or
             // companions.
@@ -377,8 +377,8 @@ public sealed class RandomEncounters
         where = away;
         Creature c = _creatures[mon];
         // The heading is taken from the walker to the spot on the ground plane.
-        int cell2 = QUAVIRA.Core.PartyMovement.CreatureMotion.Heading(X87.Chop(c.Position.X), X87.Chop(c.Position.Z), X87.Chop(where.X), X87.Chop(where.Z));
-        return (true, found, inside, cell2);
+        int heading = QUAVIRA.Core.PartyMovement.CreatureMotion.Heading(X87.Chop(c.Position.X), X87.Chop(c.Position.Z), X87.Chop(where.X), X87.Chop(where.Z));
+        return (true, found, inside, heading);
     }
 
     // Land kinds come from the spoke's table found for the spot, at the drawn tier;

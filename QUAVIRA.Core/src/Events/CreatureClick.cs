@@ -110,15 +110,15 @@ public sealed class CreatureClick
         }
         else
         {
-            CreatureType type2 = target.Type;
-            if ((type2.KindFlags & (Rideable | Stationary)) != 0)
+            CreatureType targetType = target.Type;
+            if ((targetType.KindFlags & (Rideable | Stationary)) != 0)
             {
                 done = true;            // A machine or a crate is never this click's target.
                 return false;
             }
             // Any mode but the give pointer and drag tool turns a click on an animal or vessel
             // into a ride attempt. That attempt ends the click whether or not it mounts.
-            if ((type2.KindFlags & Animal) != 0 || (type2.KindFlags2 & Vessel) != 0)
+            if ((targetType.KindFlags & Animal) != 0 || (targetType.KindFlags2 & Vessel) != 0)
             {
                 done = true;
                 Ride(member, self, slot, target, tag);

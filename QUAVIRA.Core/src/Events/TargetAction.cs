@@ -88,12 +88,12 @@ namespace QUAVIRA.Core.Events
                 return;
             }
 
-            var mode2 = _seams.ReadyMode(member);
+            var readyMode = _seams.ReadyMode(member);
 
             if (new ObjectRef(target).IsItem)
             {
                 // Any mode but the give pointer takes the item.
-                if ((mode2 != GivePointer) && ((target & 0x0200_0000U) == 0))
+                if ((readyMode != GivePointer) && ((target & 0x0200_0000U) == 0))
                 {
                     _seams.Order(OrderType.Take, member, target);
                 }
@@ -103,7 +103,7 @@ namespace QUAVIRA.Core.Events
 
             if (new ObjectRef(target).IsProp)
             {
-                if (mode2 != GivePointer)
+                if (readyMode != GivePointer)
                 {
                     // A prop with no kind is ignored.
                     if (_seams.Prop(mon) is not { } kind)
@@ -111,14 +111,14 @@ namespace QUAVIRA.Core.Events
                         return;
                     }
 
-                    Prop(member, target, mode2, kind);
+                    Prop(member, target, readyMode, kind);
                 }
 
                 return;
             }
 
             // The top bit is the entity-switch bit that SwitchHits.EntityKey also tests.
-            if (((target & 0x8000_0000U) != 0) && (mode2 != GivePointer))
+            if (((target & 0x8000_0000U) != 0) && (readyMode != GivePointer))
             {
                 _seams.HitSwitch(member, target);
             }

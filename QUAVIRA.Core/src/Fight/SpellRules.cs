@@ -163,9 +163,9 @@ public sealed class SpellRules : IItemSpellIndex
     private int CountConjured(int mon)
     {
         int n = 0;
-        foreach (short mon2 in _flags.Conjured)
-            if (mon2 != NoSpell && _table[mon2].InUse != 0
-                && _table[mon2].Afflictions[Affliction.Charmed] == mon + 1) n++;
+        foreach (short conjured in _flags.Conjured)
+            if (conjured != NoSpell && _table[conjured].InUse != 0
+                && _table[conjured].Afflictions[Affliction.Charmed] == mon + 1) n++;
         return n;
     }
 
