@@ -47,7 +47,7 @@ public sealed class CharacterSheet : ITraitQueries
     {
         // Thirty-two traits per word. For example, trait 37 is bit 5 of word 1.
         uint word = (uint)(trait >>> 5);
-        uint traitWords = (uint)(mon < 6 ? _party[mon].TraitWords : _party.WordsPastRecords)[(int)word];
+        uint traitWords = (mon < 6 ? _party[mon].TraitWords : _party.WordsPastRecords)[(int)word];
         return (traitWords & (1 << (trait & 31))) != 0;
     }
 
@@ -95,13 +95,13 @@ public sealed class CharacterSheet : ITraitQueries
         // Carrying exactly the capacity is still no load.
         if (member.Capacity >= member.Carried)
         {
-            return (int)Encumbrance2.None;
+            return (int)ArmorLoad.None;
         }
 
         // Worked example with capacity 100: carrying 120 is tired and carrying 140 is burdened.
         return member.Carried < (double)member.Capacity * LoadScale
-            ? (int)Encumbrance2.Tired
-            : (int)Encumbrance2.Burdened;
+            ? (int)ArmorLoad.Tired
+            : (int)ArmorLoad.Burdened;
     }
 
     private static int Highest(PartyMember member, int level, ReadOnlySpan<short> roles)
