@@ -133,44 +133,44 @@ public static class SegmentReader
 		byte[] flags = r.ReadBytes(AttachSlots);
 		// 168 bytes per nonzero attachment flag, so 3 nonzero flags of the 28 give 504 bytes.
 		byte[] extensions = r.ReadBytes(flags.Count(f => f != 0) * AttachExtensionBytes);
-		int atHold = r.ReadInt32();
-		short[] fight = Shorts(r, 5);
-		int flags0 = r.ReadInt32();
+		int shadow = r.ReadInt32();
+		short[] equipment = Shorts(r, 5);
+		int aiFlags = r.ReadInt32();
 		// A full word is consumed, but the cast keeps only its low byte.
-		byte memberFlags1 = (byte)r.ReadInt32();
-		short[] fight2 = Shorts(r, 4);
-		var attackAt = Vector(r);
+		byte visible = (byte)r.ReadInt32();
+		short[] inventory = Shorts(r, 4);
+		var walkGoal = Vector(r);
 		// The 302 raw bytes are kept alongside the parsed man record.
 		byte[] manRecord = r.ReadBytes(ManRecordBytes);
 		var man = ManRecordReader.Parse(manRecord, "segment man record");
-		var shadowCenter = Vector(r);
+		var lastStep = Vector(r);
 		float height = r.ReadSingle();
-		int dirtyRegion = r.ReadInt32(), shadow = r.ReadInt32(), deviceId = r.ReadInt32();
-		int dpy = r.ReadInt32(), hurt = r.ReadInt32(), limit = r.ReadInt32(), min = r.ReadInt32();
-		byte mountFloor = r.ReadByte();
-		short mountShape = r.ReadInt16(), mountType = r.ReadInt16();
+		int walkDistance = r.ReadInt32(), lockedTarget = r.ReadInt32(), targetFlag = r.ReadInt32();
+		int target = r.ReadInt32(), currentSpell = r.ReadInt32(), currentItem = r.ReadInt32(), thrownWord = r.ReadInt32();
+		byte damagers = r.ReadByte();
+		short riding = r.ReadInt16(), mount = r.ReadInt16();
 		// The 18-byte mount record is present only when the mount type is not -1.
-		byte[]? mount = mountType != -1 ? r.ReadBytes(MountRecordBytes) : null;
-		ushort mountPwObject = r.ReadUInt16();
-		byte mountPwFriend = r.ReadByte();
-		float speed = r.ReadSingle();
-		var motion = Vector(r);
-		float patrolRange = r.ReadSingle();
-		var patrolStart = Vector(r);
-		int patrolFlags = r.ReadInt32();
+		byte[]? mountRecord = mount != -1 ? r.ReadBytes(MountRecordBytes) : null;
+		ushort moveFlags = r.ReadUInt16();
+		byte physicsState = r.ReadByte();
+		float fallTime = r.ReadSingle();
+		var impulseDirection = Vector(r);
+		float impulseSpeed = r.ReadSingle();
+		var offset = Vector(r);
+		int word294 = r.ReadInt32();
 		// The turning block is present only when this word is nonzero.
 		bool turning = r.ReadInt32() != 0;
 		var turningObj = turning ? TurningObject(r) : null;
 
 		return new SegmentCreature(address, stype, position, orientation,
-			attached, flags0, memberFlags1, attackAt,
-			man, shadowCenter, dirtyRegion, shadow, deviceId, dpy, hurt, limit,
-			mountShape, mountType, mountPwObject, mountPwFriend, speed,
-			motion, patrolRange, patrolStart, turningObj) {
-			FightWords = new SegmentFightWords(fight, fight2, min, mountFloor),
-			Shadow = atHold,
+			attached, aiFlags, visible, walkGoal,
+			man, lastStep, walkDistance, lockedTarget, targetFlag, target, currentSpell, currentItem,
+			riding, mount, moveFlags, physicsState, fallTime,
+			impulseDirection, impulseSpeed, offset, turningObj) {
+			FightWords = new SegmentFightWords(equipment, inventory, thrownWord, damagers),
+			Shadow = shadow,
 			Height = height,
-			Unread = new SegmentCreatureBytes(flags, extensions, manRecord, mount, patrolFlags)
+			Unread = new SegmentCreatureBytes(flags, extensions, manRecord, mountRecord, word294)
 		};
 	}
 
@@ -272,14 +272,14 @@ public static class SegmentReader
 			for (int j = 0; j < StockEntries; j++) prices[j] = r.ReadInt32();
 			var sellList = Shorts(r, StockEntries);
 			byte runState = r.ReadByte();
-			sbyte trade = (sbyte)r.ReadByte();
-			byte behaviour = r.ReadByte();
+			sbyte talkingTo = (sbyte)r.ReadByte();
+			byte trade = r.ReadByte();
 			var flags = Shorts(r, ScriptFlags);
-			var unread = r.ReadBytes(6);
-			int status = r.ReadInt32();
-			var tail = r.ReadBytes(6);
-			var dialogue = Enumerable.Range(0, PartyMembers).Select(_ => r.ReadInt32()).ToArray();
-			int sree = r.ReadInt32(), byeRange = r.ReadInt32(), idleSeconds = r.ReadInt32();
+			var greeted = r.ReadBytes(6);
+			int busyTime = r.ReadInt32();
+			var busyFor = r.ReadBytes(6);
+			var wait = Enumerable.Range(0, PartyMembers).Select(_ => r.ReadInt32()).ToArray();
+			int greetRange = r.ReadInt32(), byeRange = r.ReadInt32(), idleSeconds = r.ReadInt32();
 			var handlers = Shorts(r, Handlers);
 			int yieldMark = r.ReadInt32();
 			var unknown = r.ReadBytes(UnknownBlockBytes);
@@ -290,8 +290,8 @@ public static class SegmentReader
 			int waiting = r.Position + 4;
 			var waits = Waits(r);
 			var waitEntries = At(r, waiting).ReadBytes(MostWaits * WaitEntryBytes);
-			result.Add(new SegmentNpc(creature, trade, status,
-				unread, tail, dialogue, sree) {
+			result.Add(new SegmentNpc(creature, talkingTo, busyTime,
+				greeted, busyFor, wait, greetRange) {
 				ActiveSlot = address,
 				Number = number,
 				Purse = purse,
@@ -299,7 +299,7 @@ public static class SegmentReader
 				Prices = prices,
 				SellList = sellList,
 				RunState = runState,
-				Trade = behaviour,
+				Trade = trade,
 				Flags = flags,
 				ByeRange = byeRange,
 				IdleSeconds = idleSeconds,
