@@ -259,25 +259,25 @@ public static class SaveGameReader {
   static SavedCharacter Character(ByteReader r) {
     // Each later field seeks to an absolute offset, so fields can be reordered without moving any
     // reads.
-    int o = r.ReadInt32();
+    int player = r.ReadInt32();
     string name = At(r, NameOffset).ReadFixedString(NameBytes);
     short gender = At(r, GenderOffset).ReadInt16();
     short race = At(r, RaceOffset).ReadInt16();
     short @class = At(r, ClassOffset).ReadInt16();
     short[] abilities = Shorts(At(r, AbilitiesOffset), AbilityCount);
-    short mettle = At(r, HitPointsOffset).ReadInt16();
+    short hitPoints = At(r, HitPointsOffset).ReadInt16();
     short bodySize = At(r, BodySizeOffset).ReadInt16();
     short model = At(r, ModelOffset).ReadInt16();
     short[] skills = Shorts(At(r, SkillsOffset), SkillCount);
-    var lives = new List<uint>();
-    for (int i = 0; i < TraitWordCount; i++) lives.Add(At(r, TraitsOffset + i * 4).ReadUInt32());
+    var traitWords = new List<uint>();
+    for (int i = 0; i < TraitWordCount; i++) traitWords.Add(At(r, TraitsOffset + i * 4).ReadUInt32());
     short lifeState = At(r, LifeStateOffset).ReadInt16();
     int walkSpeed = At(r, WalkSpeedOffset).ReadInt32();
     byte group = At(r, GroupOffset).ReadByte();
     byte follow = At(r, FollowOffset).ReadByte();
     ushort polymorph = At(r, PolymorphOffset).ReadUInt16();
-    return new SavedCharacter(o, name, gender, race, @class, abilities, mettle, bodySize, model, skills,
-      lives, lifeState, walkSpeed, group, follow, polymorph);
+    return new SavedCharacter(player, name, gender, race, @class, abilities, hitPoints, bodySize, model, skills,
+      traitWords, lifeState, walkSpeed, group, follow, polymorph);
   }
 
   /// <summary>
