@@ -31,28 +31,28 @@ public static class SegmentEventsReader
 		r.Seek(header[SpokeDataWord]);
 		// This is the word SegmentReader keeps as the spoke byte count.
 		r.Skip(4);
-		var storage = r.ReadBytes(OccupiedBytes);
+		var occupied = r.ReadBytes(OccupiedBytes);
 		var world = r.ReadBytes(WorldItemBytes + 4);
-		int hiddenEvent = r.ReadInt32();
-		var hidden = Shorts(r, 20);
-		int hold = r.ReadInt32();
-		var holdData = Shorts(r, 10);
-		int orphan = r.ReadInt32();
-		var orphanData = Shorts(r, 10);
-		var genEvents = Ints(r, 10);
-		var genStructs = Ints(r, 10);
-		var slots = new SavedSpokeSlots(hiddenEvent, hidden, hold, holdData, orphan, orphanData, genEvents, genStructs);
-		int first = r.ReadInt32();
-		int last = r.ReadInt32();
-		var nextSlot = Shorts(r, QueueSlots);
-		var previousSlot = Shorts(r, QueueSlots);
+		int encounterIndex = r.ReadInt32();
+		var encounters = Shorts(r, 20);
+		int faunaIndex = r.ReadInt32();
+		var fauna = Shorts(r, 10);
+		int conjureIndex = r.ReadInt32();
+		var conjured = Shorts(r, 10);
+		var conjureTime = Ints(r, 10);
+		var conjureTurn = Ints(r, 10);
+		var slots = new SavedSpokeSlots(encounterIndex, encounters, faunaIndex, fauna, conjureIndex, conjured, conjureTime, conjureTurn);
+		int queueHead = r.ReadInt32();
+		int queueTail = r.ReadInt32();
+		var queuePrevious = Shorts(r, QueueSlots);
+		var queueNext = Shorts(r, QueueSlots);
 		var queue = new List<SavedQueuedEvent>();
-		// The walk starts at first and follows previousSlot links until -1. The cap of 128 ends it
+		// The walk starts at queueHead and follows queueNext links until -1. The cap of 128 ends it
 		// if the links loop. Records are read one after another in walk order, 36 bytes each, not
 		// by slot position.
-		for (int slot = first; slot != -1 && queue.Count < QueueSlots; slot = previousSlot[slot])
+		for (int slot = queueHead; slot != -1 && queue.Count < QueueSlots; slot = queueNext[slot])
 		{
-			// Checked here because the loop update indexes previousSlot with this slot.
+			// Checked here because the loop update indexes queueNext with this slot.
 			if (slot < 0 || slot >= QueueSlots) throw r.Fail($"queued event slot {slot}");
 			int delay = r.ReadInt32();
 			queue.Add(new SavedQueuedEvent(delay, r.ReadBytes(QueueRecordBytes), r.ReadInt32()));
@@ -64,7 +64,7 @@ public static class SegmentEventsReader
 		var trapProps = Block(r, header[TrapPropOffsetWord], header[TrapPropCountWord],
 			() => new SavedTrapProp(r.ReadInt32(), r.ReadInt16(), r.ReadInt32()), counted : false);
 		return new SegmentEvents(triggers, bounds, specials, switches, traps,
-			storage, first, last, nextSlot, previousSlot, queue, entities, switchProps, trapProps) { Slots = slots, WorldItems = world };
+			occupied, queueHead, queueTail, queuePrevious, queueNext, queue, entities, switchProps, trapProps) { Slots = slots, WorldItems = world };
 	}
 	/// <summary>
 	/// A zero count returns before seeking, so that block's offset is never used. Counted blocks
