@@ -113,7 +113,7 @@ public static class SaveGameReader {
     int[] inspectTraps = Ints(r, Schools);
     // The block from here (offset 612) runs 4 + 4 + 320 + 640 + 4096 + 352 = 5416 bytes. That is
     // the size the writer expects of both this block and D6WORLD.DAT.
-    uint eventMemory = r.ReadUInt32();
+    uint worldClockSeconds = r.ReadUInt32();
     int mindClock = r.ReadInt32();
     var npcStatus = Shorts(r, NpcStatusBytes / 2);
     var npcMindBits = new uint[NpcMessageBitBytes / 4];
@@ -134,7 +134,7 @@ public static class SaveGameReader {
     // Walk is clamped to 0..6, so the slice stays in range: 9 keeps all six entries and -1 keeps
     // none.
     return new SaveGame(description, dateText, cursor, walkOrder[..Math.Clamp(walk, 0, Schools)], bannerLeaders,
-      steered, cameraMan, cameraRotation, cutsceneRunning != 0, eventMemory, members) {
+      steered, cameraMan, cameraRotation, cutsceneRunning != 0, worldClockSeconds, members) {
         Segment = Segment(file, header[ArchiveOffsetWord], cursor),
         WorldStates = worldStates,
         ReadyModes = readyModes,
@@ -217,9 +217,9 @@ public static class SaveGameReader {
     float fallTime = r.ReadSingle();
     var impulseDirection = Vector(r);
     float impulseSpeed = r.ReadSingle();
-    bool werewolf = r.ReadInt32() != 0;
+    bool hasTurningObject = r.ReadInt32() != 0;
     return new SavedMember(slot, sheet, position, angles, aiFlags, visible, walkGoal, lastStep, height, target,
-      riding, mount, moveFlags, physicsState, fallTime, impulseDirection, impulseSpeed, werewolf) {
+      riding, mount, moveFlags, physicsState, fallTime, impulseDirection, impulseSpeed, hasTurningObject) {
         MountRecord = mountRecord,
         Sheet = FightSheetReader.Parse(character),
         Man = ManRecordReader.Parse(man, "save man record"),
