@@ -140,11 +140,11 @@ public static class ModelReader
         var frameData = new AttachmentFrame[frames];
         for (int f = 0; f < frames; f++)
         {
-            var planes = new Matrix3(
+            var rotation = new Matrix3(
                 r.ReadSingle(), r.ReadSingle(), r.ReadSingle(),
                 r.ReadSingle(), r.ReadSingle(), r.ReadSingle(),
                 r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-            frameData[f] = new AttachmentFrame(coordinates[f], planes);
+            frameData[f] = new AttachmentFrame(coordinates[f], rotation);
         }
         return new Attachment(frameData);
     }
@@ -154,16 +154,16 @@ public static class ModelReader
     {
         // The first eight bytes of a part are skipped.
         r.Skip(8);
-        int texturesOffset = r.ReadInt32(); uint partHeader = r.ReadUInt32();
+        int texturesOffset = r.ReadInt32(); uint flags = r.ReadUInt32();
         int totalVertexCount = r.ReadInt32();
         // Version 9 stores one detail level per part, version 10 stores four.
-        var minimumDetail = new DetailLevel[version == 9 ? 1 : 4];
-        for (int i = 0; i < minimumDetail.Length; i++)
+        var levels = new DetailLevel[version == 9 ? 1 : 4];
+        for (int i = 0; i < levels.Length; i++)
         {
-            minimumDetail[i] = ReadLevel(r, totalVertexCount);
+            levels[i] = ReadLevel(r, totalVertexCount);
         }
 
-        var blendControl = r.ReadByte();
+        var groupCount = r.ReadByte();
         ushort frameCount = r.ReadUInt16();
         if (frameCount > MaxFrames)
         {
@@ -214,7 +214,7 @@ public static class ModelReader
         var textures = ReadTextures(r);
         r.Seek(texturesOffset);
         var extras = ReadTextureExtras(r, end);
-        return new ModelPart(partHeader, minimumDetail, blendControl, vertexPathLengths, frames, textures, extras);
+        return new ModelPart(flags, levels, groupCount, vertexPathLengths, frames, textures, extras);
     }
 
     private static DetailLevel ReadLevel(ByteReader r, int vertexCount)
