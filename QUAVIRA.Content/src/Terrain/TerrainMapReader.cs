@@ -74,13 +74,13 @@ public static class TerrainMapReader
     /// </summary>
     private static TerrainTile ReadTile(ByteReader reader)
     {
-        ushort image = reader.ReadUInt16();
+        ushort textureIndex = reader.ReadUInt16();
         short height = reader.ReadInt16();
         TriangleLight light1 = new(reader.ReadByte(), reader.ReadByte(), reader.ReadByte());
         TriangleLight light2 = new(reader.ReadByte(), reader.ReadByte(), reader.ReadByte());
-        short wall = reader.ReadInt16();
-        byte wallHeight = reader.ReadByte();
-        byte wallBase = reader.ReadByte();
+        short wallHeight = reader.ReadInt16();
+        byte wallFlags = reader.ReadByte();
+        byte waterKind = reader.ReadByte();
         byte wallTypeBits = reader.ReadByte();
         if (reader.ReadByte() != 0)
         {
@@ -88,6 +88,6 @@ public static class TerrainMapReader
         }
 
         // The wall type's top bit is dropped, so the type is always 0..127.
-        return new TerrainTile(image, height, light1, light2, wall, wallHeight, wallBase, (byte)(wallTypeBits & WallTypeMask));
+        return new TerrainTile(textureIndex, height, light1, light2, wallHeight, wallFlags, waterKind, (byte)(wallTypeBits & WallTypeMask));
     }
 }
