@@ -106,21 +106,21 @@ public static class EncounterTablesReader
         var reader = exe.ReaderAt(Areas, MostAreas * AreaBytes);
         for (var entry = 0; entry < MostAreas; entry++)
         {
-            // Only the type field marks the end. The rest of that entry is read and discarded.
-            var type = reader.ReadInt32();
-            var level = reader.ReadInt32();
-            var weight = reader.ReadInt32();
-            // Any nonzero word means a water area.
-            var water = reader.ReadInt32() != 0;
+            // Only the spoke field marks the end. The rest of that entry is read and discarded.
+            var spoke = reader.ReadInt32();
+            var area = reader.ReadInt32();
+            var table = reader.ReadInt32();
+            // Any nonzero word means the entry has a bounding box.
+            var hasBox = reader.ReadInt32() != 0;
             // Arguments are evaluated left to right, so the floats fill x, y, z in stored order.
             var min = new Vec3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
             var max = new Vec3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-            if (type == EndOfList)
+            if (spoke == EndOfList)
             {
                 return areas;
             }
 
-            areas.Add(new EncounterArea(type, level, weight, water, min, max));
+            areas.Add(new EncounterArea(spoke, area, table, hasBox, min, max));
         }
 
         // Reached only when none of the 64 entries has a type of -1.
