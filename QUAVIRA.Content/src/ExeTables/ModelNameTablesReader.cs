@@ -15,7 +15,7 @@ public static class ModelNameTablesReader
 
     /// <summary>
     /// Names are fixed 80-byte fields. Rows are 81 bytes in the item and prop tables (name plus
-    /// radius), 85 in the monster table (adding a float) and 84 in the extension table.
+    /// first extension byte), 85 in the monster table (adding a float) and 84 in the extension table.
     /// </summary>
     private const int NameSize = 80;
 
@@ -28,7 +28,7 @@ public static class ModelNameTablesReader
         ReadMonsters(exe),
         ReadExtensions(exe));
 
-    /// <summary>Reads a names+radius table.</summary>
+    /// <summary>Reads a names+first-extension table.</summary>
     private static List<ModelNameEntry> ReadNamed(ExeImage exe, uint address, int count)
     {
         // The reader covers the whole table, e.g. 240 items × 81 = 19,440 bytes.
@@ -43,7 +43,7 @@ public static class ModelNameTablesReader
         return result;
     }
 
-    /// <summary>Reads the monster table: name (80), radius byte, float rate.</summary>
+    /// <summary>Reads the monster table: name (80), first extension byte, float rate.</summary>
     private static List<MonsterModelEntry> ReadMonsters(ExeImage exe)
     {
         // Each monster row is 85 bytes, so 121 rows take 10,285 bytes.
@@ -52,8 +52,8 @@ public static class ModelNameTablesReader
         for (int i = 0; i < MonsterCount; i++)
         {
             string name = rows.ReadFixedString(NameSize);
-            byte radius = rows.ReadByte();
-            result.Add(new MonsterModelEntry(new ModelNameEntry(name, radius), rows.ReadSingle()));
+            byte firstExtension = rows.ReadByte();
+            result.Add(new MonsterModelEntry(new ModelNameEntry(name, firstExtension), rows.ReadSingle()));
         }
 
         return result;
