@@ -67,14 +67,14 @@ public static class CreationExeTables
         // 15 roles × 8 abilities, one byte each: 120 bytes.
         var ranks = exe.Bytes(RoleAbilRank, Abilities * 15).ToArray();
 
-        // 20 entries of two 16-bit widths: 80 bytes.
+        // 20 entries of two 16-bit words, the first likeness and the likeness count: 80 bytes.
         var pictures = exe.ReaderAt(PicPort, rows * Sexes * 4);
-        var firstWidth = new short[rows * Sexes];
-        var secondWidth = new short[rows * Sexes];
-        for (var i = 0; i < firstWidth.Length; i++)
+        var likenessFirst = new short[rows * Sexes];
+        var likenessCount = new short[rows * Sexes];
+        for (var i = 0; i < likenessFirst.Length; i++)
         {
-            firstWidth[i] = pictures.ReadInt16();
-            secondWidth[i] = pictures.ReadInt16();
+            likenessFirst[i] = pictures.ReadInt16();
+            likenessCount[i] = pictures.ReadInt16();
         }
 
         // The class and skill rows stay as 495 raw bytes.
@@ -86,8 +86,8 @@ public static class CreationExeTables
             ranks,
             Bonuses(exe, ClanAbil, rows),
             Bonuses(exe, GendAbil, Sexes),
-            firstWidth,
-            secondWidth,
+            likenessFirst,
+            likenessCount,
             classes,
             BitConverter.ToDouble(exe.Bytes(ScaleFactor, 8)));
     }
