@@ -62,15 +62,15 @@ public static class TextureWadReader
       var length = Array.IndexOf(nameBytes, (byte)0);
       var name = System.Text.Encoding.ASCII.GetString(nameBytes, 0, length < 0 ? NameBytes : length);
       var source = length < 0 ? default : nameBytes.AsMemory(length + 1);
-      var shadeTable = reader.ReadInt16();
+      var paletteIndex = reader.ReadInt16();
       var width = reader.ReadInt32();
       var height = reader.ReadInt32();
-      if (shadeTable < 0 || shadeTable >= paletteCount || width <= 0 || height <= 0 || width > 4096 || height > 4096)
-         throw reader.Fail($"texture '{name}': palette {shadeTable} of {paletteCount}, size {width}x{height}");
+      if (paletteIndex < 0 || paletteIndex >= paletteCount || width <= 0 || height <= 0 || width > 4096 || height > 4096)
+         throw reader.Fail($"texture '{name}': palette {paletteIndex} of {paletteCount}, size {width}x{height}");
 
       var chunky = new ReadOnlyMemory<byte>[levels];
       for (var level = 0; level < levels; level++)
          chunky[level] = reader.ReadBytes((width >> level) * (height >> level));
-      return new WadTexture(name, source, shadeTable, width, height, chunky);
+      return new WadTexture(name, source, paletteIndex, width, height, chunky);
    }
 }
