@@ -89,12 +89,12 @@ public sealed record WalkStart(
     {
         // An absent font file yields null instead of failing the read, so every font property may
         // be null after this call.
-        FontMetrics ArcLabel(string file) =>
+        FontMetrics Font(string file) =>
             files.Exists(file) ? TextReaders.ReadFont(files.Read(file), file) : null;
         // Both journal fonts are read into locals first because the pair is built only when both
         // exist; one missing leaves JournalFonts null rather than half-filled.
-        FontMetrics noteFont = ArcLabel("D6FNT47.FNT");
-        FontMetrics journalBody = ArcLabel("D6FNT48.FNT");
+        FontMetrics journalText = Font("D6FNT47.FNT");
+        FontMetrics journalHeading = Font("D6FNT48.FNT");
         // The with-expression copies this record and leaves the original unchanged; properties not
         // listed here keep their current values.
         return this with
@@ -103,9 +103,9 @@ public sealed record WalkStart(
                 ? LevelMapFile.Parse(files.Read(LevelMapFile.FileName(spoke))) : null,
             InteriorOrigins = interiorOrigins,
             MapPictures = AutomapPictures.Read(files),
-            NoteFont = ArcLabel("D6FNT40.FNT"),
-            JournalFonts = noteFont != null && journalBody != null
-                ? new JournalFonts(noteFont, journalBody) : null,
+            NoteFont = Font("D6FNT40.FNT"),
+            JournalFonts = journalText != null && journalHeading != null
+                ? new JournalFonts(journalText, journalHeading) : null,
             JournalNames = JournalSource.Names(
                 files.Exists("D6NPC.DAT")
                     ? NpcDatabase.Parse(files.Read("D6NPC.DAT")) : null, image),
