@@ -79,12 +79,12 @@ public static class LevelArchive
             if (heldBack.Contains(slot)
                 || !objects.Slots.TryGetValue(slot, out var made)
                 || !world.World.TerrainObjects.TryGetValue(slot, out var body)) continue;
-            var hasRoll = (made.ObjectFlags & 64) == 0 && (made.ObjectFlags & PropBit) != 0;
+            var isProp = (made.ObjectFlags & 64) == 0 && (made.ObjectFlags & PropBit) != 0;
             var missile = world.ItemObjects.Made.FirstOrDefault(m => m.Slot == slot)?.Missile;
             // Heading always comes from the body. Pitch and roll come from the missile when one is
             // out for this slot, otherwise from the object's stored turn.
             var turn = new Vec3(missile?.Pitch ?? made.Turn.X, body.Heading, missile?.Roll ?? made.Turn.Z);
-            saved.Add(new SegmentObject(slot, objects.Data[slot], hasRoll,
+            saved.Add(new SegmentObject(slot, objects.Data[slot], isProp,
                 body.Position, turn, body.Frame, body.Visible));
         }
         // Merges loaded and newly found objects in slot order.

@@ -31,12 +31,12 @@ public static class SegmentProps
             var hidden = new byte[4];
             var overridden = Math.Min(hidden.Length, body.PolygonGroups.Length);
             for (var group = 1; group < overridden; group++) hidden[group] = body.PolygonGroups[group];
-            var moved = (short)(hidden.Any(h => h != 0) ? 1 : 0);
+            var hidesPolygons = (short)(hidden.Any(h => h != 0) ? 1 : 0);
             var frame = (short)body.Frame;
             // A switch at frame 0 with no hidden groups isn't stored, so on restore it keeps what
             // Restore's first pass gave it.
-            if (frame != 0 || moved != 0)
-                props.Add(new SavedSwitchProp(switch_.ObjectId, moved, frame, hidden));
+            if (frame != 0 || hidesPolygons != 0)
+                props.Add(new SavedSwitchProp(switch_.ObjectId, hidesPolygons, frame, hidden));
         }
         return props;
     }
