@@ -134,11 +134,11 @@ public static class SegmentReader
 		// 168 bytes per nonzero attachment flag, so 3 nonzero flags of the 28 give 504 bytes.
 		byte[] extensions = r.ReadBytes(flags.Count(f => f != 0) * AttachExtensionBytes);
 		int shadow = r.ReadInt32();
-		short[] equipment = Shorts(r, 5);
+		short[] equipment = Shorts(r, EquipmentWords);
 		int aiFlags = r.ReadInt32();
 		// A full word is consumed, but the cast keeps only its low byte.
 		byte visible = (byte)r.ReadInt32();
-		short[] inventory = Shorts(r, 4);
+		short[] inventory = Shorts(r, InventoryWords);
 		var walkGoal = Vector(r);
 		// The 302 raw bytes are kept alongside the parsed man record.
 		byte[] manRecord = r.ReadBytes(ManRecordBytes);
@@ -277,7 +277,7 @@ public static class SegmentReader
 			var flags = Shorts(r, ScriptFlags);
 			var greeted = r.ReadBytes(6);
 			int busyTime = r.ReadInt32();
-			var busyFor = r.ReadBytes(6);
+			var busyFor = r.ReadBytes(PartyMembers);
 			var wait = Enumerable.Range(0, PartyMembers).Select(_ => r.ReadInt32()).ToArray();
 			int greetRange = r.ReadInt32(), byeRange = r.ReadInt32(), idleSeconds = r.ReadInt32();
 			var handlers = Shorts(r, Handlers);
