@@ -126,7 +126,7 @@ public static class FightSheetReader
       ReadShort(HitPointsAt), ReadShort(WillpowerAt), ReadShort(FatigueLimitAt), ReadShort(LifeStateAt),
       [.. Enumerable.Range(0, AfflictionCount).Select(i => ReadInt(AfflictionsAt + 4 * i))],
       ReadItem(BeforeItemsAt),
-      [.. Enumerable.Range(0, ResistancesAt).Select(i => ReadItem(ItemsAt + ItemBytes * i))],
+      [.. Enumerable.Range(0, QUAVIRA.Core.Items.Equipment.Slots).Select(i => ReadItem(ItemsAt + ItemBytes * i))],
       [.. Enumerable.Range(0, 5).Select(i => ReadShort(ReadyAt + 2 * i))],
       ReadInt(FinalBlowsAt), ReadInt(NpcKillsAt), ReadInt(MemberKillsAt), ReadInt(AssistsAt),
       (byte) ReadShort(CountFlagsAt), ReadInt(KillsAt), (byte) ReadShort(DeedFlagsAt))

@@ -44,7 +44,7 @@ public static class RosterReset
     // A quest item is an item whose kind has flag bit 1 set; slots 56 to 59 keep theirs.
     private static void DropQuestItems(PartyMember member, IReadOnlyList<ItemKind> kinds)
     {
-        for (int i = 0; i < 78; i++)
+        for (int i = 0; i < Equipment.Slots; i++)
         {
             var slot = member.Items[i];
             // An id of zero, or one past the end of the kind table, never counts as a quest item.
