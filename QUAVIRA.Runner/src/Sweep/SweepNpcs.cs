@@ -120,13 +120,13 @@ internal static class SweepNpcs
 		}
 		if (talk.Said == 0)
 		{
-			Creature ast = game.World.Creatures[slot];
+			Creature npc = game.World.Creatures[slot];
 			Creature who = game.World.Creatures[game.World.Steered];
 			QUAVIRA.Core.Events.HoldTriggers? holds = game.World.Events?.World.Holds;
 			// -1 when the level has no hold data or the NPC is not among the first Count held
 			// creatures. Only a found index reads a radius.
 			int held = holds is null ? -1 : Array.IndexOf(holds.Creatures, slot, 0, holds.Count);
-			sweep.Log.Add("npc", item, "NOTE", "said nothing in the sweep's talk: " + Silence(ast, who, greeting, held < 0 ? null : holds!.Radii[held]));
+			sweep.Log.Add("npc", item, "NOTE", "said nothing in the sweep's talk: " + Silence(npc, who, greeting, held < 0 ? null : holds!.Radii[held]));
 		}
 	}
 
