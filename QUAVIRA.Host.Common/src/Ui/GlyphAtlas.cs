@@ -173,8 +173,8 @@ internal sealed class GlyphAtlas
         if (shelf == null)
         {
             var last = _shelves.LastOrDefault();
-            int top2 = last == null ? 0 : last.Top + last.Height + 1;
-            if (last == null || top2 + h > PageSize)
+            int shelfTop = last == null ? 0 : last.Top + last.Height + 1;
+            if (last == null || shelfTop + h > PageSize)
             {
                 // Clearing the entries stops cached rectangles from pointing into wiped pages.
                 if (_used == MaxPages)
@@ -197,12 +197,12 @@ internal sealed class GlyphAtlas
                 if (_used == _pages.Count)
                     _pages.Add(new GlyphPage(PageSize));
                 _used++;
-                top2 = 0;
+                shelfTop = 0;
             }
 
             // The slack of h/6+1 lets slightly taller glyphs share the shelf later (h = 12 gives
             // 15).
-            shelf = new Shelf(_pages[_used - 1], top2, Math.Min(h + h / 6 + 1, PageSize - top2));
+            shelf = new Shelf(_pages[_used - 1], shelfTop, Math.Min(h + h / 6 + 1, PageSize - shelfTop));
             _shelves.Add(shelf);
         }
 

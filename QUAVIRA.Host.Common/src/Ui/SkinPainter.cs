@@ -1032,14 +1032,14 @@ internal sealed class SkinPainter
             _writer.Text(canvas, place, name with { X = 0, Y = 0 }, member.Name.ToUpperInvariant(), (box.NameX, box.NameY, box.NameX + 80, box.NameY + BoxGap), false);
         // This element only supplies the origin (0, BarY). The meters' X comes from the steered
         // box, with Y 0.
-        var box3 = new SkinElement("Member", 0, "Portrait", 0, box.BarY, 0, box.BarY, "", false, false);
+        var barOrigin = new SkinElement("Member", 0, "Portrait", 0, box.BarY, 0, box.BarY, "", false, false);
         if (skin.Members.HitPoints is { } hits && member.MaxHitPoints > 0)
-            Bar(canvas, place, hits with { X = box.HitX, Y = 0 }, member.HitPoints, member.MaxHitPoints, box3);
+            Bar(canvas, place, hits with { X = box.HitX, Y = 0 }, member.HitPoints, member.MaxHitPoints, barOrigin);
         if (skin.Members.Mana is { } mana)
         {
             var (now, most) = SecondBar(member);
             if (most > 0)
-                Bar(canvas, place, mana with { X = box.ManaX, Y = 0 }, now, most, box3);
+                Bar(canvas, place, mana with { X = box.ManaX, Y = 0 }, now, most, barOrigin);
         }
         Values(canvas, place, skin.SteeredLabels, skin.SteeredIcons, member.Values, 0, 0);
     }

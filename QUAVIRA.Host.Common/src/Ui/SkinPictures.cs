@@ -156,18 +156,18 @@ internal sealed class SkinPictures(Skin skin, InterfaceAssets game)
         var fileKey = key + "|" + file;
         // The key holds both the key and the resolved file, so each icon number of one key is
         // cached apart.
-        if (!_pictures.TryGetValue(fileKey, out var frame2))
+        if (!_pictures.TryGetValue(fileKey, out var picture))
         {
             var replaced = source.Image.Length > 0 ? Replacement(source)
                 : source.Pointer ? game.Pointer(file)?.Picture
                 : game.Picture(file, source.MaskColour);
-            frame2 = replaced is null ? null : Part(source, replaced);
-            _pictures[fileKey] = frame2;
-            if (frame2 is null)
+            picture = replaced is null ? null : Part(source, replaced);
+            _pictures[fileKey] = picture;
+            if (picture is null)
                 Miss(fileKey, source.Image.Length > 0 ? source.Image + " not readable"
                     : file + " not in the game folder or not a picture");
         }
-        if (source.Bottom && frame2 is { } whole)
+        if (source.Bottom && picture is { } whole)
         {
             // The number's count of rows from the bottom of the picture.
             var count = int.Clamp(number, 0, whole.Height);
@@ -176,7 +176,7 @@ internal sealed class SkinPictures(Skin skin, InterfaceAssets game)
             // nothing.
             return count == 0 ? null : whole with { Y = whole.Y + whole.Height - count, Height = count, OffsetY = whole.Height - count };
         }
-        return frame2;
+        return picture;
     }
 
     /// <summary>The font of <paramref name="key"/>, read once; null for an empty key or a

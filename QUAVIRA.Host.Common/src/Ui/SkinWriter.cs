@@ -209,19 +209,19 @@ internal sealed class SkinWriter {
     FontImage font = pictures.Font(style.Font);
     // tildes split the text into lines one step apart, the block centred
     // in the box when Y is negative
-    string[] text1 = text.Split('~');
+    string[] lines = text.Split('~');
     // The default step is the face height plus 2, so 9 without a font.
     int step = style.Step > 0 ? style.Step : (font?.Height ?? 7) + 2;
     // The block height is the steps between lines plus one line's height: 3 lines at step 9,
     // height 7, give 25.
-    int bottom = (text1.Length - 1) * step + (font?.Height ?? 7);
+    int bottom = (lines.Length - 1) * step + (font?.Height ?? 7);
     // A negative Y centres the block: box 0..99 and height 25 give 50 - 12 = 38.
     int y0 = style.Y < 0 ? (e.Y0 + e.Y1 + 1) / 2 - bottom / 2 : e.Y0 + style.Y;
     // The box is inclusive, and the inset applies on both sides: X0 10, X1 109 and X 4 give 100 -
     // 8 = 92.
     int maxWidth = e.X1 - e.X0 + 1 - 2 * Math.Max(0, style.X);
-    for (int j = 0; j < text1.Length; j++) {
-    text = text1[j];
+    for (int j = 0; j < lines.Length; j++) {
+    text = lines[j];
     FontImage face = font;
     // a line wider than the field takes the skin's smaller face, if it
     // names one
@@ -235,13 +235,13 @@ internal sealed class SkinWriter {
         && style.Align != "Left";
     LineFit fit = new(Anchor(style, e), y0 + j * step, style.Align,
         maxWidth, e)
-        { Tail = j == text1.Length - 1 ? style.Cursor.Length : 0,
+        { Tail = j == lines.Length - 1 ? style.Cursor.Length : 0,
           Size = style.HdSize > 0 ? style.HdSize : 1,
           // a boxed single line centres in its box
-          Centred = style.Fit == "box" && text1.Length == 1,
+          Centred = style.Fit == "box" && lines.Length == 1,
           Free = style.Fit == "box" };
     // the HD layout first; the bitmap path draws only when it declines
-    if (Hd(canvas, place, font, HdParts(style, text, j == text1.Length - 1),
+    if (Hd(canvas, place, font, HdParts(style, text, j == lines.Length - 1),
         fit, shadowLayer, "text", originalCuts: auto, text)) continue;
     // bitmap lines that are not left-aligned lose characters until they fit
     string full = text;
@@ -269,7 +269,7 @@ internal sealed class SkinWriter {
     }
     Write(canvas, place, face, text, left, y, style.Rgb, shadowLayer);
     // the cursor follows the drawn text on the last line
-    if (j == text1.Length - 1 && style.Cursor.Length > 0)
+    if (j == lines.Length - 1 && style.Cursor.Length > 0)
       Write(canvas, place, face, style.Cursor, left + width, y, style.Rgb, shadowLayer);
     // The recorded rectangle starts at the left before any speaker name was split off.
     Record("text", full, shown, e, place, (drawX, y, drawX + width,

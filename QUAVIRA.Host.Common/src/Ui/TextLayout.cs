@@ -64,20 +64,20 @@ internal static class TextLayout
 
         var size = across;
         var squeeze = 1.0f;
-        var across2 = 1.0f;
+        var shrink = 1.0f;
         //  Shrink the type gently if the line does not fit, then squeeze it if it still does not.
         if (pens[drawn] * size > room)
         {
             // The shrink never goes below 0.85 and the squeeze never below 0.9. With room 80 and a
             // natural width of 100, the shrink stops at 0.85 (width 85), so the squeeze is 80 /
             // 85, about 0.94.
-            across2 = float.Max(LeastShrink, room / (pens[drawn] * size));
-            if (pens[drawn] * size * across2 > room)
+            shrink = float.Max(LeastShrink, room / (pens[drawn] * size));
+            if (pens[drawn] * size * shrink > room)
             {
-                squeeze = float.Max(LeastSqueeze, room / (pens[drawn] * size * across2));
+                squeeze = float.Max(LeastSqueeze, room / (pens[drawn] * size * shrink));
             }
         }
-        size *= across2;
+        size *= shrink;
 
         //  Drop letters from the end of a line that is not left aligned until it fits.
         var fitted = drawn;
@@ -87,18 +87,18 @@ internal static class TextLayout
         }
         // The pen at the cut includes the kerning toward the first dropped glyph, which is taken
         // off here.
-        var across4 = (fitted < drawn ? pens[fitted] - TrailingKern(role.Face, glyphs, fitted) : pens[drawn]) * size * squeeze;
+        var width = (fitted < drawn ? pens[fitted] - TrailingKern(role.Face, glyphs, fitted) : pens[drawn]) * size * squeeze;
         // A line that was not cut still draws its tail glyphs, though they were left out of its
         // width and its fit.
         var shown = (fitted < drawn) ? fitted : glyphs.Length;
 
         var (refStartX, _) = At(place, fit, fit.X, fit.Top);
         //  The line is placed here: centred, right or left aligned on its origin, and baselined on the middle of its box when it is centred there, or else below its cap rows.
-        var originX = fit.Align.Equals("Centre", StringComparison.OrdinalIgnoreCase) ? refStartX - across4 / 2 : fit.Align.Equals("Right", StringComparison.OrdinalIgnoreCase) ? refStartX - across4 : refStartX;
+        var originX = fit.Align.Equals("Centre", StringComparison.OrdinalIgnoreCase) ? refStartX - width / 2 : fit.Align.Equals("Right", StringComparison.OrdinalIgnoreCase) ? refStartX - width : refStartX;
         // The +1 counts the box's inclusive bottom row. Adding half the cap height centres the
         // capitals on the box, not the whole line.
         var y = fit.Centred ? At(place, fit, fit.X, (fit.Box.Top + fit.Box.Bottom + 1) / 2.0f).Y + role.Face.CapUnits * size / 2 : At(place, fit, fit.X, fit.Top + look.CapBottom + 1).Y;
-        var clip = Clip(place, fit, font, originX, room, float.Max(across4, pens[shown] * size * squeeze));
+        var clip = Clip(place, fit, font, originX, room, float.Max(width, pens[shown] * size * squeeze));
         // Keeps the descenders, and two scale units below them, inside the clip.
         clip.Bottom = float.Max(clip.Bottom, y + role.Face.Descent * size + 2 * s);
 
@@ -110,15 +110,15 @@ internal static class TextLayout
                 var (_, plateBottomY) = At(place, fit, fit.X, fit.Top + plateBottom + 1);
                 // With a plate, the outline layer is one rectangle in the first part's colour, one
                 // scale unit wider on each side, with inclusive right and bottom edges.
-                return new LaidLine([], ((int)float.Round(originX - s), (int)float.Round(plateTopY), (int)float.Round(originX + across4 + s) - 1, (int)float.Round(plateBottomY) - 1, parts[0].Fill),
-                    across2, squeeze, text[..fitted], across4, room);
+                return new LaidLine([], ((int)float.Round(originX - s), (int)float.Round(plateTopY), (int)float.Round(originX + width + s) - 1, (int)float.Round(plateBottomY) - 1, parts[0].Fill),
+                    shrink, squeeze, text[..fitted], width, room);
             }
         }
 
         var paint = new Paint(look, s, outlineLayer);
         var runs = new Pen(role.Face, size * squeeze, (originX, y), clip, squeeze);
         var (laid, symbol) = Runs(parts, text, glyphs, pens, symbols, shown, runs, paint, font, look, s);
-        return new LaidLine(laid, null, across2, squeeze, text[..fitted], across4, room) { Symbols = symbol };
+        return new LaidLine(laid, null, shrink, squeeze, text[..fitted], width, room) { Symbols = symbol };
     }
 
     /// <summary>How wide a line would be drawn, for a window that sizes itself from its content.</summary>
