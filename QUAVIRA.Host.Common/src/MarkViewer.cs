@@ -24,8 +24,8 @@ internal static class MarkViewer
             ?? throw new ArgumentException("--report FILE is required");
         DirectoryGameFiles files = new(option("--game")
             ?? throw new ArgumentException("--game DIR is required"));
-        ReportFile chart = ReportFile.Read(report);
-        RecordingHeader recorded = chart.Recording.Header;
+        ReportFile reportFile = ReportFile.Read(report);
+        RecordingHeader recorded = reportFile.Recording.Header;
         // Replay is refused when the program text differs, or when both commits are known and
         // differ. An "unknown" commit on either side never blocks it, and --any-build skips the
         // check.
@@ -40,16 +40,16 @@ internal static class MarkViewer
             return 3;
         }
         // A report or recording with no marks, such as the recording a crash keeps, is checked whole.
-        if (chart.Marks.Count == 0)
+        if (reportFile.Marks.Count == 0)
         {
-            ReplayResult whole = ReportReplay.Run(chart.Recording, files);
+            ReplayResult whole = ReportReplay.Run(reportFile.Recording, files);
             Console.WriteLine(whole.Message);
             return whole.Same && whole.Complete ? 0 : 3;
         }
         // The mark defaults to 1. A non-numeric value makes int.Parse throw.
         int which = int.Parse(option("--mark") ?? "1",
             CultureInfo.InvariantCulture);
-        using MarkReplay.Reached reached = MarkReplay.Run(chart.Recording, chart.Marks, files, which);
+        using MarkReplay.Reached reached = MarkReplay.Run(reportFile.Recording, reportFile.Marks, files, which);
         Console.WriteLine(reached.Message);
         // When the mark is not reached, only the message is printed: no spot lines and no picture.
         if (!reached.Frame.Reached)

@@ -1188,7 +1188,7 @@ internal sealed partial class MenuHost : IDisposable
         {
             // With the skin's effects on, New Game waits for the fade. Without them it begins at
             // once.
-            case FrontChoice.Start when _menuDrawing.Skin is { Effects: true } warp: warp.FadeOut(); Rest(); break;
+            case FrontChoice.Start when _menuDrawing.Skin is { Effects: true } skin: skin.FadeOut(); Rest(); break;
             case FrontChoice.Start: BeginNewGame(true); break;
             case FrontChoice.Intro: PlayIntro(); break;
             case FrontChoice.Quit: Enter(Mode.Done); break;

@@ -50,13 +50,13 @@ internal static class WalkLoop {
 		}
 		GameSettings settings = SettingsFile.WithFlags(
 			option("--settings") is {} path ? SettingsFile.Read(path) : new GameSettings(), option, arguments);
-		bool metal = settings.Display.Renderer != "cpu";
+		bool gpu = settings.Display.Renderer != "cpu";
 		// The display size comes from the settings only with --size or --settings. Otherwise a
 		// non-cpu renderer gets 1280x720 and the cpu renderer keeps the caller's size.
 		if (option("--size") is not null || option("--settings") is not null) {
 			width = settings.Display.Width;
 			height = settings.Display.Height;
-		} else if (metal) {
+		} else if (gpu) {
 			(width, height) = (1280, 720);
 		}
 		// The final size is written back so later users of the settings see the same size.
