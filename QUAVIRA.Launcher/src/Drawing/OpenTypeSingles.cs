@@ -76,14 +76,14 @@ public static class OpenTypeSingles
     {
         Dictionary<int, int> result = new();
         // The lookup type is at 0, the subtable count at 4 and the subtable offsets from 6.
-        int type0 = U16(data, lookup);
+        int lookupType = U16(data, lookup);
         int subtables = U16(data, lookup + 4);
         int type;
         for (int i = 0; i < subtables; i++)
         {
             int at = lookup + U16(data, lookup + 6 + i * 2);
-            type = type0;
-            if (type0 == 7)
+            type = lookupType;
+            if (lookupType == 7)
             {
                 // An extension subtable wraps the real one: its type, then a 32 bit offset to it.
                 type = U16(data, at + 2);
