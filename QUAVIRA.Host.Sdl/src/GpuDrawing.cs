@@ -114,8 +114,8 @@ internal sealed class GpuDrawing : IWalkDrawing, IDisposable
             // example, a 10-character label on a 640-wide canvas starts at 640 - 60 - 8 = 572. Its
             // backing box reaches 4 further left and is 14 high.
             int x = canvas.Width - label.Length * 6 - 8;
-            canvas.Shade(x - 4, 0, label.Length * 6 + 12, 14, ((byte)12, (byte)12, (byte)20));
-            canvas.Write(label, x, 4, ((byte)240, (byte)200, (byte)60));
+            canvas.Shade(x - 4, 0, label.Length * 6 + 12, 14, (12, 12, 20));
+            canvas.Write(label, x, 4, (240, 200, 60));
         }
         // Runs after the overlay and label so its content lands on top.
         Over?.Invoke(canvas);

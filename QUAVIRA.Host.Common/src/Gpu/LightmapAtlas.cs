@@ -64,7 +64,7 @@ internal sealed class LightmapAtlas
             {
                 (byte r, byte g, byte b) = colour(cx, cy);
                 int o = ((y0 + cy) * page.Width + x0 + cx) * 4;
-                (page.Rgba[o], page.Rgba[o + 1], page.Rgba[o + 2], page.Rgba[o + 3]) = (r, g, b, (byte)255);
+                (page.Rgba[o], page.Rgba[o + 1], page.Rgba[o + 2], page.Rgba[o + 3]) = (r, g, b, 255);
             }
         }
     }

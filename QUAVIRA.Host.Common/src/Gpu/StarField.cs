@@ -78,7 +78,7 @@ public static class StarField
                 continue;
             }
             (pixels[o], pixels[o + 1], pixels[o + 2], pixels[o + 3])
-                = (Inside(u - left), Inside(v - top), (byte)colour, (byte)255);
+                = (Inside(u - left), Inside(v - top), (byte)colour, 255);
         }
         return pixels;
     }

@@ -256,7 +256,7 @@ internal sealed class SkinPainter
                 // A cell with no opaque pixel avoids dividing by zero and comes out black. Partial
                 // cells at the right and bottom are dropped by the integer division.
                 count = Math.Max(1, count);
-                (rgba[i], rgba[i + 1], rgba[i + 2], rgba[i + 3]) = ((byte)(red / count), (byte)(green / count), (byte)(blue / count), (byte)255);
+                (rgba[i], rgba[i + 1], rgba[i + 2], rgba[i + 3]) = ((byte)(red / count), (byte)(green / count), (byte)(blue / count), 255);
             }
         var image = Enlarged(width, height, rgba);
         cache[key] = image;

@@ -91,7 +91,7 @@ internal sealed class SkinPictures(Skin skin, InterfaceAssets game)
                     // 10×8 icon gives a 12×10 plate.
                     var to = ((y + (i / 3)) * w + x + (i % 3)) * 4;
                     (rgba[to], rgba[to + 1], rgba[to + 2], rgba[to + 3]) =
-                        (ShadeColour.R, ShadeColour.G, ShadeColour.B, (byte)255);
+                        (ShadeColour.R, ShadeColour.G, ShadeColour.B, 255);
                 }
             }
         shade = new SkinImage(new TextureImage(w, h, rgba), 0, 0, w, h) { OffsetY = icon.OffsetY };
