@@ -29,7 +29,7 @@ public sealed class RecordingPlayerFolder(IPlayerFolder inner, SessionRecorder r
     {
         // The bytes are recorded after the inner read, so the recording holds exactly what the
         // game was given.
-        byte[] bytes = ((ISaveFolder)inner).Read(slot);
+        byte[] bytes = inner.Read(slot);
         recorder.Read(SlotName(slot), bytes);
         return bytes;
     }
@@ -40,7 +40,7 @@ public sealed class RecordingPlayerFolder(IPlayerFolder inner, SessionRecorder r
         // The write is recorded before it is passed on, so a write the inner folder fails still
         // appears. Only the name is recorded, not the bytes.
         recorder.Wrote(SlotName(slot));
-        ((ISaveFolder)inner).Write(slot, bytes);
+        inner.Write(slot, bytes);
     }
 
     /// <inheritdoc/>
@@ -50,7 +50,7 @@ public sealed class RecordingPlayerFolder(IPlayerFolder inner, SessionRecorder r
         {
             // Every read is recorded, in order. A replay hands back one recorded value per read,
             // so two reads here mean two entries.
-            DateTime now = ((ISaveFolder)inner).Now;
+            DateTime now = inner.Now;
             recorder.Now(now);
             return now;
         }
