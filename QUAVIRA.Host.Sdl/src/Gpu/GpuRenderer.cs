@@ -870,7 +870,7 @@ internal sealed partial class GpuRenderer : IDisposable
         look.Far > 0 ? view.Reach(look.Far, aspect) : look.Farthest;
 
     static int ModelLevel(in SceneObject o) =>
-        SpriteLight.Level(o.Light, (int)o.PointLight, o.FullyLit, 0, 0, 0, perPixel: true);
+        SpriteLight.Level(o.Light, o.PointLight, o.FullyLit, 0, 0, 0, perPixel: true);
 
     void AddApart(in SceneObject o, SceneMatrix rotation, Vector3 offset, float brightness, int pick, bool pickable) {
         AddCrown(in o, rotation, offset, brightness);
