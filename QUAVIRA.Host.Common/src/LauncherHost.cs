@@ -253,8 +253,7 @@ namespace QUAVIRA.Host.Common
             try
             {
                 // Only fixed drives are searched; removable and network drives are left out.
-                var drives = new List<string>(Array.ConvertAll(Array.FindAll(DriveInfo.GetDrives(), drive => drive.DriveType == DriveType.Fixed), drive => drive.RootDirectory.FullName));
-                return drives;
+                return new List<string>(Array.ConvertAll(Array.FindAll(DriveInfo.GetDrives(), drive => drive.DriveType == DriveType.Fixed), drive => drive.RootDirectory.FullName));
             }
             catch (IOException)
             {

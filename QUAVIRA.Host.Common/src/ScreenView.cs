@@ -22,8 +22,7 @@ internal sealed class ScreenView(IHostWindow window, IWalkDrawing drawing, strin
 
     public (int Width, int Height, byte[] Rgba)? Screenshot()
     {
-        var got = Drawing.Presented();
-        return got;
+        return Drawing.Presented();
     }
 
     public (int X, int Y) ScreenPoint((int X, int Y) windowPixel)

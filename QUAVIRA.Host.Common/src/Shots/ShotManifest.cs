@@ -114,7 +114,6 @@ internal sealed record ShotManifest(
     var unknown = only.Where(n => Spots.All(s => s.Name != n && s.Group != n)).ToList();
     if (unknown.Count > 0) throw new ArgumentException("no spot or group named " + string.Join(", ", unknown));
     if (only.Count == 0) return Spots;
-    IReadOnlyList<ShotSpot> chosen = Spots.Where(s => only.Contains(s.Name) || only.Contains(s.Group)).ToList();
-    return chosen;
+    return Spots.Where(s => only.Contains(s.Name) || only.Contains(s.Group)).ToList();
   }
 }
