@@ -291,13 +291,13 @@ internal sealed class SkinWriter {
     // The assignment to key runs only when the first two tests fail, so key is set whenever the HD
     // branch below is reached.
     if (bitmap || Mode != TextMode.Original || (key = pictures.KeyOf(font)) == null) {
-      int lwidth = font.Width(text.AsSpan());
-      int lleft = style.Align.Equals("Centre", StringComparison.OrdinalIgnoreCase)
-          ? (e.X0 + e.X1 + 1) / 2 - lwidth / 2
+      int width = font.Width(text.AsSpan());
+      int left = style.Align.Equals("Centre", StringComparison.OrdinalIgnoreCase)
+          ? (e.X0 + e.X1 + 1) / 2 - width / 2
           : style.Align.Equals("Right", StringComparison.OrdinalIgnoreCase)
-              ? e.X1 - style.X - lwidth : e.X0 + style.X;
+              ? e.X1 - style.X - width : e.X0 + style.X;
       (float X0, float X1)? span = null;
-      int at = lleft;
+      int at = left;
       foreach (char m in text) {
         if (look.Ink(m) is { } ink)
           span = (span?.X0 ?? at + ink.Item1, at + ink.Item2 + 1);
