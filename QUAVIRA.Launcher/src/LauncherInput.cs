@@ -2,12 +2,10 @@ namespace QUAVIRA.Launcher;
 
 /// <summary>
 /// One interpreted input event for the welcome menu: the pointer over
-/// and on the hit list, mapped from whatever backend delivered it
-/// (<see cref="GlfwLauncherView"/>'s mouse callbacks under Linux, the
-/// synthesized move and click of the Windows JSON dispatch). Keyboard
-/// and scroll events do not arrive this way — they are handled inside
-/// the windows. Kept separate from the platform naming to avoid saying
-/// mouse when the source could be anything else later.
+/// and on the hit list, a key, typed text, a dropped path, a resize or a
+/// close, mapped from whatever backend delivered it (the SDL host's
+/// <c>SdlLauncherSurface</c>). Kept separate from the platform naming to
+/// avoid saying mouse when the source could be anything else later.
 /// </summary>
 public abstract record LauncherInput;
 
