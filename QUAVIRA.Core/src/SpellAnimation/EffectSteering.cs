@@ -182,25 +182,25 @@ public sealed class EffectSteering
             return;
         }
 
-        int num = (effect.Owner >= 0 && _creatures[effect.Owner].InUse == 0) ? (-1) : effect.Owner;
-        int num2 = (effect.Target >= 0 && _creatures[effect.Target].InUse == 0) ? (-1) : effect.Target;
-        if (num >= 0 && num2 >= 0)
+        int owner = (effect.Owner >= 0 && _creatures[effect.Owner].InUse == 0) ? (-1) : effect.Owner;
+        int target = (effect.Target >= 0 && _creatures[effect.Target].InUse == 0) ? (-1) : effect.Target;
+        if (owner >= 0 && target >= 0)
         {
-            ReaimBetween(effect, _creatures[num], _creatures[num2]);
+            ReaimBetween(effect, _creatures[owner], _creatures[target]);
             return;
         }
 
-        if (num >= 0)
+        if (owner >= 0)
         {
-            Vec3 casterPoint = _creatures[num].Position;
+            Vec3 casterPoint = _creatures[owner].Position;
             Vec3 tmp = casterPoint;
             tmp.Y = (float)(casterPoint.Y + effect.OwnerRise);
             casterPoint = tmp;
             effect.Position = VectorMath.Sum(casterPoint, VectorMath.Scale(effect.Direction, effect.OwnerDistance));
         }
-        else if (num2 >= 0 && effect.Word40 == -1)
+        else if (target >= 0 && effect.Word40 == -1)
         {
-            Creature victim = _creatures[num2];
+            Creature victim = _creatures[target];
             Vec3 tmp2 = victim.Position;
             tmp2.Y = (float)((victim.Height * 0.75) + victim.Position.Y);
             Vec3 targetPoint = tmp2;
@@ -228,18 +228,18 @@ public sealed class EffectSteering
         Vec3 targetPoint = victim.Position;
         // This is the flat heading from caster to victim. The muzzle sits OwnerDistance along it
         // and OwnerRise above the caster.
-        double num = targetPoint.X - casterPoint.X;
-        double num2 = targetPoint.Z - casterPoint.Z;
-        double num3 = X87.Sqrt((num * num) + (num2 * num2));
-        double num4 = 1.0 / num3;
-        double num5 = num * num4;
-        double num6 = num2 * num4;
-        float num7 = (float)((victim.Height * 0.75) + targetPoint.Y);
-        Vec3 muzzle = new Vec3((float)(casterPoint.X + (num5 * effect.OwnerDistance)), (float)(casterPoint.Y + effect.OwnerRise), (float)(casterPoint.Z + (num6 * effect.OwnerDistance)));
+        double dx = targetPoint.X - casterPoint.X;
+        double dz = targetPoint.Z - casterPoint.Z;
+        double flatDistance = X87.Sqrt((dx * dx) + (dz * dz));
+        double inverseDistance = 1.0 / flatDistance;
+        double headingX = dx * inverseDistance;
+        double headingZ = dz * inverseDistance;
+        float aimHeight = (float)((victim.Height * 0.75) + targetPoint.Y);
+        Vec3 muzzle = new Vec3((float)(casterPoint.X + (headingX * effect.OwnerDistance)), (float)(casterPoint.Y + effect.OwnerRise), (float)(casterPoint.Z + (headingZ * effect.OwnerDistance)));
         effect.Position = muzzle;
         Vec3 previous = muzzle;
         Vec3 delta = targetPoint;
-        delta.Y = num7;
+        delta.Y = aimHeight;
         delta = VectorMath.Delta(previous, delta);
         // Travel covers the whole way to the aim point, so the next Step lands exactly on it.
         effect.Travel = (float)VectorMath.Magnitude(delta);
@@ -258,18 +258,18 @@ public sealed class EffectSteering
         Vec3 destination = end;
 
         // LevelHit may pull end back to where the line stops; a level hit gives 1.
-        int num = (_seams.LevelHit(start, ref end) != 0) ? 1 : 0;
-        int num2 = num;
+        int levelHit = (_seams.LevelHit(start, ref end) != 0) ? 1 : 0;
+        int result = levelHit;
 
         // A reacting kind that ends in liquid is then tried against water at its first stop and
         // also reports the liquid bit.
         if (ReactsToLiquid(effect.Kind) && _seams.IsLiquid(end))
         {
             // 0x10000001 is LiquidHit plus the level-hit bit.
-            num2 = (num | (_seams.WaterHit(start, ref end) & 4)) != 0 ? 0x10000001 : 0;
+            result = (levelHit | (_seams.WaterHit(start, ref end) & 4)) != 0 ? 0x10000001 : 0;
         }
 
-        if (num2 == 0)
+        if (result == 0)
         {
             return 0;
         }
@@ -283,7 +283,7 @@ public sealed class EffectSteering
             effect.Travel = 0f;
         }
 
-        return num2;
+        return result;
     }
 
     /// <summary>
@@ -308,12 +308,12 @@ public sealed class EffectSteering
         float reach = (float)(_effects.FrameMs * 0.001 * effect.Speed);
         Vec3 destination = VectorMath.Delta(VectorMath.Scale(effect.Direction, reach), end);
 
-        int num = (effect.Kind == 0 ? _seams.WaterHit(destination, ref end) : _seams.LevelHit(destination, ref end)) & 4;
+        int result = (effect.Kind == 0 ? _seams.WaterHit(destination, ref end) : _seams.LevelHit(destination, ref end)) & 4;
 
         if (ReactsToLiquid(effect.Kind) && _seams.IsLiquid(end))
         {
-            num |= _seams.WaterHit(destination, ref end) & 4;
-            if (num != 0)
+            result |= _seams.WaterHit(destination, ref end) & 4;
+            if (result != 0)
             {
                 // The splash plays whenever bit 4 is set here, including when it came from the
                 // first test.
@@ -321,7 +321,7 @@ public sealed class EffectSteering
             }
         }
 
-        if (num != 0)
+        if (result != 0)
         {
             Settle(effect, end);
         }
@@ -332,7 +332,7 @@ public sealed class EffectSteering
             return 1;
         }
 
-        return num;
+        return result;
     }
 
     /// <summary>
@@ -353,8 +353,8 @@ public sealed class EffectSteering
         Vec3 unclipped = effect.Position;
         Vec3 end = unclipped;
 
-        int num = _seams.LevelHitWithNormal(previous, ref end, out Vec3 normal) & 4;
-        if (num != 0)
+        int result = _seams.LevelHitWithNormal(previous, ref end, out Vec3 normal) & 4;
+        if (result != 0)
         {
             Settle(effect, end);
 
@@ -370,7 +370,7 @@ public sealed class EffectSteering
             return 1;
         }
 
-        return num;
+        return result;
     }
 
     /// <summary>
@@ -381,10 +381,10 @@ public sealed class EffectSteering
     private static void Bounce(Effect effect, Vec3 unclipped, Vec3 normal)
     {
         // The distances are taken along the normal in double precision.
-        double num = (unclipped.Y * (double)normal.Y) + (unclipped.X * (double)normal.X) + (unclipped.Z * (double)normal.Z);
-        double num2 = (effect.Position.Y * (double)normal.Y) + (effect.Position.X * (double)normal.X) + (effect.Position.Z * (double)normal.Z);
+        double unclippedAlongNormal = (unclipped.Y * (double)normal.Y) + (unclipped.X * (double)normal.X) + (unclipped.Z * (double)normal.Z);
+        double settledAlongNormal = (effect.Position.Y * (double)normal.Y) + (effect.Position.X * (double)normal.X) + (effect.Position.Z * (double)normal.Z);
 
-        Vec3 movedAlongNormal = VectorMath.Scale(normal, (float)(-(num - num2) * 2.0));
+        Vec3 movedAlongNormal = VectorMath.Scale(normal, (float)(-(unclippedAlongNormal - settledAlongNormal) * 2.0));
         Vec3 origin = effect.Position;
         Vec3 end = new Vec3((float)(origin.X + movedAlongNormal.X), (float)(origin.Y + movedAlongNormal.Y), (float)(origin.Z + movedAlongNormal.Z));
         effect.Position = end;
@@ -476,8 +476,8 @@ public sealed class EffectSteering
             }
 
             Vec3 offset = VectorMath.Delta(effect.Position, creature.Position);
-            int num = QUAVIRA.Core.PartyMovement.CreatureMotion.AngleDifference(Heading(effect.Direction), Heading(offset));
-            if (!(num >= -200 && num <= 200))
+            int angle = QUAVIRA.Core.PartyMovement.CreatureMotion.AngleDifference(Heading(effect.Direction), Heading(offset));
+            if (!(angle >= -200 && angle <= 200))
             {
                 continue;
             }
@@ -575,21 +575,21 @@ public sealed class EffectSteering
 
             // The gap between the effect's height and the top and bottom of the creature, taken
             // through the integer converter and clamped at zero.
-            int num = NotBelowZero(X87.Chop(creature.Position.Y - (center.Y + 1200.0)));
-            // With the center at Y 0 and a creature standing at Y 1500, num is 300 and num2 is 0,
+            int gapAbove = NotBelowZero(X87.Chop(creature.Position.Y - (center.Y + 1200.0)));
+            // With the center at Y 0 and a creature standing at Y 1500, gapAbove is 300 and gapBelow is 0,
             // so the vertical gap is 300.
-            int num2 = NotBelowZero(X87.Chop(center.Y - (creature.Position.Y + (double)creature.Height)));
-            int num3 = (num2 > num) ? num2 : num;
+            int gapBelow = NotBelowZero(X87.Chop(center.Y - (creature.Position.Y + (double)creature.Height)));
+            int verticalGap = (gapBelow > gapAbove) ? gapBelow : gapAbove;
 
             // The Y term is always zero, so this is the flat distance.
             float horizontalDistance = (float)VectorMath.Magnitude(new Vec3(center.X - creature.Position.X, center.Y - center.Y, center.Z - creature.Position.Z));
 
-            if (!X87.BitsBelow(horizontalDistance, 1200f) || num3 >= 1200)
+            if (!X87.BitsBelow(horizontalDistance, 1200f) || verticalGap >= 1200)
             {
                 continue;
             }
 
-            float distance = X87.Above(horizontalDistance, num3) ? horizontalDistance : num3;
+            float distance = X87.Above(horizontalDistance, verticalGap) ? horizontalDistance : verticalGap;
             _seams.AccumulateSpell(spell, owner, slot, center, distance, strength);
         }
     }
@@ -691,18 +691,18 @@ public sealed class EffectSteering
             return HalfTurnRadians;
         }
 
-        float num = (float)X87.Atan2(v.Z / (double)v.X, 1.0);
+        float angle = (float)X87.Atan2(v.Z / (double)v.X, 1.0);
         if (X87.Above(0.0, v.X))
         {
-            return (float)(num + 3.14159);
+            return (float)(angle + 3.14159);
         }
 
         if (!X87.Above(0.0, v.Z))
         {
-            return num;
+            return angle;
         }
 
-        return (float)(num + 6.2832);
+        return (float)(angle + 6.2832);
     }
 
     /// <summary>
