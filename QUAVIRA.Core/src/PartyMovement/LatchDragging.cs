@@ -205,8 +205,7 @@ public sealed class LatchDragging
 
   private static float CarryReach(WorldObject member, WorldObject held)
   {
-    float num = (float) ((double) member.ModelRadius + (double) held.ModelRadius + 32.0);
-    return num;
+    return (float) ((double) member.ModelRadius + (double) held.ModelRadius + 32.0);
   }
 
   private static Vec3 Held(QUAVIRA.Core.Physics.Creature me, WorldObject body, float reach)

@@ -107,8 +107,7 @@ public sealed class NpcConversation
             text[0] -= 32;
         bool terminated = text.Length > 0
             && text[^1] is (byte)'!' or (byte)'.' or (byte)'?';
-        byte[] line = terminated ? text : [.. text, .. Trailing];
-        byte[] spoken = line;
+        byte[] spoken = terminated ? text : [.. text, .. Trailing];
         _seams.MemberSays(_npc.Npc, _npc.Dialogue.Member, spoken);
         if (key != NoKey)
             _seams.TellKey(_npc.Npc, _npc.Dialogue.Member, key);

@@ -201,9 +201,8 @@ public sealed class EffectSteering
         else if (target >= 0 && effect.Word40 == -1)
         {
             Creature victim = _creatures[target];
-            Vec3 tmp2 = victim.Position;
-            tmp2.Y = (float)((victim.Height * 0.75) + victim.Position.Y);
-            Vec3 targetPoint = tmp2;
+            Vec3 targetPoint = victim.Position;
+            targetPoint.Y = (float)((victim.Height * 0.75) + victim.Position.Y);
             effect.Direction = VectorMath.NormalizedByInverse(VectorMath.Delta(effect.Position, targetPoint));
         }
     }
