@@ -33,8 +33,8 @@ public sealed class ModelAttachments
     {
         // Callers pass a part below Count; frameMap turns the animation frame into an index into
         // the per-frame places.
-        var devious = points[part].Places[frameMap[obj.Frame]];
-        return VectorMath.Sum(obj.Position, Turned(devious, obj.Orientation));
+        var place = points[part].Places[frameMap[obj.Frame]];
+        return VectorMath.Sum(obj.Position, Turned(place, obj.Orientation));
     }
 
     /// <summary>Hangs the child on the part.</summary>
@@ -57,11 +57,11 @@ public sealed class ModelAttachments
     /// attach point in the object's current frame.</summary>
     public void Place(WorldObject obj, int part, WorldObject child)
     {
-        var devious = frameMap[obj.Frame];
+        var frame = frameMap[obj.Frame];
         // The place is turned by the body's orientation, and the child's orientation is the
         // point's turn times the body's.
-        child.Position = VectorMath.Sum(obj.Position, Turned(points[part].Places[devious], obj.Orientation));
-        child.Orientation = Mat3.Product(points[part].Turns[devious], obj.Orientation);
+        child.Position = VectorMath.Sum(obj.Position, Turned(points[part].Places[frame], obj.Orientation));
+        child.Orientation = Mat3.Product(points[part].Turns[frame], obj.Orientation);
         (child.Pitch, child.Heading, child.Roll) = Rotations(child.Orientation);
     }
 

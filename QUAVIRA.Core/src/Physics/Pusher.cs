@@ -335,7 +335,7 @@ public sealed class Pusher
         o.Position = position;
 
         var carry = default(Vec3);
-        bool ayant = false;
+        bool rising = false;
 
         // A stack only travels when its prop actually moved.
         if (stack != null && isProp && !placed)
@@ -346,7 +346,7 @@ public sealed class Pusher
             // 0.25 is dropped and the stack is carried flat.
             if (X87.Above(X87.Abs(carry.Y), SmallestLift))
             {
-                ayant = X87.Below(0, carry.Y);
+                rising = X87.Below(0, carry.Y);
                 // All stops at the first item without room.
                 var all = stack.All(item => StackUpDown(item, carry.Y, mover));
 
@@ -384,7 +384,7 @@ public sealed class Pusher
         {
             foreach (var item in stack)
             {
-                if (ayant) item.ObjectFlags |= Lifted;
+                if (rising) item.ObjectFlags |= Lifted;
                 // Each item is given the distance the previous one actually moved, so none goes
                 // farther than the item before it.
                 carry = MoveStackItem(item, carry, mover);

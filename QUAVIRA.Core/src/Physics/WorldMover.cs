@@ -228,8 +228,8 @@ public sealed class WorldMover : IGround
 
         Vec3 oldBase = moving.CollisionBase;
         moving.SetCollisionBase(creature.Position);
-        // pushBen is the offset from body to base. It stays fixed while HitObjects moves the base.
-        Vec3 pushBen = VectorMath.Delta(creature.Position, moving.CollisionBase);
+        // bodyToBase is the offset from body to base. It stays fixed while HitObjects moves the base.
+        Vec3 bodyToBase = VectorMath.Delta(creature.Position, moving.CollisionBase);
 
         ObjectHit hit = apg.HitObjects(moving, oldBase, moving.TileX >= 0, true);
         moving.CollisionBase = hit.CollisionBase;
@@ -261,7 +261,7 @@ public sealed class WorldMover : IGround
             }
 
             // Step 2: move the body to the new base in a way that isn't blocked.
-            creature.Position = VectorMath.Delta(pushBen, moving.CollisionBase);
+            creature.Position = VectorMath.Delta(bodyToBase, moving.CollisionBase);
 
             // The retry starts from the old position with no slide and no step up, so the settle
             // can't climb.
@@ -275,7 +275,7 @@ public sealed class WorldMover : IGround
 
             // The base is rebuilt from the final position with the same offset, keeping the two in
             // step.
-            moving.CollisionBase = VectorMath.Sum(creature.Position, pushBen);
+            moving.CollisionBase = VectorMath.Sum(creature.Position, bodyToBase);
         }
 
         apg.EnterGrid(moving, creature.Position);
@@ -488,7 +488,7 @@ public sealed class WorldMover : IGround
         Vec3 oldBase = moving.CollisionBase;
         // The base follows the clipped position, and then HitObjects may move it.
         moving.SetCollisionBase(moving.Position);
-        Vec3 pushBen = VectorMath.Delta(moving.Position, moving.CollisionBase);
+        Vec3 bodyToBase = VectorMath.Delta(moving.Position, moving.CollisionBase);
 
         ObjectHit hit = apg.HitObjects(moving, oldBase, moving.TileX >= 0, false);
         moving.CollisionBase = hit.CollisionBase;
@@ -515,12 +515,12 @@ public sealed class WorldMover : IGround
             else
             {
                 // This is the same step as a creature's step 2, but with no head check afterwards.
-                moving.Position = VectorMath.Delta(pushBen, moving.CollisionBase);
+                moving.Position = VectorMath.Delta(bodyToBase, moving.CollisionBase);
 
                 ClipResult second = Clip(r.OldPosition, moving.Position, false, 0f);
                 r.WallHit = second.Returned;
                 moving.Position = second.End;
-                moving.CollisionBase = VectorMath.Sum(moving.Position, pushBen);
+                moving.CollisionBase = VectorMath.Sum(moving.Position, bodyToBase);
             }
         }
 

@@ -51,12 +51,12 @@ public sealed class ClassicWorldLayout : IWorldLayout
 
         for (int box = 0; box < party.Count; box++)
         {
-            int sleeve = party.Member(box);
-            if (party.InPlay(sleeve))
+            int member = party.Member(box);
+            if (party.InPlay(member))
             {
                 fields.Add(new ScreenElement(
                     (int)WorldCommand.Member, box, ClassicInterface.Portrait(box), ScreenElementKind.Portrait,
-                    "", sleeve == ui.Steered));
+                    "", member == ui.Steered));
             }
         }
 

@@ -95,13 +95,13 @@ public sealed class ItemBox
         if (operation == ItemOperation.Close) return true;
         // A category-12 item with no charges offers nothing but LEAVE ITEM.
         if (kind.Category == 12 && item.Charges == 0) return false;
-        bool devisable = (kind.Flags & 0x10) != 0;
+        bool divisible = (kind.Flags & 0x10) != 0;
         return operation switch
         {
             ItemOperation.Drop => (item.Flags & 1) == 0,
             ItemOperation.Read => kind.TextId > 0,
-            ItemOperation.Divide => devisable && item.Charges >= 2,
-            ItemOperation.GatherAll => devisable,
+            ItemOperation.Divide => divisible && item.Charges >= 2,
+            ItemOperation.GatherAll => divisible,
             ItemOperation.Use => _items.Equipment.Restricted(_record, item.Id) < 1 && kind.InvokeKind > 0 && (item.Flags & 0x10) == 0 && _record.Petrified == 0,
             ItemOperation.Identify => _skills != null && (item.Flags & 4) == 0 && _record.SkillPoints[25] > 0
             && _record.Petrified == 0,

@@ -172,9 +172,9 @@ public sealed partial class NpcMachine
             // Talk references are cleared before the count drops, so no dropped entry keeps one.
             for (int i = 0; i < self.NpcActionCount; i++)
             {
-                var act0 = self.NpcActions[i];
-                act0 = act0 with { Talk = null };
-                self.NpcActions[i] = act0;
+                var act = self.NpcActions[i];
+                act = act with { Talk = null };
+                self.NpcActions[i] = act;
             }
             self.NpcActionCount = 0;
         }

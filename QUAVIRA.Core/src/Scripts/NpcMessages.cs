@@ -181,8 +181,8 @@ public sealed class NpcMessages
         // A member outside 0 to 5 falls through to the npc, which may itself be NoSlot.
         if (m.Npc < 0 || m.Line == NoSlot)
         {
-            int mu = m.Member;
-            if (mu >= 0 && mu < Slots) return mu;
+            int member = m.Member;
+            if (member >= 0 && member < Slots) return member;
         }
         return m.Npc;
     }
