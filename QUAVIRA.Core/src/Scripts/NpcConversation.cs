@@ -126,7 +126,7 @@ public sealed class NpcConversation
         for (int i = 0; i < count; i++)
         {
             var act = creature.NpcActions[i];
-            if ((short)act.Act == TalkAct && act.By == member)
+            if (act.Act == TalkAct && act.By == member)
                 return true;
         }
         return false;

@@ -63,7 +63,7 @@ public sealed class BubbleEffects
             bubbles.Alive[i] = 1;
             // Life starts as the water height, and Animate takes the same rise from it, so a
             // bubble dies about when it reaches the surface.
-            bubbles.Life[i] = (int)X87.Chop(depth);
+            bubbles.Life[i] = X87.Chop(depth);
             // A draw of 0 gives size 16 and a draw of 99 gives 31, by integer division.
             bubbles.Size[i] = (_seams.CrtRandom() % 100 * 16 - 800) / 100 + 24;
             bubbles.DriftX[i] = 8f;
@@ -149,7 +149,7 @@ public sealed class BubbleEffects
             var p = bubbles.Places[i];
             // Whole steps: the rise shifted down ten bits, the drift divided by 1024.
             var rise = (float)((X87.Chop(ms * e.Speed) >> 10) + (double)p.Y);
-            bubbles.Life[i] -= (int)(X87.Chop(ms * e.Speed) >> 10);
+            bubbles.Life[i] -= X87.Chop(ms * e.Speed) >> 10;
             // With a drift of 8, the step stays 0 until a frame lasts at least 128 ms, since the
             // division drops the remainder.
             var x = (float)(X87.Chop(bubbles.DriftX[i] * ms) / 1024 + (double)p.X);

@@ -66,7 +66,7 @@ public sealed class CloudFlames
 
             // A random place in a disk around the centre, within 200 above or below it.
             var aim = _random.Next(Turn);
-            var radius = _random.Next((int)X87.Chop(width));
+            var radius = _random.Next(X87.Chop(width));
             var start = VectorMath.Sum(centre, VectorMath.Scale(new Vec3(_trig.Sine(aim), 0f, _trig.Cosine(aim)), radius));
             start.Y = (float)(Highest - _random.Next(Heights) + start.Y);
 

@@ -249,7 +249,7 @@ public sealed class DrawnEffects
         // A negative Extra means no plasma is left.
         if (e.Extra < 0)
         {
-            e.State = (int)EffectState.Destroy;
+            e.State = EffectState.Destroy;
         }
     }
 
@@ -261,7 +261,7 @@ public sealed class DrawnEffects
         // A target of -1 or a slot no longer in use removes the shield.
         if (e.Target < 0 || _creatures[e.Target].InUse == 0)
         {
-            e.State = (int)EffectState.Destroy;
+            e.State = EffectState.Destroy;
             return;
         }
 
@@ -277,7 +277,7 @@ public sealed class DrawnEffects
         // The effect is also removed once the target's DeathState reaches 3.
         if (e.Target < 0 || _creatures[e.Target].InUse == 0 || _creatures[e.Target].DeathState >= Dying)
         {
-            e.State = (int)EffectState.Destroy;
+            e.State = EffectState.Destroy;
             return;
         }
 
