@@ -57,14 +57,14 @@ public sealed class LatchDragging
   {
     // The body bit is tested first, so it wins when both bits are set. The low 16 bits name the
     // slot.
-    if ((latch & 536870912L) != 0L)
+    if ((latch & BodyLatch) != 0L)
     {
       DragBody(member, latch);
       return;
     }
-    if ((latch & 134217728L) == 0L)
+    if ((latch & PropLatch) == 0L)
       return;
-    DragProp(member, latch & 65535);
+    DragProp(member, latch & Slot);
   }
 
   /// <summary>
@@ -73,7 +73,7 @@ public sealed class LatchDragging
   /// </summary>
   private void DragBody(int member, int latch)
   {
-    int track = latch & 65535;
+    int track = latch & Slot;
     QUAVIRA.Core.Physics.Creature creature = table[track];
     // The creature is dragged only while it is in use and its DeathState is at least 1. Otherwise
     // the holder loses the latch.
@@ -96,7 +96,7 @@ public sealed class LatchDragging
       if (X87.AboveOrEqual(0.0, (float) distance))
         return;
       // The latch breaks beyond reach plus 1024. With reach 132, that is beyond 1156.
-      if (!X87.AboveOrEqual(reach + 1024.0, (float) distance))
+      if (!X87.AboveOrEqual(reach + LetGo, (float) distance))
       {
         seams.Lost(member);
       }
@@ -107,7 +107,7 @@ public sealed class LatchDragging
         {
           // The lift is FrameMs × 32 / UpdateFrequency. For example, 50 ms at 20 gives 80.
           // FallTime is reset so that rising does not count as falling.
-          double lift = (double) seams.FrameMs * 32.0 / (double) seams.UpdateFrequency;
+          double lift = (double) seams.FrameMs * BodyLift / (double) seams.UpdateFrequency;
           pull.Y = (float) (lift + (double) pull.Y);
           world.CreatureObjects[track].FallTime = 0.0f;
         }
@@ -131,13 +131,13 @@ public sealed class LatchDragging
     else
     {
       // Sets flag 8 and clears flag 128 on the held prop.
-      held.ObjectFlags = (byte) ((held.ObjectFlags | 8) & -129);
+      held.ObjectFlags = (byte) ((held.ObjectFlags | PulledByHand) & -129);
       float radius = CarryReach(world.CreatureObjects[member], held);
       Vec3 goal = Held(table[member], world.CreatureObjects[member], radius);
       float distance = PartyOrders.Distance(goal, held.Position);
       if (X87.AboveOrEqual(0.0, (float) distance))
         return;
-      if (!X87.AboveOrEqual(radius + 1024.0, (float) distance))
+      if (!X87.AboveOrEqual(radius + LetGo, (float) distance))
       {
         seams.Lost(member);
       }
@@ -193,7 +193,7 @@ public sealed class LatchDragging
             }
             seams.Move(o, position, 2);
             seams.Pushed(o);
-            o.ObjectFlags |= 8;
+            o.ObjectFlags |= PulledByHand;
           }
         }
         // Only the base keeps flag 8; the mask clears it on every prop above.
@@ -205,7 +205,7 @@ public sealed class LatchDragging
 
   private static float CarryReach(WorldObject member, WorldObject held)
   {
-    return (float) ((double) member.ModelRadius + (double) held.ModelRadius + 32.0);
+    return (float) ((double) member.ModelRadius + (double) held.ModelRadius + Margin);
   }
 
   private static Vec3 Held(QUAVIRA.Core.Physics.Creature me, WorldObject body, float reach)

@@ -75,7 +75,7 @@ public sealed class LatchPulls
     Vec3 position = creature.Position;
     // Only X passes through LoadStore; Y and Z are taken as given.
     creature.Position = new Vec3((float) X87.LoadStore(to.X), to.Y, to.Z);
-    MoveHeld(body, position, 768f, (byte) 1);
+    MoveHeld(body, position, Reach, (byte) 1);
     seams.PushedExtensions(pushList);
   }
 
@@ -99,7 +99,7 @@ public sealed class LatchPulls
     {
       Vec3 position = prop.Position;
       // A lone prop is first raised by 512, then carried.
-      prop.Position = new Vec3(prop.Position.X, (float) ((double) prop.Position.Y + 512.0), prop.Position.Z);
+      prop.Position = new Vec3(prop.Position.X, (float) ((double) prop.Position.Y + Lift), prop.Position.Z);
       MoveHeld(prop, position, 0.0f, (byte) 0);
       int hit = Carry(prop, to, 0.0f);
       // Climbing applies only when both the carried prop and the prop it hit are climbable. The
@@ -111,9 +111,9 @@ public sealed class LatchPulls
           QUAVIRA.Core.Physics.Creature creature = table[steered.Invoke()];
           position = prop.Position;
           // Raised to 64 below the top of the steered creature, then carried with a radius of 768.
-          prop.Position = new Vec3(prop.Position.X, (float) ((double) creature.Height + (double) creature.Position.Y + -64.0), prop.Position.Z);
-          MoveHeld(prop, position, 768f, (byte) 0);
-          Carry(prop, to, 768f);
+          prop.Position = new Vec3(prop.Position.X, (float) ((double) creature.Height + (double) creature.Position.Y + OverHead), prop.Position.Z);
+          MoveHeld(prop, position, Reach, (byte) 0);
+          Carry(prop, to, Reach);
           position = prop.Position;
           // Lowered by the creature's Height from wherever the carry left it.
           prop.Position = new Vec3(prop.Position.X, (float) ((double) prop.Position.Y - (double) creature.Height), prop.Position.Z);

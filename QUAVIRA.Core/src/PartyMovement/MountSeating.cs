@@ -99,7 +99,7 @@ public sealed class MountSeating
                 int turned = CreatureMotion.AngleDifference(X87.Chop(monster.Angles.Y),
                     X87.Chop(m.Angles.Y));
 
-                if (seams.RidersFollowTurns(slot) && (turned > TurnTolerance || turned < -32))
+                if (seams.RidersFollowTurns(slot) && (turned > TurnTolerance || turned < -TurnTolerance))
                 {
                     seams.Turn(rider, X87.Chop(monster.Angles.Y));
                 }

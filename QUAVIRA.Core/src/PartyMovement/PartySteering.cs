@@ -182,11 +182,11 @@ namespace QUAVIRA.Core.PartyMovement
             // survived.
             mover.LastStep = VectorMath.Delta(old, mover.Position);
 
-            var request = new MoveRequest { OldPosition = old, Object = hostBody, Radius = 768.0f, Mode = 3 };
+            var request = new MoveRequest { OldPosition = old, Object = hostBody, Radius = MoveRadius, Mode = WalkMode };
             seams.Move(request);
             seams.AfterMove(member, moving);
             // Head bob runs only when the collision move did not report bit 8.
-            body.DoBob = (request.WallHit & 8) == 0 ? 1 : 0;
+            body.DoBob = (request.WallHit & BlockedBit) == 0 ? 1 : 0;
 
             Vec3 delta = VectorMath.Delta(old, mover.Position);
             // The vertical change is kept before flattening because falls are judged on it.
