@@ -213,7 +213,7 @@ public sealed class EffectSteering
         // passed in.
         if (caster.DeathState == 3)
         {
-            effect.Word44 = 1000;
+            effect.Word44 = DyingAim;
             effect.Target = -1;
         }
 
@@ -304,7 +304,7 @@ public sealed class EffectSteering
 
         Vec3 end = effect.Position;
         // This is one frame of flight; FrameMs 50 at Speed 600 gives 30 units.
-        float reach = (float)(_effects.FrameMs * 0.001 * effect.Speed);
+        float reach = (float)(_effects.FrameMs * MsToSeconds * effect.Speed);
         Vec3 destination = VectorMath.Delta(VectorMath.Scale(effect.Direction, reach), end);
 
         int result = (effect.Kind == 0 ? _seams.WaterHit(destination, ref end) : _seams.LevelHit(destination, ref end)) & 4;
@@ -358,7 +358,7 @@ public sealed class EffectSteering
             Settle(effect, end);
 
             // A face that points up or down offers nothing to bounce off.
-            if (!X87.AboveOrEqual(X87.Abs(normal.Y), 0.03))
+            if (!X87.AboveOrEqual(X87.Abs(normal.Y), UprightLimit))
             {
                 Bounce(effect, unclipped, normal);
             }
@@ -383,7 +383,7 @@ public sealed class EffectSteering
         double unclippedAlongNormal = (unclipped.Y * (double)normal.Y) + (unclipped.X * (double)normal.X) + (unclipped.Z * (double)normal.Z);
         double settledAlongNormal = (effect.Position.Y * (double)normal.Y) + (effect.Position.X * (double)normal.X) + (effect.Position.Z * (double)normal.Z);
 
-        Vec3 movedAlongNormal = VectorMath.Scale(normal, (float)(-(unclippedAlongNormal - settledAlongNormal) * 2.0));
+        Vec3 movedAlongNormal = VectorMath.Scale(normal, (float)(-(unclippedAlongNormal - settledAlongNormal) * BounceScale));
         Vec3 origin = effect.Position;
         Vec3 end = new Vec3((float)(origin.X + movedAlongNormal.X), (float)(origin.Y + movedAlongNormal.Y), (float)(origin.Z + movedAlongNormal.Z));
         effect.Position = end;
@@ -459,7 +459,7 @@ public sealed class EffectSteering
     {
         int owner = effect.Target;
         int victim = -1;
-        float best = 9.999999E+06f;
+        float best = NoDistance;
 
         foreach (WorldObject obj in Around(effect.Position))
         {
@@ -485,7 +485,7 @@ public sealed class EffectSteering
             float remembered = (float)dist;
             // Only a strictly farther creature is skipped, so a later one at the same distance
             // wins.
-            if (X87.Above(dist, best) || X87.Above(X87.Abs(offset.Y), 2048.0))
+            if (X87.Above(dist, best) || X87.Above(X87.Abs(offset.Y), HeightLimit))
             {
                 continue;
             }
@@ -510,7 +510,7 @@ public sealed class EffectSteering
     public void Accelerate(Effect effect)
     {
         int victim = -1;
-        float best = 9.999999E+06f;
+        float best = NoDistance;
 
         foreach (WorldObject obj in Around(effect.Position))
         {
@@ -528,7 +528,7 @@ public sealed class EffectSteering
             Vec3 offset = VectorMath.Delta(effect.Position, creature.Position);
             double dist = VectorMath.Magnitude(offset);
             float remembered = (float)dist;
-            if (X87.Above(dist, best) || X87.BitsAbove(remembered, 3000f) || X87.Above(X87.Abs(offset.Y), 2048.0))
+            if (X87.Above(dist, best) || X87.BitsAbove(remembered, ReachLimit) || X87.Above(X87.Abs(offset.Y), HeightLimit))
             {
                 continue;
             }
@@ -544,7 +544,7 @@ public sealed class EffectSteering
         }
 
         float floor = (float)(effect.Length * (double)BaseShare);
-        effect.Speed = (float)(((best * (double)0.00033333332976326346) * (double)0.800000011920929 * effect.Length) + floor);
+        effect.Speed = (float)(((best * (double)NearnessScale) * (double)NearnessShare * effect.Length) + floor);
     }
 
     /// <summary>
@@ -574,7 +574,7 @@ public sealed class EffectSteering
 
             // The gap between the effect's height and the top and bottom of the creature, taken
             // through the integer converter and clamped at zero.
-            int gapAbove = NotBelowZero(X87.Chop(creature.Position.Y - (center.Y + 1200.0)));
+            int gapAbove = NotBelowZero(X87.Chop(creature.Position.Y - (center.Y + RadialFloor)));
             // With the center at Y 0 and a creature standing at Y 1500, gapAbove is 300 and gapBelow is 0,
             // so the vertical gap is 300.
             int gapBelow = NotBelowZero(X87.Chop(center.Y - (creature.Position.Y + (double)creature.Height)));
@@ -583,7 +583,7 @@ public sealed class EffectSteering
             // The Y term is always zero, so this is the flat distance.
             float horizontalDistance = (float)VectorMath.Magnitude(new Vec3(center.X - creature.Position.X, center.Y - center.Y, center.Z - creature.Position.Z));
 
-            if (!X87.BitsBelow(horizontalDistance, 1200f) || verticalGap >= 1200)
+            if (!X87.BitsBelow(horizontalDistance, RadialReach) || verticalGap >= RadialVerticalLimit)
             {
                 continue;
             }
