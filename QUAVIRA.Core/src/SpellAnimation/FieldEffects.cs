@@ -146,7 +146,7 @@ public sealed class FieldEffects
             {
                 if (e.Spell != -1)
                 {
-                    steering.RadialSpell(e.Owner, e.Spell, g.Places![i], 30f, authority);
+                    steering.RadialSpell(e.Owner, e.Spell, g.Places![i], WallStrength, authority);
                 }
             }
         }
@@ -164,13 +164,13 @@ public sealed class FieldEffects
         float angle = (float)
             (EffectSteering.RadianHeading(e.Direction) + QuarterTurnBack);
 
-        int side = 32;
+        int side = WallSide;
         // Fifteen fires, i from 1 to 15. The group's arrays must have room for them from index 0,
         // since a free slot starts at Count 0.
-        for (int i = 1; i < 16; i++)
+        for (int i = 1; i < WallPieces; i++)
         {
             // Out along the current angle, a little to one side.
-            double reach = side + 2048;
+            double reach = side + WallReach;
             Vec3 offset = new Vec3(
                 (float)(X87.Cos(angle) * reach),
                 0f,
@@ -183,11 +183,11 @@ public sealed class FieldEffects
 
             // The height: a curve over the wall, low at the ends.
             double wobble = (i * 0.19634938240051270 + QuarterTurnBack)
-                * 0.63662031009775300;
+                * CurveScale;
             // wobble = (i·π/16 − π/2)·2/π = i/8 − 1, running from −0.875 to 0.875, and height =
             // 1.1 − wobble². For example, i = 8 gives 1.1, clamped to 1, and i = 1 or 15 gives
             // about 0.334.
-            float height = (float)(1.1 - wobble * (float)wobble);
+            float height = (float)(CurveTop - wobble * (float)wobble);
             if (X87.BitsAbove(height, 1f))
             {
                 height = 1f;
@@ -240,7 +240,7 @@ public sealed class FieldEffects
         {
             if (e.Spell != -1)
             {
-                steering.RadialSpell(e.Owner, e.Spell, e.Position, 15f, authority);
+                steering.RadialSpell(e.Owner, e.Spell, e.Position, DropStrength, authority);
             }
         }
     }
@@ -257,7 +257,7 @@ public sealed class FieldEffects
         {
             // Word44 counts milliseconds down. The fly stings on every tick once it is under 1000.
             e.Word44 -= effects.FrameMs;
-            bool sting = e.Word44 < 1000;
+            bool sting = e.Word44 < SwarmStingMs;
             // Travel adds this tick's distance, frame ms × 0.001 × Speed. For example, 20 ms at
             // speed 500 adds 10.
             double frame = effects.FrameMs * MsToSeconds * e.Speed;
@@ -284,7 +284,7 @@ public sealed class FieldEffects
             // now and keeps whatever target it has.
             if (!X87.AboveOrEqual(e.Length, effects.FrameMs * MsToSeconds * e.Speed + e.Travel))
             {
-                e.Word44 = 4000;
+                e.Word44 = SwarmSettleMs;
                 e.Phase = 1;
             }
 
@@ -292,7 +292,7 @@ public sealed class FieldEffects
             // tick.
             if (sting && e.Spell != -1)
             {
-                steering.RadialSpell(e.Owner, e.Spell, e.Position, 1f, authority);
+                steering.RadialSpell(e.Owner, e.Spell, e.Position, SwarmStrength, authority);
             }
         }
         else if (e.Phase == 1)
@@ -320,7 +320,7 @@ public sealed class FieldEffects
                 e.Word44 -= effects.FrameMs;
                 if (e.Spell != -1)
                 {
-                    steering.RadialSpell(e.Owner, e.Spell, e.Position, 1f, authority);
+                    steering.RadialSpell(e.Owner, e.Spell, e.Position, SwarmStrength, authority);
                 }
             }
             else
@@ -352,7 +352,7 @@ public sealed class FieldEffects
 
             // A fly farther than the model radius plus 513 from the point at three quarters of the
             // creature's height loses its target, but it still holds where it is.
-            float far = radius + 513;
+            float far = radius + SwarmMargin;
             if (X87.Above(VectorMath.Magnitude(VectorMath.Delta(e.Position, middle)), far))
             {
                 e.Target = -1;
@@ -364,7 +364,7 @@ public sealed class FieldEffects
         }
 
         // Every landing, with or without a target, holds for 4000 ms.
-        e.Word44 = 4000;
+        e.Word44 = SwarmSettleMs;
         e.Phase = 1;
     }
 
@@ -396,9 +396,9 @@ public sealed class FieldEffects
         if (e.Phase == 0)
         {
             // The start place is a whole step. Size later also carries a fraction.
-            int start = random.Next(1023);
+            int start = random.Next(PixieSteps);
             e.Size = start;
-            Vec3 mid = VectorMath.Scale(new Vec3(trig.Sine(start), 0f, trig.Cosine(start)), 256f);
+            Vec3 mid = VectorMath.Scale(new Vec3(trig.Sine(start), 0f, trig.Cosine(start)), PixieRadius);
             e.Position = VectorMath.Sum(mid, center);
             e.Aux0 = seams.Emit(PixieEmitter, e.Position, default(Vec3));
             e.Phase = 1;
@@ -416,7 +416,7 @@ public sealed class FieldEffects
         // A step becomes an angle of step × 6.28 / 1024 radians.
         float x = (float)X87.Sin(offset * TwoPi * StepToTurn);
         float z = (float)X87.Cos(e.Size * TwoPi * StepToTurn);
-        e.Position = VectorMath.Sum(VectorMath.Scale(new Vec3(x, 0f, z), 256f), center);
+        e.Position = VectorMath.Sum(VectorMath.Scale(new Vec3(x, 0f, z), PixieRadius), center);
 
         seams.UpdateEmitter(e.Aux0, EmitterMove, e.Position, e.Direction);
 
@@ -430,7 +430,7 @@ public sealed class FieldEffects
             e.Spell = -1;
         }
 
-        if (X87.BitsAbove(e.Length, 10f))
+        if (X87.BitsAbove(e.Length, PixieTime))
         {
             End(e);
         }
@@ -471,7 +471,7 @@ public sealed class FieldEffects
 
         // Past ten seconds of age, both emitters stop together, and an Aux0 of 0 means they never
         // started. The body is not moved on this tick.
-        if (X87.BitsAbove(e.VortexAge, 10f))
+        if (X87.BitsAbove(e.VortexAge, VortexLife))
         {
             if (e.Aux0 != 0)
             {
@@ -510,7 +510,7 @@ public sealed class FieldEffects
 
         if (strike && e.Spell != -1)
         {
-            steering.RadialSpell(e.Owner, e.Spell, e.Position, 1f, authority);
+            steering.RadialSpell(e.Owner, e.Spell, e.Position, VortexStrength, authority);
         }
 
         // On a bounce with the same target, pick a new one.
@@ -534,12 +534,12 @@ public sealed class FieldEffects
     private int VortexFadeLevel(Effect e)
     {
         // Below age 2 the level is (1 − age/2) × 8, so age 0 gives 8 and age 1 gives 4.
-        if (X87.BitsBelow(e.VortexAge, 2f))
+        if (X87.BitsBelow(e.VortexAge, VortexFade))
         {
-            return X87.Chop((1 - e.VortexAge * 0.5) * 8);
+            return X87.Chop((1 - e.VortexAge * FadeShare) * FadeLevels);
         }
 
-        double remaining = 10 - e.VortexAge;
+        double remaining = VortexLife - e.VortexAge;
         // Between ages 2 and 8 the level is 0.
         if (!X87.Below(remaining, 2))
         {
@@ -549,7 +549,7 @@ public sealed class FieldEffects
         // In the last two seconds the fade is sent to the main emitter on every tick. With 1 s
         // remaining the level is 4.
         seams.UpdateEmitter(e.Aux0, EmitterFade, default(Vec3), default(Vec3));
-        return X87.Chop((1 - remaining * 0.5) * 8);
+        return X87.Chop((1 - remaining * FadeShare) * FadeLevels);
     }
 
     /// <summary>
@@ -559,11 +559,11 @@ public sealed class FieldEffects
     {
         // Size holds the swing step, growing by 512 a second with no wrap here. The sine table is
         // read at its whole part.
-        e.Size = (float)(effects.FrameSeconds * 512d + e.Size);
+        e.Size = (float)(effects.FrameSeconds * SwingStepsPerSecond + e.Size);
         // (Z, 0, −X) is the flat heading turned a quarter turn, so the swing runs sideways to
         // travel.
         Vec3 sideways = new Vec3(e.Direction.Z, 0f, -e.Direction.X);
-        float reach = (float)(trig.Sine(X87.Chop(X87.Floor(e.Size))) * 400d);
+        float reach = (float)(trig.Sine(X87.Chop(X87.Floor(e.Size))) * SwingReach);
         e.VortexSwing = VectorMath.Scale(sideways, reach);
         e.Position = VectorMath.Sum(e.VortexSwing, e.Position);
     }
