@@ -93,7 +93,7 @@ internal static class ParticleSteps
             // dip lowers or raises the point.
             var tilt = X87.Abs(p.Offset) * RingTilt;
             var dip = (float)X87.Sin(tilt);
-            var til = VectorMath.Normalized(VectorMath.Scale(unit, (float)(X87.Cos(tilt) * 999999.0)));
+            var til = VectorMath.Normalized(VectorMath.Scale(unit, (float)(X87.Cos(tilt) * RingFlatten)));
             var flat = X87.Above(0.0, p.Offset) ? til.Y - dip : til.Y + dip;
             var points = VectorMath.Normalized(til with { Y = flat });
             var arm = VectorMath.Scale(points, p.Radius);

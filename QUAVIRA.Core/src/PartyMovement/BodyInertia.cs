@@ -94,11 +94,11 @@ public void Walk(
   // Leftover milliseconds carry over, so short frames still add up to steps. For example, 130 ms
   // gives 2 body steps and keeps 10 ms, and gives 4 bob steps and keeps 10 ms.
   BodyMs += clock.Milliseconds;
-  int bodySteps = BodyMs / 60;
-  BodyMs -= bodySteps * 60;
+  int bodySteps = BodyMs / StepMs;
+  BodyMs -= bodySteps * StepMs;
   BobMs += clock.Milliseconds;
-  int bobSteps = BobMs / 30;
-  BobMs -= bobSteps * 30;
+  int bobSteps = BobMs / BobStepMs;
+  BobMs -= bobSteps * BobStepMs;
   Forward = Gather(Forward, keys.Forward, keys.Back, bodySteps);
   Back = Gather(Back, keys.Back, keys.Forward, bodySteps);
   Right = Gather(Right, keys.MoveRight, keys.MoveLeft, bodySteps);
@@ -120,7 +120,7 @@ public void Walk(
   {
     if (opposite)
       return Math.Max(0, step - 2 * steps);
-    return held ? Math.Min(9, step + steps) : Math.Max(0, step - steps);
+    return held ? Math.Min(MaxStep, step + steps) : Math.Max(0, step - steps);
   }
 
 /// <summary>
@@ -134,26 +134,26 @@ private void BobOnce(MovementKeys keys, int steps)
   {
     if (!keys.Walks)
       return;
-    Bob = (Bob + steps) % 16;
+    Bob = (Bob + steps) % BobSteps;
   }
   else
   {
-    if (Bob > 5 && Bob < 10)
+    if (Bob > BobRiseFrom && Bob < BobSettle)
     {
-      Bob = Bob + steps > 10 ? 10 : Bob + steps;
+      Bob = Bob + steps > BobSettle ? BobSettle : Bob + steps;
     }
     else
     {
-      if (Bob > 10)
+      if (Bob > BobSettle)
       {
         Bob += steps;
-        if (Bob >= 16)
+        if (Bob >= BobSteps)
         {
           Bob = 0;
           return;
         }
       }
-      if (Bob >= 6)
+      if (Bob >= BobFallFrom)
         return;
       Bob = Bob - steps < 0 ? 0 : Bob - steps;
     }
@@ -170,28 +170,28 @@ private void BobOnce(MovementKeys keys, int steps)
     v.ViewRoll = 0.0f;
     Vec3 turn = v.Turn;
     if (keys.LookLeft)
-      turn.Y = (float) (turn.Y - clock.Throttle * 16.0);
+      turn.Y = (float) (turn.Y - clock.Throttle * LookRate);
     if (keys.LookRight)
-      turn.Y = (float) (clock.Throttle * 16.0 + turn.Y);
+      turn.Y = (float) (clock.Throttle * LookRate + turn.Y);
     if (keys.LookUp)
-      turn.X = (float) (turn.X - clock.Throttle * 16.0);
+      turn.X = (float) (turn.X - clock.Throttle * LookRate);
     if (keys.LookDown)
-      turn.X = (float) (clock.Throttle * 16.0 + turn.X);
+      turn.X = (float) (clock.Throttle * LookRate + turn.X);
     v.Turn = turn;
     v.MouseAdjust = turn;
     Vec3 step = v.Step;
     // Speed is Inertia × 128 × Throttle. For example, Forward at 4 adds 0.4 × 128 = 51.2 per unit
     // of throttle.
-    step.Z = (float) ((double) Inertia[Forward] * 128.0 * clock.Throttle + step.Z);
+    step.Z = (float) ((double) Inertia[Forward] * StepRate * clock.Throttle + step.Z);
     // On a boat only forward inertia moves the body. Back and side inertia and the lean are
     // ignored.
     if (!onBoat)
     {
-      step.Z = (float) (step.Z - (double) Inertia[Back] * 128.0 * clock.Throttle);
-      step.X = (float) (step.X - (double) Inertia[Left] * 128.0 * clock.Throttle);
-      v.ViewRoll = (float) ((double) v.ViewRoll - (double) Lean[Left] * 0.75);
-      step.X = (float) ((double) Inertia[Right] * 128.0 * clock.Throttle + step.X);
-      v.ViewRoll = (float) ((double) Lean[Right] * 0.75 + (double) v.ViewRoll);
+      step.Z = (float) (step.Z - (double) Inertia[Back] * StepRate * clock.Throttle);
+      step.X = (float) (step.X - (double) Inertia[Left] * StepRate * clock.Throttle);
+      v.ViewRoll = (float) ((double) v.ViewRoll - (double) Lean[Left] * LeanRate);
+      step.X = (float) ((double) Inertia[Right] * StepRate * clock.Throttle + step.X);
+      v.ViewRoll = (float) ((double) Lean[Right] * LeanRate + (double) v.ViewRoll);
     }
     v.Step = step;
   }
