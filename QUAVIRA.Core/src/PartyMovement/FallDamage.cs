@@ -62,8 +62,8 @@ public sealed class FallDamage
           bool hard;
           switch (how)
           {
-            case 4:
-            case 5:
+            case Landing:
+            case LandingHard:
               hard = true;
               break;
             default:
@@ -75,21 +75,21 @@ public sealed class FallDamage
         if (halve)
         {
           damage /= 2;
-          if (damage > 6)
-            damage = 6;
+          if (damage > LandingCap)
+            damage = LandingCap;
         }
         // A tough member whose halved damage falls below 2 takes no hurt at all.
         if (seams.Traits.HasTrait(partyMember, ToughTrait))
         {
           damage /= 2;
-          if (damage < 2)
+          if (damage < SmallestHurt)
             continue;
         }
         // Athletics comes off first. A fifth becomes a bonus and the rest sets the die, with at
         // least 2 sides. For example, damage 12 and skill 2 give Dice(1, 8, 2). Negative values
         // give Dice(1, 2, 0).
         int reduced = damage - seams.SkillLevel(partyMember, Athletics);
-        int bonus = reduced / 5;
+        int bonus = reduced / BonusShare;
         int sides = reduced - bonus;
         if (sides < 2)
           sides = 2;
