@@ -11,15 +11,15 @@ namespace QUAVIRA.Core.Items;
 /// </summary>
 public sealed class ItemUse
 {
-    private readonly IReadOnlyList<ItemKind> bbb;
-    private readonly IReadOnlyList<SpellPlace> bbc;
-    private readonly Func<int, int> bbd;
-    private readonly Equipment bbe;
-    private readonly CreatureTable bbf;
-    private readonly IReadOnlyList<PartyMember> bbg;
-    private readonly GameRandom bbh;
-    private readonly IItemNoticeSeams bbi;
-    private readonly IItemUseSeams bbj;
+    private readonly IReadOnlyList<ItemKind> _kinds;
+    private readonly IReadOnlyList<SpellPlace> _spells;
+    private readonly Func<int, int> _itemSpell;
+    private readonly Equipment _equipment;
+    private readonly CreatureTable _table;
+    private readonly IReadOnlyList<PartyMember> _party;
+    private readonly GameRandom _random;
+    private readonly IItemNoticeSeams _notices;
+    private readonly IItemUseSeams _seams;
 
     /// <summary>Bit 16 of <see cref="QUAVIRA.Core.Fight.InventoryItem.Flags"/>: the item has been used.</summary>
     public const byte Invoked = 16;
@@ -51,15 +51,15 @@ public sealed class ItemUse
     /// <summary>Hands the item kind catalogue, the spell table, the spell-of-item lookup, the equipment rules, the live member table, the party, the random source and the seams.</summary>
     public ItemUse(IReadOnlyList<ItemKind> kinds, IReadOnlyList<SpellPlace> spells, Func<int, int> itemSpell, Equipment equipment, CreatureTable table, IReadOnlyList<PartyMember> party, GameRandom random, IItemNoticeSeams notices, IItemUseSeams seams)
     {
-        bbb = kinds;
-        bbc = spells;
-        bbd = itemSpell;
-        bbe = equipment;
-        bbf = table;
-        bbg = party;
-        bbh = random;
-        bbi = notices;
-        bbj = seams;
+        _kinds = kinds;
+        _spells = spells;
+        _itemSpell = itemSpell;
+        _equipment = equipment;
+        _table = table;
+        _party = party;
+        _random = random;
+        _notices = notices;
+        _seams = seams;
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ public sealed class ItemUse
     public List<int> UseList(PartyMember member, int mode)
     {
         // An item is usable when the equipment rules report a restriction below 1 for this member.
-        bool Usable(int s, int id) => bbe.Restricted(member, id) < 1;
+        bool Usable(int s, int id) => _equipment.Restricted(member, id) < 1;
         List<int> list = [];
         InventoryItem[] items = member.Items;
         if (mode == 1)
@@ -96,14 +96,14 @@ public sealed class ItemUse
             short id = items[index].Id;
             // Usable stock of category 0 or 9 comes ahead of other categories, so the next pass
             // takes the complement.
-            if (id != 0 && bbb[id].Category is 0 or 9 && bbb[id].UseKind > 0 && Usable(index, id))
+            if (id != 0 && _kinds[id].Category is 0 or 9 && _kinds[id].UseKind > 0 && Usable(index, id))
             list.Add(index);
         }
 
         for (int index = 0; index < 56; index++)
         {
             short id = items[index].Id;
-            if (id != 0 && bbb[id].Category is not (0 or 9) && bbb[id].UseKind > 0 && Usable(index, id))
+            if (id != 0 && _kinds[id].Category is not (0 or 9) && _kinds[id].UseKind > 0 && Usable(index, id))
             list.Add(index);
         }
 
@@ -112,7 +112,7 @@ public sealed class ItemUse
             short id = items[index].Id;
             // This pass takes only items with no use kind, so an item with both a use kind and a
             // spell was already listed and no slot appears twice.
-            if (id != 0 && items[index].Spell > 0 && bbb[id].UseKind == 0 && Usable(index, id))
+            if (id != 0 && items[index].Spell > 0 && _kinds[id].UseKind == 0 && Usable(index, id))
             list.Add(index);
         }
 
@@ -122,7 +122,7 @@ public sealed class ItemUse
             short id = items[index].Id;
             if (index is >= 75 and <= 77)
             continue;
-            if (id != 0 && (items[index].Spell > 0 || bbb[id].UseKind > 0) && Usable(index, id))
+            if (id != 0 && (items[index].Spell > 0 || _kinds[id].UseKind > 0) && Usable(index, id))
             list.Add(index);
         }
 
@@ -136,8 +136,8 @@ public sealed class ItemUse
     /// </summary>
     public int WornTick(int memberNumber, int tick, uint worldSeconds)
     {
-        PartyMember record = bbg[memberNumber];
-        Creature creature = bbf[memberNumber];
+        PartyMember record = _party[memberNumber];
+        Creature creature = _table[memberNumber];
         int flags = 0;
         // Whole minutes of world time; e.g. 7260 seconds is minute 121.
         int minute = (int)(worldSeconds / 60u);
@@ -145,29 +145,29 @@ public sealed class ItemUse
         {
             // Each check compares against a fresh draw every tick, so the strike falls on a random
             // minute. The ability check and the hit point check draw independently.
-            if (minute % 360 == bbh.Next(360))
+            if (minute % 360 == _random.Next(360))
             {
-                int which = bbh.Next(8);
+                int which = _random.Next(8);
                 // An ability never drops below 1.
                 if (record.Abilities[which] > 1)
                 {
-                    bbj.CurseLine(memberNumber, CurseLine.AbilityLost, which);
+                    _seams.CurseLine(memberNumber, CurseLine.AbilityLost, which);
                     record.Abilities[which]--;
                     // The creature copy is refreshed after the decrement, so it gets the lowered
                     // value.
-                    bbj.CopyAbilityToCreature(memberNumber, which, record.Abilities[which]);
+                    _seams.CopyAbilityToCreature(memberNumber, which, record.Abilities[which]);
                     flags = 1;
                 }
             }
 
-            if (minute % 360 == bbh.Next(360) && record.MaxHitPoints > 1)
+            if (minute % 360 == _random.Next(360) && record.MaxHitPoints > 1)
             {
-                int drop = bbh.Next(3) + 1;
+                int drop = _random.Next(3) + 1;
                 // The drop is clamped so the cap stays at least 1; e.g. a cap of 3 and a roll of 3
                 // drop only 2.
                 if (record.MaxHitPoints - drop < 1)
                 drop = record.MaxHitPoints - 1;
-                bbj.CurseLine(memberNumber, drop == 1 ? CurseLine.LifeLostOne : CurseLine.LifeLost, drop);
+                _seams.CurseLine(memberNumber, drop == 1 ? CurseLine.LifeLostOne : CurseLine.LifeLost, drop);
                 short cap = (short)(record.MaxHitPoints - drop);
                 record.MaxHitPoints = cap < 1 ? (short)1 : cap;
                 // Current hit points fall by the same amount but are kept at least 1, so disease
@@ -182,7 +182,7 @@ public sealed class ItemUse
             // The sheet is told only when disease changed something; regeneration and curse
             // changes below do not trigger it.
             if (flags != 0)
-            bbj.TellSheet(memberNumber);
+            _seams.TellSheet(memberNumber);
         }
 
         for (int index = 60; index < 78; index++)
@@ -192,7 +192,7 @@ public sealed class ItemUse
             continue;
             // Regeneration applies only on every third tick and not while trait 43 is usable. It
             // is capped at the record's hit point cap.
-            if (slot.Regeneration > 0 && !bbj.Traits.TraitUsable(memberNumber, 43) && tick % 3 == 0)
+            if (slot.Regeneration > 0 && !_seams.Traits.TraitUsable(memberNumber, 43) && tick % 3 == 0)
             {
                 short hp = (short)(creature.MemberHitPoints + slot.Regeneration);
                 creature.MemberHitPoints = hp > record.MaxHitPoints ? record.MaxHitPoints : hp;
@@ -200,7 +200,7 @@ public sealed class ItemUse
                 flags |= 1;
             }
 
-            ItemKind kind = bbb[slot.Id];
+            ItemKind kind = _kinds[slot.Id];
             // Only a worn item with flag bit 2 and a draining curse (effect 1) acts. The period
             // must be at least 1, which also keeps the modulo off zero.
             if ((slot.Flags & 2) != 0 && kind.Cursed == 1 && kind.CurseEffect == 1 && kind.CurseTicks >= 1 && tick % kind.CurseTicks == 0)
@@ -211,14 +211,14 @@ public sealed class ItemUse
                 {
                     creature.HitPoints--;
                     creature.MemberHitPoints = creature.HitPoints;
-                    bbj.CurseLine(memberNumber, CurseLine.Drained, index);
+                    _seams.CurseLine(memberNumber, CurseLine.Drained, index);
                 }
                 else
                 {
                     creature.HitPoints = 1;
-                    bbj.CurseKills(memberNumber);
+                    _seams.CurseKills(memberNumber);
                     if (creature.DeathState != DeathStates.Alive)
-                    bbj.CurseLine(memberNumber, CurseLine.Killed, index);
+                    _seams.CurseLine(memberNumber, CurseLine.Killed, index);
                 }
                 // Bit 1 reports the curse even when the kill hook left the member alive.
                 flags |= 3;
@@ -242,11 +242,11 @@ public sealed class ItemUse
         // bit stays set.
         if ((stock.Flags & Invoked) != 0)
         {
-            bbi.Notice(ItemNotice.Failed);
+            _notices.Notice(ItemNotice.Failed);
             return;
         }
 
-        ItemKind item = bbb[kind];
+        ItemKind item = _kinds[kind];
         byte parameter = item.InvokeParameter;
         bool learned = false;
         int placeIndex = 0;
@@ -290,9 +290,9 @@ public sealed class ItemUse
                 LearnSpell(member, parameter);
                 // The spell's table entry is found through the item-spell lookup, and the mana
                 // rise applies to that spell's school.
-                placeIndex = bbd(parameter);
-                school = bbc[placeIndex].School;
-                short cost = bbc[placeIndex].Mana;
+                placeIndex = _itemSpell(parameter);
+                school = _spells[placeIndex].School;
+                short cost = _spells[placeIndex].Mana;
                 short maximum = member.MaxMana[school];
                 short raised = (short)(maximum + ManaStep);
                 // A school with no mana starts at the spell's cost, at least 20. Otherwise the cap
@@ -315,20 +315,20 @@ public sealed class ItemUse
         if (item.InvokeConsumes != 0)
         {
             stock.Id = 0;
-            bbe.Wear(member);
+            _equipment.Wear(member);
             // Only worn slots are redrawn here.
             if (slot >= 60 && slot <= 78)
-            bbj.RedrawWornSlot(member, slot);
+            _seams.RedrawWornSlot(member, slot);
         }
 
         if (learned)
-        bbj.Taught(kind, new Teaching(item.InvokeKind, parameter, placeIndex, school, skillNewlyTaught));
+        _seams.Taught(kind, new Teaching(item.InvokeKind, parameter, placeIndex, school, skillNewlyTaught));
         else
-        bbi.Notice(ItemNotice.Failed);
+        _notices.Notice(ItemNotice.Failed);
     }
 
     /// <summary>Sets a learned spell's bit in the member's known spells.</summary>
-    public void LearnSpell(PartyMember member, int id) => LearnSpell(member, bbc, id);
+    public void LearnSpell(PartyMember member, int id) => LearnSpell(member, _spells, id);
 
     /// <summary>
     /// Sets a learned spell's bit in the member's known spells, looking the spell up in the given table.

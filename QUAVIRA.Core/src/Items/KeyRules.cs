@@ -10,11 +10,11 @@ namespace QUAVIRA.Core.Items;
 /// </summary>
 public sealed class KeyRules
 {
-    private readonly IReadOnlyList<ItemKind> bbl;
-    private readonly IReadOnlyList<PartyMember> bbm;
-    private readonly CreatureTable bbn;
-    private readonly IKeySeams bbo;
-    private readonly IInventorySeams bbp;
+    private readonly IReadOnlyList<ItemKind> _kinds;
+    private readonly IReadOnlyList<PartyMember> _party;
+    private readonly CreatureTable _table;
+    private readonly IKeySeams _seams;
+    private readonly IInventorySeams _inventorySeams;
 
     /// <summary>An entity's object id holds 100000 per unit of its first coordinate.</summary>
     private const int EntityIds = 100000;
@@ -22,11 +22,11 @@ public sealed class KeyRules
     /// <summary>Hands the item kind catalogue, the party, the live member table, and the seams for keys and for an inventory change.</summary>
     public KeyRules(IReadOnlyList<ItemKind> kinds, IReadOnlyList<PartyMember> party, CreatureTable table, IKeySeams seams, IInventorySeams inventorySeams)
     {
-        bbl = kinds;
-        bbm = party;
-        bbn = table;
-        bbo = seams;
-        bbp = inventorySeams;
+        _kinds = kinds;
+        _party = party;
+        _table = table;
+        _seams = seams;
+        _inventorySeams = inventorySeams;
     }
 
     /// <summary>The mark appended to a relabelled key's name.</summary>
@@ -41,19 +41,19 @@ public sealed class KeyRules
     {
         // Only members 0-5 who are in use and alive can try a key; any other member fails without
         // a line.
-        if (member < 0 || member >= 6 || bbn[member].InUse == 0 || bbn[member].DeathState != DeathStates.Alive)
+        if (member < 0 || member >= 6 || _table[member].InUse == 0 || _table[member].DeathState != DeathStates.Alive)
         return false;
         if (slot == -1)
         {
-            bbo.Talk(member, KeyTalk.NothingInHand);
+            _seams.Talk(member, KeyTalk.NothingInHand);
             return false;
         }
 
-        short held = bbm[member].Items[slot].Id;
+        short held = _party[member].Items[slot].Id;
         // An empty slot fails without a line.
         if (held == 0)
         return false;
-        bbo.Talk(member, held == key ? KeyTalk.Fits : KeyTalk.WrongItem);
+        _seams.Talk(member, held == key ? KeyTalk.Fits : KeyTalk.WrongItem);
         return held == key;
     }
 
@@ -63,8 +63,8 @@ public sealed class KeyRules
     /// </summary>
     public void SetStats(int member, int slot, int spell, Dice damage, int enchantment, int hitBonus, int charges)
     {
-        InventoryItem item = bbm[member].Items[slot];
-        byte[] name = bbl[item.Id].Name;
+        InventoryItem item = _party[member].Items[slot];
+        byte[] name = _kinds[item.Id].Name;
         // The kind's name ends at its first zero byte; with no zero byte the whole array is the
         // name.
         int end = Array.IndexOf(name, (byte)0);
@@ -79,7 +79,7 @@ public sealed class KeyRules
         // The enchantment value is stored as the item's heft.
         item.Heft = (short)enchantment;
         item.HitBonus = (short)hitBonus;
-        bbp.TellItem(member, slot);
+        _inventorySeams.TellItem(member, slot);
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ public sealed class KeyRules
             if (!aboard)
             continue;
             // A switch with no key item never matches.
-            if (wanted.KeyItem > 0 && wanted.KeyItem == bbm[member].Items[slot].Id)
+            if (wanted.KeyItem > 0 && wanted.KeyItem == _party[member].Items[slot].Id)
             return true;
         }
 

@@ -14,11 +14,11 @@ namespace QUAVIRA.Core.Items;
 /// </remarks>
 public sealed class NpcTrade
 {
-    private readonly NpcTalk bbq;
-    private readonly IReadOnlyList<ItemKind> bbr;
-    private readonly TreasureRules bbs;
-    private readonly GameRandom bbt;
-    private readonly INpcTradeSeams bbu;
+    private readonly NpcTalk _npc;
+    private readonly IReadOnlyList<ItemKind> _kinds;
+    private readonly TreasureRules _treasure;
+    private readonly GameRandom _random;
+    private readonly INpcTradeSeams _seams;
 
     /// <summary>The merchant's stock capacity.</summary>
     public const int StockSize = 8;
@@ -60,11 +60,11 @@ public sealed class NpcTrade
     /// <summary>Hands the talk state, the item kind catalogue, the treasure rules, the random source and the seams.</summary>
     public NpcTrade(NpcTalk npc, IReadOnlyList<ItemKind> kinds, TreasureRules treasure, GameRandom random, INpcTradeSeams seams)
     {
-        bbq = npc;
-        bbr = kinds;
-        bbs = treasure;
-        bbt = random;
-        bbu = seams;
+        _npc = npc;
+        _kinds = kinds;
+        _treasure = treasure;
+        _random = random;
+        _seams = seams;
     }
 
     /// <summary>
@@ -103,7 +103,7 @@ public sealed class NpcTrade
     /// </summary>
     public int ItemPrice(NpcMind mind, int kind)
     {
-        ItemKind item = bbr[kind];
+        ItemKind item = _kinds[kind];
         int price = item.Price;
         if ((item.Flags & 16) != 0)
         price *= item.Charges.Count * item.Charges.Sides + item.Charges.Bonus;
@@ -126,11 +126,11 @@ public sealed class NpcTrade
     /// </summary>
     public int SellPrice(NpcMind mind, int member, int slot)
     {
-        int itemId = bbq.Record(member).Items[slot].Id;
+        int itemId = _npc.Record(member).Items[slot].Id;
         if (itemId == 0)
         return 0;
         // The sale price is doubled before the buy percentage is applied.
-        int price = bbu.SalePrice(member, itemId, slot) * 2;
+        int price = _seams.SalePrice(member, itemId, slot) * 2;
         if (mind.BuyPercent > 0)
         price = mind.BuyPercent * price / Percent;
         // Only a tenth of the price beyond the purse is paid; e.g. price 300 with a purse of 100
@@ -167,7 +167,7 @@ public sealed class NpcTrade
         {
             // An entry with a nonzero kind passes on its chance roll; otherwise a coin toss
             // decides. Kinds other than 2 and 3 are then skipped.
-            if (!(record.Kind != 0 && bbt.Next(100) < record.Chance) && bbt.Next(2) == 0)
+            if (!(record.Kind != 0 && _random.Next(100) < record.Chance) && _random.Next(2) == 0)
             continue;
             switch (record.Kind)
             {
@@ -186,10 +186,10 @@ public sealed class NpcTrade
                     // A run starts one kind past values[2], takes each kind on its own chance
                     // roll, and stops at the limit. Unlike Place, it never falls back to the last
                     // entry.
-                    for (int times = bbt.Next(sets) + 1;times != 0 && count < limit;times--)
+                    for (int times = _random.Next(sets) + 1;times != 0 && count < limit;times--)
                     {
                         kind++;
-                        if (bbt.Next(100) < record.Chance)
+                        if (_random.Next(100) < record.Chance)
                     {
                         creature.NpcStock[count] = (short)(sign * kind);
                         creature.NpcPrices[count] = ItemPrice(mind, kind);
@@ -204,7 +204,7 @@ public sealed class NpcTrade
                 {
                     // FromLists gets a copy of the values, so any change it makes stays out of the
                     // treasure record.
-                    int kind = bbs.FromLists((int[])record.Values.Clone(), record.ChanceFirst, record.ChanceSecond);
+                    int kind = _treasure.FromLists((int[])record.Values.Clone(), record.ChanceFirst, record.ChanceSecond);
                     if (kind != 0)
                     count = Place(creature, mind, kind, count, limit, sign);
                     break;
@@ -229,7 +229,7 @@ public sealed class NpcTrade
 
         // At the limit only an article (flag 1) is placed, overwriting entry 7; any other kind is
         // dropped.
-        if ((bbr[kind].Flags & 1) != 0)
+        if ((_kinds[kind].Flags & 1) != 0)
         {
             creature.NpcStock[LastEntry] = (short)(sign * kind);
             creature.NpcPrices[LastEntry] = ItemPrice(mind, kind);
@@ -242,10 +242,10 @@ public sealed class NpcTrade
     public int BuyPrice(Creature creature, int member, int entry)
     {
         int price = creature.NpcPrices[entry];
-        if (bbu.Traits.TraitUsable(member, 34))
+        if (_seams.Traits.TraitUsable(member, 34))
         {
             // e.g. ability 15 and price 200 give (95 - 15) * 200 / 100 = 160.
-            price = (HagglerBase - bbq.Record(member).Abilities[HaggleAbility]) * price / Percent;
+            price = (HagglerBase - _npc.Record(member).Abilities[HaggleAbility]) * price / Percent;
             if (price < 1 && creature.NpcPrices[entry] > 0)
             price = 1;
         }
@@ -260,8 +260,8 @@ public sealed class NpcTrade
     public bool Buy(int npcSlot, int member, int entry)
     {
         // The stop time is set before any refusal, so a refused purchase also sets it.
-        bbq.StopTime = ActHoldMs;
-        Creature creature = bbq.Creatures[npcSlot];
+        _npc.StopTime = ActHoldMs;
+        Creature creature = _npc.Creatures[npcSlot];
         NpcMind mind = creature.Mind;
         if (mind is null)
         return false;
@@ -269,23 +269,23 @@ public sealed class NpcTrade
         // Empty entries and negative second-list entries cannot be bought.
         if (item <= 0)
         return false;
-        PartyMember characterRecord = bbq.Record(member);
+        PartyMember characterRecord = _npc.Record(member);
         int price = BuyPrice(creature, member, entry);
         if (price > characterRecord.Gold)
         {
-            bbu.CannotPay(member);
+            _seams.CannotPay(member);
             return false;
         }
 
-        bbu.Line(TradeLine.Bought, member, item, price);
-        bbu.Gold(member, -price);
-        bbu.GiveItem(member, item);
+        _seams.Line(TradeLine.Bought, member, item, price);
+        _seams.Gold(member, -price);
+        _seams.GiveItem(member, item);
         mind.Purse += price;
         creature.NpcStock[entry] = 0;
         creature.NpcPrices[entry] = 0;
-        bbu.TellStock(npcSlot, entry, 0, 0);
+        _seams.TellStock(npcSlot, entry, 0, 0);
         // Warmth grows with the price paid: a random share of a 25th of the price, plus 1.
-        Warm(creature, member, bbt.Next(price / 25) + 1);
+        Warm(creature, member, _random.Next(price / 25) + 1);
         return true;
     }
 
@@ -295,19 +295,19 @@ public sealed class NpcTrade
     /// </summary>
     public bool Sell(int npcSlot, int member, int slot)
     {
-        bbq.StopTime = ActHoldMs;
-        Creature creature = bbq.Creatures[npcSlot];
+        _npc.StopTime = ActHoldMs;
+        Creature creature = _npc.Creatures[npcSlot];
         NpcMind mind = creature.Mind;
         if (mind is null)
         return false;
-        InventoryItem item = bbq.Record(member).Items[slot];
+        InventoryItem item = _npc.Record(member).Items[slot];
         int kind = item.Id;
         if (kind == 0)
         return false;
         int entry = EntryFor(creature, mind, item);
         if (entry < 0)
         {
-            bbu.Line(TradeLine.NotWanted, member, kind, 0);
+            _seams.Line(TradeLine.NotWanted, member, kind, 0);
             return false;
         }
 
@@ -317,16 +317,16 @@ public sealed class NpcTrade
         mind.Purse -= price;
         if (mind.Purse < 0)
         mind.Purse = 0;
-        bbu.Gold(member, price);
-        bbu.RemoveItem(member, slot);
-        bbu.NpcReacts(npcSlot, member, ActSold, kind);
+        _seams.Gold(member, price);
+        _seams.RemoveItem(member, slot);
+        _seams.NpcReacts(npcSlot, member, ActSold, kind);
         // A sold item is stocked with a positive id, so it shows in the shop and can be bought
         // back.
         creature.NpcStock[entry] = (short)kind;
         // A sold item is resold at no less than 125 percent of what was paid.
         creature.NpcPrices[entry] = Resale(mind, price);
-        bbu.TellStock(npcSlot, entry, creature.NpcStock[entry], creature.NpcPrices[entry]);
-        bbu.Line(TradeLine.Sold, member, kind, price);
+        _seams.TellStock(npcSlot, entry, creature.NpcStock[entry], creature.NpcPrices[entry]);
+        _seams.Line(TradeLine.Sold, member, kind, price);
         return true;
     }
 
@@ -336,22 +336,22 @@ public sealed class NpcTrade
     /// </summary>
     public bool Give(int npcSlot, int member, int slot)
     {
-        Creature creature = bbq.Creatures[npcSlot];
+        Creature creature = _npc.Creatures[npcSlot];
         NpcMind mind = creature.Mind;
         if (mind is null || creature.DeathState != DeathStates.Alive)
         return false;
-        InventoryItem[] items = bbq.Record(member).Items;
+        InventoryItem[] items = _npc.Record(member).Items;
         int item = items[slot].Id;
         if (item == 0)
         return false;
         int price;
         // A gold item (category 12) carries its amount in Charges.
-        if (bbr[item].Category == 12)
+        if (_kinds[item].Category == 12)
         {
-            bbu.NpcReacts(npcSlot, member, 7, items[slot].Charges);
+            _seams.NpcReacts(npcSlot, member, 7, items[slot].Charges);
             mind.Purse += items[slot].Charges;
-            bbu.RemoveItem(member, slot);
-            bbu.TellStock(npcSlot, -1, 0, 0);
+            _seams.RemoveItem(member, slot);
+            _seams.TellStock(npcSlot, -1, 0, 0);
             price = items[slot].Charges;
         }
         else
@@ -360,14 +360,14 @@ public sealed class NpcTrade
             if (entry < 0)
             return false;
             price = Resale(mind, SellPrice(mind, member, slot));
-            bbu.NpcReacts(npcSlot, member, ActSold, item);
-            bbu.RemoveItem(member, slot);
+            _seams.NpcReacts(npcSlot, member, ActSold, item);
+            _seams.RemoveItem(member, slot);
             creature.NpcStock[entry] = (short)item;
             creature.NpcPrices[entry] = price;
-            bbu.TellStock(npcSlot, entry, creature.NpcStock[entry], price);
+            _seams.TellStock(npcSlot, entry, creature.NpcStock[entry], price);
         }
         // A gift warms more than a purchase: a random share of a tenth of the price, plus 2.
-        Warm(creature, member, bbt.Next(price / 10) + 2);
+        Warm(creature, member, _random.Next(price / 10) + 2);
         return true;
     }
 
@@ -383,7 +383,7 @@ public sealed class NpcTrade
     {
         // Flag 1 marks an article, and an article missing from the merchant's sell list is
         // refused.
-        bool valueless = (bbr[item.Id].Flags & 1) != 0;
+        bool valueless = (_kinds[item.Id].Flags & 1) != 0;
         if (valueless && Array.IndexOf(mind.SellList, item.Id) < 0)
         return -1;
         if ((item.Flags & 8) != 0)
@@ -400,15 +400,15 @@ public sealed class NpcTrade
             return entry;
             int kind = idsIn < 0 ? -idsIn : idsIn;
             // Articles already in stock are never displaced.
-            if ((bbr[kind].Flags & 1) != 0)
+            if ((_kinds[kind].Flags & 1) != 0)
             continue;
             // Positive ids and negative second-list ids track their cheapest entry separately.
-            if (idsIn > 0 && (firstNonvalueless == -1 || bbr[kind].Price < bbr[firstNonvalueKind].Price))
+            if (idsIn > 0 && (firstNonvalueless == -1 || _kinds[kind].Price < _kinds[firstNonvalueKind].Price))
             {
                 firstNonvalueless = entry;
                 firstNonvalueKind = kind;
             }
-            else if (idsIn <= 0 && (lowestCost == -1 || bbr[kind].Price < bbr[lowestCostKind].Price))
+            else if (idsIn <= 0 && (lowestCost == -1 || _kinds[kind].Price < _kinds[lowestCostKind].Price))
             {
                 lowestCost = entry;
                 lowestCostKind = kind;
@@ -426,10 +426,10 @@ public sealed class NpcTrade
     private void Warm(Creature creature, int member, int by)
     {
         int species = creature.Species;
-        PartyMember characterRecord = bbq.Record(member);
+        PartyMember characterRecord = _npc.Record(member);
         int attitude = characterRecord.Attitudes[species] + by;
         // The attitude is clamped to -100..100 before narrowing to sbyte, so it never wraps.
         characterRecord.Attitudes[species] = (sbyte)(attitude < Coldest ? Coldest : attitude > Warmest ? Warmest : attitude);
-        bbu.TellRegisters(species, member);
+        _seams.TellRegisters(species, member);
     }
 }

@@ -175,7 +175,7 @@ public sealed class FramedEffects
         {
             // Extra counts full passes of set 14 and must start at 0. After the fourth pass (Extra
             // 4) the effect moves to Phase 1 with State 1, not ended.
-            int count = seams.FrameCount(14);
+            int count = seams.FrameCount(DispelGlowSet);
 
             for (int i = 0; i < effects.FrameCount; i++)
             {
@@ -195,7 +195,7 @@ public sealed class FramedEffects
         }
         else if (e.Phase == 1)
         {
-            PlayOnce(e, seams.FrameCount(30));
+            PlayOnce(e, seams.FrameCount(DispelFadeSet));
         }
     }
 
@@ -342,17 +342,17 @@ public sealed class FramedEffects
             while (true)
             {
                 beyond = (float)(stepped + e.Size);
-                if (X87.BitsAbove(beyond, 180.0f))
+                if (X87.BitsAbove(beyond, TwistedTop))
                 {
-                    e.Size = 180.0f;
+                    e.Size = TwistedTop;
                     stepped = (float)(180.0 - ((double)stepped + e.Size));
                     e.Scale = -1f;
                     continue;
                 }
 
-                if (X87.BitsBelow(beyond, 60.0f))
+                if (X87.BitsBelow(beyond, TwistedBottom))
                 {
-                    e.Size = 60.0f;
+                    e.Size = TwistedBottom;
                     stepped = (float)(60.0 - ((double)stepped + e.Size));
                     e.Scale = 1f;
                     continue;
