@@ -14,7 +14,7 @@ namespace QUAVIRA.Core.Physics;
 /// </summary>
 public sealed class WorldMover : IGround
 {
-    private readonly IWorldSeams apg;
+    private readonly IWorldSeams _seams;
 
     private const int InSecondLiquid = -5;
     private const int InWater = -3;
@@ -60,7 +60,7 @@ public sealed class WorldMover : IGround
 
     public WorldMover(IWorldSeams seams)
     {
-        apg = seams;
+        _seams = seams;
         PushList = new List<WorldObject>();
     }
 
@@ -110,7 +110,7 @@ public sealed class WorldMover : IGround
             {
                 if ((moving.TurningMode & (ModeWalking | ModePhysics)) != 0)
                 {
-                    apg.MoveTurningBody(request, this);
+                    _seams.MoveTurningBody(request, this);
                 }
                 return;
             }
@@ -125,7 +125,7 @@ public sealed class WorldMover : IGround
 
         // The object leaves the grid at its old position. The creature, prop and item clips each
         // enter it again where it ends up.
-        apg.LeaveGrid(moving, request.OldPosition);
+        _seams.LeaveGrid(moving, request.OldPosition);
         ClearPushList(request);
 
         // Any other kind gets no clip flags, so UpdateState treats it as airborne.
@@ -162,7 +162,7 @@ public sealed class WorldMover : IGround
     /// </summary>
     private ClipResult Clip(Vec3 from, Vec3 to, bool slides, float stepUp,
         bool fakePlane = false, bool specialHit = false, bool forceGround = false) =>
-        apg.Clip(from, to, slides, stepUp, new ClipOptions(_slopeCorrect, fakePlane, specialHit), forceGround);
+        _seams.Clip(from, to, slides, stepUp, new ClipOptions(_slopeCorrect, fakePlane, specialHit), forceGround);
 
     /// <summary>
     /// Where a standing object of that height can stand over a position: clips
@@ -231,7 +231,7 @@ public sealed class WorldMover : IGround
         // bodyToBase is the offset from body to base. It stays fixed while HitObjects moves the base.
         Vec3 bodyToBase = VectorMath.Delta(creature.Position, moving.CollisionBase);
 
-        ObjectHit hit = apg.HitObjects(moving, oldBase, moving.TileX >= 0, true);
+        ObjectHit hit = _seams.HitObjects(moving, oldBase, moving.TileX >= 0, true);
         moving.CollisionBase = hit.CollisionBase;
         r.HitObject = hit.Result;
         if (hit.LandedOnTop)
@@ -255,7 +255,7 @@ public sealed class WorldMover : IGround
                 moving.CollisionBase = oldBase;
                 creature.Position = r.OldPosition;
                 r.HitObject = 0;
-                apg.EnterGrid(moving, creature.Position);
+                _seams.EnterGrid(moving, creature.Position);
                 ClearPushList(r);
                 return clip;
             }
@@ -278,7 +278,7 @@ public sealed class WorldMover : IGround
             moving.CollisionBase = VectorMath.Sum(creature.Position, bodyToBase);
         }
 
-        apg.EnterGrid(moving, creature.Position);
+        _seams.EnterGrid(moving, creature.Position);
 
         // Landing while sinking ends the sink.
         if ((clip & ClipFloor) != 0 && (creature.Flags2 & MoveFlags2.Sinking) != 0)
@@ -490,7 +490,7 @@ public sealed class WorldMover : IGround
         moving.SetCollisionBase(moving.Position);
         Vec3 bodyToBase = VectorMath.Delta(moving.Position, moving.CollisionBase);
 
-        ObjectHit hit = apg.HitObjects(moving, oldBase, moving.TileX >= 0, false);
+        ObjectHit hit = _seams.HitObjects(moving, oldBase, moving.TileX >= 0, false);
         moving.CollisionBase = hit.CollisionBase;
         r.HitObject = hit.Result;
 
@@ -525,8 +525,8 @@ public sealed class WorldMover : IGround
         }
 
         // Terrain and grid are updated even when the move was refused, at the restored position.
-        apg.MoveOnTerrain(moving, moving.Position);
-        apg.EnterGrid(moving, moving.Position);
+        _seams.MoveOnTerrain(moving, moving.Position);
+        _seams.EnterGrid(moving, moving.Position);
 
         ClearPushList(r);
         return !refused;
@@ -539,11 +539,11 @@ public sealed class WorldMover : IGround
         // a hit causes.
         if ((r.Mode & ModePushByVector) != 0)
         {
-            apg.Push(r.Object, r.PushVector, this);
+            _seams.Push(r.Object, r.PushVector, this);
         }
         else if (r.HitObject != 0 && (r.Mode & ModeNoPush) == 0)
         {
-            apg.Push(r.Object, pushBy, this);
+            _seams.Push(r.Object, pushBy, this);
         }
     }
 
@@ -671,23 +671,23 @@ public sealed class WorldMover : IGround
         Vec3 position = prop.Position;
         // The liquid test is made at the lifted point, not at the base.
         Vec3 test = position with { Y = position.Y + prop.ModelLift };
-        int area = apg.AreaAt(position);
+        int area = _seams.AreaAt(position);
         float surface = 0f;
 
         // Inside a BSP area only leaf liquid counts. Terrain water is checked only outside every
         // area.
         if (area != -1)
         {
-            int group = apg.LeafContents(area, test);
+            int group = _seams.LeafContents(area, test);
             // Second liquid always holds a prop; water holds only a prop that floats.
             if (group == InSecondLiquid || (group == InWater && prop.PropFloats))
             {
                 prop.State |= PhysicsState.InLiquid;
                 // Subtracting the lift puts the lifted test point right at the water line.
-                surface = (float)((double)(float)apg.BspWaterY(test) - prop.ModelLift);
+                surface = (float)((double)(float)_seams.BspWaterY(test) - prop.ModelLift);
             }
         }
-        else if (apg.IsUnderTerrainWater(test, out float terrainY) && prop.PropFloats)
+        else if (_seams.IsUnderTerrainWater(test, out float terrainY) && prop.PropFloats)
         {
             prop.State |= PhysicsState.InLiquid;
             surface = (float)((double)terrainY - prop.ModelLift);
@@ -734,16 +734,16 @@ public sealed class WorldMover : IGround
 
         // Items check only BSP leaves for second liquid; plain water and terrain water don't hold
         // them.
-        int area = apg.AreaAt(position);
+        int area = _seams.AreaAt(position);
         if (area != -1)
         {
             // The test point is 32 below the item, and a hit places the item 16 above the water
             // line.
             Vec3 test = position with { Y = (float)(position.Y - 32d) };
-            if (apg.LeafContents(area, test) == InSecondLiquid)
+            if (_seams.LeafContents(area, test) == InSecondLiquid)
             {
                 // It floats at the surface instead of sinking.
-                item.Position = position with { Y = (float)(apg.BspWaterY(test) + 16d) };
+                item.Position = position with { Y = (float)(_seams.BspWaterY(test) + 16d) };
                 item.State |= PhysicsState.InLiquid;
                 item.FallTime = 0f;
                 return;
@@ -818,7 +818,7 @@ public sealed class WorldMover : IGround
     {
         float speed;
         // A ladder found by the seam wins over the Ladder flag.
-        float? ladderSpeed = apg.LadderSpeed(r);
+        float? ladderSpeed = _seams.LadderSpeed(r);
         if (ladderSpeed.HasValue)
         {
             speed = ladderSpeed.GetValueOrDefault();
@@ -907,11 +907,11 @@ public sealed class WorldMover : IGround
         }
 
         // The projection runs in the floor model's space, and only the resulting Y is taken back.
-        Vec3 local = apg.ToModel(floor.FloorBsp, position);
+        Vec3 local = _seams.ToModel(floor.FloorBsp, position);
         float toPlane = (float)-(VectorMath.Dot(local, normal) - floor.FloorDistance);
         local = VectorMath.Sum(local, VectorMath.Scale(normal, toPlane));
 
-        position.Y = apg.ToWorld(floor.FloorBsp, local).Y;
+        position.Y = _seams.ToWorld(floor.FloorBsp, local).Y;
 
         // The move is rescaled to its original length, so on a slope a move of 100 still covers
         // 100, split between ground and height.
@@ -1113,7 +1113,7 @@ public sealed class WorldMover : IGround
             }
 
             // The cruise height is measured from the ground under the creature.
-            Vec3 target = apg.AdjustBase(c.Position, cruise, this);
+            Vec3 target = _seams.AdjustBase(c.Position, cruise, this);
             float targetY = (float)target.Y;
 
             // This only lowers; a creature below its cruise height isn't raised here.
@@ -1176,7 +1176,7 @@ public sealed class WorldMover : IGround
         // AtWall comes from the last move's clip.
         if ((c.Flags & MoveFlags.Hover) != 0
             || (body.State & PhysicsState.AtWall) == 0
-            || !apg.CanClimbWall(r, yAfterSlope))
+            || !_seams.CanClimbWall(r, yAfterSlope))
         {
             return;
         }

@@ -7,9 +7,9 @@ namespace QUAVIRA.Core.Speech;
 /// </summary>
 public sealed class SpeechQueue
 {
-    private ISpeechDriver si;
-    private Func<int, short> sj;
-    private SpeechFolders sk;
+    private ISpeechDriver _driver;
+    private Func<int, short> _species;
+    private SpeechFolders _folders;
 
     /// <summary>
     /// The line kinds whose names the queue knows (DEFS.H:2900).
@@ -67,9 +67,9 @@ public sealed class SpeechQueue
     /// </summary>
     public SpeechQueue(ISpeechDriver driver, Func<int, short> species, SpeechFolders folders)
     {
-        si = driver;
-        sj = species;
-        sk = folders;
+        _driver = driver;
+        _species = species;
+        _folders = folders;
 
         _entries = new Entry[Places];
         // Speakers index this table directly, so a speaker must be from 0 to 240; 240 is the
@@ -138,7 +138,7 @@ public sealed class SpeechQueue
             // Only entries in the member state are closed here.
             if (_entries[i].Op == OnePlaying)
             {
-                si.Close(_entries[i].Handle);
+                _driver.Close(_entries[i].Handle);
             }
         }
 
@@ -209,12 +209,12 @@ public sealed class SpeechQueue
         switch (e.Kind)
         {
             case Narrator:
-                name = $"{sk.Narrator}000-1611wav/{LanguagePrefix}N{Pad(e.Line, 6)}_{Pad(e.Segment, 3)}.wav";
+                name = $"{_folders.Narrator}000-1611wav/{LanguagePrefix}N{Pad(e.Line, 6)}_{Pad(e.Segment, 3)}.wav";
                 operation = SegmentPlaying;
                 break;
 
-            case Npc: (name, operation) = (sk.Speech + NpcFile(sj(e.Speaker), 'C', e.Line, e.Segment), SegmentPlaying); break;
-            case Guildmaster: (name, operation) = (sk.Speech + GuildmasterFile(e.Speaker - GuildmasterBase, e.Line, e.Segment), SegmentPlaying); break;
+            case Npc: (name, operation) = (_folders.Speech + NpcFile(_species(e.Speaker), 'C', e.Line, e.Segment), SegmentPlaying); break;
+            case Guildmaster: (name, operation) = (_folders.Speech + GuildmasterFile(e.Speaker - GuildmasterBase, e.Line, e.Segment), SegmentPlaying); break;
 
             // A member line is one file (ALLSPEECH.C:1155/80).
             case Member: (name, operation) = ($"pctalk/wav/pct{Pad(e.Line, 5)}.wav", OnePlaying); break;
@@ -230,7 +230,7 @@ public sealed class SpeechQueue
         }
 
         // A negative handle means the open failed.
-        e.Handle = si.Open(name);
+        e.Handle = _driver.Open(name);
         if (e.Handle < 0)
         {
             if (e.Op == ToStart)
@@ -257,7 +257,7 @@ public sealed class SpeechQueue
         e.Op = operation;
         _talk[e.Speaker] = Playing;
         // The instance that Play returns is what Stopped is asked about.
-        e.Instance = si.Play(e.Handle, e.Kind, e.Speaker);
+        e.Instance = _driver.Play(e.Handle, e.Kind, e.Speaker);
         return false;
     }
 
@@ -268,14 +268,14 @@ public sealed class SpeechQueue
     /// </summary>
     private bool SegmentDone(ref Entry e)
     {
-        if (!si.Stopped(e.Handle, e.Instance))
+        if (!_driver.Stopped(e.Handle, e.Instance))
         {
             return false;
         }
 
         // The segment's file is closed here. Start opens the next one only on a later turn, and
         // the line ends when that open fails.
-        si.Close(e.Handle);
+        _driver.Close(e.Handle);
         e.Handle = NoHandle;
         e.Instance = 0;
 
@@ -298,12 +298,12 @@ public sealed class SpeechQueue
     /// </summary>
     private bool MemberFileDone(ref Entry e)
     {
-        if (!si.Stopped(e.Handle, e.Instance))
+        if (!_driver.Stopped(e.Handle, e.Instance))
         {
             return false;
         }
 
-        si.Close(e.Handle);
+        _driver.Close(e.Handle);
         e.Handle = NoHandle;
         // Unlike a segment, the member file ends the entry outright.
         _talk[e.Speaker] = Silent;

@@ -9,11 +9,11 @@ namespace QUAVIRA.Core.SpellAnimation;
 /// </summary>
 public sealed class StormMaking
 {
-    private EffectTable rz;
-    private StormAiming sa;
-    private GameRandom sb;
-    private TrigTables sc;
-    private IEffectSeams sd;
+    private EffectTable _effects;
+    private StormAiming _aiming;
+    private GameRandom _random;
+    private TrigTables _trig;
+    private IEffectSeams _seams;
 
     private const float StormInterval = 0.25f;
     private const float StormLeast = 4096f;
@@ -68,11 +68,11 @@ public sealed class StormMaking
     /// </summary>
     public StormMaking(EffectTable effects, StormAiming aiming, GameRandom random, TrigTables trig, IEffectSeams seams)
     {
-        rz = effects;
-        sa = aiming;
-        sb = random;
-        sc = trig;
-        sd = seams;
+        _effects = effects;
+        _aiming = aiming;
+        _random = random;
+        _trig = trig;
+        _seams = seams;
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ public sealed class StormMaking
         Vec3 start = new Vec3((float)((double)r.End.X + (double)way.X), (float)((double)r.End.Y + (double)way.Y + SkyRise), (float)((double)r.End.Z + (double)way.Z));
         // Start goes by reference, so whatever the level test leaves in it is what the record
         // keeps.
-        sd.LevelHit(to, ref start);
+        _seams.LevelHit(to, ref start);
 
         // This overwrites the caster's point that Begin stored; past the aiming above, from no
         // longer matters.
@@ -184,7 +184,7 @@ public sealed class StormMaking
         // The attachment and counters are set before the aiming step is handed the record.
         r.Attach = attach;
         ClearCounters(r);
-        sa.Breath(r);
+        _aiming.Breath(r);
         Count(r);
     }
 
@@ -236,7 +236,7 @@ public sealed class StormMaking
 
         r.Attach = attach;
         ClearCounters(r);
-        sa.Breath(r);
+        _aiming.Breath(r);
 
         StormPiece first = Launch(r);
         // The bomb gets no speed of its own; its Life holds the record speed instead.
@@ -266,7 +266,7 @@ public sealed class StormMaking
 
         r.Attach = attach;
         ClearCounters(r);
-        sa.Breath(r);
+        _aiming.Breath(r);
 
         StormPiece first = Launch(r);
         first.Speed = r.Speed;
@@ -307,23 +307,23 @@ public sealed class StormMaking
         r.Timer = 0f;
         r.FrameTimer = 0f;
 
-        int frames = sd.FrameCount(0);
+        int frames = _seams.FrameCount(0);
         // All 32 pieces are filled, the record's full PieceCount.
         for (int i = 0; i < RingStep; i++)
         {
             StormPiece piece = r.Pieces[i];
             piece.Flags = StormPiece.Alive;
             piece.Position = r.Start;
-            piece.Frame = sb.Next(frames);
+            piece.Frame = _random.Next(frames);
             // Piece i is aimed at table angle i * 32: 0, 32, up to 992, in even steps. Y stays 0,
             // so the ring stays flat.
-            piece.Direction = new Vec3(sc.Sine(i * RingStep), 0f, sc.Cosine(i * RingStep));
+            piece.Direction = new Vec3(_trig.Sine(i * RingStep), 0f, _trig.Cosine(i * RingStep));
         }
 
         // The ring is taken into the table by hand, the same way Count does it; its Count field
         // stays 0.
         r.InUse = 1;
-        rz.StormCount += 1;
+        _effects.StormCount += 1;
     }
 
     /// <summary>
@@ -331,14 +331,14 @@ public sealed class StormMaking
     /// </summary>
     public void Clear()
     {
-        foreach (StormRecord r in rz.Storms)
+        foreach (StormRecord r in _effects.Storms)
         {
             r.Clear();
         }
 
         // The count is zeroed after every record is cleared, so FreeRecord then sees an empty
         // table.
-        rz.StormCount = 0;
+        _effects.StormCount = 0;
     }
 
     /// <summary>
@@ -403,13 +403,13 @@ public sealed class StormMaking
     private StormRecord? FreeRecord()
     {
         // At most 32 records run at once, whatever the length of the table.
-        if (rz.StormCount >= RingStep)
+        if (_effects.StormCount >= RingStep)
         {
             return null;
         }
 
         // The scan still returns null if every record is in use below that count.
-        foreach (StormRecord r in rz.Storms)
+        foreach (StormRecord r in _effects.Storms)
         {
             if (r.InUse == 0)
             {
@@ -461,7 +461,7 @@ public sealed class StormMaking
     {
         // A record is counted only once it is laid out; the early returns leave the count alone.
         r.InUse = 1;
-        rz.StormCount += 1;
+        _effects.StormCount += 1;
     }
 
     /// <summary>

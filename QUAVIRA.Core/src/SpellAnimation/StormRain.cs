@@ -10,10 +10,10 @@ namespace QUAVIRA.Core.SpellAnimation;
 /// </summary>
 public sealed class StormRain
 {
-    private EffectTable se;
-    private GameRandom sf;
-    private TrigTables sg;
-    private IEffectSeams sh;
+    private EffectTable _effects;
+    private GameRandom _random;
+    private TrigTables _trig;
+    private IEffectSeams _seams;
 
     /// <summary>
     /// The storm kind whose single spell is landed only once.
@@ -60,10 +60,10 @@ public sealed class StormRain
 
     public StormRain(EffectTable effects, GameRandom random, TrigTables trig, IEffectSeams seams)
     {
-        se = effects;
-        sf = random;
-        sg = trig;
-        sh = seams;
+        _effects = effects;
+        _random = random;
+        _trig = trig;
+        _seams = seams;
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ public sealed class StormRain
     {
         // The timer is charged before the loop, so shots owed beyond the free pieces are lost, not
         // carried over.
-        int due = PiecesDue(r, se.FrameSeconds);
+        int due = PiecesDue(r, _effects.FrameSeconds);
         for (int i = 0; i < due; i++)
         {
             // Searching from 0 reuses the lowest freed piece first.
@@ -86,22 +86,22 @@ public sealed class StormRain
 
             // The strike is scattered over the spread, the speed between the least the record
             // allows and the one it was made up from (ALLSTORM.C:1606).
-            int bearing = sf.Next(Turn);
+            int bearing = _random.Next(Turn);
             // The spread is chopped to an int before the offset is drawn: 4096 for storms and 3096
             // for the rains.
-            int wide = sf.Next(X87.Chop(r.Spread));
+            int wide = _random.Next(X87.Chop(r.Spread));
             // The offset lies horizontally around Start, which for a storm is the sky point, so
             // each shot starts high up at a different place.
-            Vec3 position = VectorMath.Sum(r.Start, VectorMath.Scale(new Vec3(sg.Sine(bearing), 0f, sg.Cosine(bearing)), wide));
+            Vec3 position = VectorMath.Sum(r.Start, VectorMath.Scale(new Vec3(_trig.Sine(bearing), 0f, _trig.Cosine(bearing)), wide));
             // The level test runs from End toward the drawn point and may change position by
             // reference.
-            sh.LevelHit(r.End, ref position);
+            _seams.LevelHit(r.End, ref position);
 
             piece.Position = position;
             piece.Previous = position;
             // Example for a storm: Speed 8192 less LeastSpeed 4096 is 4096, so the speed is 4096
             // plus Next(4096).
-            piece.Speed = (float)(sf.Next(X87.Chop(r.Speed - (double)r.LeastSpeed)) + (double)r.LeastSpeed);
+            piece.Speed = (float)(_random.Next(X87.Chop(r.Speed - (double)r.LeastSpeed)) + (double)r.LeastSpeed);
             piece.Flags = StormPiece.Alive;
             piece.Spell = r.Spell;
             piece.Owner = r.Owner;
@@ -190,11 +190,11 @@ public sealed class StormRain
         p.Previous = p.Position;
         // Every shot moves along the record's Forward, not its own Direction. Example: a speed of
         // 6000 over 0.05 seconds moves 300 units.
-        p.Position = VectorMath.Sum(p.Position, VectorMath.Scale(r.Forward, (float)(p.Speed * (double)se.FrameSeconds)));
+        p.Position = VectorMath.Sum(p.Position, VectorMath.Scale(r.Forward, (float)(p.Speed * (double)_effects.FrameSeconds)));
         Vec3 reached = p.Position;
 
         // Models are tested before the level geometry (ALLSTORM.C:1656).
-        int victim = sh.ModelHit(null, p.Previous, ref reached, p.Owner, p.Target, 0, out _);
+        int victim = _seams.ModelHit(null, p.Previous, ref reached, p.Owner, p.Target, 0, out _);
         if (victim != -1)
         {
             // -2 is a hit that names no model, so the target is cleared to -1.
@@ -205,9 +205,9 @@ public sealed class StormRain
 
         // Inside a level area only the level geometry can stop the shot; the terrain and the tree
         // walls are not tested.
-        if (LevelAreaLookup.AreaOrBoundsAt(sh.Areas, p.Position) != -1)
+        if (LevelAreaLookup.AreaOrBoundsAt(_seams.Areas, p.Position) != -1)
         {
-            if ((sh.LevelHit(p.Previous, ref p.Position) & StormPiece.Hit) != 0)
+            if ((_seams.LevelHit(p.Previous, ref p.Position) & StormPiece.Hit) != 0)
             {
                 p.Flags |= StormPiece.Hit;
             }
@@ -217,14 +217,14 @@ public sealed class StormRain
 
         // Out in the open the rain stops on the ground itself, or where the wall and tree
         // baselines claim the air as solid (ALLSTORM.C:1716,1753,1758).
-        if (X87.Above(sh.TerrainBase(p.Position, false).Y, p.Position.Y))
+        if (X87.Above(_seams.TerrainBase(p.Position, false).Y, p.Position.Y))
         {
             p.Flags |= StormPiece.Hit;
         }
 
         // Both tests run even when the terrain has already stopped the shot, and the level test
         // may still move Position.
-        if (sh.TreeWall(p.Position) || (sh.LevelHit(p.Previous, ref p.Position) & StormPiece.Hit) != 0)
+        if (_seams.TreeWall(p.Position) || (_seams.LevelHit(p.Previous, ref p.Position) & StormPiece.Hit) != 0)
         {
             p.Flags |= StormPiece.Hit;
         }
@@ -242,20 +242,20 @@ public sealed class StormRain
         }
 
         // Without authority no spell is handed out, but the piece's spell is still cleared below.
-        if (se.Authority)
+        if (_effects.Authority)
         {
             if (r.Kind == LightningStorm && r.Spell != -1)
             {
                 // The lightning's one spell is taken by whichever shot gets there first
                 // (ALLSTORM.C:1874/1879).
-                sh.LandSpell(r.Spell, p.Owner, p.Target, r.End);
+                _seams.LandSpell(r.Spell, p.Owner, p.Target, r.End);
                 // Clearing the record's spell makes every later lightning shot land nothing.
                 r.Spell = -1;
             }
             // The other rains land their own per-shot (ALLSTORM.C:1661/1709/1831).
             else if (r.Kind != LightningStorm)
             {
-                sh.LandSpell(p.Spell, p.Owner, p.Target, p.Position);
+                _seams.LandSpell(p.Spell, p.Owner, p.Target, p.Position);
             }
         }
 
@@ -274,30 +274,30 @@ public sealed class StormRain
         {
             case 61:
                 Explode(FireBurst, p.Previous);
-                sh.Emit(FireSparks, p.Previous, default);
+                _seams.Emit(FireSparks, p.Previous, default);
                 break;
 
             case 62:
                 Explode(RockBurst, p.Previous);
-                sh.Emit(StoneSparks, p.Previous, default);
+                _seams.Emit(StoneSparks, p.Previous, default);
                 break;
 
             case 63:
                 Explode(IceBurst, p.Previous);
                 EmitterStart ice = StoneSparks;
                 ice = ice with { Texture0 = 1 };
-                sh.Emit(ice, p.Previous, default);
+                _seams.Emit(ice, p.Previous, default);
                 break;
 
             case 75:
                 // The blood and bolt sparks come from where the shot stopped, while the burst
                 // itself still starts at Previous.
-                sh.Emit(BloodSparks, p.Position, default);
+                _seams.Emit(BloodSparks, p.Position, default);
                 Explode(BloodBurst, p.Previous);
                 break;
 
             case 82:
-                sh.Emit(BoltSparks, p.Position, default);
+                _seams.Emit(BoltSparks, p.Position, default);
                 Explode(BoltBurst, p.Previous);
                 break;
         }
@@ -309,6 +309,6 @@ public sealed class StormRain
     private void Explode(int kind, Vec3 at)
     {
         // The burst's start and end are the same point.
-        sh.StartEffect(kind, at, at, NoOne, NoOne, NoOne, 0);
+        _seams.StartEffect(kind, at, at, NoOne, NoOne, NoOne, 0);
     }
 }

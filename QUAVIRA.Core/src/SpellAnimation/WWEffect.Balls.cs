@@ -11,12 +11,12 @@ using QUAVIRA.Core.Physics;
 /// </summary>
 public sealed class BallFlights
 {
-    private readonly EffectTable of;
-    private readonly QUAVIRA.Core.Creatures.CreatureTable og;
-    private readonly StormAiming oh;
-    private readonly StormMaking oi;
-    private readonly GameRandom oj;
-    private readonly IEffectSeams ok;
+    private readonly EffectTable _effects;
+    private readonly QUAVIRA.Core.Creatures.CreatureTable _creatures;
+    private readonly StormAiming _aiming;
+    private readonly StormMaking _making;
+    private readonly GameRandom _random;
+    private readonly IEffectSeams _seams;
 
     // Collision by value.
     private const int Solid = 4;
@@ -55,12 +55,12 @@ public sealed class BallFlights
 
     public BallFlights(EffectTable effects, QUAVIRA.Core.Creatures.CreatureTable creatures, StormAiming aiming, StormMaking making, GameRandom random, IEffectSeams seams)
     {
-        of = effects;
-        og = creatures;
-        oh = aiming;
-        oi = making;
-        oj = random;
-        ok = seams;
+        _effects = effects;
+        _creatures = creatures;
+        _aiming = aiming;
+        _making = making;
+        _random = random;
+        _seams = seams;
     }
 
     /// <summary>
@@ -101,7 +101,7 @@ public sealed class BallFlights
             {
                 // A ball that is already stopped only casts its light. It is cleared below without
                 // landing again.
-                ok.Light(ball.Position);
+                _seams.Light(ball.Position);
             }
             if (flying && (ball.Flags & 4) != 0)
             {
@@ -128,10 +128,10 @@ public sealed class BallFlights
         p.Previous = p.Position;
         // Distance per frame is speed times frame seconds. For example, 2048 at 0.05 s moves 102.4
         // along Forward.
-        p.Position = VectorMath.Sum(p.Position, VectorMath.Scale(r.Forward, (float)((double)p.Speed * of.FrameSeconds)));
+        p.Position = VectorMath.Sum(p.Position, VectorMath.Scale(r.Forward, (float)((double)p.Speed * _effects.FrameSeconds)));
         // Inside a level area only the level can stop the ball. Outside it, terrain and tree walls
         // can too.
-        if (LevelAreaLookup.AreaOrBoundsAt(ok.Areas, p.Position) != -1)
+        if (LevelAreaLookup.AreaOrBoundsAt(_seams.Areas, p.Position) != -1)
         {
             MeetLevel(r, p);
         }
@@ -139,11 +139,11 @@ public sealed class BallFlights
         {
             // This sets the stop flag without returning, so the level test below still runs unless
             // a tree wall stops the ball.
-            if (X87.Above(ok.TerrainBase(p.Position, false).Y, p.Position.Y))
+            if (X87.Above(_seams.TerrainBase(p.Position, false).Y, p.Position.Y))
             {
                 p.Flags |= 4;
             }
-            if (ok.TreeWall(p.Position))
+            if (_seams.TreeWall(p.Position))
             {
                 p.Flags |= 4;
             }
@@ -155,10 +155,10 @@ public sealed class BallFlights
         // The model test works on a copy, so Position stays where the flight and level tests left
         // it.
         var through = p.Position;
-        var met = ok.ModelHit(null, p.Previous, ref through, p.Owner, p.Target, 0, out _);
+        var met = _seams.ModelHit(null, p.Previous, ref through, p.Owner, p.Target, 0, out _);
         if (met == -1)
         {
-            ok.Light(p.Position);
+            _seams.Light(p.Position);
             return;
         }
         // -1 means no model was met. -2 is a model with no creature, stored as no target so the
@@ -172,10 +172,10 @@ public sealed class BallFlights
     private void MeetLevel(StormRecord r, StormPiece p)
     {
         // Only the solid bit of the level result counts.
-        var hit = ok.LevelHit(p.Previous, ref p.Position) & Solid;
-        if (EffectSteering.ReactsToLiquid(r.Kind) && ok.IsLiquid(p.Position))
+        var hit = _seams.LevelHit(p.Previous, ref p.Position) & Solid;
+        if (EffectSteering.ReactsToLiquid(r.Kind) && _seams.IsLiquid(p.Position))
         {
-            hit |= ok.WaterHit(p.Previous, ref p.Position) & Solid;
+            hit |= _seams.WaterHit(p.Previous, ref p.Position) & Solid;
             if (hit != 0)
             {
                 // Flag 16 marks a piece fallen into water. LandBall then splashes and drops the
@@ -194,7 +194,7 @@ public sealed class BallFlights
         if ((p.Flags & 16) != 0)
         {
             p.Spell = -1;
-            ok.Splash(p.Position);
+            _seams.Splash(p.Position);
             return;
         }
         LandSpell(p);
@@ -211,7 +211,7 @@ public sealed class BallFlights
             break;
         case 0:
             Explode(FireBurst, p.Previous);
-            ok.Emit(FireSparks, p.Previous, default);
+            _seams.Emit(FireSparks, p.Previous, default);
             break;
         }
     }
@@ -245,8 +245,8 @@ public sealed class BallFlights
                 LandSpell(bomb);
                 bomb.Position = SetBase(bomb.Position, bomb.Target);
                 Explode(FireBurst, bomb.Position);
-                ok.Emit(BombSparks, bomb.Position, default);
-                oi.NewRing(RingKind, bomb.Position, RingSpeed, RingTime);
+                _seams.Emit(BombSparks, bomb.Position, default);
+                _making.NewRing(RingKind, bomb.Position, RingSpeed, RingTime);
             }
             if ((bomb.Flags & 4) != 0)
             {
@@ -263,14 +263,14 @@ public sealed class BallFlights
 
     private void FlyBomb(StormRecord r, StormPiece p)
     {
-        var seconds = of.FrameSeconds;
+        var seconds = _effects.FrameSeconds;
         p.Previous = p.Position;
         // For a bomb, Life holds its forward pace and Speed the seconds it has fallen since the
         // last bounce.
         var step = VectorMath.Scale(p.Direction, (float)((double)p.Life * seconds));
         // The drop grows with the square of fall time. At 0.5 s fallen and a 0.05 s frame it is
         // gravity × 100 × 0.25 × 0.05, or gravity × 1.25.
-        var fall = of.Gravity * FallScale * p.Speed * p.Speed * seconds;
+        var fall = _effects.Gravity * FallScale * p.Speed * p.Speed * seconds;
         var ahead = VectorMath.Sum(p.Position, step);
         p.Speed = (float)((double)seconds + p.Speed);
         ahead.Y = (float)(ahead.Y - fall);
@@ -283,7 +283,7 @@ public sealed class BallFlights
         var pace = (double)r.Speed * left * 2d;
         p.Life = X87.Above(pace, r.Speed) ? r.Speed : (float)pace;
         var through = p.Position;
-        var met = ok.ModelHit(null, p.Previous, ref through, p.Owner, p.Target, 0, out _);
+        var met = _seams.ModelHit(null, p.Previous, ref through, p.Owner, p.Target, 0, out _);
         if (met != -1)
         {
             p.Target = met == NoModel ? NoOne : met;
@@ -298,18 +298,18 @@ public sealed class BallFlights
             return;
         }
         // Taken before the sliding level test, which may move Position.
-        var open = LevelAreaLookup.AreaOrBoundsAt(ok.Areas, p.Position) == -1;
-        var bounced = (ok.LevelHitSliding(p.Previous, ref p.Position) & Solid) != 0;
+        var open = LevelAreaLookup.AreaOrBoundsAt(_seams.Areas, p.Position) == -1;
+        var bounced = (_seams.LevelHitSliding(p.Previous, ref p.Position) & Solid) != 0;
         if (open)
         {
             // Outside the level the bomb is set onto the terrain every frame.
-            p.Position = ok.TerrainBase(p.Position, false);
+            p.Position = _seams.TerrainBase(p.Position, false);
         }
         if (!bounced)
         {
             return;
         }
-        oh.Breath(r);
+        _aiming.Breath(r);
         var away = VectorMath.Normalized(VectorMath.Delta(p.Position, r.End));
         // Early bounces tilt up by nearly 1 and late ones by almost nothing. Speed goes to zero so
         // the fall starts afresh.
@@ -326,9 +326,9 @@ public sealed class BallFlights
     public Vec3 SetBase(Vec3 at, int target)
     {
         // A freed creature slot is handled like no target and goes to the level test.
-        if (target >= 0 && og[target].InUse != 0)
+        if (target >= 0 && _creatures[target].InUse != 0)
         {
-            var body = og[target];
+            var body = _creatures[target];
             var middle = at;
             // The burst sits at half the height above the body's base. Height 2048 at Y 100 gives
             // 1124.
@@ -338,13 +338,13 @@ public sealed class BallFlights
         var below = at;
         // Probe 1024 down. If that meets solid level, rest 1024 above where the probe stopped.
         below.Y = (float)(at.Y + Down);
-        if ((ok.LevelHit(at, ref below) & Solid) != 0)
+        if ((_seams.LevelHit(at, ref below) & Solid) != 0)
         {
             at.Y = (float)(below.Y + Up);
         }
-        if (LevelAreaLookup.AreaOrBoundsAt(ok.Areas, at) == -1)
+        if (LevelAreaLookup.AreaOrBoundsAt(_seams.Areas, at) == -1)
         {
-            var floor = (float)(ok.TerrainBase(at, true).Y + Up);
+            var floor = (float)(_seams.TerrainBase(at, true).Y + Up);
             if (X87.Below(at.Y, floor))
             {
                 at.Y = floor;
@@ -363,14 +363,14 @@ public sealed class BallFlights
             74 or 77 => 2,
             _ => 88,
         };
-        var frames = ok.FrameCount(set);
+        var frames = _seams.FrameCount(set);
         // Only kind 8 lays its trail a further 256 back.
         MakeTrail(r, frames, BallRise, r.Kind == 8 ? FrozenBack : 0d);
     }
 
     private void BombTrail(StormRecord r)
     {
-        MakeTrail(r, ok.FrameCount(0), BombRise, 0d);
+        MakeTrail(r, _seams.FrameCount(0), BombRise, 0d);
     }
 
     // Lays the trail pieces due this frame behind the leading piece,
@@ -379,7 +379,7 @@ public sealed class BallFlights
     {
         // The timer gathers frame time. Each whole tenth of a second makes one piece and the
         // remainder carries over. For example, 0.25 makes 2 pieces and keeps about 0.05.
-        var timer = (double)of.FrameSeconds + r.Timer;
+        var timer = (double)_effects.FrameSeconds + r.Timer;
         r.Timer = (float)timer;
         var due = X87.Chop(X87.Floor(timer * TrailRate));
         if (due == 0)
@@ -408,7 +408,7 @@ public sealed class BallFlights
             puff.Speed = rise;
             puff.Flags = 1;
             // Keeps the frame below the set's count.
-            puff.Frame = oj.Next(frames);
+            puff.Frame = _random.Next(frames);
             if (puff.Frame >= frames)
             {
                 puff.Frame = frames - 1;
@@ -425,7 +425,7 @@ public sealed class BallFlights
     public bool Trail(StormRecord r)
     {
         var any = false;
-        var seconds = of.FrameSeconds;
+        var seconds = _effects.FrameSeconds;
         // Assumes every record has 32 pieces.
         for (var i = 1; i < 32; i++)
         {
@@ -463,16 +463,16 @@ public sealed class BallFlights
             return;
         }
         // Only the authority lands the spell. Every peer clears it, so it is never landed twice.
-        if (of.Authority)
+        if (_effects.Authority)
         {
-            ok.LandSpell(p.Spell, p.Owner, p.Target, p.Position);
+            _seams.LandSpell(p.Spell, p.Owner, p.Target, p.Position);
         }
         p.Spell = -1;
     }
 
     private void Explode(int kind, Vec3 at)
     {
-        ok.StartEffect(kind, at, at, -1, -1, -1, 0);
+        _seams.StartEffect(kind, at, at, -1, -1, -1, 0);
     }
 
     private static readonly EmitterStart FireSparks = new(18, 74, -1, -1, EmitterFlags.None, 1f);

@@ -10,10 +10,10 @@ using QUAVIRA.Core.Physics;
 /// </summary>
 public sealed class BeamEffects
 {
-    private readonly EffectTable ol;
-    private readonly QUAVIRA.Core.Creatures.CreatureTable om;
-    private readonly EffectSteering oo;
-    private readonly IEffectSeams oq;
+    private readonly EffectTable _effects;
+    private readonly QUAVIRA.Core.Creatures.CreatureTable _creatures;
+    private readonly EffectSteering _steering;
+    private readonly IEffectSeams _seams;
 
     // Travelling kinds by number.
     private const int Move = 1;
@@ -49,10 +49,10 @@ public sealed class BeamEffects
 
     public BeamEffects(EffectTable effects, QUAVIRA.Core.Creatures.CreatureTable creatures, EffectSteering steering, IEffectSeams seams)
     {
-        ol = effects;
-        om = creatures;
-        oo = steering;
-        oq = seams;
+        _effects = effects;
+        _creatures = creatures;
+        _steering = steering;
+        _seams = seams;
     }
 
     /// <summary>
@@ -62,15 +62,15 @@ public sealed class BeamEffects
     /// </summary>
     public void Lightning(Effect e, bool authority)
     {
-        var length = oq.FrameCount(LightningSet);
-        oo.Reaim(e);
-        var tip = Steam(e, oo.LineHit(e));
+        var length = _seams.FrameCount(LightningSet);
+        _steering.Reaim(e);
+        var tip = Steam(e, _steering.LineHit(e));
         // The arc is rebuilt from where it stands along its corrected way.
         var built = e.Position;
         tip = VectorMath.Sum(VectorMath.Scale(e.Direction, e.Travel), built);
         // A model may pull the tip back. The travel is then reset to the remaining distance from
         // built to tip.
-        var met = oq.ModelHit(e.Body, built, ref tip, e.Owner, e.Target, (short)e.Flags, out _);
+        var met = _seams.ModelHit(e.Body, built, ref tip, e.Owner, e.Target, (short)e.Flags, out _);
         if (met != -1)
         {
             var through = VectorMath.Delta(built, tip);
@@ -92,9 +92,9 @@ public sealed class BeamEffects
         {
             if (e.Kind == 2)
             {
-                e.Aux0 = oq.Emit(SparkEmitter, tip, default);
+                e.Aux0 = _seams.Emit(SparkEmitter, tip, default);
                 tip = VectorMath.Negated(e.Direction);
-                oq.UpdateEmitter(e.Aux0, 2, tip, tip);
+                _seams.UpdateEmitter(e.Aux0, 2, tip, tip);
             }
             e.Frame = 0;
             e.Phase = 1;
@@ -105,7 +105,7 @@ public sealed class BeamEffects
         }
         // State 0 holds while the arc runs.
         e.State = 0;
-        oq.UpdateEmitter(e.Aux0, 3, tip, VectorMath.Negated(e.Direction));
+        _seams.UpdateEmitter(e.Aux0, 3, tip, VectorMath.Negated(e.Direction));
         // Negative met, meaning nothing or a model with no creature, builds nothing.
         BuildUp(e, met, authority);
         Flicker(e, length);
@@ -117,13 +117,13 @@ public sealed class BeamEffects
     /// </summary>
     public void Zap(Effect e, bool authority)
     {
-        oo.Reaim(e);
-        var tip = Steam(e, oo.LineHit(e));
+        _steering.Reaim(e);
+        var tip = Steam(e, _steering.LineHit(e));
         var built = e.Position;
         tip = VectorMath.Sum(VectorMath.Scale(e.Direction, e.Travel), built);
         // Kept before ModelHit moves the tip, so CutTravel can measure how far it was pulled back.
         var wanted = tip;
-        var met = oq.ModelHit(e.Body, built, ref tip, e.Owner, e.Target, (short)e.Flags, out _);
+        var met = _seams.ModelHit(e.Body, built, ref tip, e.Owner, e.Target, (short)e.Flags, out _);
         if (met != -1)
         {
             // The margin is negative, so it adds back 512. Travel 4000 pulled back 1000 becomes
@@ -145,7 +145,7 @@ public sealed class BeamEffects
         }
         e.State = 0;
         BuildUp(e, met, authority);
-        Flicker(e, oq.FrameCount(ZapSet));
+        Flicker(e, _seams.FrameCount(ZapSet));
     }
 
     /// <summary>
@@ -161,16 +161,16 @@ public sealed class BeamEffects
         {
             if (e.Aux1 == 0)
             {
-                e.Aux1 = oq.Emit(SteamEmitter, tip, default);
+                e.Aux1 = _seams.Emit(SteamEmitter, tip, default);
             }
             else
             {
-                oq.UpdateEmitter(e.Aux1, 1, tip, default);
+                _seams.UpdateEmitter(e.Aux1, 1, tip, default);
             }
         }
         else if (e.Aux1 != 0)
         {
-            oq.UpdateEmitter(e.Aux1, 4, default, default);
+            _seams.UpdateEmitter(e.Aux1, 4, default, default);
             e.Aux1 = 0;
         }
         return tip;
@@ -191,16 +191,16 @@ public sealed class BeamEffects
     private bool Expired(Effect e, Vec3 tip, bool stopsSpark)
     {
         // The test is strict, so time left equal to one frame ends the effect now.
-        if (e.Word44 > ol.FrameMs)
+        if (e.Word44 > _effects.FrameMs)
         {
-            e.Word44 -= ol.FrameMs;
+            e.Word44 -= _effects.FrameMs;
             return false;
         }
         if (stopsSpark)
         {
-            oq.UpdateEmitter(e.Aux0, 4, tip, tip);
+            _seams.UpdateEmitter(e.Aux0, 4, tip, tip);
         }
-        oq.UpdateEmitter(e.Aux1, 4, tip, tip);
+        _seams.UpdateEmitter(e.Aux1, 4, tip, tip);
         if (stopsSpark)
         {
             e.Aux0 = 0;
@@ -220,11 +220,11 @@ public sealed class BeamEffects
         {
             return;
         }
-        var hit = om[met];
+        var hit = _creatures[met];
         var at = hit.Position;
         // Height 2048 at Y 0 builds up at 1536.
         at.Y = (float)(hit.Height * 0.75 + hit.Position.Y);
-        oq.AccumulateSpell(e.Spell, e.Owner, met, at, 0f, 2f);
+        _seams.AccumulateSpell(e.Spell, e.Owner, met, at, 0f, 2f);
     }
 
     private static void Flicker(Effect e, int length)
@@ -243,14 +243,14 @@ public sealed class BeamEffects
     /// </summary>
     public void LightBeam(Effect e)
     {
-        var length = oq.FrameCount(BeamSet);
+        var length = _seams.FrameCount(BeamSet);
         // Reset to full reach each frame, so the beam regrows as soon as nothing blocks it.
         e.Travel = BeamReach;
-        oo.LineHit(e);
+        _steering.LineHit(e);
         var from = e.Position;
         var through = VectorMath.Sum(VectorMath.Scale(e.Direction, e.Travel), from);
         var reached = through;
-        oq.ModelHit(e.Body, from, ref through, e.Owner, e.Target, (short)e.Flags, out var strikes);
+        _seams.ModelHit(e.Body, from, ref through, e.Owner, e.Target, (short)e.Flags, out var strikes);
         // Only the strike flag matters here. The returned index is not used.
         if (strikes)
         {
@@ -284,22 +284,22 @@ public sealed class BeamEffects
             e.Frame = 0;
             e.Size = 32f;
             var arrived = VectorMath.Sum(VectorMath.Scale(e.Direction, e.Travel), e.Position);
-            e.Aux0 = oq.Emit(FlareEmitter, arrived, default);
+            e.Aux0 = _seams.Emit(FlareEmitter, arrived, default);
             if (e.Spell != -1)
             {
                 if (authority)
                 {
-                    oq.LandSpell(e.Spell, e.Owner, e.Target, arrived);
+                    _seams.LandSpell(e.Spell, e.Owner, e.Target, arrived);
                 }
                 e.Spell = -1;
             }
         }
         else if (e.Phase == 1)
         {
-            var last = oq.FrameCount(FlareSet);
+            var last = _seams.FrameCount(FlareSet);
             // Runs once per game frame counted this tick, so a slow tick catches up. A 16-frame
             // set ends after 8 steps at size 32 + 384 = 416.
-            for (var step = 0; step < ol.FrameCount; step++)
+            for (var step = 0; step < _effects.FrameCount; step++)
             {
                 e.Frame += 2;
                 e.Size = (float)(e.Size + 48d);
@@ -319,8 +319,8 @@ public sealed class BeamEffects
     /// </summary>
     public void Portal(Effect e, bool authority)
     {
-        var length = oq.FrameCount(PortalSet);
-        for (var step = 0; step < ol.FrameCount; step++)
+        var length = _seams.FrameCount(PortalSet);
+        for (var step = 0; step < _effects.FrameCount; step++)
         {
             e.Frame++;
             if (e.Frame >= length)
@@ -332,12 +332,12 @@ public sealed class BeamEffects
         // it stays at 255.
         var glow = (float)(e.Length * 0.5);
         e.Size = X87.BitsAbove(glow, 1f) ? PortalGlow : (float)(glow * 255d);
-        e.Length = (float)(ol.FrameSeconds + (double)e.Length);
+        e.Length = (float)(_effects.FrameSeconds + (double)e.Length);
         if (X87.BitsAbove(e.Length, 3f) && e.Spell != -1)
         {
             if (authority)
             {
-                oq.LandSpell(e.Spell, e.Owner, e.Target, e.Position);
+                _seams.LandSpell(e.Spell, e.Owner, e.Target, e.Position);
             }
             // Cleared on every peer, so the portal lands its spell only once.
             e.Spell = -1;
@@ -357,17 +357,17 @@ public sealed class BeamEffects
     {
         if (e.Phase == 0)
         {
-            e.Aux0 = oq.Emit(ScreamEmitter, e.Position, e.Direction);
+            e.Aux0 = _seams.Emit(ScreamEmitter, e.Position, e.Direction);
             e.Phase = 1;
         }
         // Length counts the seconds since the scream began.
-        e.Length = (float)(ol.FrameSeconds + (double)e.Length);
-        oo.Reaim(e);
-        oq.UpdateEmitter(e.Aux0, 1, e.Position, default);
-        oq.UpdateEmitter(e.Aux0, 2, default, e.Direction);
+        e.Length = (float)(_effects.FrameSeconds + (double)e.Length);
+        _steering.Reaim(e);
+        _seams.UpdateEmitter(e.Aux0, 1, e.Position, default);
+        _seams.UpdateEmitter(e.Aux0, 2, default, e.Direction);
         if (!X87.BitsBelow(e.Length, ScreamTime))
         {
-            oq.UpdateEmitter(e.Aux0, 4, e.Direction, e.Direction);
+            _seams.UpdateEmitter(e.Aux0, 4, e.Direction, e.Direction);
             e.Aux0 = 0;
             e.State = 2;
         }

@@ -9,9 +9,9 @@ using QUAVIRA.Core.Physics;
 /// </summary>
 public sealed class BreathFlames
 {
-    private readonly EffectTable os;
-    private readonly GameRandom ot;
-    private readonly IEffectSeams ou;
+    private readonly EffectTable _effects;
+    private readonly GameRandom _random;
+    private readonly IEffectSeams _seams;
 
     // Collision by value.
     private const int Solid = 4;
@@ -39,9 +39,9 @@ public sealed class BreathFlames
 
     public BreathFlames(EffectTable effects, GameRandom random, IEffectSeams seams)
     {
-        os = effects;
-        ot = random;
-        ou = seams;
+        _effects = effects;
+        _random = random;
+        _seams = seams;
     }
 
     /// <summary>
@@ -52,7 +52,7 @@ public sealed class BreathFlames
     public void Create(StormRecord r)
     {
         // Flames due this frame. The sweep moves only on frames that make flames.
-        int made = StormRain.PiecesDue(r, os.FrameSeconds);
+        int made = StormRain.PiecesDue(r, _effects.FrameSeconds);
         if (made == 0)
         {
             return;
@@ -78,8 +78,8 @@ public sealed class BreathFlames
             p.Position = VectorMath.Sum(p.Direction, r.Start);
             p.Speed = 0f;
             p.Previous = p.Position;
-            var frames = ou.FrameCount(SetOf(r.Kind));
-            p.Frame = ot.Next(frames);
+            var frames = _seams.FrameCount(SetOf(r.Kind));
+            p.Frame = _random.Next(frames);
             if (p.Frame >= frames)
             {
                 p.Frame = frames - 1;
@@ -99,7 +99,7 @@ public sealed class BreathFlames
     private void MoveSweep(StormRecord r)
     {
         // At 0.05 s the sweep moves 51.2.
-        var step = (float)(os.FrameSeconds * SweepSpeed);
+        var step = (float)(_effects.FrameSeconds * SweepSpeed);
         // SweepBack set means the sweep is moving toward the low edge.
         if (r.SweepBack != 0)
         {
@@ -155,7 +155,7 @@ public sealed class BreathFlames
                 var poured = false;
                 if ((part.Flags & 8) != 0)
                 {
-                    Drift(part, os.FrameSeconds);
+                    Drift(part, _effects.FrameSeconds);
                 }
                 else if ((part.Flags & 4) == 0)
                 {
@@ -167,9 +167,9 @@ public sealed class BreathFlames
                 // Only a creature target, index 0 or above, gets the build-up.
                 if (poured && (part.Flags & 4) != 0 && part.Spell != -1 && part.Target >= 0)
                 {
-                    if (os.Authority)
+                    if (_effects.Authority)
                     {
-                        ou.AccumulateSpell(part.Spell, part.Owner, part.Target, part.Position, r.Interval, r.Duration);
+                        _seams.AccumulateSpell(part.Spell, part.Owner, part.Target, part.Position, r.Interval, r.Duration);
                     }
                     part.Spell = -1;
                 }
@@ -190,12 +190,12 @@ public sealed class BreathFlames
     private void Fly(StormRecord r, StormPiece p)
     {
         p.Previous = p.Position;
-        var distance = (float)((double)r.Speed * os.FrameSeconds);
+        var distance = (float)((double)r.Speed * _effects.FrameSeconds);
         p.Position = VectorMath.Sum(p.Position, VectorMath.Scale(p.Direction, distance));
         // For a flying flame, Speed adds up the distance it has covered.
         p.Speed = (float)(p.Speed + (double)distance);
         var through = p.Position;
-        var met = ou.ModelHit(null, p.Previous, ref through, p.Owner, p.Target, 0, out _);
+        var met = _seams.ModelHit(null, p.Previous, ref through, p.Owner, p.Target, 0, out _);
         if (met != -1)
         {
             p.Target = met == NoModel ? NoOne : met;
@@ -204,17 +204,17 @@ public sealed class BreathFlames
         }
         // Inside the level only the level stops it; outside, the terrain
         // and tree walls do as well.
-        if (LevelAreaLookup.AreaOrBoundsAt(ou.Areas, p.Position) != -1)
+        if (LevelAreaLookup.AreaOrBoundsAt(_seams.Areas, p.Position) != -1)
         {
             LineHit(p);
             return;
         }
         // This sets the stop flag without returning, so the tree wall and level tests still run.
-        if (X87.Above(ou.TerrainBase(p.Position, false).Y, p.Position.Y))
+        if (X87.Above(_seams.TerrainBase(p.Position, false).Y, p.Position.Y))
         {
             p.Flags |= 4;
         }
-        if (ou.TreeWall(p.Position))
+        if (_seams.TreeWall(p.Position))
         {
             p.Flags |= 4;
             return;
@@ -225,7 +225,7 @@ public sealed class BreathFlames
     // Solid level stops the flame and drops its target.
     private void LineHit(StormPiece p)
     {
-        if ((ou.LevelHit(p.Previous, ref p.Position) & Solid) != 0)
+        if ((_seams.LevelHit(p.Previous, ref p.Position) & Solid) != 0)
         {
             p.Target = NoOne;
             p.Flags |= 4;
@@ -258,9 +258,9 @@ public sealed class BreathFlames
         var back = VectorMath.Negated(way);
         // The reversed bearing is a unit vector, so jitter in the hundreds outweighs it before
         // normalising.
-        var across = (float)(ot.Next(1024) - 512 + (double)back.X);
-        var up = (float)(ot.Next(512) + (double)back.Y);
-        var along = (float)(ot.Next(1024) - 512 + (double)back.Z);
+        var across = (float)(_random.Next(1024) - 512 + (double)back.X);
+        var up = (float)(_random.Next(512) + (double)back.Y);
+        var along = (float)(_random.Next(1024) - 512 + (double)back.Z);
         return VectorMath.Normalized(new Vec3(across, up, along));
     }
 

@@ -82,13 +82,13 @@ public sealed class GameLines
 	/// The same table serves both Combat lookups (3400 + k) and plain Text lookups. A number it
 	/// lacks throws KeyNotFoundException.
 	/// </summary>
-	private readonly StringTable nu;
+	private readonly StringTable _strings;
 	/// <summary>Fightnu's NAMEN/CURSENAME – the combatants' names and options.</summary>
-	private readonly FightText nv;
+	private readonly FightText _names;
 	public GameLines(StringTable strings, FightText names)
 	{
-		nu = strings;
-		nv = names;
+		_strings = strings;
+		_names = names;
 		// Until a caller sets BoxName, every box label falls back to spoken string 83.
 		BoxName = static tag => string.Empty;
 	}
@@ -97,7 +97,7 @@ public sealed class GameLines
 	/// overrides the built-in ones; any other kind is no line.</summary>
 	public string? NpcChange(int kind, int who, int value)
 	{
-		var who1 = nv.MyName(who);
+		var who1 = _names.MyName(who);
 		// For kinds 1 and 2, the sign of value only picks the gain or the loss line, and value is
 		// passed on with its sign. For kinds 3 to 9 it is an index added to a name base: kind 3
 		// with value 2 names ability text 1102. Kinds outside 1 to 9 give null, not an empty
@@ -106,61 +106,61 @@ public sealed class GameLines
 		{
 			// String 177 and 178, the script's lethal lines
 			1 => CFormat.Sprintf(
-				nu.Combat(value < 0 ? LosesHitPointsByScript : GainsHitPointsByScript), who1,
+				_strings.Combat(value < 0 ? LosesHitPointsByScript : GainsHitPointsByScript), who1,
 				value),
 			// String 179 gainhitcomp, 180 lossehitcomp
 			2 => CFormat.Sprintf(
-				nu.Combat(value < 0 ? LosesHitPoints : GainsHitPoints), who1, value),
+				_strings.Combat(value < 0 ? LosesHitPoints : GainsHitPoints), who1, value),
 			// String 181 gaincomp, 182 losecomp, with the stat name
-			3 => CFormat.Sprintf(nu.Combat(AbilityRaised), who1,
-				nu.Text(AbilityNames + value)),
-			4 => CFormat.Sprintf(nu.Combat(AbilityLowered), who1,
-				nu.Text(AbilityNames + value)),
+			3 => CFormat.Sprintf(_strings.Combat(AbilityRaised), who1,
+				_strings.Text(AbilityNames + value)),
+			4 => CFormat.Sprintf(_strings.Combat(AbilityLowered), who1,
+				_strings.Text(AbilityNames + value)),
 			// String 183 gaintraitcomp, 184 losetraitcomp, with the trait name
-			5 => CFormat.Sprintf(nu.Combat(TraitGiven), who1,
-				nu.Text(TraitNames + value)),
-			6 => CFormat.Sprintf(nu.Combat(TraitTaken), who1,
-				nu.Text(TraitNames + value)),
-			7 => CFormat.Sprintf(nu.Combat(SpellGiven), who1,
-				nv.SpellName(value)),
-			8 => CFormat.Sprintf(nu.Combat(SpellTaken), who1,
-				nv.SpellName(value)),
+			5 => CFormat.Sprintf(_strings.Combat(TraitGiven), who1,
+				_strings.Text(TraitNames + value)),
+			6 => CFormat.Sprintf(_strings.Combat(TraitTaken), who1,
+				_strings.Text(TraitNames + value)),
+			7 => CFormat.Sprintf(_strings.Combat(SpellGiven), who1,
+				_names.SpellName(value)),
+			8 => CFormat.Sprintf(_strings.Combat(SpellTaken), who1,
+				_names.SpellName(value)),
 			// String 187 srcomp, "<member> becomes more skilled at <skill>!", with
 			// the skill name – FSkilli()
-			9 => CFormat.Sprintf(nu.Combat(SkillRaised), who1,
-				nu.Text(SkillNames + value)),
+			9 => CFormat.Sprintf(_strings.Combat(SkillRaised), who1,
+				_strings.Text(SkillNames + value)),
 			_ => null,
 		};
 	}
 	/// <summary>The spoken game lines (IMPEDIT.CPP and GAMEUNIT.CPP). They
 	/// open with the member's bare first name.</summary>
 	private string Spoke(int n, params object[] args) =>
-		CFormat.Sprintf(nu.Text(SpokeBase + n), [.. args]);
+		CFormat.Sprintf(_strings.Text(SpokeBase + n), [.. args]);
 	/// <summary>FGAMEEVENTLINE(line, who, value, t) – the status lines of the boon
 	/// bonuses and of the fire, pool and lava effects and their counters. A blessing
 	/// writes the negative lines for a negative adjustment.</summary>
 	public IReadOnlyList<string> Event(EventLine line, int who, int value)
 	{
-		var who1 = nv.MyName(who);
+		var who1 = _names.MyName(who);
 		// A blessing of zero hitpoints matches neither guard and falls to the default, so it
 		// writes no line. Death and poison pass on whatever lines FightText's report gives.
 		return line switch
 		{
 			// blgain% and blloss% – "<member> gains n hit points."/"<member> loses..."
 			EventLine.BlessingHitPoints when value > 0 =>
-			[CFormat.Sprintf(nu.Combat(GainsHitPoints), who1, value)],
+			[CFormat.Sprintf(_strings.Combat(GainsHitPoints), who1, value)],
 			EventLine.BlessingHitPoints when value < 0 =>
-			[CFormat.Sprintf(nu.Combat(LosesHitPoints), who1, value)],
+			[CFormat.Sprintf(_strings.Combat(LosesHitPoints), who1, value)],
 			// blgtnt% and blrmnt% – "<member> gains the ability X!".
-			EventLine.BlessingAbility => [CFormat.Sprintf(nu.Combat(GainsAbility), who1, nu.Text(AbilityNames + value))],
+			EventLine.BlessingAbility => [CFormat.Sprintf(_strings.Combat(GainsAbility), who1, _strings.Text(AbilityNames + value))],
 			// blgttt% and blrmtt% – "<member> gains the trait X!".
-			EventLine.BlessingTrait => [CFormat.Sprintf(nu.Combat(GainsTrait), who1, nu.Text(TraitNames + value))],
+			EventLine.BlessingTrait => [CFormat.Sprintf(_strings.Combat(GainsTrait), who1, _strings.Text(TraitNames + value))],
 			// the damageline – "You are weakened by fatigue and take d damage."
 			EventLine.Damage => [Spoke(EventDamage, who1, value)],
 			// Callee_Line – FightText's Death report.
-			EventLine.CalleeLine => nv.Fight(new FightReport(FightLine.Death, who, -1, 0, 0, -1, 0)),
+			EventLine.CalleeLine => _names.Fight(new FightReport(FightLine.Death, who, -1, 0, 0, -1, 0)),
 			// PoisLine – FightText's Effect report in the caster's colours
-			EventLine.PoisonLine => nv.Fight(new FightReport(FightLine.Effect, who, -1, 0, 0, Poisons, 0)),
+			EventLine.PoisonLine => _names.Fight(new FightReport(FightLine.Effect, who, -1, 0, 0, Poisons, 0)),
 			// vitaline, poisonline
 			EventLine.PoolRestores => [Spoke(PoolVitalizes, who1)],
 			EventLine.PoolPoisons => [Spoke(PoolPoisons, who1)],
@@ -185,7 +185,7 @@ public sealed class GameLines
 		var name = BoxName(tag);
 		// Null and empty from BoxName both fall back to the general box name, text 5083.
 		return string.IsNullOrEmpty(name)
-			? nu.Text(SpokeBase + ObjectName)
+			? _strings.Text(SpokeBase + ObjectName)
 			: name;
 	}
 	/// <summary>FTRAPLINE(<c>how</c>, <c>what</c>, <c>member</c>) – answers with the
@@ -194,11 +194,11 @@ public sealed class GameLines
 	/// decide how to print the name.</summary>
 	public string Trap(TrapLine line, int member, int what)
 	{
-		var who = nv.MyName(member);
+		var who = _names.MyName(member);
 		// Only a blown or disarmed trap names the trap, from text 9900 + what. The other lines
 		// take what as a box tag for BoxLabel, and some ignore it.
 		var name = line is TrapLine.Blown or TrapLine.Disarmed
-			? nu.Text(TrapNames + what)
+			? _strings.Text(TrapNames + what)
 			: string.Empty;
 		// Blown passes text 3901 ahead of the name when FightText's article for it equals text
 		// 3951, else text 3900. Jammed reads text 5143 as it stands, with nothing filled in.
@@ -206,10 +206,10 @@ public sealed class GameLines
 		return line switch
 		{
 			// blast, the name can be preceded by the constant that means a/an
-			TrapLine.Blown => Spoke(81, who, nu.Text(PrefixCapital + (nv.Article(name) == nu.Text(3951) ? 1 : 0)), name),
+			TrapLine.Blown => Spoke(81, who, _strings.Text(PrefixCapital + (_names.Article(name) == _strings.Text(3951) ? 1 : 0)), name),
 			TrapLine.Pried => Spoke(157, BoxLabel(what)),
 			TrapLine.NotPried => Spoke(158, BoxLabel(what)),
-			TrapLine.Jammed => nu.Text(5143),
+			TrapLine.Jammed => _strings.Text(5143),
 			TrapLine.Disarmed => Spoke(85, who, name),
 			TrapLine.NoTrap => Spoke(115, who),
 			TrapLine.NothingQuiet => Spoke(141, who),
@@ -225,18 +225,18 @@ public sealed class GameLines
 	public string Trade(TradeLine line, int member, string item, int price) => line switch
 	{
 		// "<member> bought x for n gold pieces"
-		TradeLine.Bought => CFormat.Sprintf(nu.Combat(175), nv.MyName(member), item,
+		TradeLine.Bought => CFormat.Sprintf(_strings.Combat(175), _names.MyName(member), item,
 			price.ToString(System.Globalization.CultureInfo.InvariantCulture)),
 		// "<member> sold x for n gold pieces"
-		TradeLine.Sold => CFormat.Sprintf(nu.Combat(176), nv.MyName(member), item,
+		TradeLine.Sold => CFormat.Sprintf(_strings.Combat(176), _names.MyName(member), item,
 			price.ToString(System.Globalization.CultureInfo.InvariantCulture)),
 		// "<member> checks out <item>"
-		_ => CFormat.Sprintf(nu.Combat(60), nv.MyName(member), item),
+		_ => CFormat.Sprintf(_strings.Combat(60), _names.MyName(member), item),
 	};
 	/// <summary>FFALLDAMLINE(member, amount, t) – "<member> takes <amount>
 	/// damage from falling!". The fatal fall is the <see cref="Core.Fight.FightLine.Death"/>
 	/// report.</summary>
-	public string Fall(int member, int amount) => CFormat.Sprintf(nu.Combat(9), nv.MyName(member),
+	public string Fall(int member, int amount) => CFormat.Sprintf(_strings.Combat(9), _names.MyName(member),
 		amount);
 	/// <summary>FCURSELINE(<c>line</c>, <c>member</c>, <c>value</c>, <c>item</c>,
 	/// <c>t</c>, <c>text</c>) writes the new status line for what a curse or a
@@ -244,81 +244,81 @@ public sealed class GameLines
 	public string Curse(CurseLine line, int member, int value, string item) => line switch
 	{
 		// The new ability in "<member> has lost their X ability!"
-		CurseLine.AbilityLost => CFormat.Sprintf(nu.Combat(205), nv.MyName(member),
-			nu.Text(AbilityNames + value)),
-		CurseLine.LifeLostOne => CFormat.Sprintf(nu.Combat(206), nv.MyName(member), value),
-		CurseLine.LifeLost => CFormat.Sprintf(nu.Combat(207), nv.MyName(member), value),
+		CurseLine.AbilityLost => CFormat.Sprintf(_strings.Combat(205), _names.MyName(member),
+			_strings.Text(AbilityNames + value)),
+		CurseLine.LifeLostOne => CFormat.Sprintf(_strings.Combat(206), _names.MyName(member), value),
+		CurseLine.LifeLost => CFormat.Sprintf(_strings.Combat(207), _names.MyName(member), value),
 		// The drained line and the torn to pieces line, with the member and the item
-		CurseLine.Drained => Spoke(125, nv.MyName(member), item),
-		_ => Spoke(124, nv.MyName(member), item),
+		CurseLine.Drained => Spoke(125, _names.MyName(member), item),
+		_ => Spoke(124, _names.MyName(member), item),
 	};
 	/// <summary>TRPBITELINE(a, t) – the line a vampire's bite tells: dead or torn
 	/// to pieces. The hitpoints is the <see cref="Core.Fight.FightLine.Damage"/> report.</summary>
 	public string Vampire(int member, bool dead) => Spoke(dead
 		? 88
-		: 89, nv.MyName(member));
+		: 89, _names.MyName(member));
 	/// <summary>FREFUSELINE(<c>who</c>, brtb_nochase, t) and
 	/// FREFUSELINE(<c>who</c>, brta_refuselist, t) – a charmed creature refuses to
 	/// go on an adventure it stood to gain from, a wanderer scorns.</summary>
-	public string Refusal(int member, bool charmed) => CFormat.Sprintf(nu.Combat(charmed
+	public string Refusal(int member, bool charmed) => CFormat.Sprintf(_strings.Combat(charmed
 		? 150
-		: 154), [nv.MyName(member)]);
+		: 154), [_names.MyName(member)]);
 	/// <summary>String 2900 or 2901 – the line that names a clock's phase.</summary>
-	public string PhaseClock(bool turnBased) => nu.Text(turnBased ? 2900 : 2901);
+	public string PhaseClock(bool turnBased) => _strings.Text(turnBased ? 2900 : 2901);
 	/// <summary>FREMARKLINE(npc, <c>thought</c>, t) – the mind of a creature we have
 	/// opened up is written in the creature's colours, its name in capitals then a
 	/// colon before and the mind after – compcol1, then compcol0.</summary>
-	public string Thought(int npc, string thought) => $"{NpcColour}{nv.MyName(npc).ToUpperInvariant()}: " +
-		$"{DefaultColour}{CFormat.Sprintf(nu.Combat(
+	public string Thought(int npc, string thought) => $"{NpcColour}{_names.MyName(npc).ToUpperInvariant()}: " +
+		$"{DefaultColour}{CFormat.Sprintf(_strings.Combat(
 			155), thought)}";
 	/// <summary>String 193 – FNOTHOUGHT. The message to write when we cannot see a
 	/// creature's mind: it is not run through <see cref="CFormat.Sprintf(string,object[])">Sprintf</see>,
 	/// so the %'s are printed as they are.</summary>
-	public string NoThought() => nu.Combat(
+	public string NoThought() => _strings.Combat(
 		193);
 	/// <summary>
 	/// Spoken 82 is text 5082, filled with the member's name and the box's label.
 	/// </summary>
-	public string Rate(int member, int tag) => Spoke(82, nv.MyName(member), BoxLabel(tag));
+	public string Rate(int member, int tag) => Spoke(82, _names.MyName(member), BoxLabel(tag));
 	/// <summary>FLINE(<c>line</c>, <c>giver</c>, <c>receiver</c>, <c>item</c>, text)
 	/// writes the line that opens a hand decision – a gift handed over, a lot
 	/// taken, refused or left as it is.</summary>
 	public string Give(GiveLine line, int giver, int receiver, string item) => line switch
 	{
 		// gvctext% and gmtext% – "<member%> gives <item>."
-		GiveLine.MemberGives => CFormat.Sprintf(nu.Combat(58), nv.MyName(giver), item),
-		GiveLine.CreatureGives => CFormat.Sprintf(nu.Combat(59), nv.MyName(giver), item),
+		GiveLine.MemberGives => CFormat.Sprintf(_strings.Combat(58), _names.MyName(giver), item),
+		GiveLine.CreatureGives => CFormat.Sprintf(_strings.Combat(59), _names.MyName(giver), item),
 		// rmctext%, rmtext% and lmtext%
-		GiveLine.Refused => CFormat.Sprintf(nu.Combat(60), nv.MyName(receiver), item),
+		GiveLine.Refused => CFormat.Sprintf(_strings.Combat(60), _names.MyName(receiver), item),
 		// "<member or creature> takes <item>."
-		_ => CFormat.Sprintf(nu.Combat(61), nv.MyName(receiver), item),
+		_ => CFormat.Sprintf(_strings.Combat(61), _names.MyName(receiver), item),
 	};
 	/// <summary>FGOLDRETURN(member, gold is_gold, <c>how</c>, <c>item</c>) /
 	/// FCARRIEROVERFLOW(: member, gold od_gold, how: tl_carrierstolen) /
 	/// FCARRIEROVERWEIGHT(: member, gold ow_gold, how: tl_carrierstolen)</summary>
 	public string? Receipt(Core.Items.Receipt how, int member, string item, bool fits, int gold)
 	{
-		var who = nv.MyName(member);
+		var who = _names.MyName(member);
 		return how switch
 		{
 			// "<member% steals some gold from you. they give <item> a good
 			// shove and it rolls towards you."
-			Core.Items.Receipt.Stolen when gold > 0 => CFormat.Sprintf(nu.Combat(
+			Core.Items.Receipt.Stolen when gold > 0 => CFormat.Sprintf(_strings.Combat(
 					115), who,
 				gold),
 			// "<member% runs towards you and handles <x> to you eagerly."
 			Core.Items.Receipt.Stolen => fits
-				? CFormat.Sprintf(nu.Combat(
-						119), who, nv.Article(item).ToLowerInvariant(),
+				? CFormat.Sprintf(_strings.Combat(
+						119), who, _names.Article(item).ToLowerInvariant(),
 					item)
-				: CFormat.Sprintf(nu.Combat(
+				: CFormat.Sprintf(_strings.Combat(
 					121), who),
 			// "<member> retrieves the <item> for you and hands it over."
-			Core.Items.Receipt.Returned when gold <= 0 => CFormat.Sprintf(nu.Combat(
+			Core.Items.Receipt.Returned when gold <= 0 => CFormat.Sprintf(_strings.Combat(
 					116),
 				who, item),
 			// "<member> returns the gold you had given them."
-			_ when gold > 0 => CFormat.Sprintf(nu.Combat(114), who, gold),
+			_ when gold > 0 => CFormat.Sprintf(_strings.Combat(114), who, gold),
 			// Nothing of it fits – leave it at the member's feet.
 			_ => null,
 		};
@@ -327,10 +327,10 @@ public sealed class GameLines
 	/// that was not wanted answers with.</summary>
 	public string Hand(GiveResult result, int receiver, string item) => result switch
 	{
-		GiveResult.NotTaken => Spoke(91, nv.MyName(receiver)),
+		GiveResult.NotTaken => Spoke(91, _names.MyName(receiver)),
 		GiveResult.Equipped => Spoke(90, item),
-		_ => Spoke(92, nv.MyName(receiver), item),
+		_ => Spoke(92, _names.MyName(receiver), item),
 	};
 	/// <summary>FZNETMAGNITEMLINE(member, value, t) – gbgoldtrapline</summary>
-	public string Award(int member, int amount) => CFormat.Sprintf(nu.Combat(113), nv.MyName(member), amount);
+	public string Award(int member, int amount) => CFormat.Sprintf(_strings.Combat(113), _names.MyName(member), amount);
 }

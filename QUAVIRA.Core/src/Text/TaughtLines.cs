@@ -28,14 +28,14 @@ public sealed class TaughtLines
 	/// Any What other than these three is taken as a spell.
 	/// </summary>
 	private const int GivesTrait = 3;
-	private readonly StringTable nu;
-	private readonly Func<int, string> nv;
+	private readonly StringTable _strings;
+	private readonly Func<int, string> _spellName;
 	/// <param name="strings">The strings.wwd table – TextMsg#.</param>
 	/// <param name="spellName">A spell's name by its row – FSPELLNAME (9, 3).</param>
 	public TaughtLines(StringTable strings, Func<int, string> spellName)
 	{
-		nu = strings;
-		nv = spellName;
+		_strings = strings;
+		_spellName = spellName;
 	}
 	/// <summary>FSETREAD(<c>how</c>)/(2, <c>how</c>) – what the teaching adds and
 	/// whether it was learned before, as the (title, text) pair the status box
@@ -45,8 +45,8 @@ public sealed class TaughtLines
 	{
 		// Both lines are read before the kind is known, so a table missing 2791 or 2792 throws
 		// even for a kind that uses only one of them.
-		var again = nu.Text(TaughtAgain);
-		var clear = nu.Text(TaughtNew);
+		var again = _strings.Text(TaughtAgain);
+		var clear = _strings.Text(TaughtNew);
 		// An ability always reads the "learned before" line and a trait always the "new" line;
 		// only a skill asks Practised. A spell's text is string 2719 filled with the type name at
 		// 2000 + School, then a space and the "new" line.
@@ -54,15 +54,15 @@ public sealed class TaughtLines
 		{
 			// The ability's name is written as it stands; the skill's and the
 			// trait's are title-cased.
-			TeachesAbility => (Starred(nu.Text(AbilityNames + how.Number)), again),
-			TeachesSkill => (Starred(TitleCase(nu.Text(SkillNames + how.Number))),
+			TeachesAbility => (Starred(_strings.Text(AbilityNames + how.Number)), again),
+			TeachesSkill => (Starred(TitleCase(_strings.Text(SkillNames + how.Number))),
 				how.Practised ? again : clear),
-			GivesTrait => (Starred(TitleCase(nu.Text(TraitNames + how.Number))), clear),
+			GivesTrait => (Starred(TitleCase(_strings.Text(TraitNames + how.Number))), clear),
 			// FSPELLNAME (xdir, 3) and FTSPELLNIDLINE (xdir, nextid): the book's
 			// own part, then "This is a new X spell which I have learnt"
 			_ => (
-				Starred(nv(how.Row)),
-				CFormat.Sprintf("%s %s", [CFormat.Sprintf(nu.Text(TaughtSpell), [nu.Text(SpellTypes + how.School)]), clear])),
+				Starred(_spellName(how.Row)),
+				CFormat.Sprintf("%s %s", [CFormat.Sprintf(_strings.Text(TaughtSpell), [_strings.Text(SpellTypes + how.School)]), clear])),
 		};
 	}
 	/// <summary>The name between stars.</summary>
