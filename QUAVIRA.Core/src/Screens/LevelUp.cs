@@ -289,23 +289,23 @@ public sealed class LevelUpScreen : ILevelUpSeams, ILevelSeams
 	/// </summary>
 	private sealed class NoBackLayout(ICreationLayout inner) : ICreationLayout
 	{
-		private readonly ICreationLayout dud = inner;
+		private readonly ICreationLayout _inner = inner;
 
 		/// <summary>
 		/// Only the three choice layouts are filtered. Pictures and SchoolAt pass through
 		/// unchanged.
 		/// </summary>
-		public ScreenLayout Pictures(CreationStage stage, int count) => dud.Pictures(stage, count);
+		public ScreenLayout Pictures(CreationStage stage, int count) => _inner.Pictures(stage, count);
 
-		public ScreenLayout Abilities(bool done) => Without(dud.Abilities(done));
+		public ScreenLayout Abilities(bool done) => Without(_inner.Abilities(done));
 
 		public ScreenLayout Skills(IReadOnlyList<int> skills, bool done, ScrolledList scroll) =>
-			Without(dud.Skills(skills, done, scroll));
+			Without(_inner.Skills(skills, done, scroll));
 
 		public ScreenLayout Spells(IReadOnlyList<(int Index, int School, string Name, bool Taken)> spells, bool done) =>
-			Without(dud.Spells(spells, done));
+			Without(_inner.Spells(spells, done));
 
-		public int SchoolAt(ScreenPointer pointer) => dud.SchoolAt(pointer);
+		public int SchoolAt(ScreenPointer pointer) => _inner.SchoolAt(pointer);
 
 		/// <summary>
 		/// This drops every Back element and keeps the rest in their order.

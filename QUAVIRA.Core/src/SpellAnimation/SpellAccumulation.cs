@@ -123,8 +123,8 @@ public sealed class SpellAccumulation
     {
         for (int i = 0; i < Count; i++)
         {
-            var r2 = Records[i];
-            if (r2.Owner == owner && r2.Target == target && r2.Spell == spell)
+            var existing = Records[i];
+            if (existing.Owner == owner && existing.Target == target && existing.Spell == spell)
             {
                 return i;
             }
@@ -171,13 +171,13 @@ public sealed class SpellAccumulation
             return;
         }
 
-        var r2 = Records[index];
+        var record = Records[index];
         // Any hit keeps the record from going idle, even one that builds nothing.
-        r2.Idle = 0;
+        record.Idle = 0;
         if (disbelieved)
         {
-            r2.Amount = 0f;
-            r2.Afflictions = 0;
+            record.Amount = 0f;
+            record.Afflictions = 0;
             return;
         }
 
@@ -190,7 +190,7 @@ public sealed class SpellAccumulation
                 // Strength zero is never used.
                 if (strength != 0f)
                 {
-                    Add(r2, rate, strength, frameMs, afflictions);
+                    Add(record, rate, strength, frameMs, afflictions);
                 }
 
                 break;
@@ -202,14 +202,14 @@ public sealed class SpellAccumulation
                     float ratio = (float)((double)reach / (double)strength);
                     if (ratio != 0f)
                     {
-                        r2.Amount = (float)((double)rate * (double)ratio + r2.Amount);
-                        r2.Afflictions |= afflictions;
+                        record.Amount = (float)((double)rate * (double)ratio + record.Amount);
+                        record.Afflictions |= afflictions;
                     }
                 }
 
                 break;
             case BuildMode.Fading:
-                Fade(r2, rate, near, far, reach, strength, frameMs, afflictions);
+                Fade(record, rate, near, far, reach, strength, frameMs, afflictions);
                 break;
         }
     }
@@ -249,10 +249,10 @@ public sealed class SpellAccumulation
             return;
         }
 
-        int rate2 = X87.Chop((double)rate * (double)ratio);
+        int fadedRate = X87.Chop((double)rate * (double)ratio);
         if (strength != 0f)
         {
-            Add(r, rate2, strength, frameMs, afflictions);
+            Add(r, fadedRate, strength, frameMs, afflictions);
         }
     }
 
@@ -349,26 +349,26 @@ public sealed class SpellAccumulation
         int i = 0;
         while (i < Count)
         {
-            var r2 = Records[i];
+            var record = Records[i];
             int flag = 0;
-            r2.Clock = r2.Clock + frameMs;
-            r2.Idle = r2.Idle + frameMs;
+            record.Clock = record.Clock + frameMs;
+            record.Idle = record.Idle + frameMs;
             // A record lands on the first frame its clock passes LandEveryMs. It starts at
             // StartClock, so the first landing comes just over half a second after the first hit.
-            if (r2.Clock > LandEveryMs)
+            if (record.Clock > LandEveryMs)
             {
                 flag = 1;
-                r2.Clock = 0;
+                record.Clock = 0;
             }
 
-            if (r2.Idle > IdleLimitMs)
+            if (record.Idle > IdleLimitMs)
             {
                 flag = 3;
             }
 
             // This check comes last and overwrites flag 3, so a record whose creature is gone is
             // dropped without a final landing.
-            if (_creatures[r2.Target].InUse == 0)
+            if (_creatures[record.Target].InUse == 0)
             {
                 flag = 2;
             }
@@ -377,7 +377,7 @@ public sealed class SpellAccumulation
             {
                 // Flag 3 (idle) lands one last time, with damage class 0, before the record is
                 // removed.
-                Land(r2, (flag & 2) != 0);
+                Land(record, (flag & 2) != 0);
             }
 
             if ((flag & 2) != 0)

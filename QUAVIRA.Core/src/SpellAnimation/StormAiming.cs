@@ -108,8 +108,8 @@ public sealed class StormAiming
             return;
         }
 
-        var o2 = _creatures[owner];
-        r.End = VectorMath.Sum(o2.Position, ModelAttachments.Turned(new Vec3(0f, 0f, FarAhead), o2.Orientation));
+        var caster = _creatures[owner];
+        r.End = VectorMath.Sum(caster.Position, ModelAttachments.Turned(new Vec3(0f, 0f, FarAhead), caster.Orientation));
     }
 
     private int InPlay(int slot) => slot < 0 || _creatures[slot].InUse != 0 ? slot : None;

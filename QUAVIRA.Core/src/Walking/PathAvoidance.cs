@@ -294,11 +294,11 @@ public sealed class PathAvoidance
     }
 
     /// <summary>
-    /// Whether an obstacle of radius <paramref name="r2"/> stands on the goal line from
-    /// a walker of radius <paramref name="r1"/>, with the distance between their
+    /// Whether an obstacle of radius <paramref name="obstacleRadius"/> stands on the goal line from
+    /// a walker of radius <paramref name="walkerRadius"/>, with the distance between their
     /// centres as well.
     /// </summary>
-    public static bool StandsInTheWay(Vec3 from, float r1, Vec3 goal, Vec3 obstacle, float r2, out float dist)
+    public static bool StandsInTheWay(Vec3 from, float walkerRadius, Vec3 goal, Vec3 obstacle, float obstacleRadius, out float dist)
     {
         dist = 0.0f;
         Vec3 toGoal = VectorMath.Delta(from, goal);
@@ -323,7 +323,7 @@ public sealed class PathAvoidance
             return false;
         }
 
-        double reach = r1 + (double)r2;
+        double reach = walkerRadius + (double)obstacleRadius;
         // An obstacle past the goal blocks only while its reach still covers the goal.
         if (VectorMath.Dot(toGoal, goalToObstacle) >= 0.0 && reach <= beyond)
         {
