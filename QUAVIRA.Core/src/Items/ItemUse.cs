@@ -96,14 +96,14 @@ public sealed class ItemUse
             short id = items[index].Id;
             // Usable stock of category 0 or 9 comes ahead of other categories, so the next pass
             // takes the complement.
-            if (id != 0 && _kinds[id].Category is 0 or 9 && _kinds[id].UseKind > 0 && Usable(index, id))
+            if (id != 0 && _kinds[id].Category is 0 or Potion && _kinds[id].UseKind > 0 && Usable(index, id))
             list.Add(index);
         }
 
         for (int index = 0; index < 56; index++)
         {
             short id = items[index].Id;
-            if (id != 0 && _kinds[id].Category is not (0 or 9) && _kinds[id].UseKind > 0 && Usable(index, id))
+            if (id != 0 && _kinds[id].Category is not (0 or Potion) && _kinds[id].UseKind > 0 && Usable(index, id))
             list.Add(index);
         }
 
@@ -145,9 +145,9 @@ public sealed class ItemUse
         {
             // Each check compares against a fresh draw every tick, so the strike falls on a random
             // minute. The ability check and the hit point check draw independently.
-            if (minute % 360 == _random.Next(360))
+            if (minute % DrainPeriod == _random.Next(DrainPeriod))
             {
-                int which = _random.Next(8);
+                int which = _random.Next(AbilityCount);
                 // An ability never drops below 1.
                 if (record.Abilities[which] > 1)
                 {
@@ -160,7 +160,7 @@ public sealed class ItemUse
                 }
             }
 
-            if (minute % 360 == _random.Next(360) && record.MaxHitPoints > 1)
+            if (minute % DrainPeriod == _random.Next(DrainPeriod) && record.MaxHitPoints > 1)
             {
                 int drop = _random.Next(3) + 1;
                 // The drop is clamped so the cap stays at least 1; e.g. a cap of 3 and a roll of 3
@@ -257,7 +257,7 @@ public sealed class ItemUse
             case TeachesAbility:
             // The parameter indexes one of the 8 abilities; an ability at the cap of 24 gets
             // nothing.
-            if (parameter < 8 && member.Abilities[parameter] < AbilityCap)
+            if (parameter < AbilityCount && member.Abilities[parameter] < AbilityCap)
             {
                 member.Abilities[parameter]++;
                 learned = true;
