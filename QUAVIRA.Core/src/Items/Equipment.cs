@@ -209,8 +209,8 @@ namespace QUAVIRA.Core.Items {
 		/** The four natural weapons made over for the member, the first of them ready in hand and
 		 *  the other ready places emptied. */
 		public void MakeNaturalWeapons(PartyMember m) {
-			for (int i = 0; i < 4; i++) items.Make(m.Items[56 + i], 1 + i, MakeMode.Whole);
-			m.Ready[0] = 56;
+			for (int i = 0; i < 4; i++) items.Make(m.Items[FirstNatural + i], 1 + i, MakeMode.Whole);
+			m.Ready[0] = NaturalHand;
 			for (int hand = 1; hand < 5; hand++) m.Ready[hand] = -1;
 		}
 
@@ -325,7 +325,7 @@ namespace QUAVIRA.Core.Items {
 		public static void SecondFist(PartyMember m) {
 			// Only when the first natural weapon is in hand, with nothing in the second or thrown
 			// places, and skill 10 is above zero.
-			if (m.Ready[0] == 56 && m.Ready[1] == -1 && m.Ready[2] == -1 && m.SkillPoints[10] > 0) m.Ready[1] = 57;
+			if (m.Ready[0] == NaturalHand && m.Ready[1] == -1 && m.Ready[2] == -1 && m.SkillPoints[10] > 0) m.Ready[1] = NaturalSecond;
 		}
 
 		private readonly record struct RoleShare(int HitTimes, int HitPer, int ParryPer);
@@ -343,9 +343,9 @@ namespace QUAVIRA.Core.Items {
 
 		/** The hit and parry ratings of a member before equipment, from its roles, abilities and body. */
 		public static void SetRatings(PartyMember m) {
-			const int sum = 15;
+			const int roles = 15;
 			int hitTotal = 0, parryTotal = 0, counted = 0;
-			for (int r = 0; r < sum; r++) {
+			for (int r = 0; r < roles; r++) {
 				// The member's own class counts as level 1 at least, even at level 0.
 				int level = r == m.ClassCode
 					? m.Level >= 1 ? m.Level : 1
@@ -360,12 +360,12 @@ namespace QUAVIRA.Core.Items {
 			}
 			if (counted != 0) { hitTotal /= counted; parryTotal /= counted; }
 			// An Abilities[3] of 9 adds nothing; 15 adds 2.
-			hitTotal += m.Abilities[3] / 3 - 3;
+			hitTotal += m.Abilities[DexterityScore] / 3 - 3;
 			m.HitRating = (short)(hitTotal + 10);
 			// A body weight of 250 adds 4; a body size of 120 then adds 2.
 			parryTotal += 6 - m.BodyWeight / 100;
 			parryTotal += 4 - m.BodySize / 50;
-			parryTotal += m.Abilities[4] / 3 - 3;
+			parryTotal += m.Abilities[AgilityScore] / 3 - 3;
 			m.ParryRating = (short)parryTotal;
 		}
 	}
