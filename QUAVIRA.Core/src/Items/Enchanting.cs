@@ -126,7 +126,7 @@ public sealed class Enchanting(
         bool qualifies = def.Category is >= 1 and <= 5;
         // Only categories 1-5 qualify. Enchant mode also rejects categories 2 and 4 and category-1
         // items with a weapon kind, the same test MayEnchant repeats.
-        if (mode == Enchant && (def.Category is 2 or 4 || (def.Category == 1 && def.WeaponKind != 0)))
+        if (mode == Enchant && (def.Category is Ammunition or Shield || (def.Category == 1 && def.WeaponKind != 0)))
         {
             qualifies = false;
         }
@@ -138,7 +138,7 @@ public sealed class Enchanting(
     public int MayEnchant(PartyMember member, int kind, int slot, int mode)
     {
         var k = kinds[kind];
-        if (mode == Enchant && (k.Category is 2 or 4 || (k.Category == 1 && k.WeaponKind != 0)))
+        if (mode == Enchant && (k.Category is Ammunition or Shield || (k.Category == 1 && k.WeaponKind != 0)))
         {
             return -1;
         }
