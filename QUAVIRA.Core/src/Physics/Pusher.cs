@@ -106,7 +106,7 @@ public sealed class Pusher
             holds = true;
             foreach (var piled in stack ?? [])
                 grid.Remove(piled, piled.Position);
-            if (stack != null) o.ObjectFlags |= MaxStack;
+            if (stack != null) o.ObjectFlags |= HoldsAStack;
             grid.Remove(o, o.Position);
             start = o.Position;
         }
