@@ -258,9 +258,9 @@ public sealed class BreathFlames
         var back = VectorMath.Negated(way);
         // The reversed bearing is a unit vector, so jitter in the hundreds outweighs it before
         // normalising.
-        var across = (float)(_random.Next(1024) - 512 + (double)back.X);
-        var up = (float)(_random.Next(512) + (double)back.Y);
-        var along = (float)(_random.Next(1024) - 512 + (double)back.Z);
+        var across = (float)(_random.Next(Spread) - HalfSpread + (double)back.X);
+        var up = (float)(_random.Next(Rise) + (double)back.Y);
+        var along = (float)(_random.Next(Spread) - HalfSpread + (double)back.Z);
         return VectorMath.Normalized(new Vec3(across, up, along));
     }
 
