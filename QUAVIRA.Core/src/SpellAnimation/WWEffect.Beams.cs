@@ -94,7 +94,7 @@ public sealed class BeamEffects
             {
                 e.Aux0 = _seams.Emit(SparkEmitter, tip, default);
                 tip = VectorMath.Negated(e.Direction);
-                _seams.UpdateEmitter(e.Aux0, 2, tip, tip);
+                _seams.UpdateEmitter(e.Aux0, Turn, tip, tip);
             }
             e.Frame = 0;
             e.Phase = 1;
@@ -105,7 +105,7 @@ public sealed class BeamEffects
         }
         // State 0 holds while the arc runs.
         e.State = 0;
-        _seams.UpdateEmitter(e.Aux0, 3, tip, VectorMath.Negated(e.Direction));
+        _seams.UpdateEmitter(e.Aux0, Spin, tip, VectorMath.Negated(e.Direction));
         // Negative met, meaning nothing or a model with no creature, builds nothing.
         BuildUp(e, met, authority);
         Flicker(e, length);
@@ -165,12 +165,12 @@ public sealed class BeamEffects
             }
             else
             {
-                _seams.UpdateEmitter(e.Aux1, 1, tip, default);
+                _seams.UpdateEmitter(e.Aux1, Move, tip, default);
             }
         }
         else if (e.Aux1 != 0)
         {
-            _seams.UpdateEmitter(e.Aux1, 4, default, default);
+            _seams.UpdateEmitter(e.Aux1, Stop, default, default);
             e.Aux1 = 0;
         }
         return tip;
@@ -198,9 +198,9 @@ public sealed class BeamEffects
         }
         if (stopsSpark)
         {
-            _seams.UpdateEmitter(e.Aux0, 4, tip, tip);
+            _seams.UpdateEmitter(e.Aux0, Stop, tip, tip);
         }
-        _seams.UpdateEmitter(e.Aux1, 4, tip, tip);
+        _seams.UpdateEmitter(e.Aux1, Stop, tip, tip);
         if (stopsSpark)
         {
             e.Aux0 = 0;
@@ -224,7 +224,7 @@ public sealed class BeamEffects
         var at = hit.Position;
         // Height 2048 at Y 0 builds up at 1536.
         at.Y = (float)(hit.Height * 0.75 + hit.Position.Y);
-        _seams.AccumulateSpell(e.Spell, e.Owner, met, at, 0f, 2f);
+        _seams.AccumulateSpell(e.Spell, e.Owner, met, at, BuildReach, BuildStrength);
     }
 
     private static void Flicker(Effect e, int length)
@@ -363,11 +363,11 @@ public sealed class BeamEffects
         // Length counts the seconds since the scream began.
         e.Length = (float)(_effects.FrameSeconds + (double)e.Length);
         _steering.Reaim(e);
-        _seams.UpdateEmitter(e.Aux0, 1, e.Position, default);
-        _seams.UpdateEmitter(e.Aux0, 2, default, e.Direction);
+        _seams.UpdateEmitter(e.Aux0, Move, e.Position, default);
+        _seams.UpdateEmitter(e.Aux0, Turn, default, e.Direction);
         if (!X87.BitsBelow(e.Length, ScreamTime))
         {
-            _seams.UpdateEmitter(e.Aux0, 4, e.Direction, e.Direction);
+            _seams.UpdateEmitter(e.Aux0, Stop, e.Direction, e.Direction);
             e.Aux0 = 0;
             e.State = 2;
         }
