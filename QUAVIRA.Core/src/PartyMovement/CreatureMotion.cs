@@ -36,7 +36,7 @@ public static class CreatureMotion
     // Riding -1 means no mount. A mount missing from CreatureObjects also counts as no boat.
     return c.Riding != -1 &&
            world.CreatureObjects.TryGetValue((int) c.Riding, out var worldObject) &&
-           ((int) worldObject.TurningMode & 2) != 0;
+           ((int) worldObject.TurningMode & TurningObjectIsBoat) != 0;
   }
 
   /// <summary>

@@ -157,7 +157,7 @@ public sealed class LatchDragging
             Vec3 raised = worldObject.Position;
             raised.Y = (float) ((double) worldObject.Position.Y + (double) y);
             worldObject.Position = raised;
-            seams.Move(worldObject, position, 1);
+            seams.Move(worldObject, position, MoveUp);
             seams.Pushed(worldObject);
           }
         }
@@ -183,7 +183,7 @@ public sealed class LatchDragging
           for (int level = 0; level < stack.Count; ++level)
           {
             WorldObject o = stack[level];
-            o.ObjectFlags |= 16;
+            o.ObjectFlags |= Settling;
             Vec3 position = o.Position;
             if (level > 0 && X87.Below(0.0, y))
             {
@@ -191,7 +191,7 @@ public sealed class LatchDragging
               lowered.Y = (float) ((double) o.Position.Y - (double) y);
               o.Position = lowered;
             }
-            seams.Move(o, position, 2);
+            seams.Move(o, position, MoveSettle);
             seams.Pushed(o);
             o.ObjectFlags |= PulledByHand;
           }

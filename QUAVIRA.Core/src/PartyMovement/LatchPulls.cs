@@ -144,7 +144,7 @@ public sealed class LatchPulls
   /// </summary>
   private bool IsClimbable(int slot)
   {
-    return ((uint) PropKind3(slot) & 2U) > 0U;
+    return ((uint) PropKind3(slot) & Climbable) > 0U;
   }
 
   private int Carry(WorldObject prop, Vec3 to, float radius)

@@ -300,7 +300,7 @@ public sealed class TurningMover
 
         // The angle is floored after adding a half. 2.4 gives 2 and 2.6 gives 3, while anything in
         // [-0.5, 0.5) gives 0 and is refused.
-        float step = (float)X87.Floor(angle + 0.5);
+        float step = (float)X87.Floor(angle + Half);
         if (step == 0)
         {
             return Refuse();
