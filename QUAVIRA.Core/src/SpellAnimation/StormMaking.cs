@@ -361,23 +361,11 @@ public sealed class StormMaking
         r.Spell = spell;
         r.Target = target;
         r.KindWord = word;
-        // tie, at, pieceCount, speed and rate are all the same record. Each number lands on the
-        // field named in its assignment, not on the field the local's name suggests.
-        StormRecord tie = r;
-        StormRecord at = r;
-        StormRecord pieceCount = r;
-        StormRecord speed = r;
-        StormRecord rate = r;
-        float interval = n.Interval;
-        float leastSpeed = n.LeastSpeed;
-        float speed2 = n.Speed;
-        float spread = n.Spread;
-        float duration = n.Duration;
-        tie.Interval = interval;
-        at.LeastSpeed = leastSpeed;
-        pieceCount.Speed = speed2;
-        speed.Spread = spread;
-        rate.Duration = duration;
+        r.Interval = n.Interval;
+        r.LeastSpeed = n.LeastSpeed;
+        r.Speed = n.Speed;
+        r.Spread = n.Spread;
+        r.Duration = n.Duration;
         // FrameTimer and the sweep counters are left as they were; the kinds that need them call
         // ClearCounters.
         r.ClearPieces();
