@@ -292,12 +292,11 @@ public sealed class StormMaking
         }
 
         r.Kind = kind;
-        StormRecord owner = r;
         Vec3 position = at;
         // The Z goes through the same X87 load and store as in Begin, so rings and storms round
         // their start alike.
         position.Z = X87.LoadStore(at.Z);
-        owner.Start = position;
+        r.Start = position;
         r.Speed = speed;
         r.Duration = duration;
         // The ring skips Begin, so owner, spell, target and End are not written here.
