@@ -172,7 +172,7 @@ public sealed class TrapRules
         if (prop is null) return;
 
         // A creature coming out is lifted above the object.
-        int index1 = ObjectRef.Of(tag).Index;
+        int propIndex = ObjectRef.Of(tag).Index;
         var place = prop.Place;
         // Only MonsterOut lifts the spot, by 140 on Y. MonsterOther starts at the object's own
         // place.
@@ -182,8 +182,8 @@ public sealed class TrapRules
             offset.Y += MonsterLift;
             place = offset;
         }
-        _seams.OpenAnimation(index1);                // ApplyAnimationToShut
-        _seams.OpenSound(index1);                    // ANI_SHUT_OPEN_SEQ
+        _seams.OpenAnimation(propIndex);             // ApplyAnimationToShut
+        _seams.OpenSound(propIndex);                 // ANI_SHUT_OPEN_SEQ
 
         // When this returns 0 no creature was made, but the object is still opened and marked Open
         // below.
@@ -194,8 +194,8 @@ public sealed class TrapRules
                 trap.MonsterKind == MonsterOther ? OtherSequence : OutSequence);
             if (trap.MonsterKind == MonsterOut)
             {
-                _seams.AddExtension(index1, creature, MonsterExtension);
-                _seams.UpdateChestMonster(index1);
+                _seams.AddExtension(propIndex, creature, MonsterExtension);
+                _seams.UpdateChestMonster(propIndex);
             }
         }
         // Marked Open, so the caller's following state check stops any further handling.

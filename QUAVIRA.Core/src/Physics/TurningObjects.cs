@@ -187,9 +187,9 @@ public sealed class TurningObjects
                     // This assignment replaces every flag gathered so far rather than adding to
                     // them.
                     flags = GaveUp;
-                    Vec3? found2 = object_.FindFreeSpace(object_.ToWorld(ahead));
+                    Vec3? freeSpace = object_.FindFreeSpace(object_.ToWorld(ahead));
                     // Where no free space is found, the end falls back to the pre-move point.
-                    to = found2 ?? WorldClip.BackToStart(from);
+                    to = freeSpace ?? WorldClip.BackToStart(from);
                 }
             }
         }

@@ -97,7 +97,7 @@ public sealed class GameLines
 	/// overrides the built-in ones; any other kind is no line.</summary>
 	public string? NpcChange(int kind, int who, int value)
 	{
-		var who1 = _names.MyName(who);
+		var name = _names.MyName(who);
 		// For kinds 1 and 2, the sign of value only picks the gain or the loss line, and value is
 		// passed on with its sign. For kinds 3 to 9 it is an index added to a name base: kind 3
 		// with value 2 names ability text 1102. Kinds outside 1 to 9 give null, not an empty
@@ -106,28 +106,28 @@ public sealed class GameLines
 		{
 			// String 177 and 178, the script's lethal lines
 			1 => CFormat.Sprintf(
-				_strings.Combat(value < 0 ? LosesHitPointsByScript : GainsHitPointsByScript), who1,
+				_strings.Combat(value < 0 ? LosesHitPointsByScript : GainsHitPointsByScript), name,
 				value),
 			// String 179 gainhitcomp, 180 lossehitcomp
 			2 => CFormat.Sprintf(
-				_strings.Combat(value < 0 ? LosesHitPoints : GainsHitPoints), who1, value),
+				_strings.Combat(value < 0 ? LosesHitPoints : GainsHitPoints), name, value),
 			// String 181 gaincomp, 182 losecomp, with the stat name
-			3 => CFormat.Sprintf(_strings.Combat(AbilityRaised), who1,
+			3 => CFormat.Sprintf(_strings.Combat(AbilityRaised), name,
 				_strings.Text(AbilityNames + value)),
-			4 => CFormat.Sprintf(_strings.Combat(AbilityLowered), who1,
+			4 => CFormat.Sprintf(_strings.Combat(AbilityLowered), name,
 				_strings.Text(AbilityNames + value)),
 			// String 183 gaintraitcomp, 184 losetraitcomp, with the trait name
-			5 => CFormat.Sprintf(_strings.Combat(TraitGiven), who1,
+			5 => CFormat.Sprintf(_strings.Combat(TraitGiven), name,
 				_strings.Text(TraitNames + value)),
-			6 => CFormat.Sprintf(_strings.Combat(TraitTaken), who1,
+			6 => CFormat.Sprintf(_strings.Combat(TraitTaken), name,
 				_strings.Text(TraitNames + value)),
-			7 => CFormat.Sprintf(_strings.Combat(SpellGiven), who1,
+			7 => CFormat.Sprintf(_strings.Combat(SpellGiven), name,
 				_names.SpellName(value)),
-			8 => CFormat.Sprintf(_strings.Combat(SpellTaken), who1,
+			8 => CFormat.Sprintf(_strings.Combat(SpellTaken), name,
 				_names.SpellName(value)),
 			// String 187 srcomp, "<member> becomes more skilled at <skill>!", with
 			// the skill name – FSkilli()
-			9 => CFormat.Sprintf(_strings.Combat(SkillRaised), who1,
+			9 => CFormat.Sprintf(_strings.Combat(SkillRaised), name,
 				_strings.Text(SkillNames + value)),
 			_ => null,
 		};
@@ -141,36 +141,36 @@ public sealed class GameLines
 	/// writes the negative lines for a negative adjustment.</summary>
 	public IReadOnlyList<string> Event(EventLine line, int who, int value)
 	{
-		var who1 = _names.MyName(who);
+		var name = _names.MyName(who);
 		// A blessing of zero hitpoints matches neither guard and falls to the default, so it
 		// writes no line. Death and poison pass on whatever lines FightText's report gives.
 		return line switch
 		{
 			// blgain% and blloss% – "<member> gains n hit points."/"<member> loses..."
 			EventLine.BlessingHitPoints when value > 0 =>
-			[CFormat.Sprintf(_strings.Combat(GainsHitPoints), who1, value)],
+			[CFormat.Sprintf(_strings.Combat(GainsHitPoints), name, value)],
 			EventLine.BlessingHitPoints when value < 0 =>
-			[CFormat.Sprintf(_strings.Combat(LosesHitPoints), who1, value)],
+			[CFormat.Sprintf(_strings.Combat(LosesHitPoints), name, value)],
 			// blgtnt% and blrmnt% – "<member> gains the ability X!".
-			EventLine.BlessingAbility => [CFormat.Sprintf(_strings.Combat(GainsAbility), who1, _strings.Text(AbilityNames + value))],
+			EventLine.BlessingAbility => [CFormat.Sprintf(_strings.Combat(GainsAbility), name, _strings.Text(AbilityNames + value))],
 			// blgttt% and blrmtt% – "<member> gains the trait X!".
-			EventLine.BlessingTrait => [CFormat.Sprintf(_strings.Combat(GainsTrait), who1, _strings.Text(TraitNames + value))],
+			EventLine.BlessingTrait => [CFormat.Sprintf(_strings.Combat(GainsTrait), name, _strings.Text(TraitNames + value))],
 			// the damageline – "You are weakened by fatigue and take d damage."
-			EventLine.Damage => [Spoke(EventDamage, who1, value)],
+			EventLine.Damage => [Spoke(EventDamage, name, value)],
 			// Callee_Line – FightText's Death report.
 			EventLine.CalleeLine => _names.Fight(new FightReport(FightLine.Death, who, -1, 0, 0, -1, 0)),
 			// PoisLine – FightText's Effect report in the caster's colours
 			EventLine.PoisonLine => _names.Fight(new FightReport(FightLine.Effect, who, -1, 0, 0, Poisons, 0)),
 			// vitaline, poisonline
-			EventLine.PoolRestores => [Spoke(PoolVitalizes, who1)],
-			EventLine.PoolPoisons => [Spoke(PoolPoisons, who1)],
+			EventLine.PoolRestores => [Spoke(PoolVitalizes, name)],
+			EventLine.PoolPoisons => [Spoke(PoolPoisons, name)],
 			// burnline
-			EventLine.FireBurns => [Spoke(FireBurns, who1)],
-			EventLine.FireHeals => [Spoke(FireHeals, who1)],
+			EventLine.FireBurns => [Spoke(FireBurns, name)],
+			EventLine.FireHeals => [Spoke(FireHeals, name)],
 			// lavaburnline
-			EventLine.LavaBurns => [Spoke(LavaBurns, who1)],
+			EventLine.LavaBurns => [Spoke(LavaBurns, name)],
 			// fpmessage, the Essense of Fire protects from damage
-			EventLine.FireProtected => [Spoke(FireProtected, who1)],
+			EventLine.FireProtected => [Spoke(FireProtected, name)],
 			_ => [],
 		};
 	}
