@@ -413,9 +413,7 @@ public sealed class WalkNpcTalk
         head.AddRange(": "u8.ToArray());
         head.Add(TextColour);
         byte[] prefix = head.ToArray();
-        var name = prefix[1..];
-        Capitalise(name);
-        name.CopyTo(prefix, 1);
+        Capitalise(prefix.AsSpan(1));
 
         byte[] line = [.. prefix, .. text];
         // A line not ending in '!', '.' or '?' gets "..." added, so "Hi" shows as the name prefix,
@@ -425,7 +423,7 @@ public sealed class WalkNpcTalk
         Local.Display(line, -1, member, 0, 0, -1, 0, 0);
     }
 
-    public static void Capitalise(byte[] text) => NpcReplyText.UpperCaseName(text);
+    public static void Capitalise(Span<byte> text) => NpcReplyText.UpperCaseName(text);
 
     // The buttons that are true now: the conversation's answers while the steered member is
     // waiting for one, otherwise none.

@@ -57,10 +57,8 @@ public static class NpcReplyText
         text.AddRange(Separator);
         Colour(text, AnswerColour);
         var n = text.ToArray();
-        // Only the name part is capitalised; the answer added after it keeps its case.
-        var upper = n[1..];
-        UpperCaseName(upper);
-        upper.CopyTo(n, 1);
+        // Only the name part, past its colour byte, is capitalised; the answer added after it keeps its case.
+        UpperCaseName(n.AsSpan(1));
         var tail = Decode(answer, name);
         int count = n.Length + tail.Length;
         var built = new List<byte>(count);
@@ -112,9 +110,9 @@ public static class NpcReplyText
     }
 
     /// <summary>Capitalises the first letter of each word before the first zero, in place; anything but a letter or an apostrophe starts a new word.</summary>
-    public static void UpperCaseName(byte[] text)
+    public static void UpperCaseName(Span<byte> text)
     {
-        int n = Array.IndexOf(text, (byte)0);
+        int n = text.IndexOf((byte)0);
         if (n < 0) n = text.Length;
         bool word = true;
         for (int i = 0; i < n; i++)
