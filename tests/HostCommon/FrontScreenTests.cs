@@ -2,7 +2,6 @@ using System.Text;
 using QUAVIRA.Host.Common;
 using QUAVIRA.HostApi;
 using QUAVIRA.Runner.Menus;
-using SDL;
 using Xunit;
 
 namespace QUAVIRA.Tests.HostCommon;
@@ -27,17 +26,22 @@ public sealed class FrontScreenTests : IDisposable
         return stream.ToArray();
     }
 
+    /// <summary>A game folder that holds only the string table, with the four strings the menu asks for: Quit,
+    /// Intro, Credits and Start.</summary>
+    string Game()
+    {
+        string game = Directory.CreateDirectory(Path.Combine(_folder, "game")).FullName;
+        File.WriteAllBytes(Path.Combine(game, "D6STRING.DAT"), StringFile((5039, "Leave"), (5043, "Opening"), (5044, "Makers"), (5147, "Begin")));
+        return game;
+    }
+
     [Fact]
     public void The_front_menu_shows_the_string_tables_texts_and_takes_credits_and_quit()
     {
-        string game = Directory.CreateDirectory(Path.Combine(_folder, "game")).FullName;
-        // Quit, Intro, Credits and Start, the four strings the menu asks for.
-        File.WriteAllBytes(Path.Combine(game, "D6STRING.DAT"), StringFile((5039, "Leave"), (5043, "Opening"), (5044, "Makers"), (5147, "Begin")));
+        string game = Game();
         var menu = FrontScreen.Open(new DirectoryGameFiles(game))!.Turn(0, 0, PointerButtons.None, 45, default);
         Assert.Equal(["Leave", "Makers", "Opening", "Begin"], menu.ElementSpan.ToArray().Select(e => menu.TextOf(e).ToString()));
 
-        SDL3.SDL_SetHint(SDL3.SDL_HINT_VIDEO_DRIVER, "dummy");
-        SDL3.SDL_SetHint(SDL3.SDL_HINT_AUDIO_DRIVER, "dummy");
         var said = new StringWriter();
         var console = Console.Out;
         Console.SetOut(said);
@@ -60,13 +64,10 @@ public sealed class FrontScreenTests : IDisposable
     [Fact]
     public void A_first_start_that_may_not_write_the_intro_record_still_reaches_the_menu()
     {
-        string game = Directory.CreateDirectory(Path.Combine(_folder, "game")).FullName;
-        File.WriteAllBytes(Path.Combine(game, "D6STRING.DAT"), StringFile((5039, "Leave"), (5043, "Opening"), (5044, "Makers"), (5147, "Begin")));
+        string game = Game();
         // The record's place is taken by a folder, so writing it is refused as it is in a folder without write access.
         Directory.CreateDirectory(Path.Combine(_folder, "INTROOFF.DAT"));
 
-        SDL3.SDL_SetHint(SDL3.SDL_HINT_VIDEO_DRIVER, "dummy");
-        SDL3.SDL_SetHint(SDL3.SDL_HINT_AUDIO_DRIVER, "dummy");
         Assert.Equal(0, StartTests.Start("--settings", Path.Combine(_folder, "settings.json"), "--game", game,
             "--menu-clicks", "320,394", "--max-turns", "400"));
     }

@@ -1,5 +1,4 @@
 using QUAVIRA.Host.Common;
-using SDL;
 using Xunit;
 
 namespace QUAVIRA.Tests.HostCommon;
@@ -16,9 +15,6 @@ public sealed class SettingsMenuTests : IDisposable
     public void A_window_size_stepped_and_applied_in_the_settings_is_in_the_settings_file()
     {
         string settings = Path.Combine(_folder, "settings.json");
-        SDL3.SDL_SetHint(SDL3.SDL_HINT_VIDEO_DRIVER, "dummy");
-        SDL3.SDL_SetHint(SDL3.SDL_HINT_AUDIO_DRIVER, "dummy");
-
         // Settings (the first usable line without a game), the window size a step up, then up past the rows to Apply.
         Assert.Equal(0, StartTests.Start("--settings", settings, "--plain-menus", "--menu-keys", "start:enter,down,right,up,up,up,up,enter", "--max-turns", "12"));
 

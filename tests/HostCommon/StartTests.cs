@@ -21,8 +21,13 @@ public sealed class StartTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     /// <summary>The program's start as Main joins it, with the SDL host.</summary>
-    internal static int Start(params string[] arguments) =>
-        MenuHost.Start(() => new SdlBackend(), name => arguments.SkipWhile(a => a != name).Skip(1).FirstOrDefault(), arguments);
+    internal static int Start(params string[] arguments)
+    {
+        // No display and no sound device here: SDL's own stand-ins take their place.
+        SDL3.SDL_SetHint(SDL3.SDL_HINT_VIDEO_DRIVER, "dummy");
+        SDL3.SDL_SetHint(SDL3.SDL_HINT_AUDIO_DRIVER, "dummy");
+        return MenuHost.Start(() => new SdlBackend(), name => arguments.SkipWhile(a => a != name).Skip(1).FirstOrDefault(), arguments);
+    }
 
     /// <summary>A launcher window that is closed at once.</summary>
     sealed class Closed : ILauncherSurface
@@ -59,9 +64,6 @@ public sealed class StartTests : IDisposable
     {
         string beside = Path.Combine(AppContext.BaseDirectory, SettingsFile.FileName);
         File.Delete(beside);
-        // No display and no sound device here: SDL's own stand-ins take their place.
-        SDL3.SDL_SetHint(SDL3.SDL_HINT_VIDEO_DRIVER, "dummy");
-        SDL3.SDL_SetHint(SDL3.SDL_HINT_AUDIO_DRIVER, "dummy");
         try
         {
             Assert.Equal(0, Start("--no-launcher", "--plain-menus", "--max-turns", "2"));
