@@ -127,7 +127,8 @@ public class ContentFileTests
             m.I32(partAt).Zeros(8).I32(0).I32(0x11, vertices)
                 // One level: a corner on vertex 1, one sprite polygon of mesh group 5, masked.
                 .I32(1).I16(1, 0, 0).I32(1).U16(0).U8(1, 0).U8(0x45)
-                .U8(0).U16(1).I32(1).U16(2).I32(9)
+                // A blend-control byte, one frame, one path of two vertices.
+                .U8(3).U16(1).I32(1).U16(2).I32(9)
                 // One frame: a path from (100, 0, -5) by (-1, 2, 0), then its two vectors.
                 .I16(100, 0, -5).U8(0xFF, 2, 0).F32(0, 0, 0, 0, 0, 0);
             // The texture count byte, read again as the count of texture extras.
@@ -138,6 +139,7 @@ public class ContentFileTests
         var part = Assert.Single(ModelReader.Parse(Model(2)).Parts);
 
         Assert.Equal([new ModelVertex(100, 0, -5), new ModelVertex(99, 2, -5)], Assert.Single(part.Frames).Vertices);
+        Assert.Equal(1, part.GroupCount);
         var polygon = Assert.Single(Assert.Single(part.Levels).Polygons);
         Assert.Equal((true, 5, PolygonStyle.Masked), (polygon.IsSprite, polygon.MeshGroup, polygon.Style));
         Assert.Throws<ContentFormatException>(() => ModelReader.Parse(Model(3)));

@@ -163,7 +163,8 @@ public static class ModelReader
             levels[i] = ReadLevel(r, totalVertexCount);
         }
 
-        var groupCount = r.ReadByte();
+        // The blend-control byte; the part's group count is the number of its vertex paths.
+        r.ReadByte();
         ushort frameCount = r.ReadUInt16();
         if (frameCount > MaxFrames)
         {
@@ -214,7 +215,7 @@ public static class ModelReader
         var textures = ReadTextures(r);
         r.Seek(texturesOffset);
         var extras = ReadTextureExtras(r, end);
-        return new ModelPart(flags, levels, groupCount, vertexPathLengths, frames, textures, extras);
+        return new ModelPart(flags, levels, vertexPathLengths.Length, vertexPathLengths, frames, textures, extras);
     }
 
     private static DetailLevel ReadLevel(ByteReader r, int vertexCount)
