@@ -348,11 +348,11 @@ public sealed class NpcTrade
         // A gold item (category 12) carries its amount in Charges.
         if (_kinds[item].Category == 12)
         {
+            price = items[slot].Charges;
             _seams.NpcReacts(npcSlot, member, ActGold, items[slot].Charges);
             mind.Purse += items[slot].Charges;
             _seams.RemoveItem(member, slot);
             _seams.TellStock(npcSlot, PurseEntry, 0, 0);
-            price = items[slot].Charges;
         }
         else
         {
