@@ -88,7 +88,7 @@ public sealed class TurningModel
 	public int ContentsAt(Vec3 point, int hull)
 	{
 		if (hull != VisibleHull)
-			return HullQueries.ContentsAt(Mover.Hull, FirstNode, point);
+			return HullQueries.ContentsAt(Mover.Hull, Mover.Hull.HeadNodes[Model][hull], point);
 		// The leaf index is cut to 16 bits and sign-extended before it is returned.
 		return (short)HullQueries.DrawLeafAt(Mover.Hull, point);
 	}
