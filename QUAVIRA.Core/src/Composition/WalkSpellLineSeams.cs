@@ -107,7 +107,7 @@ public sealed class WalkSpellLineSeams : ISpellLineSeams
     /// <summary>Banish-landing placement: the placement pass's interference rule
     /// (ObjectSpace.IsFree) over the walk's footprint models.</summary>
     public bool SpaceFree(Vec3 at, float radius, int area)
-        => ObjectSpace.IsFree(at, radius, area, _world.Grid, _table, _space);
+        => ObjectSpace.IsFree(at, radius, _space.Interior(area), _world.Grid, _table, _space);
 
     /// <summary>
     /// Always throws InvalidOperationException, so summoning must not come through these seams.
