@@ -41,4 +41,13 @@ public sealed class SettingsFileTests : IDisposable
         Assert.Equal(1024, SettingsFile.Read(path).Display.Width);
         Assert.False(File.Exists(path + ".tmp"));
     }
+
+    [Fact]
+    public void A_null_saves_folder_is_replaced_with_the_default_and_reported()
+    {
+        GameSettings settings = SettingsFile.FromJson("""{ "paths": { "saveFolder": null } }""", out var problems);
+
+        Assert.Equal("", settings.Paths.SaveFolder);
+        Assert.Single(problems);
+    }
 }

@@ -21,7 +21,7 @@ public sealed record GameSettings
         var s = this with { Display = Display.Validated(p), Camera = Camera.Validated(p), Mouse = Mouse.Validated(p), Keys = Keys.Validated(p), Gameplay = Gameplay.Validated(p), Sound = Sound.Validated(p) };
         // Paths, Interface and Graphics may be null and are given their defaults before they are
         // checked.
-        s = s with { Paths = Paths ?? new() };
+        s = s with { Paths = (Paths ?? new()).Validated(p) };
         s = s with { Interface = (Interface ?? new()).Validated(p) };
         s = s with { Graphics = (Graphics ?? new()).Validated(p) };
         problems = p;

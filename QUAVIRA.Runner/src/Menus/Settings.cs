@@ -16,6 +16,14 @@ public sealed record PathSettings
     public bool SavesInGameFolder { get; init; }
 
     public string NewGameSave { get; init; } = "";
+
+    /// <summary>Any path may be asked for, so only a missing one is impossible; it is replaced with "".</summary>
+    internal PathSettings Validated(List<string> problems) => this with
+    {
+        GameFolder = GameFolder ?? GameSettings.Replaced(problems, "game folder is null: '' is used", ""),
+        SaveFolder = SaveFolder ?? GameSettings.Replaced(problems, "save folder is null: '' is used", ""),
+        NewGameSave = NewGameSave ?? GameSettings.Replaced(problems, "new game save is null: '' is used", ""),
+    };
 }
 
 /// <summary>
