@@ -163,8 +163,8 @@ public static class ModelReader
             levels[i] = ReadLevel(r, totalVertexCount);
         }
 
-        // The blend-control byte; the part's group count is the number of its vertex paths.
-        r.ReadByte();
+        // The blend-control byte is skipped; the part's group count is the number of its vertex paths.
+        r.Skip(1);
         ushort frameCount = r.ReadUInt16();
         if (frameCount > MaxFrames)
         {

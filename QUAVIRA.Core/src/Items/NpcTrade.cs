@@ -349,8 +349,8 @@ public sealed class NpcTrade
         if (_kinds[item].Category == 12)
         {
             price = items[slot].Charges;
-            _seams.NpcReacts(npcSlot, member, ActGold, items[slot].Charges);
-            mind.Purse += items[slot].Charges;
+            _seams.NpcReacts(npcSlot, member, ActGold, price);
+            mind.Purse += price;
             _seams.RemoveItem(member, slot);
             _seams.TellStock(npcSlot, PurseEntry, 0, 0);
         }
